@@ -1,0 +1,14 @@
+namespace Sweet_Transit
+{
+	/// <summary>
+	/// The top-level phase of the game.
+	/// </summary>
+	public enum GameState
+	{
+		Loading,
+		EndLoad,
+		Menu,
+		InGame,
+		NewGame
+	}
+}
