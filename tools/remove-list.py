@@ -8,7 +8,7 @@ compile now leave it. Run from the repository root: python3 tools/remove-list.py
 import re, subprocess, sys
 
 CSPROJ = 'src/Sweet_Transit.csproj'
-START, END = '<!-- Source files that do not compile yet; the list only shrinks. -->\n  <ItemGroup>\n', '  </ItemGroup>'
+START, END = '<!-- Source files that do not compile yet; the list only shrinks. -->\n  <ItemGroup Condition="\'$(CompileAll)\' != \'true\'">\n', '  </ItemGroup>'
 ERR = re.compile(r'^/.*?/src/(.+?\.cs)\(\d+,\d+\): error ')
 
 def read():
