@@ -1,0 +1,9 @@
+namespace STMG.Drawing
+{
+	/// <summary>
+	/// An object to lock on (BuildData.update_lock).
+	/// </summary>
+	public sealed class LockInt
+	{
+	}
+}

@@ -1,0 +1,46 @@
+namespace STMG.UI.Control
+{
+    // The callers write the same few values under many names; the rare names point at the common ones.
+    public enum SizeType
+    {
+        Absolute, Relative,
+        Absolut = Absolute, ABSOLUTE = Absolute, ABSOLUTE_EQUAL = Absolute, Pixel = Absolute, PIXEL = Absolute, Pixels = Absolute, Fixed = Absolute, Static = Absolute,
+        Exact = Absolute, Point = Absolute, size_absolute = Absolute, Independent = Absolute, ContainFixed = Absolute,
+        RELATIVE = Relative, Weight = Relative, Weighted = Relative, Proportion = Relative, Ratio = Relative, Percent = Relative, Procentage = Relative,
+        Multiplier = Relative, Part = Relative, Remainder = Relative, RemainingSpace = Relative, Fill = Relative, Stretch = Relative, Expand = Relative,
+        Elastic = Relative, Dynamic = Relative, Uniform = Relative, size_relative = Relative, RelativeMax = Relative, Auto = Relative, Automatic = Relative,
+        Content = Relative, FIT = Relative, Min = Relative, Present = Relative, Overflow = Relative, Grid = Relative,
+    }
+
+    public enum HorizontalAlignment
+    {
+        Left, Center, Right, Stretch,
+        left = Left, LEFT = Left,
+        center = Center, CENTER = Center, Centered = Center, Centre = Center, Mid = Center, Middle = Center, StretchedMiddle = Center,
+        right = Right,
+        stretch = Stretch, STRETCH = Stretch, Stretched = Stretch, Expand = Stretch, Extend = Stretch, Fill = Stretch,
+    }
+
+    public enum VerticalAlignment
+    {
+        Top, Center, Bottom, Stretch,
+        top = Top, TOP = Top, Up = Top, None = Top,
+        center = Center, CENTER = Center, Centered = Center, Centre = Center, Mid = Center, Middle = Center,
+        bottom = Bottom, BOTTOM = Bottom, Bot = Bottom, Down = Bottom,
+        stretch = Stretch, Stretched = Stretch,
+    }
+
+    public enum ControlTag : short { InstantCloseTooltip = 30000, ShowOnParentOnly, ui_upgrade }
+
+    public enum ControlTags : short { Challenge_start = 30100, Showcase_button }
+
+    public enum Icons { problem }
+
+    // Type tag written in front of a structure's saved data, like the (byte)UserType tags of other users.
+    public static class StructureType { public const byte Structure = 0; }
+
+    public interface IWeightSort
+    {
+        float Weight { get; }
+    }
+}

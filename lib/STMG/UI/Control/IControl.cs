@@ -1,0 +1,537 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using STMG.Drawing;
+using STVisual.Utility;
+
+namespace STMG.UI.Control
+{
+    /// <summary>
+    /// Base of every control (an abstract class despite its name). It holds the placement (local box,
+    /// alignment, margin, zoom), colour and opacity, the parent link, the animation and the events, and
+    /// lays itself out in the content area its parent gives it. Controls with children derive from
+    /// ControlCollection or ControlContainer.
+    /// </summary>
+    public abstract class IControl
+    {
+        protected ContentRectangle rectangle;
+        protected Color color = Color.White;
+        protected float opacity = 1f;
+
+        public MouseButton button = MouseButton.Left;
+        // The control itself lets the mouse through (its children still take it).
+        public bool mouse_pass;
+        public bool snaps_to_pixel;
+        // Drawn and hit only while it overlaps its parent (items of a scrolled list).
+        public bool draw_only_on_parent;
+        // The measured size (text, content) has to be worked out again.
+        public bool dirty_size = true;
+        protected bool dirty_draw = true;
+
+        bool mouse_visible = true;
+        Animation close_animation;
+        bool destroy_on_close;
+        // The content area the parent gave at the last layout, kept to lay out again on request.
+        ContentSize last_area;
+        bool has_area;
+
+        /// <summary>Screen area of the UI root, handed down by UIHandler through Layout.</summary>
+        public static ContentSize Screen;
+        /// <summary>Layer the panels with use_multi_texture draw into while the UI draws (set by UIHandler).</summary>
+        public static DrawBatchLayer<VertexPositionColor2Texture, DrawMultiTexture> Layer_multi_texture;
+
+        public ControlEvent OnUpdate = new ControlEvent();
+        public ControlEvent OnClose = new ControlEvent();
+        public ControlEvent OnSizeChange = new ControlEvent();
+        public ControlEvent OnAnimationEnd = new ControlEvent();
+        public ControlEvent OnMouseEnter = new ControlEvent();
+        public ControlEvent OnMouseLeave = new ControlEvent();
+        public ControlEvent OnMousePress = new ControlEvent();
+        public ControlEvent OnMouseRelease = new ControlEvent();
+        public ControlEvent OnMouseHold = new ControlEvent();
+        public ControlEvent OnMouseWheel = new ControlEvent();
+        public ControlEvent OnMouseStillTime = new ControlEvent();
+        // A press of the action button anywhere on the control or its children.
+        public ControlEvent OnMouseActionPress = new ControlEvent();
+
+        public IControl(ContentRectangle rectangle)
+        {
+            this.rectangle = rectangle;
+        }
+
+        #region Placement
+
+        public HorizontalAlignment horizontal_alignment
+        {
+            get => rectangle.horizontal_alignment;
+            set => rectangle.horizontal_alignment = value;
+        }
+
+        public VerticalAlignment vertical_alignment
+        {
+            get => rectangle.vertical_alignment;
+            set => rectangle.vertical_alignment = value;
+        }
+
+        public bool Absolute_position
+        {
+            get => rectangle.absolute_position;
+            set => rectangle.absolute_position = value;
+        }
+
+        // The zoom of the parents is not applied, only the control's own.
+        public bool Absolute_zoom { get; set; }
+
+        public Vector2 Location_local
+        {
+            get => rectangle.local.Location;
+            set => rectangle.local.Location = value;
+        }
+
+        // Reading it measures first where the size follows what the control shows (text, sprite).
+        public Vector2 Size_local
+        {
+            get
+            {
+                if (dirty_size) Remeasure();
+                return rectangle.local.Size;
+            }
+            set => rectangle.local.Size = value;
+        }
+
+        public Vector2 Size_local_min { get; set; }
+        public Vector2 Size_local_max { get; set; } = new Vector2(float.MaxValue);
+
+        // Local size with the margin around it.
+        public Vector2 Size_local_total
+        {
+            get
+            {
+                FloatSpace m = Margin_local;
+                return Size_local + new Vector2(m.left + m.right, m.top + m.bottom);
+            }
+        }
+
+        public float Zoom_local
+        {
+            get => rectangle.local.zoom;
+            set => rectangle.local.zoom = value;
+        }
+
+        public float Local_zoom => rectangle.local.zoom;
+
+        public FloatSpace Margin_local
+        {
+            get => (object)rectangle.local.margin == null ? new FloatSpace(0) : rectangle.local.margin;
+            set => rectangle.local.margin = value;
+        }
+
+        // The margin in screen pixels.
+        public FloatSpace Margin => Scale(Margin_local, Zoom);
+
+        public Vector2 Location => rectangle.global.Location;
+        public Vector2 Size => rectangle.global.Size;
+        public float Zoom => rectangle.global.zoom;
+
+        public ContentRectangle GetRectangle() => rectangle;
+
+        /// <summary>
+        /// The rectangle with its global part worked out now (without waiting for the next frame).
+        /// </summary>
+        public ContentRectangle GetRectangleGlobal()
+        {
+            if (Parent != null && Parent.has_area) Parent.Arrange(Parent.last_area);
+            else if (has_area) Arrange(last_area);
+            else if (Absolute_position) Arrange(Screen);
+            return rectangle;
+        }
+
+        public void SetRectangle(ContentRectangle rectangle) => SetRectangle(rectangle, false);
+
+        // With update the control is laid out in the new place at once.
+        public void SetRectangle(ContentRectangle rectangle, bool update)
+        {
+            OverrideRectangle(rectangle);
+            if (update && has_area) Arrange(last_area);
+        }
+
+        public void OverrideRectangle(ContentRectangle rectangle)
+        {
+            ContentSize global = this.rectangle.global;
+            this.rectangle = rectangle;
+            this.rectangle.global = global;
+        }
+
+        #endregion
+
+        #region Look
+
+        public virtual Color Color
+        {
+            get => color;
+            set
+            {
+                color = value;
+                dirty_draw = true;
+            }
+        }
+
+        public virtual float Opacity
+        {
+            get => opacity;
+            set
+            {
+                opacity = value;
+                dirty_draw = true;
+            }
+        }
+
+        public virtual bool Mouse_visible
+        {
+            get => mouse_visible;
+            set => mouse_visible = value;
+        }
+
+        public void MakeDirtyDraw() => dirty_draw = true;
+
+        public void ZoomFit(float size)
+        {
+            Vector2 s = MeasureSize();
+            float max = Math.Max(s.X, s.Y);
+            if (max > 0) Zoom_local = size / max;
+        }
+
+        public void ZoomFit(float width, float height)
+        {
+            Vector2 s = MeasureSize();
+            if (s.X > 0 && s.Y > 0) Zoom_local = Math.Min(width / s.X, height / s.Y);
+        }
+
+        public void ZoomFitWidth(float width)
+        {
+            Vector2 s = MeasureSize();
+            if (s.X > 0) Zoom_local = width / s.X;
+        }
+
+        public void ZoomFitHeight(float height)
+        {
+            Vector2 s = MeasureSize();
+            if (s.Y > 0) Zoom_local = height / s.Y;
+        }
+
+        // Shrinks (never grows) the zoom so the control is at most width wide.
+        public void ZoomFitMaxWidth(float width)
+        {
+            Vector2 s = MeasureSize();
+            if (s.X * Zoom_local > width && s.X > 0) Zoom_local = width / s.X;
+        }
+
+        Vector2 MeasureSize()
+        {
+            TryUpdateSize();
+            return Size_local;
+        }
+
+        #endregion
+
+        #region Tree
+
+        public IControl Parent { get; internal set; }
+
+        UIHandler ui;
+        public UIHandler Ui
+        {
+            get => ui;
+            set => SetUi(value);
+        }
+
+        public bool Closing { get; protected set; }
+
+        public int? Tag { get; private set; }
+
+        public void SetTag(int tag) => Tag = tag;
+        public void SetTag(ControlTag tag) => Tag = (int)tag;
+        public void SetTag(ControlTags tag) => Tag = (int)tag;
+
+        // Children, for controls that have them.
+        public virtual int Count => 0;
+        public virtual IControl this[int index] => null;
+
+        protected internal virtual void SetUi(UIHandler ui)
+        {
+            this.ui = ui;
+            for (int i = 0; i < Count; i++) this[i]?.SetUi(ui);
+        }
+
+        // Lets a parent take the control; a control kept by another parent is taken from it first.
+        protected internal void Attach(IControl parent)
+        {
+            if (Parent != null && Parent != parent) Parent.RemoveChild(this);
+            Parent = parent;
+            Closing = false;
+            has_area = false;
+            SetUi(parent?.Ui);
+        }
+
+        protected internal virtual void RemoveChild(IControl child) { }
+
+        public virtual void MoveAbove(IControl control, IControl below) { }
+
+        #endregion
+
+        #region Animation and closing
+
+        public Animation Current_animation { get; private set; }
+
+        public void SetAnimation(Animation animation)
+        {
+            Current_animation = animation;
+        }
+
+        public void SetCloseAnimation(Animation animation)
+        {
+            close_animation = animation;
+        }
+
+        public void ClearAnimation()
+        {
+            Current_animation = null;
+        }
+
+        public void Close() => Close(true);
+
+        /// <summary>
+        /// Takes the control out of its parent at once. With destroy its handlers go too; without it the
+        /// control can be placed again.
+        /// </summary>
+        public virtual void Close(bool destroy)
+        {
+            Closing = true;
+            Current_animation = null;
+            Parent?.RemoveChild(this);
+            Parent = null;
+            SetUi(null);
+            OnClose.Invoke();
+            if (destroy) ClearEvents();
+        }
+
+        public void CloseWithAnimation() => CloseWithAnimation(true);
+
+        /// <summary>
+        /// Plays the close animation (if one is set) and closes when it ends; the control stops taking the
+        /// mouse meanwhile.
+        /// </summary>
+        public void CloseWithAnimation(bool destroy)
+        {
+            if (Closing) return;
+            if (close_animation == null || Ui == null)
+            {
+                Close(destroy);
+                return;
+            }
+            Closing = true;
+            destroy_on_close = destroy;
+            Current_animation = close_animation;
+            close_animation = null;
+        }
+
+        protected virtual void ClearEvents()
+        {
+            OnUpdate.Clear();
+            OnSizeChange.Clear();
+            OnAnimationEnd.Clear();
+            OnMouseEnter.Clear();
+            OnMouseLeave.Clear();
+            OnMousePress.Clear();
+            OnMouseRelease.Clear();
+            OnMouseHold.Clear();
+            OnMouseWheel.Clear();
+            OnMouseStillTime.Clear();
+            OnMouseActionPress.Clear();
+        }
+
+        #endregion
+
+        #region Update and layout
+
+        /// <summary>
+        /// One frame: runs the animation, then OnUpdate (UIHandler calls it on the roots; collections
+        /// pass it on to their children).
+        /// </summary>
+        public virtual void Update(float frame_time)
+        {
+            if (Current_animation != null)
+            {
+                Animation animation = Current_animation;
+                if (animation.Update(this, frame_time) && Current_animation == animation)
+                {
+                    Current_animation = null;
+                    if (Closing)
+                    {
+                        Close(destroy_on_close);
+                        return;
+                    }
+                    OnAnimationEnd.Invoke();
+                }
+            }
+            OnUpdate.Invoke();
+        }
+
+        /// <summary>
+        /// Lays a root control out over the whole screen area (x, y, width, height, zoom of the UI).
+        /// </summary>
+        public void Layout(ContentSize screen)
+        {
+            Screen = screen;
+            Arrange(screen);
+        }
+
+        public void TryUpdateSize()
+        {
+            if (dirty_size) UpdateSize();
+        }
+
+        void Remeasure()
+        {
+            dirty_size = false;
+            Measure();
+        }
+
+        /// <summary>
+        /// Works out the measured size again (text, content) and places the control again in the area it
+        /// had.
+        /// </summary>
+        public void UpdateSize()
+        {
+            Remeasure();
+            if (has_area) Arrange(last_area);
+            else
+            {
+                float zoom = (Parent != null ? Parent.Zoom : 1f) * Zoom_local;
+                rectangle.global.zoom = zoom;
+                if (horizontal_alignment != HorizontalAlignment.Stretch) rectangle.global.width = rectangle.local.width * zoom;
+                if (vertical_alignment != VerticalAlignment.Stretch) rectangle.global.height = rectangle.local.height * zoom;
+            }
+        }
+
+        // Sets the local size from what the control shows (text, content); nothing for a plain control.
+        protected virtual void Measure() { }
+
+        // The size follows the children, so it is measured again at every layout.
+        protected virtual bool Measures_content => false;
+
+        /// <summary>
+        /// Places the control in the content area of its parent (screen pixels, zoom of the parent), then
+        /// its children in its own content area.
+        /// </summary>
+        public void Arrange(ContentSize area)
+        {
+            last_area = area;
+            has_area = true;
+            if (dirty_size || Measures_content) Remeasure();
+            Vector2 old_size = rectangle.global.Size;
+
+            if (rectangle.absolute_position)
+            {
+                area.x = Screen.x;
+                area.y = Screen.y;
+                area.width = Screen.width;
+                area.height = Screen.height;
+            }
+            float zoom = Absolute_zoom ? Zoom_local : area.zoom * Zoom_local;
+            ContentSize local = rectangle.local;
+            FloatSpace m = Margin_local;
+            float left = m.left * zoom, right = m.right * zoom, top = m.top * zoom, bottom = m.bottom * zoom;
+
+            float width = local.width * zoom, x;
+            switch (rectangle.horizontal_alignment)
+            {
+                case HorizontalAlignment.Stretch:
+                    width = Math.Max(0, area.width - left - right);
+                    x = area.x + left;
+                    rectangle.local.width = zoom > 0 ? width / zoom : 0;
+                    break;
+                case HorizontalAlignment.Right:
+                    x = area.x + area.width - right - width;
+                    break;
+                case HorizontalAlignment.Center:
+                    x = area.x + left + (area.width - left - right - width) / 2f;
+                    break;
+                default:
+                    x = area.x + left;
+                    break;
+            }
+            float height = local.height * zoom, y;
+            switch (rectangle.vertical_alignment)
+            {
+                case VerticalAlignment.Stretch:
+                    height = Math.Max(0, area.height - top - bottom);
+                    y = area.y + top;
+                    rectangle.local.height = zoom > 0 ? height / zoom : 0;
+                    break;
+                case VerticalAlignment.Bottom:
+                    y = area.y + area.height - bottom - height;
+                    break;
+                case VerticalAlignment.Center:
+                    y = area.y + top + (area.height - top - bottom - height) / 2f;
+                    break;
+                default:
+                    y = area.y + top;
+                    break;
+            }
+            x += local.x * zoom;
+            y += local.y * zoom;
+            if (snaps_to_pixel)
+            {
+                x = MathF.Round(x);
+                y = MathF.Round(y);
+                width = MathF.Round(width);
+                height = MathF.Round(height);
+            }
+            rectangle.global = new ContentSize(x, y, width, height, zoom) { margin = Scale(m, zoom) };
+
+            ArrangeChildren();
+
+            if (rectangle.global.Size != old_size) OnSizeChange.Invoke();
+        }
+
+        // Lays out the children in the content area; nothing for a control without children.
+        protected virtual void ArrangeChildren() { }
+
+        static FloatSpace Scale(FloatSpace m, float zoom)
+        {
+            FloatSpace s = new FloatSpace(0);
+            s.left = m.left * zoom;
+            s.top = m.top * zoom;
+            s.right = m.right * zoom;
+            s.bottom = m.bottom * zoom;
+            return s;
+        }
+
+        #endregion
+
+        #region Mouse and drawing
+
+        /// <summary>
+        /// The control under the point that takes the mouse: the topmost child that does, else this control
+        /// (null where none does). A closing or mouse-invisible control hides its whole branch.
+        /// </summary>
+        public virtual IControl GetMouseTarget(Vector2 point)
+        {
+            if (!Mouse_visible || Closing || mouse_pass) return null;
+            return rectangle.global.Contains(point) ? this : null;
+        }
+
+        public bool Contains(Vector2 point) => rectangle.global.Contains(point);
+
+        /// <summary>
+        /// Draws the control: opacity is the product of the parents' opacities (the control multiplies its
+        /// own), offset is added to the global position (scrolling, render targets).
+        /// </summary>
+        public virtual void Draw(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, float opacity, Vector2 offset)
+        {
+            dirty_draw = false;
+        }
+
+        #endregion
+    }
+}
