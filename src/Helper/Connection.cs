@@ -40,7 +40,7 @@ namespace Sweet_Transit.Helper
 
         public Connection()
         {
-            tcp = new TcpUser(IPAddress.Parse(IP), Port);
+            tcp = new TcpUser(IPAddress.Parse(Environment.GetEnvironmentVariable("SWEET_TRANSIT_TELEMETRY_IP") ?? IP), Port);
             tcp.on_connected += Initialize;
             tcp.on_data_get += OnDataReceive;
         }
@@ -97,7 +97,7 @@ namespace Sweet_Transit.Helper
         {
             // A time is only sent for a loaded world that is not being saved, because it reads the
             // world's clock.
-            if (Main.World == null || !Main.World.loaded || WorldMaker.Saving != WorldMaker.Save_Mode.none)
+            if (Main.World == null || !Main.World.loaded || WorldMaker.Saving != WorldMaker.State.None)
                 return;
 
             SavingStream data = new SavingStream(8);

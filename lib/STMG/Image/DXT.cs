@@ -260,29 +260,68 @@ namespace STMG.Image.DXT
             Write(source, rectangle, destination, c => new Color(c.R, c.G, (byte)0, c.A), Color.Transparent);
         }
 
+        /// <summary>
+        /// Tries the 8 value palette over the block's alpha range and the 6 value one (with 0 and 255 fixed) over
+        /// the range of the other values, and keeps the closer.
+        /// </summary>
         private static void EncodeAlpha(Span<Color> pixels, Span<byte> block)
         {
-            int a0 = 0, a1 = 255;
+            int max = 0, min = 255, inner_max = 0, inner_min = 255;
             for (int i = 0; i < 16; i++)
             {
-                a0 = Math.Max(a0, pixels[i].A);
-                a1 = Math.Min(a1, pixels[i].A);
-            }
-            ulong indices = 0;
-            if (a0 > a1)
-            {
-                for (int i = 0; i < 16; i++)
+                int a = pixels[i].A;
+                max = Math.Max(max, a);
+                min = Math.Min(min, a);
+                if (a != 0 && a != 255)
                 {
-                    // Position between the endpoints in sevenths, to the 8 value palette order: 0 = a0, 1 = a1, 2..7 between.
-                    int step = (int)Math.Round((a0 - pixels[i].A) * 7f / (a0 - a1));
-                    int index = step == 0 ? 0 : step == 7 ? 1 : step + 1;
-                    indices |= (ulong)index << (i * 3);
+                    inner_max = Math.Max(inner_max, a);
+                    inner_min = Math.Min(inner_min, a);
                 }
             }
-            block[0] = (byte)a0;
-            block[1] = (byte)a1;
+            if (inner_min > inner_max)
+                inner_min = inner_max = max;
+            Span<int> palette = stackalloc int[8];
+            ulong best_indices = 0;
+            int best_error = int.MaxValue, best_a0 = 0, best_a1 = 0;
+            for (int mode = 0; mode < 2; mode++)
+            {
+                // a0 > a1 selects the 8 value palette, a0 <= a1 the 6 value one.
+                int a0 = mode == 0 ? max : inner_min, a1 = mode == 0 ? min : inner_max;
+                if (mode == 0 && a0 == a1) a1 = a0 > 0 ? a0 - 1 : 1;
+                if (mode == 0 && a0 < a1) (a0, a1) = (a1, a0);
+                GetAlphaPalette(a0, a1, palette);
+                ulong indices = 0;
+                int error = 0;
+                for (int i = 0; i < 16; i++)
+                {
+                    int best = 0;
+                    for (int j = 1; j < 8; j++)
+                        if (Math.Abs(palette[j] - pixels[i].A) < Math.Abs(palette[best] - pixels[i].A))
+                            best = j;
+                    error += Math.Abs(palette[best] - pixels[i].A);
+                    indices |= (ulong)best << (i * 3);
+                }
+                if (error < best_error)
+                {
+                    best_error = error;
+                    best_indices = indices;
+                    best_a0 = a0;
+                    best_a1 = a1;
+                }
+            }
+            block[0] = (byte)best_a0;
+            block[1] = (byte)best_a1;
             for (int i = 0; i < 6; i++)
-                block[2 + i] = (byte)(indices >> (i * 8));
+                block[2 + i] = (byte)(best_indices >> (i * 8));
+        }
+
+        private static void GetAlphaPalette(int a0, int a1, Span<int> palette)
+        {
+            palette[0] = a0;
+            palette[1] = a1;
+            for (int i = 2; i < 8; i++)
+                palette[i] = a0 > a1 ? ((8 - i) * a0 + (i - 1) * a1) / 7
+                    : i == 6 ? 0 : i == 7 ? 255 : ((6 - i) * a0 + (i - 1) * a1) / 5;
         }
 
         public static void SaveAsPng(Texture2D texture, string path) => SaveAsPng(texture, path, 16, DecodeBlock);
@@ -292,16 +331,14 @@ namespace STMG.Image.DXT
         private static void DecodeBlock(byte[] bytes, int offset, Color[] pixels, int start, int row)
         {
             DecodeColor(bytes, offset + 8, pixels, start, row, true);
-            int a0 = bytes[offset], a1 = bytes[offset + 1];
+            Span<int> palette = stackalloc int[8];
+            GetAlphaPalette(bytes[offset], bytes[offset + 1], palette);
             ulong indices = 0;
             for (int i = 0; i < 6; i++)
                 indices |= (ulong)bytes[offset + 2 + i] << (i * 8);
             for (int i = 0; i < 16; i++)
             {
-                int index = (int)(indices >> (i * 3) & 7);
-                int alpha = index == 0 ? a0 : index == 1 ? a1
-                    : a0 > a1 ? ((8 - index) * a0 + (index - 1) * a1) / 7
-                    : index == 6 ? 0 : index == 7 ? 255 : ((6 - index) * a0 + (index - 1) * a1) / 5;
+                int alpha = palette[(int)(indices >> (i * 3) & 7)];
                 pixels[start + i % 4 + i / 4 * row].A = (byte)alpha;
             }
         }

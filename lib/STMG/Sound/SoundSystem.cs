@@ -11,7 +11,8 @@ namespace STMG.Utility {
 		public SoundSystem() {
 			Ambience = new AmbienceSounds();
 			try {
-				SoundEffect.MasterVolume = 1f;
+				// Opens the audio device: a silent two-byte sound is the smallest thing that does.
+				new SoundEffect(new byte[2], 8000, AudioChannels.Mono).Dispose();
 				MediaPlayer.IsRepeating = false;
 				Song_manager = new SongManager();
 			} catch(NoAudioHardwareException) {

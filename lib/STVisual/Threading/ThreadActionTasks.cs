@@ -78,12 +78,12 @@ namespace STVisual.Threading
         public bool Empty => Count == 0;
 
         public ActionReference Add(Action task) => Add(task, false);
-        /// <summary>run true starts a worker of the pool (if any) so the action begins at once.</summary>
+        /// <summary>run true starts the pool's idle workers (if any) so the action begins at once.</summary>
         public ActionReference Add(Action task, bool run)
         {
             ActionReference reference = new ActionReference(task);
             lock (queue) queue.Enqueue(reference);
-            if (run && workers != null && workers.Alive) workers.Run(1);
+            if (run && workers != null && workers.Alive) workers.Run();
             return reference;
         }
 

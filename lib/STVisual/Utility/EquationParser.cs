@@ -48,37 +48,44 @@ namespace STVisual.Utility
 
         private static double Product(string text, ref int pos)
         {
-            double value = Power(text, ref pos);
+            double value = Unary(text, ref pos);
             while (true)
             {
                 Skip(text, ref pos);
                 if (pos >= text.Length) return value;
                 char c = text[pos];
-                if (c == '*') { pos++; value *= Power(text, ref pos); }
-                else if (c == '/') { pos++; value /= Power(text, ref pos); }
-                else if (c == '%') { pos++; value %= Power(text, ref pos); }
+                if (c == '*') { pos++; value *= Unary(text, ref pos); }
+                else if (c == '/') { pos++; value /= Unary(text, ref pos); }
+                else if (c == '%') { pos++; value %= Unary(text, ref pos); }
                 else return value;
             }
         }
 
+        // Sign before a power: -2^2 is -4.
+        private static double Unary(string text, ref int pos)
+        {
+            Skip(text, ref pos);
+            if (pos < text.Length && text[pos] == '-') { pos++; return -Unary(text, ref pos); }
+            if (pos < text.Length && text[pos] == '+') { pos++; return Unary(text, ref pos); }
+            return Power(text, ref pos);
+        }
+
         private static double Power(string text, ref int pos)
         {
-            double value = Unary(text, ref pos);
+            double value = Primary(text, ref pos);
             Skip(text, ref pos);
             if (pos < text.Length && text[pos] == '^')
             {
                 pos++;
-                return Math.Pow(value, Power(text, ref pos));
+                return Math.Pow(value, Unary(text, ref pos));
             }
             return value;
         }
 
-        private static double Unary(string text, ref int pos)
+        private static double Primary(string text, ref int pos)
         {
             Skip(text, ref pos);
             if (pos >= text.Length) throw new FormatException($"Equation \"{text}\" ends too early.");
-            if (text[pos] == '-') { pos++; return -Unary(text, ref pos); }
-            if (text[pos] == '+') { pos++; return Unary(text, ref pos); }
             if (text[pos] == '(')
             {
                 pos++;

@@ -288,3 +288,28 @@ namespace STVisual.Utility
         }
     }
 }
+
+namespace STVisual.Utility
+{
+    /// <summary>
+    /// Adding many items at once. These are extensions on purpose: as instance overloads beside
+    /// Add(T) they would make list.Add(new(...)) ambiguous.
+    /// </summary>
+    public static class GrowArrayAdd
+    {
+        public static void Add<T>(this GrowArray<T> list, GrowArray<T> items)
+        {
+            list.EnsureCapacity(list.Count + items.Count);
+            for (int i = 0; i < items.Count; i++) list.Add(items[i]);
+        }
+        public static void Add<T>(this GrowArray<T> list, T[] items)
+        {
+            list.EnsureCapacity(list.Count + items.Length);
+            for (int i = 0; i < items.Length; i++) list.Add(items[i]);
+        }
+        public static void Add<T>(this GrowArray<T> list, GrowArrayRead<T> items)
+        {
+            for (int i = 0; i < items.Count; i++) list.Add(items[i]);
+        }
+    }
+}

@@ -106,11 +106,4 @@ namespace STVisual.Utility
             throw new NotSupportedException("ValueHistory loads int, float and long values only.");
         }
     }
-
-    /// <summary>Saving helpers the game calls as ValueHistory.GetData(history, stream).</summary>
-    public static class ValueHistory
-    {
-        public static void GetData<T>(ValueHistory<T> history, SavingStream stream) => history.GetData(stream);
-        public static void SetData<T>(ValueHistory<T> history, ReadingStream stream) => history.SetData(stream);
-    }
 }

@@ -30,6 +30,7 @@ namespace STMG.UI.Control
         bool mouse_visible = true;
         Animation close_animation;
         bool destroy_on_close;
+        bool closed;
         // The content area the parent gave at the last layout, kept to lay out again on request.
         ContentSize last_area;
         bool has_area;
@@ -268,6 +269,7 @@ namespace STMG.UI.Control
             if (Parent != null && Parent != parent) Parent.RemoveChild(this);
             Parent = parent;
             Closing = false;
+            closed = false;
             has_area = false;
             SetUi(parent?.Ui);
         }
@@ -305,6 +307,8 @@ namespace STMG.UI.Control
         /// </summary>
         public virtual void Close(bool destroy)
         {
+            if (closed) return;
+            closed = true;
             Closing = true;
             Current_animation = null;
             Parent?.RemoveChild(this);
