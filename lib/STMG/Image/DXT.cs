@@ -234,8 +234,6 @@ namespace STMG.Image.DXT
 
         public static void SaveAsPng(Texture2D texture, string path) => SaveAsPng(texture, path, 8, DecodeBlock);
 
-        public static Color[] Decode(byte[] bytes, int width, int height) => Decode(bytes, width, height, 8, DecodeBlock);
-
         private static void DecodeBlock(byte[] bytes, int offset, Color[] pixels, int start, int row) => DecodeColor(bytes, offset, pixels, start, row, false);
     }
 
@@ -325,8 +323,6 @@ namespace STMG.Image.DXT
         }
 
         public static void SaveAsPng(Texture2D texture, string path) => SaveAsPng(texture, path, 16, DecodeBlock);
-
-        public static Color[] Decode(byte[] bytes, int width, int height) => Decode(bytes, width, height, 16, DecodeBlock);
 
         private static void DecodeBlock(byte[] bytes, int offset, Color[] pixels, int start, int row)
         {

@@ -50,8 +50,14 @@ namespace STMG.Utility
         /// <summary> frames: time since the last update in 60 fps frames. Inactive, every key reads as up. </summary>
         public void Update(bool active, float frames)
         {
+            Update(active ? Keyboard.GetState() : default, frames);
+            Game_pad.Update(active);
+        }
+
+        internal void Update(KeyboardState state, float frames)
+        {
             past = current;
-            current = active ? Keyboard.GetState() : default;
+            current = state;
             for (int i = 0; i < hold.Length; i++)
             {
                 bool was_down = past.IsKeyDown((Keys)i), is_down = current.IsKeyDown((Keys)i);
@@ -69,7 +75,6 @@ namespace STMG.Utility
                 Typed = typing.ToString();
                 typing.Clear();
             }
-            Game_pad.Update(active);
         }
 
         internal static KeyState GetState(bool was_down, bool is_down)

@@ -31,18 +31,18 @@ namespace STVisual.IO
             return span;
         }
 
-        public bool ReadBool() => data[pos++] != 0;
-        public byte ReadByte() => data[pos++];
-        public short ReadInt16() => BinaryPrimitives.ReadInt16LittleEndian(Take(2));
+        private bool ReadBool() => data[pos++] != 0;
+        private byte ReadByte() => data[pos++];
+        private short ReadInt16() => BinaryPrimitives.ReadInt16LittleEndian(Take(2));
         public int ReadInt32() => BinaryPrimitives.ReadInt32LittleEndian(Take(4));
-        public uint ReadUInt32() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
+        private uint ReadUInt32() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
         public long ReadInt64() => BinaryPrimitives.ReadInt64LittleEndian(Take(8));
-        public ulong ReadUInt64() => BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
+        private ulong ReadUInt64() => BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
         public float ReadSingle() => BinaryPrimitives.ReadSingleLittleEndian(Take(4));
-        public Utility.Version ReadVersion() => new Utility.Version(ReadUInt32());
-        public Color ReadColor() => new Color(ReadByte(), ReadByte(), ReadByte(), ReadByte());
-        public Point ReadPoint() => new Point(ReadInt32(), ReadInt32());
-        public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
+        private Utility.Version ReadVersion() => new Utility.Version(ReadUInt32());
+        private Color ReadColor() => new Color(ReadByte(), ReadByte(), ReadByte(), ReadByte());
+        private Point ReadPoint() => new Point(ReadInt32(), ReadInt32());
+        private Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
 
         public string ReadString()
         {

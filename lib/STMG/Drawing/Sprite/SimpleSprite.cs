@@ -25,13 +25,24 @@ namespace STMG.Drawing.Sprite
 		public void Draw(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, VectorRectangle destination, Color color, float zoom = 1f)
 		{
 			texture ??= new DrawTexture(Atlas);
-			layer.Add(texture, new VertexPositionColorTexture[]
+			layer.Add(texture, GetVertices(destination, color));
+		}
+
+		public void Draw(DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> layer, VectorRectangle destination, Color color, float zoom = 1f)
+		{
+			texture ??= new DrawTexture(Atlas);
+			layer.Add(texture, GetVertices(destination, color));
+		}
+
+		private static VertexPositionColorTexture[] GetVertices(VectorRectangle destination, Color color)
+		{
+			return new VertexPositionColorTexture[]
 			{
 				new VertexPositionColorTexture(new Vector3(destination.x1, destination.y1, 0), color, new Vector2(0, 0)),
 				new VertexPositionColorTexture(new Vector3(destination.x2, destination.y1, 0), color, new Vector2(1, 0)),
 				new VertexPositionColorTexture(new Vector3(destination.x1, destination.y2, 0), color, new Vector2(0, 1)),
 				new VertexPositionColorTexture(new Vector3(destination.x2, destination.y2, 0), color, new Vector2(1, 1)),
-			});
+			};
 		}
 
 		/// <summary>
