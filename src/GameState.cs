@@ -9,6 +9,8 @@ namespace Sweet_Transit
 		EndLoad,
 		Menu,
 		InGame,
-		NewGame
+		NewGame,
+		// Entered by no part of this game; BuildData skips its build tools in it.
+		EntityEditor
 	}
 }

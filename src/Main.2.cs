@@ -7,6 +7,7 @@ using System.Text;
 using STVisual.Threading;
 using Sweet_Transit.UIPresets;
 using Steamworks;
+using Tooltips = Sweet_Transit.UIPresets.Tooltips;
 
 namespace Sweet_Transit {
     /// <summary>

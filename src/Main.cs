@@ -18,15 +18,12 @@ using Sweet_Transit.Input;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.CustomGraphics.Shapes;
-using Sweet_Transit.Sim.Entity;
 using STMG.Drawing.FreeType;
 using System.IO;
 using Sweet_Transit.World.Tutorial;
 using STMG.UI.Control;
 using STVisual.Threading;
 using STVisual.Utility;
-using Sweet_Transit.General;
-using Sweet_Transit.Sim.Network;
 using InputKey = Sweet_Transit.Input.InputKey;
 using InputMouse = Sweet_Transit.Input.InputMouse;
 

@@ -4,7 +4,6 @@ using Sweet_Transit.Threading;
 using Sweet_Transit.World;
 using STMG;
 using STMG.Drawing;
-using STMG.Graphics;
 using STVisual;
 using STVisual.Utility;
 using System;

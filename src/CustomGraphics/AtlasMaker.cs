@@ -261,14 +261,14 @@ namespace Sweet_Transit.CustomGraphics
 				// Semi static
 				case SpriteLayer.Entity:
 				case SpriteLayer.Background:
-					if (Main.settings.texture_compression == TextureCompression.None)
+					if (Main.settings.texture_compression == TextureCompression.Full)
 						dynamic_atlas = new DynamicAtlas(DynamicAtlas.TextureType.DXT5, atlas);
 					else
 						dynamic_atlas = new DynamicAtlas(DynamicAtlas.TextureType.RGBA, atlas);
 					break;
 				case SpriteLayer.Shape:
 				case SpriteLayer.ShapeBackground:
-					if (Main.settings.texture_compression == TextureCompression.None || Main.settings.texture_compression == TextureCompression.Partial)
+					if (Main.settings.texture_compression == TextureCompression.Full || Main.settings.texture_compression == TextureCompression.Partial)
 						dynamic_atlas = new DynamicAtlas(DynamicAtlas.TextureType.DXT5RGAlpha, atlas);
 					else
 						dynamic_atlas = new DynamicAtlas(DynamicAtlas.TextureType.RGBA, atlas);
@@ -304,14 +304,14 @@ namespace Sweet_Transit.CustomGraphics
 				// Semi static
 				case SpriteLayer.Shape:
 				case SpriteLayer.ShapeBackground:
-					if (Main.settings.texture_compression == TextureCompression.None || Main.settings.texture_compression == TextureCompression.Partial)
+					if (Main.settings.texture_compression == TextureCompression.Full || Main.settings.texture_compression == TextureCompression.Partial)
 						atlas.texture = new TextureData(GenerateDXT5RGAlpha(device));
 					else
 						atlas.texture = new TextureData(GenerateAtlasCPU(device));
 					break;
 				case SpriteLayer.Entity:
 				case SpriteLayer.Background:
-					if (Main.settings.texture_compression == TextureCompression.None)
+					if (Main.settings.texture_compression == TextureCompression.Full)
 						atlas.texture = new TextureData(GenerateDXT5(device));
 					else
 						atlas.texture = new TextureData(GenerateAtlasCPU(device));
@@ -344,11 +344,11 @@ namespace Sweet_Transit.CustomGraphics
 			{
 				case SpriteLayer.Entity:
 				case SpriteLayer.Background:
-					if (Main.settings.texture_compression == TextureCompression.None) { return 2; }
+					if (Main.settings.texture_compression == TextureCompression.Full) { return 2; }
 					else { return 1; }
 				case SpriteLayer.Shape:
 				case SpriteLayer.ShapeBackground:
-					if (Main.settings.texture_compression == TextureCompression.None || Main.settings.texture_compression == TextureCompression.Partial) { return 2; }
+					if (Main.settings.texture_compression == TextureCompression.Full || Main.settings.texture_compression == TextureCompression.Partial) { return 2; }
 					else { return 1; }
 				case SpriteLayer.Shadows:
 				case SpriteLayer.LightShape:

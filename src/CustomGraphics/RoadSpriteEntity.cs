@@ -23,7 +23,7 @@ namespace Sweet_Transit.CustomGraphics
 
 		public RoadSpriteEntity(DefValueArray definition, Data data) : base(SpriteLayer.Entity, data, 0)
 		{
-			Blend = GetColor(definition, "blend", Color.White);
+			Blend = definition.GetColor("blend", Color.White);
 			ThreadWorker.Tasks.Add(() => Ground = DynamicSprite.Get(SpriteLayer.Background, definition.GetChild("Ground"), data), true);
 			ThreadWorker.Tasks.Add(() => Visualization = SpriteDirectional.Get(SpriteLayer.Background, definition.GetChild("Visualization"), data, null, 0), true);
 			Top = SpriteEntity.Get(definition.GetChild("Top"), data, SpriteLayer.Entity, SpriteLayer.Shape);

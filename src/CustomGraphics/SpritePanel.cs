@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.Drawing;
-using STMG.Drawing.Shaders;
 using STVisual.DefReader;
 using STVisual.Utility;
 using Sweet_Transit.Entity;

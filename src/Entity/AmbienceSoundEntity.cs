@@ -1,4 +1,3 @@
-using Sweet_Transit.Sound;
 
 namespace Sweet_Transit.Entity
 {

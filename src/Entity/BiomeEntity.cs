@@ -3,7 +3,6 @@ using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.User;
 using STVisual.DefReader;
-using STVisual.Interface;
 using STVisual.Utility;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -1,6 +1,5 @@
 using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.World;
-using Sweet_Transit.World.Path;
 using Sweet_Transit.World.User;
 using Sweet_Transit.CustomGraphics;
 using SharpDX.Direct3D11;

@@ -2,7 +2,6 @@ using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.GameData;
 using Sweet_Transit.GameData.DefReader;
 using STVisual.DefReader;
-using STVisual.Interface;
 using STVisual.Utility;
 using System.Linq;
 

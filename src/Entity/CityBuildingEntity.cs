@@ -1,6 +1,5 @@
 using Sweet_Transit.World;
 using STVisual.DefReader;
-using STVisual.Interface;
 
 namespace Sweet_Transit.Entity
 {

@@ -3,7 +3,6 @@ using Sweet_Transit.GameData;
 using Sweet_Transit.Native;
 using Sweet_Transit.World;
 using STVisual.DefReader;
-using STVisual.Interface;
 using Microsoft.Xna.Framework;
 using System.Text;
 

@@ -1,7 +1,6 @@
 using Sweet_Transit.GameData;
 using Sweet_Transit.World;
 using STVisual.DefReader;
-using STVisual.Interface;
 using System.Text;
 
 namespace Sweet_Transit.Entity

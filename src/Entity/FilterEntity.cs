@@ -2,8 +2,6 @@ using Sweet_Transit.GameData;
 using Sweet_Transit.GameData.DefReader;
 using STVisual.DefReader;
 using Microsoft.Xna.Framework.Graphics;
-using STMG.Draw_Storage;
-using STMG.Shader;
 
 namespace Sweet_Transit.Entity
 {

@@ -3,6 +3,7 @@ using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.GameData;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
+using Sweet_Transit.CustomGraphics;
 
 namespace Sweet_Transit.Entity
 {

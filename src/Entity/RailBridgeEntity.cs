@@ -5,7 +5,6 @@ using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.GameData;
 using Sweet_Transit.GameData.DefReader;
-using Sweet_Transit.World.Path;
 
 namespace Sweet_Transit.Entity
 {

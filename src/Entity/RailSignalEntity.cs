@@ -6,7 +6,6 @@ using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.Entity.Goods;
 using Sweet_Transit.GameData;
 using Sweet_Transit.GameData.DefReader;
-using Sweet_Transit.Screens;
 
 namespace Sweet_Transit.Entity;
 

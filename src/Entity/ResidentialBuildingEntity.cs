@@ -8,9 +8,6 @@ using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.Entity.Goods;
 using Sweet_Transit.GameData;
 using Sweet_Transit.GameData.DefReader;
-using Sweet_Transit.Screens.UI;
-using Sweet_Transit.World.Features;
-using Sweet_Transit.World.Pathfinding;
 
 namespace Sweet_Transit.Entity;
 

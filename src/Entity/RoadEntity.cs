@@ -2,18 +2,13 @@ using System;
 
 using Microsoft.Xna.Framework;
 
-using STMG.Studio;
 
 using STVisual.DefReader;
 using STVisual.Utility;
 
 using Sweet_Transit.CustomGraphics;
-using Sweet_Transit.Entity.Modification;
 using Sweet_Transit.GameData;
 using Sweet_Transit.GameData.DefReader;
-using Sweet_Transit.Screens;
-using Sweet_Transit.World.Features;
-using Sweet_Transit.World.Pathfinding;
 
 namespace Sweet_Transit.Entity;
 

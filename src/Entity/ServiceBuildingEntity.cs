@@ -2,8 +2,6 @@ using STVisual.DefReader;
 
 using Sweet_Transit.Entity.Goods;
 using Sweet_Transit.GameData;
-using Sweet_Transit.Screens.UI;
-using Sweet_Transit.World.Features;
 
 namespace Sweet_Transit.Entity;
 

@@ -140,7 +140,7 @@ namespace Sweet_Transit.Entity
 
                 sprite.Draw(layers, camera.WorldToScreen(position), 
                     Deco.Entity.Leaf_colors[rng.NextInt() % Deco.Entity.Leaf_colors.Length],
-                    (int)DrawLayers.UserAttach_2, 3, 0, camera.Zoom, 0);
+                    (int)DrawLayers.Doodads, 3, 0, camera.Zoom, 0);
             }
 
             // The leftover fraction is drawn as one extra sprite scaled down by that fraction.
@@ -161,7 +161,7 @@ namespace Sweet_Transit.Entity
 
                 sprite.Draw(layers, camera.WorldToScreen(position),
                     Deco.Entity.Leaf_colors[rng.NextInt() % Deco.Entity.Leaf_colors.Length],
-                    (int)DrawLayers.UserAttach_2, 3, 0, camera.Zoom * scaled_offset, 0);
+                    (int)DrawLayers.Doodads, 3, 0, camera.Zoom * scaled_offset, 0);
             }
         }
 
@@ -220,7 +220,7 @@ namespace Sweet_Transit.Entity
 
                 sprite.Draw(layers, camera.WorldToScreen(position),
                     Deco.Entity.Leaf_colors[rng.NextInt() % Deco.Entity.Leaf_colors.Length],
-                    (int)DrawLayers.UserAttach_2, 3, 0, camera.Zoom, 0);
+                    (int)DrawLayers.Doodads, 3, 0, camera.Zoom, 0);
             }
 
             if (camera.Zoom < 1.0f && scaled_offset > 0.1f)
@@ -233,7 +233,7 @@ namespace Sweet_Transit.Entity
 
                 sprite.Draw(layers, camera.WorldToScreen(position),
                     Deco.Entity.Leaf_colors[rng.NextInt() % Deco.Entity.Leaf_colors.Length],
-                    (int)DrawLayers.UserAttach_2, 3, 0, camera.Zoom * scaled_offset, 0);
+                    (int)DrawLayers.Doodads, 3, 0, camera.Zoom * scaled_offset, 0);
             }
         }
     }

@@ -279,7 +279,7 @@ namespace Sweet_Transit.Entity
             for (int i = 0; i < tiles.Length; i++)
             {
                 tiles[i] = new DrawTile(sprite, i, 0, size, null, 
-                    Top ? DrawLayers.Tile_background_2 : DrawLayers.Tile_background_1);
+                    Top ? DrawLayers.GroundTop : DrawLayers.Ground);
             }
             return tiles;
         }

@@ -5,7 +5,6 @@ using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.GameData;
 using Sweet_Transit.GameData.DefReader;
 using Sweet_Transit.Native;
-using Sweet_Transit.Steam;
 using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.User;

@@ -1,10 +1,6 @@
 using STVisual.DefReader;
 using Sweet_Transit.GameData;
 using Sweet_Transit.GameData.DefReader;
-using Sweet_Transit.Graphics;
-using Sweet_Transit.Handler;
-using Sweet_Transit.Save.Gen;
-using Sweet_Transit.Shared;
 using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.User;

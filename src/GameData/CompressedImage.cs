@@ -6,6 +6,8 @@ using STMG.Utility;
 using STVisual.IO;
 using System;
 using System.IO;
+using SavingStream = STVisual.IO.SavingStream;
+using ReadingStream = STVisual.IO.ReadingStream;
 
 namespace Sweet_Transit.GameData
 {

@@ -19,14 +19,11 @@ using Sweet_Transit.Native;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.Threading;
 using Sweet_Transit.World.User.Tile;
-using Sweet_Transit.Compute;
 using Sweet_Transit.Helper;
 using Microsoft.Xna.Framework;
 using Microsoft.CodeAnalysis;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.HudInfo;
-using STVisual.Graphics;
-using STMG.MML;
 using STMG.Utility;
 
 namespace Sweet_Transit.GameData

@@ -13,6 +13,7 @@ using SixLabors.ImageSharp.PixelFormats;
 
 using STMG.Drawing;
 using STMG.Utility;
+using STMG.UI.Control;
 
 namespace Sweet_Transit.GameData
 {

@@ -4,6 +4,7 @@ using Sweet_Transit.GameData.DefReader;
 using STVisual.IO;
 using STVisual.Utility;
 using System.IO;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.GameData
 {

@@ -1,4 +1,5 @@
 using STV = STVisual.Utility;
+using STVisual.Utility;
 
 namespace Sweet_Transit.Helper {
     public static class STVisualUtility {

@@ -1,8 +1,8 @@
 using System.Text;
 using STI = STVisual.IO;
 using STV = STVisual.Utility;
-using Sweet_Transit.Connection;
 using Sweet_Transit.UIPresets;
+using static Sweet_Transit.Helper.Connection;
 
 namespace Sweet_Transit.Helper {
     /// <summary>

@@ -280,7 +280,7 @@ namespace Sweet_Transit.Input
             return ValidatePressed(SpecificKeys.Navigation_Focus, state) || (ValidateGamePad(Buttons.X, state) && Main.World != null && !Main.World.Build_mode);
         }
 
-        public bool RotateRight(KeyState state)
+        public bool RotateRight(KeyState state = KeyState.Pressed)
         {
             if (ValidatePressed(SpecificKeys.Rotate_Right, state)) return true;
             if (ValidateGamePad(Buttons.A, state))
@@ -291,7 +291,7 @@ namespace Sweet_Transit.Input
             return false;
         }
 
-        public bool RotateLeft(KeyState state)
+        public bool RotateLeft(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Rotate_Left, state);
         }
@@ -301,7 +301,7 @@ namespace Sweet_Transit.Input
             return ValidatePressed(SpecificKeys.Toggle_Pause, state) || ValidateGamePad(Buttons.LeftStick, state);
         }
 
-        public bool ChangeVariation(KeyState state)
+        public bool ChangeVariation(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Change_variation, state);
         }
@@ -311,7 +311,7 @@ namespace Sweet_Transit.Input
             return ValidatePressed(SpecificKeys.Quick_Save, state);
         }
 
-        public bool QuickLoad(KeyState state)
+        public bool QuickLoad(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Quick_Load, state);
         }
@@ -354,7 +354,7 @@ namespace Sweet_Transit.Input
             return ValidatePressed(SpecificKeys.Toggle_Progression, state);
         }
 
-        public bool SaveBlueprint(KeyState state)
+        public bool SaveBlueprint(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Save_Blueprint, state);
         }
@@ -391,27 +391,27 @@ namespace Sweet_Transit.Input
             return ValidatePressed(SpecificKeys.Build_Mode_Toggle, state) || (ValidateGamePad(Buttons.Y, state) && Main.World != null && !Main.World.Build_mode);
         }
 
-        public bool BuildViewToggle(KeyState state)
+        public bool BuildViewToggle(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Build_View_Toggle, state);
         }
 
-        public bool BuildUIToggle(KeyState state)
+        public bool BuildUIToggle(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Build_UI_Toggle, state) || ValidateGamePad(Buttons.Y, state);
         }
 
-        public bool BuildRemoveToggle(KeyState state)
+        public bool BuildRemoveToggle(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Build_Remove_Toggle, state) || ValidateGamePad(Buttons.X, state);
         }
 
-        public bool BuildRemoveToggleGeneral(KeyState state)
+        public bool BuildRemoveToggleGeneral(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Build_Remove_Toggle_General, state);
         }
 
-        public bool BuildFlipBlueprint(KeyState state)
+        public bool BuildFlipBlueprint(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Build_Flip_Blueprint, state);
         }
@@ -461,17 +461,17 @@ namespace Sweet_Transit.Input
             return ValidatePressed(SpecificKeys.Debug_edit_Mode, state) || ValidateGamePad(Buttons.Back, state);
         }
 
-        public bool Escape(KeyState state)
+        public bool Escape(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Escape, state) || ValidateGamePad(Buttons.B, state);
         }
 
-        public bool BuildPrecise(KeyState state)
+        public bool BuildPrecise(KeyState state = KeyState.Pressed)
         {
             return ValidatePressed(SpecificKeys.Build_Precise, state);
         }
 
-        public bool BuildUndo(KeyState state)
+        public bool BuildUndo(KeyState state = KeyState.Pressed)
         {
             if (ValidatePressed(SpecificKeys.Build_Undo, state)) return true;
             // On Steam Deck the D-pad is left to MenuLeft and MenuRight, so it does not also
@@ -484,7 +484,7 @@ namespace Sweet_Transit.Input
             return false;
         }
 
-        public bool BuildRedo(KeyState state)
+        public bool BuildRedo(KeyState state = KeyState.Pressed)
         {
             if (ValidatePressed(SpecificKeys.Build_Redo, state)) return true;
             if (!SteamManager.Steam_deck && ValidateGamePad(Buttons.DPadRight, state))
@@ -559,7 +559,7 @@ namespace Sweet_Transit.Input
             return input;
         }
 
-        public void ChangeLast(bool game_pad)
+        public void ChangeLast(bool game_pad = false)
         {
             // The event only fires on a real switch between keyboard and gamepad, not on every
             // press.

@@ -4,6 +4,7 @@ using STMG.UI.Control;
 using STMG.Utility;
 using STVisual.Utility;
 using System;
+using KeyState = STMG.Utility.KeyState;
 
 namespace Sweet_Transit.UIPresets
 {

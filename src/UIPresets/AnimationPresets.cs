@@ -1,7 +1,6 @@
 using STMG.UI;
 using STMG.UI.Control;
 using STMG.Utility;
-using STVisual.Core;
 using System;
 
 namespace Sweet_Transit.UIPresets
@@ -29,7 +28,7 @@ namespace Sweet_Transit.UIPresets
             return animation;
         }
 
-        public static Animation Opacity(float to, float seconds, Func<float, float> curve = null)
+        public static Animation Opacity(float to, float seconds = 0.2f, Func<float, float> curve = null)
         {
             var animation = new Animation();
 
@@ -42,7 +41,7 @@ namespace Sweet_Transit.UIPresets
             return animation;
         }
 
-        public static Animation Bounds(ContentRectangle to, float seconds, Func<float, float> curve = null)
+        public static Animation Bounds(ContentRectangle to, float seconds = 0.2f, Func<float, float> curve = null)
         {
             var animation = new Animation();
 
@@ -57,7 +56,7 @@ namespace Sweet_Transit.UIPresets
             return animation;
         }
 
-        public static Animation Location(Microsoft.Xna.Framework.Vector2 to, float seconds, Func<float, float> curve = null)
+        public static Animation Location(Microsoft.Xna.Framework.Vector2 to, float seconds = 0.2f, Func<float, float> curve = null)
         {
             var animation = new Animation();
 
@@ -85,7 +84,7 @@ namespace Sweet_Transit.UIPresets
             return animation;
         }
 
-        public static Animation Zoom(float to, float seconds, Func<float, float> curve = null)
+        public static Animation Zoom(float to, float seconds = 0.2f, Func<float, float> curve = null)
         {
             var animation = new Animation();
 

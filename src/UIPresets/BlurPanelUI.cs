@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Graphics;
 using STMG.Drawing;
 using STMG.UI;
 using STMG.UI.Control;
-using STVisual.Core;
 
 namespace Sweet_Transit.UIPresets
 {

@@ -1,9 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.Drawing;
-using STMG.Rendering;
 using STMG.UI;
-using STVisual.Core;
 using STVisual.Utility;
 
 namespace Sweet_Transit.UIPresets

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using STMG.UI;
-using STMG.UI.Content;
 using STMG.UI.Control;
 using STMG.UI.Utility;
 using STVisual.Utility;

@@ -9,6 +9,7 @@ using STMG.Utility;
 using STVisual.Utility;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets.Tooltips;
+using UI = STMG.UI;
 
 namespace Sweet_Transit.UIPresets
 {

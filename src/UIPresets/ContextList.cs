@@ -3,11 +3,11 @@ using STMG.UI;
 using STMG.UI.Control;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets.Tooltips;
-using Sweet_Transit.GameWorld;
 using STMG.Utility;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STVisual.Utility;
+using UI = STMG.UI;
 
 namespace Sweet_Transit.UIPresets
 {

@@ -2,8 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using STMG.UI;
 using STMG.UI.Control;
-using STMG.UI.Text;
-using STVisual.Data;
 using STVisual.Utility;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Goods;

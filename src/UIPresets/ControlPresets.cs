@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using STMG.UI.Control;
-using STMG.UI.Text;
 using STVisual.Utility;
 
 namespace Sweet_Transit.UIPresets

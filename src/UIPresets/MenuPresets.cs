@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using STMG.Model;
 using STMG.UI;
 using STMG.UI.Control;
 using STMG.UI.Utility;
@@ -8,10 +7,7 @@ using STVisual.Utility;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.GameData;
 using Sweet_Transit.World;
-using Sweet_Transit.World.Commands;
-using Sweet_Transit.World.Communication;
 using Sweet_Transit.World.User;
-using Sweet_Transit.World.User.InventoryElements;
 using System;
 
 namespace Sweet_Transit.UIPresets

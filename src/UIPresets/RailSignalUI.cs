@@ -9,6 +9,7 @@ using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.User;
 using System;
+using TrainData = Sweet_Transit.World.TrainData;
 
 namespace Sweet_Transit.UIPresets
 {
@@ -271,7 +272,7 @@ namespace Sweet_Transit.UIPresets
                 // The None and Block flags have no weight, so the panel shrinks to
                 // Height_selection + 30 = 80 and hides the weight row. The other flags use
                 // Height_selection + 90 = 140.
-                if (user.requirement.Flag == SignalFlag.None
+                if (user.requirement.Flag == SignalFlag.Limit
                 || user.requirement.Flag == SignalFlag.Block)
                 {
                     panel_settings.Size_local = new Vector2(0, Height_selection + 30);
@@ -342,7 +343,7 @@ namespace Sweet_Transit.UIPresets
 
             // Only flags other than None and Block carry a weight, so only they need the taller
             // panel with the weight row.
-            bool full_body = user.requirement.Flag != SignalFlag.None && user.requirement.Flag != SignalFlag.Block;
+            bool full_body = user.requirement.Flag != SignalFlag.Limit && user.requirement.Flag != SignalFlag.Block;
 
             label_settings.Text = Main.data.Localization.GetHUD(next_flag.ToString());
             if (full_body && panel_settings.Size_local.Y == 40)

@@ -4,6 +4,7 @@ using STMG.UI.Control;
 using STVisual.Utility;
 using System;
 using static System.Math;
+using UI = STMG.UI;
 
 namespace Sweet_Transit.UIPresets
 {

@@ -4,62 +4,62 @@ namespace Sweet_Transit.UIPresets
 {
     public static class StrConversions
     {
-        public static string PercentChange(float value)
+        public static string PercentChange(this float value)
         {
             return STMG.Utility.StrConversions.PercentChange(value);
         }
-        public static string Percent(float value)
+        public static string Percent(this float value)
         {
             return STMG.Utility.StrConversions.Percent(value);
         }
-        public static string PercentClamped(float value)
+        public static string PercentClamped(this float value)
         {
             return STMG.Utility.StrConversions.PercentClamped(value);
         }
 
-        public static string CleanNumberWithPlus(float number)
+        public static string CleanNumberWithPlus(this float number)
         {
             return STMG.Utility.StrConversions.CleanNumberWithPlus(number);
         }
-        public static string CleanNumberWithPlus(int number)
+        public static string CleanNumberWithPlus(this int number)
         {
             return STMG.Utility.StrConversions.CleanNumberWithPlus(number);
         }
-        public static string CleanNumber(int number)
+        public static string CleanNumber(this int number)
         {
             return STMG.Utility.StrConversions.CleanNumber(number);
         }
-        public static string CleanNumber(float number)
+        public static string CleanNumber(this float number)
         {
             return STMG.Utility.StrConversions.CleanNumber(number);
         }
-        public static string CleanNumber(double number, int numbers_behind = 1)
+        public static string CleanNumber(this double number, int numbers_behind = 1)
         {
             return STMG.Utility.StrConversions.CleanNumber(number, numbers_behind);
         }
 
-        public static string GetLength(float value)
+        public static string GetLength(this float value)
         {
             // The value is scaled by 0.0065 into metres and kept to one decimal by truncation.
             // 1000 units gives (int)65000 / 10 = 6.5 m.
             return CleanNumber((int)(value * 0.0065f * 10000) / 10f) + GetMeter();
         }
-        public static string GetRounded(float value)
+        public static string GetRounded(this float value)
         {
             // Truncates to one decimal rather than rounding, so 2.99 becomes 2.9. GetSpeed below
             // does the same.
             return CleanNumber((int)(value * 10) / 10f);
         }
-        public static string GetMass(float value)
+        public static string GetMass(this float value)
         {
             // Adding 0.5 before the cast rounds non-negative values to the nearest whole number.
             return CleanNumber((int)(value + 0.5f)) + GetTonne();
         }
-        public static string GetPower(float value)
+        public static string GetPower(this float value)
         {
             return CleanNumber((int)(value + 0.5f)) + GetHP();
         }
-        public static string GetSpeed(float value)
+        public static string GetSpeed(this float value)
         {
             return CleanNumber((int)(value * 10) / 10f) + GetKmh();
         }
@@ -83,7 +83,7 @@ namespace Sweet_Transit.UIPresets
         {
             return Main.data.Localization.GetGeneral("hp");
         }
-        public static string GetTime(int seconds)
+        public static string GetTime(this int seconds)
         {
             // Whole seconds split into two units at most: 3725 shows as 1 hour 2 minutes, and the
             // leftover seconds are dropped once hours appear.
@@ -101,7 +101,7 @@ namespace Sweet_Transit.UIPresets
             }
             return seconds + Main.data.Localization.GetGeneral("unit_second");
         }
-        public static string GetTime(float seconds)
+        public static string GetTime(this float seconds)
         {
             // First rounds to hundredths, so 59.996 becomes 60 and falls into the minutes branch.
             seconds = (int)(seconds * 100 + 0.5f) / 100f;
@@ -124,7 +124,7 @@ namespace Sweet_Transit.UIPresets
         /// Input is in kW. Each step above 1000 divides by 1000 and shows two decimals. 2500000
         /// gives 2.5 GW. Exactly 1000 stays in kW.
         /// </summary>
-        public static string GetPower(long power)
+        public static string GetPower(this long power)
         {
             if (power > 1000)
             {

@@ -55,7 +55,7 @@ public static class WorldProblemIcons
 		Vector2 rounded = camera.WorldToScreen(user.position);
 		// Efficiency, happiness, service and work icons appear only at High visibility; the others
 		// appear at any level except Off.
-		if (Main.settings.problems == ProblemVisibility.High && Main.World.Limitations.Hud_notifications)
+		if (Main.settings.problems == ProblemVisibility.All && Main.World.Limitations.Hud_notifications)
 		{
 			Draw(GraphicsCollection.Icon_problem_efficiency, rounded, layers);
 		}
@@ -73,7 +73,7 @@ public static class WorldProblemIcons
 	public static void Happiness(WorldUser user, Camera camera, DrawSpriteCollectionLayers layers)
 	{
 		Vector2 rounded = camera.WorldToScreen(user.position);
-		if (Main.settings.problems == ProblemVisibility.High && Main.World.Limitations.Problem_city)
+		if (Main.settings.problems == ProblemVisibility.All && Main.World.Limitations.Problem_city)
 		{
 			Draw(GraphicsCollection.Icon_problem_happiness, rounded, layers);
 		}
@@ -82,7 +82,7 @@ public static class WorldProblemIcons
 	public static void Service(WorldUser user, ServiceEntity entity, Camera camera, DrawSpriteCollectionLayers layers)
 	{
 		Vector2 rounded = camera.WorldToScreen(user.position);
-		if (Main.settings.problems == ProblemVisibility.High && Main.World.Limitations.Problem_city)
+		if (Main.settings.problems == ProblemVisibility.All && Main.World.Limitations.Problem_city)
 		{
 			Draw(entity.Icon_off, rounded, layers);
 		}
@@ -100,7 +100,7 @@ public static class WorldProblemIcons
 	public static void Work(WorldUser user, Camera camera, DrawSpriteCollectionLayers layers)
 	{
 		Vector2 rounded = camera.WorldToScreen(user.position);
-		if (Main.settings.problems == ProblemVisibility.High && Main.World.Limitations.Problem_factory)
+		if (Main.settings.problems == ProblemVisibility.All && Main.World.Limitations.Problem_factory)
 		{
 			Draw(GraphicsCollection.Icon_problem_work, rounded, layers);
 		}

@@ -2,6 +2,7 @@ using STVisual;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets;
+using HudNotifications = Sweet_Transit.UIPresets.HudNotifications;
 
 namespace Sweet_Transit.World {
     /// <summary>

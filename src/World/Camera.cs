@@ -127,7 +127,7 @@ namespace Sweet_Transit.World
                     {
                         Zoom = 1;
                     }
-                    else if (Main.keys.GetRepeatKey(Input.Keybindings.zoom_in, 15))
+                    else if (Main.keys.GetRepeatKey((int)Input.SpecificKeys.Navigation_ZoomIn, 15))
                     {
                         // The level is only stepped while it is inside zoom_levels; the key repeat
                         // is consumed either way.
@@ -139,7 +139,7 @@ namespace Sweet_Transit.World
                         }
                         Main.keys.ChangeLast();
                     }
-                    else if (Main.keys.GetRepeatKey(Input.Keybindings.zoom_out, 15))
+                    else if (Main.keys.GetRepeatKey((int)Input.SpecificKeys.Navigation_ZoomOut, 15))
                     {
                         if (zoom_id > 0)
                         {

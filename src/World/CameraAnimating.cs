@@ -1,4 +1,4 @@
-using STMG.UI.Keyframe;
+using static STMG.UI.Keyframe;
 using STMG.Utility;
 using STVisual.Utility;
 

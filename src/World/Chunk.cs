@@ -6,6 +6,7 @@ using System;
 using Sweet_Transit.World.User;
 using Sweet_Transit.GameData;
 using Sweet_Transit.Entity.Collision;
+using STMG.Utility;
 
 namespace Sweet_Transit.World
 {

@@ -26,6 +26,24 @@ namespace Sweet_Transit.World
         public static int direction_sprite;
         public static Vector2 shadow_offset;
 
+        // Draw layer numbers (DrawLayers) the wagons use, as sprite, shape and shadow layer, the
+        // same triples the structures pass: 23, 8, 5 stands among the buildings, 22, 7, 5 below them.
+        public const byte train_type = 23;
+        public const byte train_type_shade = 8;
+        public const byte train_type_outline = 5;
+        public const byte train_connector_on_rails = 22;
+        public const byte train_connector_on_rails_shade = 7;
+        public const byte train_connector_on_rails_outline = 5;
+        public const byte train_connector_on_bridge = 23;
+        public const byte train_connector_on_bridge_shade = 8;
+        public const byte train_connector_on_bridge_outline = 5;
+        // Head and tail light cones lie on the ground above the rails (DecalsTop).
+        public const byte decal_trains = 19;
+        // Ghosts are drawn into a small collection of their own; its first layer.
+        public const byte outline = 0;
+        // Index of the "SWTN_Trains" stack colour state, the second one Data registers.
+        public const int sample_transit = 1;
+
         public static void CalculatePositions(Camera camera)
         {
             // Adding 4 keeps the sum non-negative before the modulo, so with rotation 1 and shadow

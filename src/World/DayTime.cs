@@ -71,7 +71,7 @@ namespace Sweet_Transit.World
         private void UpdateTileSounds()
         {
             float volume = 1;
-            if (Main.World.state != WorldState.Playing || MainMenu.Opened)
+            if (Main.World.state != GameWorld.State.Play || MainMenu.Opened)
             {
                 volume = 0;
             }
@@ -92,7 +92,7 @@ namespace Sweet_Transit.World
 
         private void UpdateWindSounds()
         {
-            if (Main.World.camera.Zoom < GameWorld.map_zoom_threshold || Main.World.camera.Zoom >= Entity.Ambience_wind_max_zoom || Main.World.state != WorldState.Playing || MainMenu.Opened)
+            if (Main.World.camera.Zoom < GameWorld.map_zoom_threshold || Main.World.camera.Zoom >= Entity.Ambience_wind_max_zoom || Main.World.state != GameWorld.State.Play || MainMenu.Opened)
             {
                 Entity.Ambience_wind.Entity.Stop();
                 return;

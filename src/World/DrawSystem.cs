@@ -4,7 +4,6 @@ using Sweet_Transit.GameData;
 using Sweet_Transit.Helper;
 using Sweet_Transit.Threading;
 using STMG.Drawing;
-using STMG.Map;
 using STVisual.Utility;
 using System;
 using System.Runtime.CompilerServices;
@@ -271,7 +270,7 @@ namespace Sweet_Transit.World
 			{
 				// The shadow target is half the width and height unless the shadow setting is Off;
 				// for example, 1920x1080 becomes 960x540.
-				layer_shadow = new DrawTexture(new RenderTarget2D(Main.graphics.GraphicsDevice, Main.settings.shadows == GameSettings.Shadows.Off ? width : width / 2, Main.settings.shadows == GameSettings.Shadows.Off ? height : height / 2, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents));
+				layer_shadow = new DrawTexture(new RenderTarget2D(Main.graphics.GraphicsDevice, Main.settings.shadows == ShadowsResolution.Off ? width : width / 2, Main.settings.shadows == ShadowsResolution.Off ? height : height / 2, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents));
 			}
 
 			// The water info target uses Data.try_bgr565 rather than the Color format used by the

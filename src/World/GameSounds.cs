@@ -122,7 +122,7 @@ namespace Sweet_Transit.World
         /// </summary>
         public static bool TimeForBells(float offset = 0f)
         {
-            if (Main.World.state != GameWorld.State.SIMULATE)
+            if (Main.World.state != GameWorld.State.Play)
                 return false;
 
             float time = Defaults.bells_time;

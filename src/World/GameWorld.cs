@@ -33,6 +33,7 @@ using Sweet_Transit.World.User;
 using System;
 using System.IO;
 using System.Threading;
+using KeyState = STMG.Utility.KeyState;
 
 namespace Sweet_Transit.World
 {
@@ -1177,7 +1178,7 @@ namespace Sweet_Transit.World
             // circle on the rail collision layer is used.
             if (this.mouse_rails == null)
             {
-                DynamicArray<CollisionPosition> rails_area = UserSelection.search_circle.GetCollisions(Main.World.collisions[(int)CollisionLayer.Rail], Main.mouse.mouse_world);
+                DynamicArray<CollisionPosition> rails_area = UserSelection.search_circle.GetCollisions(Main.World.collisions[(int)CollisionLayer.Entities], Main.mouse.mouse_world);
 
                 for (int g = 0; g < rails_area.Count; g++)
                 {

@@ -2,11 +2,9 @@ using Sweet_Transit.World.Build;
 using STMG.Drawing;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using STMG.UI.MonoGame;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
 using STMG.UI.Control;
-using STMG.UI.Panel;
 using Sweet_Transit.Input;
 using Sweet_Transit.World.User;
 

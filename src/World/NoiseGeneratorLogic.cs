@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using Sweet_Transit.CustomGraphics.Drawing.UI;
 using STVisual.Utility;
 
 namespace Sweet_Transit.World

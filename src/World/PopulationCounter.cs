@@ -3,6 +3,7 @@ using Sweet_Transit.UIPresets;
 using Sweet_Transit.World.User;
 using STMG.Utility;
 using STVisual.Utility;
+using HudPanels = Sweet_Transit.UIPresets.HudPanels;
 
 namespace Sweet_Transit.World;
 

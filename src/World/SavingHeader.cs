@@ -1,4 +1,3 @@
-using STMG.UI.MessageBox;
 using STVisual.IO;
 using STVisual.Threading;
 using STVisual.Utility;

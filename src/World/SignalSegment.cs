@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.Entity;
-using Sweet_Transit.Handler;
 using Sweet_Transit.Helper;
 using Sweet_Transit.Threading;
 using Sweet_Transit.World.TrainData;

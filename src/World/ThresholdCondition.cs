@@ -5,6 +5,7 @@ using Sweet_Transit.UIPresets.TrainDepot;
 using STMG.UI;
 using STVisual.Utility;
 using System;
+using Sweet_Transit.GameData;
 
 namespace Sweet_Transit.World
 {

@@ -3,6 +3,7 @@ using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.TrainDepot;
 using STMG.Utility;
 using STVisual.Utility;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.World
 {

@@ -1,6 +1,7 @@
 using STVisual.Utility;
 using Sweet_Transit.Entity;
 using Sweet_Transit.World.Goods;
+using Timer = STVisual.Utility.Timer;
 
 namespace Sweet_Transit.World
 {

@@ -1,7 +1,5 @@
 using Microsoft.Xna.Framework;
 using System;
-using STVisual.Extensions;
-using Sweet_Transit.UIPresets.Storage;
 using Sweet_Transit.World.User;
 
 namespace Sweet_Transit.World;

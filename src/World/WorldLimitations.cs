@@ -1,13 +1,9 @@
 using STMG.Utility;
-using Sweet_Transit.Core;
 using Sweet_Transit.GameData;
-using Sweet_Transit.GameEvents;
 using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.HudInfo;
 using Sweet_Transit.UIPresets.HudNotifications;
 using Sweet_Transit.UIPresets.HudTime;
-using Sweet_Transit.UIPresets.Messages;
-using Sweet_Transit.UIPresets.Storage;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.UIPresets.TrainDepot;
 using Sweet_Transit.World.Tutorial;

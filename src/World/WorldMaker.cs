@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG;
 using STMG.Drawing;
-using STMG.Layers;
 using STMG.UI.Control;
 using STMG.Utility;
 using STVisual.Threading;

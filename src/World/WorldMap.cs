@@ -1,7 +1,6 @@
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
-using Sweet_Transit.Interface;
 using Sweet_Transit.Threading;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.Drawing;

@@ -8,7 +8,6 @@ using STMG.UI;
 using STMG.Utility;
 using STVisual.Utility;
 using System;
-using STMG.Content;
 using Sweet_Transit.GameData;
 
 namespace Sweet_Transit.World

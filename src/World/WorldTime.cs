@@ -58,7 +58,7 @@ namespace Sweet_Transit.World
                 tick_speed = 2;
 
             // Game time
-            if (Main.World.state != WorldState.Active) return;
+            if (Main.World.state != GameWorld.State.Play) return;
 
             // One full day passes when real_time_of_day goes past 1; any overflow carries into the
             // next day.

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.Drawing;
-using STMG.VertexTypes;
 
 namespace Sweet_Transit.CustomGraphics.Drawing
 {

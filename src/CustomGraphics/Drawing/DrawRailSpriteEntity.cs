@@ -86,7 +86,7 @@ public class DrawRailSpriteEntity : IDrawSprite
         // over a piece with signals, or a signal where signals is 2, or when removing a piece that
         // has signals. Otherwise it shows the selection color. This depends on the order of the
         // BuildID values.
-        if (build_id >= BuildID.StoragePlatform && Main.World.build_data.Remove_mode == false || (build_id == BuildID.Rails && signals > 0 && Main.World.build_data.Remove_mode == false ||
+        if (build_id >= BuildID.StationPlatform && Main.World.build_data.Remove_mode == false || (build_id == BuildID.Rails && signals > 0 && Main.World.build_data.Remove_mode == false ||
                                                                                  (build_id == BuildID.RailSignal && signals == 2 || Main.World.build_data.Remove_mode && signals > 0)))
         {
             color = BuildData.Color_world_collision;

@@ -1,5 +1,4 @@
 using System;
-using Sweet_Transit.GameData.Logging;
 using Sweet_Transit.GameData;
 using STVisual.Utility;
 

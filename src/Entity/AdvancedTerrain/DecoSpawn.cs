@@ -1,5 +1,4 @@
 using Sweet_Transit.GameData.DefReader;
-using Sweet_Transit.GameData.Logging;
 using STVisual.DefReader;
 using Sweet_Transit.GameData;
 

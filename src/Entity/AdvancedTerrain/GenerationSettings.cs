@@ -1,4 +1,3 @@
-using Sweet_Transit.GameData.Logging;
 using STVisual.Utility;
 
 namespace Sweet_Transit.Entity.AdvancedTerrain

@@ -2,7 +2,6 @@ using System;
 using STVisual.DefReader;
 using STVisual.Utility;
 using Sweet_Transit.GameData;
-using Sweet_Transit.GameData.Logging;
 
 namespace Sweet_Transit.Entity.AdvancedTerrain
 {

@@ -4,8 +4,7 @@ using STMG.Utility;
 using STVisual.DefReader;
 using STVisual.Utility;
 using Sweet_Transit.Entity.AdvancedTerrain;
-using Sweet_Transit.World.Templates;
-using Sweet_Transit.World.Templates.Building;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.GameData.DefReader
 {
@@ -30,7 +29,7 @@ namespace Sweet_Transit.GameData.DefReader
             return null;
         }
 
-        public static Color GetColor(this DefValueArray value_array, string name, Color default_value)
+        public static Color GetColor(this DefValueArray value_array, string name, Color default_value = default)
         {
             DefValue v = value_array.GetValue(name);
             if (v.value == null)
@@ -51,7 +50,7 @@ namespace Sweet_Transit.GameData.DefReader
                 return default_value;
             return v.GetVersion();
         }
-        public static Vector2 GetVector2(this DefValueArray value_array, string name, Vector2 default_value)
+        public static Vector2 GetVector2(this DefValueArray value_array, string name, Vector2 default_value = default)
         {
             DefValue v = value_array.GetValue(name);
             if (v.value == null)
@@ -110,7 +109,7 @@ namespace Sweet_Transit.GameData.DefReader
         /// of a .png. After that the bare path is checked through Loading. A missing value gives
         /// back the key name.
         /// </summary>
-        public static string GetPath(string? path_part, string name, Data data)
+        public static string GetPath(this string? path_part, string name, Data data)
         {
             if (data.local_path != null)
             {

@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.UI;
 using STMG.UI.Control;
-using STMG.UI.Keyframe;
+using static STMG.UI.Keyframe;
 using STMG.Utility;
 using STVisual.Utility;
 using Sweet_Transit.Entity;

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using STMG.UI;
 using STMG.UI.Control;
 using STVisual.Utility;
-using Sweet_Transit.GameData.Json;
 using Sweet_Transit.Helper;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.World;

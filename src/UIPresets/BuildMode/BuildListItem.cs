@@ -1,13 +1,10 @@
-using Sweet_Transit.Core;
 using Sweet_Transit.CustomGraphics.Drawing;
-using Sweet_Transit.CustomGraphics.Sprites;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Helper;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.Regions;
 using Sweet_Transit.World.TrainData;
 using STMG.UI;
 using STMG.UI.Control;
@@ -47,7 +44,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
             GetMainControl();
             if (build_id == BuildID.Tile)
                 GetTileIcon();
-            else if (build_id == BuildID.Wagon)
+            else if (build_id == BuildID.Train)
                 GetWagonIcon();
             else if (build_id == BuildID.Deco)
                 GetDecoIcon();
@@ -166,7 +163,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
 
         private void UpdateWarehouse()
         {
-            Region region = Main.World.warehouse;
+            var region = Main.World.warehouse;
             // With a warehouse region present the item is shown locked; otherwise it is unlocked
             // with the built count of this warehouse type.
             if (region != null)

@@ -1,8 +1,6 @@
 using Sweet_Transit.World.Build;
 using STMG.UI.Control;
 using STMG.Utility;
-using STMG.Utility.InputHelp;
-using STVisual.Animation;
 using Microsoft.Xna.Framework;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;

@@ -8,6 +8,7 @@ using Sweet_Transit.UIPresets.MainMenu;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.World;
 using System;
+using TrainData = Sweet_Transit.World.TrainData;
 
 namespace Sweet_Transit.UIPresets.Challenge;
 

@@ -81,7 +81,7 @@ namespace Sweet_Transit.UIPresets.Challenge
             if (has_problem)
             {
 
-                if(Main.World.state == GameWorld.State.Run)
+                if(Main.World.state == GameWorld.State.Play)
                 {
                     problem.Location_local = new Vector2(0, 80);
                 }
@@ -302,12 +302,12 @@ namespace Sweet_Transit.UIPresets.Challenge
 
             if (Main.World.Build_mode)
             {
-                return Main.data.Localization.GetMod("tip_undo").Replace("{undo}", Main.keys.GetKey(Input.Actions.Undo)).
-                    Replace("{redo}", Main.keys.GetKey(Input.Actions.Redo)).Replace("{remove}", Main.keys.GetKey(Input.Actions.Remove));
+                return Main.data.Localization.GetMod("tip_undo").Replace("{undo}", Main.keys.GetKey((int)Input.SpecificKeys.Build_Undo)).
+                    Replace("{redo}", Main.keys.GetKey((int)Input.SpecificKeys.Build_Redo)).Replace("{remove}", Main.keys.GetKey((int)Input.SpecificKeys.Build_Remove_Toggle));
             }
            
-            return Main.data.Localization.GetMod("tip_bm").Replace("{key}", Main.keys.GetKey(Input.Actions.ToggleBuildMode)).
-                Replace("{pause}", Main.keys.GetKey(Input.Actions.Pause));
+            return Main.data.Localization.GetMod("tip_bm").Replace("{key}", Main.keys.GetKey((int)Input.SpecificKeys.Build_Mode_Toggle)).
+                Replace("{pause}", Main.keys.GetKey((int)Input.SpecificKeys.Toggle_Pause));
         }
 
     }

@@ -8,6 +8,7 @@ using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.Warehouse;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
+using Goods = Sweet_Transit.World.Goods;
 
 namespace Sweet_Transit.UIPresets.City;
 

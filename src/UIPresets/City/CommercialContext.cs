@@ -12,6 +12,7 @@ using STMG.UI;
 using STMG.UI.Control;
 using STVisual.Utility;
 using System;
+using FactoryContainer = Sweet_Transit.World.People.FactoryContainer;
 
 namespace Sweet_Transit.UIPresets.City
 {
@@ -88,7 +89,7 @@ namespace Sweet_Transit.UIPresets.City
             // below are null and must not be touched.
             if (entity.Speed <= 0) { return; }
 
-            if (user.Producing && Main.World.state == World_state.running)
+            if (user.Producing && Main.World.state == GameWorld.State.Play)
             {
                 //Gear animation
                 gear.angle -= Main.World.time.tick_speed * 0.03f;

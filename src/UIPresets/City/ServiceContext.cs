@@ -10,7 +10,6 @@ using Sweet_Transit.Entity;
 using Sweet_Transit.World.Goods;
 using Microsoft.Xna.Framework.Graphics;
 using Sweet_Transit.UIPresets.Factory;
-using Sweet_Transit.World.City;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.CustomGraphics.Drawing;
 

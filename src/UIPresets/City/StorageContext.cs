@@ -1,6 +1,5 @@
 using Sweet_Transit.World.Goods;
 using Sweet_Transit.World.User;
-using Sweet_Transit.World.City;
 using STMG.UI.Control;
 using Sweet_Transit.Entity;
 using STVisual.Utility;

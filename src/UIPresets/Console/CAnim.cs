@@ -1,15 +1,7 @@
 using System;
-using STMG.UI.Control.Button;
 using Sweet_Transit.Threading;
-using Sweet_Transit.PathFinding;
 using static Sweet_Transit.GameData.Localization;
-using Sweet_Transit.UIPresets.GameHud.Build;
-using STMG.ExceptionHandling;
-using Sweet_Transit.UIPresets.GameHud.InOut;
-using Sweet_Transit.WorldData;
 using Sweet_Transit.GameData;
-using Sweet_Transit.UIPresets.UI_Data;
-using STMG.Utils.Debug;
 
 namespace Sweet_Transit.UIPresets.Console
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using STVisual.Utility;
 using Sweet_Transit.World;
-using Sweet_Transit.World.UIObject;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 
 namespace Sweet_Transit.UIPresets.Debug

@@ -6,8 +6,6 @@ using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets.SmartTools;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.World;
-using Sweet_Transit.World.Spawning;
-using Sweet_Transit.World.UIObject;
 using Sweet_Transit.World.User;
 using Sweet_Transit.UIPresets.Console;
 

@@ -9,12 +9,9 @@ using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.Warehouse;
 using Sweet_Transit.UIPresets.HudNotifications;
 using Sweet_Transit.UIPresets.City;
-using Sweet_Transit.UIPresets.Statistics;
 using Sweet_Transit.World.Goods;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
-using Sweet_Transit.World.Utility;
-using Sweet_Transit.World.Utility.ChunkUtility;
 
 namespace Sweet_Transit.UIPresets.Factory
 {
@@ -859,7 +856,7 @@ namespace Sweet_Transit.UIPresets.Factory
         private void UpdateProduction()
         {
             //Gear
-            if (user.Producing && Main.World.state == WorldState.Running)
+            if (user.Producing && Main.World.state == GameWorld.State.Play)
             {
                 // The gear turns only while the factory produces and the world is running, so it
                 // stops when the game is paused.

@@ -2,7 +2,6 @@ using STMG.UI.Control;
 using STMG.UI.Utility;
 using STVisual.Utility;
 using Microsoft.Xna.Framework;
-using Sweet_Transit.SmartTools;
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets.SmartTools;
 using Sweet_Transit.World;
@@ -10,6 +9,7 @@ using Sweet_Transit.UIPresets.Warehouse;
 using Sweet_Transit.UIPresets.Tooltips;
 using STMG.UI;
 using Sweet_Transit.World.Goods;
+using Goods = Sweet_Transit.World.Goods;
 
 namespace Sweet_Transit.UIPresets.Factory;
 

@@ -61,7 +61,7 @@ namespace Sweet_Transit.UIPresets.HudInfo
         public static int upkeep_stations;
         public static int upkeep_trains;
         public static int upkeep_cities;
-        public static int[] taxes_people = new int[Data.Taxes.Length];
+        public static int[] taxes_people = new int[0];
         public static int services;
         public static int commercial;
 

@@ -5,6 +5,7 @@ using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
 using Microsoft.Xna.Framework;
+using Sweet_Transit.GameData;
 
 namespace Sweet_Transit.UIPresets.HudNotifications
 {

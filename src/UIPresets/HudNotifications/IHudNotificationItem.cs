@@ -1,7 +1,6 @@
 using Sweet_Transit.World;
 using STMG.UI.Control;
 using Microsoft.Xna.Framework.Graphics;
-using STMG.UI.MonoGame;
 using Sweet_Transit.Input;
 using Microsoft.Xna.Framework;
 using STMG.Drawing;

@@ -172,7 +172,7 @@ namespace Sweet_Transit.UIPresets.HudPanels
 		{
 			// Item ids are ReturnType values, so SelectInterval can cast them back. The labels
 			// must match GetText.
-			IdItem[] interval_items = new IdItem[3] { new((int)GraphItem.ReturnType.PerMin, $"{60} {Main.data.Localization.GetGeneral("unit_second")}"), new((int)GraphItem.ReturnType.PerHour, $"{60} {Main.data.Localization.GetGeneral("unit_minute")}"), new((int)GraphItem.ReturnType.PerDay, $"{60} {Main.data.Localization.GetGeneral("unit_hour")}") };
+			IdItem[] interval_items = new IdItem[3] { new((int)GraphItem.ReturnType.PerMin, $"{60} {Main.data.Localization.GetGeneral("unit_second")}"), new((int)GraphItem.ReturnType.PerHour, $"{60} {Main.data.Localization.GetGeneral("unit_minute")}"), new((int)GraphItem.ReturnType.Per60Hours, $"{60} {Main.data.Localization.GetGeneral("unit_hour")}") };
 
 			Dropdown dropdown = new(parent.Size_local, 10);
 			dropdown.SetItems((int)Interval, interval_items);

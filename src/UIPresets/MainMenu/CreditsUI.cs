@@ -1,6 +1,8 @@
 using Microsoft.Xna.Framework;
 using STVisual.DefReader;
 using System.Reflection;
+using STMG.UI;
+using Ui = STMG.UI;
 
 namespace Sweet_Transit.UIPresets.MainMenu;
 

@@ -5,6 +5,7 @@ using STVisual.Utility;
 using Sweet_Transit.GameData;
 using System;
 using System.IO;
+using STMG.UI;
 
 namespace Sweet_Transit.UIPresets.MainMenu;
 
@@ -382,6 +383,17 @@ public partial class FeaturesUI
         // Each mod row is 40 tall, so the scroll range follows the mod count; zero mods give zero
         // height and the scrollbar is hidden.
         _content.Size_local = new(0f, 40 * Modding.Order.Length);
+    }
+
+    // Details beside the mod's row: its description and the enable/disable toggle. It opens as a
+    // menu, so the pointer can move onto the toggle; a row that already shows one gets no second.
+    private void GetModTooltip(Panel panel, ModItem mod)
+    {
+        Tooltips.TooltipPreset _tooltip = Tooltips.TooltipPreset.GetAdvanced(mod.Translated_name, 300);
+        _tooltip.AddDescription(mod.Description);
+        _tooltip.AddControl(ToggleMod(mod));
+        _tooltip.as_menu = true;
+        _tooltip.AddToControlRight(panel);
     }
 
     private IControl ToggleMod(ModItem mod)

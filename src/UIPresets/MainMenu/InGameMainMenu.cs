@@ -17,8 +17,8 @@ using STMG.UI.Control;
 using STMG.Utility;
 using STVisual.Utility;
 using Sweet_Transit.GameData;
-using Sweet_Transit.Save;
 using Sweet_Transit.Helper;
+using KeyState = STMG.Utility.KeyState;
 
 namespace Sweet_Transit.UIPresets.MainMenu
 {
@@ -252,7 +252,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
             }
 
             //Close
-            if (WorldMaker.Saving == WorldMaker.Save_state.Idle && Main.keys.Escape(KeyState.Tap) && !AknowledgeUI.Created)
+            if (WorldMaker.Saving == WorldMaker.State.None && Main.keys.Escape(KeyState.Tap) && !AknowledgeUI.Created)
             {
                 if (children.Count > 0)
                 {
@@ -271,7 +271,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
                 }
             }
 
-            if (WorldMaker.Saving == WorldMaker.Save_state.Idle && Main.keys.ValidateGamePad(Buttons.Start, KeyState.Tap) && !AknowledgeUI.Created)
+            if (WorldMaker.Saving == WorldMaker.State.None && Main.keys.ValidateGamePad(Buttons.Start, KeyState.Tap) && !AknowledgeUI.Created)
             {
                 Close();
             }

@@ -12,7 +12,6 @@ using Sweet_Transit.World;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.SmartTools;
 using Sweet_Transit.CustomGraphics;
-using STVisual.Graphics;
 
 namespace Sweet_Transit.UIPresets.MainMenu
 {

@@ -3,16 +3,12 @@ using STVisual.Utility;
 using System;
 using System.IO;
 using System.Linq;
-using Sweet_Transit.Core;
 using Sweet_Transit.World;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
 using STMG.UI;
-using STMG.Input;
 using STMG.Utility;
-using STMG.SpriteBatches;
 using Microsoft.Xna.Framework;
-using Sweet_Transit.Render;
 
 namespace Sweet_Transit.UIPresets.MainMenu
 {
@@ -231,7 +227,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
         private void Update()
         {
-            if (Main.keys.QuickLoad() && WorldMaker.Saving == WorldMaker.SaveState.None && !AknowledgeUI.Created)
+            if (Main.keys.QuickLoad() && WorldMaker.Saving == WorldMaker.State.None && !AknowledgeUI.Created)
             {
                 GameWorld world = Main.World;
                 WorldMaker.Load("Quick Save", true);

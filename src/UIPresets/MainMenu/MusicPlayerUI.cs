@@ -8,6 +8,7 @@ using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets.HudTime;
 using Sweet_Transit.UIPresets.Tooltips;
 using Microsoft.Xna.Framework.Media;
+using Control = STMG.UI.Control;
 
 namespace Sweet_Transit.UIPresets.MainMenu
 {
@@ -74,7 +75,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
 			if (visible) return;
 			// The announcement is skipped in the pause menu and any state ordered before it, and
 			// when the effective music volume is zero.
-			if (Main.game_state <= Main.GameState.PauseMenu) return;
+			if (Main.game_state <= GameState.Menu) return;
 			if (Main.settings.volume * Main.settings.music <= 0f) return;
 			
 			Control.Panel panel = new MusicPlayerUI(5f).main_panel;

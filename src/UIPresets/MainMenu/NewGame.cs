@@ -4,23 +4,20 @@ using Microsoft.Xna.Framework.Input;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.AdvancedTerrain;
 using Sweet_Transit.GameData;
-using Sweet_Transit.Live;
 using Sweet_Transit.Threading;
 using Sweet_Transit.UIPresets.SmartTools;
 using Sweet_Transit.UIPresets.Tooltips;
-using Sweet_Transit.Utility;
 using Sweet_Transit.World;
 using STMG.UI;
 using STMG.UI.Control;
-using STMG.UI.Rendering;
 using STMG.UI.Utility;
 using STMG.Utility;
-using STVisual.Control;
 using STVisual.Utility;
 using System;
 using System.Linq;
 using Clipboard = System.Windows.Forms.Clipboard;
 using TextDataFormat = System.Windows.Forms.TextDataFormat;
+using KeyState = STMG.Utility.KeyState;
 
 namespace Sweet_Transit.UIPresets.MainMenu
 {

@@ -1,6 +1,5 @@
 using STMG.UI;
 using STMG.UI.Control;
-using STVisual.Graphic;
 using STVisual.Threading;
 using STVisual.Utility;
 using System;

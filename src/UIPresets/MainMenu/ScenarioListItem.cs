@@ -1,6 +1,5 @@
 using STMG.UI;
 using STMG.UI.Control;
-using STVisual.Graphic;
 
 namespace Sweet_Transit.UIPresets.MainMenu
 {
@@ -115,7 +114,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
             _label.Color = LabelPresets.Color_silver;
             _grid.Transfer(_label, 0, 0, 1, 1);
 
-            _label = LabelPresets.GetDefaultBoldCenter(STConstants.StrConversions.CleanNumber(_score), 18);
+            _label = LabelPresets.GetDefaultBoldCenter(StrConversions.CleanNumber(_score), 18);
             _label.Color = LabelPresets.Color_gold;
             _grid.Transfer(_label, 0, 1, 1, 1);
         }

@@ -1,8 +1,6 @@
 using STMG.UI;
 using STMG.UI.Control;
-using STConstants;
 using STVisual.Utility;
-using STVisual.Graphic;
 using Microsoft.Xna.Framework;
 
 namespace Sweet_Transit.UIPresets.MainMenu

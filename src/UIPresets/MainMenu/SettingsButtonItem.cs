@@ -1,5 +1,4 @@
 using STMG.UI.Control;
-using STVisual.Graphic;
 using System;
 
 namespace Sweet_Transit.UIPresets.MainMenu

@@ -20,6 +20,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
         public const int Height_buttons = 40;
         public const int Height_item = 60;
         public const int Margin_item = 10;
+        public const float TextHeight = 16;
         /// <summary>
         /// The panel opens to this width. Compact UI takes 100 pixels off.
         /// </summary>

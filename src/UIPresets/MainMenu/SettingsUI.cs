@@ -11,8 +11,8 @@ using Steamworks;
 using static Sweet_Transit.UIPresets.GraphicsCollection;
 using Sweet_Transit.Input;
 using Sweet_Transit.GameData;
-using Sweet_Transit.Sound;
 using Sweet_Transit.Helper;
+using InputKey = Sweet_Transit.Input.InputKey;
 
 namespace Sweet_Transit.UIPresets.MainMenu
 {
@@ -77,8 +77,8 @@ namespace Sweet_Transit.UIPresets.MainMenu
         }
 
         /// <summary>
-        /// Rows are laid out two per line of height ControlHeight: id 0 and 1 get offset 0, id 2
-        /// and 3 get one ControlHeight, and so on. A negative id places the row at offset 0 with no
+        /// Rows are laid out two per line of height Height_item: id 0 and 1 get offset 0, id 2
+        /// and 3 get one Height_item, and so on. A negative id places the row at offset 0 with no
         /// margin.
         /// </summary>
         private void GetMainControl(int id, ScrollPresets scroll, string tooltip)
@@ -86,14 +86,14 @@ namespace Sweet_Transit.UIPresets.MainMenu
             int offset;
             if(id >= 0)
             {
-                offset = (id / 2) * SettingsUI.ControlHeight;
+                offset = (id / 2) * SettingsUI.Height_item;
             }
             else
             {
                 offset = 0;
             }
 
-            main_grid = new Grid(new ContentRectangle(0, offset, 0, SettingsUI.ControlHeight-20, 1), 2, 1, SizeType.Relative);
+            main_grid = new Grid(new ContentRectangle(0, offset, 0, SettingsUI.Height_item-20, 1), 2, 1, SizeType.Relative);
             main_grid.mouse_pass = false;
             if (id >= 0)
             {
@@ -139,10 +139,10 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
             Label label = GetDefault(name, SettingsUI.TextHeight);
             label.vertical_alignment = VerticalAlignment.Middle;
-            label.Margin_local = new FloatSpace(SettingsUI.MarginSpace);
+            label.Margin_local = new FloatSpace(SettingsUI.Margin_item);
             label.Color = Color_silver;
             // Shrinks long names to fit a quarter of the settings width minus both margins.
-            label.ZoomFitMaxWidth(SettingsUI.Width/4-2*SettingsUI.MarginSpace);
+            label.ZoomFitMaxWidth(SettingsUI.Width/4-2*SettingsUI.Margin_item);
             name_panel.TransferContent(label);
         }
 
@@ -160,7 +160,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
         /// </summary>
         private void AddRevertButton(ScrollPresets scroll)
         {
-            Button _revert = Icon(new ContentRectangle(0, 0, SettingsUI.RowHeight, SettingsUI.RowHeight, 1), Icon_revert);
+            Button _revert = Icon(new ContentRectangle(0, 0, SettingsUI.Height_buttons, SettingsUI.Height_buttons, 1), Icon_revert);
             _revert.horizontal_alignment = HorizontalAlignment.Right;
             _revert.button = STMG.UI.MouseButton.RIGHT | STMG.UI.MouseButton.LEFT;
             _revert.Mouse_visible = false;
@@ -268,7 +268,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
         {
             Grid grid = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Relative);
             grid.mouse_pass = false;
-            grid.SetColumn(1, SizeType.Absolut, SettingsUI.RowHeight);
+            grid.SetColumn(1, SizeType.Absolut, SettingsUI.Height_buttons);
 
             // id is captured by the handlers below and is kept in sync with get by the update
             // handler.
@@ -594,10 +594,10 @@ namespace Sweet_Transit.UIPresets.MainMenu
                 if (_override.key != 0)
                 {
                     string warning;
-                    // Ids from ChangeView upward are handled as reserved: only a warning tooltip
+                    // Ids from Escape upward are handled as reserved: only a warning tooltip
                     // appears and the binding stays unchanged. Lower ids get a dialog offering to
                     // override.
-                    if (_override.id >= (int)SpecificKeys.ChangeView)
+                    if (_override.id >= (int)SpecificKeys.Escape)
                     {
                         warning = Main.data.Localization.GetSettings("reserved_key");
                     }
@@ -608,7 +608,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
                     warning = warning.Replace("{name}", GetKeyName((SpecificKeys)_override.id));
                     warning = warning.Replace("{key}", InputKey.GetKeyString(_override, true));
 
-                    if (_override.id >= (int)SpecificKeys.ChangeView)
+                    if (_override.id >= (int)SpecificKeys.Escape)
                     {
                         Tooltips.TooltipPreset tooltip = Tooltips.TooltipPreset.GetSimple(warning);
                         tooltip.as_menu = true;
@@ -762,7 +762,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
         protected override IControl GetControlBody(ScrollPresets scroll)
         {
             Grid grid = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Relative);
-            grid.SetColumn(1, SizeType.Absolut, SettingsUI.RowHeight);
+            grid.SetColumn(1, SizeType.Absolut, SettingsUI.Height_buttons);
             grid.mouse_pass = false;
 
             Button _button;
@@ -827,7 +827,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
             NumberBlock number_block = new NumberBlock(Font_default);
             number_block.horizontal_alignment = HorizontalAlignment.Left;
             number_block.vertical_alignment = VerticalAlignment.Middle;
-            number_block.Margin_local = new FloatSpace(SettingsUI.MarginSpace, 0);
+            number_block.Margin_local = new FloatSpace(SettingsUI.Margin_item, 0);
             number_block.Color = Color_gold;
             number_block.Text = get.Invoke().ToString();
             // At most 4 characters can be typed, so longer values cannot be entered by hand.
@@ -928,7 +928,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
         {
             Grid grid = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Relative);
             grid.mouse_pass = false;
-            grid.SetColumn(1, SizeType.Absolut, SettingsUI.RowHeight);
+            grid.SetColumn(1, SizeType.Absolut, SettingsUI.Height_buttons);
             
             // Starts as true to match the initial "on" text and icon; the first update switches
             // them if the value is false.

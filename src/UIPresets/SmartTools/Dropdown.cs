@@ -1,5 +1,7 @@
 using Microsoft.Xna.Framework;
 using STVisual.Utility;
+using STMG.UI;
+using Ui = STMG.UI;
 
 namespace Sweet_Transit.UIPresets.SmartTools;
 

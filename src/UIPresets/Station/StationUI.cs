@@ -340,7 +340,7 @@ namespace Sweet_Transit.UIPresets.Station
 		}
 		private string GetFuelOutOf(int amount, int capacity)
 		{
-			return STVisual.StrConversions.CleanNumber(amount) + "/" + STVisual.StrConversions.CleanNumber(capacity);
+			return StrConversions.CleanNumber(amount) + "/" + StrConversions.CleanNumber(capacity);
 		}
 
 		private void GetFuelOptions(IControl parent)
@@ -388,10 +388,10 @@ namespace Sweet_Transit.UIPresets.Station
 		private IControl GetBuildingsInfo()
 		{
 			IControl info = SelectionUITemplate.GetInfoLabel(GraphicsCollection.Icon_building, out Label label, 1);
-			label.Text = STVisual.StrConversions.CleanNumber(user.Buildings);
+			label.Text = StrConversions.CleanNumber(user.Buildings);
 			label.OnUpdate += delegate
 			{
-				label.Text = STVisual.StrConversions.CleanNumber(user.Buildings);
+				label.Text = StrConversions.CleanNumber(user.Buildings);
 			};
 			info.OnMouseStillTime += delegate
 			{
@@ -773,11 +773,11 @@ namespace Sweet_Transit.UIPresets.Station
 				{
 					new TooltipListItem(Main.data.Localization.GetStationUI("in_range"), delegate
 					{
-						return STVisual.StrConversions.CleanNumber(_total);
+						return StrConversions.CleanNumber(_total);
 					}),
 					new TooltipListItem(Main.data.Localization.GetTrainUI("state_idle"), delegate
 					{
-						return STVisual.StrConversions.CleanNumber(_available);
+						return StrConversions.CleanNumber(_available);
 					})
 				};
 				tooltip.AddStats(items.Length, items);

@@ -4,6 +4,7 @@ using STVisual.Utility;
 using Sweet_Transit.Entity;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
+using Control = STMG.UI.Control;
 
 namespace Sweet_Transit.UIPresets.Tooltips
 {

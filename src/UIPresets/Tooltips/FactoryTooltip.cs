@@ -3,7 +3,6 @@ using Sweet_Transit.Entity.Goods;
 using Sweet_Transit.Entity.Upgrades;
 using Sweet_Transit.GameData;
 using Sweet_Transit.World;
-using Sweet_Transit.World.Upgrades;
 using Sweet_Transit.World.User;
 using System;
 

@@ -1,5 +1,4 @@
 using Sweet_Transit.Entity;
-using Sweet_Transit.Entity.Factory;
 using Sweet_Transit.World.User;
 using STMG.UI;
 using STMG.UI.Control;

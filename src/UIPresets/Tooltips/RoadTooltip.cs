@@ -1,6 +1,5 @@
 using STMG.UI.Control;
 using System;
-using static Sweet_Transit.UIPresets.Tooltips.TrainTooltip;
 
 namespace Sweet_Transit.UIPresets.Tooltips
 {

@@ -8,7 +8,7 @@ using static STMG.UI.Control.ControlContainer;
 using static Sweet_Transit.UIPresets.GraphicsCollection;
 using static Sweet_Transit.UIPresets.Tooltips.FactoryTooltip;
 using static Sweet_Transit.UIPresets.Tooltips.ResidentialBuildingTooltip;
-using static Sweet_Transit.UIPresets.Tooltips.SelectionUITemplate;
+using static Sweet_Transit.UIPresets.SelectionUITemplate;
 using static Sweet_Transit.UIPresets.Tooltips.WarehouseExpansionTooltip;
 
 namespace Sweet_Transit.UIPresets.Tooltips

@@ -5,7 +5,6 @@ using Sweet_Transit.World.Build;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Sweet_Transit.UI;
 using STMG.UI.Utility;
 using STVisual.Utility;
 

@@ -1,17 +1,16 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.Engine;
-using STMG.Engine.Asset;
 using STMG.UI;
 using STMG.UI.Control;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Goods;
-using Sweet_Transit.Event;
-using Sweet_Transit.UIPresets.Menu;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
 using System;
+using Sweet_Transit.GameData;
+using TrainData = Sweet_Transit.World.TrainData;
 
 namespace Sweet_Transit.UIPresets.Tooltips
 {

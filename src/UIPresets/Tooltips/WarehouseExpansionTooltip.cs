@@ -3,7 +3,6 @@ using STMG.UI.Control;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Upgrades;
 using Microsoft.Xna.Framework;
-using Sweet_Transit.UIPresets.Menu;
 using Sweet_Transit.Entity.Goods;
 
 namespace Sweet_Transit.UIPresets.Tooltips

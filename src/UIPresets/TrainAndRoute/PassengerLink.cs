@@ -6,6 +6,7 @@ using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.World.People;
 using STMG.UI.Utility;
+using Sweet_Transit.UIPresets.SmartTools;
 
 namespace Sweet_Transit.UIPresets.TrainAndRoute;
 

@@ -4,8 +4,6 @@ using STMG.UI;
 using STMG.UI.Control;
 using STMG.UI.Utility;
 using STVisual.Utility;
-using Sweet_Transit.ControlGlueLayers;
-using Sweet_Transit.Utilities;
 using Sweet_Transit.World.TrainData;
 using Animation = STMG.UI.Animation;
 

@@ -1,9 +1,7 @@
 using Microsoft.Xna.Framework;
-using STMG.Routes;
 using STMG.UI;
 using STMG.UI.Control;
 using STMG.UI.Utility;
-using STMG.Vehicle;
 using STVisual.Utility;
 using Sweet_Transit.UIPresets.SmartTools;
 using Sweet_Transit.UIPresets.Tooltips;

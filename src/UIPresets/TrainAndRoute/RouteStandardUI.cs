@@ -3,7 +3,6 @@ using STMG.UI;
 using STMG.UI.Control;
 using STVisual.Utility;
 using Sweet_Transit.World.TrainData;
-using Sweet_Transit.World.TypeData;
 using System;
 
 namespace Sweet_Transit.UIPresets.TrainAndRoute

@@ -1,11 +1,9 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.Drawing;
-using STMG.MathS;
 using STMG.UI;
 using STMG.UI.Control;
 using STMG.UI.Utility;
-using STVisual.Collections;
 using STVisual.Utility;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets.SmartTools;

@@ -4,14 +4,13 @@ using STMG.Utility;
 using STVisual.Utility;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.Entity;
-using Sweet_Transit.General;
 using Sweet_Transit.Helper;
 using Sweet_Transit.UIPresets.HudNotifications;
 using Sweet_Transit.World;
-using Sweet_Transit.World.CustomJSON;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 using System;
+using Control = STMG.UI.Control;
 
 namespace Sweet_Transit.UIPresets.TrainAndRoute
 {

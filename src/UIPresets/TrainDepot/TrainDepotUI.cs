@@ -14,7 +14,6 @@ using Sweet_Transit.World.User;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.UIPresets.Tooltips;
-using Sweet_Transit.UIPresets.Logo;
 using Sweet_Transit.World.Tutorial;
 
 namespace Sweet_Transit.UIPresets.TrainDepot

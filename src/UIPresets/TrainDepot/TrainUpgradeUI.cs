@@ -11,6 +11,7 @@ using STMG.UI.Control;
 using STMG.UI.Utility;
 using STVisual.Utility;
 using Label = STMG.UI.Control.Label;
+using TrainData = Sweet_Transit.World.TrainData;
 
 namespace Sweet_Transit.UIPresets.TrainDepot
 {

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using STMG.UI.Control;
 using STMG.UI.Utility;
-using STVisual.Control;
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.Tooltips;
@@ -12,7 +11,6 @@ using Sweet_Transit.World.User;
 using System;
 using System.Collections.Generic;
 using STVisual.Utility;
-using Sweet_Transit.Core;
 
 namespace Sweet_Transit.UIPresets.Tutorial
 {
@@ -47,11 +45,11 @@ namespace Sweet_Transit.UIPresets.Tutorial
         public bool Closing => main_collection.Closing || main_collection.Ui == null;
         public IControl Main_control => main_collection;
 
-        public TutorialBoxUI(Action on_finish, int min_width = 200, Vector2? location = null)
+        public TutorialBoxUI(Action on_finish, int with_size = 200, Vector2? absolute_position = null)
         {
             this.on_finish = on_finish;
-            this.min_width = min_width;
-            GetMainControl(location);
+            this.min_width = with_size;
+            GetMainControl(absolute_position);
         }
         public void Update()
         {
@@ -568,6 +566,51 @@ namespace Sweet_Transit.UIPresets.Tutorial
             panel.TransferContent(button);
             AddControl(panel);
         }
+        // Adds an image file, scaled to the width of the description text.
+        public void AddImage(string path)
+        {
+            AddFakeGif(1f, 0f, path);
+        }
+        // Adds images shown one after another like an animation: each stays frame_seconds and
+        // blends into the next over its last fade_seconds. Missing files are left out.
+        public void AddFakeGif(float frame_seconds, float fade_seconds, params string[] paths)
+        {
+            List<CustomGraphics.SpriteDirectional> frames = new();
+            for (int i = 0; i < paths.Length; i++)
+                if (paths[i] != null)
+                    frames.Add(new CustomGraphics.SpriteDirectional(GameData.ImageLoader.Get(paths[i]).GetTexture2D(Main.graphics.GraphicsDevice)));
+            if (frames.Count == 0) return;
+
+            Panel panel = new(ContentRectangle.Zero, GraphicsCollection.Panel_paper);
+            panel.Padding_local = new FloatSpace(16, 24);
+            panel.use_multi_texture = true;
+            panel.Color = Color_body;
+            ControlCollection _collection = new(ContentRectangle.Stretched);
+            Image image = new Image(frames[0]);
+            Image next = new Image(frames[0]);
+            Vector2 size = new Vector2(568, 568f * frames[0].Height / frames[0].Width);
+            ((IControl)image).Size_local = size;
+            ((IControl)next).Size_local = size;
+            ((IControl)next).Opacity = 0;
+            _collection.Transfer(image);
+            _collection.Transfer(next);
+            panel.TransferContent(_collection);
+            panel.Size_local = size + new Vector2(32, 48);
+            if (frames.Count > 1)
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                panel.OnUpdate += () =>
+                {
+                    float time = (float)watch.Elapsed.TotalSeconds;
+                    int frame = (int)(time / frame_seconds);
+                    float passed = time - frame * frame_seconds;
+                    image.Graphics = frames[frame % frames.Count];
+                    next.Graphics = frames[(frame + 1) % frames.Count];
+                    ((IControl)next).Opacity = fade_seconds > 0 ? Math.Clamp((passed - frame_seconds + fade_seconds) / fade_seconds, 0f, 1f) : 0f;
+                };
+            }
+            AddControl(panel);
+        }
         public void AddControl(IControl control)
         {
             main_collection.Transfer(control);
@@ -591,7 +634,7 @@ namespace Sweet_Transit.UIPresets.Tutorial
         private static void UpdateArrow(UISpriteRotatable arrow, Vector3 position, ref float size)
         {
             // Arrows freeze while no world is loaded or a save is in progress.
-            if (Main.World == null || !Main.World.loaded || WorldMaker.Saving != WorldMaker.WorldSaving.NotSaving) return;
+            if (Main.World == null || !Main.World.loaded || WorldMaker.Saving != WorldMaker.State.None) return;
             Vector2 screen_position = Main.World.camera.WorldToScreen(position);
             // Targets within 100 px of the edge are clamped to a 100 px margin. The arrow is
             // rotated to point from the clamped spot toward the real off-screen position.

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using STMG.UI;
 using STMG.UI.Control;
 using Sweet_Transit.UIPresets.City;
-using Sweet_Transit.UIPresets.Products;
 using Sweet_Transit.UIPresets.SmartTools;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.World;

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using STMG.Utility;
 using STVisual;
-using STVisual.Rendering;
 using STVisual.Utility;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Collision;
@@ -14,6 +13,7 @@ using Sweet_Transit.GameData;
 using Sweet_Transit.World.User;
 using Convert = System.Convert;
 using Version = STVisual.Utility.Version;
+using KeyState = STMG.Utility.KeyState;
 
 namespace Sweet_Transit.World.Build;
 
@@ -30,7 +30,7 @@ public class BlueprintMode : BuildMode
         ramps = new GrowArray<RailBridgeRampUser>();
         stations = new GrowArray<StationUser>();
 
-        if (build_data != null && Main.game_state != GameState.MainMenu)
+        if (build_data != null && Main.game_state != GameState.Menu)
         {
             build_data.build_cost_ui.AddLMBToDrag();
             build_data.build_cost_ui.AddRMBToCancel();

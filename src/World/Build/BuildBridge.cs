@@ -71,7 +71,7 @@ public class BuildBridge : BuildMode
         {
             // Build range grows with the limitation level: a radius of 2 chunks at level 1 reaches
             // 2 * chunk_size * 2.
-            build_data.distance = factoryUser.entity.Chunk_radius * Chunk.chunk_size * (Main.World.Limitations.ST_range_production + 1f);
+            build_data.distance = ((FactoryEntity)factoryUser.entity).Chunk_radius * Chunk.chunk_size * (Main.World.Limitations.ST_range_production + 1f);
         }
         else if (User is WarehouseUser)
         {

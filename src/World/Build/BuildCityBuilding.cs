@@ -12,7 +12,7 @@ namespace Sweet_Transit.World.Build
     {
         private CityBuildingEntity building_entity;
 
-        public override EntityWithIcon Entity => structure_entity;
+        public override EntityWithIcon Entity => entity;
 
         public BuildCityBuilding(BuildData build_data, CityBuildingEntity entity) : base(build_data, entity, !(entity is ServiceBuildingEntity), true)
         {
@@ -67,7 +67,7 @@ namespace Sweet_Transit.World.Build
 
             city_hall.ConnectionsOnBuild();
             // Only commercial buildings change the city's specialization.
-            if (structure_entity is CommercialBuildingEntity) city_hall.UpdateSpecialization();
+            if (entity is CommercialBuildingEntity) city_hall.UpdateSpecialization();
         }
 
         public override void ValidateItems()
@@ -90,7 +90,7 @@ namespace Sweet_Transit.World.Build
             if (Main.World.selected.User_parent is not CityHallUser city_hall) return;
 
             // Every tile of the footprint must be within build distance of the city hall.
-            settings.invalid = !BuildTest.LoopCanBuild(settings.tile, structure_entity.Width, structure_entity.Length, settings.direction, InRange);
+            settings.invalid = !BuildTest.LoopCanBuild(settings.tile, entity.Width, entity.Length, settings.direction, InRange);
             // The hall's position is stored so history replay and removal can find the parent
             // later.
             settings.buffer = city_hall.position;

@@ -9,7 +9,7 @@ namespace Sweet_Transit.World.Build
     /// </summary>
     public class BuildCityHall : BuildStructure
     {
-        public override EntityWithIcon Entity => structure_entity;
+        public override EntityWithIcon Entity => entity;
 
         public BuildCityHall(BuildData build_data, CityHallEntity entity) : base(build_data, entity, false, true)
         {
@@ -22,7 +22,7 @@ namespace Sweet_Transit.World.Build
 
         public override void Update()
         {
-            var entity = (CityHallEntity)structure_entity;
+            var entity = (CityHallEntity)this.entity;
             // Looks for an existing settlement within the block radius to warn about placing too
             // close.
             var user = BuildFactory.GetNearestBlockRange(build_data, false, entity.Chunk_block_radius * Chunk.chunk_size);

@@ -9,15 +9,11 @@ using Sweet_Transit.Threading;
 using Sweet_Transit.UIPresets.HudPanels;
 using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.GameData;
-using STMG.Utility.MonoGame;
 using Sweet_Transit.Entity;
-using Sweet_Transit.World.Node;
 using Sweet_Transit.World.User;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.CustomGraphics.Shapes;
-using Sweet_Transit.CustomGraphics.Ground;
 using Sweet_Transit.Entity.Collision;
-using Sweet_Transit.UIPresets.OverlayWorld;
 using Sweet_Transit.UIPresets;
 
 namespace Sweet_Transit.World.Build {

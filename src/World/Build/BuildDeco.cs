@@ -3,7 +3,6 @@ using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
 using Sweet_Transit.World.User;
-using STMG.IO;
 using STMG.Utility;
 using System;
 

@@ -42,7 +42,7 @@ namespace Sweet_Transit.World.Build
 
 			// This reads Items[0] with no check on the count, so it relies on an item being
 			// present whenever a blocker is found.
-			if (nearest_block.user != null && World.User.BuildTest.IsInBlockRange (build_data.Items[0].position, Main.World.build_data.Block_range))
+			if (nearest_block.user != null && BuildTest.IsInBlockRange (build_data.Items[0].position, Main.World.build_data.Block_range))
 			{
 				string str = Main.data.Localization.GetBuildMode ("tip_too_close");
 				build_data.build_cost_ui.SetDescription (str.Replace ("{name}", nearest_block.user.Cost_entity.Translated_name));

@@ -50,7 +50,7 @@ namespace Sweet_Transit.World.Build
 				build_data.Building_range = new (build_data.Items[0].position.X, build_data.Items[0].position.Z, factory_entity.Chunk_radius * Chunk.chunk_size
 					* (Main.World.Limitations.ST_range_production + 1));
 
-			if (nearest_block.user != null && World.User.BuildTest.IsInBlockRange(build_data.Items[0].position, Main.World.build_data.Block_range))
+			if (nearest_block.user != null && BuildTest.IsInBlockRange(build_data.Items[0].position, Main.World.build_data.Block_range))
 			{
 				string str = Main.data.Localization.GetBuildMode ("tip_too_close");
 				build_data.build_cost_ui.SetDescription (str.Replace ("{name}", nearest_block.user.Cost_entity.Translated_name));

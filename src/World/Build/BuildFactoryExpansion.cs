@@ -1,7 +1,6 @@
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
 using Sweet_Transit.World.User;
-using Sweet_Transit.World.Utility;
 using System;
 using Microsoft.Xna.Framework;
 

@@ -1,5 +1,3 @@
-using STMG.KeyInput;
-using STVisual.Storage;
 using STVisual.Utility;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;

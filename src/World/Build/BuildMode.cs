@@ -4,7 +4,6 @@ using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.BuildMode;
-using Sweet_Transit.World.Particle;
 using Sweet_Transit.World.User;
 
 namespace Sweet_Transit.World.Build
@@ -47,5 +46,17 @@ namespace Sweet_Transit.World.Build
 		}
 
 		public virtual void ValidateItems() { }
+
+		/// <summary>
+		/// Destroys the world objects listed for removal; marked invalid ones stay. Costs are
+		/// charged by BuildData, not here.
+		/// </summary>
+		public virtual void Apply()
+		{
+			var items = build_data.Remove_items;
+			for (int i = 0; i < items.Count; i++)
+				if (items[i].world_user != null && !items[i].invalid)
+					items[i].world_user.Destroy();
+		}
 	}
 }

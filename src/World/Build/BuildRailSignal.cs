@@ -3,7 +3,6 @@ using STMG.Utility;
 using STVisual;
 using STVisual.Utility;
 using Sweet_Transit.Entity;
-using Sweet_Transit.Util;
 using Sweet_Transit.World.User;
 namespace Sweet_Transit.World.Build
 {

@@ -4,12 +4,12 @@ using STVisual.Utility;
 using STMG.Utility;
 using Sweet_Transit.Threading;
 using Sweet_Transit.GameData;
-using Sweet_Transit.Pathfinding.PathFindUser;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
 using Sweet_Transit.Entity;
+using StrConversions = Sweet_Transit.UIPresets.StrConversions;
 
 namespace Sweet_Transit.World.Build {
 	public class BuildRails : BuildMode {

@@ -100,7 +100,7 @@ public class BuildRoad : BuildMode
         if (Main.World.selected.User_parent is CityHallUser isCityHall)
             build_data.distance = isCityHall.GetBuildDistance();
         else if (Main.World.selected.User_parent is FactoryUser isFactory)
-            build_data.distance = isFactory.entity.Chunk_radius * Chunk.chunk_size * (Main.World.Limitations.ST_range_production + 1f);
+            build_data.distance = ((FactoryEntity)isFactory.entity).Chunk_radius * Chunk.chunk_size * (Main.World.Limitations.ST_range_production + 1f);
         else if (Main.World.selected.User_parent is DistributionCenterUser isDistribution)
             build_data.distance = isDistribution.Entity.Chunk_radius * Chunk.chunk_size;
         else if (Main.World.selected.User_parent is WarehouseUser isWarehouse)

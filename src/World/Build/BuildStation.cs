@@ -65,7 +65,7 @@ namespace Sweet_Transit.World.Build
             station_transfer = null;
             // Clears the attachment preview hook, since DrawAttachment would otherwise draw the
             // old attachment.
-            World.selected.additional_draw = null;
+            Main.World.selected.additional_draw = null;
         }
         public override void Update()
         {
@@ -99,7 +99,7 @@ namespace Sweet_Transit.World.Build
 
             // - Rebuild around -
 
-            World.ValidateRouteProblems();
+            Main.World.ValidateRouteProblems();
             // Called after placing so that routes previously marked as having no path get
             // rechecked with the new station in place.
             BuildRails.IncrementNoPath();
@@ -157,7 +157,7 @@ namespace Sweet_Transit.World.Build
 
                 // -
                 attaches = attachment;
-                World.selected.additional_draw = DrawAttachment;
+                Main.World.selected.additional_draw = DrawAttachment;
             }
         }
 

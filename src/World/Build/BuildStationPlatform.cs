@@ -50,7 +50,7 @@ namespace Sweet_Transit.World.Build
         {
             // The selection dummy takes priority, so platforms can be planned for a station that
             // is still a dummy. With no station, the tool does nothing this frame.
-            StationUser station = build_data.selection_dummy as StationUser ?? World.selected.User_parent as StationUser;
+            StationUser station = build_data.selection_dummy as StationUser ?? Main.World.selected.User_parent as StationUser;
             if (station == null) return;
 
             // -
@@ -126,7 +126,7 @@ namespace Sweet_Transit.World.Build
 
             // - Rebuild around -
 
-            World.ValidateRouteProblems();
+            Main.World.ValidateRouteProblems();
             BuildRails.IncrementNoPath();
         }
         public override void ValidateItems()
@@ -169,7 +169,7 @@ namespace Sweet_Transit.World.Build
 
             if (station == null)
             {
-                station = build_data.Items[0].world_user as StationUser ?? build_data.selection_dummy as StationUser ?? World.selected.User_parent as StationUser;
+                station = build_data.Items[0].world_user as StationUser ?? build_data.selection_dummy as StationUser ?? Main.World.selected.User_parent as StationUser;
             }
 
             // A destroyed station is swapped for whatever StationUser now occupies its tile, or
@@ -248,16 +248,16 @@ namespace Sweet_Transit.World.Build
                 // User:
                 frame = (tile.Variation + build_data.variation) % 256,
                 tile = tile,
-                world_user = World.selected.User_parent,
+                world_user = Main.World.selected.User_parent,
 
                 // Can be built on here?
-                invalid = IsInvalid(new BuildItemSettings() { tile = tile, position = tile.Position, world_user = World.selected.User_parent }),
+                invalid = IsInvalid(new BuildItemSettings() { tile = tile, position = tile.Position, world_user = Main.World.selected.User_parent }),
 
                 // Direction:
                 direction = build_data.direction,
 
                 // Attachment:
-                buffer = World.selected.User_parent.position,
+                buffer = Main.World.selected.User_parent.position,
             };
 
             // - Direction -

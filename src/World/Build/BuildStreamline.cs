@@ -12,24 +12,24 @@ namespace Sweet_Transit.World.Build
         {
             // The pending cost is applied and cleared before switching tools, so it is not carried
             // into the next build mode.
-            World.build_data.Cost.ApplyCost();
-            World.build_data.Cost.Clear();
+            Main.World.build_data.Cost.ApplyCost();
+            Main.World.build_data.Cost.Clear();
 
-            BuildID op = World.build_data.Build_id;
+            BuildID op = Main.World.build_data.Build_id;
 
             // -
 
-            if (World.selected.User_parent is CityHallUser city)
+            if (Main.World.selected.User_parent is CityHallUser city)
             {
                 // City:
                 GetNext(city, entity);
             }
-            else if (World.selected.User_parent is FactoryUser factory)
+            else if (Main.World.selected.User_parent is FactoryUser factory)
             {
                 // Factory:
                 GetNext(factory, entity);
             }
-            else if (World.selected.User_parent is StationUser station)
+            else if (Main.World.selected.User_parent is StationUser station)
             {
                 // Station:
                 GetNext(station, entity);
@@ -37,7 +37,7 @@ namespace Sweet_Transit.World.Build
 
             // -
 
-            if (op != World.build_data.Build_id)
+            if (op != Main.World.build_data.Build_id)
             {
                 List_type = ListType.Selection;
                 Reopen();
@@ -56,9 +56,9 @@ namespace Sweet_Transit.World.Build
             {
                 // Because && binds tighter than ||, edit mode bypasses both unlock checks, the
                 // global one and the town's own.
-                if (World.threshold.Residential_buildings[entity.Threshold_id].Unlocked && user.Threshold.Residential_buildings[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Residential_buildings[entity.Threshold_id].Unlocked && user.Threshold.Residential_buildings[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.ResidentialBuilding, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.ResidentialBuilding, entity.Threshold_id);
                     return;
                 }
             }
@@ -67,9 +67,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is CommercialBuildingEntity)
             {
-                if (World.threshold.Commercial_buildings[entity.Threshold_id].Unlocked && user.Threshold.Commercial_buildings[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Commercial_buildings[entity.Threshold_id].Unlocked && user.Threshold.Commercial_buildings[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.CommercialBuilding, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.CommercialBuilding, entity.Threshold_id);
                     return;
                 }
             }
@@ -78,9 +78,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is CityDecorationEntity)
             {
-                if (World.threshold.City_decorations[entity.Threshold_id].Unlocked && user.Threshold.City_decorations[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.City_decorations[entity.Threshold_id].Unlocked && user.Threshold.City_decorations[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.CityDecoration, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.CityDecoration, entity.Threshold_id);
                     return;
                 }
             }
@@ -89,9 +89,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is CityStorageEntity)
             {
-                if (World.threshold.City_storage[entity.Threshold_id].Unlocked && user.Threshold.City_storage[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.City_storage[entity.Threshold_id].Unlocked && user.Threshold.City_storage[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.CityStorage, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.CityStorage, entity.Threshold_id);
                     return;
                 }
             }
@@ -100,9 +100,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is ServiceBuildingEntity)
             {
-                if (World.threshold.Service_buildings[entity.Threshold_id].Unlocked && user.Threshold.Service_buildings[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Service_buildings[entity.Threshold_id].Unlocked && user.Threshold.Service_buildings[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.ServiceBuilding, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.ServiceBuilding, entity.Threshold_id);
                     return;
                 }
             }
@@ -111,9 +111,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is RoadEntity)
             {
-                if (World.threshold.Roads[entity.Threshold_id].Unlocked && user.Threshold.Roads[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Roads[entity.Threshold_id].Unlocked && user.Threshold.Roads[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.Road, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.Road, entity.Threshold_id);
                     return;
                 }
             }
@@ -123,9 +123,9 @@ namespace Sweet_Transit.World.Build
             if (entity is BridgeEntity)
             {
                 // Bridges are last, so there is no return here; the method ends either way.
-                if (World.threshold.Bridges[entity.Threshold_id].Unlocked && user.Threshold.Bridges[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Bridges[entity.Threshold_id].Unlocked && user.Threshold.Bridges[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.Bridge, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.Bridge, entity.Threshold_id);
                 }
             }
         }
@@ -139,9 +139,9 @@ namespace Sweet_Transit.World.Build
             if (entity is PlantationEntity)
             {
                 // Factories check only the global unlock, with no per-factory threshold.
-                if (World.threshold.Plantations[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Plantations[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.Plantation, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.Plantation, entity.Threshold_id);
                     return;
                 }
             }
@@ -150,9 +150,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is FactoryExpansionEntity)
             {
-                if (World.threshold.Factory_expansions[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Factory_expansions[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.FactoryExpansion, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.FactoryExpansion, entity.Threshold_id);
                     return;
                 }
             }
@@ -161,9 +161,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is BridgeEntity)
             {
-                if (World.threshold.Bridges[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Bridges[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.Bridge, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.Bridge, entity.Threshold_id);
                 }
             }
         }
@@ -177,9 +177,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is StationPlatformEntity)
             {
-                if (World.threshold.Station_platforms[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Station_platforms[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.StationPlatform, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.StationPlatform, entity.Threshold_id);
                     return;
                 }
             }
@@ -188,9 +188,9 @@ namespace Sweet_Transit.World.Build
 
             if (entity is BridgeEntity)
             {
-                if (World.threshold.Bridges[entity.Threshold_id].Unlocked || World.edit_mode)
+                if (Main.World.threshold.Bridges[entity.Threshold_id].Unlocked || Main.World.edit_mode)
                 {
-                    World.build_data.SetBuildMode(BuildID.Bridge, entity.Threshold_id);
+                    Main.World.build_data.SetBuildMode(BuildID.Bridge, entity.Threshold_id);
                 }
             }
         }

@@ -1035,7 +1035,7 @@ namespace Sweet_Transit.World.Build
             a.Expand(0.5f);
 
             CollisionRectangle collision = new CollisionRectangle(a);
-            DynamicArray<CollisionPosition> items = collision.GetCollisions(Main.World.collisions[(int)CollisionLayers.Structure_interact], position);
+            DynamicArray<CollisionPosition> items = collision.GetCollisions(Main.World.collisions[(int)CollisionLayer.Entities], position);
 
             for (int i = 0; i < items.Count; i++)
             {
@@ -1068,7 +1068,7 @@ namespace Sweet_Transit.World.Build
         /// <returns>Array of collisions.</returns>
         public static DynamicArray<CollisionPosition> GetCollisions(StructureEntity entity, Vector3 position, int direction)
         {
-            return CollisionTest.GetCollisionsRect(entity.Collision[direction % entity.Collision.Length].GetExpanded(0.5f), Main.World.collisions[(int)CollisionLayers.Structure_interact], position);
+            return CollisionTest.GetCollisionsRect(entity.Collision[direction % entity.Collision.Length].GetExpanded(0.5f), Main.World.collisions[(int)CollisionLayer.Entities], position);
         }
 
         /// <summary>

@@ -269,7 +269,7 @@ namespace Sweet_Transit.World.Build
         }
         public static bool IsInBlockRange(Vector3 position, Vector3 range)
         {
-            return Utility.Vector3Utility.BlockDistance(position, new Vector3(range.X, 0, range.Y)) <= range.Z;
+            return Vector3Utility.BlockDistance(position, new Vector3(range.X, 0, range.Y)) <= range.Z;
         }
         public static bool Structure(TileUser tile, bool land = true, bool water = false)
         {

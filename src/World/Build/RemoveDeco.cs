@@ -49,7 +49,7 @@ public class RemoveDeco : BuildMode
     public override void Update()
     {
         last_position = Main.mouse.mouse_world;
-        DynamicArray<CollisionPosition> collisions = collision.GetCollisions(Main.World.collisions[Collision.World], last_position);
+        DynamicArray<CollisionPosition> collisions = collision.GetCollisions(Main.World.collisions[(int)CollisionLayer.Decorations], last_position);
         for (int i = 0; i < collisions.Count; i++)
         {
             if (CanRemove((WorldUser)collisions[i].user))

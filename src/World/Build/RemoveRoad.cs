@@ -2,9 +2,6 @@ using Microsoft.Xna.Framework;
 using STMG.Utility;
 using STVisual.Utility;
 using Sweet_Transit.Entity;
-using Sweet_Transit.Graphics.Batching;
-using Sweet_Transit.Graphics.Batching.Shared;
-using Sweet_Transit.System.Shared;
 using Sweet_Transit.World.User;
 using System.Linq;
 

@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework;
+using Sweet_Transit.Entity;
 
 namespace Sweet_Transit.World.Build;
 /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
+using Sweet_Transit.Entity;
 
 namespace Sweet_Transit.World.Build;
 /// <summary>

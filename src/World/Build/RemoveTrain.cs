@@ -1,3 +1,4 @@
+using Sweet_Transit.Entity;
 namespace Sweet_Transit.World.Build;
 public class RemoveTrain : BuildMode
 {

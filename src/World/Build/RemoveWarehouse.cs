@@ -1,13 +1,8 @@
 using Microsoft.Xna.Framework;
-using STVisual.Resources;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
-using Sweet_Transit.System;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.World.User;
-using XNA_Finite_Line;
-using static Bullet_Library.Barrel;
-using static Bullet_Library.Barrel.Ingredient;
 
 namespace Sweet_Transit.World.Build
 {

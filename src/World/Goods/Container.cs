@@ -1,7 +1,6 @@
 using STVisual.Utility;
 using STMG.Utility;
 using Sweet_Transit.World.User;
-using Sweet_Transit.Extensions;
 using Sweet_Transit.Entity.Goods;
 using static System.Math;
 using System;

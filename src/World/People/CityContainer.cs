@@ -2,6 +2,7 @@ using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets.HudPanels;
 using STMG.Utility;
 using STVisual.Utility;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.World.People
 {

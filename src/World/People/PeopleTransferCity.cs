@@ -5,6 +5,7 @@ using Sweet_Transit.GameData;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 using System;
+using Timer = STVisual.Utility.Timer;
 
 namespace Sweet_Transit.World.People
 {
@@ -104,7 +105,7 @@ namespace Sweet_Transit.World.People
                     }
                 }
             }
-            if (Main.World.cities.count == 0 || Main.World.state != GameStates.Playing)
+            if (Main.World.cities.count == 0 || Main.World.state != GameWorld.State.Play)
                 return;
             // The growth check runs every frame, but the residence request is limited to once per
             // second.

@@ -1,6 +1,7 @@
 using STMG.Utility;
 using STVisual.Utility;
 using Sweet_Transit.Entity;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.World.People
 {

@@ -1,6 +1,4 @@
-using Sweet_Transit.World.City.Building;
 using Sweet_Transit.World.Goods;
-using Sweet_Transit.World.User.Road.Pathfinder;
 using STMG.Utility;
 
 namespace Sweet_Transit.World.People {

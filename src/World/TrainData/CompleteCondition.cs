@@ -5,7 +5,7 @@ using STVisual.DefReader;
 namespace Sweet_Transit.World.TrainData;
 
 /// <summary>
-/// Waits until the station transfer is finished; it passes with no node or station, for InOut or
+/// Waits until the station transfer is finished; it passes with no node or station, for Pass or
 /// lower actions, or once Last_success is false.
 /// </summary>
 class CompleteCondition : ITrainRouteCondition
@@ -30,7 +30,7 @@ class CompleteCondition : ITrainRouteCondition
     {
         return navigation.Current_node == null ||
             navigation.Current_node.Station == null ||
-            navigation.Current_node.Destination_action <= TrainRouteNode.Action.InOut ||
+            navigation.Current_node.Destination_action <= TrainRouteNode.Action.Pass ||
             !navigation.Last_success;
     }
 

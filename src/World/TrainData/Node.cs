@@ -47,7 +47,7 @@ namespace Sweet_Transit.World.TrainData {
                 if (signal.requirement.CanPass(train)) {
                     if (signal.requirement.Flag == SignalFlag.Block) {
                         return null;
-                    } else if (signal.requirement.Flag != SignalFlag.Normal) {
+                    } else if (signal.requirement.Flag != SignalFlag.Limit) {
                         node.start_cost -= signal.requirement.Weight;
                     }
                 } else if (signal.requirement.Flag != SignalFlag.Prefer && signal.requirement.Flag != SignalFlag.Block) {

@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using STMG.Network;
 using STMG.Utility;
 using STVisual.DefReader;
 

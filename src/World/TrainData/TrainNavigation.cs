@@ -921,7 +921,7 @@ namespace Sweet_Transit.World.TrainData
 
             // A stop closer than two chunks to the last station is not counted as an arrival.
             if (Last_station_distance >= Chunk.chunk_size * 2)
-                Main.World.stamps_destination.Add(StatisticsData.DriverStamp.Type.Arrive);
+                Main.World.stamps_destination.Add(1);
             else
                 Last_station_distance = 0;
 
@@ -1465,7 +1465,7 @@ namespace Sweet_Transit.World.TrainData
 
         bool NextIsChainSignal(out bool chain)
         {
-            var access = this[last_reservation_check].Connection.End ? SignalDirection.Exit : SignalDirection.Enter;
+            var access = this[last_reservation_check].Connection.End ? SignalDirection.Forward : SignalDirection.Backward;
             var signal = this[last_reservation_check].Connection.Parent.GetSignal(access);
             chain = signal != null && signal.entity.Chain;
 
@@ -1474,7 +1474,7 @@ namespace Sweet_Transit.World.TrainData
 
         bool NextIsRecalculateSignal()
         {
-            var access = this[last_reservation_check].Connection.End ? SignalDirection.Exit : SignalDirection.Enter;
+            var access = this[last_reservation_check].Connection.End ? SignalDirection.Forward : SignalDirection.Backward;
             var signal = this[last_reservation_check].Connection.Parent.GetSignal(access);
 
             return signal != null && signal.requirement is SignalRecalculateRequirement;
@@ -1500,7 +1500,7 @@ namespace Sweet_Transit.World.TrainData
 
             while (check >= 0)
             {
-                var access = this[check].Connection.End ? SignalDirection.Exit : SignalDirection.Enter;
+                var access = this[check].Connection.End ? SignalDirection.Forward : SignalDirection.Backward;
                 var signal = this[check].Connection.Parent.GetSignal(access);
 
                 if (!this[check].PreReserve(Parent))

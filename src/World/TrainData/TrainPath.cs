@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
-using Sweet_Transit.Core;
-using Sweet_Transit.World.Data;
 using Sweet_Transit.World.User;
 using Steamworks;
 using STMG.Utility;
 using STVisual.Utility;
-using STMG.Threading;
 using Sweet_Transit.CustomGraphics.Drawing;
 
 namespace Sweet_Transit.World.TrainData
@@ -351,7 +348,7 @@ namespace Sweet_Transit.World.TrainData
                 if (total_distance > 0)
                     TrainPathFinding.FindPath(this, this[append].Connection, rail, station, append);
             }
-            else if (Train.Drive_direction == Train.Direction.Forwards && Train.Front_power > 0)
+            else if (Train.Drive_direction == Train.Direction.Forward && Train.Front_power > 0)
             {
                 Train.InvertDirection(false);
                 TrainPathFinding.FindPath(this, Train.Real_front.target, rail, station, append);

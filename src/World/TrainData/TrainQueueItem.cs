@@ -4,6 +4,7 @@ using Sweet_Transit.World.Build;
 using Sweet_Transit.World.User;
 using STMG.Utility;
 using STVisual.Utility;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.World.TrainData {
 

@@ -3,6 +3,7 @@ using Sweet_Transit.World.User;
 using STMG.Utility;
 using STVisual;
 using STVisual.Utility;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.World.TrainData
 {

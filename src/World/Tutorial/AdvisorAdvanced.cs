@@ -1,15 +1,12 @@
 using STVisual.Shapes;
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
-using Sweet_Transit.UIPresets.BuildMenu.GoodPresets;
 using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.HudInfo;
 using Sweet_Transit.UIPresets.HudNotifications;
-using Sweet_Transit.UIPresets.HudTooltips;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.Goods;
-using Sweet_Transit.World.Time;
 using Sweet_Transit.World.User;
 
 namespace Sweet_Transit.World.Tutorial

@@ -1,16 +1,14 @@
 using STVisual.Shapes;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets;
-using Sweet_Transit.UIPresets.ControlPresets;
+using static Sweet_Transit.UIPresets.ControlPresets;
 using Sweet_Transit.UIPresets.HudInfo;
 using Sweet_Transit.UIPresets.HudNotifications;
-using Sweet_Transit.UIPresets.HudTooltips;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.UIPresets.TrainDepot;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.Goods;
-using Sweet_Transit.World.Time;
 using Sweet_Transit.World.User;
 using System;
 

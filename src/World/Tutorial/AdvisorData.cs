@@ -1,6 +1,6 @@
 using Sweet_Transit;
 using Sweet_Transit.GameData;
-using Sweet_Transit.Helper.Connection;
+using static Sweet_Transit.Helper.Connection;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
@@ -9,10 +9,8 @@ using Sweet_Transit.World.People;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 using STVisual.Utility;
-using STVisualSharedHelper;
 using Sweet_Transit.UIPresets.Tooltips;
 using STMG.Utility;
-using STVisual.Input;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.UIPresets.BuildMode;
 
@@ -319,9 +317,9 @@ internal static class AdvisorFactories
         advisor.Tooltip.MoveToScreenCenter();
         FactoryUser? u = Main.World.selected.User as FactoryUser;
         // A factory without expansions gets the text but no build help.
-        if (u != null && u.entity.Expansions.Length > 0)
+        if (u != null && ((FactoryEntity)u.entity).Expansions.Length > 0)
         {
-            advisor.Tooltip.AddCurationHelp(BuildID.FactoryExpansion, (FactoryExpansionEntity)u.entity.Expansions[0]);
+            advisor.Tooltip.AddCurationHelp(BuildID.FactoryExpansion, (FactoryExpansionEntity)((FactoryEntity)u.entity).Expansions[0]);
         }
     }
 

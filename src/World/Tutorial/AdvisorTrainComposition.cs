@@ -19,7 +19,7 @@ namespace Sweet_Transit.World.Tutorial
 
 		public static ILinearTutorial Get(AdvisorTutorialSystem system)
 		{
-			if (!Main.World.loaded || WorldMaker.Saving != SavingState.None)
+			if (!Main.World.loaded || WorldMaker.Saving != WorldMaker.State.None)
 				return null;
 			// Accumulates game-speed-scaled time, so a paused or sped-up game checks less or more
 			// often; a check runs only once 600 units have built up.

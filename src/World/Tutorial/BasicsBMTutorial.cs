@@ -7,6 +7,7 @@ using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.World.Build;
 using static Sweet_Transit.World.Tutorial.BasicsTutorialSystem;
+using Sweet_Transit.World.User;
 
 namespace Sweet_Transit.World.Tutorial
 {

@@ -16,14 +16,14 @@ namespace Sweet_Transit.World.Tutorial
 		public override bool Finished()
 		{
 			// The intro is the first step, so leaving it can only go forward.
-			if (system.step > Steps.Intro && tooltip == null)
+			if (system.step > Steps.Introduction && tooltip == null)
 				return true;
 			return false;
 		}
 
 		protected override void GetNextTask()
 		{
-			if (system.step == Steps.Intro)
+			if (system.step == Steps.Introduction)
 				GetIntro();
 			tooltip?.Show();
 		}

@@ -1,13 +1,10 @@
 using Sweet_Transit.GameData;
 using Sweet_Transit.Helper;
 using Sweet_Transit.UIPresets.BuildMode;
-using Sweet_Transit.UIPresets.First;
 using Sweet_Transit.UIPresets.HudTime;
 using Sweet_Transit.UIPresets.MainMenu;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.Routes;
-using Sweet_Transit.World.Stations;
 using Sweet_Transit.World.User;
 using STMG.Utility;
 using STVisual.Utility;

@@ -1,14 +1,8 @@
 using Sweet_Transit.GameData;
 using Sweet_Transit.Helper;
 using Sweet_Transit.UIPresets.Debug;
-using Sweet_Transit.UIPresets.Graphs;
 using Sweet_Transit.UIPresets.MainMenu;
-using Sweet_Transit.UIPresets.Resource;
-using Sweet_Transit.UIPresets.ResourceChain;
 using Sweet_Transit.UIPresets.Tutorial;
-using Sweet_Transit.UIPresets.UITools;
-using Sweet_Transit.World.Buildings;
-using Sweet_Transit.World.Stations;
 using Sweet_Transit.World.User;
 
 namespace Sweet_Transit.World.Tutorial

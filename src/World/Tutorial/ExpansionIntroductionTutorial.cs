@@ -3,16 +3,10 @@ using Sweet_Transit.GameData;
 using Sweet_Transit.Helper;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.Debug;
-using Sweet_Transit.UIPresets.Graphs;
 using Sweet_Transit.UIPresets.HudTime;
 using Sweet_Transit.UIPresets.MainMenu;
-using Sweet_Transit.UIPresets.Resource;
-using Sweet_Transit.UIPresets.ResourceChain;
 using Sweet_Transit.UIPresets.Tutorial;
-using Sweet_Transit.UIPresets.UITools;
-using Sweet_Transit.World.Stations;
 using Sweet_Transit.World.User;
-using STMG.Grid;
 using STMG.UI.Control;
 using System;
 
@@ -44,7 +38,7 @@ namespace Sweet_Transit.World.Tutorial
 		{
 			// Finishes only once the step is outside the Intro..Route range and no tooltip is
 			// still open.
-			if ((system.step < ExpansionTutorialSystem.Steps.Intro || system.step > ExpansionTutorialSystem.Steps.Route) && tooltip == null)
+			if ((system.step < ExpansionTutorialSystem.Steps.Introduction || system.step > ExpansionTutorialSystem.Steps.Route) && tooltip == null)
 				return true;
 
 			return false;
@@ -52,7 +46,7 @@ namespace Sweet_Transit.World.Tutorial
 		protected override void GetNextTask()
 		{
 			//Introduction
-			if (system.step == ExpansionTutorialSystem.Steps.Intro)
+			if (system.step == ExpansionTutorialSystem.Steps.Introduction)
 				GetIntro();
 
 			//Fuel

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using STMG.UI.Control;
-using STVisual.ModelLoader.Mesh;
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.HudNotifications;
@@ -11,6 +10,7 @@ using Sweet_Transit.World.Build;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 using static Sweet_Transit.World.TrainData.TrainRouteNode;
+using Action = Sweet_Transit.World.TrainData.TrainRouteNode.Action;
 
 namespace Sweet_Transit.World.Tutorial
 {
@@ -48,7 +48,7 @@ namespace Sweet_Transit.World.Tutorial
         /// </summary>
         public override bool Finished()
         {
-            return (system.step < ExpansionTutorialSystem.Steps.TrainButtons || system.step > ExpansionTutorialSystem.Steps.TrainWoodFinish) && tooltip == null;
+            return (system.step < ExpansionTutorialSystem.Steps.RoutePeople || system.step > ExpansionTutorialSystem.Steps.TrainWood) && tooltip == null;
         }
 
         protected override void GetNextTask()
@@ -215,7 +215,7 @@ namespace Sweet_Transit.World.Tutorial
         {
             // Once the train has been built, or this step was finished on an earlier pass, the
             // focus is dropped and only the final text is shown.
-            if (system.last_finished_step >= ExpansionTutorialSystem.Steps.TrainPeopleFinish || TrainPeopleCompleted())
+            if (system.last_finished_step >= ExpansionTutorialSystem.Steps.TrainPeople || TrainPeopleCompleted())
             {
                 UIFocus.Close();
                 return Main.data.Localization.GetTutorial("expansion_press_build");
@@ -366,7 +366,7 @@ namespace Sweet_Transit.World.Tutorial
             // The step counts as done either once TrainWoodFinish was reached earlier, or when the
             // last finished step equals this one. The second case covers the moment right after
             // building, when the task check has already advanced last_finished_step.
-            if (system.last_finished_step >= ExpansionTutorialSystem.Steps.TrainWoodFinish || system.last_finished_step == system.step)
+            if (system.last_finished_step >= ExpansionTutorialSystem.Steps.TrainWood || system.last_finished_step == system.step)
             {
                 UIFocus.Close();
                 return Main.data.Localization.GetTutorial("expansion_press_build");

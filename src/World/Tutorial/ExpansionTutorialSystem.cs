@@ -6,14 +6,12 @@ using STVisual.Utility;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.HudTime;
-using Sweet_Transit.UIPresets.Scenario;
 using Sweet_Transit.UIPresets.TrainDepot;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 using System;
-using static Sweet_Transit.World.Resource;
 
 namespace Sweet_Transit.World.Tutorial
 {
@@ -302,7 +300,7 @@ namespace Sweet_Transit.World.Tutorial
                     if (Main.World.selected.User_parent != Main.World.warehouse)
                         return;
 
-                    Main.ui.GetTagged((short)UITag.Selection)?.ClearAnimation();
+                    Main.ui.GetTagged((short)UITag.SelectionUI)?.ClearAnimation();
                     UIFocus.TryShow(UITag.Goods);
                     tooltip.Main_control.OnUpdate.Clear();
                 };

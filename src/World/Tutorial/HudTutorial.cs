@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using STMG.UI;
 using STMG.UI.Control;
-using STVisual.Graphics;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.HudNotifications;
@@ -108,7 +107,7 @@ namespace Sweet_Transit.World.Tutorial
             ContentSize size = FocusTime();
             Vector2 pos = new Vector2(size.x, size.height + 32);
 
-            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_time = !GlobalTutorial.hud_time, pos: pos);
+            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_time = !GlobalTutorial.hud_time, absolute_position: pos);
             tooltip.AddHeader(Main.data.Localization.GetTutorial("hud"));
             tooltip.AddDescription(Main.data.Localization.GetTutorial("hud_time"));
             tooltip.AddNextBackButtons(() => { GlobalTutorial.hud_time = true; GlobalTutorial.hud_intro = false; }, "next");
@@ -122,7 +121,7 @@ namespace Sweet_Transit.World.Tutorial
             string text = Main.data.Localization.GetTutorial("hud_time_toggle");
             text = text.Replace("{keys}", Main.keys.GetKey(13));
 
-            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_time_toggle = !GlobalTutorial.hud_time_toggle, pos: pos);
+            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_time_toggle = !GlobalTutorial.hud_time_toggle, absolute_position: pos);
             tooltip.AddHeader(Main.data.Localization.GetTutorial("hud"));
             tooltip.AddDescription(text);
             tooltip.AddNextBackButtons(() => { GlobalTutorial.hud_time_toggle = true; GlobalTutorial.hud_time = false; }, "next");
@@ -150,7 +149,7 @@ namespace Sweet_Transit.World.Tutorial
         {
             Main.World.Limitations.S_warehouse = true;
 
-            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_info = !GlobalTutorial.hud_info, pos: GetInfoPos());
+            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_info = !GlobalTutorial.hud_info, absolute_position: GetInfoPos());
             tooltip.AddHeader(Main.data.Localization.GetTutorial("hud"));
             tooltip.AddDescription(Main.data.Localization.GetTutorial("hud_info"));
             tooltip.AddFakeGif(1f, 0.2f,
@@ -179,7 +178,7 @@ namespace Sweet_Transit.World.Tutorial
 
             var pos = GetUnlocksPos();
 
-            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_unlockables = !GlobalTutorial.hud_unlockables, pos: pos);
+            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_unlockables = !GlobalTutorial.hud_unlockables, absolute_position: pos);
             tooltip.AddHeader(Main.data.Localization.GetTutorial("hud"));
             tooltip.AddDescription(Main.data.Localization.GetTutorial("hud_unlockables"));
             tooltip.AddNextBackButtons(() => { GlobalTutorial.hud_unlockables = true; GlobalTutorial.hud_info = false; }, "next");
@@ -192,7 +191,7 @@ namespace Sweet_Transit.World.Tutorial
 
             var pos = GetUnlocksPos();
 
-            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_problems = !GlobalTutorial.hud_problems, pos: pos);
+            tooltip = new TutorialBoxUI(() => GlobalTutorial.hud_problems = !GlobalTutorial.hud_problems, absolute_position: pos);
             tooltip.AddHeader(Main.data.Localization.GetTutorial("hud"));
             tooltip.AddDescription(Main.data.Localization.GetTutorial("hud_problems"));
 
@@ -229,12 +228,12 @@ namespace Sweet_Transit.World.Tutorial
         private void GetSelection()
         {
             var pos = new Vector2((Main.graphics.PreferredBackBufferWidth / 2f) + (400 * settings.ui_zoom_base), Main.graphics.PreferredBackBufferHeight - (500 * settings.ui_zoom_base));
-            tooltip = new TutorialBoxUI(() => selection = !selection, pos: pos);
+            tooltip = new TutorialBoxUI(() => selection = !selection, absolute_position: pos);
             tooltip.AddHeader(Main.data.Localization.GetTutorial("hud"));
             tooltip.AddDescription(Main.data.Localization.GetTutorial("hud_selection"));
             tooltip.SetTasks(new TutorialTask(Main.data.Localization.GetTutorial("hud_selection_task"), SelectionCompleted));
             tooltip.AddNextBackButtonsIfInvalid(() => { selection = true; GlobalTutorial.hud_unlockables = false; });
-            UIFocus.TryShow(UITag.Selection);
+            UIFocus.TryShow(UITag.SelectionUI);
 
             // If a factory is already selected, an arrow points at its sawmill storage expansion.
             // ProblemsCompleted guarantees parent is a FactoryUser here.
@@ -259,11 +258,11 @@ namespace Sweet_Transit.World.Tutorial
         private void GetContext()
         {
             var pos = new Vector2(0, Main.graphics.PreferredBackBufferHeight - (500 * settings.ui_zoom_base));
-            tooltip = new TutorialBoxUI(() => context = !context, pos: pos);
+            tooltip = new TutorialBoxUI(() => context = !context, absolute_position: pos);
             tooltip.AddHeader(Main.data.Localization.GetTutorial("hud"));
             tooltip.AddDescription(Main.data.Localization.GetTutorial("hud_context"));
             tooltip.AddNextBackButtons(() => { context = true; selection = false; }, "next");
-            UIFocus.TryShow(UITag.Context);
+            UIFocus.TryShow(UITag.ContextUI);
         }
     }
 }

@@ -1,6 +1,5 @@
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets.Challenge;
-using Sweet_Transit.World.Cache;
 using Sweet_Transit.World.Tutorial;
 using STMG.Utility;
 
@@ -127,7 +126,7 @@ namespace Sweet_Transit.World.Tutorial
         {
             // The type tag is written before the name; reading must consume the tag before SetData
             // takes the name.
-            stream += (int)TutorialSystemType.SCENARIOS;
+            stream += 7;
 
             stream += Entity.name;
         }

@@ -3,8 +3,6 @@ using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.Cache;
-using Sweet_Transit.World.Data;
 using Sweet_Transit.World.Tutorial;
 using Sweet_Transit.World.User;
 using STVisual.IO;

@@ -273,7 +273,7 @@ namespace Sweet_Transit.World.Tutorial
             // stopped, train 0 has moved at least once and the simulation is running. A train that
             // has not yet left is not treated as stuck.
             if (!system.Needs_restart 
-            && (Main.World.trains[0].Navigation.Speed > 0 || Main.World.trains[1].Navigation.Speed > 0 || Main.World.trains[2].Navigation.Speed > 0 || Main.World.trains[0].Navigation.Distance_traveled == 0 || Main.World.state != Enums.GameState.Simulation))
+            && (Main.World.trains[0].Navigation.Speed > 0 || Main.World.trains[1].Navigation.Speed > 0 || Main.World.trains[2].Navigation.Speed > 0 || Main.World.trains[0].Navigation.Distance_traveled == 0 || Main.World.state != GameWorld.State.Play))
             {
                 return;
             }
@@ -374,7 +374,7 @@ namespace Sweet_Transit.World.Tutorial
         private void TryRestartStation()
         {
             if (!system.Needs_restart
-            && (Main.World.trains[0].Navigation.Speed > 0 || Main.World.trains[1].Navigation.Speed > 0 || Main.World.trains[2].Navigation.Speed > 0 || Main.World.trains[0].Navigation.Distance_traveled == 0 || Main.World.state != Enums.GameState.Simulation))
+            && (Main.World.trains[0].Navigation.Speed > 0 || Main.World.trains[1].Navigation.Speed > 0 || Main.World.trains[2].Navigation.Speed > 0 || Main.World.trains[0].Navigation.Distance_traveled == 0 || Main.World.state != GameWorld.State.Play))
             {
                 return;
             }

@@ -5,7 +5,6 @@ using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.Tutorial;
 using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.Enums;
 using Sweet_Transit.World.TrainData;
 
 namespace Sweet_Transit.World.Tutorial
@@ -210,7 +209,7 @@ namespace Sweet_Transit.World.Tutorial
         private void TryRestartObjChain()
         {
             if (!system.Needs_restart 
-            && (Main.World.trains[0].Navigation.Speed > 0 || Main.World.trains[1].Navigation.Speed > 0 || Main.World.trains[2].Navigation.Speed > 0 || Main.World.trains[0].Navigation.Distance_traveled == 0 || Main.World.state != Enums.GameState.Simulation))
+            && (Main.World.trains[0].Navigation.Speed > 0 || Main.World.trains[1].Navigation.Speed > 0 || Main.World.trains[2].Navigation.Speed > 0 || Main.World.trains[0].Navigation.Distance_traveled == 0 || Main.World.state != GameWorld.State.Play))
             {
                 return;
             }
@@ -341,7 +340,7 @@ namespace Sweet_Transit.World.Tutorial
             // All five trains must have stopped for an automatic restart, unless the system asks
             // for one itself.
             if (!system.Needs_restart
-            && (Main.World.trains[0].Navigation.Speed > 0 || Main.World.trains[1].Navigation.Speed > 0 || Main.World.trains[2].Navigation.Speed > 0 || Main.World.trains[3].Navigation.Speed > 0 || Main.World.trains[4].Navigation.Speed > 0 || Main.World.trains[0].Navigation.Distance_traveled == 0 || Main.World.state != Enums.GameState.Simulation))
+            && (Main.World.trains[0].Navigation.Speed > 0 || Main.World.trains[1].Navigation.Speed > 0 || Main.World.trains[2].Navigation.Speed > 0 || Main.World.trains[3].Navigation.Speed > 0 || Main.World.trains[4].Navigation.Speed > 0 || Main.World.trains[0].Navigation.Distance_traveled == 0 || Main.World.state != GameWorld.State.Play))
             {
                 return;
             }

@@ -5,7 +5,6 @@ using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.MainMenu;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.PlaceMode;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 

@@ -1,7 +1,6 @@
 using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.UIPresets.TrainDepot;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.PlaceMode;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 

@@ -84,7 +84,7 @@ namespace Sweet_Transit.World.Tutorial
             }
 
             Main.ui.GetTagged((short)UITag.UIBar)?.ClearAnimation();
-            UIFocus.TryShow(UITag.UIAttractiveness);
+            UIFocus.TryShow(UITag.Attractiveness);
 
             // Advancing the step triggers the next GetNextTask; GoBack lets the player step back.
             tooltip = new TutorialBoxUI(() => system.step++);

@@ -70,7 +70,7 @@ namespace Sweet_Transit.World.Tutorial
                     if (Main.World.selected.User is ResidentialBuildingUser)
                     {
                         Main.ui.GetTagged((short)UITag.UIProblemSelection)?.ClearAnimation();
-                        TryShow(UITag.UIResidentialGoods);
+                        TryShow(UITag.ResidenceGoods);
                         tooltip.Main_control.OnUpdate.Clear();
                     }
                 };
@@ -113,7 +113,7 @@ namespace Sweet_Transit.World.Tutorial
 
         private ControlCollection GetResidentialGoodsContext()
         {
-            return Main.ui.GetTagged((short)UITag.UIResidentialGoods) as ControlCollection;
+            return Main.ui.GetTagged((short)UITag.ResidenceGoods) as ControlCollection;
         }
 
         private void GetFish()

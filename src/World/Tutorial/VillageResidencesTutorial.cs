@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using STMG;
 using STMG.UI.Control;
-using STVisual.Input;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.User;
 
@@ -155,7 +154,7 @@ class VillageResidencesTutorial : LinearTutorialBase
                 if (Main.World.selected.User is not ResidentialBuildingUser) return;
 
                 Main.ui.GetTagged((short)UIPresets.UITag.CityPopup)?.ClearAnimation();
-                UIPresets.UIFocus.TryShow(UIPresets.UITag.ResidentialBuildingService);
+                UIPresets.UIFocus.TryShow(UIPresets.UITag.ResidenceServices);
                 tooltip.Main_control.OnUpdate.Clear();
             });
 
@@ -193,7 +192,7 @@ class VillageResidencesTutorial : LinearTutorialBase
 
     ControlCollection GetResidentialServiceContext()
     {
-        return Main.ui.GetTagged((short)UIPresets.UITag.ResidentialBuildingService) as ControlCollection;
+        return Main.ui.GetTagged((short)UIPresets.UITag.ResidenceServices) as ControlCollection;
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using STMG;
-using STVisual.Input;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets.BuildMode;
 using Sweet_Transit.World.Build;

@@ -1,8 +1,6 @@
 using Sweet_Transit.World.Build;
 using Sweet_Transit.UIPresets.Tutorial;
-using STVisual.Input;
 using Sweet_Transit.World.User;
-using STMG.Visual;
 using Microsoft.Xna.Framework.Input;
 
 namespace Sweet_Transit.World.Tutorial;

@@ -94,7 +94,7 @@ public class AnimalUser : WorldUser
         // factory id as its parent; otherwise removal is queued.
         if(!Parent.destroyed && tile != null && tile.objects.Locked is PlantationUser p && p.Id_factory == Parent.Id_factory)
         {
-            if(Main.World.state == World.WorldState.Running)
+            if(Main.World.state == GameWorld.State.Play)
                 UpdateState();
         }
         else if(!destroyed)

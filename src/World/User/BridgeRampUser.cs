@@ -218,7 +218,7 @@ public class BridgeRampUser : WorldUser, ICollisionCheckUser, IRoadUser
 
         SpriteEntity spr_ramp_top = entity.Ramp_top;
         if (spr_ramp_top != null)
-            ((IDrawSprite)spr_ramp_top.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)).Draw(layers[23], screen_position, color, camera.Zoom, 0, DrawFlag.Top);
+            ((IDrawSprite)spr_ramp_top.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)).Draw(layers[23], screen_position, color, camera.Zoom, 0, DrawFlag.Bridge);
 
         SpriteEntity spr_ramp_front = entity.Ramp_front;
         if (spr_ramp_front != null)

@@ -1,23 +1,15 @@
 using STMG.Drawing;
-using STVisual.Collections;
-using STVisual.Drawing;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.Utility;
 using System.Collections.Generic;
-using STVisual.CustomGraphics;
 using Sweet_Transit.UIPresets;
-using Sweet_Transit.UI.Panels;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Collision;
-using Sweet_Transit.Entity.Inventory;
-using Sweet_Transit.Entity.Logistics;
 using Sweet_Transit.World.Build;
-using STVisual.GameMenu;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.CustomGraphics.Drawing;
-using Sweet_Transit.Entity.Progress;
-using Sweet_Transit.World.Pathfinding;
+using Tooltips = Sweet_Transit.UIPresets.Tooltips;
 namespace Sweet_Transit.World.User
 {
     /// <summary>

@@ -12,6 +12,7 @@ using Sweet_Transit.World.People;
 using STMG.Utility;
 using STMG.Drawing;
 using STVisual.Utility;
+using HudInfo = Sweet_Transit.UIPresets.HudInfo;
 
 namespace Sweet_Transit.World.User
 {

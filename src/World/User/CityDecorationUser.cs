@@ -1,16 +1,10 @@
 using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Sweet_Transit.General;
 using Sweet_Transit.Entity;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.UIPresets;
-using Sweet_Transit.Entity.Tile;
 using Sweet_Transit.CustomGraphics.Drawing;
-using Sweet_Transit.Entity.Ordinal;
-using STVisual.UI;
-using Sweet_Transit.IO;
-using Sweet_Transit.IO.IO_System;
 using STMG.Utility;
 using STMG.Drawing;
 

@@ -11,7 +11,6 @@ using Sweet_Transit.World.Goods;
 using Sweet_Transit.World.People;
 using Sweet_Transit.World.Walkers;
 using STMG.Drawing;
-using STMG.ExtensionMethods;
 using STMG.UI.Control;
 using STMG.Utility;
 using STVisual.Utility;
@@ -21,6 +20,7 @@ using System.Diagnostics.Metrics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using StrConversions = Sweet_Transit.UIPresets.StrConversions;
 
 namespace Sweet_Transit.World.User
 {

@@ -8,23 +8,15 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 using STMG;
-using STMG.Draw;
 using STVisual;
-using STVisual.Map;
 
 using Sweet_Transit.Entity;
-using Sweet_Transit.World.City;
 using Sweet_Transit.World.Goods;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.Road;
 
-using Sweet_Transit.CustomGraphics.Objects;
 using Sweet_Transit.CustomGraphics.Drawing;
-using Sweet_Transit.LocaleSystem;
-using Sweet_Transit.Localization;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.Tooltips;
-using Sweet_Transit.Command;
 
 namespace Sweet_Transit.World.User
 {

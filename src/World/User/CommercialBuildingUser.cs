@@ -2,22 +2,20 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 using STMG;
-using STMG.Draw;
-using STMG.Map;
 using STMG.Utility;
 
 using STVisual;
-using STVisual.Map;
 using STVisual.Utility;
 using Sweet_Transit.CustomGraphics.Drawing;
-using Sweet_Transit.CustomGraphics.Objects;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.City;
 using Sweet_Transit.World.Goods;
 using Sweet_Transit.World.People;
 using System;
+using Timer = STVisual.Utility.Timer;
+using FactoryContainer = Sweet_Transit.World.People.FactoryContainer;
+using Sweet_Transit.UIPresets;
 
 namespace Sweet_Transit.World.User
 {
@@ -210,7 +208,7 @@ namespace Sweet_Transit.World.User
             if (invalid_road != RoadState.Valid)
             {
                 // This return skips the warehouse search for the frame.
-                if (invalid_road == RoadState.Default && !HasARoad(City))
+                if (invalid_road == RoadState.Invalid && !HasARoad(City))
                 {
                     invalid_road = RoadState.InvalidMarked;
                     Main.World.Problems.Road.Register(this);

@@ -5,6 +5,7 @@ using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.World.Build;
+using STMG.Drawing;
 
 namespace Sweet_Transit.World.User
 {
@@ -130,7 +131,7 @@ namespace Sweet_Transit.World.User
         }
 
         /// <inheritdoc />
-        public void DrawCollision(Camera camera, DrawBatchLayerStandard layer, Color color) => collision_position.Draw(camera, layer, color);
+        public void DrawCollision(Camera camera, DrawBatchLayer<Microsoft.Xna.Framework.Graphics.VertexPositionColorTexture, DrawTexture> layer, Color color) => collision_position.Draw(camera, layer, color);
 
         /// <inheritdoc />
         public override void DrawMap(Color[] buffer, int offset, int length, TileUser tile)

@@ -39,7 +39,7 @@ namespace Sweet_Transit.World.User
             // exact deposit entity. Build modes from Signal upward, except Pollution, show it as a
             // collision colour.
             if (build_id == BuildID.Factory && Main.World.build_data.entity is FactoryEntity f && f.Deposit.Entity == this.entity) color = BuildData.Color_world_selection;
-            else if (build_id != BuildID.Pollution && build_id >= BuildID.Signal) color = BuildData.Color_world_collision;
+            else if (build_id != BuildID.Pollution && build_id >= BuildID.RailSignal) color = BuildData.Color_world_collision;
 
             DrawBuildMode(camera, layers, color);
         }
@@ -61,12 +61,12 @@ namespace Sweet_Transit.World.User
         public bool Needs_connection => false;
 
         /// <inheritdoc />
-        public void DrawUI(Camera camera, DrawBatchLayerStandard layer_bottom, DrawBatchLayerMultiTexture layer_middle, DrawBatchLayerStandard layer_top, PanelCollisionCollection collisions)
+        public void DrawUI(Camera camera, DrawBatchLayer<Microsoft.Xna.Framework.Graphics.VertexPositionColorTexture, DrawTexture> layer_bottom, DrawBatchLayer<VertexPositionColor2Texture, DrawMultiTexture> layer_middle, DrawBatchLayer<Microsoft.Xna.Framework.Graphics.VertexPositionColorTexture, DrawTexture> layer_top, PanelCollisionCollection collisions)
         {
         }
 
         /// <inheritdoc />
-        public void DrawUIMap(Camera camera, DrawBatchLayerStandard layer, PanelCollisionCollection collisions)
+        public void DrawUIMap(Camera camera, DrawBatchLayer<Microsoft.Xna.Framework.Graphics.VertexPositionColorTexture, DrawTexture> layer, PanelCollisionCollection collisions)
         {
             // The cast assumes the entity is a DepositEntity, which GetEntityType declares.
             DepositEntity entity = (DepositEntity)this.entity;

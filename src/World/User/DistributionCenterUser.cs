@@ -10,7 +10,6 @@ using Sweet_Transit.World.People;
 using Sweet_Transit.World.Walkers;
 using Sweet_Transit.World.Goods;
 using Sweet_Transit.UIPresets.Station;
-using Sweet_Transit.World.Particles;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Upgrades;
 using Sweet_Transit.World.Build;

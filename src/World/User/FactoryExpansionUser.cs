@@ -100,7 +100,7 @@ namespace Sweet_Transit.World.User
 			Color color = GetBuildModeColor(Factory, build_id, this);
 			Vector2 local_position = camera.WorldToScreen(position);
 
-			entity.Sprite?.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[DrawLayersIDs.CONSTANT_FEEDBACK], local_position, color, camera.Zoom);
+			entity.Sprite?.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(int)DrawLayers.EntityMiddle], local_position, color, camera.Zoom);
 
 			DrawProblems(camera, layers);
 		}
@@ -376,7 +376,7 @@ namespace Sweet_Transit.World.User
 			#region HEADER
 			// Type byte comes before the base data so the loader can pick the user class first;
 			// SetData reads it back in the same place.
-			stream += (byte)Id_typing.FACTORY_EXPANSION; 
+			stream += (byte)UserID.FactoryExpansion; 
 			#endregion
 
 			base.GetData(header, stream);

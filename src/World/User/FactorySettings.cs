@@ -1,4 +1,5 @@
 using STMG.Utility;
+using Sweet_Transit.World.Build;
 
 namespace Sweet_Transit.World.User
 {
@@ -13,7 +14,6 @@ namespace Sweet_Transit.World.User
 	using People;
 	using Entity;
 	using Entity.Upgrades;
-	using Entity.General;
 	using Power;
 
 	public class FactorySettings

@@ -7,7 +7,6 @@ using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.Station;
 using Sweet_Transit.World.Build;
-using STMG.Buffers;
 using STMG.Drawing;
 using STMG.Utility;
 

@@ -2,11 +2,10 @@ using Microsoft.Xna.Framework;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.Entity;
-using Sweet_Transit.Scene;
-using STMG.Buffers;
 using STMG.Drawing;
 using STMG.Utility;
 using static Sweet_Transit.World.User.MountainUser;
+using Sweet_Transit.World.Build;
 
 namespace Sweet_Transit.World.User
 {

@@ -4,6 +4,7 @@ using STMG.Utility;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.Entity;
+using Sweet_Transit.World.Build;
 
 namespace Sweet_Transit.World.User
 {

@@ -4,6 +4,7 @@ using Sweet_Transit.CustomGraphics.Drawing;
 using STMG.Utility;
 using Sweet_Transit.Entity;
 using STMG.Drawing;
+using Sweet_Transit.World.Build;
 
 namespace Sweet_Transit.World.User
 {

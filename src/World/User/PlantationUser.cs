@@ -1,12 +1,12 @@
 using System;
 using Microsoft.Xna.Framework;
-using static STMG.Utility;
+using STMG.Utility;
 using Sweet_Transit.Entity;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.Entity.Collision;
-using Sweet_Transit.Entity.Rail;
 using Sweet_Transit.UIPresets.Factory;
 using Sweet_Transit.CustomGraphics.Drawing;
+using STMG.Drawing;
 
 namespace Sweet_Transit.World.User
 {
@@ -127,7 +127,7 @@ namespace Sweet_Transit.World.User
 
         public override void GetData (SavingHeader header, SavingStream stream)
         {
-            stream += (byte) Save_type.PlantationUser;
+            stream += (byte) UserID.Plantation;
 
             base.GetData (header, stream);
         }

@@ -1,13 +1,12 @@
 using Microsoft.Xna.Framework;
-using static STMG.Utility;
+using STMG.Utility;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.World.Build;
 using STMG.Drawing;
 using Microsoft.Xna.Framework.Graphics;
-using Sweet_Transit.Entity.Rail;
 using Sweet_Transit.CustomGraphics.Drawing;
-using Sweet_Transit.Entity.PlayerActions;
+using STMG.UI;
 
 namespace Sweet_Transit.World.User
 {
@@ -66,7 +65,7 @@ namespace Sweet_Transit.World.User
             // Rail build mode highlights the ramp as selectable. In remove mode it is marked
             // destroyable only for build ids from PlatformSmall upward.
             if (build_id == BuildID.Rails && !Main.World.build_data.Remove_mode) color = BuildData.Color_world_selection;
-            else if (Main.World.build_data.Remove_mode && CanDestroy () && build_id >= BuildID.PlatformSmall) color = BuildData.Color_world_can_destroy;
+            else if (Main.World.build_data.Remove_mode && CanDestroy () && build_id >= BuildID.RailBridge) color = BuildData.Color_world_can_destroy;
 
             entity.Ramp_bottom?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.UI_marker], screen_position, color, camera.Zoom);
             entity.Ramp_middle?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Character], screen_position, color, camera.Zoom);
@@ -74,9 +73,9 @@ namespace Sweet_Transit.World.User
 
             // Rail-related build ids show signal segments. RailEmpty shows reservations instead of
             // segment colours and skips the rest.
-            if (build_id <= BuildID.RailChain)
+            if (build_id <= BuildID.RailBridge)
             {
-                if (build_id == BuildID.RailEmpty)
+                if (build_id == BuildID.Train)
                 {
                     DrawSignalSegments (camera, layers, screen_position, RailsUtility.GetReservationColor (Connection_start.signal_segment), 0f);
                     return;
@@ -97,8 +96,8 @@ namespace Sweet_Transit.World.User
         {
             var screen_position = camera.WorldToScreen (position);
             entity.Ramp_bottom?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Under], screen_position, color, camera.Zoom);
-            entity.Ramp_middle?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Under], screen_position, color, camera.Zoom, 0f, DrawFlag.StencilTest);
-            entity.Ramp_top?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Under], screen_position, color, camera.Zoom, 0f, DrawFlag.StencilTest);
+            entity.Ramp_middle?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Under], screen_position, color, camera.Zoom, 0f, DrawFlag.Bridge);
+            entity.Ramp_top?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Under], screen_position, color, camera.Zoom, 0f, DrawFlag.Bridge);
         }
 
         public void DrawPath (Camera camera, DrawSpriteCollectionLayers layers)
@@ -291,7 +290,7 @@ namespace Sweet_Transit.World.User
 
         public override void GetData (SavingHeader header, SavingStream stream)
         {
-            stream += (byte) Save_type.RailBridgeRamp;
+            stream += (byte) UserID.RailBridgeRamp;
             stream += position.X;
             stream += position.Z; 
             stream += header.AddEntity (entity);

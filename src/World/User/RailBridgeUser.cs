@@ -120,7 +120,7 @@ namespace Sweet_Transit.World.User
 			}
 			else if (build_id == BuildID.Rails)
 				color = BuildData.Color_world_not_important;
-			else if (Main.World.build_data.Remove_mode && CanDestroy() && build_id >= BuildID.Rails_slope22)
+			else if (Main.World.build_data.Remove_mode && CanDestroy() && build_id >= BuildID.RailBridge)
 				color = BuildData.Color_world_can_destroy;
 
 			if (tile.objects.Count == 1)
@@ -129,7 +129,7 @@ namespace Sweet_Transit.World.User
 			graphics.Middle?.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).
 				Draw(layers[23], screen, color, camera.Zoom);
 			graphics.Top?.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).
-				Draw(layers[23], screen, color, camera.Zoom, 0, DrawFlag.Clip | DrawFlag.Silouette);
+				Draw(layers[23], screen, color, camera.Zoom, 0, DrawFlag.Bridge);
 
 			if (signals != null)
 			{
@@ -138,7 +138,7 @@ namespace Sweet_Transit.World.User
 
 				// The direction arrow uses the first signal's direction turned by 4, which is half
 				// of an 8-step direction circle. It is raised 1 unit to sit on the deck.
-				if (build_id <= BuildID.Rails_straight)
+				if (build_id <= BuildID.RailBridge)
 				{
 					Vector3 pos = position;
 					pos.Y += 1f;
@@ -159,7 +159,7 @@ namespace Sweet_Transit.World.User
 				RailsUtility.DrawSignalSegmentsReservation(this, graphics.Visualization.Sprite, 
 					camera, layers[23], screen, -graphics.Visualization.Sort_offset[0] * camera.Zoom);
 			}
-			else if (build_id <= BuildID.Rails_straight)
+			else if (build_id <= BuildID.RailBridge)
 			{
 				if (graphics.Visualization is SpriteEntityLayers layers_path)
 					for (int i = 0; i < layers_path.layers.Length; i++)

@@ -1,10 +1,8 @@
 using Microsoft.Xna.Framework;
-using STMG.ThreadHandle;
 using STMG.Utility;
 using STVisual.Utility;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Collision;
-using Sweet_Transit.Utility;
 using Sweet_Transit.World.TrainData;
 using System;
 using System.Collections.Generic;

@@ -13,7 +13,6 @@ namespace Sweet_Transit.World.User
     using STMG.Drawing;
     using STMG.Utility;
     using STVisual.Utility;
-    using Utility;
     using World.Build;
 
     /// <summary>
@@ -103,7 +102,7 @@ namespace Sweet_Transit.World.User
                 }
                 // Assumes the first signal exists whenever signals is not null. DestroySignal
                 // maintains this by setting the array to null instead of leaving it empty.
-                if (build_id < BuildID.Area_preview)
+                if (build_id < BuildID.Blueprint)
                 {
                     RailsUtility.DrawSignalDirection(this, camera, layers, this.signals[0].Direction + 4, this.position);
                 }

@@ -10,6 +10,7 @@ using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.City;
 using STMG.Utility;
+using StrConversions = Sweet_Transit.UIPresets.StrConversions;
 
 namespace Sweet_Transit.World.User {
     public class ResidentialBuildingUser : CityBuildingUser {
@@ -56,7 +57,7 @@ namespace Sweet_Transit.World.User {
         public ResidentialBuildingUser() => this.stations = new GrowArray<PeopleTransferCity>(1);
         public ResidentialBuildingUser(ResidentialBuildingEntity entity, int id_city) {
             this.Entity = entity;
-            this.entity = (BuildingEntity)entity;
+            this.entity = (StructureEntity)entity;
             this.Id_city = id_city;
             this.people = this.City.inhabitants.GetResidence(this.Entity.Inhabitants);
             this.max_inhabitants = this.Entity.Initial_inhabitants;
@@ -335,7 +336,7 @@ namespace Sweet_Transit.World.User {
                 return;
             // A building with no road state yet and no road is marked invalid once and loses
             // upkeep; later frames do nothing until a road appears.
-            if (this.invalid_road == RoadState.None && !this.HasARoad(this.City)) {
+            if (this.invalid_road == RoadState.Invalid && !this.HasARoad(this.City)) {
                 this.invalid_road = RoadState.InvalidMarked;
                 Main.World.Problems.Road.Register((WorldUser)this);
                 this.UnregisterUpkeep();
@@ -625,7 +626,7 @@ namespace Sweet_Transit.World.User {
             this.SetStationState(ResidentialBuildingUser.StationState.None);
             for (int index = 0; index < stations.Count; ++index) {
                 if (stations[index].People_transfer is PeopleTransferCity peopleTransferCity)
-                    peopleTransferCity.RemoveBuilding((BuildingUser)this);
+                    peopleTransferCity.RemoveBuilding(this);
             }
         }
         internal void AddToStations() {
@@ -639,8 +640,8 @@ namespace Sweet_Transit.World.User {
                     if (!stations[index].destroyed && stations[index].People_transfer is PeopleTransferCity peopleTransferCity) {
                         // Removing before adding keeps the building listed at most once per
                         // station.
-                        peopleTransferCity.RemoveBuilding((BuildingUser)this);
-                        peopleTransferCity.AddBuilding((BuildingUser)this);
+                        peopleTransferCity.RemoveBuilding(this);
+                        peopleTransferCity.AddBuilding(this);
                         this.SetStationState(ResidentialBuildingUser.StationState.Valid);
                     }
                 }
@@ -749,7 +750,7 @@ namespace Sweet_Transit.World.User {
             this.entity.RemoveWorldUpkeep();
             this.ClearEntrances();
             this.Entity = upgrade;
-            this.entity = (BuildingEntity)this.Entity;
+            this.entity = (StructureEntity)this.Entity;
             this.entity.AddWorldUpkeep();
             this.SetEntrances();
             this.RedrawMap();

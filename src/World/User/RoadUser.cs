@@ -3,10 +3,8 @@ using Microsoft.Xna.Framework;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Collision;
-using Sweet_Transit.Entity.Transport;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.City;
-using Sweet_Transit.UIPresets.Settings;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.Tutorial;
@@ -14,6 +12,7 @@ using Sweet_Transit.World.Walkers;
 using STMG.Drawing;
 using STMG.Utility;
 using STVisual.Utility;
+using Sweet_Transit.CustomGraphics;
 
 namespace Sweet_Transit.World.User
 {

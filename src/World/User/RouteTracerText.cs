@@ -6,7 +6,6 @@ using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.World.Build;
-using Sweet_Transit.World.People.Wander;
 using System;
 
 namespace Sweet_Transit.World.User

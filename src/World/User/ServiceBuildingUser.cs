@@ -10,6 +10,8 @@ using STMG.Drawing;
 using STMG.Utility;
 using STVisual.Utility;
 using System;
+using Timer = STVisual.Utility.Timer;
+using FactoryContainer = Sweet_Transit.World.People.FactoryContainer;
 
 namespace Sweet_Transit.World.User
 {

@@ -3,13 +3,11 @@ using Microsoft.Xna.Framework.Graphics;
 using Steamworks;
 using STMG.Drawing;
 using STMG.Utility;
-using STVisual.Visuals;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Collision;
 using Sweet_Transit.GameData;
-using Sweet_Transit.Saving;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.Station;
 using Sweet_Transit.World.Build;
@@ -17,6 +15,8 @@ using Sweet_Transit.World.People;
 using Sweet_Transit.World.Walkers;
 using System;
 using System.Windows.Forms;
+using Tooltips = Sweet_Transit.UIPresets.Tooltips;
+using HudInfo = Sweet_Transit.UIPresets.HudInfo;
 
 namespace Sweet_Transit.World.User
 {

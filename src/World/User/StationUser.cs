@@ -2,9 +2,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.Entity;
-using Sweet_Transit.Entity.Array;
 using Sweet_Transit.Entity.Collision;
-using Sweet_Transit.Entity.Decor.ManMade;
 using Sweet_Transit.Entity.Goods;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets;
@@ -15,15 +13,14 @@ using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.Goods;
 using Sweet_Transit.World.People;
-using Sweet_Transit.World.Station;
 using Sweet_Transit.World.Tutorial;
 using Sweet_Transit.World.Walkers;
 using STMG.Drawing;
 using STMG.UI.Control;
-using STMG.UI.Panels;
 using STMG.Utility;
 using STVisual.Utility;
 using System.Text;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.World.User
 {
@@ -846,7 +843,7 @@ namespace Sweet_Transit.World.User
             // The footprint is grown by 0.1 so that buildings that only touch the station edge are
             // found.
             CollisionRectangle collision = new(new VectorRectangle(Width + 0.1f, Length + 0.1f));
-            DynamicArray<CollisionPosition> positions = collision.GetCollisions(Main.World.collisions[(int)WorldCollisions.Objects], position);
+            DynamicArray<CollisionPosition> positions = collision.GetCollisions(Main.World.collisions[(int)CollisionLayer.Entities], position);
             // This check also sets Has_valid_connection as a side effect, even when TryAttach
             // calls it for candidates that are not the attached building.
             Has_valid_connection = false;

@@ -309,7 +309,7 @@ namespace Sweet_Transit.World.User
 			// OnCreate.
 			RemoveLocked(tile, entity.Width, entity.Length, Direction, this);
 			tile.RemoveUser(ref id);
-			Chunk.World.collisions[(byte)CollisionTypePath.Structure].Remove(collision_position);
+			Chunk.World.collisions[(byte)CollisionLayer.Entities].Remove(collision_position);
 		}
 		/// <inheritdoc/>
 		public override void OnCreate(TileUser tile)
@@ -319,7 +319,7 @@ namespace Sweet_Transit.World.User
 			// same order.
 			MarkLocked(tile, entity.Width, entity.Length, Direction, this);
 			collision_position = new CollisionPosition(position, Collision, this);
-			Chunk.World.collisions[(byte)CollisionTypePath.Structure].Add(collision_position);
+			Chunk.World.collisions[(byte)CollisionLayer.Entities].Add(collision_position);
 		}
 		
 		#region Tiles

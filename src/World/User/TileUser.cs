@@ -1,18 +1,15 @@
-using STMG.Thread;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System;
 
 using STVisual.Utility;
 using STMG.Utility;
-using STVisual.Input;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.World.Build;
 using System.Reflection.Metadata;
 using Sweet_Transit.World.User.Tile;
 using Microsoft.Xna.Framework;
 using Sweet_Transit.Entity;
-using Sweet_Transit.Listener;
 
 namespace Sweet_Transit.World.User
 {

@@ -10,6 +10,8 @@ using Sweet_Transit.World.Build;
 using Sweet_Transit.World.Goods;
 using Sweet_Transit.World.Tutorial;
 using Sweet_Transit.World.TrainData;
+using Version = STVisual.Utility.Version;
+using Timer = STVisual.Utility.Timer;
 namespace Sweet_Transit.World.User;
 
 /// <summary>
@@ -296,9 +298,9 @@ public class Train : WorldUser, ICameraTrack, ICameraTrackGet, IWorldUserInfo, I
     internal int GetLastSignalSegmentPathId() {
         SignalDirection direction;
         if (Real_front.target.End) {
-            direction = SignalDirection.forwards;
+            direction = SignalDirection.Forward;
         } else {
-            direction = SignalDirection.backwards;
+            direction = SignalDirection.Backward;
         }
         if (Real_front.target.Parent.GetSignal(direction) != null) {
             // When the front wheel has not yet passed the signal at the middle of its rail, that

@@ -12,7 +12,6 @@ using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.TrainDepot;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.TrainData;
-using Sweet_Transit.World.User.OBJ;
 using System;
 using System.Collections.Generic;
 
@@ -99,7 +98,7 @@ namespace Sweet_Transit.World.User
 
 			// Build IDs from DELETE_STRUCTURE up show the depot in the collision colour unless a
 			// later check overrides it.
-			if (build_id >= BuildID.DELETE_STRUCTURE)
+			if (build_id >= BuildID.Rails)
 			{
 				c = BuildData.Color_world_collision;
 			}
@@ -112,7 +111,7 @@ namespace Sweet_Transit.World.User
 				}
 				else
 				{
-					if (build_id >= BuildID.DELETE_STRUCTURE && build_id <= BuildID.STORAGE_AREA)
+					if (build_id >= BuildID.Rails && build_id <= BuildID.Deco)
 					{
 						if (Main.World.build_data.Remove_mode)
 						{

@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Entity.Collision;
-using Sweet_Transit.Core;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.GameData;
@@ -15,6 +14,8 @@ using Sweet_Transit.World.Build;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.Debug;
+using Timer = STVisual.Utility.Timer;
+using StrConversions = Sweet_Transit.UIPresets.StrConversions;
 namespace Sweet_Transit.World.User
 {
 	//Train spawner class
@@ -340,7 +341,7 @@ namespace Sweet_Transit.World.User
 			GetConnections(true);
 			tile.objects.Locked = this;
 			collision_position = new CollisionPosition(tile.Position, Collision, this);
-			Chunk.World.collisions[Layers.Functional].Add(collision_position);
+			Chunk.World.collisions[(int)CollisionLayer.Entities].Add(collision_position);
 			tile.AddChunkUI(this);
 			// train_spawners is locked because other code may read the list concurrently.
 			lock (Main.World.train_spawners)
@@ -357,7 +358,7 @@ namespace Sweet_Transit.World.User
 			tile.RemoveUser(ref id);
 			tile.RemoveChunkUI(this);
 			tile.objects.Locked = null;
-			Chunk.World.collisions[Layers.Functional].Remove(collision_position);
+			Chunk.World.collisions[(int)CollisionLayer.Entities].Remove(collision_position);
 			lock (Main.World.train_spawners)
 			{
 				Main.World.train_spawners.Remove(this);

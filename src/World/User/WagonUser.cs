@@ -95,7 +95,7 @@ namespace Sweet_Transit.World.User
         public bool last_success = true;
 
         public WagonUser() { }
-        public WagonUser(World.TrainData.WagonPositioning position, Sweet_Transit.Entity.WagonEntity entity, Sweet_Transit.World.Train parent, bool flip, ushort id)
+        public WagonUser(World.TrainData.WagonPositioning position, Sweet_Transit.Entity.WagonEntity entity, Sweet_Transit.World.User.Train parent, bool flip, ushort id)
         {
             this.transfer_timer = new STVisual.Utility.Timer(1);
 
@@ -133,7 +133,7 @@ namespace Sweet_Transit.World.User
             // A disabled, blocked or idle train shows the general problem icon. The fuel icon only
             // appears when none of these apply.
             if (!parent.Navigation.Enabled || parent.Navigation.Last_problem != TrainData.TrainNavigation.Problem.None ||
-                parent.Navigation.State == TrainData.TrainNavigation.NavigationState.Idle)
+                parent.Navigation.State == TrainData.TrainNavigation.NavState.Idle)
             {
                 // On a spawner the problem icon goes on the spawner, and only the lead wagon draws
                 // it, so the icon appears once per train.
@@ -470,7 +470,7 @@ namespace Sweet_Transit.World.User
                     Main.train_sounds.Engines[entity.Sound_engine.Entity.id].Register(position, size, 0.5f);
                 }
             }
-            else if(entity.Sound_engine.Entity != null && parent.Navigation.Enabled && parent.Navigation.State != TrainData.TrainNavigation.NavigationState.Idle)
+            else if(entity.Sound_engine.Entity != null && parent.Navigation.Enabled && parent.Navigation.State != TrainData.TrainNavigation.NavState.Idle)
             {
                 Main.train_sounds.Engines[entity.Sound_engine.Entity.id].Register(position, size, 0.5f);
             }
@@ -509,14 +509,14 @@ namespace Sweet_Transit.World.User
             }
             else
             {
-                if (build_id == Build.BuildID.delete)
+                if (build_id == Build.BuildID.Train)
                 {
                     color_a = Build.BuildData.Color_world_collision;
                 }
 
                 // Delete modes up to delete_special mark the wheels. Only plain delete also marks
                 // the body.
-                if (build_id <= Build.BuildID.delete_special)
+                if (build_id <= Build.BuildID.TrainSpawner)
                 {
                     color_b = Build.BuildData.Color_world_collision;
                 }
@@ -629,12 +629,12 @@ namespace Sweet_Transit.World.User
                 }
 
 
-                sprite.Draw(layers[ChunkDrawHelper.train_type], flat_point, color_a, camera.Zoom, 0, CustomGraphics.Drawing.DrawFlag.BuildMode);
+                sprite.Draw(layers[ChunkDrawHelper.train_type], flat_point, color_a, camera.Zoom, 0, CustomGraphics.Drawing.DrawFlag.Train);
                 if (goods != null)
                 {
                     // Cargo is offset by one full zoom unit, so it sorts above the body in build
                     // mode.
-                    goods.Draw(layers[ChunkDrawHelper.train_type], flat_point, color_a, camera.Zoom, camera.Zoom, CustomGraphics.Drawing.DrawFlag.BuildMode);
+                    goods.Draw(layers[ChunkDrawHelper.train_type], flat_point, color_a, camera.Zoom, camera.Zoom, CustomGraphics.Drawing.DrawFlag.Train);
                 }
 
                 front_point.DrawBuildMode(camera, layers, entity.Front_wheels, color_b, entity.Fake_wheels, back_point);
@@ -1764,7 +1764,7 @@ namespace Sweet_Transit.World.User
             if (particles != null)
             {
                 float main_power;
-                if (!parent.Navigation.Enabled || parent.Navigation.State == TrainData.TrainNavigation.NavigationState.Idle)
+                if (!parent.Navigation.Enabled || parent.Navigation.State == TrainData.TrainNavigation.NavState.Idle)
                 {
                     main_power = entity.Particle_strength_off;
                 }

@@ -45,7 +45,7 @@ namespace Sweet_Transit.World.User
             {
                 return;
             }
-            if (Main.World.state == WorldUser.WorldState.Simulation)
+            if (Main.World.state == GameWorld.State.Play)
             {
                 // Animation only advances while simulating, scaled by game speed at 60 frames per
                 // second.
@@ -55,7 +55,7 @@ namespace Sweet_Transit.World.User
             IDrawSpriteEntity draw = entity.Animation.GetDrawSprite(frame, direction, ChunkDrawHelper.direction_sprite);
             if (position.Y > 0)
             {
-                draw.DrawHeight(layers, camera.WorldToScreenFlat(position), position.Y, Color.White, 23, 8, 5, camera.Zoom, position.Y * 10 * camera.Zoom, DrawFlag.People);
+                draw.DrawHeight(layers, camera.WorldToScreenFlat(position), position.Y, Color.White, 23, 8, 5, camera.Zoom, position.Y * 10 * camera.Zoom, DrawFlag.None);
             }
             else
             {
@@ -100,6 +100,11 @@ namespace Sweet_Transit.World.User
             // overwritten; +0.5 rounds to the nearest direction.
             direction = (byte)((float)this.entity.Animation.Sprite.Directions * angle + 0.5f);
             this.position = position;
+        }
+
+        public override bool CheckIfValid()
+        {
+            return true;
         }
 
         protected override void DoDestroy()

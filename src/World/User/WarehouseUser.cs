@@ -13,6 +13,7 @@ using STMG.Drawing;
 using STMG.UI.Control;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.GameData;
+using Version = STVisual.Utility.Version;
 
 namespace Sweet_Transit.World.User
 {
@@ -600,7 +601,7 @@ namespace Sweet_Transit.World.User
         #region Saving
         public override void GetData(SavingHeader header, STMG.Utility.SavingStream stream)
         {
-            stream += (byte)EntityType.Warehouse;
+            stream += (byte)UserID.Warehouse;
             base.GetData(header, stream);
         }
         /// <summary>
@@ -627,13 +628,13 @@ namespace Sweet_Transit.World.User
         }
         public override void SetData(SavingHeader header, STMG.Utility.ReadingStream stream)
         {
-            EntityType type = (EntityType)(byte)stream;
+            UserID type = (UserID)(byte)stream;
             base.SetData(header, stream);
 
             // Saves older than 0.1.14 store the type byte a second time, and it must be consumed
             // here.
             if (header.version < new Version(0, 1, 14))
-                type = (EntityType)(byte)stream;
+                type = (UserID)(byte)stream;
         }
         public override void SetDataCustom(SavingHeader header, STMG.Utility.ReadingStream stream)
         {

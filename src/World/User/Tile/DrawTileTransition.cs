@@ -30,7 +30,7 @@ namespace Sweet_Transit.World.User.Tile
 
 		private DrawTileTransition(SpriteDirectional sprite, SpriteDirectional mask, SpriteDirectional sprite_top, int variation, int direction, bool top)
 		{
-			tile = new DrawTile(sprite, variation, direction, layer: top ? DrawLayers.GroundTop : DrawLayers.GroundGeneral);
+			tile = new DrawTile(sprite, variation, direction, layer: top ? DrawLayers.GroundTop : DrawLayers.Ground);
 			texture = new DrawMultiTexture(
 				sprite.Atlas.texture.Texture_safe,
 				mask.Atlas.texture.Texture_safe);

@@ -1,10 +1,8 @@
 using Microsoft.Xna.Framework;
-using Sweet_Transit.CustomGraphics.Decoration;
 using Sweet_Transit.CustomGraphics.Drawing;
 using Sweet_Transit.Entity;
 using Sweet_Transit.Input;
 using Sweet_Transit.World.Build;
-using STVisual.Geometry;
 using STVisual.Utility;
 
 namespace Sweet_Transit.World.User.Tile

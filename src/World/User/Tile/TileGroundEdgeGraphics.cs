@@ -20,8 +20,8 @@ namespace Sweet_Transit.World.User.Tile
 			// GetOutOfMapSprite returns null for a tile with all four neighbors, so this cast and
 			// the draws after it expect only tiles on the map edge.
 			IDrawSprite draw = (IDrawSprite)GetOutOfMapSprite(tile);
-			draw.Draw(layers[DrawLayers.Ingame], center, Color.White, camera.Zoom);
-			draw.Draw(layers[DrawLayers.GroundBaked], center, Color.Black, camera.Zoom);
+			draw.Draw(layers[(int)DrawLayers.OutOfMap], center, Color.White, camera.Zoom);
+			draw.Draw(layers[(int)DrawLayers.Ground], center, Color.Black, camera.Zoom);
 		}
 		public override void DoDrawBuildMode(Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id, TileUser tile)
 		{
@@ -30,7 +30,7 @@ namespace Sweet_Transit.World.User.Tile
 			base.DoDrawBuildMode(camera, layers, build_id, tile);
 
 			IDrawSprite draw = (IDrawSprite)GetOutOfMapSprite(tile);
-			draw.Draw(layers[DrawLayers.Ingame], center, Color.White, camera.Zoom);
+			draw.Draw(layers[(int)DrawLayers.OutOfMap], center, Color.White, camera.Zoom);
 			// note: map chunk textures don't get baked in build mode
 		}
 

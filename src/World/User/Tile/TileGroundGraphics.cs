@@ -105,7 +105,7 @@ namespace Sweet_Transit.World.User.Tile
             Color gfx_color = GetBuildModeColor(build_id, tile, false);
 
             Vector2 grid_pos = camera.WorldToScreen(tile.Position);
-            Grid.Draw(layers[(int)DrawLayers.Ground_grid], grid_pos, gfx_color, camera.Zoom);
+            Grid.Draw(layers[(int)DrawLayers.Ground], grid_pos, gfx_color, camera.Zoom);
 
             layers.sound_list.AddField();
 

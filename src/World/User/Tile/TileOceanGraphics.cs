@@ -34,7 +34,7 @@ namespace Sweet_Transit.World.User.Tile
         }
         public void DoDraw(Camera camera, DrawSpriteCollectionLayers layers, TileUser tile)
         {
-            DrawSpriteSettings<VertexPositionColorTexture, DrawTexture> sprite = layers[(int)Logic.PrefabChunk.DrawLayer.Water].GetNext();
+            DrawSpriteSettings<VertexPositionColorTexture, DrawTexture> sprite = layers[(int)DrawLayers.Water].GetNext();
             sprite.texture = Main.World.day_time.Water;
             // Each corner gets its own blended colour from the neighbouring connections so the
             // water shades smoothly across tiles. Texture coordinates use world tile coordinates
@@ -64,7 +64,7 @@ namespace Sweet_Transit.World.User.Tile
         }
         public void DoDrawBuildMode(Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id, TileUser tile)
         {
-            DrawSpriteSettings<VertexPositionColorTexture, DrawTexture> sprite = layers[(int)Logic.PrefabChunk.DrawLayer.Water].GetNext();
+            DrawSpriteSettings<VertexPositionColorTexture, DrawTexture> sprite = layers[(int)DrawLayers.Water].GetNext();
             // In build mode one flat tint is used for all four corners.
             Microsoft.Xna.Framework.Color color = TileWaterGraphics.GetBuildModeColor(build_id, tile);
             sprite.texture = Main.World.day_time.Water;
