@@ -1,0 +1,21 @@
+// Vertex shader of the effects drawn with VertexPositionColor2Texture: as Sprite.vert, with the
+// second texture coordinate (the second texture of a DrawMultiTexture).
+uniform vec4 posFixup;
+attribute vec4 position;
+attribute vec4 color;
+attribute vec4 texcoord0;
+attribute vec4 texcoord1;
+varying vec4 v_color;
+varying vec2 v_uv;
+varying vec2 v_uv_b;
+
+void main()
+{
+	v_color = color;
+	v_uv = texcoord0.xy;
+	v_uv_b = texcoord1.xy;
+	gl_Position = position * MatrixTransform;
+	gl_Position.y = gl_Position.y * posFixup.y;
+	gl_Position.xy += posFixup.zw * gl_Position.ww;
+	gl_Position.z = gl_Position.z * 2.0 - gl_Position.w;
+}
