@@ -10,8 +10,8 @@ namespace STMG.Drawing
 		public TextureData Data { get; private set; }
 		public RenderTarget2D Render_target => Data.Texture_safe as RenderTarget2D;
 		public Texture2D Texture => Data.Texture_safe;
-		public float Width => Data.Width;
-		public float Height => Data.Height;
+		public int Width => Data.Width;
+		public int Height => Data.Height;
 
 		public DrawTexture(TextureData data)
 		{

@@ -226,6 +226,17 @@ namespace STMG.Image.DXT
 
         public void Write(TextureData source, Rectangle rectangle, Point destination) => Write(source, rectangle, destination, c => c, Color.Transparent);
 
+        /// <summary> Every block one solid colour: both endpoints the colour, all indices 0. </summary>
+        public void Fill(RGB565 color)
+        {
+            for (int i = 0; i < Data.Length; i += 8)
+            {
+                Data[i] = Data[i + 2] = (byte)color.value;
+                Data[i + 1] = Data[i + 3] = (byte)(color.value >> 8);
+                Data[i + 4] = Data[i + 5] = Data[i + 6] = Data[i + 7] = 0;
+            }
+        }
+
         /// <summary> A shadow sheet: white where there is no shadow, darker as the source's alpha grows (grey = 255 - alpha). </summary>
         public void WriteShadow(TextureData source, Rectangle rectangle, Point destination)
         {
