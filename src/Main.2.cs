@@ -278,7 +278,7 @@ namespace Sweet_Transit {
                 // progress is set to 1 so the progress dialog closes.
                 if (new FileInfo(path).Length > 1048576) {
                     ui.UpdateProgress(1);
-                    var control_2 = AknowledgeUI.Get("Failed", $"Preview image is above 1MB.");
+                    var control_2 = AknowledgeUI.Get("Failed", $"Preview image is above 1MB.", null, null);
                     Main.ui_tooltip.Transfer(control_2); ;
                     return;
                 }
@@ -322,7 +322,7 @@ namespace Sweet_Transit {
         /// </summary>
         static void OnItemCreated(CreateItemResult_t result, bool failure) {
             if (result.m_eResult != EResult.k_EResultOK) {
-                var control = AknowledgeUI.Get("Failed", GetExplanation(result.m_eResult));
+                var control = AknowledgeUI.Get("Failed", GetExplanation(result.m_eResult), null, null);
                 Main.ui_tooltip.Transfer(control);
                 return;
             }
@@ -333,7 +333,7 @@ namespace Sweet_Transit {
             if (result.m_bUserNeedsToAcceptWorkshopLegalAgreement)
                 SteamFriends.ActivateGameOverlayToWebPage($"steam://url/CommunityFilePage/{mod.workshop_id}");
             //Save meta file
-            string meta_path = mod.Path + "\\meta";
+            string meta_path = mod.Path + Data.Sp + "meta";
             if (File.Exists(meta_path))
                 File.Delete(meta_path);
             // The meta file holds only the 8-byte id.
@@ -383,7 +383,7 @@ namespace Sweet_Transit {
             ui.UpdateProgress(1);
             SteamFriends.ActivateGameOverlayToWebPage($"steam://url/CommunityFilePage/{mod.workshop_id}");
             if (result.m_eResult != EResult.k_EResultOK) {
-                var control = AknowledgeUI.Get("Failed", GetExplanation(result.m_eResult));
+                var control = AknowledgeUI.Get("Failed", GetExplanation(result.m_eResult), null, null);
                 Main.ui_tooltip.Transfer(control);
                 return;
             }

@@ -33,7 +33,7 @@ namespace Sweet_Transit.CustomGraphics
         {
             // Calling this more than once has no effect; the chunk layout is fixed after the first
             // call.
-            if (chunks != null) return;
+            if (this.chunks != null) return;
 
             int chunks_x = Atlas.Width / DynamicAtlasChunk.Size;
             int chunks_y = Atlas.Height / DynamicAtlasChunk.Size;

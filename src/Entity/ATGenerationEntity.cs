@@ -180,7 +180,7 @@ namespace Sweet_Transit.Entity
                 return false;
 
             // Tile variation modulo 35 picks the deposit's variant.
-            BuildItemSettings settings = BuildStructure.StructureSettings(tile, entity, tile.Variation % 35, 0);
+            BuildItemSettings settings = BuildStructure.StructureSettings(tile, entity, tile.Variation % 35, 0, true, false);
             if (settings.invalid)
                 return false;
 

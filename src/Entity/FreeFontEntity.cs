@@ -204,7 +204,7 @@ namespace Sweet_Transit.Entity
 
             // Falls back to the operating system's font folder using the raw name from the
             // definition.
-            resolved = Environment.GetFolderPath(Environment.SpecialFolder.Fonts) + "\\" + path;
+            resolved = Environment.GetFolderPath(Environment.SpecialFolder.Fonts) + Data.Sp + path;
 
             if (System.IO.File.Exists(resolved))
                 return resolved;

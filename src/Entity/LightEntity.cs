@@ -82,12 +82,12 @@ namespace Sweet_Transit.Entity
             //Draw light base, the thing whose texture is a sprite.
             Sprite?
                 .GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite)
-                .Draw(layers[SpriteLayer.Entity], screen_position, Color_sprite, zoom, sort_offset, DrawFlag.None);
+                .Draw(layers[(int)DrawLayers.EntityMiddle], screen_position, Color_sprite, zoom, sort_offset, DrawFlag.None);
 
             //Draw any light shape if set.
             Shape?
                 .GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite)
-                .Draw(layers[SpriteLayer.LightShape], screen_position, Color_shape, zoom, sort_offset, DrawFlag.None);
+                .Draw(layers[(int)DrawLayers.ShadowsEntityMiddle], screen_position, Color_shape, zoom, sort_offset, DrawFlag.None);
         }
 
         /// <summary>
@@ -100,11 +100,11 @@ namespace Sweet_Transit.Entity
 
             Sprite?
                 .GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite)
-                .DrawHeight(layers[SpriteLayer.Entity], screen_position, height, Color_sprite, zoom, sort_offset, DrawFlag.None);
+                .DrawHeight(layers[(int)DrawLayers.EntityMiddle], screen_position, height, Color_sprite, zoom, sort_offset, DrawFlag.None);
 
             Shape?
                 .GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite)
-                .DrawHeight(layers[SpriteLayer.LightShape], screen_position, height, Color_shape, zoom, sort_offset, DrawFlag.None);
+                .DrawHeight(layers[(int)DrawLayers.ShadowsEntityMiddle], screen_position, height, Color_shape, zoom, sort_offset, DrawFlag.None);
         }
 
         public static bool CanDraw(LightEntity entity, int variation)

@@ -49,7 +49,7 @@ namespace Sweet_Transit.Entity
             base.Load(definition, data);
 
             collision = new(definition);
-            Foliage = new(definition, data);
+            Foliage = new(definition, data, "Graphics:");
             Water_mask = WaterMaskEntity.Get(definition.GetChild("WaterMask"), data);
             Wind_strength = definition.GetFloat("wind_strength", 0.04f);
             Wind_speed = definition.GetFloat("wind_speed", 0.15f);

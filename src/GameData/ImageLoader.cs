@@ -13,7 +13,6 @@ using SixLabors.ImageSharp.PixelFormats;
 
 using STMG.Drawing;
 using STMG.Utility;
-using STMG.UI.Control;
 
 namespace Sweet_Transit.GameData
 {

@@ -69,7 +69,7 @@ namespace Sweet_Transit.GameData
             }
             // -1 means no meta file. When the meta file exists, the id is read from it.
             workshop_id = -1;
-            string meta = path + "\\meta";
+            string meta = path + Data.Sp + "meta";
             if (File.Exists(meta))
             {
                 ReadingStream reader = new ReadingStream(meta);

@@ -129,10 +129,10 @@ namespace Sweet_Transit.GameData
         }
         private static void TryAddMod(GrowArray<ModItem> mods, string path, bool local)
         {
-            string header = path + "\\Header.txt";
+            string header = path + Data.Sp + "Header.txt";
             // A folder is a mod only when it has a Header.txt. The Base folder is excluded because
             // Initialize adds it itself.
-            if (!File.Exists(header) || Path.GetDirectoryName(path) == "Base")
+            if (!File.Exists(header) || Path.GetFileName(path) == "Base")
             {
                 return;
             }

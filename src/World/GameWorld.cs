@@ -699,7 +699,7 @@ namespace Sweet_Transit.World
             // chunk world gives an 80×160 grid.
             this.pollution = new PollutionSystem(this.World_size, new Point(this.World_size_local.X * pollution_area, this.World_size_local.Y * pollution_area));
 
-            load_info.DoProgress();
+            load_info.DoProgress(1);
 
             // Chunks are stored row by row, so the index is y * Width + x.
             int id = 0;
@@ -735,7 +735,7 @@ namespace Sweet_Transit.World
                 float p = 0f;
 
                 this.generation.Load(this.seed, settings, ref p);
-                load_info.DoProgress();
+                load_info.DoProgress(1);
 
                 // Seven progress units per chunk with a generator: terrain, mountains, tiles,
                 // deposits, deposit placing, users, and the final step. Without a generator there
@@ -747,7 +747,7 @@ namespace Sweet_Transit.World
             }
             else
             {
-                load_info.DoProgress();
+                load_info.DoProgress(1);
                 load_info.PrepareProgress(0.8f, this.chunks.Length * 3);
             }
 
@@ -856,7 +856,7 @@ namespace Sweet_Transit.World
             for (int i = start; i < end; i++)
             {
                 action.Invoke(this.chunks[i]);
-                load_info.DoProgress();
+                load_info.DoProgress(1);
             }
         }
 
@@ -2065,7 +2065,7 @@ namespace Sweet_Transit.World
                     }
                     else
                     {
-                        RoutesUI.Open();
+                        RoutesUI.Open(null);
                     }
                 }
                 else if (Main.keys.ToggleTrainPreset(KeyState.Pressing))
@@ -2120,19 +2120,19 @@ namespace Sweet_Transit.World
                         // selected train. If none of these apply, it opens empty.
                         if (TrainPresetUI.Opened && TrainPresetUI.main.Item != null)
                         {
-                            TrainUpgradeUI.Open(TrainPresetUI.main.Item.wagons.Copy());
+                            TrainUpgradeUI.Open(TrainPresetUI.main.Item.wagons.Copy(), null);
                         }
                         else if (RoutesUI.Opened)
                         {
-                            TrainUpgradeUI.Open(RoutesUI.Route);
+                            TrainUpgradeUI.Open(RoutesUI.Route, null);
                         }
                         else if (Main.World.selected.User_parent is Train train)
                         {
-                            TrainUpgradeUI.Open(train);
+                            TrainUpgradeUI.Open(train, null);
                         }
                         else
                         {
-                            TrainUpgradeUI.Open();
+                            TrainUpgradeUI.Open(null);
                         }
                     }
                 }

@@ -72,7 +72,7 @@ namespace Sweet_Transit.World
                 // A wagon of a train that isn't selected resolves to its selection owner, so the
                 // first click picks the train and a second click can reach the wagon.
                 if (Hover is WagonUser wagon && Hover.Get_select_user != User_parent)
-                    Hover = Hover.Get_select_user;
+                    Hover = (ISelectable)Hover.Get_select_user;
 
                 Main.pointer.Set(Helper.PointerControl.PointerType.Hand);
                 if (Main.ui.Mouse.Still_time >= tooltip_still_time)
@@ -97,7 +97,7 @@ namespace Sweet_Transit.World
             // selection if the parent is gone too.
             if (User != null && User.Get_user.destroyed)
                 if (!User_parent.destroyed)
-                    Select(User_parent);
+                    Select((ISelectable)User_parent);
                 else
                     Deselect();
         }
@@ -146,7 +146,7 @@ namespace Sweet_Transit.World
             ISelectable _closest = null;
             for (int a = 0; a < collisions.Count; a++)
             {
-                GetNearest(collisions[a].user, position, ref closest_dist, ref _closest);
+                GetNearest((WorldUser)collisions[a].user, position, ref closest_dist, ref _closest);
                 if (collisions[a].user is IRailsUser user_rail && Main.World.Limitations.S_trains)
                 {
                     TileUser tile = user_rail.User.tile;
@@ -237,7 +237,7 @@ namespace Sweet_Transit.World
                 // picking matches where it is drawn.
                 Vector3 wagon_pos = Main.World.camera.ScreenToWorld(Main.World.camera.WorldToScreen(wagon.position), 0);
 
-                if (!CollisionTest.CollidesCircleToRectRot(selection_circle, wagon.Collision, new Vector2(position.X, position.Z), new Vector2(wagon_pos.X, wagon_pos.Z)))
+                if (!CollisionTest.CollidesCircleToRectRot(selection_circle, (CollisionRectangleRotated)wagon.Collision, new Vector2(position.X, position.Z), new Vector2(wagon_pos.X, wagon_pos.Z)))
                     return;
 
                 float distance = Vector3.Distance(position, wagon_pos);
@@ -306,7 +306,7 @@ namespace Sweet_Transit.World
             {
                 Vector3 wagon_pos = Main.World.camera.ScreenToWorld(Main.World.camera.WorldToScreen(train.wagons[a].position), 0);
 
-                if (CollisionTest.CollidesCircleToRectRot(selection_circle, train.wagons[a].Collision, new Vector2(position.X, position.Z), new Vector2(wagon_pos.X, wagon_pos.Z)))
+                if (CollisionTest.CollidesCircleToRectRot(selection_circle, (CollisionRectangleRotated)train.wagons[a].Collision, new Vector2(position.X, position.Z), new Vector2(wagon_pos.X, wagon_pos.Z)))
                 {
                     float distance = Vector3.Distance(position, wagon_pos);
                     if (closest_dist >= distance)
@@ -384,7 +384,7 @@ namespace Sweet_Transit.World
 
             if (User.Get_user.destroyed)
                 if (!User_parent.destroyed)
-                    Select(User_parent);
+                    Select((ISelectable)User_parent);
                 else
                     Deselect();
             else

@@ -177,7 +177,7 @@ public class WorldLimitations
         if (enable)
         {
             HudTimeUI.Show();
-            _ = HudTimeUI.UI.GetButton();
+            HudTimeUI.UI.GetButton();
             return;
         }
         HudTimeUI.Hide();

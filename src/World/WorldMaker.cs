@@ -72,7 +72,7 @@ namespace Sweet_Transit.World
             PrepareBeforeWorldChange();
             GameWorld world = new GameWorld(settings, load_info);
             if (Main.window != null)
-                Main.mouse.Update(Main.window.current_bounds);
+                Main.mouse.Update(Main.window.current_bounds, Main.Active);
             if (Main.graphics == null)
                 return;
             PopulateGUI();
@@ -523,7 +523,7 @@ namespace Sweet_Transit.World
                 if (name.Contains(Data.GetSaveGamePath()) && Main.World.last_save_name == null)
                     Main.World.last_save_name = name.Replace(Data.GetSaveGamePath(), "");
                 if (Main.window != null)
-                    Main.mouse.Update(Main.window.current_bounds);
+                    Main.mouse.Update(Main.window.current_bounds, Main.Active);
             }
         }
 
@@ -539,7 +539,7 @@ namespace Sweet_Transit.World
             Flush();
             Load(new GameWorld(), stream);
             if (Main.window != null)
-                Main.mouse.Update(Main.window.current_bounds);
+                Main.mouse.Update(Main.window.current_bounds, Main.Active);
         }
 
         private static void Flush()

@@ -92,6 +92,15 @@ namespace STMG.Drawing
 
 		internal Batch GetBatchAt(int index) => batches[index];
 
+		/// <summary>
+		/// Adds the quads gathered here, in order, to collection.
+		/// </summary>
+		internal void TransferTo(DrawSpriteCollection<T1, T2> collection)
+		{
+			for (int i = 0; i < batches_count; i++)
+				collection.Add(batches[i].texture, batches[i].vertices, batches[i].quads);
+		}
+
 		internal void ClearEvents()
 		{
 			OnDrawEnd = null;

@@ -53,9 +53,14 @@ namespace STMG.Drawing
 		/// Adds whole quads (four corners each: left-top, right-top, left-bottom, right-bottom),
 		/// sorted by the top of their first corner.
 		/// </summary>
-		public void Add(T2 texture, T1[] vertices)
+		public void Add(T2 texture, T1[] vertices) => Add(texture, vertices, vertices.Length / 4);
+
+		/// <summary>
+		/// The first quads of vertices only.
+		/// </summary>
+		internal void Add(T2 texture, T1[] vertices, int quads)
 		{
-			for (int i = 0; i + 3 < vertices.Length; i += 4)
+			for (int i = 0; i < quads * 4; i += 4)
 			{
 				var settings = GetNext();
 				settings.texture = texture;

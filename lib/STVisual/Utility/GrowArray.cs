@@ -202,6 +202,8 @@ namespace STVisual.Utility
             return result;
         }
         public Span<T> GetSpan() => new Span<T>(items, 0, count);
+        /// <summary>Like GetSpan: the items as they are now (this count, this backing array).</summary>
+        public GrowArrayRead<T> GetSpanGrow() => new GrowArrayRead<T>(items, count);
         public GrowArrayRead<T> GetReadOnly() => new GrowArrayRead<T>(this);
     }
 

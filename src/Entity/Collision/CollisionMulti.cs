@@ -16,7 +16,7 @@ namespace Sweet_Transit.Entity.Collision
         private VectorRectangle bounds;
         public VectorRectangle Bounds => bounds;
 
-        public CollisionMulti(ICollision[] collisions)
+        public CollisionMulti(params ICollision[] collisions)
         {
             this.collisions = collisions;
 

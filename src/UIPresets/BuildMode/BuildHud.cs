@@ -140,7 +140,7 @@ public class BuildHud
 		}
 		else
 		{
-			BuildListUI.Open(should_open: true);
+			BuildListUI.Open(play_sound: true);
 		}
 	}
 
@@ -166,7 +166,7 @@ public class BuildHud
 		if (main_panel.Ui != null && !main_panel.Closing && Main.World.Limitations.Hud_bm && List_type == ListType.Selection && SelectionIsInvalid())
 		{
 			List_type = ListType.Logistics;
-			BuildListUI.Open(should_open: true);
+			BuildListUI.Open(play_sound: true);
 		}
 	}
 

@@ -356,7 +356,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
                 {
                     // The draw sprite is looked up again every frame using the maximum-resolution
                     // variant.
-                    _icon.Graphics = _entity.Sprite.Sprite.GetDrawSpriteMaxRes();
+                    _icon.Graphics = _entity.Sprite.Sprite.GetDrawSpriteMaxRes(0, 0);
                     // While the container has a tint whose red channel is below 255 (gray when
                     // locked), the sprite takes that tint; otherwise it uses the first leaf color.
                     _icon.Color  = _container.Color.R != 255 ? _container.Color : _entity.Leaf_colors[0];
@@ -370,7 +370,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
                 collect.Transfer(_icon);
                 _icon.OnUpdate += () =>
                 {
-                    _icon.Graphics = _entity.Sprite_top.Sprite.GetDrawSpriteMaxRes();
+                    _icon.Graphics = _entity.Sprite_top.Sprite.GetDrawSpriteMaxRes(0, 0);
                     _icon.Color = _container.Color.R != 255 ? _container.Color : _entity.Leaf_colors[0];
                 };
             }
@@ -408,7 +408,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
                 collect.Transfer(_icon);
                 _icon.OnUpdate += () =>
                 {
-                    _icon.Graphics = _entity.Foliage.Trunk.Sprite.GetDrawSpriteMaxRes();
+                    _icon.Graphics = _entity.Foliage.Trunk.Sprite.GetDrawSpriteMaxRes(0, 0);
                 };
                 // When a trunk exists, it replaces the container as icon_control, so the lock and
                 // unlock colors are applied to the trunk sprite.
@@ -425,7 +425,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
                 collect.Transfer(_icon);
                 _icon.OnUpdate += () =>
                 {
-                    _icon.Graphics = _entity.Foliage.Leafs.GetDrawSpriteMaxRes();
+                    _icon.Graphics = _entity.Foliage.Leafs.GetDrawSpriteMaxRes(0, 0);
                     _icon.Color = _container.Color.R != 255 ? _container.Color : _entity.Foliage.Leaf_colors[0];
                 };
             }

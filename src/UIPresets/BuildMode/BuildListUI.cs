@@ -488,7 +488,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
 
         private bool RemoveModeGeneralType()
         {
-            return Main.World.build_data.Build_id is >= BuildID.Road and <= BuildID.FactoryExpansion && Main.World.build_data.Build_id != BuildID.TrainDepot;
+            return Main.World.build_data.Build_id is >= BuildID.FactoryExpansion and <= BuildID.Road && Main.World.build_data.Build_id != BuildID.TrainDepot;
         }
 
         private void GetRemoveModeTooltip(IControl parent)
@@ -1019,7 +1019,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
                         if (!entities[i].Show_locked) continue;
 
                         // Specific condition not found, set generic condition
-                        con = GetCondition(new(Main.World.threshold.All_conditions), entities[i]);
+                        con = GetCondition(new GrowArray<ThresholdCondition>(Main.World.threshold.All_conditions), entities[i]);
                     }
 
                     GetItem(entities[i], id, items, build_items).SetLocked(con);

@@ -137,8 +137,8 @@ namespace Sweet_Transit.UIPresets.City {
 			// The stack has mouse_pass off and takes the middle button, so hold and wheel are
 			// passed on by hand. Otherwise dragging or scrolling over this label would not reach
 			// the row.
-			stack.OnMouseHold += () => main_grid.OnMouseHold();
-			stack.OnMouseWheel += () => main_grid.OnMouseWheel();
+			stack.OnMouseHold += () => main_grid.OnMouseHold.Invoke();
+			stack.OnMouseWheel += () => main_grid.OnMouseWheel.Invoke();
 
 			image = new(icon) {
 				vertical_alignment = VerticalAlignment.Center,
@@ -236,8 +236,8 @@ namespace Sweet_Transit.UIPresets.City {
 			grid_work.OnMouseStillTime += () => GetWorkbarTooltip(grid_work, user, id);
 			// The same forwarding as the info labels, so the bar does not swallow drag and scroll
 			// meant for the row.
-			grid_work.OnMouseHold += () => main_grid.OnMouseHold();
-			grid_work.OnMouseWheel += () => main_grid.OnMouseWheel();
+			grid_work.OnMouseHold += () => main_grid.OnMouseHold.Invoke();
+			grid_work.OnMouseWheel += () => main_grid.OnMouseWheel.Invoke();
 			main_grid.Transfer(grid_work, 2);
 			grid_work.SetColumn(SizeType.Relative);
 			grid_work.SetRow(SizeType.Relative);

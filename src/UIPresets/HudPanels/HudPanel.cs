@@ -184,7 +184,7 @@ namespace Sweet_Transit.UIPresets.HudPanels
 
 			header.OnMousePress += StartWindowDrag;
 			header.OnMouseHold += WindowDrag;
-			header.OnMouseRelease += () => { main_grid.OnSizeChange(); };
+			header.OnMouseRelease += () => { main_grid.OnSizeChange.Invoke(); };
 		}
 
 		private void StartWindowDrag()

@@ -567,7 +567,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             {
                 // Reuses the size-change handler after a drag, so a panel dropped partly
                 // off-screen is clamped back.
-                main_grid.OnSizeChange();
+                main_grid.OnSizeChange.Invoke();
             };
         }
 

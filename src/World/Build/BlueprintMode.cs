@@ -732,7 +732,7 @@ public class BlueprintMode : BuildMode
     {
         var entity = (StructureEntity)settings.entity;
         settings.invalid =
-            !BuildTest.Structure(settings.tile, entity, settings.position, settings.direction, true) ||
+            !BuildTest.Structure(settings.tile, entity, settings.position, settings.direction, true, false) ||
             !settings.tile.CanChunkBuild() ||
             !Main.World.edit_mode && !Main.World.threshold.Stations[entity.Threshold_id].Unlocked;
 
@@ -770,7 +770,7 @@ public class BlueprintMode : BuildMode
 
     private void GenerateManMadeRemoveItems(ref BuildItemSettings settings)
     {
-        settings.invalid = !BuildManMadeDecor.Valid(settings.tile);
+        settings.invalid = !BuildManMadeDecor.Valid(settings.tile, null);
     }
 
     /// <summary>

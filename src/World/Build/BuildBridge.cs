@@ -155,14 +155,14 @@ public class BuildBridge : BuildMode
                 if (k == 0)
                 {
                     BridgeRampUser item = new BridgeRampUser(items[j], bridgeData);
-                    roadInfo.Add(item, init_connections: false);
+                    roadInfo.Add(item, false);
                     bridgeData.ramp_start = item;
                     items[j].tile.SetUser(item);
                 }
                 else if (k == parts - 1)
                 {
                     BridgeRampUser item2 = new BridgeRampUser(items[j], bridgeData);
-                    roadInfo.Add(item2, init_connections: false);
+                    roadInfo.Add(item2, false);
                     bridgeData.ramp_end = item2;
                     items[j].tile.SetUser(item2);
                 }
@@ -259,11 +259,11 @@ public class BuildBridge : BuildMode
                 // collision layer; items in between are tested as spans.
                 if (k == 0 || k == parts - 1)
                 {
-                    valid &= BuildTest.Base(build_data.Items[j].tile, require_grass: true) && !BridgeEntity.Collision.Collides(Main.World.collisions[1], build_data.Items[j].tile.Position);
+                    valid &= BuildTest.Base(build_data.Items[j].tile, true) && !BridgeEntity.Collision.Collides(Main.World.collisions[1], build_data.Items[j].tile.Position);
                 }
                 else
                 {
-                    valid &= BuildTest.RailBridge(build_data.Items[j].tile, 5, build_data.Items[j].direction);
+                    valid &= BuildTest.RailBridge(build_data.Items[j].tile, 5, build_data.Items[j].direction, 0);
                 }
                 k++;
             }
@@ -287,10 +287,10 @@ public class BuildBridge : BuildMode
         Vector3 vector = WorldChunkHandler.ClampToTile(Main.mouse.mouse_world_left);
         // While the cursor is still on the start tile there is nothing to drag yet, so only the
         // tip and helper are shown.
-        if (vector == last_position)
+        if (vector == this.last_position)
         {
             build_data.build_cost_ui.SetDescription(Main.data.Localization.GetBuildMode("tip_drag_to_build"));
-            BuildRailBridge.AddHelperAnyDirection(build_data, last_position);
+            BuildRailBridge.AddHelperAnyDirection(build_data, this.last_position);
             return;
         }
         Vector3 last_position = this.last_position;
@@ -391,7 +391,7 @@ public class BuildBridge : BuildMode
             }
             // A ramp tile passes if it is free grass outside the collision layer, or if it holds a
             // removable platform or road of the selected building.
-            valid &= (BuildTest.Base(tile, require_grass: true) && !BridgeEntity.Collision.Collides(Main.World.collisions[1], tile.Position)) || worldUser != null;
+            valid &= (BuildTest.Base(tile, true) && !BridgeEntity.Collision.Collides(Main.World.collisions[1], tile.Position)) || worldUser != null;
             if (valid)
             {
                 // The range check runs only while still valid, measured in blocks from the
@@ -419,7 +419,7 @@ public class BuildBridge : BuildMode
     {
         if (tile != null)
         {
-            valid &= BuildTest.RailBridge(tile, 5, direction);
+            valid &= BuildTest.RailBridge(tile, 5, direction, 0);
             if (valid)
             {
                 valid &= Vector3Utility.BlockDistance(tile.Position, Main.World.selected.User_parent.position) <= build_data.distance;

@@ -159,8 +159,8 @@ namespace Sweet_Transit.World.Build
             else if (entity is StationPlatformEntity) return new RemoveStationPlatform(Main.World.build_data);
             else if (entity is BridgeEntity) return new RemoveBridge(Main.World.build_data);
             else if (entity is DepositEntity) return new RemoveStructure(Main.World.build_data, typeof(DepositUser), false);
-            else if (entity is TreeEntity) return new RemoveTree(Main.World.build_data);
-            else if (entity is DecoEntity) return new RemoveDeco(Main.World.build_data);
+            else if (entity is TreeEntity tree) return new RemoveTree(Main.World.build_data, tree);
+            else if (entity is DecoEntity deco) return new RemoveDeco(Main.World.build_data, deco);
             else if (entity is FactoryEntity) return new RemoveFactory(Main.World.build_data);
             else if (entity is PlantationEntity || entity is FactoryExpansionEntity) return new RemoveFactoryExpansionUser(Main.World.build_data, true);
             else if (entity is DistributionCenterEntity) return new RemoveDistributionCenter(Main.World.build_data);

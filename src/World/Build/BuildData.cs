@@ -502,7 +502,7 @@ namespace Sweet_Transit.World.Build {
                     border.Add(remove_items, true);
                 }
                 else {
-                    border.Add(items);
+                    border.Add(items, false);
                 }
                 // In map view the preview's cost is thrown away and a hint to zoom in is shown
                 // instead. Pollution view gets no hint.

@@ -13,7 +13,7 @@ namespace Sweet_Transit.World.Build
 		public override EntityWithIcon Entity => entity;
 
 		public BuildDeposit (BuildData build_data, DepositEntity entity)
-			: base (build_data, entity, single: false, true, false, null)
+			: base (build_data, entity, false, true, false, null)
 		{
 			build_data.build_cost_ui.AddLMBToPlace ();
 			build_data.build_cost_ui.AddRMBToCancel ();

@@ -10,7 +10,7 @@ namespace Sweet_Transit.World.Build
 
 		private readonly Entity.DistributionCenterEntity distribution_entity;
 
-		public BuildDistributionCenter (BuildData build_data, Entity.DistributionCenterEntity entity) : base (build_data, entity, single: false, true, false, null)
+		public BuildDistributionCenter (BuildData build_data, Entity.DistributionCenterEntity entity) : base (build_data, entity, false, true, false, null)
 		{
 			distribution_entity = entity;
 

@@ -18,7 +18,7 @@ namespace Sweet_Transit.World.Build
 		private readonly bool check_for_deposit;
 
 		public BuildFactory (BuildData build_data, FactoryEntity entity) : base
-			(build_data, entity, single: false, entity.Can_build_on_land, entity.Can_build_on_water, null)
+			(build_data, entity, false, entity.Can_build_on_land, entity.Can_build_on_water, null)
 		{
 			factory_entity = entity;
 

@@ -19,7 +19,7 @@ namespace Sweet_Transit.World.Build
 		private int copies;
 
 		public BuildFactoryExpansion (BuildData build_data, FactoryExpansionEntity entity)
-			: base (build_data, entity, single: entity.Limit != 1, allow_land: true, allow_water: false,
+			: base (build_data, entity, entity.Limit != 1, true, false,
 				 Main.World.selected.User_parent)
 		{
 			expansion_entity = entity;

@@ -630,7 +630,7 @@ namespace Sweet_Transit.World.Build {
 			// If the end search reached the start, only its chain is used, and likewise for the
 			// start search. If neither did, the two searches met in the middle and both chains are
 			// drawn.
-			if(end_current_node != null && end_current_node.Compare(start))
+			if(end_current_node != null && end_current_node.Compare(start, false))
 				valid = 1;
 			if(start_current_node != null && start_current_node.Compare(end, true))
 				valid = 2;
@@ -699,7 +699,7 @@ namespace Sweet_Transit.World.Build {
 			build_data.build_cost_ui.AddItem(entity.Translated_name, build_ammount);
 			build_data.build_cost_ui.AddRemoveItems(build_data.Remove_items);
 			build_data.border.Clear();
-			build_data.border.Add(build_data.Items);
+			build_data.border.Add(build_data.Items, false);
 			// The result is only shown as Valid if nothing moved the state away from Calculated
 			// during this fill; otherwise it is thrown away.
 			if(!state.SetIf(RailsBuildState.Valid, RailsBuildState.Calculated))

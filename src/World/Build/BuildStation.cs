@@ -39,7 +39,7 @@ namespace Sweet_Transit.World.Build
 
         // -
 
-        public BuildStation(BuildData build_data, StationEntity entity) : base(build_data, entity)
+        public BuildStation(BuildData build_data, StationEntity entity) : base(build_data, entity, false)
         {
             // -
             build_data.build_cost_ui.AddLMBToPlace();
@@ -201,7 +201,7 @@ namespace Sweet_Transit.World.Build
             // for multi-factory stations as done.
             if (fac_count > 1)
             {
-                if (World.Tutorial is AdvisorTutorialSystem advisor)
+                if (Main.World.Tutorial is AdvisorTutorialSystem advisor)
                 {
                     advisor.data.station_multi_connect = true;
                 }

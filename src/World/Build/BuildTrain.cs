@@ -80,7 +80,7 @@ public class BuildTrain : BuildMode
                 ParticleCollectionItem particle = new ParticleCollectionItem(GameData.Defaults.particle_build);
                 // Particles get root 1 when the last wagon sits above height zero.
                 if (train.wagons[^1].position.Y > 0)
-                    ParticleCollectionUser.Create(items[i].position, items[i].tile, particle, 0, root: 1);
+                    ParticleCollectionUser.Create(items[i].position, items[i].tile, particle, 0, 1);
                 else
                     ParticleCollectionUser.Create(items[i].position, items[i].tile, particle, 0);
             }

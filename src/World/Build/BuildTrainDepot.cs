@@ -240,10 +240,10 @@ public class BuildTrainDepot : BuildMode
             // The clear area is three tiles wide across the drag and one hundredth under the
             // length so neighbours are not caught.
             if (direction == BuildRailBridge.Direction.Left || direction == BuildRailBridge.Direction.Right)
-                build_data.AddRemoveObjects(new(new VectorRectangle(2.99f, parts - 0.01f)),
+                build_data.AddRemoveObjects(new Entity.Collision.CollisionRectangle(new VectorRectangle(2.99f, parts - 0.01f)),
                     BuildRailBridge.GetCenter(start, parts, direction));
             else
-                build_data.AddRemoveObjects(new(new VectorRectangle(parts - 0.01f, 2.99f)),
+                build_data.AddRemoveObjects(new Entity.Collision.CollisionRectangle(new VectorRectangle(parts - 0.01f, 2.99f)),
                     BuildRailBridge.GetCenter(start, parts, direction));
 
             build_data.build_cost_ui.AddItem(entity.Translated_name, parts);
@@ -313,7 +313,7 @@ public class BuildTrainDepot : BuildMode
             // Looks one tile behind the front part, against the drag direction, for a place where
             // rails may go.
             tile = BuildRailBridge.GetNext(tile, (BuildRailBridge.Direction)((direction + 2) % 4));
-            if (BuildTest.Rails(tile, direction, checks: true))
+            if (BuildTest.Rails(tile, direction, 0, true))
                 front = tile;
         }
         else if (id == parts - 1)

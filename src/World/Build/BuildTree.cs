@@ -104,7 +104,7 @@ public class BuildTree : BuildMode
         if (entity == null || !tile.Can_build || tile.objects.Has_rails || !tile.CanChunkBuild())
             return false;
 
-        return !new Sweet_Transit.Entity.Collision.CollisionPosition(position, entity.Collision).collision.Collides(Main.World.collisions, position);
+        return !new Sweet_Transit.Entity.Collision.CollisionPosition(position, entity.Collision, null).collision.Collides(Main.World.collisions, position);
     }
     private void AddTree(Vector3 position, TileUser tile, DynamicSprite sprite, int frame, int direction, ref bool dummy, bool invalid, bool color = false)
     {

@@ -708,7 +708,7 @@ namespace Sweet_Transit.World.People
                     if (with[i_persons].Valid && with[i_persons].Traveler && !(with[i_persons].Visiting != 0 && with[i_persons].Destination != user.Global_id) &&
                         with[i_persons].City == user && PeopleTransferFactory.PersonMatches(with[i_persons].Type, types))
                     {
-                        byte stamp = with[i_persons].Stamps_per_tile;
+                        float stamp = with[i_persons].Stamps_per_tile;
                         PayTax(with[i_persons].City_id, with[i_persons].Destination, with[i_persons].Type);
                         Main.World.stamps_people.Add(navigation.Last_station_distance * stamp);
                         SpawnWalker(with[i_persons].Residence, with[i_persons].Walkers);
@@ -734,7 +734,7 @@ namespace Sweet_Transit.World.People
                         {
                             if (n == -1) break;
                             PayTax(with[n].City_id, with[n].Destination, with[n].Type);
-                            byte stamp = with[n].Stamps_per_tile;
+                            float stamp = with[n].Stamps_per_tile;
                             Main.World.stamps_people.Add(navigation.Last_station_distance * stamp);
                             with[n].SendBackHome();
 
@@ -749,7 +749,7 @@ namespace Sweet_Transit.World.People
                         {
                             if (n == -1) break;
                             PayTax(with[n].City_id, with[n].Destination, with[n].Type);
-                            byte stamp = with[n].Stamps_per_tile;
+                            float stamp = with[n].Stamps_per_tile;
                             Main.World.stamps_people.Add(navigation.Last_station_distance * stamp);
 
                             // The visitor now stays in this city, so the indirect mark is cleared.
@@ -774,7 +774,7 @@ namespace Sweet_Transit.World.People
                 while (amount_ > 0)
                 {
                     if (n == -1) break;
-                    byte stamp = with[n].Stamps_per_tile;
+                    float stamp = with[n].Stamps_per_tile;
                     Main.World.stamps_people.Add(navigation.Last_station_distance * stamp);
                     with.TransferTo(n, indirect);
                     made_transfers = true;

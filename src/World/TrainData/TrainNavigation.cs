@@ -346,7 +346,7 @@ namespace Sweet_Transit.World.TrainData
             else if (Parent.Drive_direction == Train.Direction.Multi && Parent.Front_power > 0 && Parent.Back_power > 0)
                 path.FindPathBothWays(Current_node);
             else
-                path.FindPath(Current_node);
+                path.FindPath(Current_node, -1);
 
             if (path.Count == 0)
             {

@@ -76,7 +76,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 
 	private void GetUI()
 	{
-		Main.World.Limitations.SetRoutes(_status: true);
+		Main.World.Limitations.SetRoutes(true);
 		string tutorial = Main.data.Localization.GetTutorial("route_ui");
 		tutorial = tutorial.Replace("{keys}", Main.keys.GetKey(17));
 		tooltip = new TutorialBoxUI(delegate
@@ -95,7 +95,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		{
 			// With the notifications panel open, its fifth child control is highlighted so the
 			// player can find the routes button.
-			UIFocus.Get(((ControlCollection)(object)HudNotificationsUI.Main_control)[4], onlyImportant: false);
+			UIFocus.Get(((ControlCollection)(object)HudNotificationsUI.Main_control)[4], false);
 		}
 	}
 
@@ -110,7 +110,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		{
 			// Index 1 is the route created during this lesson. When only one route exists, the
 			// panel opens on index 0 instead.
-			RoutesUI.Open(Main.World.routes[(Main.World.routes.Count != 1) ? 1 : 0], animate: true);
+			RoutesUI.Open(Main.World.routes[(Main.World.routes.Count != 1) ? 1 : 0], true);
 			RoutesUI.FinishAnimation();
 		}
 		tooltip = new TutorialBoxUI(delegate
@@ -144,7 +144,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 			// list, so the check against RoutesUI.Route fails until the player makes one.
 			if (Main.World.routes.Count == 1)
 			{
-				route = new TrainRoute(_generate_name: true);
+				route = new TrainRoute(true);
 				return;
 			}
 			int num = 0;
@@ -175,7 +175,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		string _original = route.name;
 		if (!RoutesUI.Opened && (int)system.last_finished_step < (int)system.step)
 		{
-			RoutesUI.Open(route, animate: true);
+			RoutesUI.Open(route, true);
 			RoutesUI.FinishAnimation();
 		}
 		tooltip = new TutorialBoxUI(delegate
@@ -228,7 +228,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		FindRoute();
 		if (!RoutesUI.Opened && (int)system.last_finished_step < (int)system.step)
 		{
-			RoutesUI.Open(route, animate: true);
+			RoutesUI.Open(route, true);
 			RoutesUI.FinishAnimation();
 		}
 		// The lesson assumes the first city and the third factory each have at least one connected
@@ -299,7 +299,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		FindRoute();
 		if (!RoutesUI.Opened && (int)system.last_finished_step < (int)system.step)
 		{
-			RoutesUI.Open(route, animate: true);
+			RoutesUI.Open(route, true);
 			RoutesUI.FinishAnimation();
 		}
 		tooltip = new TutorialBoxUI(delegate
@@ -370,7 +370,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		FindRoute();
 		if (!RoutesUI.Opened && (int)system.last_finished_step < (int)system.step)
 		{
-			RoutesUI.Open(route, animate: true);
+			RoutesUI.Open(route, true);
 			RoutesUI.FinishAnimation();
 		}
 		tooltip = new TutorialBoxUI(delegate
@@ -444,7 +444,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		FindRoute();
 		if (!RoutesUI.Opened && (int)system.last_finished_step < (int)system.step)
 		{
-			RoutesUI.Open(route, animate: true);
+			RoutesUI.Open(route, true);
 		}
 		if (system.train_b == null)
 		{

@@ -113,8 +113,8 @@ namespace Sweet_Transit.World.Tutorial
 		}
 		public override void SetData(SavingHeader header, ReadingStream stream)
 		{
-			step = (Steps)stream;
-			last_finished_step = (Steps)stream;
+			step = (Steps)(int)stream;
+			last_finished_step = (Steps)(int)stream;
 
 			// Saves older than 0.1.74 stop after the two step values, so the train fields stay
 			// unset.

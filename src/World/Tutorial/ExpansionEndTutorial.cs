@@ -80,7 +80,7 @@ namespace Sweet_Transit.World.Tutorial
 		}
 		void Finish()
 		{
-			MainMenu.StartSignalsTutorial();
+			MainMenu.StartSignalsTutorial(null);
 		}
 	}
 }

@@ -223,7 +223,7 @@ namespace Sweet_Transit.World.Tutorial {
             if (start == null || end == null) return true;
             // Any found path from the start's end connection to the target means the link is made;
             // the null first argument is passed through as the shown code gives it.
-            var nodes = TrainData.TrainPathFinding.PathFind(null, start.Connection_end, end);
+            var nodes = TrainData.TrainPathFinding.PathFind(null, start.Connection_end, end, null);
             if (nodes != null) {
                 return true;
             }
@@ -266,7 +266,7 @@ namespace Sweet_Transit.World.Tutorial {
             if (start == null || end == null) return true;
             // Unlike the start step, the search begins at the start connection, since this link
             // leaves the rail from its other side.
-            var nodes = TrainData.TrainPathFinding.PathFind(null, start.Connection_start, end);
+            var nodes = TrainData.TrainPathFinding.PathFind(null, start.Connection_start, end, null);
             if (nodes != null) {
                 return true;
             }
@@ -345,11 +345,11 @@ namespace Sweet_Transit.World.Tutorial {
             if (separated) {
                 // Paths are checked again so a split made by removing track does not pass as a
                 // signal split.
-                var nodes = TrainData.TrainPathFinding.PathFind(null, rails[0].Connection_end, rails[1]);
+                var nodes = TrainData.TrainPathFinding.PathFind(null, rails[0].Connection_end, rails[1], null);
 
                 if (nodes == null) separated = false;
                 else {
-                    nodes = TrainData.TrainPathFinding.PathFind(null, rails[1].Connection_start, rails[2]);
+                    nodes = TrainData.TrainPathFinding.PathFind(null, rails[1].Connection_start, rails[2], null);
                     if (nodes == null) separated = false;
                 }
             }

@@ -149,7 +149,7 @@ class VillageResidencesTutorial : LinearTutorialBase
         {
             // One-shot hook: once a residence is selected it focuses the service panel, then
             // clears all OnUpdate handlers so it does not fire again.
-            tooltip.Main_control.OnUpdate += new(() =>
+            tooltip.Main_control.OnUpdate += new System.Action(() =>
             {
                 if (Main.World.selected.User is not ResidentialBuildingUser) return;
 

@@ -421,7 +421,7 @@ namespace Sweet_Transit.World.User
             // Stock moves into the new containers before the swap so it carries over, and the
             // transfer is rebuilt afterwards so it points at the new store rather than the
             // replaced one.
-            goods.TransferTo(new_storage);
+            goods.TransferTo(new_storage, int.MaxValue);
             goods = new_storage;
             transfer.Update(new GoodsTransfer(new_storage), factories.GetReadOnly());
         }
@@ -435,7 +435,7 @@ namespace Sweet_Transit.World.User
             }
             // The first factory's entity is passed as the priority, so under Limit_to_same_type
             // the rebuilt list keeps the same factory type.
-            GetConnections(factories[0].entity);
+            GetConnections((FactoryEntity)factories[0].entity);
         }
 
         public void GetConnections(FactoryEntity priority = null)

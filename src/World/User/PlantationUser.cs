@@ -35,7 +35,7 @@ namespace Sweet_Transit.World.User
             var plantation = (PlantationEntity) entity;
             // With no sprite of its own, the ghost falls back to the first animal's idle frame.
             // This assumes Animals has at least one element.
-            if (entity.Sprite == null && plantation.Animals != null) plantation.Animals[0].Entity.Idle.GetDrawSprite (0, 0, 0).Draw (layers[(int) Draw_layer.Under], camera.WorldToScreen (position), color, camera.Zoom);
+            if (entity.Sprite == null && plantation.Animals != null) plantation.Animals[0].Entity.Idle.GetDrawSprite (0, 0, 0).Draw (layers[(int) DrawLayers.ShadowsRailsMiddle], camera.WorldToScreen (position), color, camera.Zoom);
             if (entity_plantation.Growth.Grow_locations.Length != 0) entity_plantation.Growth.DrawGhost (this, camera, layers, color);
         }
 
@@ -43,8 +43,8 @@ namespace Sweet_Transit.World.User
         {
             var color = GetBuildModeColor (Factory, build_id, this);
             var plantation = (PlantationEntity) entity;
-            if (entity.Sprite != null) entity.Sprite.GetDrawSprite (Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Character], camera.WorldToScreen (position), color, camera.Zoom);
-            else if (plantation.Animals != null) plantation.Animals[0].Entity.Idle.GetDrawSprite (0, 0, 0).Draw (layers[(int) Draw_layer.Character], camera.WorldToScreen (position), color, camera.Zoom);
+            if (entity.Sprite != null) entity.Sprite.GetDrawSprite (Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.EntityMiddle], camera.WorldToScreen (position), color, camera.Zoom);
+            else if (plantation.Animals != null) plantation.Animals[0].Entity.Idle.GetDrawSprite (0, 0, 0).Draw (layers[(int) DrawLayers.EntityMiddle], camera.WorldToScreen (position), color, camera.Zoom);
             if (entity_plantation.Growth.Grow_locations.Length != 0) entity_plantation.Growth.DrawBuildMode (this, camera, layers, color);
             if (!Connects) UIPresets.WorldProblemIcons.Connection (this, camera, layers);
         }

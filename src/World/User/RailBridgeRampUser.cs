@@ -53,7 +53,7 @@ namespace Sweet_Transit.World.User
             // Water mask is drawn only when the rail past the high end sits on water. This needs
             // Connection_end to already have a connection, or indexing [0] fails.
             if (Connection_end.Connections[0].Parent.User.tile.Is_water && entity.Ramp_water_mask != null)
-                entity.Ramp_water_mask.Sprite.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Ground_object], screen_position, Color.White, camera.Zoom);
+                entity.Ramp_water_mask.Sprite.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.WaterInfo], screen_position, Color.White, camera.Zoom);
         }
 
         protected override void DoDrawBuildMode (Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id)
@@ -67,9 +67,9 @@ namespace Sweet_Transit.World.User
             if (build_id == BuildID.Rails && !Main.World.build_data.Remove_mode) color = BuildData.Color_world_selection;
             else if (Main.World.build_data.Remove_mode && CanDestroy () && build_id >= BuildID.RailBridge) color = BuildData.Color_world_can_destroy;
 
-            entity.Ramp_bottom?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.UI_marker], screen_position, color, camera.Zoom);
-            entity.Ramp_middle?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Character], screen_position, color, camera.Zoom);
-            entity.Ramp_top?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Character], screen_position, color, camera.Zoom);
+            entity.Ramp_bottom?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.RailsTop], screen_position, color, camera.Zoom);
+            entity.Ramp_middle?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.EntityMiddle], screen_position, color, camera.Zoom);
+            entity.Ramp_top?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.EntityMiddle], screen_position, color, camera.Zoom);
 
             // Rail-related build ids show signal segments. RailEmpty shows reservations instead of
             // segment colours and skips the rest.
@@ -87,17 +87,17 @@ namespace Sweet_Transit.World.User
         private void DrawSignalSegments (Camera camera, DrawSpriteCollectionLayers layers, Vector2 screen_position, Color color, float sort_offset)
         {
             if (Main.World.no_hud) return;
-            entity.Visualization_ramp_bottom.Draw (layers[(int) Draw_layer.UI_signal_building], 0, Direction, screen_position, color, camera.Zoom, ChunkDrawHelper.direction_sprite, sort_offset);
-            entity.Visualization_ramp_middle.Draw (layers[(int) Draw_layer.Character], 0, Direction, screen_position, color, camera.Zoom, ChunkDrawHelper.direction_sprite, sort_offset);
-            entity.Visualization_ramp_top.Draw (layers[(int) Draw_layer.Character], 0, Direction, screen_position, color, camera.Zoom, ChunkDrawHelper.direction_sprite, sort_offset);
+            entity.Visualization_ramp_bottom.Draw (layers[(int) DrawLayers.RailsTop], 0, Direction, screen_position, color, camera.Zoom, ChunkDrawHelper.direction_sprite, sort_offset);
+            entity.Visualization_ramp_middle.Draw (layers[(int) DrawLayers.EntityMiddle], 0, Direction, screen_position, color, camera.Zoom, ChunkDrawHelper.direction_sprite, sort_offset);
+            entity.Visualization_ramp_top.Draw (layers[(int) DrawLayers.EntityMiddle], 0, Direction, screen_position, color, camera.Zoom, ChunkDrawHelper.direction_sprite, sort_offset);
         }
 
         public override void DrawGhost (Camera camera, DrawSpriteCollectionLayers layers, Color color)
         {
             var screen_position = camera.WorldToScreen (position);
-            entity.Ramp_bottom?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Under], screen_position, color, camera.Zoom);
-            entity.Ramp_middle?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Under], screen_position, color, camera.Zoom, 0f, DrawFlag.Bridge);
-            entity.Ramp_top?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) Draw_layer.Under], screen_position, color, camera.Zoom, 0f, DrawFlag.Bridge);
+            entity.Ramp_bottom?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.ShadowsRailsMiddle], screen_position, color, camera.Zoom);
+            entity.Ramp_middle?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.ShadowsRailsMiddle], screen_position, color, camera.Zoom, 0f, DrawFlag.Bridge);
+            entity.Ramp_top?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.ShadowsRailsMiddle], screen_position, color, camera.Zoom, 0f, DrawFlag.Bridge);
         }
 
         public void DrawPath (Camera camera, DrawSpriteCollectionLayers layers)

@@ -157,7 +157,7 @@ namespace Sweet_Transit.World.User
 
             if (entity.Sprite != null)
             {
-                entity.Sprite.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(int)Layers.Object], temp, color, camera.Zoom);
+                entity.Sprite.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(int)DrawLayers.EntityMiddle], temp, color, camera.Zoom);
             }
 
             if (!Has_valid_connection)
@@ -1083,7 +1083,7 @@ namespace Sweet_Transit.World.User
 
             if (problems > 0)
             {
-                Main.World.Problems.Connection.Register(new(this, problems, GetNextConnectionProblem));
+                Main.World.Problems.Connection.Register(new ProblemsItem(this, problems, GetNextConnectionProblem));
             }
             else
             {
@@ -1523,7 +1523,7 @@ namespace Sweet_Transit.World.User
             // Attach do not reach these platforms yet.
             if ((bool)stream)
             {
-                Attach(new((float)stream, 0, (float)stream));
+                Attach(new Vector3((float)stream, 0, (float)stream));
             }
 
             int platform_count = (int)stream;

@@ -91,21 +91,21 @@ namespace Sweet_Transit.World.User
 			if(entity.Ground_patch != null)
 			{
 				IDrawSpriteDirectional s = entity.Ground_patch.GetDrawSprite(Variation, Direction, ChunkDrawHelper.direction_sprite);
-				s.Draw(layers[(byte)(entity.Ground_patch_above ? DrawLayer.PatchAbove : DrawLayer.Patch)], v, Color.White, 
+				s.Draw(layers[(byte)(entity.Ground_patch_above ? DrawLayers.DecalsTop : DrawLayers.Decals)], v, Color.White, 
 					camera.Zoom, 0, DrawFlag.None);
 			}
 			if (entity.Sprite != null)
 			{
 				IDrawSpriteEntity s = entity.Sprite.GetDrawSprite(Variation, Direction, ChunkDrawHelper.direction_sprite);
 				s.Draw(layers, v, Color.White, 
-					(byte)DrawLayer.Main, (byte)DrawLayer.Shadow, (byte)DrawLayer.FlowSign,
+					(byte)DrawLayers.EntityMiddle, (byte)DrawLayers.ShadowsEntityMiddle, (byte)DrawLayers.ShadowsGroundEntity,
 					camera.Zoom, 0, DrawFlag.None);
 
 				// Lights and particles share the draw_particles switch, so turning it off hides
 				// both.
 				if (s.Has_lights && draw_particles)
 				{
-					s.DrawLights(layers, v, (byte)DrawLayer.Main, (byte)DrawLayer.Shadow, Variation,
+					s.DrawLights(layers, v, (byte)DrawLayers.EntityMiddle, (byte)DrawLayers.ShadowsEntityMiddle, Variation,
 						camera.Zoom, 0, DrawFlag.None);
 				}
 			}
@@ -117,7 +117,7 @@ namespace Sweet_Transit.World.User
 				}
 			}
 			if(mask != null)
-				mask.Draw(layers[(byte)DrawLayer.Foundation], v, Color.White, 
+				mask.Draw(layers[(byte)DrawLayers.WaterInfo], v, Color.White, 
 					camera.Zoom, 0, DrawFlag.None);
 			if (DrawSounds())
 			{
@@ -150,10 +150,10 @@ namespace Sweet_Transit.World.User
 		{
 			Vector2 v = camera.WorldToScreen(position);
 			if (entity.Sprite != null)
-				entity.Sprite.GetDrawSprite(Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(byte)DrawLayer.Main], v, color,
+				entity.Sprite.GetDrawSprite(Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(byte)DrawLayers.EntityMiddle], v, color,
 					camera.Zoom, 0, DrawFlag.None);
 			if (mask != null)
-				mask.Draw(layers[(byte)DrawLayer.Foundation], v, Color.White,
+				mask.Draw(layers[(byte)DrawLayers.WaterInfo], v, Color.White,
 					camera.Zoom, 0, DrawFlag.None);
 		}
 		/// <summary>
@@ -290,7 +290,7 @@ namespace Sweet_Transit.World.User
 		public override void DrawGhost(Camera camera, DrawSpriteCollectionLayers layers, Color color)
 		{
 			if (entity.Sprite != null)
-				entity.Sprite.GetDrawSprite(Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(byte)DrawLayer.Ghost], 
+				entity.Sprite.GetDrawSprite(Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(byte)DrawLayers.ShadowsRailsMiddle], 
 					camera.WorldToScreen(position), color,
 					camera.Zoom, 0, DrawFlag.None);
 		}

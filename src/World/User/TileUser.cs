@@ -228,14 +228,14 @@ namespace Sweet_Transit.World.User
         /// Top/bottom step X and left/right step Y. Each returns null off the map, so every caller
         /// must null-check except where only interior tiles are reached.
         /// </summary>
-        public TileUser ConnectionTopLeft { get { return WorldChunkHandler.GetUserOrNull(new(X-1,Y-1)); } }
-        public TileUser ConnectionTop { get { return WorldChunkHandler.GetUserOrNull(new(X - 1, Y)); } }
-        public TileUser ConnectionTopRight { get { return WorldChunkHandler.GetUserOrNull(new(X - 1, Y + 1)); } }
-        public TileUser ConnectionLeft { get { return WorldChunkHandler.GetUserOrNull(new(X, Y-1)); } }
-        public TileUser ConnectionRight { get { return WorldChunkHandler.GetUserOrNull(new(X, Y + 1)); } }
-        public TileUser ConnectionBottomLeft { get { return WorldChunkHandler.GetUserOrNull(new(X + 1, Y - 1)); } }
-        public TileUser ConnectionBottom { get { return WorldChunkHandler.GetUserOrNull(new(X + 1, Y)); } }
-        public TileUser ConnectionBottomRight { get { return WorldChunkHandler.GetUserOrNull(new(X + 1, Y + 1)); } }
+        public TileUser ConnectionTopLeft { get { return WorldChunkHandler.GetUserOrNull(new Point(X-1,Y-1)); } }
+        public TileUser ConnectionTop { get { return WorldChunkHandler.GetUserOrNull(new Point(X - 1, Y)); } }
+        public TileUser ConnectionTopRight { get { return WorldChunkHandler.GetUserOrNull(new Point(X - 1, Y + 1)); } }
+        public TileUser ConnectionLeft { get { return WorldChunkHandler.GetUserOrNull(new Point(X, Y-1)); } }
+        public TileUser ConnectionRight { get { return WorldChunkHandler.GetUserOrNull(new Point(X, Y + 1)); } }
+        public TileUser ConnectionBottomLeft { get { return WorldChunkHandler.GetUserOrNull(new Point(X + 1, Y - 1)); } }
+        public TileUser ConnectionBottom { get { return WorldChunkHandler.GetUserOrNull(new Point(X + 1, Y)); } }
+        public TileUser ConnectionBottomRight { get { return WorldChunkHandler.GetUserOrNull(new Point(X + 1, Y + 1)); } }
 
         /// <summary>
         /// The edge flag is only computed when asked for; tiles built with edge false never count

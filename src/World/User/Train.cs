@@ -257,12 +257,12 @@ public class Train : WorldUser, ICameraTrack, ICameraTrackGet, IWorldUserInfo, I
     public void AttachWagonToEnd(BuildItemSettings settings) {
         // Reservations are removed while the old wheel layout is still valid. They are made again
         // after the wagon has been added.
-        if (wagons.Length != 0) {
+        if (this.wagons.Length != 0) {
             Unreserve();
         }
-        float amount = settings.buffer;
+        float amount = (float)settings.buffer;
         WagonPositioning positions;
-        if (wagons.Length == 0) {
+        if (this.wagons.Length == 0) {
             var rails = (IRailsUser)settings.world_user;
             positions = new(settings.buffer_bool ? rails.Connection_end : rails.Connection_start, amount);
             positions.insert = true;
@@ -270,7 +270,7 @@ public class Train : WorldUser, ICameraTrack, ICameraTrackGet, IWorldUserInfo, I
             positions = new(this);
         }
         // The first wagon is never flipped by buffer_bool. Only later wagons take that flag.
-        var wagon = new WagonUser(positions, (WagonEntity)settings.entity, this, wagons.Length != 0 && settings.buffer_bool, (ushort)wagons.Length);
+        var wagon = new WagonUser(positions, (WagonEntity)settings.entity, this, this.wagons.Length != 0 && settings.buffer_bool, (ushort)this.wagons.Length);
         if (Inverted) {
             wagon.Flip();
         }

@@ -333,7 +333,7 @@ namespace Sweet_Transit.World.User
                     draw_flags = CustomGraphics.Drawing.DrawFlag.TrainVertical;
                 }
 
-                sprite.Draw(layers, flat_point, Color.White * opacity, ChunkDrawHelper.train_type, ChunkDrawHelper.train_type_shade, ChunkDrawHelper.train_type_outline, camera.Zoom, flags:draw_flags);
+                sprite.Draw(layers, flat_point, Color.White * opacity, ChunkDrawHelper.train_type, ChunkDrawHelper.train_type_shade, ChunkDrawHelper.train_type_outline, camera.Zoom, flag:draw_flags);
 
                 if (mask != null)
                 {
@@ -346,7 +346,7 @@ namespace Sweet_Transit.World.User
                 }
 
                 front_point.Draw(camera, layers, entity.Front_wheels, entity.Fake_wheels, back_point);
-                back_point.Draw(camera, layers, entity.Back_wheels);
+                back_point.Draw(camera, layers, entity.Back_wheels, null, null);
 
                 if (particles != null)
                 {
@@ -598,7 +598,7 @@ namespace Sweet_Transit.World.User
                 }
 
                 front_point.DrawBuildModeBridge(camera, layers, entity.Front_wheels, entity.Front_wheels_pitch, color_b, entity.Fake_wheels, back_point);
-                back_point.DrawBuildModeBridge(camera, layers, entity.Back_wheels, entity.Back_wheels_pitch, color_b);
+                back_point.DrawBuildModeBridge(camera, layers, entity.Back_wheels, entity.Back_wheels_pitch, color_b, null, null);
             }
             else
             {
@@ -638,7 +638,7 @@ namespace Sweet_Transit.World.User
                 }
 
                 front_point.DrawBuildMode(camera, layers, entity.Front_wheels, color_b, entity.Fake_wheels, back_point);
-                back_point.DrawBuildMode(camera, layers, entity.Back_wheels, color_b);
+                back_point.DrawBuildMode(camera, layers, entity.Back_wheels, color_b, null, null);
             }
             if (camera.Zoom > 0.4f)
                 UpdateSounds(camera);
@@ -729,7 +729,7 @@ namespace Sweet_Transit.World.User
                 }
 
                 front_point.DrawGhostBridge(camera, layers, color, entity.Front_wheels, entity.Front_wheels_pitch, entity.Fake_wheels, back_point);
-                back_point.DrawGhostBridge(camera, layers, color, entity.Back_wheels, entity.Back_wheels_pitch);
+                back_point.DrawGhostBridge(camera, layers, color, entity.Back_wheels, entity.Back_wheels_pitch, null, null);
             }
             else
             {
@@ -756,7 +756,7 @@ namespace Sweet_Transit.World.User
                 }
 
                 front_point.DrawGhost(camera, layers, color, entity.Front_wheels, entity.Fake_wheels, back_point);
-                back_point.DrawGhost(camera, layers, color, entity.Back_wheels);
+                back_point.DrawGhost(camera, layers, color, entity.Back_wheels, null, null);
             }
         }
 

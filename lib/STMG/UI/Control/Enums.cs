@@ -5,8 +5,8 @@ namespace STMG.UI.Control
     {
         Absolute, Relative,
         Absolut = Absolute, ABSOLUTE = Absolute, ABSOLUTE_EQUAL = Absolute, Pixel = Absolute, PIXEL = Absolute, Pixels = Absolute, Fixed = Absolute, Static = Absolute,
-        Exact = Absolute, Point = Absolute, size_absolute = Absolute, Independent = Absolute, ContainFixed = Absolute,
-        RELATIVE = Relative, Weight = Relative, Weighted = Relative, Proportion = Relative, Ratio = Relative, Percent = Relative, Procentage = Relative,
+        Exact = Absolute, Point = Absolute, Global = Absolute, size_absolute = Absolute, Independent = Absolute, ContainFixed = Absolute,
+        RELATIVE = Relative, Local = Relative, Weight = Relative, Weighted = Relative, Proportion = Relative, Ratio = Relative, Percent = Relative, Procentage = Relative,
         Multiplier = Relative, Part = Relative, Remainder = Relative, RemainingSpace = Relative, Fill = Relative, Stretch = Relative, Expand = Relative,
         Elastic = Relative, Dynamic = Relative, Uniform = Relative, size_relative = Relative, RelativeMax = Relative, Auto = Relative, Automatic = Relative,
         Content = Relative, FIT = Relative, Min = Relative, Present = Relative, Overflow = Relative, Grid = Relative,
@@ -18,7 +18,7 @@ namespace STMG.UI.Control
         left = Left, LEFT = Left,
         center = Center, CENTER = Center, Centered = Center, Centre = Center, Mid = Center, Middle = Center, StretchedMiddle = Center,
         right = Right,
-        stretch = Stretch, STRETCH = Stretch, Stretched = Stretch, Expand = Stretch, Extend = Stretch, Fill = Stretch,
+        stretch = Stretch, STRETCH = Stretch, justified = Stretch, Stretched = Stretch, Expand = Stretch, Extend = Stretch, Fill = Stretch,
     }
 
     public enum VerticalAlignment
