@@ -218,7 +218,7 @@ namespace Sweet_Transit
             float zoom = 0.75f;
             // Only a Dpi above 100 raises the zoom, to Dpi / 100. For example, 150 gives 1.5,
             // which the clamp then limits to 1.3.
-            if (Main.window.Dpi > 100)
+            if (Main.window != null && Main.window.Dpi > 100)
                 zoom = Math.Max(zoom, Main.window.Dpi / 100f);
 
             zoom = Math.Clamp(zoom, 0.55f, 1.3f);

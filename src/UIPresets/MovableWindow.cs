@@ -84,7 +84,7 @@ public class MovableWindow
         _button4.vertical_alignment = VerticalAlignment.Bottom;
         main_controls.Transfer(_button4);
 
-        ResizeLogic.AttachBottom(_button4, main_controls, start_resizing);
+        ResizeLogic.AttachBottom(_button4, main_controls, start_resizing, null);
         ResizeLogic.AttachRight(_button4, main_controls, null, stop_resizing);
 
         // Left Bottom
@@ -96,7 +96,7 @@ public class MovableWindow
 
         // Same split as the right corner: start goes to the bottom attachment, stop to the left
         // one.
-        ResizeLogic.AttachBottom(_button5, main_controls, start_resizing);
+        ResizeLogic.AttachBottom(_button5, main_controls, start_resizing, null);
         ResizeLogic.AttachLeft(_button5, main_controls, null, stop_resizing);
     }
 

@@ -174,7 +174,7 @@ namespace Sweet_Transit.UIPresets
                 ControlCollection stretched = new ControlCollection(ContentRectangle.Stretched);
                 controlContainer.TransferContent(stretched);
                 // Editable names are capped at 50 characters.
-                TextBlock _header_name_text_label = TextBlockPresets.Get(name, 22f, bolded: true);
+                TextBlock _header_name_text_label = TextBlockPresets.Get(name, 22f, bold: true);
                 _header_name_text_label.character_limit = 50;
                 stretched.Transfer(_header_name_text_label);
                 // Each edit recolours the text red while the name fails validation. The zoom

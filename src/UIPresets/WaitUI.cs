@@ -91,7 +91,7 @@ namespace Sweet_Transit.UIPresets
             (
                 GraphicsCollection.Loading_back, 
                 GraphicsCollection.Loading_front, 
-                baseObj: load_info
+                null, load_info
             );
             indicator.horizontal_alignment = HorizontalAlignment.Middle;
             indicator.vertical_alignment = VerticalAlignment.Middle;

@@ -118,7 +118,7 @@ public static class WorldProblemIcons
 	private static void Draw(CustomGraphics.SpriteBase sprite, Vector2 position, DrawSpriteCollectionLayers layers)
 	{
 		// All icons go to layer 24 and scale with the UI zoom base setting.
-		sprite.Draw(layers[24], 0, 0, position, GetColor(), Main.settings.ui_zoom_base);
+		sprite.Draw(layers[24], 0, 0, position, GetColor(), Main.settings.ui_zoom_base, 0);
 	}
 
 	/// <summary>

@@ -47,7 +47,7 @@ namespace Sweet_Transit.World
             set
             {
                 // Any change to a chunk's map also marks the whole world map for redrawing.
-                if (value) World.world_map.redraw_map = true;
+                if (value && World.world_map != null) World.world_map.redraw_map = true;
 
                 redraw_map = value;
             }

@@ -134,7 +134,9 @@ namespace Sweet_Transit.World
             }
 
             // Must run after the unlock arrays exist, since it unlocks start entities through
-            // GetUnlock.
+            // GetUnlock. Their goods and people unlocks write through Main.World.threshold, which
+            // must already be this system.
+            Main.World.threshold = this;
             GenerateConditions();
 
             Population = new PopulationCounter();

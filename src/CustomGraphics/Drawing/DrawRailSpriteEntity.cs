@@ -68,12 +68,12 @@ public class DrawRailSpriteEntity : IDrawSprite
     /// </summary>
     public virtual void Draw(DrawSpriteCollectionLayers layers, Vector2 center, Color color, float zoom = 1, float sort_offset = 0, DrawFlag flag = 0)
     {
-        ground.Draw(layers[(int)LayerId.Rail_ground], center, color, zoom, sort_offset, flag);
-        middle.Draw(layers[(int)LayerId.Rail_top], center, color, zoom, sort_offset, flag);
-        top.Draw(layers[(int)LayerId.RailSignals], center, color, zoom, sort_offset, flag);
-        DrawSpriteEntity.DrawShape(ground_shape, layers[(int)LayerId.Editor2], center, zoom, sort_offset, flag);
-        DrawSpriteEntity.DrawShape(middle_shape, layers[(int)LayerId.Editor3], center, zoom, sort_offset, flag);
-        DrawSpriteEntity.DrawShape(top_shape, layers[(int)LayerId.Editor5], center, zoom, sort_offset, flag);
+        ground.Draw(layers[(int)DrawLayers.RailsGround], center, color, zoom, sort_offset, flag);
+        middle.Draw(layers[(int)DrawLayers.RailsMiddle], center, color, zoom, sort_offset, flag);
+        top.Draw(layers[(int)DrawLayers.RailsTop], center, color, zoom, sort_offset, flag);
+        DrawSpriteEntity.DrawShape(ground_shape, layers[(int)DrawLayers.ShadowsRailsGround], center, zoom, sort_offset, flag);
+        DrawSpriteEntity.DrawShape(middle_shape, layers[(int)DrawLayers.ShadowsRailsMiddle], center, zoom, sort_offset, flag);
+        DrawSpriteEntity.DrawShape(top_shape, layers[(int)DrawLayers.ShadowsRailsTop], center, zoom, sort_offset, flag);
     }
     /// <summary>
     /// Build-mode preview tints only the middle and top parts. The ground part and the shape
@@ -91,8 +91,8 @@ public class DrawRailSpriteEntity : IDrawSprite
         {
             color = BuildData.Color_world_collision;
         }
-        middle.Draw(layers[(int)LayerId.Rail_top], center, color, zoom, sort_offset, flag);
-        top.Draw(layers[(int)LayerId.RailSignals], center, color, zoom, sort_offset, flag);
+        middle.Draw(layers[(int)DrawLayers.RailsMiddle], center, color, zoom, sort_offset, flag);
+        top.Draw(layers[(int)DrawLayers.RailsTop], center, color, zoom, sort_offset, flag);
     }
     public virtual void Draw(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, Vector2 center, Color color, float zoom = 1, float sort_offset = 0, DrawFlag flag = 0)
     {

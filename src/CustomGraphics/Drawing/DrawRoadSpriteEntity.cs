@@ -36,7 +36,7 @@ public class DrawRoadSpriteEntity : IDrawSprite
     }
     public void DrawLights(DrawSpriteCollectionLayers layers, Vector2 center, int variation, float zoom = 1, float sort_offset = 0, DrawFlag flag = 0)
     {
-        top?.DrawLights(layers, center, (int)LayerId.Road_top3, (int)LayerId.Lights_road, variation, zoom, sort_offset, flag);
+        top?.DrawLights(layers, center, (int)DrawLayers.EntityMiddle, (int)DrawLayers.ShadowsGroundLight, variation, zoom, sort_offset, flag);
     }
 
     public virtual void Draw(DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> layer, Vector2 center, Color color, float zoom = 1, float sort_offset = 0, DrawFlag flag = 0)
@@ -48,8 +48,8 @@ public class DrawRoadSpriteEntity : IDrawSprite
     {
         // Only the ground takes the entity's blend color. The top keeps the caller's color
         // unchanged.
-        ground.Draw(layers[(int)LayerId.Road_ground], center, color.Multiply(ground_blend), zoom, sort_offset, flag);
-        top?.Draw(layers, center, color, (int)LayerId.Road_top3, (int)LayerId.Road_top, (int)LayerId.Road_top2, zoom, sort_offset, flag);
+        ground.Draw(layers[(int)DrawLayers.Decals], center, color.Multiply(ground_blend), zoom, sort_offset, flag);
+        top?.Draw(layers, center, color, (int)DrawLayers.EntityMiddle, (int)DrawLayers.ShadowsEntityMiddle, (int)DrawLayers.ShadowsGroundEntity, zoom, sort_offset, flag);
     }
     /// <summary>
     /// Unlike the normal draw, build mode leaves out the ground blend, so the preview tint is shown
@@ -57,8 +57,8 @@ public class DrawRoadSpriteEntity : IDrawSprite
     /// </summary>
     public virtual void DrawBuildMode(DrawSpriteCollectionLayers layers, Vector2 center, Color color, float zoom = 1, float sort_offset = 0, DrawFlag flag = 0)
     {
-        ground.Draw(layers[(int)LayerId.Road_ground], center, color, zoom, sort_offset, flag);
-        top?.Draw(layers, center, color, (int)LayerId.Road_top3, (int)LayerId.Road_top, (int)LayerId.Road_top2, zoom, sort_offset, flag);
+        ground.Draw(layers[(int)DrawLayers.Decals], center, color, zoom, sort_offset, flag);
+        top?.Draw(layers, center, color, (int)DrawLayers.EntityMiddle, (int)DrawLayers.ShadowsEntityMiddle, (int)DrawLayers.ShadowsGroundEntity, zoom, sort_offset, flag);
     }
     public virtual void Draw(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, Vector2 center, Color color, float zoom = 1, float sort_offset = 0, DrawFlag flag = 0)
     {
@@ -72,6 +72,6 @@ public class DrawRoadSpriteEntity : IDrawSprite
     }
     public virtual void DrawVisualization(DrawSpriteCollectionLayers layers, Vector2 center, Color color, float zoom = 1, float sort_offset = 0)
     {
-        visualization.Draw(layers[(int)LayerId.Editor], center, color, zoom, sort_offset);
+        visualization.Draw(layers[(int)DrawLayers.DecalsTop], center, color, zoom, sort_offset);
     }
 }

@@ -6,7 +6,7 @@ using STMG.Drawing;
 namespace Sweet_Transit.CustomGraphics.Drawing;
 
 /// <summary>
-/// Per-frame draw state: one sprite collection per LayerId, the ground transition batches, the
+/// Per-frame draw state: one sprite collection per DrawLayers value, the ground transition batches, the
 /// sound counts and the sampled color-state counters.
 /// </summary>
 public class DrawSpriteCollectionLayers
@@ -37,8 +37,8 @@ public class DrawSpriteCollectionLayers
     }
 
     /// <summary>
-    /// Indexed by LayerId cast to int. The layer count passed to the constructor must cover every
-    /// LayerId in use.
+    /// Indexed by DrawLayers cast to int. The layer count passed to the constructor must cover every
+    /// DrawLayers value in use.
     /// </summary>
     public DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> this[int layer] => layers[layer];
 

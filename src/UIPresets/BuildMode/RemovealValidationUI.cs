@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework;
 using Sweet_Transit.Entity;
 using Sweet_Transit.GameData;
 using STVisual;
+using STVisual.Utility;
 using Sweet_Transit.World.User;
 
 namespace Sweet_Transit.UIPresets.BuildMode;

@@ -56,7 +56,7 @@ namespace Sweet_Transit.UIPresets.City
                 Main.World.selected.additional_draw = null;
                 Main.World.selected.additional_draw_map = null;
 
-                Main.World.selected.Select(User);
+                Main.World.selected.Select((ISelectable)User);
             };
         }
 

@@ -260,7 +260,7 @@ public class BiomeSelector
         
         // The header row with add, remove and reorder buttons is always shown, so the first spawn
         // can be added to an empty list.
-        spawn_grid.Transfer(GetDecoDropdown(), row: 0, width: 2);
+        spawn_grid.Transfer(GetDecoDropdown(), 0, 0, 2);
         if (spawn == null)
             return;
 

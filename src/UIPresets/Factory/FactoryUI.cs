@@ -298,7 +298,7 @@ namespace Sweet_Transit.UIPresets.Factory
 
             button.OnButtonPress += delegate
             {
-                user.Enable(!user.Enabled);
+                user.Enable(!user.Enabled, false);
             };
 
             button.OnMouseStillTime += delegate

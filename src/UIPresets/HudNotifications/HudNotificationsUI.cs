@@ -209,7 +209,7 @@ namespace Sweet_Transit.UIPresets.HudNotifications
 
 			routes.OnButtonPress += delegate
 			{
-				RoutesUI.Open();
+				RoutesUI.Open(null);
 			};
 
 			routes.OnUpdate += delegate

@@ -217,7 +217,7 @@ namespace Sweet_Transit.UIPresets.HudNotifications
 			/* Pollution automatically gives build mode */
 			if (Cycle == Main.World.Problems.Pollution)
 			{
-				Main.World.build_data.SetBuildMode(BuildID.Pollution);
+				Main.World.build_data.SetBuildMode(BuildID.Pollution, 0);
 			}
 		}
 		private void GetIcon()

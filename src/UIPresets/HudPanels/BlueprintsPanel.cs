@@ -186,7 +186,7 @@ namespace Sweet_Transit.UIPresets.HudPanels
 
             if (old == selected && open)
             {
-                Main.World.build_data.SetBuildMode(BuildID.Blueprint);
+                Main.World.build_data.SetBuildMode(BuildID.Blueprint, -1);
 
                 BlueprintMode mode = Main.World.build_data.Build_mode as BlueprintMode;
                 if (mode == null) return;

@@ -42,7 +42,7 @@ namespace Sweet_Transit.UIPresets.HudPanels {
             this.scroll = ScrollPresets.GetBasicVertical(null);
 
             this.main_collection = new(new(0, 0, 0, Height));
-            this.main_collection.horizontal_alignment = STMG.UI.HorizontalAlignment.Right;
+            this.main_collection.horizontal_alignment = STMG.UI.Control.HorizontalAlignment.Right;
             this.main_collection.OnUpdate += this.Update;
             this.scroll.SetContent(this.main_collection);
 

@@ -986,7 +986,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
 		private Label GetLabel(out Label label, HorizontalAlignment alignment = HorizontalAlignment.Center, bool bold = false)
 		{
-			label = bold ? LabelPresets.GetDefaultBoldCenter() : LabelPresets.GetDefaultCenter();
+			label = bold ? LabelPresets.GetDefaultBoldCenter("") : LabelPresets.GetDefaultCenter("");
 			label.Color = LabelPresets.Color_silver;
 			label.horizontal_alignment = alignment;
 			return label;

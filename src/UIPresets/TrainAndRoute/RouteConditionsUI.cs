@@ -292,14 +292,14 @@ public class RouteConditionsUI
             // The item id picks the condition type. An id with no case gives null and returns
             // early.
             case 0: condition = new WaitCondition(20); break;
-            case 1: condition = new CargoCondition(1); break;
-            case 2: condition = new CargoCondition(0, reverse:true); break;
-            case 3: condition = new PassengersCondition(1); break;
-            case 4: condition = new PassengersCondition(0, reverse:true); break;
+            case 1: condition = new CargoCondition(1, false); break;
+            case 2: condition = new CargoCondition(0, less:true); break;
+            case 3: condition = new PassengersCondition(1, false); break;
+            case 4: condition = new PassengersCondition(0, less:true); break;
             case 5: condition = new CompleteCondition(); break;
-            case 6: condition = new FuelCondition(1); break;
-            case 7: condition = new RestedCondition(1); break;
-            case 8: condition = new RestedCondition(0, reverse:true); break;
+            case 6: condition = new FuelCondition(1, false); break;
+            case 7: condition = new RestedCondition(1, false); break;
+            case 8: condition = new RestedCondition(0, less:true); break;
             case 9: condition = new WaitUntilCondition(0.5f); break;
         }
         if (condition==null)

@@ -93,7 +93,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
 
             // Clicking the button while a dropdown is already open closes it instead of opening a
             // second one.
-            if (Main.ui.RemoveNestedControlsByParent(dropdown))
+            if (Main.ui.RemoveNestedControlsByParent(this.dropdown))
                 return;
 
             var entries = new IdItem[count];

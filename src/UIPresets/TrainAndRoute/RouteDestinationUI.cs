@@ -147,11 +147,11 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             id_container.vertical_alignment = VerticalAlignment.Stretch;
             id_container.Mouse_visible = false;
             main_collection.Transfer(id_container);
-            label_id = LabelPresets.GetDefaultCenter();
+            label_id = LabelPresets.GetDefaultCenter("");
             label_id.Color = LabelPresets.Color_gold;
             id_container.TransferContent(label_id);
             
-            label_name = LabelPresets.GetDefault();
+            label_name = LabelPresets.GetDefault("");
             label_name.vertical_alignment = VerticalAlignment.Center;
             label_name.Location_local = new(56, 0);
             label_name.Color = LabelPresets.Color_gold;

@@ -461,12 +461,12 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
                 TrainPath _path = new TrainPath(null);
                 // The search is tried from the chosen connection, then from its opposite; if both
                 // fail, the segment is flagged and keeps its old path.
-                TrainPathFinding.FindPath(_path, connection, target, node.Station, user: -1);
+                TrainPathFinding.FindPath(_path, connection, target, node.Station, -1);
 
                 if (_path.Count == 0)
                 {
 
-                    TrainPathFinding.FindPath(_path, connection.GetOposite(), target, node.Station, user: -1);
+                    TrainPathFinding.FindPath(_path, connection.GetOposite(), target, node.Station, -1);
 
                     if (_path.Count == 0)
                     {

@@ -338,7 +338,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
 
                     // There is one and/or toggle between each pair of rows, and toggle i follows
                     // condition i.
-                    and_or[i].Set(conditions[i].Condition.Is_and);
+                    and_or[i].Set(conditions[i].Condition.Is_and, null);
 
                 }
 

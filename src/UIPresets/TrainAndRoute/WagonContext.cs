@@ -189,7 +189,7 @@ public class WagonContext : ContextTemplate
         Button _button = ButtonPresets.Text(new(0, -40, 0, 40), Main.data.Localization.GetSettings("all"));
         _button.horizontal_alignment = HorizontalAlignment.Center;
         _button.OnMousePress += () => {
-            Main.World.selected.Select(user.Get_select_user);
+            Main.World.selected.Select((ISelectable)user.Get_select_user);
         };
         _button.OnUpdate += () => {
             // The "all" button is disabled while the whole train is already selected.
@@ -929,7 +929,7 @@ public class WagonContext : ContextTemplate
     }
     void FillGoods(IdItem item, ContainerTrain container)
     {
-        _ = container.Fill(item.id, container.Free);
+        container.Fill(item.id, container.Free);
         ((Train)user.Get_select_user).CalculateMass();
     }
     #endregion

@@ -373,7 +373,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 				dropdown.Add(GetWagons(Main.World.train_presets[i], Color.White, user.Data.Max_train_length, ExpandWagonDropdown));
 			// The visible rows come to roughly 70% of the back-buffer height divided into 70-pixel
 			// rows.
-			ButtonPresets.PopulateEngravingDropdown(dropdown.ToArray(), template.info, SelectPreset, null, (int)(Main.graphics.PreferredBackBufferHeight * 0.7f / 70), orientation: true);
+			ButtonPresets.PopulateEngravingDropdown(dropdown.ToArray(), template.info, SelectPreset, null, (int)(Main.graphics.PreferredBackBufferHeight * 0.7f / 70), above: true);
 		}
 		public static IControl GetWagons(WagonList wagons, Color color, float length, Action repopulate = null)
 		{
@@ -624,7 +624,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 		{
 			TooltipListItem[] stats = new TooltipListItem[]
 			{
-				new TooltipListItem(Main.data.Localization.GetDepotUI("length_tiles"), () => user.Data.Items.GetRounded()),
+				new TooltipListItem(Main.data.Localization.GetDepotUI("length_tiles"), () => ((float)user.Data.Items).GetRounded()),
 				new TooltipListItem(Main.data.Localization.GetDepotUI("max_train_length"), () => user.Data.Max_train_length.GetRounded()),
 			};
 			var tooltip = TooltipPreset.GetAdvanced(Main.data.Localization.GetGeneral("info"));

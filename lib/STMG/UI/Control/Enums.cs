@@ -34,7 +34,8 @@ namespace STMG.UI.Control
 
     public enum ControlTags : short { Challenge_start = 30100, Showcase_button }
 
-    public enum Icons { problem }
+    // Its one caller passes it where an int is taken (TooltipPreset.GetAdvanced, min_width): 0 leaves the width free.
+    public static class Icons { public const int problem = 0; }
 
     // Type tag written in front of a structure's saved data, like the (byte)UserType tags of other users.
     public static class StructureType { public const byte Structure = 0; }
