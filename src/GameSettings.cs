@@ -383,10 +383,6 @@ namespace Sweet_Transit
             return ini;
 		}
 
-		/// <summary>
-		/// The copy leaves out dark_mode-independent modding paths; mods_alternative_path keeps its
-		/// empty default.
-		/// </summary>
 		public GameSettings Copy()
 		{
 			return new GameSettings()
@@ -432,7 +428,8 @@ namespace Sweet_Transit
                 advisor = advisor,
                 problems = problems,
                 fast_start = fast_start,
-                mouse_pan = mouse_pan
+                mouse_pan = mouse_pan,
+                mods_alternative_path = mods_alternative_path
             };
 		}
 

@@ -71,7 +71,9 @@ namespace Sweet_Transit.World {
             on_unlock = null;
         }
         void GeneratePrompt() {
-            HudNotifications.AchievementUI.Show(this);
+            // A run without graphics (the headless start) has no HUD to show the toast on.
+            if (Main.graphics != null)
+                HudNotifications.AchievementUI.Show(this);
         }
         #endregion
         #region Set

@@ -83,7 +83,8 @@ namespace Sweet_Transit.World
             this.selection_group.GetData(header, stream);
             this.selected.GetData(header, stream);
             this.camera.GetDataCustom(stream);
-            HudInfoUI.UI.GetData(header, stream);
+            // Without graphics (headless) there is no HUD: an empty pinned-goods list is written.
+            if (HudInfoUI.UI != null) HudInfoUI.UI.GetData(header, stream); else stream += 0;
 			this.Tutorial.GetData(header, stream);
 
 			stream += HudNotificationsUI.GetSelected();
@@ -257,7 +258,9 @@ namespace Sweet_Transit.World
             this.selection_group.SetData(header, stream);
             this.selected.SetData(header, stream);
             this.camera.SetDataCustom(stream);
-            HudInfoUI.UI.SetData(header, stream);
+            // Without a HUD the pinned goods (entity id, visibility, position) are skipped.
+            if (HudInfoUI.UI != null) HudInfoUI.UI.SetData(header, stream);
+            else for (int c = (int)stream; c > 0; c--) { int e = stream; bool v = stream; byte p = stream; }
 
             if (header.version < new Version(0, 1, 20))
             {
@@ -287,7 +290,9 @@ namespace Sweet_Transit.World
                 }
 			}
 
-			this.Tutorial.Prepare();
+			// As in WorldMaker.NewWorld, the tutorial is only set up with graphics.
+			if (Main.graphics != null)
+				this.Tutorial.Prepare();
 
 			if (header.version > new Version(0, 1, 30))
             {

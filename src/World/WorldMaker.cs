@@ -681,6 +681,8 @@ namespace Sweet_Transit.World
             {
                 ReadingStream _stream_copy = stream.GetThreadCopy();
                 _stream_copy.pos = header.pos_chunks[i];
+                // Each chunk block starts with its id (Chunk.GetData), which the loading constructor does not read.
+                int _id = _stream_copy;
                 int _i = i;
                 // The slot is reset before the task fills it, so no old chunk is left in place if
                 // a task has not run yet.

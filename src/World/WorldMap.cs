@@ -214,7 +214,7 @@ namespace Sweet_Transit.World
             });
             ThreadWorker.Background_tasks.Clear();
 
-            texture.Dispose();
+            texture?.Dispose();
         }
 
 

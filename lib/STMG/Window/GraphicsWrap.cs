@@ -72,10 +72,11 @@ namespace STMG.Utility {
 		}
 
 		// Runs queued calls on the main thread for up to max_ms milliseconds, but at least
-		// min_calls of them when there are that many.
+		// min_calls of them when there are that many. Off the main thread (a worker waiting on
+		// others) nothing can run, so it returns.
 		public static void Flush(int max_ms, int min_calls = 1) {
-			SetMainThread();
-			run_monogame_queue?.Invoke();
+			if(!OnMainThread) return;
+			if(main_thread != -1) run_monogame_queue?.Invoke();
 			long start = Environment.TickCount64;
 			int done = 0;
 			while(true) {

@@ -66,25 +66,21 @@ namespace STVisual.Utility
             }
         }
 
-        /// <summary>Interval count, then per interval: value count, the values, last.</summary>
+        /// <summary>Per interval: last, then its values (the interval sizes are the constructor's).</summary>
         public void GetData(SavingStream stream)
         {
-            stream.Add(intervals.Length);
             for (int i = 0; i < intervals.Length; i++)
             {
-                stream.Add(intervals[i].values.Length);
-                for (int j = 0; j < intervals[i].values.Length; j++) WriteValue(stream, intervals[i].values[j]);
                 stream.Add(intervals[i].last);
+                for (int j = 0; j < intervals[i].values.Length; j++) WriteValue(stream, intervals[i].values[j]);
             }
         }
         public void SetData(ReadingStream stream)
         {
-            intervals = new Interval[stream.ReadInt32()];
             for (int i = 0; i < intervals.Length; i++)
             {
-                T[] values = new T[stream.ReadInt32()];
-                for (int j = 0; j < values.Length; j++) values[j] = ReadValue(stream);
-                intervals[i] = new Interval(values, stream.ReadInt32());
+                intervals[i].last = stream.ReadInt32();
+                for (int j = 0; j < intervals[i].values.Length; j++) intervals[i].values[j] = ReadValue(stream);
             }
         }
 

@@ -35,7 +35,7 @@ namespace Sweet_Transit.CustomGraphics.Shapes
             // 65536.
             indices = new ushort[24 * size * size + 30];
 
-            index_buffer = new IndexBuffer(device, typeof(ushort), indices.Length, BufferUsage.None);
+            index_buffer = new IndexBuffer(device, IndexElementSize.SixteenBits, indices.Length, BufferUsage.None);
             vertex_buffer = new VertexBuffer(device, VertexPositionColorTexture.VertexDeclaration, vertices.Length, BufferUsage.None);
 
             CalculateIndices();

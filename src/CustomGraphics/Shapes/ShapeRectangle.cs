@@ -17,7 +17,7 @@ namespace Sweet_Transit.CustomGraphics.Shapes
             // Vertices 4..7 are the edge line itself, 0..3 the outer offset and 8..11 the inner
             // offset; the triangles join outer to line and line to inner.
             indices = new ushort[] { 4, 1, 0, 4, 5, 1, 5, 2, 1, 5, 6, 2, 6, 3, 2, 6, 7, 3, 7, 0, 3, 7, 4, 0, 8, 5, 4, 8, 9, 5, 9, 6, 5, 9, 10, 6, 10, 7, 6, 10, 11, 7, 11, 4, 7, 11, 8, 4 };
-            index_buffer = new IndexBuffer(device, typeof(ushort), indices.Length, BufferUsage.None);
+            index_buffer = new IndexBuffer(device, IndexElementSize.SixteenBits, indices.Length, BufferUsage.None);
             index_buffer.SetData(indices);
 
             vertex_buffer = new VertexBuffer(device, VertexPositionColorTexture.VertexDeclaration, vertices.Length, BufferUsage.None);

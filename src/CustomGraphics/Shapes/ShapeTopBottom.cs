@@ -14,7 +14,7 @@ namespace Sweet_Transit.CustomGraphics.Shapes
             vertices = new VertexPositionColorTexture[8];
             indices = new ushort[] { 0, 1, 2, 0, 2, 3, 4, 5, 6, 4, 6, 7 };
 
-            index_buffer = new IndexBuffer(device, typeof(ushort), indices.Length, BufferUsage.None);
+            index_buffer = new IndexBuffer(device, IndexElementSize.SixteenBits, indices.Length, BufferUsage.None);
             index_buffer.SetData(indices);
 
             vertex_buffer = new VertexBuffer(device, VertexPositionColorTexture.VertexDeclaration, vertices.Length, BufferUsage.None);

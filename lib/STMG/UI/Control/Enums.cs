@@ -37,8 +37,8 @@ namespace STMG.UI.Control
     // Its one caller passes it where an int is taken (TooltipPreset.GetAdvanced, min_width): 0 leaves the width free.
     public static class Icons { public const int problem = 0; }
 
-    // Type tag written in front of a structure's saved data, like the (byte)UserType tags of other users.
-    public static class StructureType { public const byte Structure = 0; }
+    // The user type code StructureUser writes first in a save: the game reads it as UserID.Structure (3).
+    public static class StructureType { public const byte Structure = 3; }
 
     public interface IWeightSort
     {

@@ -5,7 +5,8 @@ namespace STMG.UI.Control
 {
     /// <summary>
     /// Columns and rows, each Absolute (a size in the grid's units) or Relative (a weight: the relative
-    /// ones share what the absolute ones leave, in proportion). A child fills its cell, or its span of
+    /// ones share what the absolute ones leave, in proportion; where there are none, the absolute
+    /// ones left at size 0 share it evenly). A child fills its cell, or its span of
     /// cells, and aligns in it by its own rectangle.
     /// </summary>
     public class Grid : ControlCollection
@@ -139,12 +140,17 @@ namespace STMG.UI.Control
                 else weights += Math.Max(p.value, 0);
             }
             float free = Math.Max(0, length - absolute);
+            // With no relative part on the axis, the absolute parts left without a size (0) share
+            // what is free, so a grid of such parts (ContainFixed, Fixed) still fills its area.
+            int unsized = 0;
+            if (weights <= 0)
+                foreach (Part p in parts) if (p.type == SizeType.Absolute && p.value == 0) unsized++;
             var edges = new float[parts.Length + 1];
             edges[0] = start;
             for (int i = 0; i < parts.Length; i++)
             {
                 Part p = parts[i];
-                float size = p.type == SizeType.Absolute ? p.value * zoom : weights > 0 ? free * Math.Max(p.value, 0) / weights : 0;
+                float size = p.type == SizeType.Absolute ? (unsized > 0 && p.value == 0 ? free / unsized : p.value * zoom) : weights > 0 ? free * Math.Max(p.value, 0) / weights : 0;
                 edges[i + 1] = edges[i] + size;
             }
             return edges;

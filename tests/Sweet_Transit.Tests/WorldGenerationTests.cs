@@ -1,0 +1,55 @@
+using Sweet_Transit.World;
+using Sweet_Transit.World.User;
+using Xunit;
+
+namespace Sweet_Transit.Tests {
+    [Collection("Game")]
+    public class WorldGenerationTests {
+        static string Terrain(GameWorld world) {
+            var text = new System.Text.StringBuilder();
+            foreach(var chunk in world.chunks)
+                foreach(TileUser tile in chunk.users)
+                    text.Append(tile.Is_water ? '~' : tile.Is_mountain ? '^' : '.');
+            return text.ToString();
+        }
+
+        [Fact]
+        public void NewGame_generates_the_world_the_settings_ask_for() {
+            GameWorld world = WorldDriver.NewWorld(1234, 4);
+
+            Assert.Same(world, Main.World);
+            Assert.True(world.loaded);
+            Assert.Equal(16, world.chunks.Length);
+            Assert.Equal(4 * Chunk.chunk_size, world.World_size.X);
+            string terrain = Terrain(world);
+            Assert.Equal(16 * Chunk.chunk_size * Chunk.chunk_size, terrain.Length);
+            // Generated land, not an empty or all-water map.
+            Assert.Contains('.', terrain);
+
+            // The same seed gives the same map; another seed another one.
+            Assert.Equal(terrain, Terrain(WorldDriver.NewWorld(1234, 4)));
+            Assert.NotEqual(terrain, Terrain(WorldDriver.NewWorld(4321, 4)));
+        }
+
+        [Fact]
+        public void Settings_code_pasted_back_gives_the_same_settings() {
+            NewWorldSettings settings = WorldDriver.Settings(777, 6);
+            settings.SetWidth(5);
+            settings.SetWater(0.25f);
+            settings.SetMountain(-0.1f);
+            settings.taxes = 1.5f;
+            settings.deposits[0] = 0.5f;
+
+            var pasted = new NewWorldSettings(settings.GetCode());
+
+            Assert.Equal(settings.GetCode(), pasted.GetCode());
+            Assert.Equal(5, pasted.Width);
+            Assert.Equal(777u, pasted.Seed);
+            Assert.Equal(0.25f, pasted.Water_offset);
+            Assert.Equal(1.5f, pasted.taxes);
+            Assert.Equal(0.5f, pasted.deposits[0]);
+            Assert.Same(settings.Game_rules, pasted.Game_rules);
+            Assert.Same(settings.Generator, pasted.Generator);
+        }
+    }
+}
