@@ -1,4 +1,8 @@
+using Microsoft.Xna.Framework;
+using Sweet_Transit.Entity;
 using Sweet_Transit.World;
+using Sweet_Transit.World.Build;
+using Sweet_Transit.World.User;
 
 namespace Sweet_Transit.Tests {
     // What the menu and the headless run do, in the game's own calls: a new world from settings
@@ -19,5 +23,53 @@ namespace Sweet_Transit.Tests {
         }
 
         public static void Advance(int frames) => Main.World.ForceUpdate(frames);
+
+        // A build as the game replays one without the mouse (BuildByHistory, CuratedBuild): the
+        // entity's build mode, made with the build HUD's hints blocked, validates the items and
+        // applies them. Structures are not selected after building, as a blueprint paste builds.
+        public static void Build(EntityWithCost entity, int direction, params Vector3[] positions) {
+            var items = new BuildItemSettings[positions.Length];
+            for(int i = 0; i < items.Length; i++) {
+                TileUser tile = WorldChunkHandler.GetUser(positions[i]);
+                // A signal's item holds the rail it goes on, as the signal preview sets it.
+                WorldUser rail = entity is RailSignalEntity ? tile.GetRailsUser()?.User : null;
+                items[i] = new BuildItemSettings() { entity = entity, position = tile.Position, tile = tile, direction = direction, world_user = rail };
+            }
+            BuildData data = Main.World.build_data;
+            data.build_cost_ui.block_tips = true;
+            data.Invalidate(data.Build_id, false);
+            IBuildMode mode = BuildByHistory.GetBuildByEntity(entity, items[0].tile);
+            if(mode is BuildStructure structure)
+                structure.dont_select = true;
+            foreach(BuildItemSettings item in items)
+                data.Items.Add(item);
+            mode.ValidateItems();
+            mode.Apply();
+            data.build_cost_ui.block_tips = false;
+            data.Invalidate(data.Build_id, false);
+        }
+
+        // The corner of a width x length piece of free land (no water, mountain or object), searched
+        // from the map centre outwards.
+        public static Vector3 FindLand(int width, int length) {
+            GameWorld world = Main.World;
+            int cx = world.World_size.X / 2, cz = world.World_size.Y / 2;
+            for(int r = 0; r < cx; r++)
+                for(int x = cx - r; x <= cx + r; x++)
+                    for(int z = cz - r; z <= cz + r; z++)
+                        if(IsFree(x, z, width, length))
+                            return WorldChunkHandler.GetUser(new Vector3(x, 0, z)).Position;
+            throw new InvalidOperationException("no free land");
+        }
+
+        static bool IsFree(int x, int z, int width, int length) {
+            for(int i = 0; i < width; i++)
+                for(int j = 0; j < length; j++) {
+                    TileUser tile = WorldChunkHandler.GetUserOrNull(new Vector3(x + i, 0, z + j));
+                    if(tile == null || tile.Is_water || tile.Is_mountain || tile.objects.Count > 0 || !tile.Can_build || tile.Is_at_the_edge)
+                        return false;
+                }
+            return true;
+        }
     }
 }

@@ -5,8 +5,8 @@ using System.Threading;
 namespace STVisual.Threading
 {
     /// <summary>
-    /// Pool of worker threads over two queues, tasks and background_tasks. Run starts threads
-    /// running WorkerTask; a worker leaves when it finds nothing to do, and the next Run or
+    /// Pool of worker threads (from the thread pool) over two queues, tasks and background_tasks.
+    /// Run starts threads running WorkerTask; a worker leaves when it finds nothing to do, and the next Run or
     /// Add(..., true) starts it again.
     /// </summary>
     public class ThreadWorkers
@@ -63,10 +63,9 @@ namespace STVisual.Threading
                 while (threads_in_progress < target)
                 {
                     threads_in_progress++;
-                    Thread thread = new Thread(WorkerTask);
-                    thread.IsBackground = true;
-                    thread.Name = "Worker";
-                    thread.Start();
+                    // Workers are thread-pool threads: a task that waits on the others tells
+                    // itself apart by Thread.IsThreadPoolThread (WorldMaker, Data.WaitForOthers).
+                    ThreadPool.UnsafeQueueUserWorkItem(_ => WorkerTask(), null);
                 }
             }
         }

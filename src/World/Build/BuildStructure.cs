@@ -253,10 +253,10 @@ namespace Sweet_Transit.World.Build
             {
                 if (build_data.Items[i].entity is StructureEntity entity)
                 {
-                    // Invalid only when both the chunk rejects building and the structure test
-                    // fails, because the two results are combined with &=.
+                    // Invalid when the chunk rejects building or the structure test fails, as
+                    // in the preview.
                     bool invalid = !build_data.Items.Items[i].tile.CanChunkBuild();
-                    invalid &= !BuildTest.Structure(build_data.Items[i].tile, this.entity, build_data.Items[i].position, build_data.Items[i].direction, true, true);
+                    invalid |= !BuildTest.Structure(build_data.Items[i].tile, this.entity, build_data.Items[i].position, build_data.Items[i].direction, true, true);
 
                     build_data.Items.Items[i].invalid = invalid;
                     if (!invalid)

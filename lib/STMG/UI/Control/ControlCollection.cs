@@ -114,13 +114,23 @@ namespace STMG.UI.Control
         public override IControl GetMouseTarget(Vector2 point)
         {
             if (!Mouse_visible || Closing) return null;
+            // A plain leaf laid over its siblings (a trim image) does not hide the ones below it
+            // that take the mouse; it is the target only when none of them is hit.
+            IControl cover = null;
             for (int i = children.Count - 1; i >= 0; i--)
             {
                 IControl child = children[i];
                 if (!Shown(child)) continue;
                 IControl target = child.GetMouseTarget(point);
-                if (target != null) return target;
+                if (target == null) continue;
+                if (target == child && child.Count == 0 && !UIHandler.TakesMouse(child))
+                {
+                    cover ??= target;
+                    continue;
+                }
+                return target;
             }
+            if (cover != null) return cover;
             return !mouse_pass && Contains(point) ? this : null;
         }
 

@@ -267,7 +267,7 @@ namespace STMG.UI
 			else control.OnMouseLeave.Invoke();
 		}
 
-		static bool TakesMouse(IControl c) {
+		internal static bool TakesMouse(IControl c) {
 			return c is Button || c is TextBlock || c is Slider || !c.OnMouseEnter.Empty || !c.OnMouseLeave.Empty || !c.OnMousePress.Empty ||
 				!c.OnMouseHold.Empty || !c.OnMouseRelease.Empty || !c.OnMouseWheel.Empty || !c.OnMouseStillTime.Empty;
 		}

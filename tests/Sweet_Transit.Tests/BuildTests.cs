@@ -1,0 +1,94 @@
+using Microsoft.Xna.Framework;
+using Sweet_Transit.World;
+using Sweet_Transit.World.User;
+using Xunit;
+
+namespace Sweet_Transit.Tests {
+    [Collection("Game")]
+    public class BuildTests {
+        static IRailsUser Rail(Vector3 at) => WorldChunkHandler.GetUser(at).GetRailsUser();
+
+        static bool Joined(IRailsUser a, IRailsUser b) {
+            foreach(RailsConnection end in new[] { a.Connection_start, a.Connection_end })
+                foreach(RailsConnection other in end.Connections ?? new RailsConnection[0])
+                    if(other?.Parent == b)
+                        return true;
+            return false;
+        }
+
+        static Vector3[] Line(Vector3 from, int length, Vector3 step) {
+            var line = new Vector3[length];
+            for(int i = 0; i < length; i++)
+                line[i] = from + i * step;
+            return line;
+        }
+
+        // What stands on the tiles around a spot, and the world's depot count.
+        static string Snapshot(Vector3 at) {
+            var text = new System.Text.StringBuilder(Main.World.depots.count + ";");
+            for(int x = -3; x <= 3; x++)
+                for(int z = -3; z <= 3; z++) {
+                    TileUser tile = WorldChunkHandler.GetUserOrNull(at + new Vector3(x, 0, z));
+                    for(int i = 0; i < (tile?.objects.Count ?? 0); i++)
+                        text.Append(tile.objects[i].GetType().Name).Append(tile.objects[i].position).Append(' ');
+                }
+            return text.ToString();
+        }
+
+        static Vector3 Find(Func<TileUser, bool> match) {
+            for(int x = 2; x < Main.World.World_size.X - 2; x++)
+                for(int z = 2; z < Main.World.World_size.Y - 2; z++) {
+                    TileUser tile = WorldChunkHandler.GetUser(new Vector3(x, 0, z));
+                    if(match(tile))
+                        return tile.Position;
+                }
+            throw new InvalidOperationException("no such tile");
+        }
+
+        [Fact]
+        public void Rails_between_two_points_a_station_a_signal_and_a_depot_are_built() {
+            GameWorld world = WorldDriver.NewWorld(1234, 4);
+            Vector3 at = WorldDriver.FindLand(16, 6) + new Vector3(0, 0, 2);
+            int depots = world.depots.count;
+
+            // A depot of four tiles with its front at x + 3, facing the rails that run on to x + 15.
+            WorldDriver.Build(Main.data.TrainDepots[0], 0, Line(at + new Vector3(3, 0, 0), 4, -Vector3.UnitX));
+            Vector3[] rails = Line(at + new Vector3(4, 0, 0), 12, Vector3.UnitX);
+            WorldDriver.Build(Main.data.Rails[0], 0, rails);
+            WorldDriver.Build(Main.data.RailSignals[0], 0, rails[5]);
+            WorldDriver.Build(Main.data.Stations[0], 0, at + new Vector3(10, 0, 2));
+
+            for(int i = 1; i < rails.Length; i++)
+                Assert.True(Joined(Rail(rails[i - 1]), Rail(rails[i])), $"rails {i - 1} and {i} joined");
+            var depot = (TrainDepotUser)WorldChunkHandler.GetUser(at + new Vector3(3, 0, 0)).objects.Locked;
+            Assert.Equal(depots + 1, world.depots.count);
+            Assert.Equal(4, depot.Data.Items);
+            Assert.True(Joined(depot, Rail(rails[0])), "depot joined to the rails");
+            Assert.Equal(1, Rail(rails[5]).Signals);
+            Assert.IsType<StationUser>(WorldChunkHandler.GetUser(at + new Vector3(10, 0, 2)).objects.Locked);
+        }
+
+        [Fact]
+        public void A_build_on_water_mountain_or_an_occupied_tile_leaves_the_world_unchanged() {
+            WorldDriver.NewWorld(1234, 4);
+            Vector3 at = WorldDriver.FindLand(8, 5) + new Vector3(0, 0, 2);
+            Vector3[] rails = Line(at, 8, Vector3.UnitX);
+            WorldDriver.Build(Main.data.Rails[0], 0, rails);
+            Vector3 water = Find(tile => tile.Is_water);
+            Vector3 mountain = Find(tile => tile.Is_mountain);
+
+            var refused = new (Vector3 at, Action build)[] {
+                (water, () => WorldDriver.Build(Main.data.Rails[0], 0, water)),
+                (mountain, () => WorldDriver.Build(Main.data.Rails[0], 0, mountain)),
+                (rails[2], () => WorldDriver.Build(Main.data.Stations[0], 0, rails[2])),
+                (rails[4], () => WorldDriver.Build(Main.data.TrainDepots[0], 1, Line(rails[3], 4, Vector3.UnitX))),
+                (rails[4], () => WorldDriver.Build(Main.data.Rails[0], 0, rails[4])),
+            };
+            for(int i = 0; i < refused.Length; i++) {
+                string before = Snapshot(refused[i].at);
+                refused[i].build();
+                Assert.True(before == Snapshot(refused[i].at), $"build {i} refused:\n{before}\n{Snapshot(refused[i].at)}");
+            }
+        }
+    }
+}
