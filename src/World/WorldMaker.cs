@@ -69,7 +69,9 @@ namespace Sweet_Transit.World
         public static void NewWorld(NewWorldSettings settings, LoadInfo load_info = null)
         {
             load_info = load_info == null ? new LoadInfo() : load_info;
+            Flush();
             PrepareBeforeWorldChange();
+            Flush();
             GameWorld world = new GameWorld(settings, load_info);
             if (Main.window != null)
                 Main.mouse.Update(Main.window.current_bounds, Main.Active);
@@ -193,8 +195,8 @@ namespace Sweet_Transit.World
             {
                 Saving = State.SavingPreview;
                 // The preview renders with the shared graphics device, so it must not run
-                // alongside frame drawing.
-                lock (Main.graphics.GraphicsDevice)
+                // alongside frame drawing, and on the main thread (GL draws only there).
+                GraphicsWrap.Run(() => { lock (Main.graphics.GraphicsDevice)
                 {
                     try
                     {
@@ -205,7 +207,7 @@ namespace Sweet_Transit.World
                     catch
                     {
                     }
-                }
+                }});
             }
             // Complete save
             load_info.SetProgressDone(1f);

@@ -23,6 +23,8 @@ namespace Sweet_Transit.Tests {
                     return;
                 Directory.CreateDirectory(Temp_folder);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Temp_folder);
+                // The platform stand-in keeps its files under XDG_DATA_HOME.
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp_folder, "data"));
                 Environment.SetEnvironmentVariable("SWEET_TRANSIT_TELEMETRY_IP", "127.0.0.1");
                 Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
                 // As Program.Main does before its headless run (-no_graphics).

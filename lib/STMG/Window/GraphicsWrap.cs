@@ -25,7 +25,8 @@ namespace STMG.Utility {
 			get { return main_thread == -1 || Environment.CurrentManagedThreadId == main_thread; }
 		}
 
-		static void Run(Action action) {
+		// Runs the action on the main thread (at once when called there) and waits for it.
+		public static void Run(Action action) {
 			if(OnMainThread) {
 				action();
 				return;

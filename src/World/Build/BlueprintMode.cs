@@ -170,7 +170,7 @@ public class BlueprintMode : BuildMode
         for (var i = 0; i < items.Count; i++)
         {
             if (items[i].dummy) continue;
-            SetCost(final_cost, entity.Build_cost);
+            SetCost(final_cost, items[i].entity.Build_cost);
             coins_cost += items[i].entity.Build_coins_cost;
         }
 

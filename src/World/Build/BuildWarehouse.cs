@@ -53,7 +53,7 @@ namespace Sweet_Transit.World.Build
             base.Apply();
 
             // Once a warehouse exists no second one can be placed, so build mode is left.
-            if (Main.World.warehouse != null)
+            if (Main.World.warehouse != null && Main.World.Build_mode)
                 Main.World.ToggleBuildMode();
         }
 

@@ -56,13 +56,13 @@ internal class AdvisorData
         if (Main.World.cheated || Main.World.edit_mode) { PrepareTimings(); return; }
         // Each milestone is reported at most once per session: the flag is set before sending, and
         // the check short-circuits after that.
-        if (!has_train && Main.World.trains.count > 0) { has_train = true; Main.connection.SendTime(ClientDataCode.TimeTrain); }
-        if (!has_stone && UserIsBuilt("quarry")) { has_stone = true; Main.connection.SendTime(ClientDataCode.TimeStone); }
-        if (!has_wheat && UserIsBuilt("wheat_farm")) { has_wheat = true; Main.connection.SendTime(ClientDataCode.TimeWheat); }
-        if (!has_town && UserIsBuilt("town_hall")) { has_town = true; Main.connection.SendTime(ClientDataCode.TimeTown); }
-        if (!has_meat && UserIsBuilt("cattle_farm")) { has_meat = true; Main.connection.SendTime(ClientDataCode.TimeMeat); }
-        if (!has_diesel && UserIsBuilt("oil_refinery")) { has_diesel = true; Main.connection.SendTime(ClientDataCode.TimeDiesel); }
-        if (!has_books && UserIsBuilt("bookstore")) { has_books = true; Main.connection.SendTime(ClientDataCode.TimeBooks); }
+        if (!has_train && Main.World.trains.count > 0) { has_train = true; Main.connection?.SendTime(ClientDataCode.TimeTrain); }
+        if (!has_stone && UserIsBuilt("quarry")) { has_stone = true; Main.connection?.SendTime(ClientDataCode.TimeStone); }
+        if (!has_wheat && UserIsBuilt("wheat_farm")) { has_wheat = true; Main.connection?.SendTime(ClientDataCode.TimeWheat); }
+        if (!has_town && UserIsBuilt("town_hall")) { has_town = true; Main.connection?.SendTime(ClientDataCode.TimeTown); }
+        if (!has_meat && UserIsBuilt("cattle_farm")) { has_meat = true; Main.connection?.SendTime(ClientDataCode.TimeMeat); }
+        if (!has_diesel && UserIsBuilt("oil_refinery")) { has_diesel = true; Main.connection?.SendTime(ClientDataCode.TimeDiesel); }
+        if (!has_books && UserIsBuilt("bookstore")) { has_books = true; Main.connection?.SendTime(ClientDataCode.TimeBooks); }
     }
 
     /// <summary>

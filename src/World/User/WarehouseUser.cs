@@ -178,7 +178,7 @@ namespace Sweet_Transit.World.User
             else
                 ui_instance?.UpdateItems();
 
-            HudInfoUI.UI.UpdateWarehouseInfo();
+            HudInfoUI.UI?.UpdateWarehouseInfo();
         }
 
         public void TryValidate()

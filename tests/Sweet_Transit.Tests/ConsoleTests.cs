@@ -1,0 +1,60 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using STMG.UI.Control;
+using Sweet_Transit.UIPresets.Console;
+using Sweet_Transit.World;
+using Xunit;
+
+namespace Sweet_Transit.Tests {
+    // Lines typed into the in-game console (ConsoleUI.Parse, as its input's Enter does) and what the
+    // commands print and change.
+    [Collection("Game")]
+    public class ConsoleTests {
+        // The console's constructor also loads its font on the graphics device and builds its input row,
+        // which need a window; the lines it prints to are built by its own GetMainGrid and GetBody.
+        static ConsoleUI Open() {
+            var console = (ConsoleUI)RuntimeHelpers.GetUninitializedObject(typeof(ConsoleUI));
+            console.max_lines = 200;
+            foreach(string part in new[] { "GetMainGrid", "GetBody" })
+                typeof(ConsoleUI).GetMethod(part, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(console, null);
+            return console;
+        }
+
+        static string[] Lines(ConsoleUI console) {
+            var lines = (ControlCollection)typeof(ConsoleUI).GetField("lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(console);
+            return Enumerable.Range(0, lines.Count).Select(i => ((Label)((ControlContainer)lines[i]).Content).Text).ToArray();
+        }
+
+        [Fact]
+        public void Commands_typed_in_the_console_run() {
+            GameWorld world = WorldDriver.NewWorld(41, 2);
+            // What confirming "cheat" sets.
+            world.cheated = true;
+            ConsoleUI console = Open();
+
+            console.Parse("sum 2*(3+4)");
+            console.Parse("mod upkeep 2");
+            console.Parse("upkeep true");
+
+            Assert.Equal(new[] { ">sum 2*(3+4)", "= 14", ">mod upkeep 2", "Changed upkeep modifier from 1 to 2.", ">upkeep true" }, Lines(console));
+            Assert.Equal(2f, world.Limitations.M_upkeep);
+            Assert.True(world.upkeep.enabled);
+        }
+
+        [Fact]
+        public void Cheat_commands_are_unknown_until_cheats_are_on() {
+            GameWorld world = WorldDriver.NewWorld(42, 2);
+            ConsoleUI console = Open();
+
+            console.Parse("upkeep true");
+            console.Parse("mod upkeep");
+
+            string[] lines = Lines(console);
+            Assert.Equal(">upkeep true", lines[0]);
+            Assert.Equal("\"upkeep\" is not recognized as a command.", lines[1]);
+            Assert.Contains("\"mod\" is not recognized as a command.", lines);
+            Assert.False(world.upkeep.enabled);
+            Assert.Equal(1f, world.Limitations.M_upkeep);
+        }
+    }
+}
