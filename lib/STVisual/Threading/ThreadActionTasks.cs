@@ -64,6 +64,8 @@ namespace STVisual.Threading
         private readonly Queue<ActionReference> queue = new Queue<ActionReference>();
 
         public readonly StrongBox<int> alive = new StrongBox<int>(0);
+        // Actions of this queue running on the calling thread (a task that flushes its own queue).
+        private readonly ThreadLocal<int> running_here = new ThreadLocal<int>(() => 0);
 
         public ThreadActionTasks() : this(null) { }
         public ThreadActionTasks(ThreadWorkers workers)
@@ -114,12 +116,14 @@ namespace STVisual.Threading
                 reference = queue.Dequeue();
             }
             Interlocked.Increment(ref alive.Value);
+            running_here.Value++;
             try
             {
                 reference.TryRun();
             }
             finally
             {
+                running_here.Value--;
                 Interlocked.Decrement(ref alive.Value);
             }
         }
@@ -135,11 +139,13 @@ namespace STVisual.Threading
         /// <summary>
         /// Runs the queue empty on this thread (the workers help). With wait_until_finish it then
         /// waits until at most running_allowed actions still run (1 when called from inside one
-        /// of them), calling while_waiting in the meantime.
+        /// of them), calling while_waiting in the meantime. The actions of this queue that the
+        /// calling thread is inside of are never waited for.
         /// </summary>
         public void Flush(bool wait_until_finish, int running_allowed, Action while_waiting)
         {
             if (workers != null && workers.Alive) workers.Run();
+            running_allowed = Math.Max(running_allowed, running_here.Value);
             while (true)
             {
                 while (!Empty) PerformAction();
