@@ -27,13 +27,20 @@ namespace Sweet_Transit.Tests {
         // A build as the game replays one without the mouse (BuildByHistory, CuratedBuild): the
         // entity's build mode, made with the build HUD's hints blocked, validates the items and
         // applies them. Structures are not selected after building, as a blueprint paste builds.
-        public static void Build(EntityWithCost entity, int direction, params Vector3[] positions) {
+        public static void Build(EntityWithCost entity, int direction, params Vector3[] positions) => Build(entity, null, direction, positions);
+
+        // owner: the building the items belong to (a city's hall for its houses and roads); the
+        // replayed items name it by its position, as the build tools store it.
+        public static void Build(EntityWithCost entity, WorldUser owner, int direction, params Vector3[] positions) {
             var items = new BuildItemSettings[positions.Length];
             for(int i = 0; i < items.Length; i++) {
                 TileUser tile = WorldChunkHandler.GetUser(positions[i]);
                 // A signal's item holds the rail it goes on, as the signal preview sets it.
                 WorldUser rail = entity is RailSignalEntity ? tile.GetRailsUser()?.User : null;
-                items[i] = new BuildItemSettings() { entity = entity, position = tile.Position, tile = tile, direction = direction, world_user = rail };
+                // A structure of even width or length stands centred on the tile edge, as the structure
+                // tool places it (BuildStructure.GetPosition).
+                Vector3 position = entity is StructureEntity structure_entity ? BuildStructure.GetPosition(tile.Position, direction, structure_entity) : tile.Position;
+                items[i] = new BuildItemSettings() { entity = entity, position = position, tile = tile, direction = direction, world_user = rail, buffer = owner?.position };
             }
             BuildData data = Main.World.build_data;
             data.build_cost_ui.block_tips = true;

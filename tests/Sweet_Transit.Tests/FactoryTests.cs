@@ -1,0 +1,45 @@
+using Microsoft.Xna.Framework;
+using Sweet_Transit.World;
+using Sweet_Transit.World.Goods;
+using Sweet_Transit.World.User;
+using Xunit;
+
+namespace Sweet_Transit.Tests {
+    [Collection("Game")]
+    public class FactoryTests {
+        static FactoryUser BuildFactory(string name) {
+            Vector3 at = WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1);
+            WorldDriver.Build(Main.data.Factories[name], 0, at);
+            return (FactoryUser)WorldChunkHandler.GetUser(at).objects.Locked;
+        }
+
+        // The sawmill needs neither inputs nor workers. Its wood reaching the warehouse by train is
+        // checked in TrainTests.
+        [Fact]
+        public void A_factory_produces_batch_by_batch_into_its_output_until_it_is_full() {
+            WorldDriver.NewWorld(1234, 4);
+            FactoryUser sawmill = BuildFactory("sawmill");
+            Container wood = sawmill.Settings.Output[0];
+            int batch = (int)sawmill.Settings.Output.GetRequirement(0);
+            Assert.Equal(0, wood.Amount);
+
+            int last = 0;
+            for(int frame = 0; frame < 600; frame++) {
+                WorldDriver.Advance(1);
+                Assert.True(wood.Amount >= last && (wood.Amount - last) % batch == 0, $"frame {frame}: {last} -> {wood.Amount}");
+                last = wood.Amount;
+            }
+            Assert.True(wood.Full, $"{wood.Amount} of {wood.Capacity}");
+        }
+
+        [Fact]
+        public void A_factory_that_needs_workers_produces_nothing_without_a_city() {
+            WorldDriver.NewWorld(1234, 4);
+            Assert.Equal(0, Main.World.cities.count);
+            FactoryUser farm = BuildFactory("wheat_farm");
+            WorldDriver.Advance(600);
+            Assert.False(farm.Settings.Workers.Full());
+            Assert.Equal(0, farm.Settings.Output[0].Amount);
+        }
+    }
+}

@@ -1,0 +1,74 @@
+using Microsoft.Xna.Framework;
+using Sweet_Transit.World;
+using Sweet_Transit.World.Build;
+using Sweet_Transit.World.TrainData;
+using Sweet_Transit.World.User;
+using Xunit;
+
+namespace Sweet_Transit.Tests {
+    [Collection("Game")]
+    public class TrainTests {
+        [Fact]
+        public void A_bought_train_with_a_route_leaves_the_depot_and_carries_wood_to_the_warehouse() {
+            GameWorld world = WorldDriver.NewWorld(1234, 4);
+            TrainLine line = TrainLine.Build();
+            Train train = line.BuyTrain();
+            Assert.NotNull(train);
+            Assert.Equal(0, line.depot.queue.Count);
+
+            // As the route window adds stops: load until full at the sawmill, unload until empty
+            // at the warehouse.
+            var route = new TrainRoute(true);
+            route.AddRoutePoint(line.factory_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
+            route.AddRoutePoint(line.warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
+            train.Navigation.SetRoute(route);
+
+            float start = train.wagons[0].position.X;
+            int loaded = 0;
+            for(int second = 0; second < 90 && TrainLine.Wood(world.warehouse) < 20; second++) {
+                WorldDriver.Advance(60);
+                loaded = Math.Max(loaded, train.wagons[0].Goods.Amount);
+            }
+            Assert.True(train.wagons[0].position.X > start + 10, $"train moved from {start} to {train.wagons[0].position.X}");
+            Assert.Equal(20, loaded);
+            Assert.Equal(20, TrainLine.Wood(world.warehouse));
+        }
+
+        [Fact]
+        public void A_load_until_full_condition_holds_the_train_at_a_stop_that_has_no_goods() {
+            GameWorld world = WorldDriver.NewWorld(1234, 4);
+            TrainLine line = TrainLine.Build();
+            Train train = line.BuyTrain();
+            // The warehouse holds no wood, so loading there never fills the wagon.
+            var route = new TrainRoute(true);
+            route.AddRoutePoint(line.warehouse_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
+            route.AddRoutePoint(line.factory_station, null, TrainRouteNode.Action.Unload);
+            train.Navigation.SetRoute(route);
+
+            WorldDriver.Advance(60 * 60);
+            Assert.Equal(TrainNavigation.NavState.Loading, train.Navigation.State);
+            Assert.Equal(0, train.Navigation.Current_node_id);
+            Assert.True(train.wagons[0].ConnectsToStation(line.warehouse_station), "train waits at the warehouse station");
+            Assert.Equal(0, train.wagons[0].Goods.Amount);
+        }
+
+        [Fact]
+        public void A_train_buy_is_charged_its_wagons_and_refused_without_the_money() {
+            GameWorld world = WorldDriver.NewWorld(1234, 4);
+            // Costs are charged once a warehouse exists.
+            WorldDriver.Build(Main.data.Warehouses[0], 0, WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1));
+            var item = new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), new WagonItem(Main.data.Wagons["wagon_flat_f10"])));
+
+            // As the depot window buys a train: check the cost, queue, then charge.
+            BuildCost cost = item.GetBuildCost();
+            Assert.True(cost.Valid);
+            Assert.True(cost.Coins_cost > 0);
+            int coins = world.wealth.Coins;
+            cost.ApplyCost();
+            Assert.Equal(coins - cost.Coins_cost, world.wealth.Coins);
+
+            world.wealth.Remove(world.wealth.Coins - cost.Coins_cost + 1);
+            Assert.False(item.GetBuildCost().Valid);
+        }
+    }
+}
