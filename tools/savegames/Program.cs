@@ -1,0 +1,191 @@
+// Makes the saves and recordings bundled in assets/Savegames with the game's own new-world, build, record and
+// save code, started headless as the tests start it. Output goes to the game's save folder (under
+// $XDG_CONFIG_HOME) or the folder given. From the repository root:
+//   dotnet run --project tools/savegames -- world Background 8 1234      (a generated world, 8x8 chunks)
+//   dotnet run --project tools/savegames -- basics <folder> 33           (TutorialBasics.save, tutorial_basics.txt)
+//   dotnet run --project tools/savegames -- curated <file.txt>...        (an empty recording)
+//   dotnet run --project tools/savegames -- check <save> <recording>     (loads a save, replays the Basics groups)
+using Microsoft.Xna.Framework;
+using Sweet_Transit;
+using Sweet_Transit.Entity;
+using Sweet_Transit.World;
+using Sweet_Transit.World.Build;
+using Sweet_Transit.World.TrainData;
+using Sweet_Transit.World.User;
+using Sweet_Transit.GameData;
+using STVisual.DefReader;
+using STVisual.Utility;
+
+static class P
+{
+    static void Main(string[] args)
+    {
+        if (args[0] == "curated")
+        {
+            for (int i = 1; i < args.Length; i++)
+                new CuratedBuild().Save(args[i]);
+            return;
+        }
+        GameSettings.TryGetLanguage();
+        Sweet_Transit.Main.InitialiseForTests();
+        if (args[0] == "world") World(args[1], int.Parse(args[2]), uint.Parse(args[3]));
+        if (args[0] == "basics") Basics.Make(args[1], uint.Parse(args[2]));
+        if (args[0] == "check") Check(args[1], args[2]);
+    }
+
+    // A new world as the new-game screen makes it: the first rules and terrain generator, size x size chunks.
+    static void World(string name, int size, uint seed)
+    {
+        var settings = new NewWorldSettings(Sweet_Transit.Main.data.GameRules[0], Sweet_Transit.Main.data.AdvancedTerrainGenerators[0], size, size, seed);
+        settings.Generator.Reset();
+        WorldChunkHandler.New_world_width = settings.Width * Chunk.chunk_size;
+        WorldChunkHandler.New_world_length = settings.Length * Chunk.chunk_size;
+        if (settings.dirty)
+            settings.Generator.Unload();
+        WorldMaker.NewWorld(settings);
+        Sweet_Transit.Main.World.time.real_time_of_day = Sweet_Transit.UIPresets.MainMenu.NewGame.Time_of_day;
+        WorldMaker.Save(Sweet_Transit.Main.World, name, false, false);
+        Console.WriteLine("saved " + Data.GetSaveGamePath() + name + ".save");
+    }
+
+    // Loads a bundled-to-be save and replays one curated group in it.
+    static void Check(string save, string curated)
+    {
+        WorldMaker.Load(new STMG.Utility.ReadingStream(WorldMaker.Decode(File.ReadAllBytes(save))));
+        var world = Sweet_Transit.Main.World;
+        Console.WriteLine($"loaded: cities {world.cities.count} factories {world.factories.count} routes {world.routes.Count} trains {world.trains.count} tutorial {world.Tutorial.GetType().Name}");
+        var c = new CuratedBuild();
+        using (var s = File.OpenRead(curated)) c.Load(s);
+        foreach (string g in new[] { "residences", "roads", "train_wood", "train_passengers" })
+        {
+            var items = c.Get(g, out bool rem);
+            Console.WriteLine($"{g}: {items?.Count}");
+        }
+        c.Build("train_wood");
+        Console.WriteLine($"train_wood -> {c.last_train?.wagons.Length} wagons, last {c.last_train?.wagons[^1].entity.name}");
+        c.Build("train_passengers");
+        Console.WriteLine($"train_passengers -> {c.last_train?.wagons.Length} wagons, trains {world.trains.count}");
+    }
+}
+
+static class Tools
+{
+    public static Vector3[] Line(Vector3 from, int length, Vector3 step)
+    {
+        var line = new Vector3[length];
+        for (int i = 0; i < length; i++) line[i] = from + i * step;
+        return line;
+    }
+
+    public static T At<T>(Vector3 at) where T : class => WorldChunkHandler.GetUser(at).objects.Locked as T;
+
+    // As tests/WorldDriver.Build: the entity's build mode validates the items; apply=false keeps them
+    // only as the validated items (for recording).
+    public static GrowArray<BuildItemSettings> Build(EntityWithCost entity, WorldUser owner, int direction, bool apply, params Vector3[] positions)
+    {
+        var items = new BuildItemSettings[positions.Length];
+        for (int i = 0; i < items.Length; i++)
+        {
+            TileUser tile = WorldChunkHandler.GetUser(positions[i]);
+            WorldUser rail = entity is RailSignalEntity ? tile.GetRailsUser()?.User : null;
+            Vector3 position = entity is StructureEntity se ? BuildStructure.GetPosition(tile.Position, direction, se) : tile.Position;
+            items[i] = new BuildItemSettings() { entity = entity, position = position, tile = tile, direction = direction, world_user = rail, buffer = owner?.position };
+        }
+        BuildData data = Main.World.build_data;
+        data.build_cost_ui.block_tips = true;
+        data.Invalidate(data.Build_id, false);
+        IBuildMode mode = BuildByHistory.GetBuildByEntity(entity, items[0].tile);
+        if (mode is BuildStructure structure) structure.dont_select = true;
+        foreach (BuildItemSettings item in items) data.Items.Add(item);
+        mode.ValidateItems();
+        var result = new GrowArray<BuildItemSettings>(data.Items.Count);
+        for (int i = 0; i < data.Items.Count; i++) result.Add(data.Items[i]);
+        int bad = 0;
+        for (int i = 0; i < data.Items.Count; i++) if (!data.Items[i].Can_build && !data.Items[i].dummy) bad++;
+        if (bad > 0) Console.WriteLine($"  {entity.name}: {bad} of {data.Items.Count} items can't be built");
+        if (apply) mode.Apply();
+        data.build_cost_ui.block_tips = false;
+        data.Invalidate(data.Build_id, false);
+        return result;
+    }
+
+    // The wagon items a train is recorded with (what CuratedBuild writes of a wagon: position on a rail,
+    // entity, direction, buffer side); the wagon tool's preview needs the sprites, which a headless run
+    // has not loaded, so the items are made as the tool leaves them for Apply.
+    public static GrowArray<BuildItemSettings> Train(Vector3 at, int direction, params WagonEntity[] wagons)
+    {
+        var recorded = new GrowArray<BuildItemSettings>(wagons.Length);
+        TileUser tile = WorldChunkHandler.GetUser(at);
+        foreach (var wagon in wagons)
+            recorded.Add(new BuildItemSettings() { entity = wagon, position = tile.Position, tile = tile, direction = direction, world_user = tile.GetRailsUser()?.User, buffer = 0.5f, buffer_bool = direction % 2 == 0 });
+        return recorded;
+    }
+
+    // One named group per recording, as the tutorials ask for it by name (CuratedBuild.Get).
+    public static void Record(DefValueArray into, string name, GrowArray<BuildItemSettings> items)
+    {
+        var c = new CuratedBuild();
+        c.Record(items.GetReadOnly());
+        var data = (DefValueArray)typeof(CuratedBuild).GetField("data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(c);
+        var group = data.Children[0];
+        group.Name = name;
+        into.Children.Add(group);
+        Console.WriteLine($"  recorded {name}: {group.Children.Count}");
+    }
+
+    public static void SaveCurated(DefValueArray data, string path)
+    {
+        var c = new CuratedBuild();
+        c.Load(data);
+        c.Save(path);
+    }
+
+    public static void NewWorld(int size, uint seed)
+    {
+        var settings = new NewWorldSettings(Main.data.GameRules[0], Main.data.AdvancedTerrainGenerators[0], size, size, seed);
+        settings.Generator.Reset();
+        WorldChunkHandler.New_world_width = settings.Width * Chunk.chunk_size;
+        WorldChunkHandler.New_world_length = settings.Length * Chunk.chunk_size;
+        if (settings.dirty) settings.Generator.Unload();
+        WorldMaker.NewWorld(settings);
+        Main.World.time.real_time_of_day = Sweet_Transit.UIPresets.MainMenu.NewGame.Time_of_day;
+    }
+
+    public static bool IsFree(int x, int z, int width, int length)
+    {
+        for (int i = 0; i < width; i++)
+            for (int j = 0; j < length; j++)
+            {
+                TileUser tile = WorldChunkHandler.GetUserOrNull(new Vector3(x + i, 0, z + j));
+                if (tile == null || tile.Is_water || tile.Is_mountain || tile.objects.Locked != null || tile.Is_at_the_edge)
+                    return false;
+            }
+        return true;
+    }
+
+    // Prints what stands on each tile of the area (for a look at the layout).
+    public static void Map(Vector3 at, int w, int h)
+    {
+        for (int z = 0; z < h; z++)
+        {
+            var line = new System.Text.StringBuilder();
+            for (int x = 0; x < w; x++)
+            {
+                TileUser t = WorldChunkHandler.GetUser(at + new Vector3(x, 0, z));
+                object o = t.objects.Locked;
+                char ch = '.';
+                if (t.objects.Has_rails) ch = '=';
+                else if (o is StationUser) ch = 'S';
+                else if (o is CityHallUser) ch = 'C';
+                else if (o is ResidentialBuildingUser) ch = 'h';
+                else if (o is FactoryUser) ch = 'F';
+                else if (o is WarehouseUser) ch = 'W';
+                else if (o is TrainDepotUser) ch = 'D';
+                else if (t.GetUser<RoadUser>() != null) ch = '#';
+                else if (t.objects.Count > 0) ch = 'o';
+                line.Append(ch);
+            }
+            Console.WriteLine(line);
+        }
+    }
+}
