@@ -3,8 +3,11 @@
 // $XDG_CONFIG_HOME) or the folder given. From the repository root:
 //   dotnet run --project tools/savegames -- world Background 8 1234      (a generated world, 8x8 chunks)
 //   dotnet run --project tools/savegames -- basics <folder> 33           (TutorialBasics.save, tutorial_basics.txt)
+//   dotnet run --project tools/savegames -- village <folder> 33          (TutorialVillage.save, TutorialVillageSta.save, tutorial_village.txt)
+//   dotnet run --project tools/savegames -- expansion <folder> 33        (TutorialExpansion.save, tutorial_expansion.txt)
+//   dotnet run --project tools/savegames -- signals <folder> 33          (TutorialSignals.save, tutorial_signals.txt: the introduction only)
 //   dotnet run --project tools/savegames -- curated <file.txt>...        (an empty recording)
-//   dotnet run --project tools/savegames -- check <save> <recording>     (loads a save, replays the Basics groups)
+//   dotnet run --project tools/savegames -- check <save> <recording> [group...]  (loads a save, lists the groups; none: replays the Basics groups)
 using Microsoft.Xna.Framework;
 using Sweet_Transit;
 using Sweet_Transit.Entity;
@@ -30,7 +33,10 @@ static class P
         Sweet_Transit.Main.InitialiseForTests();
         if (args[0] == "world") World(args[1], int.Parse(args[2]), uint.Parse(args[3]));
         if (args[0] == "basics") Basics.Make(args[1], uint.Parse(args[2]));
-        if (args[0] == "check") Check(args[1], args[2]);
+        if (args[0] == "village") Village.Make(args[1], uint.Parse(args[2]));
+        if (args[0] == "expansion") Expansion.Make(args[1], uint.Parse(args[2]));
+        if (args[0] == "signals") Signals.Make(args[1], uint.Parse(args[2]));
+        if (args[0] == "check") Check(args[1], args[2], args[3..]);
     }
 
     // A new world as the new-game screen makes it: the first rules and terrain generator, size x size chunks.
@@ -49,18 +55,20 @@ static class P
     }
 
     // Loads a bundled-to-be save and replays one curated group in it.
-    static void Check(string save, string curated)
+    static void Check(string save, string curated, string[] groups)
     {
         WorldMaker.Load(new STMG.Utility.ReadingStream(WorldMaker.Decode(File.ReadAllBytes(save))));
         var world = Sweet_Transit.Main.World;
         Console.WriteLine($"loaded: cities {world.cities.count} factories {world.factories.count} routes {world.routes.Count} trains {world.trains.count} tutorial {world.Tutorial.GetType().Name}");
         var c = new CuratedBuild();
         using (var s = File.OpenRead(curated)) c.Load(s);
-        foreach (string g in new[] { "residences", "roads", "train_wood", "train_passengers" })
+        Console.WriteLine($"stations[0] {world.stations[0]?.Name ?? "free"}, route users {string.Join(" ", Enumerable.Range(0, world.routes.Count).Select(i => world.routes[i].Users.Count))}");
+        foreach (string g in groups.Length > 0 ? groups : new[] { "residences", "roads", "train_wood", "train_passengers" })
         {
             var items = c.Get(g, out bool rem);
             Console.WriteLine($"{g}: {items?.Count}");
         }
+        if (groups.Length > 0) return;
         c.Build("train_wood");
         Console.WriteLine($"train_wood -> {c.last_train?.wagons.Length} wagons, last {c.last_train?.wagons[^1].entity.name}");
         c.Build("train_passengers");
@@ -89,7 +97,9 @@ static class Tools
             TileUser tile = WorldChunkHandler.GetUser(positions[i]);
             WorldUser rail = entity is RailSignalEntity ? tile.GetRailsUser()?.User : null;
             Vector3 position = entity is StructureEntity se ? BuildStructure.GetPosition(tile.Position, direction, se) : tile.Position;
-            items[i] = new BuildItemSettings() { entity = entity, position = position, tile = tile, direction = direction, world_user = rail, buffer = owner?.position };
+            // A platform keeps its tile's variation (a new one would redraw the ground, which needs the sprites).
+            int frame = entity is StationPlatformEntity ? tile.Variation : 0;
+            items[i] = new BuildItemSettings() { entity = entity, position = position, tile = tile, direction = direction, world_user = rail, buffer = owner?.position, frame = frame };
         }
         BuildData data = Main.World.build_data;
         data.build_cost_ui.block_tips = true;

@@ -1,0 +1,48 @@
+using Microsoft.Xna.Framework;
+using Sweet_Transit;
+using Sweet_Transit.World;
+using Sweet_Transit.World.Build;
+using Sweet_Transit.World.TrainData;
+using Sweet_Transit.World.User;
+using Sweet_Transit.GameData;
+using STVisual.DefReader;
+using static Tools;
+
+// The signals tutorial map: empty land; each step clears it and builds its scene from the recording
+// (<step>_rails, _signals, _train..., _route). Only the introduction's scene is recorded so far:
+// a straight line with one signal in the middle and a train running between its ends.
+//   ========================================   z 2   intro_rails, intro_signals at x 20, intro_train at x 6
+static class Signals
+{
+    const int W = 40, H = 6;
+    public static void Make(string outdir, uint seed)
+    {
+        NewWorld(8, seed);
+        Vector3 at = Vector3.Zero;
+        bool found = false;
+        int size = WorldChunkHandler.New_world_width;
+        for (int z = size / 2 - 20; z < size && !found; z++)
+            for (int x = size / 2 - 20; x < size - W - 4 && !found; x++)
+                if (IsFree(x, z, W, H)) { at = WorldChunkHandler.GetUser(new Vector3(x, 0, z)).Position; found = true; }
+        if (!found) { Console.WriteLine("no land for seed " + seed); Environment.Exit(2); }
+        Console.WriteLine("at " + at);
+        var world = Main.World;
+
+        world.tutorial = true;
+        typeof(GameWorld).GetProperty("Tutorial").SetValue(world, new Sweet_Transit.World.Tutorial.SignalsTutorialSystem((byte[])null));
+        WorldMaker.Save(world, "TutorialSignals", false, false);
+        File.Copy(Data.GetSaveGamePath() + "TutorialSignals.save", Path.Combine(outdir, "TutorialSignals.save"), true);
+
+        var curated = new DefValueArray("", 0, "");
+        Record(curated, "intro_rails", Build(Main.data.Rails[0], null, 0, true, Line(at + new Vector3(0, 0, 2), W, Vector3.UnitX)));
+        Record(curated, "intro_signals", Build(Main.data.RailSignals["rail_signal"], null, 0, true, at + new Vector3(20, 0, 2)));
+        Record(curated, "intro_train", Train(at + new Vector3(6, 0, 2), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_st10"]));
+        var route = new TrainRoute(false) { name = "intro_route" };
+        route.AddRoutePoint(WorldChunkHandler.GetUser(at + new Vector3(36, 0, 2)).GetRailsUser(), new WaitCondition(2), TrainRouteNode.Action.Visit);
+        route.AddRoutePoint(WorldChunkHandler.GetUser(at + new Vector3(3, 0, 2)).GetRailsUser(), new WaitCondition(2), TrainRouteNode.Action.Visit);
+        route.Record(curated);
+        Console.WriteLine($"  recorded intro_route: {route.Count}");
+        SaveCurated(curated, Path.Combine(outdir, "tutorial_signals.txt"));
+        Console.WriteLine("saved " + outdir);
+    }
+}

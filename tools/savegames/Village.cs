@@ -1,0 +1,155 @@
+using Microsoft.Xna.Framework;
+using Sweet_Transit;
+using Sweet_Transit.World;
+using Sweet_Transit.World.Build;
+using Sweet_Transit.World.TrainData;
+using Sweet_Transit.World.User;
+using Sweet_Transit.GameData;
+using STVisual.DefReader;
+using static Tools;
+
+// The village tutorial maps. TutorialVillage.save is the land by a shore, empty; the player builds the
+// recorded groups on it. TutorialVillageSta.save (loaded at the MapUpdate step) has all of them built and
+// a rail line north of the village with the warehouse's and the farm's stations; stations[0] is left free
+// for the station the player builds ("station_village"); routes[1] (farm -> warehouse, the village is
+// added) and routes[2] (passengers, the village is added in front); the one track carries one train,
+// on routes[2] (the tutorial restarts it, routes[2].Users[0]).
+//   ================================================   z 0   rail line (Sta)
+//    SS    pppp  (ss)                         SS     z 1-2 warehouse station, village station and platforms, farm station
+//    WW                                         PP     z 3-4 warehouse, potato farm
+//            #################                         z 5   village road
+//           CChhhh   T  B                              z 6-7 hall, residences, water tower, storage
+//                      #                               z 8.. fish road down to the dock on the shore
+static class Village
+{
+    const int W = 48, H = 10;
+    public static void Make(string outdir, uint seed)
+    {
+        Vector3? found = null;
+        for (uint tries = 0; tries < 40 && found == null; tries++, seed++)
+        {
+            NewWorld(8, seed);
+            found = FindShore();
+        }
+        if (found == null) { Console.WriteLine("no shore"); Environment.Exit(2); }
+        Vector3 at = found.Value;
+        Console.WriteLine($"seed {seed - 1} at {at}");
+        var world = Main.World;
+        Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
+
+        // The empty map the tutorial starts on.
+        world.tutorial = true;
+        typeof(GameWorld).GetProperty("Tutorial").SetValue(world, new Sweet_Transit.World.Tutorial.VillageTutorialSystem());
+        WorldMaker.Save(world, "TutorialVillage", false, false);
+        File.Copy(Data.GetSaveGamePath() + "TutorialVillage.save", Path.Combine(outdir, "TutorialVillage.save"), true);
+
+        // The groups in the tutorial's order, each built as it is recorded so the next validates.
+        var curated = new DefValueArray("", 0, "");
+        Record(curated, "warehouse", Build(Main.data.Warehouses["warehouse"], null, 0, true, at + new Vector3(2, 0, 4)));
+        Record(curated, "village_hall", Build(Main.data.CityHalls["village_hall"], null, 0, true, at + new Vector3(11, 0, 7)));
+        var hall = At<CityHallUser>(at + new Vector3(11, 0, 7));
+        Record(curated, "residences", Build(Main.data.ResidentialBuildings["laborer_residential"], hall, 0, true, Line(at + new Vector3(12, 0, 6), 4, Vector3.UnitX)));
+        Record(curated, "roads", Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(10, 0, 5), 17, Vector3.UnitX)));
+        Record(curated, "water", Build(Main.data.ServiceBuildings["water_tower"], hall, 0, true, at + new Vector3(18, 0, 6)));
+        world.ForceUpdate(5);
+        var dock = Dock(at, hall);
+        Record(curated, "fish", dock);
+        Vector3 d = dock[0].tile.Position;
+        int road_x = (int)(d.X - at.X) - 1, road_end = (int)(d.Z - at.Z) - 2;
+        if (road_end >= 6)
+            Record(curated, "fish_road", Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(road_x, 0, 6), road_end - 5, Vector3.UnitZ)));
+        Record(curated, "storage", Build(Main.data.CityStorage["storage_small"], hall, 0, true, at + new Vector3(21, 0, 6)));
+        world.ForceUpdate(10);
+        Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
+
+        // The station map: the rail line and the stations. The village station and its platforms
+        // are built to record them (it takes stations[0]) and removed again, so the player's
+        // station gets stations[0].
+        Build(Main.data.Rails[0], null, 0, true, Line(at, W, Vector3.UnitX));
+        Record(curated, "station_village", Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(14, 0, 2)));
+        var village_station = At<StationUser>(at + new Vector3(14, 0, 2));
+        Record(curated, "station_village_platforms", Build(Main.data.StationPlatforms["small_station_platform"], village_station, 0, true, Line(at + new Vector3(8, 0, 1), 4, Vector3.UnitX)));
+        Console.WriteLine($"village station platforms {village_station.platforms.Count}");
+        Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(2, 0, 2));
+        Build(Main.data.Factories["potato_farm"], null, 0, true, at + new Vector3(45, 0, 4));
+        Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(45, 0, 2));
+        var warehouse_station = At<StationUser>(at + new Vector3(2, 0, 2));
+        var farm_station = At<StationUser>(at + new Vector3(45, 0, 2));
+        RemoveStation(village_station);
+        Console.WriteLine($"stations[0] {world.stations[0]?.Name ?? "free"} count {world.stations.count}");
+
+        var c = new CuratedBuild();
+        var trains = new DefValueArray("", 0, "");
+        Record(trains, "b", Train(at + new Vector3(8, 0, 0), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_st10"]));
+        c.Load(trains);
+
+        // routes[0] and [1]: food from the farm to the warehouse; [2]: passengers.
+        var food = new TrainRoute(true);
+        food.AddRoutePoint(farm_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
+        food.AddRoutePoint(warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
+        var food_village = new TrainRoute(true);
+        food_village.AddRoutePoint(farm_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
+        food_village.AddRoutePoint(warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
+        var passengers = new TrainRoute(true);
+        passengers.AddRoutePoint(warehouse_station, new WaitCondition(20), TrainRouteNode.Action.Swap);
+        passengers.AddRoutePoint(farm_station, new WaitCondition(20), TrainRouteNode.Action.Swap);
+        c.Build("b");
+        c.last_train?.Navigation.SetRoute(passengers);
+        Console.WriteLine($"routes {world.routes.Count} trains {world.trains.count} route2 users {passengers.Users.Count}");
+        world.ForceUpdate(5);
+        Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
+
+        SaveCurated(curated, Path.Combine(outdir, "tutorial_village.txt"));
+        WorldMaker.Save(world, "TutorialVillageSta", false, false);
+        File.Copy(Data.GetSaveGamePath() + "TutorialVillageSta.save", Path.Combine(outdir, "TutorialVillageSta.save"), true);
+        Console.WriteLine("saved " + outdir);
+    }
+
+    // Free land W x H with water a few tiles south of its middle.
+    static Vector3? FindShore()
+    {
+        int size = WorldChunkHandler.New_world_width;
+        for (int z = 4; z < size - H - 12; z++)
+            for (int x = 4; x < size - W - 4; x++)
+            {
+                if (!IsFree(x, z, W, H)) continue;
+                for (int dx = 18; dx < 28; dx++)
+                    for (int dz = 1; dz < 8; dz++)
+                    {
+                        var t = WorldChunkHandler.GetUserOrNull(new Vector3(x + dx, 0, z + H + dz));
+                        if (t != null && t.Is_water) return WorldChunkHandler.GetUser(new Vector3(x, 0, z)).Position;
+                    }
+            }
+        return null;
+    }
+
+    // The fishing dock on the shore south of the village: the first place and direction it validates.
+    static STVisual.Utility.GrowArray<BuildItemSettings> Dock(Vector3 at, CityHallUser hall)
+    {
+        var dock = Main.data.CommercialBuildings["fishing_dock"];
+        for (int dz = H; dz < H + 9; dz++)
+            for (int dx = 17; dx < 30; dx++)
+            {
+                var tile = WorldChunkHandler.GetUser(at + new Vector3(dx, 0, dz));
+                if (tile.Is_water) continue;
+                var items = Build(dock, hall, 2, false, at + new Vector3(dx, 0, dz));
+                bool ok = items.Count > 0;
+                for (int i = 0; i < items.Count; i++) if (!items[i].Can_build && !items[i].dummy) ok = false;
+                if (ok) { Console.WriteLine($"dock at {dx},{dz}"); return Build(dock, hall, 2, true, at + new Vector3(dx, 0, dz)); }
+            }
+        Console.WriteLine("no dock place"); Environment.Exit(2);
+        return null;
+    }
+
+    static void RemoveStation(StationUser station)
+    {
+        BuildData data = Main.World.build_data;
+        data.build_cost_ui.block_tips = true;
+        var remove = new RemoveStation(data, false);
+        data.Remove_items.Add(new BuildItemSettings() { world_user = station, position = station.position, entity = station.entity, tile = station.tile, direction = station.Direction });
+        remove.ValidateItems();
+        remove.Apply();
+        data.Remove_items.Clear();
+        data.build_cost_ui.block_tips = false;
+    }
+}
