@@ -85,6 +85,49 @@ static class Tools
         return line;
     }
 
+    // Track from a straight piece on `from` (direction 0-3 as the rail tool's path search takes it: 0 -x, 1 +z,
+    // 2 +x, 3 -z) to a straight piece on `to` leaving in `to_direction`, found with the rail tool's own
+    // neighbour rules (BuildRails.GetNeighbours: straight, diagonal and the two curve pieces). Returns the
+    // rail items (frame = piece kind) from `from` to `to`, both included, to hand to Build.
+    public static (Vector3 at, int frame, int direction)[] Track(Vector3 from, int direction, Vector3 to, int to_direction)
+    {
+        var neighbours = typeof(BuildRails).GetMethod("GetNeighbours", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        TileUser goal = WorldChunkHandler.GetUser(to);
+        var open = new PriorityQueue<BuildRailsPathNode, float>();
+        var seen = new HashSet<(TileUser, int, int, byte)>();
+        var first = new BuildRailsPathNode() { tile = WorldChunkHandler.GetUser(from), direction = direction, variation = 0 };
+        open.Enqueue(first, 0);
+        while (open.TryDequeue(out var node, out _))
+        {
+            if (node.tile == goal && node.variation == 0 && node.direction == to_direction)
+            {
+                var result = new List<(Vector3, int, int)>();
+                for (var n = node; n != null; n = n.parent) result.Insert(0, (n.tile.Position, n.variation, n.direction));
+                return result.ToArray();
+            }
+            if (!seen.Add((node.tile, node.variation, node.direction, node.sides)) || seen.Count > 200000) continue;
+            foreach (var next in (BuildRailsPathNode[])neighbours.Invoke(null, new object[] { node }) ?? Array.Empty<BuildRailsPathNode>())
+            {
+                next.parent = node;
+                next.path_cost = node.path_cost + (next.variation == 0 ? 1f : next.variation == 1 ? 1.414f : 1.5f);
+                open.Enqueue(next, next.path_cost + BuildRails.GetPreciseTargetDistance(next.tile.Position, goal.Position));
+            }
+        }
+        throw new InvalidOperationException($"no track from {from} to {to}");
+    }
+
+    // Builds track pieces as the rail tool leaves them for Apply (tile, piece kind, direction).
+    public static GrowArray<BuildItemSettings> BuildTrack(bool apply, params (Vector3 at, int frame, int direction)[] pieces)
+    {
+        var items = new BuildItemSettings[pieces.Length];
+        for (int i = 0; i < items.Length; i++)
+        {
+            TileUser tile = WorldChunkHandler.GetUser(pieces[i].at);
+            items[i] = new BuildItemSettings() { entity = Main.data.Rails[0], position = tile.Position, tile = tile, direction = pieces[i].direction, frame = pieces[i].frame };
+        }
+        return Apply(items, apply);
+    }
+
     public static T At<T>(Vector3 at) where T : class => WorldChunkHandler.GetUser(at).objects.Locked as T;
 
     // As tests/WorldDriver.Build: the entity's build mode validates the items; apply=false keeps them
@@ -101,6 +144,12 @@ static class Tools
             int frame = entity is StationPlatformEntity ? tile.Variation : 0;
             items[i] = new BuildItemSettings() { entity = entity, position = position, tile = tile, direction = direction, world_user = rail, buffer = owner?.position, frame = frame };
         }
+        return Apply(items, apply);
+    }
+
+    static GrowArray<BuildItemSettings> Apply(BuildItemSettings[] items, bool apply)
+    {
+        EntityWithCost entity = items[0].entity;
         BuildData data = Main.World.build_data;
         data.build_cost_ui.block_tips = true;
         data.Invalidate(data.Build_id, false);
@@ -129,6 +178,26 @@ static class Tools
         foreach (var wagon in wagons)
             recorded.Add(new BuildItemSettings() { entity = wagon, position = tile.Position, tile = tile, direction = direction, world_user = tile.GetRailsUser()?.User, buffer = 0.5f, buffer_bool = direction % 2 == 0 });
         return recorded;
+    }
+
+    // A scene as the signals tutorial sets it up: the land cleared (SetBuildStep), the recorded groups built
+    // in order, then each train i given the route routes[i] (null: none). `extra` is built before the
+    // trains run (a player's signals), then the trains' distances are printed after `frames` frames.
+    public static float[] Play(DefValueArray curated, string[] groups, string[] routes, int frames, Action extra = null)
+    {
+        Main.World.ClearManMade();
+        Main.World.build_data.ClearHistory();
+        var c = new CuratedBuild();
+        c.Load(curated);
+        foreach (string g in groups) c.Build(g);
+        for (int i = 0; i < routes.Length; i++)
+            if (routes[i] != null) Main.World.trains[i].Navigation.SetRoute(c.GetRoute(routes[i]));
+        extra?.Invoke();
+        Main.World.ForceUpdate(frames);
+        var result = new float[Main.World.trains.count];
+        for (int i = 0; i < result.Length; i++) result[i] = Main.World.trains[i].Navigation.Distance_traveled;
+        Console.WriteLine($"  {groups[0]}{(extra != null ? " + player" : "")}: distances {string.Join(" ", result.Select(d => d.ToString("0.0")))}");
+        return result;
     }
 
     // One named group per recording, as the tutorials ask for it by name (CuratedBuild.Get).

@@ -14,17 +14,20 @@ using static Tools;
 //   ========================================   z 2   intro_rails, intro_signals at x 20, intro_train at x 6
 static class Signals
 {
-    const int W = 40, H = 6;
+    const int W = 48, H = 40;
     public static void Make(string outdir, uint seed)
     {
-        NewWorld(8, seed);
         Vector3 at = Vector3.Zero;
         bool found = false;
-        int size = WorldChunkHandler.New_world_width;
-        for (int z = size / 2 - 20; z < size && !found; z++)
-            for (int x = size / 2 - 20; x < size - W - 4 && !found; x++)
-                if (IsFree(x, z, W, H)) { at = WorldChunkHandler.GetUser(new Vector3(x, 0, z)).Position; found = true; }
-        if (!found) { Console.WriteLine("no land for seed " + seed); Environment.Exit(2); }
+        for (uint tries = 0; tries < 40 && !found; tries++, seed++)
+        {
+            NewWorld(8, seed);
+            int size = WorldChunkHandler.New_world_width;
+            for (int z = 4; z < size - H - 4 && !found; z++)
+                for (int x = 4; x < size - W - 4 && !found; x++)
+                    if (IsFree(x, z, W, H)) { at = WorldChunkHandler.GetUser(new Vector3(x, 0, z)).Position; found = true; }
+        }
+        if (!found) { Console.WriteLine("no land"); Environment.Exit(2); }
         Console.WriteLine("at " + at);
         var world = Main.World;
 
@@ -42,6 +45,10 @@ static class Signals
         route.AddRoutePoint(WorldChunkHandler.GetUser(at + new Vector3(3, 0, 2)).GetRailsUser(), new WaitCondition(2), TrainRouteNode.Action.Visit);
         route.Record(curated);
         Console.WriteLine($"  recorded intro_route: {route.Count}");
+        Play(curated, new[] { "intro_rails", "intro_signals", "intro_train" }, new[] { "intro_route" }, 600);
+        SignalsRail.Make(curated, at);
+        SignalsChain.Make(curated, at);
+        SignalsEnd.Make(curated, at);
         SaveCurated(curated, Path.Combine(outdir, "tutorial_signals.txt"));
         Console.WriteLine("saved " + outdir);
     }
