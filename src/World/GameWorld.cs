@@ -1126,7 +1126,10 @@ namespace Sweet_Transit.World
                 // progress. The wait at the top of Update waits for it to finish.
                 if (WorldMaker.Saving == 0)
                 {
-                    ThreadWorker.Tasks.Add(this.ValidateTrains);
+                    // Set before queuing and started at once, so the wait at the top of the next
+                    // Update neither passes before the worker has started nor waits on an idle queue.
+                    this.Validating_trains = true;
+                    ThreadWorker.Tasks.Add(this.ValidateTrains, true);
                 }
             }
             else

@@ -21,7 +21,7 @@ public struct RailPathItem
     {
         // A single-signal rail is passable only in the signalled direction; without that signal
         // the entry is refused.
-        if (Signals == 1 && Connection.Parent.GetSignal(Connection.Start ? SignalDirection.Forward : SignalDirection.Backward) == null) return false;
+        if (Signals == 1 && Connection.Parent.GetSignal(Connection.End ? SignalDirection.Forward : SignalDirection.Backward) == null) return false;
 
         var reservation_start = Connection.signal_segment;
         var reservation_end = Connection.GetOposite().signal_segment;

@@ -13,6 +13,7 @@ namespace Sweet_Transit.Tests {
         public TrainDepotUser depot;
         public StationUser factory_station, warehouse_station;
         public FactoryUser factory;
+        public Vector3 at;
 
         public static Vector3[] Line(Vector3 from, int length, Vector3 step) {
             var line = new Vector3[length];
@@ -32,6 +33,7 @@ namespace Sweet_Transit.Tests {
             WorldDriver.Build(Main.data.Stations[0], 0, at + new Vector3(16, 0, 4));
             WorldDriver.Build(Main.data.Warehouses[0], 0, at + new Vector3(16, 0, 6));
             return new TrainLine() {
+                at = at,
                 depot = At<TrainDepotUser>(at + new Vector3(3, 0, 2)),
                 factory_station = At<StationUser>(at + new Vector3(8, 0, 4)),
                 factory = At<FactoryUser>(at + new Vector3(8, 0, 6)),

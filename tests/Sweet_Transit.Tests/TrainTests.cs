@@ -34,6 +34,24 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(20, TrainLine.Wood(world.warehouse));
         }
 
+        // A rail with one signal is entered only on the signal's side; a train going that way
+        // passes it and delivers.
+        [Fact]
+        public void A_train_passes_a_one_way_signal_in_the_signal_direction() {
+            GameWorld world = WorldDriver.NewWorld(1234, 4);
+            TrainLine line = TrainLine.Build();
+            WorldDriver.Build(Main.data.RailSignals["rail_signal"], 0, line.at + new Vector3(12, 0, 2));
+            Train train = line.BuyTrain();
+            var route = new TrainRoute(true);
+            route.AddRoutePoint(line.factory_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
+            route.AddRoutePoint(line.warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
+            train.Navigation.SetRoute(route);
+
+            for(int second = 0; second < 90 && TrainLine.Wood(world.warehouse) < 20; second++)
+                WorldDriver.Advance(60);
+            Assert.Equal(20, TrainLine.Wood(world.warehouse));
+        }
+
         [Fact]
         public void A_load_until_full_condition_holds_the_train_at_a_stop_that_has_no_goods() {
             GameWorld world = WorldDriver.NewWorld(1234, 4);

@@ -6,40 +6,60 @@ using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 using Sweet_Transit.GameData;
 using STVisual.DefReader;
+using STVisual.Utility;
 using static Tools;
 
-// The expansion tutorial map: a line from the depot past the village, the warehouse and two farms to the
-// coal mine (factories[0]), split by two signals; the coal train on routes[0]; routes[1] (coal, for the
-// train the tutorial spawns from "train") and routes[2] (village <-> warehouse). The player adds the
-// sawmill (factories[3]) with its station (the last station), platforms, rails, plantation and storage.
-//   DDDD=====|===============|===============================++++++++++   z 2   rails (+ station_rails, rails)
-//           SS          SS                  SS       pppSS                z 3-4 village, warehouse, coal, wood stations
-//       #########       WW    PP    QQ      MM         FF  ee            z 5-6 road, warehouse, farms, mine, sawmill
-//        CC                                            tt                z 6-7 village hall; plantation
+// The expansion tutorial map, laid so ExpansionRailsTutorial's fixed tiles hold the rails it reads once "rails"
+// is built: (155,162)[1] and (148,146)[1] the switch curves, (157,151), (157,148), (157,146) the station track.
+// A line from the depot runs east along z 146 past the village, the warehouse and two farms (two signals,
+// one each way, split it), bends south at x 148-155 and ends at the coal mine (factories[0]); the coal train
+// on routes[0]; routes[1] (coal, for the train the tutorial spawns from "train") and routes[2] (village <->
+// warehouse). The player adds the sawmill (factories[3]), plantation, storage, the station (the last station)
+// and platforms, the station track x 157 z 146-151 (station_rails); "rails" then puts a switch curve beside
+// the line's straight at (155,162) and at (148,146). The player links the track's south end to the first
+// (RailsStart) and its north end to the second (RailsEnd), a loop past the bend, then splits the loop from
+// the line with two signals (Separate). Tiles (x, z), not to scale:
+//   x 102    109     116     121   127   132 134   138        148      155 157 160
+//                                                                 .-------.           z 144 player's link
+//   DDDD=====================|=========================c=========*=.      |pp         z 146 line, (148,146)
+//          SS      t         SS    PP     |QQ                       \     |ppSSFFtt   z 147-151 station track,
+//       #########            WW    PP      QQ                        \    |pp SSFF    platforms, station,
+//        CC hhhh                                                      ||   |           sawmill, plantation
+//                                                                     ||   |           z 152-160 line x 155,
+//                                                                     *===='           player's link x 157
+//                                                                 MMSS||               z 162 (155,162); z 166-167
+//                                                                     ||               coal mine and station
+// (t: "train" spawns at x 113; c: the coal train at x 138; the storage stands at x 160-161, z 146-147.)
 static class Expansion
 {
-    const int W = 66, H = 12;
+    const int Size = 11;
+    // Land the layout needs: west leg, bend and loop with the sawmill, south leg with the coal mine.
+    static readonly (int x, int z, int w, int h)[] areas = { (101, 144, 49, 4), (105, 147, 32, 5), (146, 143, 20, 20), (150, 162, 7, 10) };
+
     public static void Make(string outdir, uint seed)
     {
-        Vector3? found = null;
-        for (uint tries = 0; tries < 40 && found == null; tries++, seed++)
+        bool found = false;
+        for (uint tries = 0; tries < 2000 && !found; tries++, seed++)
         {
-            NewWorld(8, seed);
-            found = FindLand();
+            NewWorld(Size, seed);
+            found = areas.All(a => IsFree(a.x, a.z, a.w, a.h));
         }
-        if (found == null) { Console.WriteLine("no land"); Environment.Exit(2); }
-        Vector3 at = found.Value;
-        Console.WriteLine($"seed {seed - 1} at {at}");
+        if (!found) { Console.WriteLine("no land"); Environment.Exit(2); }
+        Vector3 at = new Vector3(102, 0, 144);
+        Console.WriteLine($"seed {seed - 1} world {Size}x{Size} chunks, at {at}");
         var world = Main.World;
 
         Build(Main.data.TrainDepots[0], null, 0, true, Line(at + new Vector3(3, 0, 2), 4, -Vector3.UnitX));
-        Build(Main.data.Rails[0], null, 0, true, Line(at + new Vector3(4, 0, 2), 42, Vector3.UnitX));
+        BuildTrack(true, Straight(at + new Vector3(4, 0, 2), 43, 0));
+        // The bend from the west leg (x 148 stays straight: the switch) to the south leg (straight from z 158).
+        BuildTrack(true, Track(P(148, 146), 2, P(155, 158), 1).Skip(1).ToArray());
+        BuildTrack(true, Straight(P(155, 159), 12, 1));
         // The stations in this order: the village's and the warehouse's come first, as the
         // tutorial looks them up from slot 0 on.
         Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(8, 0, 4));
         Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(20, 0, 4));
-        Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(40, 0, 4));
-        Build(Main.data.Factories["coal_mine"], null, 0, true, at + new Vector3(40, 0, 6));
+        Build(Main.data.Stations["small_station"], null, 0, true, P(154, 167));
+        Build(Main.data.Factories["coal_mine"], null, 0, true, P(152, 167));
         Build(Main.data.Factories["potato_farm"], null, 0, true, at + new Vector3(26, 0, 6));
         Build(Main.data.Factories["wheat_farm"], null, 0, true, at + new Vector3(32, 0, 6));
         Build(Main.data.Warehouses[0], null, 0, true, at + new Vector3(20, 0, 6));
@@ -47,13 +67,16 @@ static class Expansion
         var hall = At<CityHallUser>(at + new Vector3(6, 0, 7));
         Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(4, 0, 5), 9, Vector3.UnitX));
         Build(Main.data.ResidentialBuildings["laborer_residential"], hall, 0, true, Line(at + new Vector3(8, 0, 6), 4, Vector3.UnitX));
+        // Signals face one way (a signalled rail is entered only on a signal's side): one each way, as the
+        // coal trains run both ways.
         Build(Main.data.RailSignals["rail_signal"], null, 0, true, at + new Vector3(14, 0, 2), at + new Vector3(30, 0, 2));
+        Build(Main.data.RailSignals["rail_signal"], null, 4, true, at + new Vector3(14, 0, 2), at + new Vector3(30, 0, 2));
         world.ForceUpdate(10);
 
         var village_station = At<StationUser>(at + new Vector3(8, 0, 4));
         var warehouse_station = At<StationUser>(at + new Vector3(20, 0, 4));
-        var coal_station = At<StationUser>(at + new Vector3(40, 0, 4));
-        Console.WriteLine($"factories[0] {world.factories[0].entity.name}, count {world.factories.count}; village station attached {Attached(village_station)}, warehouse station {Attached(warehouse_station)}, depots {world.depots.count}");
+        var coal_station = At<StationUser>(P(154, 167));
+        Console.WriteLine($"factories[0] {world.factories[0].entity.name}, count {world.factories.count}; village station attached {Attached(village_station)}, warehouse station {Attached(warehouse_station)}, coal station {Attached(coal_station)}, depots {world.depots.count}");
 
         var coal = new TrainRoute(true);
         coal.AddRoutePoint(coal_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
@@ -74,8 +97,9 @@ static class Expansion
         c.Build("coal");
         c.last_train?.Navigation.SetRoute(coal);
         Record(curated, "train", Train(at + new Vector3(11, 0, 2), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_flat_f10"]));
-        Console.WriteLine($"routes {world.routes.Count} trains {world.trains.count}");
-        Map(at + new Vector3(-2, 0, -2), W + 4, H + 4);
+        Console.WriteLine($"routes {world.routes.Count} trains {world.trains.count}; coal station -> warehouse path {TrainPathFinding.PathFind(null, Rail(155, 167, 0).Connection_start, warehouse_station) != null}, back {TrainPathFinding.PathFind(null, Rail(122, 146, 0).Connection_end, coal_station) != null}");
+        // The save opens looking at the line between the warehouse and the bend (a new world looks at its centre).
+        world.camera.look_at_position = P(135, 150);
 
         world.tutorial = true;
         typeof(GameWorld).GetProperty("Tutorial").SetValue(world, new Sweet_Transit.World.Tutorial.ExpansionTutorialSystem());
@@ -83,32 +107,112 @@ static class Expansion
         File.Copy(Data.GetSaveGamePath() + "TutorialExpansion.save", Path.Combine(outdir, "TutorialExpansion.save"), true);
 
         // The player's groups, each built after the save so the next one validates.
-        Record(curated, "sawmill", Build(Main.data.Factories["sawmill"], null, 0, true, at + new Vector3(52, 0, 6)));
-        var sawmill = At<FactoryUser>(at + new Vector3(52, 0, 6));
-        Record(curated, "sawmill_plantation", Build(Main.data.Plantations["sawmill_plantation"], sawmill, 0, true, at + new Vector3(52, 0, 8)));
-        Record(curated, "sawmill_storage", Build(Main.data.FactoryExpansion["sawmill_storage_expansion"], sawmill, 0, true, at + new Vector3(56, 0, 6)));
-        Record(curated, "station", Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(52, 0, 4)));
-        var wood_station = At<StationUser>(at + new Vector3(52, 0, 4));
-        Record(curated, "station_platforms", Build(Main.data.StationPlatforms["small_station_platform"], wood_station, 0, true, Line(at + new Vector3(48, 0, 3), 3, Vector3.UnitX)));
-        Record(curated, "station_rails", Build(Main.data.Rails[0], null, 0, true, Line(at + new Vector3(46, 0, 2), 10, Vector3.UnitX)));
-        Record(curated, "rails", Build(Main.data.Rails[0], null, 0, true, Line(at + new Vector3(56, 0, 2), 8, Vector3.UnitX)));
+        PlayerGroups((name, items) => Record(curated, name, items));
         world.ForceUpdate(5);
         Console.WriteLine($"sawmill factories[3] {world.factories[3]?.entity.name}, last station attached {Attached(world.stations.GetLast())}");
-        Map(at + new Vector3(-2, 0, -2), W + 4, H + 4);
         SaveCurated(curated, Path.Combine(outdir, "tutorial_expansion.txt"));
+
+        // The checks run on the bundled save as the tutorial loads it, with the player's groups built again
+        // (the rail groups from the recording, as the tutorial builds "rails").
+        WorldMaker.Load(new STMG.Utility.ReadingStream(WorldMaker.Decode(File.ReadAllBytes(Path.Combine(outdir, "TutorialExpansion.save")))));
+        world = Main.World;
+        var groups = new CuratedBuild();
+        using (var stream = File.OpenRead(Path.Combine(outdir, "tutorial_expansion.txt"))) groups.Load(stream);
+        PlayerGroups((name, items) => { }, groups);
+        world.ForceUpdate(5);
+        Console.WriteLine($"loaded and built again: factories {world.factories.count}, [0] {world.factories[0]?.entity.name}, [3] {world.factories[3]?.entity.name}; stations {world.stations.count}, last attached {Attached(world.stations.GetLast())}; routes {world.routes.Count} trains {world.trains.count}");
+        Check();
+        Map(P(100, 142), 67, 30);
+        // The coal train on its route (only a look).
+        world.ForceUpdate(3000);
+        Vector3 front = world.trains[0].GetCameraTrackPosition();
+        Console.WriteLine($"coal train after 50 s at ({front.X:0},{front.Z:0}), stop {world.trains[0].Navigation.Current_node_id}, distance {world.trains[0].Navigation.Distance_traveled:0}");
         Console.WriteLine("saved " + outdir);
     }
+
+    // The sawmill, plantation, storage, station and platforms (the structures are built directly: a replayed
+    // station selects itself, which opens its panel); the station track and the switch curves, from
+    // `replay` when given (CuratedBuild.Build as the tutorial uses it), else recorded as validated first.
+    static void PlayerGroups(Action<string, GrowArray<BuildItemSettings>> record, CuratedBuild replay = null)
+    {
+        record("sawmill", Build(Main.data.Factories["sawmill"], null, 0, true, P(161, 151)));
+        var sawmill = At<FactoryUser>(P(161, 151));
+        record("sawmill_plantation", Build(Main.data.Plantations["sawmill_plantation"], sawmill, 0, true, P(163, 151)));
+        record("sawmill_storage", Build(Main.data.FactoryExpansion["sawmill_storage_expansion"], sawmill, 0, true, P(161, 147)));
+        record("station", Build(Main.data.Stations["small_station"], null, 0, true, P(159, 151)));
+        var wood_station = At<StationUser>(P(159, 151));
+        record("station_platforms", Build(Main.data.StationPlatforms["small_station_platform"], wood_station, 0, true, Line(P(158, 147), 3, Vector3.UnitZ)));
+        if (replay == null)
+        {
+            record("station_rails", BuildTrack(false, Straight(P(157, 146), 6, 1)));
+            // The switches the player links the new track to: curves beside the line's straights.
+            record("rails", BuildTrack(false, (P(155, 162), 2, 0), (P(148, 146), 3, 2)));
+        }
+        replay?.Build("station_rails");
+        replay?.Build("rails");
+    }
+
+    // What ExpansionRailsTutorial finds at its fixed tiles, before and after the player's links and signals.
+    static void Check()
+    {
+        string D(IRailsUser r) => r == null ? "null" : $"v{r.Variation}d{r.Direction}";
+        bool Path(RailsConnection from, IRailsUser to) => TrainPathFinding.PathFind(null, from, to, null) != null;
+        var start = Rail(155, 162, 1); var start_to = Rail(157, 151, 0);
+        var end_from = Rail(157, 146, 0); var end = Rail(148, 146, 1);
+        var middle = Rail(157, 148, 0);
+        Console.WriteLine($"fixed tiles: (155,162)[1] {D(start)} [0] {D(Rail(155, 162, 0))}, (157,151) {D(start_to)}, (157,146) {D(end_from)}, (148,146)[1] {D(end)} [0] {D(Rail(148, 146, 0))}, (157,148) {D(middle)}");
+        if (start == null || start_to == null || end_from == null || end == null || middle == null) return;
+        Console.WriteLine($"arrows: start {start.Connection_end.Position} -> {start_to.Connection_end.Position}, end {end_from.Connection_start.Position} -> {end.Connection_end.Position}");
+        bool start_before = Path(start.Connection_end, start_to), end_before = Path(end_from.Connection_start, end);
+        // The player's links, as the rail tool would lay them between the arrows.
+        Link(P(157, 151), 1, P(155, 163), 1);
+        bool start_after = Path(start.Connection_end, start_to), end_before2 = Path(end_from.Connection_start, end);
+        Link(P(157, 146), 3, P(147, 146), 0);
+        bool end_after = Path(end_from.Connection_start, end);
+        Main.World.ForceUpdate(5);
+        Console.WriteLine($"RailsStart path before {start_before} after {start_after}; RailsEnd path before {end_before}/{end_before2} after {end_after}");
+        var rails = new[] { start, middle, end };
+        Console.WriteLine($"Separate before signals {Separated(rails)}");
+        // Signals the trains pass northwards (the way both of Separate's paths run): on the straight south of
+        // the station track and on the curve north of it (directions as the signal tool gives them).
+        Build(Main.data.RailSignals["rail_signal"], null, 2, true, P(157, 152), P(157, 145));
+        Main.World.ForceUpdate(5);
+        Console.WriteLine($"Separate after signals {Separated(rails)}");
+    }
+
+    // SeparateCompleted's test without its UI side effects.
+    static bool Separated(IRailsUser[] rails)
+    {
+        for (int i = 1; i < rails.Length; i++)
+            if (rails[i].Connection_end.signal_segment == rails[i - 1].Connection_end.signal_segment) return false;
+        return TrainPathFinding.PathFind(null, rails[0].Connection_end, rails[1], null) != null
+            && TrainPathFinding.PathFind(null, rails[1].Connection_start, rails[2], null) != null;
+    }
+
+    // Lays the track Track finds, leaving out the pieces already standing.
+    static void Link(Vector3 from, int direction, Vector3 to, int to_direction)
+    {
+        var pieces = Track(from, direction, to, to_direction).Where(p => !Exists(p)).ToArray();
+        Console.WriteLine($"  link: {string.Join(" ", pieces.Select(p => $"({p.at.X},{p.at.Z})v{p.frame}d{p.direction}"))}");
+        BuildTrack(true, pieces);
+    }
+
+    static bool Exists((Vector3 at, int frame, int direction) p)
+    {
+        TileUser tile = WorldChunkHandler.GetUser(p.at);
+        for (int i = 0; tile.GetRailsUser(i) != null; i++)
+            if (RailsUser.Match(tile.GetRailsUser(i), p.frame, p.direction)) return true;
+        return false;
+    }
+
+    static IRailsUser Rail(int x, int z, int i) => WorldChunkHandler.GetUser(new Point(x, z)).GetRailsUser(i);
+
+    static Vector3 P(int x, int z) => new Vector3(x, 0, z);
+
+    static (Vector3 at, int frame, int direction)[] Straight(Vector3 from, int length, int direction) =>
+        Line(from, length, direction % 2 == 0 ? Vector3.UnitX : Vector3.UnitZ).Select(p => (p, 0, direction)).ToArray();
 
     // What the tutorial's station look-ups see (GetAttached is internal to the game).
     static string Attached(StationUser station) =>
         typeof(StationUser).GetMethod("GetAttached", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(station, null)?.GetType().Name;
-
-    static Vector3? FindLand()
-    {
-        int size = WorldChunkHandler.New_world_width;
-        for (int z = 4; z < size - H - 4; z++)
-            for (int x = 4; x < size - W - 4; x++)
-                if (IsFree(x, z, W, H)) return WorldChunkHandler.GetUser(new Vector3(x, 0, z)).Position;
-        return null;
-    }
 }

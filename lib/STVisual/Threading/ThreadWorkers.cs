@@ -31,7 +31,17 @@ namespace STVisual.Threading
         public int Threads_in_progress
         {
             get => Volatile.Read(ref threads_in_progress);
-            protected set => Volatile.Write(ref threads_in_progress, value);
+            protected set
+            {
+                // A worker that leaves (under lock(this)) while actions wait, added after it last
+                // looked when Run still counted it, hands them to a new worker.
+                if (value < threads_in_progress && alive && !tasks.Empty)
+                {
+                    ThreadPool.UnsafeQueueUserWorkItem(_ => WorkerTask(), null);
+                    return;
+                }
+                Volatile.Write(ref threads_in_progress, value);
+            }
         }
 
         /// <summary>thread_count -1 takes one thread per processor, at least one.</summary>
@@ -98,7 +108,7 @@ namespace STVisual.Threading
             }
             finally
             {
-                lock (this) threads_in_progress--;
+                lock (this) Threads_in_progress--;
             }
         }
     }
