@@ -52,6 +52,20 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(20, TrainLine.Wood(world.warehouse));
         }
 
+        // A route recorded for a tutorial scene and read back as the tutorial reads it keeps its
+        // stop's wait.
+        [Fact]
+        public void A_recorded_route_reads_back_with_its_wait_condition() {
+            WorldDriver.NewWorld(1234, 4);
+            TrainLine line = TrainLine.Build();
+            var route = new TrainRoute(false) { name = "shuttle" };
+            route.AddRoutePoint(line.factory_station, new WaitCondition(7), TrainRouteNode.Action.Visit);
+            var curated = new CuratedBuild();
+            curated.Record(route);
+            TrainRoute back = curated.GetRoute("shuttle");
+            Assert.Equal(7, ((WaitCondition)back[0].Conditions[0]).wait_seconds);
+        }
+
         [Fact]
         public void A_load_until_full_condition_holds_the_train_at_a_stop_that_has_no_goods() {
             GameWorld world = WorldDriver.NewWorld(1234, 4);

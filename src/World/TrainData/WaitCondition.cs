@@ -45,8 +45,7 @@ namespace Sweet_Transit.World.TrainData
             DefValueArray condition = new DefValueArray(null, 0, id.ToString());
             condition.Write("type", (int)Condition_type);
             condition.Write("and", Is_and);
-            // Written under the key "wait", but the definition constructor reads "wait_seconds".
-            condition.Write("wait", wait_seconds);
+            condition.Write("wait_seconds", wait_seconds);
             return condition;
         }
 
