@@ -4,9 +4,10 @@
 //   dotnet run --project tools/savegames -- world Background 8 1234      (a generated world, 8x8 chunks)
 //   dotnet run --project tools/savegames -- basics <folder> 33           (TutorialBasics.save, tutorial_basics.txt)
 //   dotnet run --project tools/savegames -- village <folder> 33          (TutorialVillage.save, TutorialVillageSta.save, tutorial_village.txt)
-//   dotnet run --project tools/savegames -- expansion <folder> 33        (TutorialExpansion.save, tutorial_expansion.txt)
-//   dotnet run --project tools/savegames -- signals <folder> 33          (TutorialSignals.save, tutorial_signals.txt: the introduction only)
-//   dotnet run --project tools/savegames -- curated <file.txt>...        (an empty recording)
+//   dotnet run --project tools/savegames -- expansion <folder> 100       (TutorialExpansion.save, tutorial_expansion.txt)
+//   dotnet run --project tools/savegames -- signals <folder> 33          (TutorialSignals.save, tutorial_signals.txt: every step's scene, each
+//                                                                      checked without and with the player's signals)
+//   dotnet run --project tools/savegames -- curated <file.txt>...        (an empty recording: tutorial_tasks.txt, which nothing reads)
 //   dotnet run --project tools/savegames -- check <save> <recording> [group...]  (loads a save, lists the groups; none: replays the Basics groups)
 using Microsoft.Xna.Framework;
 using Sweet_Transit;
@@ -19,7 +20,7 @@ using Sweet_Transit.GameData;
 using STVisual.DefReader;
 using STVisual.Utility;
 
-static class P
+static class Program
 {
     static void Main(string[] args)
     {
@@ -181,23 +182,119 @@ static class Tools
     }
 
     // A scene as the signals tutorial sets it up: the land cleared (SetBuildStep), the recorded groups built
-    // in order, then each train i given the route routes[i] (null: none). `extra` is built before the
-    // trains run (a player's signals), then the trains' distances are printed after `frames` frames.
-    public static float[] Play(DefValueArray curated, string[] groups, string[] routes, int frames, Action extra = null)
+    // in order (BuildGroup), then each train i given the route routes[i] (null: none). `extra` is built before
+    // the trains run (a player's signals). Runs `frames` frames; with a goal, frame by frame as a step's task
+    // sees it, stopping when every train is past `goal` or when all stand after train 0 has moved (the step's
+    // restart). Prints and returns each train's distance, after waiting for the train validation the last
+    // frame queued on a worker, so the next scene's clearing doesn't run beside it.
+    public static float[] Play(DefValueArray curated, string[] groups, string[] routes, int frames, Action extra = null, float goal = 0)
     {
         Main.World.ClearManMade();
         Main.World.build_data.ClearHistory();
         var c = new CuratedBuild();
         c.Load(curated);
-        foreach (string g in groups) c.Build(g);
-        for (int i = 0; i < routes.Length; i++)
-            if (routes[i] != null) Main.World.trains[i].Navigation.SetRoute(c.GetRoute(routes[i]));
+        foreach (string g in groups) BuildGroup(c, g);
+        var trains = Main.World.trains;
+        for (int i = 0; i < routes.Length && i < trains.count; i++)
+            if (routes[i] != null) trains[i].Navigation.SetRoute(c.GetRoute(routes[i]));
         extra?.Invoke();
-        Main.World.ForceUpdate(frames);
-        var result = new float[Main.World.trains.count];
-        for (int i = 0; i < result.Length; i++) result[i] = Main.World.trains[i].Navigation.Distance_traveled;
-        Console.WriteLine($"  {groups[0]}{(extra != null ? " + player" : "")}: distances {string.Join(" ", result.Select(d => d.ToString("0.0")))}");
+        int f = 0;
+        string end = "time out";
+        for (; f < frames; f++)
+        {
+            Main.World.ForceUpdate(1);
+            if (goal <= 0) continue;
+            bool moving = false, done = true;
+            for (int i = 0; i < trains.count; i++)
+            {
+                moving |= trains[i].Navigation.Speed > 0;
+                done &= trains[i].Navigation.Distance_traveled > goal;
+            }
+            if (done) { end = "passed"; break; }
+            if (!moving && trains[0].Navigation.Distance_traveled > 0) { end = "all stopped (restart)"; break; }
+        }
+        var result = new float[trains.count];
+        for (int i = 0; i < result.Length; i++) result[i] = trains[i].Navigation.Distance_traveled;
+        Console.WriteLine($"  {groups[0]}{(extra != null ? " + player" : "")}: {(goal > 0 ? $"{end} at frame {f}, " : "")}distances {string.Join(" ", result.Select(d => d.ToString("0.0")))}");
+        Sweet_Transit.Threading.ThreadWorker.Tasks.Flush(true);
         return result;
+    }
+
+    // One recorded group built as the tutorials build it. A station is built holding Ctrl, which keeps
+    // BuildStructure.Apply from selecting it (headless its window can't be made); its platforms and bridge are
+    // built against it as the selection dummy.
+    public static void BuildGroup(CuratedBuild c, string g)
+    {
+        var ctrl = typeof(STMG.Utility.InputKey).GetProperty("Ctrl");
+        var items = c.Get(g, out _);
+        bool station = items?.Count > 0 && items[0].entity is StationEntity;
+        if (g.EndsWith("_platforms") || g.EndsWith("_bridge")) Main.World.build_data.selection_dummy = Main.World.stations[0];
+        if (station) ctrl.SetValue(Main.keys, true);
+        c.Build(g);
+        if (station) ctrl.SetValue(Main.keys, false);
+        Main.World.build_data.selection_dummy = null;
+    }
+
+    // The signals tutorial's scenes are built on free land from `origin`; P is a tile of it, Rail that tile's rail.
+    public static Vector3 origin;
+    public static Vector3 P(int x, int z) => origin + new Vector3(x, 0, z);
+    public static IRailsUser Rail(int x, int z) => WorldChunkHandler.GetUser(P(x, z)).GetRailsUser();
+    public static WagonEntity[] Wagons => new[] { Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_st10"] };
+
+    public static GrowArray<BuildItemSettings> Join(params GrowArray<BuildItemSettings>[] parts)
+    {
+        var all = new GrowArray<BuildItemSettings>(64);
+        foreach (var part in parts)
+            for (int i = 0; i < part.Count; i++) all.Add(part[i]);
+        return all;
+    }
+
+    // Signals, each (x, z, d) on the rail at P(x, z) letting trains pass the way d (0 -x, 1 +z, 2 +x, 3 -z), on
+    // straight, diagonal or curved pieces, with the direction BuildRailSignal.GetPosition gives that side (as
+    // RailSignalUser.GetDirection: 0 and 6 drive toward the rail's end; along x 0 and 4, along z 6 and 2).
+    // beside: at the position the signal tool puts it (the one a player's swap looks for), else at the tile's.
+    public static GrowArray<BuildItemSettings> Signals(string signal, bool beside, params (int x, int z, int d)[] at)
+    {
+        var get = typeof(BuildData).Assembly.GetType("Sweet_Transit.World.Build.BuildRailSignal").GetMethod("GetPosition", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static, new[] { typeof(IRailsUser), typeof(SignalDirection), typeof(int).MakeByRefType() });
+        var all = new GrowArray<BuildItemSettings>(at.Length);
+        foreach (var s in at)
+        {
+            IRailsUser rail = Rail(s.x, s.z);
+            Vector3 travel = s.d switch { 0 => -Vector3.UnitX, 1 => Vector3.UnitZ, 2 => Vector3.UnitX, _ => -Vector3.UnitZ };
+            bool end_ahead = Vector3.Dot(rail.Connection_end.Position - rail.User.position, travel) > 0;
+            foreach (SignalDirection side in new[] { SignalDirection.Forward, SignalDirection.Backward })
+            {
+                var args = new object[] { rail, side, 0 };
+                Vector3 position = (Vector3)get.Invoke(null, args);
+                int direction = (int)args[2];
+                if ((direction == 0 || direction == 6) != end_ahead) continue;
+                var item = new BuildItemSettings() { entity = Main.data.RailSignals[signal], position = beside ? position : rail.User.tile.Position, tile = rail.User.tile, direction = direction, world_user = rail.User };
+                all = Join(all, Apply(new[] { item }, true));
+                break;
+            }
+        }
+        return all;
+    }
+
+    // A basic signal for each way on a piece of a line along x (directions 0 and 4).
+    public static GrowArray<BuildItemSettings> TwoWay(int x, int z) => Signals("rail_signal", false, (x, z, 2), (x, z, 0));
+
+    // The player's swap of the signals on these rails to chain signals, as BuildRailSignal.Apply does it.
+    public static void ToChain(params (int x, int z)[] at)
+    {
+        foreach (var p in at)
+            foreach (var side in new[] { SignalDirection.Forward, SignalDirection.Backward })
+                Rail(p.x, p.z).GetSignal(side)?.ChangeEntity(Main.data.RailSignals["rail_chain_signal"]);
+    }
+
+    // A route visiting the rails at P(x, z) in turn, waiting at each.
+    public static void Route(DefValueArray curated, string name, params (int x, int z)[] points)
+    {
+        var route = new TrainRoute(false) { name = name };
+        foreach (var (x, z) in points)
+            route.AddRoutePoint(Rail(x, z), new WaitCondition(2), TrainRouteNode.Action.Visit);
+        route.Record(curated);
+        Console.WriteLine($"  recorded {name}: {route.Count}");
     }
 
     // One named group per recording, as the tutorials ask for it by name (CuratedBuild.Get).

@@ -9,9 +9,10 @@ using STVisual.DefReader;
 using static Tools;
 
 // The signals tutorial map: empty land; each step clears it and builds its scene from the recording
-// (<step>_rails, _signals, _train..., _route). Only the introduction's scene is recorded so far:
-// a straight line with one signal in the middle and a train running between its ends.
-//   ========================================   z 2   intro_rails, intro_signals at x 20, intro_train at x 6
+// (<step>_rails, _signals, _train..., _route). The introduction's scene is below (the others' are in SignalsRail,
+// SignalsChain, SignalsEnd): a straight line with a two-way signal pair in the middle and a train shuttling
+// between its ends.
+//   ========================================   z 2   intro_rails, intro_signals at x 20 (directions 0 and 4), intro_train at x 6
 static class Signals
 {
     const int W = 48, H = 40;
@@ -37,18 +38,15 @@ static class Signals
         File.Copy(Data.GetSaveGamePath() + "TutorialSignals.save", Path.Combine(outdir, "TutorialSignals.save"), true);
 
         var curated = new DefValueArray("", 0, "");
-        Record(curated, "intro_rails", Build(Main.data.Rails[0], null, 0, true, Line(at + new Vector3(0, 0, 2), W, Vector3.UnitX)));
-        Record(curated, "intro_signals", Build(Main.data.RailSignals["rail_signal"], null, 0, true, at + new Vector3(20, 0, 2)));
-        Record(curated, "intro_train", Train(at + new Vector3(6, 0, 2), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_st10"]));
-        var route = new TrainRoute(false) { name = "intro_route" };
-        route.AddRoutePoint(WorldChunkHandler.GetUser(at + new Vector3(36, 0, 2)).GetRailsUser(), new WaitCondition(2), TrainRouteNode.Action.Visit);
-        route.AddRoutePoint(WorldChunkHandler.GetUser(at + new Vector3(3, 0, 2)).GetRailsUser(), new WaitCondition(2), TrainRouteNode.Action.Visit);
-        route.Record(curated);
-        Console.WriteLine($"  recorded intro_route: {route.Count}");
+        origin = at;
+        Record(curated, "intro_rails", Build(Main.data.Rails[0], null, 0, true, Line(P(0, 2), W, Vector3.UnitX)));
+        Record(curated, "intro_signals", TwoWay(20, 2));
+        Record(curated, "intro_train", Train(P(6, 2), 0, Wagons));
+        Route(curated, "intro_route", (36, 2), (3, 2));
         Play(curated, new[] { "intro_rails", "intro_signals", "intro_train" }, new[] { "intro_route" }, 600);
-        SignalsRail.Make(curated, at);
-        SignalsChain.Make(curated, at);
-        SignalsEnd.Make(curated, at);
+        SignalsRail.Make(curated);
+        SignalsChain.Make(curated);
+        SignalsEnd.Make(curated);
         SaveCurated(curated, Path.Combine(outdir, "tutorial_signals.txt"));
         Console.WriteLine("saved " + outdir);
     }

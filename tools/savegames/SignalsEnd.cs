@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Sweet_Transit;
-using Sweet_Transit.Threading;
 using Sweet_Transit.Entity;
 using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
@@ -10,7 +9,7 @@ using STVisual.DefReader;
 using STVisual.Utility;
 using static Tools;
 
-// The signals tutorial's scenes for ObjRail, ObjChain, ObjMix (SignalsEndTutorial); each built on cleared land at `at`.
+// The signals tutorial's scenes for ObjRail, ObjChain, ObjMix (SignalsEndTutorial); each built on cleared land from the origin.
 // ObjChain: two loops sharing the column x 24, each train up the column and round the west or the east loop in turn.
 // ObjMix: a loop with a second track beside its top line, the station's platforms between the two, a road bridge.
 // ObjRail: a line with two dead-end sidings, trains b and c parked on them (no route); train a shuttles on the line.
@@ -19,34 +18,8 @@ using static Tools;
 //                                 ==========       z 24  siding c (train c at x 42)
 static class SignalsEnd
 {
-    static Vector3 a;
-    static Vector3 P(int x, int z) => a + new Vector3(x, 0, z);
-    static WagonEntity[] Wagons => new[] { Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_st10"] };
-
-    static GrowArray<BuildItemSettings> Join(params GrowArray<BuildItemSettings>[] parts)
+    public static void Make(DefValueArray curated)
     {
-        var all = new GrowArray<BuildItemSettings>(64);
-        foreach (var part in parts)
-            for (int i = 0; i < part.Count; i++) all.Add(part[i]);
-        return all;
-    }
-
-    // A signal for each driving direction on one straight piece (0 and 4 on a line along x).
-    static GrowArray<BuildItemSettings> TwoWay(Vector3 p, string signal = "rail_signal") => Join(
-        Build(Main.data.RailSignals[signal], null, 0, true, p), Build(Main.data.RailSignals[signal], null, 4, true, p));
-
-    static void Route(DefValueArray curated, string name, params Vector3[] points)
-    {
-        var route = new TrainRoute(false) { name = name };
-        foreach (var p in points)
-            route.AddRoutePoint(WorldChunkHandler.GetUser(p).GetRailsUser(), new WaitCondition(2), TrainRouteNode.Action.Visit);
-        route.Record(curated);
-        Console.WriteLine($"  recorded {name}: {route.Count}");
-    }
-
-    public static void Make(DefValueArray curated, Vector3 at)
-    {
-        a = at;
         ObjRail(curated);
         ObjChain(curated);
         ObjMix(curated);
@@ -63,47 +36,18 @@ static class SignalsEnd
             Build(Main.data.Rails[0], null, 0, true, Line(P(37, 24), 10, Vector3.UnitX)));
         Map(P(0, 14), 48, 12);
         Record(curated, "obj_rail_rails", rails);
-        Record(curated, "obj_rail_signals", Join(TwoWay(P(8, 20)), TwoWay(P(27, 20))));
+        Record(curated, "obj_rail_signals", Join(TwoWay(8, 20), TwoWay(27, 20)));
         Record(curated, "obj_rail_train_a", Train(P(5, 20), 0, Wagons));
         Record(curated, "obj_rail_train_b", Train(P(24, 16), 0, Wagons));
         Record(curated, "obj_rail_train_c", Train(P(42, 24), 0, Wagons));
-        Route(curated, "obj_rail_route", P(45, 20), P(2, 20));
+        Route(curated, "obj_rail_route", (45, 20), (2, 20));
         string[] groups = { "obj_rail_rails", "obj_rail_signals", "obj_rail_train_a", "obj_rail_train_b", "obj_rail_train_c" };
         string[] routes = { "obj_rail_route" };
         Play(curated, groups, routes, 2400);
         Play(curated, groups, routes, 2400, () => Build(Main.data.RailSignals["rail_signal"], null, 0, true, P(20, 16), P(38, 24)));
     }
 
-
     static (Vector3 at, int frame, int direction)[] T(int x, int z, int d, int tx, int tz, int td) => Track(P(x, z), d, P(tx, tz), td);
-
-    // One-way signals on straight pieces, each facing the way trains run there (0 -x, 1 +z, 2 +x, 3 -z).
-    // As BuildRailSignal.GetPosition and RailSignalUser.GetDirection: on a piece along x, 0 drives toward
-    // the rail's end and 4 toward its start; along z, 6 toward the end and 2 toward the start.
-    static GrowArray<BuildItemSettings> Signals(string signal, params (int x, int z, int d)[] at)
-    {
-        var parts = new GrowArray<BuildItemSettings>[at.Length];
-        for (int i = 0; i < at.Length; i++)
-        {
-            IRailsUser rail = WorldChunkHandler.GetUser(P(at[i].x, at[i].z)).GetRailsUser();
-            Vector3 travel = at[i].d switch { 0 => -Vector3.UnitX, 1 => Vector3.UnitZ, 2 => Vector3.UnitX, _ => -Vector3.UnitZ };
-            bool end_ahead = Vector3.Dot(rail.Connection_end.Position - rail.User.position, travel) > 0;
-            bool along_x = rail.Direction % 2 == 0;
-            parts[i] = Build(Main.data.RailSignals[signal], null, end_ahead ? (along_x ? 0 : 6) : (along_x ? 4 : 2), true, P(at[i].x, at[i].z));
-        }
-        return Join(parts);
-    }
-
-    // The player's swap of placed signals to chain signals, as BuildRailSignal.Apply does it.
-    static void ToChain(params (int x, int z)[] at)
-    {
-        foreach (var p in at)
-        {
-            IRailsUser rail = WorldChunkHandler.GetUser(P(p.x, p.z)).GetRailsUser();
-            foreach (var side in new[] { SignalDirection.Forward, SignalDirection.Backward })
-                rail.GetSignal(side)?.ChangeEntity(Main.data.RailSignals["rail_chain_signal"]);
-        }
-    }
 
     // ObjChain: two loops sharing the column x 24 (a merge at z 14, a split at z 26), run one way: up the
     // column, round either loop and back. One-way signals at the column's entries (16,8) (32,8), its exits
@@ -127,11 +71,11 @@ static class SignalsEnd
             BuildTrack(true, T(34, 8, 0, 24, 14, 1)));
         Map(P(0, 4), 48, 32);
         Record(curated, "obj_chain_rails", rails);
-        Record(curated, "obj_chain_signals", Signals("rail_signal", (16, 8, 2), (32, 8, 0), (16, 32, 0), (32, 32, 2), (6, 20, 3), (42, 20, 3)));
+        Record(curated, "obj_chain_signals", Signals("rail_signal", false, (16, 8, 2), (32, 8, 0), (16, 32, 0), (32, 32, 2), (6, 20, 3), (42, 20, 3)));
         Record(curated, "obj_chain_train_a", Train(P(34, 8), 0, Wagons));
         Record(curated, "obj_chain_train_b", Train(P(6, 24), 3, Wagons));
         Record(curated, "obj_chain_train_c", Train(P(6, 16), 3, Wagons));
-        Route(curated, "obj_chain_route", P(14, 8), P(34, 8));
+        Route(curated, "obj_chain_route", (14, 8), (34, 8));
         string[] groups = { "obj_chain_rails", "obj_chain_signals", "obj_chain_train_a", "obj_chain_train_b", "obj_chain_train_c" };
         string[] routes = { "obj_chain_route", "obj_chain_route", "obj_chain_route" };
         Play(curated, groups, routes, 4800);
@@ -170,35 +114,26 @@ static class SignalsEnd
         Record(curated, "obj_mix_train_e", Train(P(18, 6), 1, Wagons));
         var route = new TrainRoute(false) { name = "obj_mix_route" };
         route.AddRoutePoint(station, new WaitCondition(2), TrainRouteNode.Action.Visit);
-        route.AddRoutePoint(WorldChunkHandler.GetUser(P(24, 6)).GetRailsUser(), null, TrainRouteNode.Action.Pass);
+        route.AddRoutePoint(Rail(24, 6), null, TrainRouteNode.Action.Pass);
         route.Record(curated);
         Console.WriteLine("  obj_mix without signals, then with the player's:");
         // Without signals the first train runs into the others after ~450 frames; headless that collision
         // throws (WagonUser.SetDirection reads the train sprite), so the check stops before it.
-        Play(curated, new[] { "obj_mix_rails" }, new string[0], 400, () => MixScene(curated));
-        Play(curated, new[] { "obj_mix_rails" }, new string[0], 4800, () =>
+        string[] groups = { "obj_mix_rails", "obj_mix_station", "obj_mix_station_platforms", "obj_mix_station_bridge" };
+        Play(curated, groups, new string[0], 400, () => MixTrains(curated));
+        Play(curated, groups, new string[0], 4800, () =>
         {
-            MixScene(curated);
-            Signals("rail_chain_signal", (10, 30, 2));
-            Signals("rail_signal", (33, 30, 2), (33, 33, 2), (44, 26, 3), (44, 20, 3), (30, 6, 0), (20, 6, 0), (4, 20, 1), (4, 26, 1));
+            MixTrains(curated);
+            Signals("rail_chain_signal", false, (10, 30, 2));
+            Signals("rail_signal", false, (33, 30, 2), (33, 33, 2), (44, 26, 3), (44, 20, 3), (30, 6, 0), (20, 6, 0), (4, 20, 1), (4, 26, 1));
         });
     }
 
-    // The rest of ObjMix's scene as GetObjMix builds it after the rails (Play does not know its selection
-    // dummy and train validation switch). Headless the station's selection UI can't be made, so the
-    // replay holds Ctrl, which keeps BuildStructure.Apply from selecting it.
-    static void MixScene(DefValueArray curated)
+    // ObjMix's trains as GetObjMix builds them (Play does not know its train validation switch), all on the route.
+    static void MixTrains(DefValueArray curated)
     {
         var c = new CuratedBuild();
         c.Load(curated);
-        var ctrl = typeof(STMG.Utility.InputKey).GetProperty("Ctrl");
-        ctrl.SetValue(Main.keys, true);
-        c.Build("obj_mix_station");
-        ctrl.SetValue(Main.keys, false);
-        Main.World.build_data.selection_dummy = Main.World.stations[0];
-        c.Build("obj_mix_station_platforms");
-        c.Build("obj_mix_station_bridge");
-        Main.World.build_data.selection_dummy = null;
         BuildTrain.avoid_validation = true;
         foreach (string t in new[] { "a", "b", "c", "d", "e" }) c.Build("obj_mix_train_" + t);
         BuildTrain.avoid_validation = false;
