@@ -59,9 +59,7 @@ static class Basics
         Console.WriteLine($"warehouse stations {world.warehouse.Connected_stations.Count}");
 
         // The wood route the tutorial's train is sent on (routes[0]).
-        var route = new TrainRoute(true);
-        route.AddRoutePoint(sawmill_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
-        route.AddRoutePoint(warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
+        var route = CargoRoute(sawmill_station, warehouse_station);
         Console.WriteLine($"routes {world.routes.Count} {route.name}");
 
         // The recordings: houses and road for the village (the player builds them), the two trains.
@@ -74,10 +72,7 @@ static class Basics
 
         // The save carries the basics tutorial at its first step (type 3 in GetDataCustom); it is set
         // without Prepare, which needs the game window.
-        world.tutorial = true;
-        typeof(GameWorld).GetProperty("Tutorial").SetValue(world, new Sweet_Transit.World.Tutorial.BasicsTutorialSystem());
-        WorldMaker.Save(world, "TutorialBasics", false, false);
-        File.Copy(Data.GetSaveGamePath() + "TutorialBasics.save", Path.Combine(outdir, "TutorialBasics.save"), true);
+        SaveTutorial(new Sweet_Transit.World.Tutorial.BasicsTutorialSystem(), "TutorialBasics", outdir);
         Console.WriteLine("saved " + outdir);
     }
 }

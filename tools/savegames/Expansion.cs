@@ -78,15 +78,9 @@ static class Expansion
         var coal_station = At<StationUser>(P(154, 167));
         Console.WriteLine($"factories[0] {world.factories[0].entity.name}, count {world.factories.count}; village station attached {Attached(village_station)}, warehouse station {Attached(warehouse_station)}, coal station {Attached(coal_station)}, depots {world.depots.count}");
 
-        var coal = new TrainRoute(true);
-        coal.AddRoutePoint(coal_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
-        coal.AddRoutePoint(warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
-        var coal2 = new TrainRoute(true);
-        coal2.AddRoutePoint(coal_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
-        coal2.AddRoutePoint(warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
-        var people = new TrainRoute(true);
-        people.AddRoutePoint(village_station, new WaitCondition(20), TrainRouteNode.Action.Swap);
-        people.AddRoutePoint(warehouse_station, new WaitCondition(20), TrainRouteNode.Action.Swap);
+        var coal = CargoRoute(coal_station, warehouse_station);
+        var coal2 = CargoRoute(coal_station, warehouse_station);
+        var people = SwapRoute(village_station, warehouse_station);
 
         // The coal train, in the segment east of the second signal; "train" is spawned west of the first.
         var curated = new DefValueArray("", 0, "");
@@ -101,10 +95,7 @@ static class Expansion
         // The save opens looking at the line between the warehouse and the bend (a new world looks at its centre).
         world.camera.look_at_position = P(135, 150);
 
-        world.tutorial = true;
-        typeof(GameWorld).GetProperty("Tutorial").SetValue(world, new Sweet_Transit.World.Tutorial.ExpansionTutorialSystem());
-        WorldMaker.Save(world, "TutorialExpansion", false, false);
-        File.Copy(Data.GetSaveGamePath() + "TutorialExpansion.save", Path.Combine(outdir, "TutorialExpansion.save"), true);
+        SaveTutorial(new Sweet_Transit.World.Tutorial.ExpansionTutorialSystem(), "TutorialExpansion", outdir);
 
         // The player's groups, each built after the save so the next one validates.
         PlayerGroups((name, items) => Record(curated, name, items));

@@ -16,6 +16,7 @@ using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
+using Sweet_Transit.World.Tutorial;
 using Sweet_Transit.GameData;
 using STVisual.DefReader;
 using STVisual.Utility;
@@ -43,14 +44,7 @@ static class Program
     // A new world as the new-game screen makes it: the first rules and terrain generator, size x size chunks.
     static void World(string name, int size, uint seed)
     {
-        var settings = new NewWorldSettings(Sweet_Transit.Main.data.GameRules[0], Sweet_Transit.Main.data.AdvancedTerrainGenerators[0], size, size, seed);
-        settings.Generator.Reset();
-        WorldChunkHandler.New_world_width = settings.Width * Chunk.chunk_size;
-        WorldChunkHandler.New_world_length = settings.Length * Chunk.chunk_size;
-        if (settings.dirty)
-            settings.Generator.Unload();
-        WorldMaker.NewWorld(settings);
-        Sweet_Transit.Main.World.time.real_time_of_day = Sweet_Transit.UIPresets.MainMenu.NewGame.Time_of_day;
+        Tools.NewWorld(size, seed);
         WorldMaker.Save(Sweet_Transit.Main.World, name, false, false);
         Console.WriteLine("saved " + Data.GetSaveGamePath() + name + ".save");
     }
@@ -314,6 +308,36 @@ static class Tools
         var c = new CuratedBuild();
         c.Load(data);
         c.Save(path);
+    }
+
+    // Saves the world as a bundled tutorial save into outdir; with a tutorial system, it is the world's tutorial.
+    public static void SaveTutorial(ITutorialSystem system, string name, string outdir)
+    {
+        if (system != null)
+        {
+            Main.World.tutorial = true;
+            typeof(GameWorld).GetProperty("Tutorial").SetValue(Main.World, system);
+        }
+        WorldMaker.Save(Main.World, name, false, false);
+        File.Copy(Data.GetSaveGamePath() + name + ".save", Path.Combine(outdir, name + ".save"), true);
+    }
+
+    // A goods route as the route window makes it: load until full at `from`, unload until empty at `to`.
+    public static TrainRoute CargoRoute(StationUser from, StationUser to)
+    {
+        var route = new TrainRoute(true);
+        route.AddRoutePoint(from, new CargoCondition(1, false), TrainRouteNode.Action.Load);
+        route.AddRoutePoint(to, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
+        return route;
+    }
+
+    // A passenger route: swap at both stations after 20 seconds.
+    public static TrainRoute SwapRoute(StationUser a, StationUser b)
+    {
+        var route = new TrainRoute(true);
+        route.AddRoutePoint(a, new WaitCondition(20), TrainRouteNode.Action.Swap);
+        route.AddRoutePoint(b, new WaitCondition(20), TrainRouteNode.Action.Swap);
+        return route;
     }
 
     public static void NewWorld(int size, uint seed)

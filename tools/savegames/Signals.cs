@@ -32,10 +32,7 @@ static class Signals
         Console.WriteLine("at " + at);
         var world = Main.World;
 
-        world.tutorial = true;
-        typeof(GameWorld).GetProperty("Tutorial").SetValue(world, new Sweet_Transit.World.Tutorial.SignalsTutorialSystem((byte[])null));
-        WorldMaker.Save(world, "TutorialSignals", false, false);
-        File.Copy(Data.GetSaveGamePath() + "TutorialSignals.save", Path.Combine(outdir, "TutorialSignals.save"), true);
+        SaveTutorial(new Sweet_Transit.World.Tutorial.SignalsTutorialSystem((byte[])null), "TutorialSignals", outdir);
 
         var curated = new DefValueArray("", 0, "");
         origin = at;

@@ -38,10 +38,7 @@ static class Village
         Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
 
         // The empty map the tutorial starts on.
-        world.tutorial = true;
-        typeof(GameWorld).GetProperty("Tutorial").SetValue(world, new Sweet_Transit.World.Tutorial.VillageTutorialSystem());
-        WorldMaker.Save(world, "TutorialVillage", false, false);
-        File.Copy(Data.GetSaveGamePath() + "TutorialVillage.save", Path.Combine(outdir, "TutorialVillage.save"), true);
+        SaveTutorial(new Sweet_Transit.World.Tutorial.VillageTutorialSystem(), "TutorialVillage", outdir);
 
         // The groups in the tutorial's order, each built as it is recorded so the next validates.
         var curated = new DefValueArray("", 0, "");
@@ -84,15 +81,9 @@ static class Village
         c.Load(trains);
 
         // routes[0] and [1]: food from the farm to the warehouse; [2]: passengers.
-        var food = new TrainRoute(true);
-        food.AddRoutePoint(farm_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
-        food.AddRoutePoint(warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
-        var food_village = new TrainRoute(true);
-        food_village.AddRoutePoint(farm_station, new CargoCondition(1, false), TrainRouteNode.Action.Load);
-        food_village.AddRoutePoint(warehouse_station, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
-        var passengers = new TrainRoute(true);
-        passengers.AddRoutePoint(warehouse_station, new WaitCondition(20), TrainRouteNode.Action.Swap);
-        passengers.AddRoutePoint(farm_station, new WaitCondition(20), TrainRouteNode.Action.Swap);
+        var food = CargoRoute(farm_station, warehouse_station);
+        var food_village = CargoRoute(farm_station, warehouse_station);
+        var passengers = SwapRoute(warehouse_station, farm_station);
         c.Build("b");
         c.last_train?.Navigation.SetRoute(passengers);
         Console.WriteLine($"routes {world.routes.Count} trains {world.trains.count} route2 users {passengers.Users.Count}");
@@ -100,8 +91,7 @@ static class Village
         Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
 
         SaveCurated(curated, Path.Combine(outdir, "tutorial_village.txt"));
-        WorldMaker.Save(world, "TutorialVillageSta", false, false);
-        File.Copy(Data.GetSaveGamePath() + "TutorialVillageSta.save", Path.Combine(outdir, "TutorialVillageSta.save"), true);
+        SaveTutorial(null, "TutorialVillageSta", outdir);
         Console.WriteLine("saved " + outdir);
     }
 
