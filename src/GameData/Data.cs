@@ -830,7 +830,7 @@ namespace Sweet_Transit.GameData
 		/// </summary>
 		public static string GetAppDataPath()
 		{
-			string data_folder_path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+			string data_folder_path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
 			data_folder_path += $"{Sp}Sweet Transit{Sp}";
 			if (!Directory.Exists(data_folder_path))
 				Directory.CreateDirectory(data_folder_path);

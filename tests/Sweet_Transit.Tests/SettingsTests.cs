@@ -53,6 +53,20 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(Keys.OemTilde, loaded.GetKeyData((int)SpecificKeys.Console, 0).key);
         }
 
+        // A first start on a machine whose config folder does not exist yet still keeps its files there.
+        [Fact]
+        public void The_game_folder_is_made_under_a_config_folder_that_does_not_exist_yet() {
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            string fresh = Path.Combine(config, "fresh_" + Guid.NewGuid().ToString("N"));
+            try {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", fresh);
+                Assert.Equal(Path.Combine(fresh, "Sweet Transit") + Path.DirectorySeparatorChar, Data.GetAppDataPath());
+                Assert.True(Directory.Exists(Data.GetAppDataPath()));
+            } finally {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            }
+        }
+
         [Fact]
         public void Settings_reverted_on_the_settings_screen_keep_the_mods_paths() {
             // Going back without applying saves a copy of the settings the screen opened with.
