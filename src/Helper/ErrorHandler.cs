@@ -6,7 +6,7 @@ namespace Sweet_Transit.Helper
 {
     /// <summary>
     /// Carries an error from a worker thread to the main thread, and reports the error that ends
-    /// the game: into the log, a crash report file and the telemetry connection.
+    /// the game: into the log, a crash report in the game's Crash folder and the telemetry connection.
     /// </summary>
     public static class ErrorHandler
     {
@@ -39,7 +39,7 @@ namespace Sweet_Transit.Helper
         /// </summary>
         public static void HandleError(Exception e, bool game_ended)
         {
-            lock (mutex ?? typeof(ErrorHandler))
+            lock (mutex)
             {
                 if (!game_ended)
                 {
@@ -55,19 +55,10 @@ namespace Sweet_Transit.Helper
                 StringBuilder report = new StringBuilder();
                 report.AppendLine(DateTime.Now.ToString("u"));
                 report.AppendLine(e.ToString());
-                try
-                {
-                    Directory.CreateDirectory(Data.GetAppDataPath());
-                    File.WriteAllText(Data.GetAppDataPath() + "crash.txt", report.ToString());
-                }
-                catch { }
-                // Reporting must never raise a second error over the first.
-                try
-                {
-                    if (Main.connection != null && Main.connection.Connected)
-                        Main.connection.SendCrash(report.ToString());
-                }
-                catch { }
+                Directory.CreateDirectory(Data.crash_path);
+                File.WriteAllText(Path.Combine(Data.crash_path, DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".txt"), report.ToString());
+                if (Main.connection != null && Main.connection.Connected)
+                    Main.connection.SendCrash(report.ToString());
             }
         }
     }

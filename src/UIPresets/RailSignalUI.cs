@@ -269,7 +269,7 @@ namespace Sweet_Transit.UIPresets
                 _outline.Mouse_visible = true;
                 label_settings.Opacity = 1;
 
-                // The None and Block flags have no weight, so the panel shrinks to
+                // The Limit and Block flags have no weight, so the panel shrinks to
                 // Height_selection + 30 = 80 and hides the weight row. The other flags use
                 // Height_selection + 90 = 140.
                 if (user.requirement.Flag == SignalFlag.Limit
@@ -341,7 +341,7 @@ namespace Sweet_Transit.UIPresets
                     break;
             }
 
-            // Only flags other than None and Block carry a weight, so only they need the taller
+            // Only flags other than Limit and Block carry a weight, so only they need the taller
             // panel with the weight row.
             bool full_body = user.requirement.Flag != SignalFlag.Limit && user.requirement.Flag != SignalFlag.Block;
 

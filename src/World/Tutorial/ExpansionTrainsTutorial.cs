@@ -43,7 +43,7 @@ namespace Sweet_Transit.World.Tutorial
         }
 
         /// <summary>
-        /// Finished once the system step leaves the TrainButtons to TrainWoodFinish range, and only
+        /// Finished once the system step leaves the RoutePeople to TrainWood range, and only
         /// after the current tooltip has been cleared.
         /// </summary>
         public override bool Finished()
@@ -363,7 +363,7 @@ namespace Sweet_Transit.World.Tutorial
 
         private string GetTrainWoodText()
         {
-            // The step counts as done either once TrainWoodFinish was reached earlier, or when the
+            // The step counts as done either once TrainWood was reached earlier, or when the
             // last finished step equals this one. The second case covers the moment right after
             // building, when the task check has already advanced last_finished_step.
             if (system.last_finished_step >= ExpansionTutorialSystem.Steps.TrainWood || system.last_finished_step == system.step)

@@ -63,7 +63,7 @@ namespace Sweet_Transit.World.User
             var screen_position = camera.WorldToScreen (position);
 
             // Rail build mode highlights the ramp as selectable. In remove mode it is marked
-            // destroyable only for build ids from PlatformSmall upward.
+            // destroyable only for build ids from RailBridge upward.
             if (build_id == BuildID.Rails && !Main.World.build_data.Remove_mode) color = BuildData.Color_world_selection;
             else if (Main.World.build_data.Remove_mode && CanDestroy () && build_id >= BuildID.RailBridge) color = BuildData.Color_world_can_destroy;
 
@@ -71,7 +71,7 @@ namespace Sweet_Transit.World.User
             entity.Ramp_middle?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.EntityMiddle], screen_position, color, camera.Zoom);
             entity.Ramp_top?.GetDrawSprite (tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw (layers[(int) DrawLayers.EntityMiddle], screen_position, color, camera.Zoom);
 
-            // Rail-related build ids show signal segments. RailEmpty shows reservations instead of
+            // Build ids up to RailBridge show signal segments. Train shows reservations instead of
             // segment colours and skips the rest.
             if (build_id <= BuildID.RailBridge)
             {

@@ -96,7 +96,7 @@ namespace Sweet_Transit.World.User
 			var c = BuildData.Color_world_not_important;
 			var p = camera.WorldToScreen(position);
 
-			// Build IDs from DELETE_STRUCTURE up show the depot in the collision colour unless a
+			// Build IDs from Rails up show the depot in the collision colour unless a
 			// later check overrides it.
 			if (build_id >= BuildID.Rails)
 			{

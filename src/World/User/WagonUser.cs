@@ -514,8 +514,7 @@ namespace Sweet_Transit.World.User
                     color_a = Build.BuildData.Color_world_collision;
                 }
 
-                // Delete modes up to delete_special mark the wheels. Only plain delete also marks
-                // the body.
+                // Build ids up to TrainSpawner mark the wheels. Only Train also marks the body.
                 if (build_id <= Build.BuildID.TrainSpawner)
                 {
                     color_b = Build.BuildData.Color_world_collision;
