@@ -1,15 +1,17 @@
 namespace STMG.UI.Control
 {
-    // The callers write the same few values under many names; the rare names point at the common ones.
+    // The callers write the same few kinds under many names; the rare names point at the common ones:
+    // Absolute a size in UI units, Relative a weight, Content as big as what sits in the part.
     public enum SizeType
     {
-        Absolute, Relative,
+        Absolute, Relative, Content,
         Absolut = Absolute, ABSOLUTE = Absolute, ABSOLUTE_EQUAL = Absolute, Pixel = Absolute, PIXEL = Absolute, Pixels = Absolute, Fixed = Absolute, Static = Absolute,
-        Exact = Absolute, Point = Absolute, Global = Absolute, size_absolute = Absolute, Independent = Absolute, ContainFixed = Absolute,
-        RELATIVE = Relative, Local = Relative, Weight = Relative, Weighted = Relative, Proportion = Relative, Ratio = Relative, Percent = Relative, Procentage = Relative,
+        Exact = Absolute, Point = Absolute, size_absolute = Absolute, Independent = Absolute, Procentage = Absolute,
+        RELATIVE = Relative, Local = Relative, Weight = Relative, Weighted = Relative, Proportion = Relative, Ratio = Relative, Percent = Relative,
         Multiplier = Relative, Part = Relative, Remainder = Relative, RemainingSpace = Relative, Fill = Relative, Stretch = Relative, Expand = Relative,
-        Elastic = Relative, Dynamic = Relative, Uniform = Relative, size_relative = Relative, RelativeMax = Relative, Auto = Relative, Automatic = Relative,
-        Content = Relative, FIT = Relative, Min = Relative, Present = Relative, Overflow = Relative, Grid = Relative,
+        Elastic = Relative, Dynamic = Relative, Uniform = Relative, size_relative = Relative, RelativeMax = Relative, ContainFixed = Relative,
+        Overflow = Relative, Grid = Relative,
+        Auto = Content, Automatic = Content, FIT = Content, Min = Content, Present = Content, Global = Content,
     }
 
     public enum HorizontalAlignment

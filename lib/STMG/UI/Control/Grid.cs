@@ -4,10 +4,12 @@ using STVisual.Utility;
 namespace STMG.UI.Control
 {
     /// <summary>
-    /// Columns and rows, each Absolute (a size in the grid's units) or Relative (a weight: the relative
-    /// ones share what the absolute ones leave, in proportion; where there are none, the absolute
-    /// ones left at size 0 share it evenly). A child fills its cell, or its span of
-    /// cells, and aligns in it by its own rectangle.
+    /// Columns and rows, each Absolute (a size in the grid's units), Content (as big as the largest child
+    /// placed in it alone; empty, 0) or Relative (a weight: the relative ones share what the others leave,
+    /// in proportion). A child fills its cell, or its span of cells, and aligns in it by its own rectangle.
+    /// A grid given no size on an axis it does not stretch on takes the size of its parts there, each
+    /// relative part at least as big as its content (once placed, and not in a Grid or Stack: their cell
+    /// or slot sizes it).
     /// </summary>
     public class Grid : ControlCollection
     {
@@ -90,6 +92,54 @@ namespace STMG.UI.Control
 
         FloatSpace Padding() => (object)Padding_local == null ? new FloatSpace(0) : Padding_local;
 
+        // The size the grid took from its parts on each axis; it follows them while no other size is set.
+        float fit_width, fit_height;
+
+        protected override bool Measures_content => true;
+
+        protected override void Measure()
+        {
+            if (Parent == null || Parent is Grid || Parent is Stack) return;
+            FloatSpace p = Padding();
+            if (rectangle.local.width == fit_width && horizontal_alignment != HorizontalAlignment.Stretch)
+                rectangle.local.width = fit_width = FitLength(columns, ContentSizes(columns, true)) + p.left + p.right;
+            if (rectangle.local.height == fit_height && vertical_alignment != VerticalAlignment.Stretch)
+                rectangle.local.height = fit_height = FitLength(rows, ContentSizes(rows, false)) + p.top + p.bottom;
+        }
+
+        // The size of the largest child placed in each part alone (grid units).
+        float[] ContentSizes(Part[] parts, bool x)
+        {
+            var sizes = new float[parts.Length];
+            foreach (IControl child in children)
+            {
+                cells.TryGetValue(child, out Cell cell);
+                int index = x ? cell.column : cell.row;
+                if ((x ? cell.columns : cell.rows) > 1 || index < 0 || index >= parts.Length) continue;
+                Vector2 size = child.Size_local_total * child.Zoom_local;
+                sizes[index] = Math.Max(sizes[index], x ? size.X : size.Y);
+            }
+            return sizes;
+        }
+
+        // The length that gives every part its size, and each relative part at least its content.
+        static float FitLength(Part[] parts, float[] content)
+        {
+            float length = 0, weights = 0, unit = 0;
+            for (int i = 0; i < parts.Length; i++)
+            {
+                Part p = parts[i];
+                if (p.type == SizeType.Absolute) length += p.value;
+                else if (p.type == SizeType.Content) length += content[i];
+                else if (p.value > 0)
+                {
+                    weights += p.value;
+                    unit = Math.Max(unit, content[i] / p.value);
+                }
+            }
+            return length + weights * unit;
+        }
+
         public override void Transfer(IControl control) => Transfer(control, 0, 0, 1, 1);
         public void Transfer(IControl control, int column) => Transfer(control, column, 0, 1, 1);
         public void Transfer(IControl control, int column, int row) => Transfer(control, column, row, 1, 1);
@@ -118,8 +168,8 @@ namespace STMG.UI.Control
             area.width = Math.Max(0, area.width - (p.left + p.right) * z);
             area.height = Math.Max(0, area.height - (p.top + p.bottom) * z);
 
-            float[] xs = Positions(columns, area.x, area.width, z);
-            float[] ys = Positions(rows, area.y, area.height, z);
+            float[] xs = Positions(columns, ContentSizes(columns, true), area.x, area.width, z);
+            float[] ys = Positions(rows, ContentSizes(rows, false), area.y, area.height, z);
             for (int i = 0; i < children.Count; i++)
             {
                 IControl child = children[i];
@@ -131,26 +181,23 @@ namespace STMG.UI.Control
         }
 
         // Edges of the parts along one axis: start, then the end of each part.
-        static float[] Positions(Part[] parts, float start, float length, float zoom)
+        static float[] Positions(Part[] parts, float[] content, float start, float length, float zoom)
         {
-            float absolute = 0, weights = 0;
-            foreach (Part p in parts)
+            float fixed_size = 0, weights = 0;
+            for (int i = 0; i < parts.Length; i++)
             {
-                if (p.type == SizeType.Absolute) absolute += p.value * zoom;
+                Part p = parts[i];
+                if (p.type == SizeType.Absolute) fixed_size += p.value * zoom;
+                else if (p.type == SizeType.Content) fixed_size += content[i] * zoom;
                 else weights += Math.Max(p.value, 0);
             }
-            float free = Math.Max(0, length - absolute);
-            // With no relative part on the axis, the absolute parts left without a size (0) share
-            // what is free, so a grid of such parts (ContainFixed, Fixed) still fills its area.
-            int unsized = 0;
-            if (weights <= 0)
-                foreach (Part p in parts) if (p.type == SizeType.Absolute && p.value == 0) unsized++;
+            float free = Math.Max(0, length - fixed_size);
             var edges = new float[parts.Length + 1];
             edges[0] = start;
             for (int i = 0; i < parts.Length; i++)
             {
                 Part p = parts[i];
-                float size = p.type == SizeType.Absolute ? (unsized > 0 && p.value == 0 ? free / unsized : p.value * zoom) : weights > 0 ? free * Math.Max(p.value, 0) / weights : 0;
+                float size = p.type == SizeType.Absolute ? p.value * zoom : p.type == SizeType.Content ? content[i] * zoom : weights > 0 ? free * Math.Max(p.value, 0) / weights : 0;
                 edges[i + 1] = edges[i] + size;
             }
             return edges;
