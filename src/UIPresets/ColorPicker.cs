@@ -330,7 +330,7 @@ namespace Sweet_Transit.UIPresets
 
             main_grid.SetRow(UI.Control.SizeType.Local, 1f);
 
-            main_grid.SetColumn(main_grid.Columns_count - 1, UI.Control.SizeType.Content, Pallete_width);
+            main_grid.SetColumn(main_grid.Columns_count - 1, UI.Control.SizeType.Pixel, Pallete_width);
 
             // The palette is written to disk each time any picker closes.
             main_grid.OnClose += SavePalette;

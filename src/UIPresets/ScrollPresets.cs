@@ -211,9 +211,9 @@ namespace Sweet_Transit.UIPresets
             main_control.horizontal_alignment = HorizontalAlignment.Stretch;
             main_control.vertical_alignment = UI.Control.VerticalAlignment.Stretch;
             main_control.SetColumn(0, SizeType.Dynamic, 1);
-            main_control.SetColumn(1, SizeType.Static, 1);
+            main_control.SetColumn(1, SizeType.Content, 1);
             main_control.SetRow(0, SizeType.Dynamic, 1);
-            main_control.SetRow(1, SizeType.Static, 1);
+            main_control.SetRow(1, SizeType.Content, 1);
         }
         
         /// <summary>

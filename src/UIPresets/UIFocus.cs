@@ -162,17 +162,17 @@ namespace Sweet_Transit.UIPresets
             };
 
             // Set width and height properties
-            grid.SetRow(0, SizeType.Weight, 0f);
-            grid.SetRow(1, SizeType.Weight, thickness_end);
+            grid.SetRow(0, SizeType.Pixel, 0f);
+            grid.SetRow(1, SizeType.Pixel, thickness_end);
             // Before the first interpolation, the middle cell takes almost the whole screen, so
             // the frame starts around the screen edges.
-            grid.SetRow(2, SizeType.Weight, Main.graphics.PreferredBackBufferHeight); // Arbitrarilly high # to make it fit screen
-            grid.SetRow(3, SizeType.Weight, thickness_end);
+            grid.SetRow(2, SizeType.Pixel, Main.graphics.PreferredBackBufferHeight); // Arbitrarilly high # to make it fit screen
+            grid.SetRow(3, SizeType.Pixel, thickness_end);
 
-            grid.SetColumn(0, SizeType.Weight, 0f);
-            grid.SetColumn(1, SizeType.Weight, thickness_end);
-            grid.SetColumn(2, SizeType.Weight, Main.graphics.PreferredBackBufferWidth); // Arbitrarilly high # to make it fit screen
-            grid.SetColumn(3, SizeType.Weight, thickness_end);
+            grid.SetColumn(0, SizeType.Pixel, 0f);
+            grid.SetColumn(1, SizeType.Pixel, thickness_end);
+            grid.SetColumn(2, SizeType.Pixel, Main.graphics.PreferredBackBufferWidth); // Arbitrarilly high # to make it fit screen
+            grid.SetColumn(3, SizeType.Pixel, thickness_end);
 
             // Show animation
             Animation animation = AnimationPresets.Opacity(pulse, fade_in);
@@ -248,15 +248,15 @@ namespace Sweet_Transit.UIPresets
             
             // The offset is the target edge minus the thickness, so the border sits just outside
             // the target.
-            grid.SetRow(0, SizeType.Weight, (int) ((end.y - start.y) * percent + start.y) - current_thickness);
-            grid.SetRow(1, SizeType.Weight, current_thickness);
-            grid.SetRow(2, SizeType.Weight, (int) ((end.height - start.height) * percent + start.height));
-            grid.SetRow(3, SizeType.Weight, current_thickness);
+            grid.SetRow(0, SizeType.Pixel, (int) ((end.y - start.y) * percent + start.y) - current_thickness);
+            grid.SetRow(1, SizeType.Pixel, current_thickness);
+            grid.SetRow(2, SizeType.Pixel, (int) ((end.height - start.height) * percent + start.height));
+            grid.SetRow(3, SizeType.Pixel, current_thickness);
 
-            grid.SetColumn(0, SizeType.Weight, (int) ((end.x - start.x) * percent + start.x) - current_thickness);
-            grid.SetColumn(1, SizeType.Weight, current_thickness);
-            grid.SetColumn(2, SizeType.Weight, (int) ((end.width - start.width) * percent + start.width));
-            grid.SetColumn(3, SizeType.Weight, current_thickness);
+            grid.SetColumn(0, SizeType.Pixel, (int) ((end.x - start.x) * percent + start.x) - current_thickness);
+            grid.SetColumn(1, SizeType.Pixel, current_thickness);
+            grid.SetColumn(2, SizeType.Pixel, (int) ((end.width - start.width) * percent + start.width));
+            grid.SetColumn(3, SizeType.Pixel, current_thickness);
         }
         static IControl GetFill()
         {

@@ -81,7 +81,7 @@ namespace Sweet_Transit.UIPresets
             // Split it in two with grid
             Grid grid = new(ContentRectangle.Stretched, 2, 1);
             // The left column is 80 wide and holds the indicator. The label takes the rest.
-            grid.SetColumn(0, SizeType.Weight, 80);
+            grid.SetColumn(0, SizeType.Pixel, 80);
 
             panel_main.TransferContent(grid);
 

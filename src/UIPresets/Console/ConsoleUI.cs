@@ -155,7 +155,7 @@ namespace Sweet_Transit.UIPresets.Console
 
         private void GetMainGrid()
         {
-            main_grid = new Grid(new ContentRectangle(last_position.X, last_position.Y, 900, Height), 1, 3, SizeType.Auto);
+            main_grid = new Grid(new ContentRectangle(last_position.X, last_position.Y, 900, Height), 1, 3, SizeType.Relative);
             main_grid.snaps_to_pixel = true;
 
             main_grid.SetRow(0, SizeType.Pixel, Header_height);

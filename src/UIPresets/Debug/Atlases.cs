@@ -67,10 +67,10 @@ public class Atlases
         grid_main.SetColumn(SizeType.Remainder, 1);
         // Only the header row and the right column get explicit sizes. The preview takes the
         // remaining space.
-        grid_main.SetRow(0, SizeType.Relative, 70);
-        grid_main.SetColumn(1, SizeType.Relative, 400);
+        grid_main.SetRow(0, SizeType.Pixel, 70);
+        grid_main.SetColumn(1, SizeType.Pixel, 400);
 
-        info_grid = new Grid(ContentRectangle.Zero, 1, 2, SizeType.Absolute);
+        info_grid = new Grid(ContentRectangle.Zero, 1, 2, SizeType.Relative);
         info_grid.horizontal_alignment = HorizontalAlignment.Stretch;
         info_grid.vertical_alignment = VerticalAlignment.Stretch;
         info_grid.SetRow(0, SizeType.Remainder, 1);

@@ -89,7 +89,7 @@ public class ProductionGoodsUI
         // This is integer division done before the multiply. With Height 77, Capacity 100 and
         // Amount 50, 77/100 is 0, so the row is 0. With Capacity 10 and Amount 5 it gives 7*5=35.
         // A Capacity of 0 throws.
-        bar.SetRow(1, SizeType.Relative, (Height / container.Capacity) * container.Amount);
+        bar.SetRow(1, SizeType.Pixel, (Height / container.Capacity) * container.Amount);
     }
     public void UpdateInfo(int production, int max_production, float batch_amount)
     {
@@ -232,7 +232,7 @@ public class ProductionGoodsUI
         // Row 0, the unfilled part, takes the remaining height, and row 1 is the filled part sized
         // from the stock.
         bar.SetRow(SizeType.Remainder, 1);
-        bar.SetRow(1, SizeType.Relative, (Height / container.Capacity) * container.Amount);
+        bar.SetRow(1, SizeType.Pixel, (Height / container.Capacity) * container.Amount);
         bar.Mouse_visible = false;
 
         main_grid.Transfer(bar, 1, 0, 1, 1);

@@ -155,7 +155,7 @@ namespace Sweet_Transit.UIPresets.HudTime
 				? new ContentRectangle(0, 50, Width, Button_width)
 				: new ContentRectangle(0, 0, Time_visual_width, Button_width);
 
-			Grid grid = new(transform, 2, 2, SizeType.Absolute)
+			Grid grid = new(transform, 2, 2, SizeType.Content)
 			{
 				mouse_pass = false
 			};

@@ -206,7 +206,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
         private void GetMainControl()
         {
-            main_grid = new(ContentRectangle.Zero, 1, 2, SizeType.Absolute);
+            main_grid = new(ContentRectangle.Zero, 1, 2, SizeType.Relative);
             main_grid.OnSizeChange += OnWindowSizeChange;
             main_grid.OnUpdate += Update;
             Main.ui_gui.Transfer(main_grid);
@@ -371,7 +371,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
         private void GetTabs(ControlCollection collection, ref float pos)
         {
-            Grid grid = new(new ContentRectangle(0, pos, 0, 60), 2, 1, SizeType.Absolute)
+            Grid grid = new(new ContentRectangle(0, pos, 0, 60), 2, 1, SizeType.Relative)
             {
                 horizontal_alignment = HorizontalAlignment.Stretch,
             };
@@ -465,7 +465,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
         //create
         private void GetButtons(ControlCollection collection, ref float pos)
         {
-            buttons_grid = new(new ContentRectangle(0, pos, 0, 50), 2, 1, SizeType.Absolute)
+            buttons_grid = new(new ContentRectangle(0, pos, 0, 50), 2, 1, SizeType.Relative)
             {
                 horizontal_alignment = HorizontalAlignment.Stretch,
             };
@@ -491,7 +491,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
         //size categories
         private IControl GetSeed(ref float pos)
         {
-            Grid grid = new(new ContentRectangle(0, pos, 0, 2 * 50), 3, 2, SizeType.Absolute)
+            Grid grid = new(new ContentRectangle(0, pos, 0, 2 * 50), 3, 2, SizeType.Relative)
             {
                 horizontal_alignment = HorizontalAlignment.Stretch,
                 Margin_local = new(Margin),
@@ -525,7 +525,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
             settings_label.Color = LabelPresets.Color_silver;
             grid.Transfer(settings_label, 0, 1, 1, 1);
 
-            Grid sub_grid = new(ContentRectangle.Stretched, 2, 1, SizeType.Absolute);
+            Grid sub_grid = new(ContentRectangle.Stretched, 2, 1, SizeType.Relative);
             grid.Transfer(sub_grid, 1, 1, grid.Columns_count - 1, 1);
 
             Button copy = ButtonPresets.Engraving(ContentRectangle.Stretched, Main.data.Localization.GetGeneral("copy"));
@@ -575,13 +575,13 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
         private IControl GetSize(ref float pos)
         {
-            Grid grid = new(new ContentRectangle(0, pos, 0, 360 / 4), 3, 3, SizeType.Absolute)
+            Grid grid = new(new ContentRectangle(0, pos, 0, 360 / 4), 3, 3, SizeType.Relative)
             {
                 horizontal_alignment = HorizontalAlignment.Stretch,
                 Margin_local = new(Margin),
             };
-            grid.SetColumn(1, SizeType.Absolute, 0.3f);
-            grid.SetRow(2, SizeType.Absolute, 0.8f);
+            grid.SetColumn(1, SizeType.Relative, 0.3f);
+            grid.SetRow(2, SizeType.Relative, 0.8f);
 
             Label label = LabelPresets.GetDefaultCenter("x");
             label.Color = LabelPresets.Color_silver;
@@ -818,11 +818,11 @@ namespace Sweet_Transit.UIPresets.MainMenu
         /// </summary>
         private static IControl GetDropdown(string name, ref float pos, Func<int> get, Action<IdItem> set, params IdItem[] options)
         {
-            Grid grid = new(new ContentRectangle(0, pos, 0, 50 * 4 / 5), 2, 1, SizeType.Absolute)
+            Grid grid = new(new ContentRectangle(0, pos, 0, 50 * 4 / 5), 2, 1, SizeType.Relative)
             {
                 horizontal_alignment = HorizontalAlignment.Stretch,
             };
-            grid.SetColumn(1, SizeType.Absolute, 1.5f);
+            grid.SetColumn(1, SizeType.Relative, 1.5f);
             grid.Margin_local = new(Margin, 0f);
 
 
@@ -1082,7 +1082,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
             collection.Transfer(GetDropdown(Main.data.Localization.GetMainMenu("preset"), ref pos, GetPreset, SetPreset, items));
             pos += Margin;
 
-            Grid grid = new(new ContentRectangle(0, pos, 0, 50), 4, 1, SizeType.Absolute)
+            Grid grid = new(new ContentRectangle(0, pos, 0, 50), 4, 1, SizeType.Relative)
             {
                 horizontal_alignment = HorizontalAlignment.Stretch,
             };
@@ -1305,11 +1305,11 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
         private static IControl GetSlider(string name, ref float pos, float min, float max, Func<float> get, Action<float> set, string tooltip = null)
         {
-            Grid _grid = new(new ContentRectangle(0, pos, 0, 50 * 4 / 5), 2, 1, SizeType.Absolute)
+            Grid _grid = new(new ContentRectangle(0, pos, 0, 50 * 4 / 5), 2, 1, SizeType.Relative)
             {
                 horizontal_alignment = HorizontalAlignment.Stretch,
             };
-            _grid.SetColumn(1, SizeType.Absolute, 1.5f);
+            _grid.SetColumn(1, SizeType.Relative, 1.5f);
             _grid.mouse_pass = false;
             _grid.Margin_local = new(Margin, 0f);
 
@@ -1363,11 +1363,11 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
         private static IControl GetMiddleSlider(string name, ref float pos, float min, float max, Func<float> get, Action<float> set, int min_steps, int max_steps, float middle = 1f, string tooltip = null)
         {
-            Grid _grid = new(new ContentRectangle(0, pos, 0, 50 * 4 / 5), 3, 1, SizeType.Absolute)
+            Grid _grid = new(new ContentRectangle(0, pos, 0, 50 * 4 / 5), 3, 1, SizeType.Relative)
             {
                 horizontal_alignment = HorizontalAlignment.Stretch,
             };
-            _grid.SetColumn(1, SizeType.Absolute, 1.5f);
+            _grid.SetColumn(1, SizeType.Relative, 1.5f);
             _grid.SetColumn(2, SizeType.Pixel, 60);
             _grid.mouse_pass = false;
             _grid.Margin_local = new(Margin, 0f);

@@ -65,12 +65,12 @@ namespace Sweet_Transit.UIPresets.Station
 
 		private void GetInfo()
 		{
-			var _grid = new Grid(ContentRectangle.Stretched, 3, 1, SizeType.Auto);
+			var _grid = new Grid(ContentRectangle.Stretched, 3, 1, SizeType.Relative);
 			_grid.horizontal_alignment = HorizontalAlignment.Stretch;
 			_grid.vertical_alignment = VerticalAlignment.Stretch;
 
-			_grid.SetColumn(0, SizeType.Auto, 0.5f);
-			_grid.SetColumn(1, SizeType.Relative, 3f);
+			_grid.SetColumn(0, SizeType.Relative, 0.5f);
+			_grid.SetColumn(1, SizeType.Pixel, 3f);
 
 			_grid.Transfer(GetBuildingsInfo(), 0, 0, 1, 1);
 			_grid.Transfer(SelectionUITemplate.GetInfoSeparator(),1, 0, 1, 1);

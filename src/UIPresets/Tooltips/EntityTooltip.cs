@@ -166,8 +166,8 @@ public class EntityTooltip : TooltipPreset
         Panel panel = new Panel(GraphicsCollection.Panel_dark_grey);
         panel.use_multi_texture = true;
 
-        Grid grid1 = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Absolute);
-        grid1.SetRow(0, SizeType.Relative, 45);
+        Grid grid1 = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Relative);
+        grid1.SetRow(0, SizeType.Pixel, 45);
         panel.TransferContent(grid1);
 
         Label costLabel = LabelPresets.GetDefaultCenter(header);
@@ -176,7 +176,7 @@ public class EntityTooltip : TooltipPreset
 
         Grid grid = new Grid(ContentRectangle.Stretched,
             ContextTemplate.GetUpkeepColumns(cost, coins),
-            ContextTemplate.GetUpkeepRows(cost, coins), SizeType.Absolute);
+            ContextTemplate.GetUpkeepRows(cost, coins), SizeType.Relative);
         grid1.Transfer(grid, 0, 1, 1, 1);
 
         // With coins present the coin item comes first, so goods are laid out three per row;

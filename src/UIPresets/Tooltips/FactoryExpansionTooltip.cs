@@ -174,8 +174,8 @@ public class FactoryExpansionTooltip : StructureTooltip
         // Workers are shown two per row: 3 entries make 2 rows, so height is 2 * 60 + 40 = 160 and
         // the grid has 3 rows counting the header.
         panel.Size_local = new Vector2(400, (change_array.Count + 1) / 2 * 60 + 40);
-        Grid grid = new Grid(ContentRectangle.Stretched, 2, (change_array.Count + 1) / 2 + 1, SizeType.Absolute);
-        grid.SetRow(0, SizeType.Relative, 40);
+        Grid grid = new Grid(ContentRectangle.Stretched, 2, (change_array.Count + 1) / 2 + 1, SizeType.Relative);
+        grid.SetRow(0, SizeType.Pixel, 40);
         panel.TransferContent(grid);
 
         Label changeLabel = LabelPresets.GetDefaultCenter(Main.data.Localization.GetBuildMode("workforce_change"));
@@ -201,8 +201,8 @@ public class FactoryExpansionTooltip : StructureTooltip
         Panel panel = new Panel(GraphicsCollection.Panel_paper);
         panel.use_multi_texture = true;
         panel.Size_local = new Vector2(400, 200);
-        Grid grid = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Absolute);
-        grid.SetRow(0, SizeType.Relative, 80);
+        Grid grid = new Grid(ContentRectangle.Stretched, 1, 2, SizeType.Relative);
+        grid.SetRow(0, SizeType.Pixel, 80);
         panel.TransferContent(grid);
 
         LongText strText =

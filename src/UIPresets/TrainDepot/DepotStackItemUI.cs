@@ -514,7 +514,7 @@ internal class DepotStackItemUI {
 	}
 
 	private void GetMainControl() {
-		main_control = new Grid(new ContentRectangle(0, 0, 0, 77, 1), 2, 1, SizeType.Fixed);
+		main_control = new Grid(new ContentRectangle(0, 0, 0, 77, 1), 2, 1, SizeType.Relative);
 		main_control.horizontal_alignment = HorizontalAlignment.Middle;
 		main_control.Margin_local = new FloatSpace(10, 4);
 		main_control.Opacity = 0;
@@ -560,7 +560,7 @@ internal class DepotStackItemUI {
 	}
 	private void GetInfo() {
 		// The depot grid has one more column for the edit button.
-		Grid grid = new Grid(ContentRectangle.Stretched, Depot == null ? 4 : 5, 2, SizeType.Fixed);
+		Grid grid = new Grid(ContentRectangle.Stretched, Depot == null ? 4 : 5, 2, SizeType.Relative);
 		grid.button = MouseButton.Middle;
 		
 		main_control.Transfer(grid, 1, 0);

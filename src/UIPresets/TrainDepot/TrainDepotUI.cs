@@ -259,15 +259,15 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 
 		void GetInfo()
 		{
-			var grid = new Grid(ContentRectangle.Zero, 13, 1, SizeType.Dynamic);
+			var grid = new Grid(ContentRectangle.Zero, 13, 1, SizeType.Content);
 			grid.horizontal_alignment = HorizontalAlignment.Left;
 			grid.vertical_alignment = VerticalAlignment.Middle;
 			// The odd columns 1..11 are narrow separators with weight 3, and the even columns
 			// 2..12 hold buttons with weight 40. Column 0 stays dynamic for the state label.
 			for (int i = 1; i < grid.Columns_count - 1; i+=2)
 			{
-				grid.SetColumn(i, SizeType.Relative, 3);
-				grid.SetColumn(i + 1, SizeType.Relative, 40);
+				grid.SetColumn(i, SizeType.Pixel, 3);
+				grid.SetColumn(i + 1, SizeType.Pixel, 40);
 			}
 
 
@@ -381,8 +381,8 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 			box.mouse_pass = true;
 			box.Use_scissors = true;
 			var grid = new Grid(ContentRectangle.Stretched, 2, 2);
-			grid.SetColumn(1, SizeType.Relative, 80);
-			grid.SetRow(0, SizeType.Relative, 40);
+			grid.SetColumn(1, SizeType.Pixel, 80);
+			grid.SetRow(0, SizeType.Pixel, 40);
 			box.TransferContent(grid);
 
 			var wagon_control = new ControlCollection(ContentRectangle.Stretched);
