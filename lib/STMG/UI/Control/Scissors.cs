@@ -5,7 +5,7 @@ using STMG.Drawing;
 namespace STMG.UI.Control
 {
     /// <summary>
-    /// Cuts what controls draw to a box: what the layer holds so far is drawn first, then the device
+    /// Cuts what controls draw to a box: what the layers hold so far is drawn first, then the device
     /// draws only inside the box (inside the box of an outer cut too) until Pop.
     /// </summary>
     internal static class Scissors
@@ -39,6 +39,9 @@ namespace STMG.UI.Control
 
         public static void Flush(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer)
         {
+            // The multi-texture panels so far (a window's background) go under the rest, as UIHandler draws them.
+            IControl.Layer_multi_texture?.Draw();
+            IControl.Layer_multi_texture?.Clear();
             layer.Draw();
             layer.Clear();
         }
