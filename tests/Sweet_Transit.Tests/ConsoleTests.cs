@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using STMG.UI;
 using STMG.UI.Control;
 using Sweet_Transit.UIPresets.Console;
 using Sweet_Transit.World;
@@ -55,6 +56,24 @@ namespace Sweet_Transit.Tests {
             Assert.Contains("\"mod\" is not recognized as a command.", lines);
             Assert.False(world.upkeep.enabled);
             Assert.Equal(1f, world.Limitations.M_upkeep);
+        }
+
+        // A line is a 0-wide row in the lines' Stack, itself 0-wide in the scroll Grid's cell: each
+        // takes the width its cell gives, so the Stack (Optimized) keeps the line for drawing.
+        [Fact]
+        public void A_printed_line_takes_the_width_of_the_console_and_is_drawn() {
+            WorldDriver.NewWorld(43, 2);
+            ConsoleUI console = Open();
+            console.Parse("help");
+            var main_grid = (Grid)typeof(ConsoleUI).GetField("main_grid", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(console);
+            var lines = (Stack)typeof(ConsoleUI).GetField("lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(console);
+
+            main_grid.Arrange(new ContentSize(0, 0, 1280, 720));
+
+            float width = lines[0].GetRectangle().global.width;
+            Assert.True(width > 800);
+            Assert.Equal(lines.GetRectangle().global.width, width);
+            Assert.True((bool)typeof(Stack).GetMethod("Shown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(lines, new object[] { lines[0] }));
         }
     }
 }

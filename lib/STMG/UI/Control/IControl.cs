@@ -446,7 +446,9 @@ namespace STMG.UI.Control
             FloatSpace m = Margin_local;
             float left = m.left * zoom, right = m.right * zoom, top = m.top * zoom, bottom = m.bottom * zoom;
 
-            float width = local.width * zoom, x;
+            // In a Grid's cell or a Stack's slot, an axis left at size 0 fills what the cell gives it.
+            bool fills = Parent is Grid || Parent is Stack;
+            float width = fills && local.width == 0 ? Math.Max(0, area.width - left - right) : local.width * zoom, x;
             switch (rectangle.horizontal_alignment)
             {
                 case HorizontalAlignment.Stretch:
@@ -464,7 +466,7 @@ namespace STMG.UI.Control
                     x = area.x + left;
                     break;
             }
-            float height = local.height * zoom, y;
+            float height = fills && local.height == 0 ? Math.Max(0, area.height - top - bottom) : local.height * zoom, y;
             switch (rectangle.vertical_alignment)
             {
                 case VerticalAlignment.Stretch:
