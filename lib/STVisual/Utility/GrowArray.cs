@@ -109,7 +109,6 @@ namespace STVisual.Utility
 
         public void Clear()
         {
-            Array.Clear(items, 0, count);
             count = 0;
         }
 
