@@ -353,12 +353,16 @@ namespace STMG.UI
 			if(control is TextBlock block) block.GetFocus();
 		}
 
+		string typed_handed;
+
 		void UpdateKeys() {
 			if(Focused != null && (Focused.Ui == null || Focused.Closing)) Focus(null);
 			TextBlock block = Focused as TextBlock;
 			if(block == null || keys == null) return;
-			// The characters typed since the last frame (with backspace, delete and enter as characters).
-			foreach(char c in keys.Typed) {
+			// The characters typed since the last frame (with backspace, delete and enter as characters), handed
+			// out once per input update: an Update run again from a handler (enter) gets none.
+			string typed = ReferenceEquals(keys.Typed, typed_handed) ? "" : typed_handed = keys.Typed;
+			foreach(char c in typed) {
 				block.Type(c);
 				// Typing may take the focus away (enter); the rest of the text goes nowhere.
 				if(Focused != block) return;
