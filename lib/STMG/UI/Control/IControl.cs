@@ -484,8 +484,9 @@ namespace STMG.UI.Control
                     y = area.y + top;
                     break;
             }
-            x += local.x * zoom;
-            y += local.y * zoom;
+            // A control with an absolute position is placed in screen pixels.
+            x += local.x * (rectangle.absolute_position ? 1 : zoom);
+            y += local.y * (rectangle.absolute_position ? 1 : zoom);
             if (snaps_to_pixel)
             {
                 x = MathF.Round(x);

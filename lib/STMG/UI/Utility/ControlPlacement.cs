@@ -14,7 +14,7 @@ namespace STMG.UI.Utility
         {
             ContentSize now = control.GetRectangleGlobal().global;
             if (now.zoom <= 0) return;
-            control.Location_local += (location - now.Location) / now.zoom;
+            control.Location_local += (location - now.Location) / (control.Absolute_position ? 1 : now.zoom);
             control.GetRectangleGlobal();
         }
 
