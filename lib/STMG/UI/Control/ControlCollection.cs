@@ -89,8 +89,7 @@ namespace STMG.UI.Control
 
         public override void Close(bool destroy)
         {
-            foreach (IControl child in children.ToArray()) child.Close(destroy);
-            children.Clear();
+            foreach (IControl child in children.ToArray()) child.CloseWithParent(destroy);
             base.Close(destroy);
         }
 

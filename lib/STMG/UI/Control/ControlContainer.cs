@@ -52,9 +52,7 @@ namespace STMG.UI.Control
 
         public override void Close(bool destroy)
         {
-            IControl old = content;
-            content = null;
-            old?.Close(destroy);
+            content?.CloseWithParent(destroy);
             base.Close(destroy);
         }
 

@@ -302,8 +302,8 @@ namespace STMG.UI.Control
         public void Close() => Close(true);
 
         /// <summary>
-        /// Takes the control out of its parent at once. With destroy its handlers go too; without it the
-        /// control can be placed again.
+        /// Takes the control out of its parent at once, its children with it. With destroy its handlers go
+        /// too, but for the frame update: the control can be placed again either way.
         /// </summary>
         public virtual void Close(bool destroy)
         {
@@ -316,6 +316,22 @@ namespace STMG.UI.Control
             SetUi(null);
             OnClose.Invoke();
             if (destroy) ClearEvents();
+        }
+
+        // Closing with the parent: the control is told (OnClose, with destroy its handlers go) but stays the
+        // parent's child, so the parent is placed again whole; one already closing on its own goes.
+        internal void CloseWithParent(bool destroy)
+        {
+            if (Closing)
+            {
+                Close(destroy);
+                return;
+            }
+            IControl parent = Parent;
+            Parent = null;
+            Close(destroy);
+            Parent = parent;
+            closed = Closing = false;
         }
 
         public void CloseWithAnimation() => CloseWithAnimation(true);
@@ -340,7 +356,6 @@ namespace STMG.UI.Control
 
         protected virtual void ClearEvents()
         {
-            OnUpdate.Clear();
             OnSizeChange.Clear();
             OnAnimationEnd.Clear();
             OnMouseEnter.Clear();
