@@ -1,0 +1,76 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
+using STMG.UI;
+using STMG.UI.Control;
+using Sweet_Transit.UIPresets.MainMenu;
+using Sweet_Transit.World;
+using Xunit;
+
+namespace Sweet_Transit.Tests {
+    // Grids laid out the way the game's panels build them.
+    [Collection("Game")]
+    public class GridLayoutTests {
+        static IEnumerable<IControl> Tree(IControl control) {
+            yield return control;
+            for(int i = 0; i < control.Count; i++)
+                if(control[i] != null)
+                    foreach(IControl child in Tree(control[i]))
+                        yield return child;
+        }
+
+        // The New game window without its preview map and camera (which need a window): its constructor's
+        // settings, then its own GetMainControl and GetBody, laid out on a 1920x1080 screen.
+        [Fact]
+        public void New_game_world_panel_gives_the_seed_field_and_the_water_slider_room() {
+            var new_game = (NewGame)RuntimeHelpers.GetUninitializedObject(typeof(NewGame));
+            void Set(string name, object value) => typeof(NewGame).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(new_game, value);
+            Set("settings", new NewWorldSettings(Main.data.GameRules[0], Main.data.AdvancedTerrainGenerators[0], 64, 64, 1234));
+            Set("tabs", new ControlCollection[typeof(NewGame).GetNestedType("Tab", BindingFlags.NonPublic).GetEnumValues().Length]);
+            foreach(string part in new[] { "GetMainControl", "GetBody" })
+                typeof(NewGame).GetMethod(part, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new_game, null);
+            // Its size handler sets the preview camera to the window's size; neither exists here.
+            new_game.Main_control.OnSizeChange.Clear();
+            try {
+                new_game.Main_control.Layout(new ContentSize(0, 0, 1920, 1080, 1));
+                IControl[] controls = Tree(new_game.Main_control).ToArray();
+
+                Grid Row(string name) => controls.OfType<Grid>().Single(g => g[0] is Label label && label.Text == Main.data.Localization.GetMainMenu(name));
+                NumberBlock seed = Row("seed").Items.OfType<NumberBlock>().Single();
+                // The slider's track, placed after its number field (SliderPresets.GetHorizontalWithText).
+                IControl water = Row("water").Items.OfType<Grid>().Single()[1];
+
+                Assert.True(seed.Size.X > 150, $"seed field {seed.Size.X} wide");
+                Assert.True(water.Size.X > 150, $"water slider track {water.Size.X} wide");
+            } finally {
+                new_game.Main_control.Close();
+            }
+        }
+
+        // The depot's info strip: a grid with no size, left-aligned in a panel, with a label column
+        // sized by its content and 40-wide button columns (TrainDepotUI.GetInfo).
+        [Fact]
+        public void A_grid_given_no_size_takes_the_size_of_its_parts() {
+            var strip = new Panel(new ContentRectangle(0, 0, 600, 40));
+            var grid = new Grid(ContentRectangle.Zero, 3, 1, SizeType.Dynamic) {
+                horizontal_alignment = HorizontalAlignment.Left,
+                vertical_alignment = VerticalAlignment.Center,
+            };
+            grid.SetColumn(0, SizeType.FIT, 1);
+            grid.SetColumn(1, SizeType.Pixel, 40);
+            grid.SetColumn(2, SizeType.Pixel, 40);
+            var label = new Panel(new ContentRectangle(0, 0, 70, 30));
+            grid.Transfer(label, 0, 0);
+            grid.Transfer(new Panel(ContentRectangle.Stretched), 1, 0);
+            var button = new Panel(ContentRectangle.Stretched);
+            grid.Transfer(button, 2, 0);
+            strip.TransferContent(grid);
+
+            strip.Layout(new ContentSize(0, 0, 1920, 1080, 2));
+
+            Assert.Equal(new Vector2(150, 30) * 2, grid.Size);
+            Assert.Equal(new Vector2(110 * 2, 5 * 2), button.Location);
+            Assert.Equal(new Vector2(40, 30) * 2, button.Size);
+        }
+    }
+}
