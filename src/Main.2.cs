@@ -76,8 +76,8 @@ namespace Sweet_Transit {
                     // reads them from disk.
                     Sweet_Transit.Main.settings.Save();
                     // The running assembly is the .dll, so the launcher name is derived by
-                    // swapping the extension to .exe.
-                    Process process = new() { StartInfo = { FileName = Assembly.GetExecutingAssembly().Location.Replace(".dll", ".exe"), WindowStyle = ProcessWindowStyle.Hidden } };
+                    // swapping the extension to .exe on Windows and dropping it elsewhere.
+                    Process process = new() { StartInfo = { FileName = Assembly.GetExecutingAssembly().Location.Replace(".dll", OperatingSystem.IsWindows() ? ".exe" : ""), WindowStyle = ProcessWindowStyle.Hidden } };
                     process.Start();
                     process.WaitForExit();
                     return;
