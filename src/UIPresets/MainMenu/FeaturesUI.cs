@@ -385,13 +385,15 @@ public partial class FeaturesUI
         _content.Size_local = new(0f, 40 * Modding.Order.Length);
     }
 
-    // Details beside the mod's row: its description and the enable/disable toggle. It opens as a
-    // menu, so the pointer can move onto the toggle; a row that already shows one gets no second.
+    // Details beside the mod's row: its description, the enable/disable toggle and the Workshop
+    // buttons. It opens as a menu, so the pointer can move onto the buttons; a row that already
+    // shows one gets no second.
     private void GetModTooltip(Panel panel, ModItem mod)
     {
         Tooltips.TooltipPreset _tooltip = Tooltips.TooltipPreset.GetAdvanced(mod.Translated_name, 300);
         _tooltip.AddDescription(mod.Description);
         _tooltip.AddControl(ToggleMod(mod));
+        SteamManager.AddWorkshopInfo(_tooltip, mod);
         _tooltip.as_menu = true;
         _tooltip.AddToControlRight(panel);
     }
