@@ -7,6 +7,7 @@
 //   dotnet run --project tools/savegames -- expansion <folder> 100       (TutorialExpansion.save, tutorial_expansion.txt)
 //   dotnet run --project tools/savegames -- signals <folder> 33          (TutorialSignals.save, tutorial_signals.txt: every step's scene, each
 //                                                                      checked without and with the player's signals)
+//   dotnet run --project tools/savegames -- scenario <folder> 5          (ScenarioFirstLine.save: two train spawners to join by rail)
 //   dotnet run --project tools/savegames -- curated <file.txt>...        (an empty recording: tutorial_tasks.txt, which nothing reads)
 //   dotnet run --project tools/savegames -- check <save> <recording> [group...]  (loads a save, lists the groups; none: replays the Basics groups)
 using Microsoft.Xna.Framework;
@@ -38,6 +39,7 @@ static class Program
         if (args[0] == "village") Village.Make(args[1], uint.Parse(args[2]));
         if (args[0] == "expansion") Expansion.Make(args[1], uint.Parse(args[2]));
         if (args[0] == "signals") Signals.Make(args[1], uint.Parse(args[2]));
+        if (args[0] == "scenario") Scenario.Make(args[1], uint.Parse(args[2]));
         if (args[0] == "check") Check(args[1], args[2], args[3..]);
     }
 
