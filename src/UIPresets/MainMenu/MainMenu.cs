@@ -315,8 +315,8 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
         private void GetFront(State state)
         {
-            // Five rows where rows 1 and 3 share the remaining space: logo in row 1, front panel
-            // in row 3.
+            // Five rows where rows 1 and 3 take the height of what they hold and rows 0, 2 and 4
+            // share the rest: logo in row 1, front panel in row 3.
             Grid grid = new Grid(ContentRectangle.Stretched, 1, 5, SizeType.ContainFixed);
             grid.SetRow(1, SizeType.Present, 1f);
             grid.SetRow(3, SizeType.Present, 1f);

@@ -262,8 +262,8 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 			var grid = new Grid(ContentRectangle.Zero, 13, 1, SizeType.Content);
 			grid.horizontal_alignment = HorizontalAlignment.Left;
 			grid.vertical_alignment = VerticalAlignment.Middle;
-			// The odd columns 1..11 are narrow separators with weight 3, and the even columns
-			// 2..12 hold buttons with weight 40. Column 0 stays dynamic for the state label.
+			// The odd columns 1..11 are narrow separators 3 wide, and the even columns
+			// 2..12 hold buttons 40 wide. Column 0 stays dynamic for the state label.
 			for (int i = 1; i < grid.Columns_count - 1; i+=2)
 			{
 				grid.SetColumn(i, SizeType.Pixel, 3);
