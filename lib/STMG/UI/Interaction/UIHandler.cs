@@ -291,16 +291,13 @@ namespace STMG.UI
 			}
 			for(int i = 0; i < hover.Count; i++) hover[i].OnMouseActionPress.Invoke();
 
+			// A press on a control takes the focus only onto a text block: one pressed elsewhere (a dialog's button)
+			// keeps typing where it was; a press outside the controls drops it.
 			IControl control = Find(c => TakesPress(c, button));
-			if(control == null) {
-				Focus(null);
-				return;
-			}
+			if(control == null) return;
 			if(control is TextBlock text_block) {
 				if(Focused != text_block) Focus(text_block);
 				text_block.MousePress(position, keys != null && keys.Shift);
-			} else if(Focused != null && !IsInside(control, Focused)) {
-				Focus(null);
 			}
 			if(pressed != null) {
 				// Another button was already down on a control: that press ends here.
