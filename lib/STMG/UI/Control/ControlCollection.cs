@@ -20,7 +20,7 @@ namespace STMG.UI.Control
         }
 
         public override int Count => children.Count;
-        public override IControl this[int index] => children[index];
+        public override IControl this[int index] => index < children.Count ? children[index] : null;
         public IControl[] Items => children.ToArray();
 
         /// <summary>
