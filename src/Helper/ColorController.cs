@@ -51,6 +51,8 @@ namespace Sweet_Transit.Helper
         public static void SetMenuState()
         {
             CUESDK.ClearStateStack();
+            // As in SetGameState, the cleared stack state is sent again when the game comes back.
+            last_stack_state = "";
             TrySetState("SWTN_Menu");
         }
 
