@@ -8,9 +8,9 @@ namespace STMG.Utility
         NONE = Up,
         RELEASED = Released, Release_action = Released,
         Pressing = Pressed, PRESSED = Pressed, Press = Pressed, press = Pressed, FIRST_PRESS = Pressed, Process = Pressed,
-        Click = Pressed, CLICK = Pressed, InputPress = Pressed, Tap = Pressed, DOWN = Pressed,
+        Click = Pressed, InputPress = Pressed, Tap = Pressed, DOWN = Pressed,
         Holding = Hold, HOLD = Hold, hold = Hold, Held = Hold, HELD = Hold, Hold_down = Hold, Down = Hold, Toggle = Hold,
-        Handled = Hold,
+        Handled = Hold, CLICK = Hold,
     }
 
     /// <summary> Camera key binding ids (the game's SpecificKeys numbers). </summary>

@@ -35,7 +35,7 @@ namespace Sweet_Transit.World.Build
 			last_position = Main.mouse.mouse_world_clamped;
 			// Placement range in blocks: the station's chunk radius times the chunk size.
 			build_data.distance = station.entity.Chunk_radius * Chunk.chunk_size;
-			if (Main.mouse.left == STMG.Utility.KeyState.Press)
+			if (Main.mouse.left == STMG.Utility.KeyState.Hold)
 			{
 				UpdateDrag();
 			}

@@ -196,7 +196,7 @@ namespace Sweet_Transit.World.Build {
 			lock(build_data) {
 				// The search only restarts while the left button is held; releasing it in any
 				// search state goes back to the hover preview.
-				if(state == RailsBuildState.Recalculate && Main.mouse.left == KeyState.Pressed)
+				if(state == RailsBuildState.Recalculate && Main.mouse.left == KeyState.Hold)
 					RecalculateRails();
 				if(state == RailsBuildState.Valid || state == RailsBuildState.Calculating || state == RailsBuildState.Calculated) {
 					if(Main.mouse.left == KeyState.Up)
@@ -289,7 +289,7 @@ namespace Sweet_Transit.World.Build {
 				InvalidatePathFinding();
 				return;
 			}
-			if(Main.mouse.left == KeyState.Pressed) {
+			if(Main.mouse.left == KeyState.Hold) {
 				SetTargetDirectionArrow(ref target_end, false, position, tile, target_start.position, direction);
 				if((float)target_start.buffer == 1f) {
 					if(target_start.position == target_start.tile.Position) 
@@ -344,7 +344,7 @@ namespace Sweet_Transit.World.Build {
 			direction = -1;
 			// Alt while dragging snaps the end to a straight or 45 degree line from the point
 			// where the left button went down.
-			if(Main.keys.Alt && Main.mouse.left == KeyState.Pressed) {
+			if(Main.keys.Alt && Main.mouse.left == KeyState.Hold) {
 				position = GetStraightRails(tile.Position);
 				tile = WorldChunkHandler.GetUser(position);
 				return tile.Position;

@@ -173,7 +173,7 @@ public class BuildTrain : BuildMode
         {
             target = Inverted ? rails.Connection_start : rails.Connection_end;
 
-            if (Main.keys.BuildPrecise(STMG.Utility.KeyState.Press))
+            if (Main.keys.BuildPrecise(STMG.Utility.KeyState.Hold))
                 return rails.GetClosestRailPoint(last_position);
             // By default a standalone wagon is centred on the rail piece; precise mode snaps to
             // the point nearest the mouse.

@@ -42,7 +42,7 @@ public class BuildTrainDepot : BuildMode
         Vector3 start = WorldChunkHandler.ClampToTile(Main.mouse.mouse_world_left);
         // Dragging only starts once the pressed point and the mouse are on different tiles;
         // otherwise a helper arrow is shown and nothing can be built.
-        if (Main.mouse.left == STMG.Utility.KeyState.Press && start != last_position)
+        if (Main.mouse.left == STMG.Utility.KeyState.Hold && start != last_position)
         {
             Drag(start);
             return;

@@ -27,7 +27,7 @@ public class BuildTree : BuildMode
     public override void Update()
     {
         // Releasing the button resets the last planting point so the next click always plants.
-        if (Main.mouse.left != STMG.Utility.KeyState.Press)
+        if (Main.mouse.left != STMG.Utility.KeyState.Hold)
             last_place = new Vector3(-100);
 
         last_position = Main.mouse.mouse_world;
@@ -40,7 +40,7 @@ public class BuildTree : BuildMode
     {
         // While dragging, a new tree is planted only after the mouse moves at least step away from
         // the last one.
-        if (Main.mouse.left == STMG.Utility.KeyState.Press && Vector3.Distance(last_place, Main.mouse.mouse_world) < step)
+        if (Main.mouse.left == STMG.Utility.KeyState.Hold && Vector3.Distance(last_place, Main.mouse.mouse_world) < step)
             return;
 
         last_place = Main.mouse.mouse_world;

@@ -36,7 +36,7 @@ public class RemoveManMadeDecor : BuildMode
     public override void Update()
     {
         last_position = Main.mouse.mouse_world_clamped;
-        if (Main.mouse.left == KeyState.Pressed)
+        if (Main.mouse.left == KeyState.Hold)
         {
             UpdateDrag();
         }

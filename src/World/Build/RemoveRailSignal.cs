@@ -113,9 +113,9 @@ namespace Sweet_Transit.World.Build
                 // the cursor.
                 UpdateSegment();
             }
-            else if (Main.mouse.left != KeyState.Pressed || !UpdateDrag())
+            else if (Main.mouse.left != KeyState.Hold || !UpdateDrag())
             {
-                if (Main.mouse.left == KeyState.Pressed) { UpdateBoxDrag(); }
+                if (Main.mouse.left == KeyState.Hold) { UpdateBoxDrag(); }
                 else { UpdatePlace(); }
             }
             if (build_data.Remove_items.Count == 0) { build_data.build_cost_ui.SetDescription(Main.data.Localization.GetBuildMode("tip_no_signal")); return; }

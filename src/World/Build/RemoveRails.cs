@@ -53,15 +53,15 @@ namespace Sweet_Transit.World.Build
 
             // In precise mode while dragging, the line is picked from where the press started, not
             // from the current cursor.
-            if (build_data.last_precise && Main.mouse.left == KeyState.Pressed) last_rail = GetClosestRail(Main.mouse.mouse_world_left);
+            if (build_data.last_precise && Main.mouse.left == KeyState.Hold) last_rail = GetClosestRail(Main.mouse.mouse_world_left);
 
-            if (Main.mouse.left == KeyState.Pressed && GetClosestRail(Main.mouse.mouse_world_left) is TrainDepotUser turn_table) AddTrainDepotItem(turn_table);
+            if (Main.mouse.left == KeyState.Hold && GetClosestRail(Main.mouse.mouse_world_left) is TrainDepotUser turn_table) AddTrainDepotItem(turn_table);
             else if (last_rail is TrainDepotUser turn_table2) AddTrainDepotItem(turn_table2);
             else
             {
                 // Starting a press on empty ground, or having no rail under the cursor, turns the
                 // gesture into an area selection.
-                if (Main.mouse.left == KeyState.Pressed && (GetClosestRail(Main.mouse.mouse_world_left) == null || last_rail == null)) UpdateDrag();
+                if (Main.mouse.left == KeyState.Hold && (GetClosestRail(Main.mouse.mouse_world_left) == null || last_rail == null)) UpdateDrag();
                 else
                 {
                     if (last_rail == null)
@@ -74,7 +74,7 @@ namespace Sweet_Transit.World.Build
                     }
 
                     if (build_data.last_precise) AddByLine(last_rail);
-                    else if (Main.mouse.left == KeyState.Pressed) FindPath();
+                    else if (Main.mouse.left == KeyState.Hold) FindPath();
                     else AddBridgeCheck(last_rail);
                 }
             }

@@ -26,12 +26,12 @@ namespace Sweet_Transit.World.Build
         public override void Update()
         {
             last_position = Main.mouse.mouse_world_clamped;
-            if (Main.keys.BuildPrecise(KeyState.Pressed))
+            if (Main.keys.BuildPrecise(KeyState.Hold))
             {
-                if (Main.mouse.left == KeyState.Pressed) { UpdatePreciseDrag(); }
+                if (Main.mouse.left == KeyState.Hold) { UpdatePreciseDrag(); }
                 else { UpdatePrecise(); }
             }
-            else if (Main.mouse.left == KeyState.Pressed) { UpdateDrag(); }
+            else if (Main.mouse.left == KeyState.Hold) { UpdateDrag(); }
             else { UpdatePan(); }
             build_data.build_cost_ui.AddRemoveItems(build_data.Remove_items);
         }

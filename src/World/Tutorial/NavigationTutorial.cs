@@ -164,7 +164,7 @@ namespace Sweet_Transit.World.Tutorial
 		{
 			// A middle-button drag counts only after the cursor is more than 200 pixels from where
 			// the button was pressed.
-			if (Main.mouse.middle == KeyState.PRESSED && Microsoft.Xna.Framework.Vector2.Distance(Main.mouse.mouse_screen, Main.mouse.mouse_screen_middle) > 200)
+			if (Main.mouse.middle == KeyState.Hold && Microsoft.Xna.Framework.Vector2.Distance(Main.mouse.mouse_screen, Main.mouse.mouse_screen_middle) > 200)
 				return true;
 
 			return false;

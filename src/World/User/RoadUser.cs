@@ -643,11 +643,11 @@ namespace Sweet_Transit.World.User
 
         public override void UpdateControl()
         {
-            if (Main.keys.RotateLeft(KeyState.Hold))
+            if (Main.keys.RotateLeft(KeyState.Pressed))
                 ChangeDirection(true);
-            else if (Main.keys.RotateRight(KeyState.Hold))
+            else if (Main.keys.RotateRight(KeyState.Pressed))
                 ChangeDirection(false);
-            else if (Main.keys.ChangeVariation(KeyState.Hold))
+            else if (Main.keys.ChangeVariation(KeyState.Pressed))
                 ChangeVariation(tile.Variation + 1);
         }
 

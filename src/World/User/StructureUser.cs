@@ -629,19 +629,19 @@ namespace Sweet_Transit.World.User
 		/// </summary>
 		public override void UpdateControl()
 		{
-			if (Main.keys.RotateLeft(KeyState.Down))
+			if (Main.keys.RotateLeft(KeyState.Pressed))
 			{
 				// RotateLeft counts Direction upward and RotateRight downward, both wrapping
 				// within 0 to 3.
 				int direction = Direction == 3 ? 0 : Direction + 1;
 				ChangeDirection(direction);
 			}
-			else if (Main.keys.RotateRight(KeyState.Down))
+			else if (Main.keys.RotateRight(KeyState.Pressed))
 			{
 				int direction = Direction == 0 ? 3 : Direction - 1;
 				ChangeDirection(direction);
 			}
-			else if (Main.keys.ChangeVariation(KeyState.Down))
+			else if (Main.keys.ChangeVariation(KeyState.Pressed))
 			{
 				ChangeVariation(Variation + 1);
 			}

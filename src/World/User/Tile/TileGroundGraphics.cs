@@ -208,7 +208,7 @@ namespace Sweet_Transit.World.User.Tile
                             }
                         }
                     }
-                    else if (build_id == BuildID.Rails && tile.objects.Has_rails && Main.mouse.left == KeyState.Pressed && !Main.mouse.on_ui && !Main.keys.Shift && tile.objects.Count == 1 && tile.GetRailsUser().Signals > 0)
+                    else if (build_id == BuildID.Rails && tile.objects.Has_rails && Main.mouse.left == KeyState.Hold && !Main.mouse.on_ui && !Main.keys.Shift && tile.objects.Count == 1 && tile.GetRailsUser().Signals > 0)
                     {
                         gfx_color = BuildData.Color_world_cant_build;
                     }
