@@ -1,4 +1,7 @@
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using KeyState = STMG.Utility.KeyState;
+using Sweet_Transit.World.Build;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
 using Xunit;
@@ -89,6 +92,41 @@ namespace Sweet_Transit.Tests {
                 refused[i].build();
                 Assert.True(before == Snapshot(refused[i].at), $"build {i} refused:\n{before}\n{Snapshot(refused[i].at)}");
             }
+        }
+
+        // A press on one tile, the mouse moved along a row with the button held, and the release: the
+        // rails tool (BuildRails) finds the path while the button is held and the release builds it.
+        static Vector3[] DragRails() {
+            Vector3 at = WorldDriver.FindLand(10, 3) + new Vector3(0, 0, 1);
+            WorldDriver.BuildMode(BuildID.Rails, 0);
+            WorldDriver.Mouse(KeyState.Up, at);
+            WorldDriver.Mouse(KeyState.Pressed, at);
+            for(int i = 1; i <= 8; i++)
+                WorldDriver.Mouse(KeyState.Hold, at + i * Vector3.UnitX);
+            WorldDriver.Mouse(KeyState.Released, at + 8 * Vector3.UnitX);
+            WorldDriver.Mouse(KeyState.Up, at + 8 * Vector3.UnitX);
+            return Line(at, 9, Vector3.UnitX);
+        }
+
+        [Fact]
+        public void Rails_are_built_by_a_mouse_drag_through_the_rails_tool() {
+            WorldDriver.NewWorld(1234, 4);
+            Vector3[] rails = DragRails();
+            for(int i = 1; i < rails.Length - 1; i++)
+                Assert.True(Rail(rails[i]) != null && Joined(Rail(rails[i]), Rail(rails[i + 1])), $"rails {i} and {i + 1} built and joined");
+        }
+
+        [Fact]
+        public void A_build_is_undone_with_ctrl_z_and_redone_with_ctrl_shift_z() {
+            WorldDriver.NewWorld(1234, 4);
+            Vector3[] rails = DragRails();
+            Assert.NotNull(Rail(rails[4]));
+            string built = Snapshot(rails[4]);
+
+            WorldDriver.Keys(Keys.LeftControl, Keys.Z);
+            Assert.Null(Rail(rails[4]));
+            WorldDriver.Keys(Keys.LeftControl, Keys.LeftShift, Keys.Z);
+            Assert.Equal(built, Snapshot(rails[4]));
         }
     }
 }

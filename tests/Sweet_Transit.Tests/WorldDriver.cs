@@ -1,4 +1,9 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using KeyState = STMG.Utility.KeyState;
 using Sweet_Transit.Entity;
 using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
@@ -18,6 +23,10 @@ namespace Sweet_Transit.Tests {
             var settings = Settings(seed, size);
             if(settings.dirty)
                 settings.Generator.Unload();
+            // Headless there are no build-mode shaders to put back (BuildData.Disable), so a world left in
+            // build mode is only marked out of it.
+            if(Main.World != null)
+                SetBuildMode(false);
             WorldMaker.NewWorld(settings);
             return Main.World;
         }
@@ -54,6 +63,52 @@ namespace Sweet_Transit.Tests {
             mode.Apply();
             data.build_cost_ui.block_tips = false;
             data.Invalidate(data.Build_id, false);
+        }
+
+        // Build mode as GameWorld.ToggleBuildMode sets it, less the build HUD (its hints blocked) and
+        // shaders, which need a window.
+        public static void BuildMode(BuildID build_id, int entity_id) {
+            SetBuildMode(true);
+            Main.World.build_data.build_cost_ui.block_tips = true;
+            Main.World.build_data.SetBuildMode(build_id, entity_id);
+        }
+
+        static void SetBuildMode(bool on) => typeof(GameWorld).GetProperty(nameof(GameWorld.Build_mode)).SetValue(Main.World, on);
+
+        // One frame of the game with the left button in that state over a world position, as Main.Update
+        // reads the mouse (InputMouse.Update: the press origin is kept on the frame the button goes down)
+        // and then runs the world and its background work.
+        public static void Mouse(KeyState left, Vector3 at) {
+            Main.mouse.left = left;
+            Main.mouse.mouse_world = Main.mouse.mouse_world_raw = at;
+            Main.mouse.mouse_world_clamped = WorldChunkHandler.ClampToTile(at);
+            if(left == KeyState.Pressed)
+                Main.mouse.mouse_world_left = at;
+            Frame();
+        }
+
+        // One frame with these keys down, then one with them let go, as the window's key events reach
+        // MonoGame's keyboard (Keyboard.SetKeys) and Main.Update reads it.
+        public static void Keys(params Keys[] keys) {
+            foreach(var down in new[] { keys, new Keys[0] }) {
+                typeof(Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { down.ToList() });
+                Main.keys.Update(true, 1);
+                Frame();
+            }
+        }
+
+        static void Frame() {
+            Main.World.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
+            // The rails tool's search fills the build HUD's cost list under the graphics device's lock
+            // (BuildCostUI.AddItem); headless there is no device, so an empty one stands in for the lock.
+            var graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
+            typeof(GraphicsDeviceManager).GetField("_graphicsDevice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(graphics, RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDevice)));
+            Main.graphics = graphics;
+            try {
+                Threading.ThreadWorker.Background_tasks.Flush();
+            } finally {
+                Main.graphics = null;
+            }
         }
 
         // The corner of a width x length piece of free land (no water, mountain or object), searched

@@ -539,12 +539,13 @@ namespace Sweet_Transit.World.Build {
 		}
 
         private bool Pressed() {
-            // While Shift is held, clicks never build. Holding the button repeats only in modes
-            // that set build_on_hold (tiles, trees, deco).
+            // While Shift is held, clicks never build. A click builds as the button is let go, so a
+            // drag builds what it spans. Holding the button repeats only in modes that set
+            // build_on_hold (tiles, trees, deco).
             if (Main.keys.Shift) {
                 return false;
             }
-            return Main.mouse.left == KeyState.Pressed || Main.mouse.left == KeyState.Held && build_on_hold;
+            return Main.mouse.left == KeyState.Released || Main.mouse.left == KeyState.Held && build_on_hold;
         }
 
 		public bool UpdateHotkeys() {
