@@ -422,7 +422,7 @@ namespace Sweet_Transit.UIPresets.BuildMode
             _button.OnButtonPress += SetUpgrade;
             _button.OnMouseStillTime += () => GetUpgradeTooltip(_button);
             _button.OnUpdate += () => { _button.Enabled = Main.World.threshold.can_upgrade; };
-            _button.SetTag(ControlTag.ui_upgrade);
+            _button.SetTag((short)UITag.building_city_hall);
             return _button;
         }
 

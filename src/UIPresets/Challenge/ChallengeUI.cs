@@ -135,7 +135,7 @@ namespace Sweet_Transit.UIPresets.Challenge
             Button run = GetButton(Main.data.Localization.GetTutorial("start"), GraphicsCollection.Icon_test_play);
             run.OnButtonPress += () => { Start(entity); };
             main_grid.Transfer(run, 3, 0, 1, 1);
-            run.SetTag(ControlTags.Challenge_start);
+            run.SetTag((short)UITag.ScenarioPlay);
         }
 
         private Button GetButton(string text, ISpriteUI sprite)

@@ -1005,7 +1005,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
 
             // Dropdown
             ControlCollection collection = new ControlCollection(ContentRectangle.Stretched);
-            collection.SetTag((short)ControlTag.ShowOnParentOnly);
+            collection.SetTag((short)UITag.TrainRoute);
             grid.Transfer(collection, 0, 0);
 
             Panel name_panel = new Panel(ContentRectangle.Stretched, GraphicsCollection.Panel_engraving);

@@ -331,7 +331,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 		IControl GetNewButton()
 		{
 			var _button = ButtonPresets.Icon(ContentRectangle.Stretched, GraphicsCollection.Icon_add);
-			_button.SetTag((short)ControlTags.Showcase_button);
+			_button.SetTag((short)UITag.DepotAddTrain);
 			_button.OnMouseStillTime += () => GetNewTooltip(_button);
 			_button.OnUpdate += () =>
 			{
