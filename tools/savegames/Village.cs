@@ -37,7 +37,8 @@ static class Village
         var world = Main.World;
         Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
 
-        // The empty map the tutorial starts on.
+        // The empty map the tutorial starts on, looking at the warehouse's spot (a new world looks at its centre).
+        world.camera.look_at_position = at + new Vector3(2, 0, 4);
         SaveTutorial(new Sweet_Transit.World.Tutorial.VillageTutorialSystem(), "TutorialVillage", outdir);
 
         // The groups in the tutorial's order, each built as it is recorded so the next validates.
