@@ -4,7 +4,8 @@ namespace STMG.UI.Control
 {
 	/// <summary>
 	/// A panel that is pressed: OnButtonPress comes on the release over it (or on the press with
-	/// button_press_on_release off). Its content shows but does not take the mouse.
+	/// button_press_on_release off). Its content shows but does not take the mouse; a disabled
+	/// button lets the mouse through to what lies under it.
 	/// </summary>
 	public class Button : Panel
 	{
@@ -48,7 +49,7 @@ namespace STMG.UI.Control
 		}
 
 		public override IControl GetMouseTarget(Vector2 point) {
-			if(!Mouse_visible || Closing || mouse_pass) return null;
+			if(!Mouse_visible || Closing || mouse_pass || !enabled) return null;
 			return Contains(point) ? this : null;
 		}
 
