@@ -204,8 +204,8 @@ namespace Sweet_Transit.UIPresets.MainMenu
 
             grid.OnMousePress += () =>
             {
-                // Presses reported as LEFT are ignored here; the same check guards every press and
-                // hold handler in these rows.
+                // LEFT (the right button) only drag-scrolls the list; the same check guards every
+                // press and hold handler in these rows.
                 if (Main.ui.Mouse.Button == STMG.UI.MouseButton.LEFT)
                 {
                     return;

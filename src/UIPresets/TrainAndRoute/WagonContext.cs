@@ -157,7 +157,7 @@ public class WagonContext : ContextTemplate
             // mouse_pass is turned off so the wagon sprite itself receives presses; the right
             // button is added to open the lock options.
             wagons[i].main_control.mouse_pass = false;
-            wagons[i].main_control.button |= MouseButton.RIGHT;
+            wagons[i].main_control.button |= MouseButton.Right;
             wagons[i].SetLock(_train.wagons[i].GetPeopleLock(), _train.wagons[i].Goods.Get_lock);
 
             transform.Transfer(wagons[i].main_control);
@@ -166,7 +166,7 @@ public class WagonContext : ContextTemplate
             // final value of i.
             int _i = i;
             wagons[i].main_control.OnMousePress += () => {
-                if (Main.ui.Mouse.Button == MouseButton.LEFT) {
+                if (Main.ui.Mouse.Button == MouseButton.Left) {
                     SelectWagon(_train.wagons[_i]);
                 } else {
                     OpenWagonOptions(wagons[_i].main_control, _train.wagons[_i]);
@@ -466,9 +466,9 @@ public class WagonContext : ContextTemplate
         };
         main_grid.Transfer(bottom, 0, 1);
 
-        bottom.button = MouseButton.RIGHT;
+        bottom.button = MouseButton.Right;
         bottom.OnMousePress += () => {
-            if (Main.World.edit_mode && Main.ui.Mouse.Button == MouseButton.RIGHT) {
+            if (Main.World.edit_mode && Main.ui.Mouse.Button == MouseButton.Right) {
                 GetGoodsFillSettings(bottom);
             }
         };

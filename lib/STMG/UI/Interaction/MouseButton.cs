@@ -13,9 +13,13 @@ namespace STMG.UI
 		LeftRight = Left | Right,
 		All = Left | Right | Middle | Action,
 
-		none = None,
-		LEFT = Left, left = Left, LeftButton = Left, left_click = Left,
-		RIGHT = Right, right = Right,
+		// No filter: a control given none answers every button (the add-condition row).
+		none = All,
+		left = Left, LeftButton = Left, left_click = Left,
+		right = Right,
+		// The settings rows' pair: RIGHT is the click that sets a value, LEFT the drag that
+		// scrolls the list.
+		LEFT = Right, RIGHT = Left,
 		MIDDLE = Middle, middle = Middle,
 		Any = All,
 		// Numbered as raw values: 1 left, 2 right, 3 left and right.
