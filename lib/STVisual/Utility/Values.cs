@@ -3,14 +3,14 @@ using Microsoft.Xna.Framework;
 
 namespace STVisual.Utility
 {
-    /// <summary>Space around a box: top, left, right, bottom.</summary>
+    /// <summary>Space around a box: left, top, right, bottom.</summary>
     public struct FloatSpace
     {
         public float top, left, right, bottom;
 
         public FloatSpace(float all) : this(all, all, all, all) { }
-        public FloatSpace(float horizontal, float vertical) : this(vertical, horizontal, horizontal, vertical) { }
-        public FloatSpace(float top, float left, float right, float bottom)
+        public FloatSpace(float horizontal, float vertical) : this(horizontal, vertical, horizontal, vertical) { }
+        public FloatSpace(float left, float top, float right, float bottom)
         {
             this.top = top;
             this.left = left;
@@ -22,8 +22,8 @@ namespace STVisual.Utility
         public float Height => top + bottom;
 
         public static implicit operator FloatSpace(float all) => new FloatSpace(all);
-        public static FloatSpace operator *(FloatSpace s, float f) => new FloatSpace(s.top * f, s.left * f, s.right * f, s.bottom * f);
-        public static FloatSpace operator /(FloatSpace s, float f) => new FloatSpace(s.top / f, s.left / f, s.right / f, s.bottom / f);
+        public static FloatSpace operator *(FloatSpace s, float f) => new FloatSpace(s.left * f, s.top * f, s.right * f, s.bottom * f);
+        public static FloatSpace operator /(FloatSpace s, float f) => new FloatSpace(s.left / f, s.top / f, s.right / f, s.bottom / f);
     }
 
     /// <summary>

@@ -291,7 +291,7 @@ namespace Sweet_Transit.UIPresets.HudTime
 				Color = Color.Black * 0.5f,
 				horizontal_alignment = HorizontalAlignment.Stretch,
 				vertical_alignment = VerticalAlignment.Stretch,
-				Margin_local = new FloatSpace(16, left: 55, right: 70, bottom: 19),
+				Margin_local = new FloatSpace(top: 16, left: 55, right: 70, bottom: 19),
 				Value = Main.World.time.fake_time_of_day
 			};
 			_slider.OnValueChange += () => { Main.World.time.fake_time_of_day = _slider.Value; };
