@@ -92,14 +92,15 @@ namespace STMG.UI.Control
 
         FloatSpace Padding() => (object)Padding_local == null ? new FloatSpace(0) : Padding_local;
 
-        // The size the grid took from its parts on each axis; it follows them while no other size is set.
+        // In a container, the size the grid took from its parts on each axis; it follows them while no
+        // other size is set. In a collection an axis left at 0 fills instead (IControl.Arrange).
         float fit_width, fit_height;
 
         protected override bool Measures_content => true;
 
         protected override void Measure()
         {
-            if (Parent == null || Parent is Grid || Parent is Stack) return;
+            if (Parent == null || Parent is ControlCollection) return;
             FloatSpace p = Padding();
             if (rectangle.local.width == fit_width && horizontal_alignment != HorizontalAlignment.Stretch)
                 rectangle.local.width = fit_width = FitLength(columns, ContentSizes(columns, true)) + p.left + p.right;

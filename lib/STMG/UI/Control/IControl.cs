@@ -461,8 +461,9 @@ namespace STMG.UI.Control
             FloatSpace m = Margin_local;
             float left = m.left * zoom, right = m.right * zoom, top = m.top * zoom, bottom = m.bottom * zoom;
 
-            // In a Grid's cell or a Stack's slot, an axis left at size 0 fills what the cell gives it.
-            bool fills = Parent is Grid || Parent is Stack;
+            // In a collection (a Grid's cell, a Stack's slot or rows placed by hand), an axis left at
+            // size 0 fills what the collection gives it; in a container (a Panel) it stays 0.
+            bool fills = Parent is ControlCollection;
             float width = fills && local.width == 0 ? Math.Max(0, area.width - left - right) : local.width * zoom, x;
             switch (rectangle.horizontal_alignment)
             {
