@@ -631,9 +631,9 @@ namespace Sweet_Transit.World.Build {
             build_on_hold = false;
             build_cost_ui.RemoveControlTips();
             build_cost_ui.SetDescription("");
-            // The mouse is reset to Up so the click that picked a new mode does not build in it at
-            // once.
-            Main.mouse.left = KeyState.Up;
+            // The click that picked a new mode is dropped (the left button reads Up until it is let
+            // go), so it neither builds nor drags in it.
+            Main.mouse.left_cancel = true;
             Block_range = Vector3.Zero;
             bool show_remove_general = false;
             switch (build_id) {

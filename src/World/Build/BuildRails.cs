@@ -279,7 +279,7 @@ namespace Sweet_Transit.World.Build {
 			last_position = position;
 			last_direction = direction;
 			build_data.Helpers.Clear();
-			if(Main.mouse.left == KeyState.Up || Main.mouse.left == KeyState.Released) {
+			if(Main.mouse.left != KeyState.Hold) {
 				SetTargetDirectionArrow(ref target_start, true, position, tile, position, direction);
 				target_end.tile = null;
 				if((float)target_start.buffer == 1f) {
