@@ -99,8 +99,9 @@ public class TooltipPreset : IUIList
 
     public void AddControl(IControl control)
     {
-        //Transfer puts it last, at the bottom of the stack
         main_stack.Transfer(control);
+        //Move to bottom as transfer only puts it on top
+        main_stack.MoveToBottom(control);
     }
 
     public void AddHeader(string text)

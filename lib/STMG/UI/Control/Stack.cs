@@ -10,12 +10,14 @@ namespace STMG.UI.Control
     {
         public enum Direction
         {
-            // Down from the top, up from the bottom, right from the left, left from the right.
-            Vertical, Up, Horizontal, Left,
-            horizontal = Horizontal, Right = Horizontal, right = Horizontal, Leftwards = Left, Backward_X = Left,
+            // Down from the top, up from the bottom, right from the left, left from the right. A stack set
+            // Vertical lays its last child on top, as Up does: a route stop adds its header last, a tooltip
+            // moves each line under its header to the start of the order, a dropdown adds its search last.
+            Down, Up, Horizontal, Left,
+            Vertical = Up, horizontal = Horizontal, Right = Horizontal, right = Horizontal, Leftwards = Left, Backward_X = Left,
         }
 
-        public Direction Content_direction { get; set; } = Direction.Vertical;
+        public Direction Content_direction { get; set; } = Direction.Down;
         // Children outside the stack's box are neither drawn nor hit (long lists).
         public bool Optimized { get; set; }
 
@@ -55,7 +57,7 @@ namespace STMG.UI.Control
                 ContentSize slot = box;
                 switch (Content_direction)
                 {
-                    case Direction.Vertical:
+                    case Direction.Down:
                         slot.y = box.y + cursor;
                         slot.height = size.Y;
                         cursor += size.Y;
