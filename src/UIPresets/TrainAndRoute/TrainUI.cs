@@ -1332,10 +1332,11 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             if (item_current == null)
                 return;
 
-            float add = 0;
+            // The first item keeps its place below the route row, as ValidateRouteCurrent leaves it.
+            float add = item_current[0].Main_control.Location_local.Y;
             for (int i = 0; i < item_current.Length; i++)
             {
-                // Conditions can change an item's height, so every item is re-stacked from the top
+                // Conditions can change an item's height, so every item is re-stacked from the first
                 // after refreshing.
                 item_current[i].InvalidateConditions();
                 item_current[i].Main_control.Location_local = new Microsoft.Xna.Framework.Vector2(0, add);
