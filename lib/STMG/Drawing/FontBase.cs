@@ -66,6 +66,11 @@ namespace STMG.Drawing
 					}
 					if (c == '\r')
 						continue;
+					if (TagEnd(text, i) > 0)
+					{
+						i = TagEnd(text, i);
+						continue;
+					}
 					if (TryGetGlyph(c, out var glyph))
 						line_width += glyph.Advance;
 				}
@@ -94,6 +99,10 @@ namespace STMG.Drawing
 			Layout(text, position - MeasureString(text, zoom) / 2, color, zoom, null, layer);
 		}
 
+		// The index of the '>' closing a colour tag <!#RRGGBB> that starts at i, else -1.
+		private static int TagEnd(string text, int i) =>
+			i + 9 < text.Length && text[i] == '<' && text[i + 1] == '!' && text[i + 2] == '#' && text[i + 9] == '>' ? i + 9 : -1;
+
 		private void Layout(string text, Vector2 position, Color color, float zoom, DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> collection)
 		{
 			if (string.IsNullOrEmpty(text))
@@ -114,6 +123,13 @@ namespace STMG.Drawing
 					{
 						pen.X = position.X;
 						pen.Y += (Line_height + Paragraph_spacing) * zoom;
+						continue;
+					}
+					if (TagEnd(text, i) > 0)
+					{
+						// <!#RRGGBB> draws the rest of the text (up to the next tag) in that colour.
+						color = Utility.ColorUtility.GetColorFromHex(text.AsSpan(i + 3, 6)) * (color.A / 255f);
+						i = TagEnd(text, i);
 						continue;
 					}
 					if (c == '\r' || !TryGetGlyph(c, out var glyph))
