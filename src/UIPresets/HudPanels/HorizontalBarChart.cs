@@ -239,7 +239,7 @@ public class HorizontalBarChart
 
 		content.TransferContent(scroll.Main_control);
 
-		// Dragging with the middle button and the mouse wheel both scroll the list from anywhere
+		// Dragging with the right button and the mouse wheel both scroll the list from anywhere
 		// on the panel.
 		main_panel.button = MouseButton.middle;
 		main_panel.OnMouseHold += scroll.ScrollVerticalWithMouseObject;

@@ -268,7 +268,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             scroll.SetContent(main_control);
             scroll.HideScroll();
 
-            // Holding the middle button on the panel scrolls it, and mouse_pass false keeps that
+            // Holding the right button on the panel scrolls it, and mouse_pass false keeps that
             // input from going through to controls underneath.
             main_control.button = MouseButton.MIDDLE;
             main_control.mouse_pass = false;

@@ -15,12 +15,14 @@ namespace STMG.UI
 
 		// No filter: a control given none answers every button (the add-condition row).
 		none = All,
-		left = Left, LeftButton = Left, left_click = Left,
+		left = Left, left_click = Left,
 		right = Right,
+		// The drag that scrolls a list (ScrollVerticalWithMouseObject reads Right): the charts' rows,
+		// a route's stops and the train spawner's items answer only it.
+		middle = Right, MIDDLE = Right, LeftButton = Right,
 		// The settings rows' pair: RIGHT is the click that sets a value, LEFT the drag that
 		// scrolls the list.
 		LEFT = Right, RIGHT = Left,
-		MIDDLE = Middle, middle = Middle,
 		Any = All,
 		// Numbered as raw values: 1 left, 2 right, 3 left and right.
 		Button1 = 1, Button2 = 2, Button3 = 3,
