@@ -1,12 +1,15 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
+using STMG.UI;
 using STMG.UI.Control;
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.Station;
 using Sweet_Transit.UIPresets.Tooltips;
+using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.World;
+using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
 using Xunit;
 
@@ -53,6 +56,23 @@ namespace Sweet_Transit.Tests {
 
             Assert.Contains(wagon.Mass.GetMass(), Texts(tooltip.Main_control));
             Assert.Contains(wagon.Mass_cargo.GetMass(), Texts(tooltip.Main_control));
+        }
+
+        // A route stop's stack gets its conditions, action row and header in that order (RouteDestinationUI's
+        // constructor) and is set Vertical: the header with the stop's name reads on top.
+        [Fact]
+        public void A_route_stop_shows_its_header_above_its_action_and_conditions() {
+            WorldDriver.NewWorld(1719, 2);
+            // The route's window and its scroll need a window; the stop only hooks the scroll's handlers.
+            var route = (RouteStandardUI)RuntimeHelpers.GetUninitializedObject(typeof(RouteStandardUI));
+            typeof(RouteStandardUI).GetField("scroll", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(route, RuntimeHelpers.GetUninitializedObject(typeof(ScrollPresets)));
+            var stop = new RouteDestinationUI(new TrainRouteNode((World.User.IRailsUser)null, new WaitCondition(20), default), 0, route);
+            var stack = (Stack)stop.Main_control;
+            stack.Layout(new ContentSize(0, 0, 500, 1080, 1));
+
+            Assert.Contains("1.", Texts(stack[2]));
+            Assert.True(stack[2].Location.Y < stack[1].Location.Y && stack[1].Location.Y < stack[0].Location.Y,
+                $"header {stack[2].Location.Y}, action {stack[1].Location.Y}, conditions {stack[0].Location.Y}");
         }
     }
 }
