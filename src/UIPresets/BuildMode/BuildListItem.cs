@@ -236,11 +236,12 @@ namespace Sweet_Transit.UIPresets.BuildMode
         private void ShowCount(float opacity)
         {
             IControl c = label_count.Parent;
-            // When the badge already has the target opacity, any running animation is stopped so
-            // it cannot drift away from that value.
+            // When the badge already has the target opacity, any running animation is stopped and
+            // the badge kept at that value.
             if (c.Opacity == opacity)
             {
                 c.ClearAnimation();
+                c.Zoom_local = c.Opacity = opacity;
                 return;
             }
 

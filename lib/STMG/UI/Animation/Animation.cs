@@ -44,6 +44,11 @@ namespace STMG.UI
 			}
 		}
 
+		/// <summary> Sets the control to the values every timeline ends at. </summary>
+		public void Finish(IControl control) {
+			for(int i = 0; i < Keyframes.Count; i++) Keyframes[i].Apply(control, float.MaxValue);
+		}
+
 		/// <summary> Moves the animation on by the given seconds and applies it; true once it has ended. </summary>
 		public bool Update(IControl control, float seconds) {
 			time += seconds;

@@ -294,9 +294,17 @@ namespace STMG.UI.Control
             close_animation = animation;
         }
 
+        /// <summary>
+        /// Finishes the running animation at once: the control takes its end values and, unless it is
+        /// closing, OnAnimationEnd runs (a build list's clicks come on, a loading ring shows).
+        /// </summary>
         public void ClearAnimation()
         {
+            Animation animation = Current_animation;
             Current_animation = null;
+            if (animation == null) return;
+            animation.Finish(this);
+            if (!Closing) OnAnimationEnd.Invoke();
         }
 
         public void Close() => Close(true);
