@@ -35,9 +35,12 @@ namespace Sweet_Transit.Tests {
                 Assert.NotNull(chain.Parent.Parent);
                 Assert.True(chain.Count > 0, "the coal row");
             } finally {
-                game.Dispose();
+                // The game is not disposed: that would shut the sound device that the headless tests play on.
                 Main.graphics = null;
                 Main.data = data;
+                // The window's last mouse position was over the UI: the headless tests after this one build
+                // with the mouse.
+                Main.mouse.on_ui = false;
             }
         }
     }
