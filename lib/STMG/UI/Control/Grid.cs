@@ -102,14 +102,17 @@ namespace STMG.UI.Control
         {
             if (Parent == null || Parent is ControlCollection) return;
             FloatSpace p = Padding();
+            float z = has_area ? (Absolute_zoom ? Zoom_local : last_area.zoom * Zoom_local) : 0;
             if (rectangle.local.width == fit_width && horizontal_alignment != HorizontalAlignment.Stretch)
-                rectangle.local.width = fit_width = FitLength(columns, ContentSizes(columns, true)) + p.left + p.right;
+                rectangle.local.width = fit_width = FitLength(columns, ContentSizes(columns, true, z > 0 ? last_area.width / z : float.MaxValue)) + p.left + p.right;
             if (rectangle.local.height == fit_height && vertical_alignment != VerticalAlignment.Stretch)
-                rectangle.local.height = fit_height = FitLength(rows, ContentSizes(rows, false)) + p.top + p.bottom;
+                rectangle.local.height = fit_height = FitLength(rows, ContentSizes(rows, false, z > 0 ? last_area.height / z : float.MaxValue)) + p.top + p.bottom;
         }
 
-        // The size of the largest child placed in each part alone (grid units).
-        float[] ContentSizes(Part[] parts, bool x)
+        // The size of the largest child placed in each part alone (grid units). Its margins count only as
+        // far as the room the grid has (room), as IControl.Arrange honours them: a centring margin like
+        // FloatSpace(1000) does not size the part.
+        float[] ContentSizes(Part[] parts, bool x, float room)
         {
             var sizes = new float[parts.Length];
             foreach (IControl child in children)
@@ -117,8 +120,8 @@ namespace STMG.UI.Control
                 cells.TryGetValue(child, out Cell cell);
                 int index = x ? cell.column : cell.row;
                 if ((x ? cell.columns : cell.rows) > 1 || index < 0 || index >= parts.Length) continue;
-                Vector2 size = child.Size_local_total * child.Zoom_local;
-                sizes[index] = Math.Max(sizes[index], x ? size.X : size.Y);
+                Vector2 size = child.Size_local * child.Zoom_local, total = child.Size_local_total * child.Zoom_local;
+                sizes[index] = Math.Max(sizes[index], x ? Math.Max(size.X, Math.Min(total.X, room)) : Math.Max(size.Y, Math.Min(total.Y, room)));
             }
             return sizes;
         }
@@ -169,8 +172,8 @@ namespace STMG.UI.Control
             area.width = Math.Max(0, area.width - (p.left + p.right) * z);
             area.height = Math.Max(0, area.height - (p.top + p.bottom) * z);
 
-            float[] xs = Positions(columns, ContentSizes(columns, true), area.x, area.width, z);
-            float[] ys = Positions(rows, ContentSizes(rows, false), area.y, area.height, z);
+            float[] xs = Positions(columns, ContentSizes(columns, true, z > 0 ? area.width / z : 0), area.x, area.width, z);
+            float[] ys = Positions(rows, ContentSizes(rows, false, z > 0 ? area.height / z : 0), area.y, area.height, z);
             for (int i = 0; i < children.Count; i++)
             {
                 IControl child = children[i];

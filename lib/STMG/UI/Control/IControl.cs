@@ -32,8 +32,8 @@ namespace STMG.UI.Control
         bool destroy_on_close;
         bool closed;
         // The content area the parent gave at the last layout, kept to lay out again on request.
-        ContentSize last_area;
-        bool has_area;
+        private protected ContentSize last_area;
+        private protected bool has_area;
 
         /// <summary>Screen area of the UI root, handed down by UIHandler through Layout.</summary>
         public static ContentSize Screen;
