@@ -64,13 +64,15 @@ namespace Sweet_Transit.Tests {
             grid.Transfer(new Panel(ContentRectangle.Stretched), 1, 0);
             var button = new Panel(ContentRectangle.Stretched);
             grid.Transfer(button, 2, 0);
+            // The state label's centring margins count only as far as the strip's 40.
+            grid.Transfer(new Panel(new ContentRectangle(0, 0, 50, 20)) { Margin_local = new STVisual.Utility.FloatSpace(1000) }, 0, 0, 3);
             strip.TransferContent(grid);
 
             strip.Layout(new ContentSize(0, 0, 1920, 1080, 2));
 
-            Assert.Equal(new Vector2(150, 30) * 2, grid.Size);
-            Assert.Equal(new Vector2(110 * 2, 5 * 2), button.Location);
-            Assert.Equal(new Vector2(40, 30) * 2, button.Size);
+            Assert.Equal(new Vector2(150, 40) * 2, grid.Size);
+            Assert.Equal(new Vector2(110 * 2, 0), button.Location);
+            Assert.Equal(new Vector2(40, 40) * 2, button.Size);
         }
     }
 }
