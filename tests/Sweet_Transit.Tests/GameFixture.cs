@@ -29,6 +29,7 @@ namespace Sweet_Transit.Tests {
                 Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
                 // As Program.Main does before its headless run (-no_graphics).
                 GameSettings.TryGetLanguage();
+                Helper.ErrorHandler.mutex = new();
                 Sweet_Transit.Main.InitialiseForTests();
                 started = true;
             }
