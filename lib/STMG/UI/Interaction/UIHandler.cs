@@ -292,7 +292,7 @@ namespace STMG.UI
 			for(int i = 0; i < hover.Count; i++) hover[i].OnMouseActionPress.Invoke();
 
 			// A press on a control takes the focus only onto a text block: one pressed elsewhere (a dialog's button)
-			// keeps typing where it was; a press outside the controls drops it.
+			// keeps typing where it was; a press outside the controls is left to the game, which drops it (GameWorld).
 			IControl control = Find(c => TakesPress(c, button));
 			if(control == null) return;
 			if(control is TextBlock text_block) {
