@@ -470,9 +470,10 @@ namespace STMG.UI.Control
             float left = m.left * zoom, right = m.right * zoom, top = m.top * zoom, bottom = m.bottom * zoom;
 
             // In a collection (a Grid's cell, a Stack's slot or rows placed by hand), an axis left at
-            // size 0 fills what the collection gives it; in a container (a Panel) it stays 0.
-            bool fills = Parent is ControlCollection;
-            float width = fills && local.width == 0 ? Math.Max(0, area.width - left - right) : local.width * zoom, x;
+            // size 0 fills what the collection gives it; in a container (a Panel) it stays 0. Placed by
+            // hand at an offset on an axis, it is a point there (the challenge bar's star markers).
+            bool fills = Parent is ControlCollection, cell = Parent is Grid || Parent is Stack;
+            float width = fills && local.width == 0 && (cell || local.x == 0) ? Math.Max(0, area.width - left - right) : local.width * zoom, x;
             switch (rectangle.horizontal_alignment)
             {
                 case HorizontalAlignment.Stretch:
@@ -490,7 +491,7 @@ namespace STMG.UI.Control
                     x = area.x + left;
                     break;
             }
-            float height = fills && local.height == 0 ? Math.Max(0, area.height - top - bottom) : local.height * zoom, y;
+            float height = fills && local.height == 0 && (cell || local.y == 0) ? Math.Max(0, area.height - top - bottom) : local.height * zoom, y;
             switch (rectangle.vertical_alignment)
             {
                 case VerticalAlignment.Stretch:
