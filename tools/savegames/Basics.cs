@@ -47,6 +47,9 @@ static class Basics
         Build(Main.data.Factories["potato_farm"], null, 0, true, at + new Vector3(26, 0, 6));
         Build(Main.data.Stations[0], null, 0, true, at + new Vector3(44, 0, 4));
         Build(Main.data.Factories["sawmill"], null, 0, true, at + new Vector3(44, 0, 6));
+        // Each sawmill with its storage expansion, which the HUD lesson's selection step asks for.
+        Build(Main.data.FactoryExpansion["sawmill_storage_expansion"], At<FactoryUser>(at + new Vector3(14, 0, 13)), 0, true, at + new Vector3(16, 0, 13));
+        Build(Main.data.FactoryExpansion["sawmill_storage_expansion"], At<FactoryUser>(at + new Vector3(44, 0, 6)), 0, true, at + new Vector3(42, 0, 6));
         world.ForceUpdate(10);
         Map(at + new Vector3(-2, 0, -2), W + 4, H + 4);
 
@@ -55,7 +58,7 @@ static class Basics
         var warehouse_station = At<StationUser>(at + new Vector3(24, 0, 11));
         Console.WriteLine($"city stations {hall.Connected_stations.Count}");
         for (int i = 0; i < world.factories.count; i++)
-            Console.WriteLine($"factory {i} {world.factories[i].entity.name} stations {world.factories[i].Connected_stations.Count}");
+            Console.WriteLine($"factory {i} {world.factories[i].entity.name} stations {world.factories[i].Connected_stations.Count} expansions {world.factories[i].Settings.Expansion.Count}");
         Console.WriteLine($"warehouse stations {world.warehouse.Connected_stations.Count}");
 
         // The wood route the tutorial's train is sent on (routes[0]).
