@@ -16,7 +16,7 @@ namespace STMG.UI
 		// The control the mouse is on: the innermost one under it that does something with the mouse
 		// (else the one hit; null: none).
 		public IControl Control { get; internal set; }
-		// Seconds the mouse has stood still over the same control.
+		// Seconds the mouse has stood still over the same control, or over the map.
 		public float Still_time { get; internal set; }
 		public int Scroll_value { get; internal set; }
 		public float Thumbstic_scroll { get; internal set; }
@@ -194,7 +194,8 @@ namespace STMG.UI
 			Mouse_on = target != null;
 			SetHover(target);
 
-			if(Mouse.Position == Mouse.Past_position && target != null) {
+			// Counts over the map too: the game shows a hovered building's tooltip by it (UserSelection).
+			if(Mouse.Position == Mouse.Past_position) {
 				Mouse.Still_time += Frame_time;
 			} else {
 				Mouse.Still_time = 0;
