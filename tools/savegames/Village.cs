@@ -64,6 +64,9 @@ static class Village
         // are built to record them (it takes stations[0]) and removed again, so the player's
         // station gets stations[0].
         Build(Main.data.Rails[0], null, 0, true, Line(at, W, Vector3.UnitX));
+        // The village road reaches the village station's spot, so the station the player builds there
+        // touches the village and attaches to it (a station attaches only to what it touches).
+        Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(14, 0, 3), 2, Vector3.UnitZ));
         Record(curated, "station_village", Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(14, 0, 2)));
         var village_station = At<StationUser>(at + new Vector3(14, 0, 2));
         Record(curated, "station_village_platforms", Build(Main.data.StationPlatforms["small_station_platform"], village_station, 0, true, Line(at + new Vector3(8, 0, 1), 4, Vector3.UnitX)));
