@@ -98,12 +98,21 @@ namespace Sweet_Transit.Tests {
         }
 
         static void Frame() {
-            Main.World.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
             // The rails tool's search fills the build HUD's cost list under the graphics device's lock
             // (BuildCostUI.AddItem); headless there is no device, so an empty one stands in for the lock.
             var graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
             typeof(GraphicsDeviceManager).GetField("_graphicsDevice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(graphics, RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDevice)));
-            Main.graphics = graphics;
+            // The world's update starts the search on a worker at once (BuildRails.Update), but the stand-in
+            // is set only after it: till then the workers take no background task. (A search without it threw
+            // on a worker, the workers stopped, and the next update waited for ever on their train check.)
+            int background_workers = Threading.ThreadWorker.Workers.background_workers;
+            Threading.ThreadWorker.Workers.background_workers = 0;
+            try {
+                Main.World.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
+                Main.graphics = graphics;
+            } finally {
+                Threading.ThreadWorker.Workers.background_workers = background_workers;
+            }
             try {
                 Threading.ThreadWorker.Background_tasks.Flush();
             } finally {
