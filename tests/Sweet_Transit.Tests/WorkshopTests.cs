@@ -76,8 +76,6 @@ namespace Sweet_Transit.Tests {
                 SteamAPI.RunCallbacks();
                 Thread.Sleep(20);
             }
-            // The upload's result comes on a later callback run.
-            SteamAPI.RunCallbacks();
 
             // Found again as the game starts, the mod reads its id from the meta file.
             Modding.Initialize();
@@ -85,6 +83,10 @@ namespace Sweet_Transit.Tests {
             Assert.True(id > 0);
             Assert.Equal(id, mod.workshop_id);
             string item = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "SteamStandIn", "workshop", id.ToString());
+            // The upload runs beside the game after the meta file is written; its result comes on a later callback run.
+            for(int i = 0; i < 100 && !(File.Exists(Path.Combine(item, "item.txt")) && File.ReadAllText(Path.Combine(item, "item.txt")).Contains("update")); i++)
+                Thread.Sleep(20);
+            SteamAPI.RunCallbacks();
             Assert.True(File.Exists(Path.Combine(item, "content", "Header.txt")));
             Assert.Contains("update", File.ReadAllText(Path.Combine(item, "item.txt")));
             // Uploaded, the tooltip offers the item's page and an update instead.
