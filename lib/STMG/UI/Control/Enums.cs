@@ -32,7 +32,8 @@ namespace STMG.UI.Control
         stretch = Stretch, Stretched = Stretch,
     }
 
-    public enum ControlTag : short { InstantCloseTooltip = 30000, ShowOnParentOnly, ui_upgrade }
+    // InstantCloseTooltip tags the train's colour button, which the tutorials find as the game's UITag 2 (TrainColor).
+    public enum ControlTag : short { InstantCloseTooltip = 2, ShowOnParentOnly = 30001, ui_upgrade }
 
     public enum ControlTags : short { Challenge_start = 30100, Showcase_button }
 
