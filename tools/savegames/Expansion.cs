@@ -29,7 +29,7 @@ using static Tools;
 //                                                                     *===='           player's link x 157
 //                                                                 MMSS||               z 162 (155,162); z 166-167
 //                                                                     ||               coal mine and station
-// (t: "train" spawns at x 113; c: the coal train at x 138; the storage stands at x 160-161, z 146-147.)
+// (t: "train" spawns at x 113; c: the coal train at x 138; the plantation and the storage touch the sawmill at x 162 and z 149, as an expansion must.)
 static class Expansion
 {
     const int Size = 11;
@@ -128,8 +128,8 @@ static class Expansion
     {
         record("sawmill", Build(Main.data.Factories["sawmill"], null, 0, true, P(161, 151)));
         var sawmill = At<FactoryUser>(P(161, 151));
-        record("sawmill_plantation", Build(Main.data.Plantations["sawmill_plantation"], sawmill, 0, true, P(163, 151)));
-        record("sawmill_storage", Build(Main.data.FactoryExpansion["sawmill_storage_expansion"], sawmill, 0, true, P(161, 147)));
+        record("sawmill_plantation", Build(Main.data.Plantations["sawmill_plantation"], sawmill, 0, true, P(162, 151)));
+        record("sawmill_storage", Build(Main.data.FactoryExpansion["sawmill_storage_expansion"], sawmill, 0, true, P(161, 149)));
         record("station", Build(Main.data.Stations["small_station"], null, 0, true, P(159, 151)));
         var wood_station = At<StationUser>(P(159, 151));
         record("station_platforms", Build(Main.data.StationPlatforms["small_station_platform"], wood_station, 0, true, Line(P(158, 147), 3, Vector3.UnitZ)));
