@@ -52,10 +52,11 @@ static class SignalsEnd
     // ObjChain: two loops sharing the column x 24 (a merge at z 14, a split at z 26), run one way: up the
     // column, round either loop and back. One-way signals at the column's entries (16,8) (32,8), its exits
     // (16,32) (32,32) and halfway round each loop (6,20) (42,20): five blocks for three trains. The route
-    // alternates (14,8) and (34,8), so each train turns west and east in turn. a waits at the east entry,
+    // alternates (34,8) and (14,8), so each train turns east and west in turn. a waits at the east entry,
     // b in the west loop's top half, c in its bottom half: a runs into the column and stops at the west
-    // exit (b is there), b waits for c, and c, once it has stopped at (14,8), waits for the column: all
-    // three stand. Chain signals at both entries keep a out of the column until its exit is free.
+    // exit (b is there), b waits for c, and c waits for the column: all three stand. Chain signals at both
+    // entries keep a out of the column until its exit is free. East first: had c's first stop been (14,8),
+    // c would stand there while a and b wait, which the step takes for a jam and restarts.
     static void ObjChain(DefValueArray curated)
     {
         Main.World.ClearManMade();
@@ -75,11 +76,11 @@ static class SignalsEnd
         Record(curated, "obj_chain_train_a", Train(P(34, 8), 0, Wagons));
         Record(curated, "obj_chain_train_b", Train(P(6, 24), 3, Wagons));
         Record(curated, "obj_chain_train_c", Train(P(6, 16), 3, Wagons));
-        Route(curated, "obj_chain_route", (14, 8), (34, 8));
+        Route(curated, "obj_chain_route", (34, 8), (14, 8));
         string[] groups = { "obj_chain_rails", "obj_chain_signals", "obj_chain_train_a", "obj_chain_train_b", "obj_chain_train_c" };
         string[] routes = { "obj_chain_route", "obj_chain_route", "obj_chain_route" };
         Play(curated, groups, routes, 4800);
-        Play(curated, groups, routes, 4800, () => ToChain((16, 8), (32, 8)));
+        Play(curated, groups, routes, 4800, () => ToChain((16, 8), (32, 8)), 30);
     }
 
     // ObjMix: a loop run one way (+x along the top, down the east side, -x along the bottom, up the west
