@@ -12,11 +12,15 @@ using static Tools;
 // recorded groups on it. TutorialVillageSta.save (loaded at the MapUpdate step) has all of them built and
 // a rail line north of the village with the warehouse's and the farm's stations; stations[0] is left free
 // for the station the player builds ("station_village"); routes[1] (farm -> warehouse, the village is
-// added) and routes[2] (passengers, the village is added in front); the one track carries one train,
-// on routes[2] (the tutorial restarts it, routes[2].Users[0]).
+// added) and routes[2] (passengers, the village is added in front). A segment without signals holds one
+// train, so the rail line carries the train of routes[1], which brings the farm's potatoes to the village's
+// market (it waits at the warehouse, which the tutorial keeps full), and a short line south of the village
+// platforms carries the train of routes[2] between its two stations (the tutorial restarts it,
+// routes[2].Users[0]).
 //   ================================================   z 0   rail line (Sta)
 //    SS    pppp  (ss)                         SS     z 1-2 warehouse station, village station and platforms, farm station
-//    WW                                         PP     z 3-4 warehouse, potato farm
+//      ---------                                       z 2   passenger line
+//    WWaabb                                     PP     z 3-4 warehouse, passenger stations, potato farm
 //            #################                         z 5   village road
 //           CChhhh   T  B                              z 6-7 hall, residences, water tower, storage
 //                      #                               z 8.. fish road down to the dock on the shore
@@ -64,6 +68,8 @@ static class Village
         // are built to record them (it takes stations[0]) and removed again, so the player's
         // station gets stations[0].
         Build(Main.data.Rails[0], null, 0, true, Line(at, W, Vector3.UnitX));
+        // The passenger line south of the village platforms, with its two stations.
+        Build(Main.data.Rails[0], null, 0, true, Line(at + new Vector3(3, 0, 2), 9, Vector3.UnitX));
         // The village road reaches the village station's spot, so the station the player builds there
         // touches the village and attaches to it (a station attaches only to what it touches).
         Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(14, 0, 3), 2, Vector3.UnitZ));
@@ -74,6 +80,8 @@ static class Village
         Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(2, 0, 2));
         Build(Main.data.Factories["potato_farm"], null, 0, true, at + new Vector3(45, 0, 4));
         Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(45, 0, 2));
+        Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(4, 0, 4));
+        Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(7, 0, 4));
         var warehouse_station = At<StationUser>(at + new Vector3(2, 0, 2));
         var farm_station = At<StationUser>(at + new Vector3(45, 0, 2));
         RemoveStation(village_station);
@@ -81,15 +89,19 @@ static class Village
 
         var c = new CuratedBuild();
         var trains = new DefValueArray("", 0, "");
-        Record(trains, "b", Train(at + new Vector3(8, 0, 0), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_st10"]));
+        Record(trains, "b", Train(at + new Vector3(8, 0, 2), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_st10"]));
+        Record(trains, "goods", Train(at + new Vector3(40, 0, 0), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_box_b10"]));
         c.Load(trains);
 
         // routes[0] and [1]: food from the farm to the warehouse; [2]: passengers.
         var food = CargoRoute(farm_station, warehouse_station);
         var food_village = CargoRoute(farm_station, warehouse_station);
-        var passengers = SwapRoute(warehouse_station, farm_station);
+        food_village[1].AddCondition(new WaitCondition(20));
+        var passengers = SwapRoute(At<StationUser>(at + new Vector3(4, 0, 4)), At<StationUser>(at + new Vector3(7, 0, 4)));
         c.Build("b");
         c.last_train?.Navigation.SetRoute(passengers);
+        c.Build("goods");
+        c.last_train?.Navigation.SetRoute(food_village);
         Console.WriteLine($"routes {world.routes.Count} trains {world.trains.count} route2 users {passengers.Users.Count}");
         world.ForceUpdate(5);
         Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
