@@ -57,8 +57,11 @@ static class Village
         var dock = Dock(at, hall);
         Record(curated, "fish", dock);
         Vector3 d = dock[0].tile.Position;
-        int road_x = (int)(d.X - at.X) - 1, road_end = (int)(d.Z - at.Z) - 2;
-        if (road_end >= 6)
+        // The fish road runs down beside the dock to its row, so the dock touches it and joins the village (a
+        // city building joins its city only through what it touches; ending two rows short, it read 'Problem
+        // connection' and made no fish).
+        int road_x = (int)(d.X - at.X) - 1, road_end = (int)(d.Z - at.Z);
+        if (road_end >= 8)
             Record(curated, "fish_road", Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(road_x, 0, 6), road_end - 5, Vector3.UnitZ)));
         Record(curated, "storage", Build(Main.data.CityStorage["storage_small"], hall, 0, true, at + new Vector3(21, 0, 6)));
         world.ForceUpdate(10);
