@@ -22,8 +22,8 @@ using static Tools;
 //      ---------                                       z 2   passenger line
 //    WWaabb                                     PP     z 3-4 warehouse, passenger stations, potato farm
 //            #################                         z 5   village road
-//           CChhhh   T  B                              z 6-7 hall, residences, water tower, storage
-//                      #                               z 8.. fish road down to the dock on the shore
+//           CChhhh  #T                                 z 6-7 hall, residences, fish road, water tower
+//                  B#                                  z 8.. fish road down to the dock on the shore, the storage by it
 static class Village
 {
     const int W = 48, H = 10;
@@ -63,7 +63,9 @@ static class Village
         int road_x = (int)(d.X - at.X) - 1, road_end = (int)(d.Z - at.Z);
         if (road_end >= 8)
             Record(curated, "fish_road", Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(road_x, 0, 6), road_end - 5, Vector3.UnitZ)));
-        Record(curated, "storage", Build(Main.data.CityStorage["storage_small"], hall, 0, true, at + new Vector3(21, 0, 6)));
+        // The storage stands by the fish road next to the dock, within its road range (3) of the dock, which
+        // keeps its fish there (at the village road's end it read 'Problem storage').
+        Record(curated, "storage", Build(Main.data.CityStorage["storage_small"], hall, 0, true, at + new Vector3(road_x - 1, 0, road_end - 1)));
         world.ForceUpdate(10);
         Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
 
