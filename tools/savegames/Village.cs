@@ -18,7 +18,7 @@ using static Tools;
 // platforms carries the train of routes[2] between its two stations (the tutorial restarts it,
 // routes[2].Users[0]).
 //   ================================================   z 0   rail line (Sta)
-//    SS    pppp  (ss)                         SS     z 1-2 warehouse station, village station and platforms, farm station
+//    SS     pppp (ss)                         SS     z 1-2 warehouse station, village station and platforms, farm station
 //      ---------                                       z 2   passenger line
 //    WWaabb                                     PP     z 3-4 warehouse, passenger stations, potato farm
 //            #################                         z 5   village road
@@ -80,7 +80,9 @@ static class Village
         Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(14, 0, 3), 2, Vector3.UnitZ));
         Record(curated, "station_village", Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(14, 0, 2)));
         var village_station = At<StationUser>(at + new Vector3(14, 0, 2));
-        Record(curated, "station_village_platforms", Build(Main.data.StationPlatforms["small_station_platform"], village_station, 0, true, Line(at + new Vector3(8, 0, 1), 4, Vector3.UnitX)));
+        // The platforms reach the station (x 13): only platforms that touch it connect and count their rails
+        // as the station's (at x 8..11 none did, and the passenger train found no path to the village).
+        Record(curated, "station_village_platforms", Build(Main.data.StationPlatforms["small_station_platform"], village_station, 0, true, Line(at + new Vector3(9, 0, 1), 4, Vector3.UnitX)));
         Console.WriteLine($"village station platforms {village_station.platforms.Count}");
         Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(2, 0, 2));
         Build(Main.data.Factories["potato_farm"], null, 0, true, at + new Vector3(45, 0, 4));
