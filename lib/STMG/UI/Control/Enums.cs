@@ -33,9 +33,7 @@ namespace STMG.UI.Control
     }
 
     // InstantCloseTooltip tags the train's colour button, which the tutorials find as the game's UITag 2 (TrainColor).
-    public enum ControlTag : short { InstantCloseTooltip = 2, ShowOnParentOnly = 30001, ui_upgrade }
-
-    public enum ControlTags : short { Challenge_start = 30100, Showcase_button }
+    public enum ControlTag : short { InstantCloseTooltip = 2 }
 
     // Its one caller passes it where an int is taken (TooltipPreset.GetAdvanced, min_width): 0 leaves the width free.
     public static class Icons { public const int problem = 0; }

@@ -250,8 +250,6 @@ namespace STMG.UI.Control
         public int? Tag { get; private set; }
 
         public void SetTag(int tag) => Tag = tag;
-        public void SetTag(ControlTag tag) => Tag = (int)tag;
-        public void SetTag(ControlTags tag) => Tag = (int)tag;
 
         // Children, for controls that have them.
         public virtual int Count => 0;
