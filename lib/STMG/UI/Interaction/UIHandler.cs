@@ -504,15 +504,16 @@ namespace STMG.UI
 		public IControl GetTagged(short tag) => GetTagged(tag, 0);
 		public IControl GetTagged(Enum tag) => GetTagged(Convert.ToInt16(tag), 0);
 
-		/// <summary> The index-th control with the tag, in the order of the tree (null: none). </summary>
+		/// <summary> The index-th control with the tag, in the order of the tree (null: none); a closing control and
+		/// what it holds are passed over, so a panel closing while its successor opens does not answer for it. </summary>
 		public IControl GetTagged(short tag, int index) {
 			int found = 0;
 			return Search(root, tag, index, ref found);
 		}
 
 		static IControl Search(IControl control, int tag, int index, ref int found) {
-			if(control == null) return null;
-			if(control.Tag == tag && !control.Closing) {
+			if(control == null || control.Closing) return null;
+			if(control.Tag == tag) {
 				if(found == index) return control;
 				found++;
 			}
