@@ -11,30 +11,34 @@ using static Tools;
 
 // The expansion tutorial map, laid so ExpansionRailsTutorial's fixed tiles hold the rails it reads once "rails"
 // is built: (155,162)[1] and (148,146)[1] the switch curves, (157,151), (157,148), (157,146) the station track.
-// A line from the depot runs east along z 146 past the village, the warehouse and two farms (two signals,
-// one each way, split it), bends south at x 148-155 and ends at the coal mine (factories[0]); the coal train
-// on routes[0]; routes[1] (coal, for the train the tutorial spawns from "train") and routes[2] (village <->
-// warehouse). The player adds the sawmill (factories[3]), plantation, storage, the station (the last station)
-// and platforms, the station track x 157 z 146-151 (station_rails); "rails" then puts a switch curve beside
-// the line's straight at (155,162) and at (148,146). The player links the track's south end to the first
-// (RailsStart) and its north end to the second (RailsEnd), a loop past the bend, then splits the loop from
-// the line with two signals (Separate). Tiles (x, z), not to scale:
-//   x 102    109     116     121   127   132 134   138        148      155 157 160
-//                                                                 .-------.           z 144 player's link
-//   DDDD=====================|=========================c=========*=.      |pp         z 146 line, (148,146)
-//          SS      t         SS    PP     |QQ                       \     |ppSSFFtt   z 147-151 station track,
-//       #########            WW    PP      QQ                        \    |pp SSFF    platforms, station,
-//        CC hhhh                                                      ||   |           sawmill, plantation
-//                                                                     ||   |           z 152-160 line x 155,
-//                                                                     *===='           player's link x 157
-//                                                                 MMSS||               z 162 (155,162); z 166-167
-//                                                                     ||               coal mine and station
-// (t: "train" spawns at x 113; c: the coal train at x 138; the plantation and the storage touch the sawmill at x 162 and z 149, as an expansion must.)
+// A line from the depot runs east along z 146 past the village and the warehouse station (platforms east of
+// each: a wagon loads only beside its station) and two farms, bends south at x 148-155 and runs past the coal
+// mine (factories[0]) to a loop at its end (z 169-173) that turns trains round. An east track on z 144 leaves
+// the village's block at x 115 and joins the bend at x 146; the warehouse's block links up to it at x 128.
+// Signals: one each way at x 116 (village | warehouse); eastwards on the east track (x 118, 126, 132, 142),
+// westwards on the line from the bend to the warehouse (x 145, 129): trains meeting pass each other, and the
+// depot's exit block (the village's) comes free. The coal train on routes[0]; routes[1] (coal, for the train
+// the tutorial spawns from "train"), both unloading for 20 s; routes[2] (village <-> warehouse). The player adds
+// the sawmill (factories[3]), plantation, storage, the station (the last station) and platforms, the station
+// track x 157 z 146-151 (station_rails); "rails" then puts a switch curve beside the line's straight at
+// (155,162) and at (148,146). The player links the track's south end to the first (RailsStart: trains come
+// north from the end loop) and its north end to the second (RailsEnd), then splits the loop from the line with
+// two signals facing north (Separate). Tiles (x, z), not to scale:
+//   x 102    109 115 121   128  132       146 148      155 157 160
+//                 .=====>===.===>=====>===.   .-------.           z 144 east track, player's link
+//   DDDD=====SS===|====SS=====<===========<=*=.      |pp         z 146 line, (148,146)
+//          SSpp    t   SSppp   PP  |QQ  c      \     |ppSSFFtt   z 147-151 stations, platforms, farms,
+//        CC hhhh       WW      PP   QQ          \    |pp SSFF    station track, sawmill, plantation
+//                                                ||   |           z 152-160 line x 155, player's link x 157
+//                                                *===='           z 162 (155,162)
+//                                            MMSS||               z 166-167 coal mine and station
+//                                                (_)              z 169-173 end loop
+// (t: "train" spawns at x 113; c: the coal train at x 138 on the east track; the plantation and the storage touch the sawmill at x 162 and z 149, as an expansion must.)
 static class Expansion
 {
     const int Size = 11;
-    // Land the layout needs: west leg, bend and loop with the sawmill, south leg with the coal mine.
-    static readonly (int x, int z, int w, int h)[] areas = { (101, 144, 49, 4), (105, 147, 32, 5), (146, 143, 20, 20), (150, 162, 7, 10) };
+    // Land the layout needs: west leg, bend and loop with the sawmill, south leg with the coal mine, end loop.
+    static readonly (int x, int z, int w, int h)[] areas = { (101, 144, 49, 4), (105, 147, 32, 5), (146, 143, 20, 20), (150, 162, 7, 10), (154, 169, 4, 5) };
 
     public static void Make(string outdir, uint seed)
     {
@@ -51,15 +55,26 @@ static class Expansion
 
         Build(Main.data.TrainDepots[0], null, 0, true, Line(at + new Vector3(3, 0, 2), 4, -Vector3.UnitX));
         BuildTrack(true, Straight(at + new Vector3(4, 0, 2), 43, 0));
+        // The east track on z 144, from the village's block to the bend, with a link up from the warehouse's.
+        BuildTrack(true, Track(P(114, 146), 2, P(118, 144), 2).Skip(1).Concat(Straight(P(119, 144), 25, 2))
+            .Concat(Track(P(143, 144), 2, P(147, 146), 2).Skip(1).SkipLast(1)).Concat(Track(P(127, 146), 2, P(131, 144), 2).Skip(1).SkipLast(1)).ToArray());
         // The bend from the west leg (x 148 stays straight: the switch) to the south leg (straight from z 158).
         BuildTrack(true, Track(P(148, 146), 2, P(155, 158), 1).Skip(1).ToArray());
-        BuildTrack(true, Straight(P(155, 159), 12, 1));
+        BuildTrack(true, Straight(P(155, 159), 10, 1));
+        // A loop at the south leg's end turns trains round past the coal mine, so a train from the line comes
+        // back north to the switch the station track is linked to (RailsStart).
+        BuildTrack(true, Track(P(155, 168), 1, P(155, 168), 3).Skip(1).SkipLast(1).ToArray());
         // The stations in this order: the village's and the warehouse's come first, as the
         // tutorial looks them up from slot 0 on.
         Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(8, 0, 4));
         Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(20, 0, 4));
         Build(Main.data.Stations["small_station"], null, 0, true, P(154, 167));
         Build(Main.data.Factories["coal_mine"], null, 0, true, P(152, 167));
+        // Platforms east of the village's and the warehouse's stations: a wagon loads and unloads only beside
+        // its station, and a train stops with its front at the platforms' far end (two station tiles held
+        // only the locomotive of a coal train from the east).
+        Build(Main.data.StationPlatforms["small_station_platform"], At<StationUser>(at + new Vector3(8, 0, 4)), 0, true, Line(P(111, 147), 2, Vector3.UnitX));
+        Build(Main.data.StationPlatforms["small_station_platform"], At<StationUser>(at + new Vector3(20, 0, 4)), 0, true, Line(P(123, 147), 3, Vector3.UnitX));
         Build(Main.data.Factories["potato_farm"], null, 0, true, at + new Vector3(26, 0, 6));
         Build(Main.data.Factories["wheat_farm"], null, 0, true, at + new Vector3(32, 0, 6));
         Build(Main.data.Warehouses[0], null, 0, true, at + new Vector3(20, 0, 6));
@@ -67,10 +82,13 @@ static class Expansion
         var hall = At<CityHallUser>(at + new Vector3(6, 0, 7));
         Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(4, 0, 5), 9, Vector3.UnitX));
         Build(Main.data.ResidentialBuildings["laborer_residential"], hall, 0, true, Line(at + new Vector3(8, 0, 6), 4, Vector3.UnitX));
-        // Signals face one way (a signalled rail is entered only on a signal's side): one each way, as the
-        // coal trains run both ways.
-        Build(Main.data.RailSignals["rail_signal"], null, 0, true, at + new Vector3(14, 0, 2), at + new Vector3(30, 0, 2));
-        Build(Main.data.RailSignals["rail_signal"], null, 4, true, at + new Vector3(14, 0, 2), at + new Vector3(30, 0, 2));
+        // Signals face one way (a signalled rail is entered only on a signal's side): one each way between the
+        // village's and the warehouse's blocks; eastwards on the east track, westwards on the line from the bend
+        // to the warehouse. Trains meeting pass each other, and a train from the depot or the village's block
+        // passes the warehouse's on the east track.
+        Build(Main.data.RailSignals["rail_signal"], null, 0, true, at + new Vector3(14, 0, 2));
+        Build(Main.data.RailSignals["rail_signal"], null, 4, true, at + new Vector3(14, 0, 2));
+        Signals("rail_signal", false, (118, 144, 2), (126, 144, 2), (132, 144, 2), (142, 144, 2), (129, 146, 0), (145, 146, 0));
         world.ForceUpdate(10);
 
         var village_station = At<StationUser>(at + new Vector3(8, 0, 4));
@@ -78,19 +96,21 @@ static class Expansion
         var coal_station = At<StationUser>(P(154, 167));
         Console.WriteLine($"factories[0] {world.factories[0].entity.name}, count {world.factories.count}; village station attached {Attached(village_station)}, warehouse station {Attached(warehouse_station)}, coal station {Attached(coal_station)}, depots {world.depots.count}");
 
-        var coal = CargoRoute(coal_station, warehouse_station);
-        var coal2 = CargoRoute(coal_station, warehouse_station);
+        // The coal trains unload for 20 s: until empty, a train would stand in the warehouse's block for ever
+        // once the warehouse is full.
+        var coal = CargoRoute(coal_station, warehouse_station, new WaitCondition(20));
+        var coal2 = CargoRoute(coal_station, warehouse_station, new WaitCondition(20));
         var people = SwapRoute(village_station, warehouse_station);
 
         // The coal train, in the segment east of the second signal; "train" is spawned west of the first.
         var curated = new DefValueArray("", 0, "");
         var trains = new DefValueArray("", 0, "");
-        Record(trains, "coal", Train(at + new Vector3(36, 0, 2), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_flat_f10"]));
+        Record(trains, "coal", Train(P(138, 144), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_box_b10"]));
         var c = new CuratedBuild();
         c.Load(trains);
         c.Build("coal");
         c.last_train?.Navigation.SetRoute(coal);
-        Record(curated, "train", Train(at + new Vector3(11, 0, 2), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_flat_f10"]));
+        Record(curated, "train", Train(at + new Vector3(11, 0, 2), 0, Main.data.Wagons["locomotive_st10"], Main.data.Wagons["wagon_box_b10"]));
         Console.WriteLine($"routes {world.routes.Count} trains {world.trains.count}; coal station -> warehouse path {TrainPathFinding.PathFind(null, Rail(155, 167, 0).Connection_start, warehouse_station) != null}, back {TrainPathFinding.PathFind(null, Rail(122, 146, 0).Connection_end, coal_station) != null}");
         // The save opens looking at the line between the warehouse and the bend (a new world looks at its centre).
         world.camera.look_at_position = P(135, 150);
@@ -114,10 +134,28 @@ static class Expansion
         Console.WriteLine($"loaded and built again: factories {world.factories.count}, [0] {world.factories[0]?.entity.name}, [3] {world.factories[3]?.entity.name}; stations {world.stations.count}, last attached {Attached(world.stations.GetLast())}; routes {world.routes.Count} trains {world.trains.count}");
         Check();
         Map(P(100, 142), 67, 30);
-        // The coal train on its route (only a look).
-        world.ForceUpdate(3000);
-        Vector3 front = world.trains[0].GetCameraTrackPosition();
-        Console.WriteLine($"coal train after 50 s at ({front.X:0},{front.Z:0}), stop {world.trains[0].Navigation.Current_node_id}, distance {world.trains[0].Navigation.Distance_traveled:0}");
+        // The tutorial's trains together: the coal train, "train" on routes[1] (step 5), a passenger train on
+        // routes[2] (step 21) and a wood train (step 23) from the depot; each must keep moving, and the depot's
+        // exit must come free for the next train.
+        groups.Build("train");
+        groups.last_train.Navigation.SetRoute(world.routes[1]);
+        var depot = world.depots.GetFirst();
+        depot.queue.Add(new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), new WagonItem(Main.data.Wagons["wagon_st10"]))) { route = world.routes[2] });
+        var flat = new WagonItem(Main.data.Wagons["wagon_flat_f10"]);
+        var wood = new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), flat, flat, flat)) { route = CargoRoute(world.stations.GetLast(), At<StationUser>(P(122, 148))) };
+        for (int minute = 1; minute <= 20; minute++)
+        {
+            if (minute == 3) depot.queue.Add(wood);
+            world.ForceUpdate(3600);
+            var line = new System.Text.StringBuilder($"min {minute,2} depot exit free {!depot.Connection_start.signal_segment.Reserved}, queue {depot.queue.Count}:");
+            for (int i = 0; i < world.trains.Capacity; i++)
+                if (world.trains[i] is Train t)
+                {
+                    Vector3 front = t.GetCameraTrackPosition();
+                    line.Append($" [{i} ({front.X:0},{front.Z:0}) {t.Navigation.State} stop {t.Navigation.Current_node_id} dist {t.Navigation.Distance_traveled:0} cargo {t.wagons.Sum(w => w.Goods?.Amount ?? 0)}]");
+                }
+            Console.WriteLine(line);
+        }
         Console.WriteLine("saved " + outdir);
     }
 
@@ -164,9 +202,9 @@ static class Expansion
         Console.WriteLine($"RailsStart path before {start_before} after {start_after}; RailsEnd path before {end_before}/{end_before2} after {end_after}");
         var rails = new[] { start, middle, end };
         Console.WriteLine($"Separate before signals {Separated(rails)}");
-        // Signals the trains pass northwards (the way both of Separate's paths run): on the straight south of
-        // the station track and on the curve north of it (directions as the signal tool gives them).
-        Build(Main.data.RailSignals["rail_signal"], null, 2, true, P(157, 152), P(157, 145));
+        // Signals the trains pass northwards (the way both of Separate's paths run): on the link south of
+        // the station track by the curve (a wood train fits between them) and on the curve north of it (directions as the signal tool gives them).
+        Build(Main.data.RailSignals["rail_signal"], null, 2, true, P(157, 159), P(157, 145));
         Main.World.ForceUpdate(5);
         Console.WriteLine($"Separate after signals {Separated(rails)}");
     }

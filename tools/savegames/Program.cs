@@ -324,12 +324,13 @@ static class Tools
         File.Copy(Data.GetSaveGamePath() + name + ".save", Path.Combine(outdir, name + ".save"), true);
     }
 
-    // A goods route as the route window makes it: load until full at `from`, unload until empty at `to`.
-    public static TrainRoute CargoRoute(StationUser from, StationUser to)
+    // A goods route as the route window makes it: load until full at `from`, unload until empty at `to` (or
+    // with the `unload` condition given).
+    public static TrainRoute CargoRoute(StationUser from, StationUser to, ITrainRouteCondition unload = null)
     {
         var route = new TrainRoute(true);
         route.AddRoutePoint(from, new CargoCondition(1, false), TrainRouteNode.Action.Load);
-        route.AddRoutePoint(to, new CargoCondition(0, true), TrainRouteNode.Action.Unload);
+        route.AddRoutePoint(to, unload ?? new CargoCondition(0, true), TrainRouteNode.Action.Unload);
         return route;
     }
 
