@@ -135,12 +135,13 @@ static class Expansion
         Check();
         Map(P(100, 142), 67, 30);
         // The tutorial's trains together: the coal train, "train" on routes[1] (step 5), a passenger train on
-        // routes[2] (step 21) and a wood train (step 23) from the depot; each must keep moving, and the depot's
-        // exit must come free for the next train.
+        // the route between the village's station and the new one (step 21: GetRoutePeople asks for those two)
+        // and a wood train (step 23) from the depot; each must keep moving, and the depot's exit must come free
+        // for the next train.
         groups.Build("train");
         groups.last_train.Navigation.SetRoute(world.routes[1]);
         var depot = world.depots.GetFirst();
-        depot.queue.Add(new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), new WagonItem(Main.data.Wagons["wagon_st10"]))) { route = world.routes[2] });
+        depot.queue.Add(new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), new WagonItem(Main.data.Wagons["wagon_st10"]))) { route = SwapRoute(At<StationUser>(P(110, 148)), world.stations.GetLast()) });
         var flat = new WagonItem(Main.data.Wagons["wagon_flat_f10"]);
         var wood = new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), flat, flat, flat)) { route = CargoRoute(world.stations.GetLast(), At<StationUser>(P(122, 148))) };
         for (int minute = 1; minute <= 20; minute++)
