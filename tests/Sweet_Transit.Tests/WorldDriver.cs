@@ -103,9 +103,9 @@ namespace Sweet_Transit.Tests {
             var graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
             typeof(GraphicsDeviceManager).GetField("_graphicsDevice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(graphics, RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDevice)));
             // The world's update starts the search on a worker at once (BuildRails.Update), but the stand-in
-            // is set only after it (with Main.graphics set, the update does its drawing and sound work, GameWorld.cs:891):
-            // till then the workers take no background task. (A search without it threw
-            // on a worker, the workers stopped, and the next update waited for ever on their train check.)
+            // is set only after it (with Main.graphics set, GameWorld.Update does its drawing and sound
+            // work), so till then the workers take no background task: a search without the stand-in throws
+            // on a worker, the workers stop, and the next update waits for ever on their train check.
             int background_workers = Threading.ThreadWorker.Workers.background_workers;
             Threading.ThreadWorker.Workers.background_workers = 0;
             try {
