@@ -128,8 +128,9 @@ namespace STMG.UI.Control
 					return;
 				case '\r':
 				case '\n':
-					// Enter ends the editing (the route name step waits for it); a handler may take the focus back (console).
-					Ui?.Focus(null);
+					// Enter ends the editing (the route name step waits for it); a handler may take the
+					// focus back (console).
+					Ui.Focus(null);
 					OnEnterPressed.Invoke();
 					return;
 			}

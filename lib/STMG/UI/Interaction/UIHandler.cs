@@ -77,6 +77,8 @@ namespace STMG.UI
 		MouseButton pressed_button;
 		bool still_fired;
 		float time_since_press = float.MaxValue;
+		// The typed text last handed to a text block (InputKey.Typed of that input update).
+		string typed_handed;
 
 		readonly List<Nested> nested = new List<Nested>();
 		IControl tooltip;
@@ -292,8 +294,9 @@ namespace STMG.UI
 			}
 			for(int i = 0; i < hover.Count; i++) hover[i].OnMouseActionPress.Invoke();
 
-			// A press on a control takes the focus only onto a text block: one pressed elsewhere (a dialog's button)
-			// keeps typing where it was; a press outside the controls is left to the game, which drops it (GameWorld).
+			// A press on a control takes the focus only onto a text block: one pressed elsewhere (a
+			// dialog's button) keeps typing where it was; a press outside the controls is left to the
+			// game, which drops it (GameWorld).
 			IControl control = Find(c => TakesPress(c, button));
 			if(control == null) return;
 			if(control is TextBlock text_block) {
@@ -351,14 +354,12 @@ namespace STMG.UI
 			if(control is TextBlock block) block.GetFocus();
 		}
 
-		string typed_handed;
-
 		void UpdateKeys() {
 			if(Focused != null && (Focused.Ui == null || Focused.Closing)) Focus(null);
 			TextBlock block = Focused as TextBlock;
 			if(block == null || keys == null) return;
-			// The characters typed since the last frame (with backspace, delete and enter as characters), handed
-			// out once per input update: an Update run again from a handler (enter) gets none.
+			// The characters typed since the last frame (with backspace, delete and enter as characters),
+			// handed out once per input update: an Update run again from a handler (enter) gets none.
 			string typed = ReferenceEquals(keys.Typed, typed_handed) ? "" : typed_handed = keys.Typed;
 			foreach(char c in typed) {
 				block.Type(c);
@@ -504,8 +505,11 @@ namespace STMG.UI
 		public IControl GetTagged(short tag) => GetTagged(tag, 0);
 		public IControl GetTagged(Enum tag) => GetTagged(Convert.ToInt16(tag), 0);
 
-		/// <summary> The index-th control with the tag, in the order of the tree (null: none); a closing control and
-		/// what it holds are passed over, so a panel closing while its successor opens does not answer for it. </summary>
+		/// <summary>
+		/// The index-th control with the tag, in the order of the tree (null: none); a closing control
+		/// and what it holds are passed over, so a panel closing while its successor opens does not
+		/// answer for it.
+		/// </summary>
 		public IControl GetTagged(short tag, int index) {
 			int found = 0;
 			return Search(root, tag, index, ref found);
