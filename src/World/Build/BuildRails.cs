@@ -291,7 +291,7 @@ namespace Sweet_Transit.World.Build {
 			}
 			// A hold with no start (the press went to a panel that closed under it, before the tool
 			// had a point) lays nothing.
-			if(Main.mouse.left == KeyState.Hold && target_start.tile != null) {
+			if(target_start.tile != null) {
 				SetTargetDirectionArrow(ref target_end, false, position, tile, target_start.position, direction);
 				if((float)target_start.buffer == 1f) {
 					if(target_start.position == target_start.tile.Position) 
