@@ -156,10 +156,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
             }
 
             offset += rectangle.local.height;
-            // The bounds animation replaces the fade-in set at creation, so it fades in too.
-            STMG.UI.Animation bounds = AnimationPresets.Bounds(rectangle, 0.2f);
-            bounds.Add(AnimationPresets.Opacity(1f, 0.2f));
-            main_collection.SetAnimation(bounds);
+            main_collection.SetAnimation(AnimationPresets.Bounds(rectangle, 0.2f));
         }
 
         /// <summary>

@@ -32,6 +32,21 @@ namespace STMG.UI
 			}
 		}
 
+		/// <summary>
+		/// Takes over the running animation's timelines of values this one does not move (another
+		/// OnInterpolate), at the point they have reached. They run before this one's, so where both
+		/// set a value (bounds and a move) this one's wins.
+		/// </summary>
+		internal void Keep(Animation running) {
+			float now = Math.Max(0, running.time - running.offset);
+			for(int i = running.Keyframes.Count - 1; i >= 0; i--) {
+				Timeline timeline = running.Keyframes[i];
+				if(timeline.done || Keyframes.Exists(k => Equals(k.OnInterpolate, timeline.OnInterpolate))) continue;
+				timeline.start -= now;
+				Keyframes.Insert(0, timeline);
+			}
+		}
+
 		public void SetOffsetInSeconds(float seconds) {
 			offset = seconds;
 		}

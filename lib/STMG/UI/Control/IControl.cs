@@ -282,8 +282,14 @@ namespace STMG.UI.Control
 
         public Animation Current_animation { get; private set; }
 
+        /// <summary>
+        /// Runs the animation on the control. What the running animation moves and this one does not
+        /// goes on from where it is (a fade-in set at creation, under a move or resize set just after).
+        /// </summary>
         public void SetAnimation(Animation animation)
         {
+            if (animation != null && Current_animation != null && animation != Current_animation)
+                animation.Keep(Current_animation);
             Current_animation = animation;
         }
 
