@@ -11,14 +11,6 @@ namespace Sweet_Transit.Tests {
     // Grids laid out the way the game's panels build them.
     [Collection("Game")]
     public class GridLayoutTests {
-        static IEnumerable<IControl> Tree(IControl control) {
-            yield return control;
-            for(int i = 0; i < control.Count; i++)
-                if(control[i] != null)
-                    foreach(IControl child in Tree(control[i]))
-                        yield return child;
-        }
-
         // The New game window without its preview map and camera (which need a window): its constructor's
         // settings, then its own GetMainControl and GetBody, laid out on a 1920x1080 screen.
         [Fact]
@@ -33,7 +25,7 @@ namespace Sweet_Transit.Tests {
             new_game.Main_control.OnSizeChange.Clear();
             try {
                 new_game.Main_control.Layout(new ContentSize(0, 0, 1920, 1080, 1));
-                IControl[] controls = Tree(new_game.Main_control).ToArray();
+                IControl[] controls = WorldDriver.Controls(new_game.Main_control).ToArray();
 
                 Grid Row(string name) => controls.OfType<Grid>().Single(g => g[0] is Label label && label.Text == Main.data.Localization.GetMainMenu(name));
                 NumberBlock seed = Row("seed").Items.OfType<NumberBlock>().Single();

@@ -17,13 +17,7 @@ namespace Sweet_Transit.Tests {
     // Panels the game builds for what the player selects or hovers, through the game's own calls.
     [Collection("Game")]
     public class UITests {
-        static IEnumerable<string> Texts(IControl control) {
-            if(control is Label label)
-                yield return label.Text;
-            for(int i = 0; i < control.Count; i++)
-                foreach(string text in Texts(control[i]))
-                    yield return text;
-        }
+        static IEnumerable<string> Texts(IControl control) => WorldDriver.Controls(control).OfType<Label>().Select(label => label.Text);
 
         [Fact]
         public void A_placed_station_panel_shows_that_it_is_not_connected() {

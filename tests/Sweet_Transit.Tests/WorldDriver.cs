@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using STMG.UI.Control;
 using KeyState = STMG.Utility.KeyState;
 using Sweet_Transit.Entity;
 using Sweet_Transit.World;
@@ -119,6 +120,15 @@ namespace Sweet_Transit.Tests {
             } finally {
                 Main.graphics = null;
             }
+        }
+
+        // Every control of a panel's tree, the panel first, in the order the tree holds them.
+        public static IEnumerable<IControl> Controls(IControl control) {
+            yield return control;
+            for(int i = 0; i < control.Count; i++)
+                if(control[i] != null)
+                    foreach(IControl child in Controls(control[i]))
+                        yield return child;
         }
 
         // The corner of a width x length piece of free land (no water, mountain or object), searched
