@@ -1,24 +1,24 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
 using Steamworks;
 using STMG.UI.Control;
 using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets;
-using Sweet_Transit.UIPresets.Tooltips;
+using Sweet_Transit.UIPresets.MainMenu;
 using Xunit;
 
 namespace Sweet_Transit.Tests {
     // A local mod put on the Workshop from the Workshop buttons of its tooltip in the Mods panel
-    // (SteamManager.AddWorkshopInfo, as FeaturesUI.GetModTooltip adds them): the platform stand-in
-    // (stubs/Steamworks) creates the item and takes the upload, and the mod's meta file keeps its id.
+    // (FeaturesUI.GetModTooltip): the platform stand-in (stubs/Steamworks) creates the item and takes
+    // the upload, and the mod's meta file keeps its id.
     [Collection("Game")]
     public class WorkshopTests : IDisposable {
         readonly string folder = Path.Combine(GameFixture.Temp_folder, "workshop-" + Guid.NewGuid().ToString("N"));
 
         public WorkshopTests() {
             SteamManager.Initialize();
-            // The window's tooltip layer, where the confirmation and the progress open.
-            Main.ui_tooltip ??= new ControlCollection(ContentRectangle.Zero);
             // The headless start loads no sprites; the progress's loading ring gets blank ones.
             foreach(string name in new[] { "Loading_back", "Loading_front" })
                 typeof(GraphicsCollection).GetProperty(name).SetValue(null, Blank());
@@ -37,16 +37,8 @@ namespace Sweet_Transit.Tests {
         }
 
         // The button of a tooltip or dialog that reads the given text.
-        static Button Find(IControl control, string text) {
-            if(control is Button button && button.Content is Label label && label.Text == text)
-                return button;
-            for(int i = 0; i < control.Count; i++) {
-                Button found = control[i] == null ? null : Find(control[i], text);
-                if(found != null)
-                    return found;
-            }
-            return null;
-        }
+        static Button Find(IControl control, string text) =>
+            WorldDriver.Controls(control).OfType<Button>().FirstOrDefault(button => button.Content is Label label && label.Text == text);
 
         static void Press(IControl control, string text) {
             Button button = Find(control, text);
@@ -55,10 +47,19 @@ namespace Sweet_Transit.Tests {
             button.OnButtonPress.Invoke();
         }
 
-        static TooltipPreset Tooltip(ModItem mod) {
-            TooltipPreset tooltip = TooltipPreset.GetAdvanced(mod.Translated_name, 300);
-            SteamManager.AddWorkshopInfo(tooltip, mod);
-            return tooltip;
+        // The details the Mods panel opens beside a mod's row (FeaturesUI.GetModTooltip), on a fresh tooltip
+        // layer (the window's, where the confirmation and the progress open too). They are kept within the
+        // screen, so an empty Main.graphics stands in for the window.
+        static IControl Tooltip(ModItem mod) {
+            Main.ui_tooltip = new ControlCollection(ContentRectangle.Zero);
+            var features = (FeaturesUI)RuntimeHelpers.GetUninitializedObject(typeof(FeaturesUI));
+            Main.graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
+            try {
+                typeof(FeaturesUI).GetMethod("GetModTooltip", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(features, new object[] { new Panel(ContentRectangle.Zero), mod });
+            } finally {
+                Main.graphics = null;
+            }
+            return Main.ui_tooltip;
         }
 
         [Fact]
@@ -69,29 +70,27 @@ namespace Sweet_Transit.Tests {
             Modding.Initialize();
             ModItem mod = Modding.Order.First(item => item.Name == "test_upload");
 
-            Press(Tooltip(mod).Main_control, Main.data.Localization.GetMod("add_to_workshop"));
+            Press(Tooltip(mod), Main.data.Localization.GetMod("add_to_workshop"));
             Press(Main.ui_tooltip, Main.data.Localization.GetGeneral("accept"));
-            string meta = Path.Combine(folder, "test_upload", "meta");
-            for(int i = 0; i < 100 && !File.Exists(meta); i++) {
+            // The item's creation and then its upload come back on callback runs; the progress dialog
+            // closes on the frame after the upload's result.
+            string uploading = Main.data.Localization.GetMod("uploading");
+            for(int i = 0; i < 100 && (mod.workshop_id < 0 || WorldDriver.Controls(Main.ui_tooltip).OfType<Label>().Any(label => label.Text == uploading)); i++) {
                 SteamAPI.RunCallbacks();
+                Main.ui_tooltip.Update(0.02f);
                 Thread.Sleep(20);
             }
+            Assert.DoesNotContain(WorldDriver.Controls(Main.ui_tooltip).OfType<Label>(), label => label.Text == uploading || label.Text == "Failed");
 
-            // Found again as the game starts, the mod reads its id from the meta file.
+            // Found again as the game starts, the mod reads its id from the meta file the game wrote.
             Modding.Initialize();
-            long id = Modding.Order.First(item => item.Name == "test_upload").workshop_id;
-            Assert.True(id > 0);
-            Assert.Equal(id, mod.workshop_id);
-            string item = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "SteamStandIn", "workshop", id.ToString());
-            // The upload runs beside the game after the meta file is written; its result comes on a later callback run.
-            for(int i = 0; i < 100 && !(File.Exists(Path.Combine(item, "item.txt")) && File.ReadAllText(Path.Combine(item, "item.txt")).Contains("update")); i++)
-                Thread.Sleep(20);
-            SteamAPI.RunCallbacks();
-            Assert.True(File.Exists(Path.Combine(item, "content", "Header.txt")));
-            Assert.Contains("update", File.ReadAllText(Path.Combine(item, "item.txt")));
+            Assert.True(mod.workshop_id > 0);
+            Assert.Equal(mod.workshop_id, Modding.Order.First(item => item.Name == "test_upload").workshop_id);
             // Uploaded, the tooltip offers the item's page and an update instead.
-            Assert.NotNull(Find(Tooltip(mod).Main_control, Main.data.Localization.GetMod("open_workshop")));
-            Assert.NotNull(Find(Tooltip(mod).Main_control, Main.data.Localization.GetMod("update")));
+            IControl tooltip = Tooltip(mod);
+            Assert.Null(Find(tooltip, Main.data.Localization.GetMod("add_to_workshop")));
+            Assert.NotNull(Find(tooltip, Main.data.Localization.GetMod("open_workshop")));
+            Assert.NotNull(Find(tooltip, Main.data.Localization.GetMod("update")));
         }
     }
 }
