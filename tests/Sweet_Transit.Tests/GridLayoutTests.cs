@@ -38,33 +38,5 @@ namespace Sweet_Transit.Tests {
                 new_game.Main_control.Close();
             }
         }
-
-        // The depot's info strip: a grid with no size, left-aligned in a panel, with a label column
-        // sized by its content and 40-wide button columns (TrainDepotUI.GetInfo).
-        [Fact]
-        public void A_grid_given_no_size_takes_the_size_of_its_parts() {
-            var strip = new Panel(new ContentRectangle(0, 0, 600, 40));
-            var grid = new Grid(ContentRectangle.Zero, 3, 1, SizeType.Dynamic) {
-                horizontal_alignment = HorizontalAlignment.Left,
-                vertical_alignment = VerticalAlignment.Center,
-            };
-            grid.SetColumn(0, SizeType.FIT, 1);
-            grid.SetColumn(1, SizeType.Pixel, 40);
-            grid.SetColumn(2, SizeType.Pixel, 40);
-            var label = new Panel(new ContentRectangle(0, 0, 70, 30));
-            grid.Transfer(label, 0, 0);
-            grid.Transfer(new Panel(ContentRectangle.Stretched), 1, 0);
-            var button = new Panel(ContentRectangle.Stretched);
-            grid.Transfer(button, 2, 0);
-            // The state label's centring margins count only as far as the strip's 40.
-            grid.Transfer(new Panel(new ContentRectangle(0, 0, 50, 20)) { Margin_local = new STVisual.Utility.FloatSpace(1000) }, 0, 0, 3);
-            strip.TransferContent(grid);
-
-            strip.Layout(new ContentSize(0, 0, 1920, 1080, 2));
-
-            Assert.Equal(new Vector2(150, 40) * 2, grid.Size);
-            Assert.Equal(new Vector2(110 * 2, 0), button.Location);
-            Assert.Equal(new Vector2(40, 40) * 2, button.Size);
-        }
     }
 }

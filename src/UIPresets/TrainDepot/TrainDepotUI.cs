@@ -263,7 +263,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 			grid.horizontal_alignment = HorizontalAlignment.Left;
 			grid.vertical_alignment = VerticalAlignment.Middle;
 			// The odd columns 1..11 are narrow separators 3 wide, and the even columns
-			// 2..12 hold buttons 40 wide. Column 0 stays dynamic for the state label.
+			// 2..12 hold buttons 40 wide. Column 0 is as wide as the state label's text.
 			for (int i = 1; i < grid.Columns_count - 1; i+=2)
 			{
 				grid.SetColumn(i, SizeType.Pixel, 3);
@@ -271,9 +271,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 			}
 
 
-			// The state label's span of 5 overlaps the separator and button columns that are
-			// placed after it.
-			grid.Transfer(GetStateInfo(), 0, 0, 5);
+			grid.Transfer(GetStateInfo(), 0, 0);
 			grid.Transfer(SelectionUITemplate.GetInfoSeparator(), 1, 0);
 			grid.Transfer(GetNewButton(), 2, 0);
 			grid.Transfer(SelectionUITemplate.GetInfoSeparator(), 3, 0);

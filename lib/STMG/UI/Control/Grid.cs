@@ -109,9 +109,9 @@ namespace STMG.UI.Control
                 rectangle.local.height = fit_height = FitLength(rows, ContentSizes(rows, false, z > 0 ? last_area.height / z : float.MaxValue)) + p.top + p.bottom;
         }
 
-        // The size of the largest child placed in each part alone (grid units). Its margins count only as
-        // far as the room the grid has (room), as IControl.Arrange honours them: a centring margin like
-        // FloatSpace(1000) does not size the part.
+        // The size of the largest child placed in each part alone (grid units). Its margins count only
+        // where they fit in the room the grid has (room): a centring margin like FloatSpace(1000) does
+        // not size the part, so the depot strip's state label column is as wide as its text.
         float[] ContentSizes(Part[] parts, bool x, float room)
         {
             var sizes = new float[parts.Length];
@@ -121,7 +121,7 @@ namespace STMG.UI.Control
                 int index = x ? cell.column : cell.row;
                 if ((x ? cell.columns : cell.rows) > 1 || index < 0 || index >= parts.Length) continue;
                 Vector2 size = child.Size_local * child.Zoom_local, total = child.Size_local_total * child.Zoom_local;
-                sizes[index] = Math.Max(sizes[index], x ? Math.Max(size.X, Math.Min(total.X, room)) : Math.Max(size.Y, Math.Min(total.Y, room)));
+                sizes[index] = Math.Max(sizes[index], x ? (total.X <= room ? total.X : size.X) : (total.Y <= room ? total.Y : size.Y));
             }
             return sizes;
         }
