@@ -58,13 +58,12 @@ static class Village
         Record(curated, "fish", dock);
         Vector3 d = dock[0].tile.Position;
         // The fish road runs down beside the dock to its row, so the dock touches it and joins the village (a
-        // city building joins its city only through what it touches; ending two rows short, it read 'Problem
-        // connection' and made no fish).
+        // city building joins its city only through what it touches).
         int road_x = (int)(d.X - at.X) - 1, road_end = (int)(d.Z - at.Z);
         if (road_end >= 8)
             Record(curated, "fish_road", Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(road_x, 0, 6), road_end - 5, Vector3.UnitZ)));
         // The storage stands by the fish road next to the dock, within its road range (3) of the dock, which
-        // keeps its fish there (at the village road's end it read 'Problem storage').
+        // keeps its fish there.
         Record(curated, "storage", Build(Main.data.CityStorage["storage_small"], hall, 0, true, at + new Vector3(road_x - 1, 0, road_end - 1)));
         world.ForceUpdate(10);
         Map(at + new Vector3(-2, 0, -2), W + 4, H + 12);
@@ -81,7 +80,7 @@ static class Village
         Record(curated, "station_village", Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(14, 0, 2)));
         var village_station = At<StationUser>(at + new Vector3(14, 0, 2));
         // The platforms reach the station (x 13): only platforms that touch it connect and count their rails
-        // as the station's (at x 8..11 none did, and the passenger train found no path to the village).
+        // as the station's, which the passenger train's path to the village needs.
         Record(curated, "station_village_platforms", Build(Main.data.StationPlatforms["small_station_platform"], village_station, 0, true, Line(at + new Vector3(9, 0, 1), 4, Vector3.UnitX)));
         Console.WriteLine($"village station platforms {village_station.platforms.Count}");
         Build(Main.data.Stations["small_station"], null, 0, true, at + new Vector3(2, 0, 2));
