@@ -14,31 +14,37 @@ using static Tools;
 // A line from the depot runs east along z 146 past the village and the warehouse station (platforms east of
 // each: a wagon loads only beside its station) and two farms, bends south at x 148-155 and runs past the coal
 // mine (factories[0]) to a loop at its end (z 169-173) that turns trains round. An east track on z 144 leaves
-// the village's block at x 115 and joins the bend at x 146; the warehouse's block links up to it at x 128.
-// Signals: one each way at x 116 (village | warehouse); eastwards on the east track (x 118, 126, 132, 142),
-// westwards on the line from the bend to the warehouse (x 145, 129): trains meeting pass each other, and the
-// depot's exit block (the village's) comes free. The coal train on routes[0]; routes[1] (coal, for the train
-// the tutorial spawns from "train"), both unloading for 20 s; routes[2] (village <-> warehouse). The player adds
-// the sawmill (factories[3]), plantation, storage, the station (the last station) and platforms, the station
-// track x 157 z 146-151 (station_rails); "rails" then puts a switch curve beside the line's straight at
-// (155,162) and at (148,146). The player links the track's south end to the first (RailsStart: trains come
-// north from the end loop) and its north end to the second (RailsEnd), then splits the loop from the line with
-// two signals facing north (Separate). Tiles (x, z), not to scale:
-//   x 102    109 115 121   128  132       146 148      155 157 160
-//                 .=====>===.===>=====>===.   .-------.           z 144 east track, player's link
-//   DDDD=====SS===|====SS=====<===========<=*=.      |pp         z 146 line, (148,146)
+// the village's block at x 115 and joins the bend at x 146; the warehouse's block links up to it at x 130, east
+// of a wood train standing at the warehouse, which backs out that way. A passing place on z 148 (x 132-145)
+// doubles the line between the bend and the warehouse. Signals: one each way at x 116 (village | warehouse);
+// eastwards on the east track (x 118, 126, 134, 139, a chain signal at x 145); westwards into the line's two
+// tracks (x 144) and out of them (x 133); at (155,153) a chain signal southwards and a signal northwards. Trains
+// meeting pass each other, and the depot's exit block (the village's) comes free. The coal train on
+// routes[0]; routes[1] (coal, for the train the tutorial spawns from "train"), both unloading for 20 s;
+// routes[2] (village <-> warehouse). The player adds the sawmill (factories[3]), plantation, storage, the
+// station (the last station) and platforms, the station track x 157 z 146-151 (station_rails); "rails" then
+// puts a switch curve beside the line's straight at (155,162) and at (148,146). The player links the track's
+// south end to the first (RailsStart: trains come north from the end loop) and its north end to the second
+// (RailsEnd), then splits the loop from the line with two signals facing north (Separate). Tiles (x, z), not
+// to scale:
+//   x 102    109 115 121    130 134 139    146 148      155 157 160
+//                 .=====>===.===>===>==>=.   .-------.           z 144 east track, player's link
+//   DDDD=====SS===|====SS=======<========<.*=.      |pp         z 146 line, (148,146)
+//                                `===<===='                     z 148 passing place
 //          SSpp    t   SSppp   PP  |QQ  c      \     |ppSSFFtt   z 147-151 stations, platforms, farms,
 //        CC hhhh       WW      PP   QQ          \    |pp SSFF    station track, sawmill, plantation
-//                                                ||   |           z 152-160 line x 155, player's link x 157
+//                                                #|   |           z 152-160 line x 155 (#: z 153), link x 157
 //                                                *===='           z 162 (155,162)
 //                                            MMSS||               z 166-167 coal mine and station
 //                                                (_)              z 169-173 end loop
-// (t: "train" spawns at x 113; c: the coal train at x 138 on the east track; the plantation and the storage touch the sawmill at x 162 and z 149, as an expansion must.)
+// (t: "train" spawns at x 113; c: the coal train at x 138 on the east track; the plantation and the storage
+// touch the sawmill at x 162 and z 149, as an expansion must.)
 static class Expansion
 {
     const int Size = 11;
-    // Land the layout needs: west leg, bend and loop with the sawmill, south leg with the coal mine, end loop.
-    static readonly (int x, int z, int w, int h)[] areas = { (101, 144, 49, 4), (105, 147, 32, 5), (146, 143, 20, 20), (150, 162, 7, 10), (154, 169, 4, 5) };
+    // Land the layout needs: west leg, passing place, bend and loop with the sawmill, south leg with the coal
+    // mine, end loop.
+    static readonly (int x, int z, int w, int h)[] areas = { (101, 144, 49, 4), (131, 147, 16, 2), (105, 147, 32, 5), (146, 143, 20, 20), (150, 162, 7, 10), (154, 169, 4, 5) };
 
     public static void Make(string outdir, uint seed)
     {
@@ -57,10 +63,12 @@ static class Expansion
         BuildTrack(true, Straight(at + new Vector3(4, 0, 2), 43, 0));
         // The east track on z 144, from the village's block to the bend, with a link up from the warehouse's.
         BuildTrack(true, Track(P(114, 146), 2, P(118, 144), 2).Skip(1).Concat(Straight(P(119, 144), 25, 2))
-            .Concat(Track(P(143, 144), 2, P(147, 146), 2).Skip(1).SkipLast(1)).Concat(Track(P(127, 146), 2, P(131, 144), 2).Skip(1).SkipLast(1)).ToArray());
+            .Concat(Track(P(143, 144), 2, P(147, 146), 2).Skip(1).SkipLast(1)).Concat(Track(P(129, 146), 2, P(133, 144), 2).Skip(1).SkipLast(1)).ToArray());
         // The bend from the west leg (x 148 stays straight: the switch) to the south leg (straight from z 158).
         BuildTrack(true, Track(P(148, 146), 2, P(155, 158), 1).Skip(1).ToArray());
         BuildTrack(true, Straight(P(155, 159), 10, 1));
+        // The passing place: a second track beside the line from x 145 down to z 148 and back up at x 132.
+        BuildTrack(true, Track(P(146, 146), 0, P(142, 148), 0).Skip(1).Concat(Track(P(142, 148), 0, P(131, 146), 0).Skip(1).SkipLast(1)).ToArray());
         // A loop at the south leg's end turns trains round past the coal mine, so a train from the line comes
         // back north to the switch the station track is linked to (RailsStart).
         BuildTrack(true, Track(P(155, 168), 1, P(155, 168), 3).Skip(1).SkipLast(1).ToArray());
@@ -71,8 +79,8 @@ static class Expansion
         Build(Main.data.Stations["small_station"], null, 0, true, P(154, 167));
         Build(Main.data.Factories["coal_mine"], null, 0, true, P(152, 167));
         // Platforms east of the village's and the warehouse's stations: a wagon loads and unloads only beside
-        // its station, and a train stops with its front at the platforms' far end (two station tiles held
-        // only the locomotive of a coal train from the east).
+        // its station, and a train stops with its front at the platforms' far end (two station tiles alone
+        // hold only a coal train's locomotive).
         Build(Main.data.StationPlatforms["small_station_platform"], At<StationUser>(at + new Vector3(8, 0, 4)), 0, true, Line(P(111, 147), 2, Vector3.UnitX));
         Build(Main.data.StationPlatforms["small_station_platform"], At<StationUser>(at + new Vector3(20, 0, 4)), 0, true, Line(P(123, 147), 3, Vector3.UnitX));
         Build(Main.data.Factories["potato_farm"], null, 0, true, at + new Vector3(26, 0, 6));
@@ -83,12 +91,18 @@ static class Expansion
         Build(Main.data.Roads["dirt_road"], hall, 0, true, Line(at + new Vector3(4, 0, 5), 9, Vector3.UnitX));
         Build(Main.data.ResidentialBuildings["laborer_residential"], hall, 0, true, Line(at + new Vector3(8, 0, 6), 4, Vector3.UnitX));
         // Signals face one way (a signalled rail is entered only on a signal's side): one each way between the
-        // village's and the warehouse's blocks; eastwards on the east track, westwards on the line from the bend
-        // to the warehouse. Trains meeting pass each other, and a train from the depot or the village's block
-        // passes the warehouse's on the east track.
+        // village's and the warehouse's blocks; eastwards on the east track; westwards into and out of the
+        // line's two tracks west of the bend, where trains bound for the warehouse wait side by side. A chain
+        // signal lets a train pass only when the block past the next signal is free too: from the east track
+        // and southwards at (155,153) a train goes onto the single track to the end loop only when it can go
+        // through to its stop or the station track, so none waits there for a train coming back.
         Build(Main.data.RailSignals["rail_signal"], null, 0, true, at + new Vector3(14, 0, 2));
         Build(Main.data.RailSignals["rail_signal"], null, 4, true, at + new Vector3(14, 0, 2));
-        Signals("rail_signal", false, (118, 144, 2), (126, 144, 2), (132, 144, 2), (142, 144, 2), (129, 146, 0), (145, 146, 0));
+        Signals("rail_signal", false, (118, 144, 2), (126, 144, 2), (134, 144, 2), (139, 144, 2), (144, 146, 0), (133, 146, 0), (155, 153, 3));
+        Signals("rail_chain_signal", false, (155, 153, 1));
+        Diagonal("rail_chain_signal", 145, 145, new Vector3(1, 0, 1));
+        Diagonal("rail_signal", 144, 147, new Vector3(-1, 0, 1));
+        Diagonal("rail_signal", 133, 147, new Vector3(-1, 0, -1));
         world.ForceUpdate(10);
 
         var village_station = At<StationUser>(at + new Vector3(8, 0, 4));
@@ -143,7 +157,9 @@ static class Expansion
         var depot = world.depots.GetFirst();
         depot.queue.Add(new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), new WagonItem(Main.data.Wagons["wagon_st10"]))) { route = SwapRoute(At<StationUser>(P(110, 148)), world.stations.GetLast()) });
         var flat = new WagonItem(Main.data.Wagons["wagon_flat_f10"]);
-        var wood = new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), flat, flat, flat)) { route = CargoRoute(world.stations.GetLast(), At<StationUser>(P(122, 148))) };
+        var wood = new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), flat, flat, flat)) { route = WoodRoute(world.stations.GetLast(), At<StationUser>(P(122, 148))) };
+        // The minute each train last moved: one standing still through the last 5 minutes has stopped for good.
+        var moved = new Dictionary<int, (float distance, int minute)>();
         for (int minute = 1; minute <= 20; minute++)
         {
             if (minute == 3) depot.queue.Add(wood);
@@ -153,10 +169,14 @@ static class Expansion
                 if (world.trains[i] is Train t)
                 {
                     Vector3 front = t.GetCameraTrackPosition();
-                    line.Append($" [{i} ({front.X:0},{front.Z:0}) {t.Navigation.State} stop {t.Navigation.Current_node_id} dist {t.Navigation.Distance_traveled:0} cargo {t.wagons.Sum(w => w.Goods?.Amount ?? 0)}]");
+                    float distance = t.Navigation.Distance_traveled;
+                    if (!moved.TryGetValue(i, out var last) || last.distance != distance) moved[i] = (distance, minute);
+                    line.Append($" [{i} ({front.X:0},{front.Z:0}) {t.Navigation.State} stop {t.Navigation.Current_node_id} dist {distance:0} cargo {t.wagons.Sum(w => w.Goods?.Amount ?? 0)}]");
                 }
             Console.WriteLine(line);
         }
+        var stopped = moved.Where(m => m.Value.minute <= 15).Select(m => m.Key).ToArray();
+        if (stopped.Length > 0) { Console.WriteLine($"trains stopped for good since minute 15 or earlier: {string.Join(" ", stopped)}"); Environment.Exit(1); }
         Console.WriteLine("saved " + outdir);
     }
 
@@ -182,6 +202,35 @@ static class Expansion
         replay?.Build("rails");
     }
 
+    // A signal on the diagonal rail at (x, z) that trains travelling `travel` pass. Tools.Signals tells the
+    // sides apart by a straight piece's directions; on a diagonal, 1 and 7 drive toward the rail's end
+    // (RailSignalUser.GetDirection).
+    static void Diagonal(string signal, int x, int z, Vector3 travel)
+    {
+        var get = typeof(BuildData).Assembly.GetType("Sweet_Transit.World.Build.BuildRailSignal").GetMethod("GetPosition", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static, new[] { typeof(IRailsUser), typeof(SignalDirection), typeof(int).MakeByRefType() });
+        IRailsUser rail = Rail(x, z, 0);
+        bool end_ahead = Vector3.Dot(rail.Connection_end.Position - rail.User.position, travel) > 0;
+        foreach (SignalDirection side in new[] { SignalDirection.Forward, SignalDirection.Backward })
+        {
+            var args = new object[] { rail, side, 0 };
+            get.Invoke(null, args);
+            int direction = (int)args[2];
+            if ((direction == 1 || direction == 7) != end_ahead) continue;
+            Build(Main.data.RailSignals[signal], null, direction, true, P(x, z));
+            return;
+        }
+    }
+
+    // The wood route as the tutorial's route step accepts it: load at the new station, unload at the warehouse,
+    // each stop with one wait condition (ConditionsMatch), 20 s as the route window adds one.
+    static TrainRoute WoodRoute(StationUser from, StationUser to)
+    {
+        var route = new TrainRoute(true);
+        route.AddRoutePoint(from, new WaitCondition(20), TrainRouteNode.Action.Load);
+        route.AddRoutePoint(to, new WaitCondition(20), TrainRouteNode.Action.Unload);
+        return route;
+    }
+
     // What ExpansionRailsTutorial finds at its fixed tiles, before and after the player's links and signals.
     static void Check()
     {
@@ -204,7 +253,8 @@ static class Expansion
         var rails = new[] { start, middle, end };
         Console.WriteLine($"Separate before signals {Separated(rails)}");
         // Signals the trains pass northwards (the way both of Separate's paths run): on the link south of
-        // the station track by the curve (a wood train fits between them) and on the curve north of it (directions as the signal tool gives them).
+        // the station track by the curve (a wood train fits between them) and on the curve north of it
+        // (directions as the signal tool gives them).
         Build(Main.data.RailSignals["rail_signal"], null, 2, true, P(157, 159), P(157, 145));
         Main.World.ForceUpdate(5);
         Console.WriteLine($"Separate after signals {Separated(rails)}");
