@@ -12,6 +12,7 @@ using BlueprintPanel = Sweet_Transit.UIPresets.HudPanels.BlueprintsPanel;
 using DrawLayer = STMG.Drawing.DrawBatchLayer<Microsoft.Xna.Framework.Graphics.VertexPositionColorTexture, STMG.Drawing.DrawTexture>;
 using TextureData = STMG.Drawing.TextureData;
 using STV = STVisual.Utility;
+using GraphicsWrap = STMG.Utility.GraphicsWrap;
 using BlueprintEntity = Sweet_Transit.Entity.BlueprintEntity;
 
 namespace Sweet_Transit.GameData {
@@ -289,12 +290,13 @@ namespace Sweet_Transit.GameData {
             }
 
             // Rendering switches the shared device's render target, so it is serialised on the
-            // device object.
-            lock (Main.main.GraphicsDevice) {
+            // device object, and runs on the main thread (GL draws only there; the panel queues
+            // this on a background worker).
+            GraphicsWrap.Run(() => { lock (Main.main.GraphicsDevice) {
 
                 Draw(camera, items);
 
-            }
+            }});
         }
 
         private void Draw(Camera camera, STV.GrowArray<Build_Item> items) {
