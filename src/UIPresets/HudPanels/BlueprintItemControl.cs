@@ -110,8 +110,9 @@ namespace Sweet_Transit.UIPresets.HudPanels
                 icon = GraphicsCollection.Icon_music_back;
                 
             Button button = ButtonPresets.Icon(ContentRectangle.Stretched, icon);
-            // Adds the middle button to the icon's buttons while keeping its default ones.
-            button.button |= MouseButton.Middle;
+            // Adds the middle and right buttons to the icon's buttons while keeping its default
+            // ones, so the right press that selects and opens the tile reaches it.
+            button.button |= MouseButton.Middle | MouseButton.Right;
             main_collection.Transfer(button);
             return button;
         }
