@@ -56,7 +56,9 @@ namespace Sweet_Transit.GameData
             }
             if (Modding.Order != null)
             {
-                if (path.Contains(Data.Sp))
+                // An absolute path on Linux starts with the separator: its first segment is empty
+                // and has no mod folder to swap.
+                if (path.Contains(Data.Sp) && path[0] != Data.Sp)
                 {
                     // Replace removes every match of the first segment, not only the leading one,
                     // so a later folder of the same name is also dropped.
