@@ -330,6 +330,10 @@ namespace Sweet_Transit.UIPresets.MainMenu
                 }
             }
 
+            // The old buttons close with the rest, so GetGeneratorSettings does not move them
+            // and add their height again.
+            buttons_grid = null;
+
             if (tab == Tab.World)
             {
                 //back panel
@@ -571,6 +575,8 @@ namespace Sweet_Transit.UIPresets.MainMenu
             float pos = generator_pos;
             GetGeneratorSettings(body_collection, ref pos);
             settings.dirty = true;
+            // The pasted world may be smaller, so the preview looks at its centre again.
+            camera.look_at_position = new Vector3(settings.Width, 0, settings.Length) * Chunk.chunk_size / 2f;
         }
 
         private IControl GetSize(ref float pos)
@@ -617,7 +623,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
             //x axis
             var width_block = TextBlockPresets.GetNumber(1, Max_world_size, () => settings.Width, (int value) => SetWidth(value));
             width_block.horizontal_alignment = HorizontalAlignment.Right;
-            width_block.Margin_local = new(Margin);
+            width_block.Margin_local = new(Margin, 0);
             width_block.vertical_alignment = VerticalAlignment.Stretch;
 
             grid.Transfer(width_block, 0, 0, 1, 1);
@@ -627,7 +633,7 @@ namespace Sweet_Transit.UIPresets.MainMenu
             //y axis
             var length_block = TextBlockPresets.GetNumber(1, Max_world_size, () => settings.Length, (int value) => SetLength(value));
             length_block.horizontal_alignment = HorizontalAlignment.Left;
-            length_block.Margin_local = new(Margin);
+            length_block.Margin_local = new(Margin, 0);
             length_block.vertical_alignment = VerticalAlignment.Stretch;
 
             grid.Transfer(length_block, 2, 0, 1, 1);
