@@ -98,7 +98,7 @@ namespace STMG.UI.Control
             base.Update(frame_time);
             if (!update_children || Closing && Parent == null) return;
             foreach (IControl child in children.ToArray())
-                if (child.Parent == this) child.Update(frame_time);
+                if (child.Parent == this && !child.Placed_this_frame) child.Update(frame_time);
         }
 
         protected override void ArrangeChildren()

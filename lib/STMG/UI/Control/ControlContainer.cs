@@ -59,7 +59,7 @@ namespace STMG.UI.Control
         public override void Update(float frame_time)
         {
             base.Update(frame_time);
-            if (content != null && content.Parent == this) content.Update(frame_time);
+            if (content != null && content.Parent == this && !content.Placed_this_frame) content.Update(frame_time);
         }
 
         protected override void ArrangeChildren()

@@ -34,6 +34,9 @@ namespace STMG.UI.Control
         // The content area the parent gave at the last layout, kept to lay out again on request.
         private protected ContentSize last_area;
         private protected bool has_area;
+        // The UI frame the control was placed in a UI; its parent first updates it in the frame after
+        // (a popup that a release opens during the world's update does not see that release).
+        int placed_frame = -1;
 
         /// <summary>Screen area of the UI root, handed down by UIHandler through Layout.</summary>
         public static ContentSize Screen;
@@ -265,6 +268,7 @@ namespace STMG.UI.Control
         protected internal void Attach(IControl parent)
         {
             if (Parent != null && Parent != parent) Parent.RemoveChild(this);
+            if (Parent != parent && parent?.Ui != null) placed_frame = parent.Ui.Frame;
             Parent = parent;
             Closing = false;
             closed = false;
@@ -273,6 +277,9 @@ namespace STMG.UI.Control
         }
 
         protected internal virtual void RemoveChild(IControl child) { }
+
+        // Placed in its UI during the frame the UI is in, so not yet updated by its parent.
+        internal bool Placed_this_frame => Ui != null && placed_frame == Ui.Frame;
 
         public virtual void MoveAbove(IControl control, IControl below) { }
 

@@ -61,6 +61,8 @@ namespace STMG.UI
 		public float Frame_time { get; private set; }
 		public float Zoom { get; private set; } = 1;
 		public IControl Focused { get; private set; }
+		// Counts the frames; a control placed during one is first updated in the next (IControl.Attach).
+		public int Frame { get; private set; }
 
 		public event Action OnDrawBegin;
 
@@ -126,6 +128,7 @@ namespace STMG.UI
 			UpdateNested();
 			UpdateTooltip();
 			UpdateKeys();
+			Frame++;
 		}
 
 		public void UpdateMouseCollision() {
