@@ -151,23 +151,23 @@ namespace Sweet_Transit.World.Build
 
         public static IBuildMode GetRemoveByEntity(EntityBase entity, BuildItemSettings[] items)
         {
-            // Rails, rail bridges and depots share one remover, which skips validation during
-            // replay.
+            // Replays skip the confirmation (the popup's Destroy and undo both come here): rails,
+            // rail bridges and depots share one remover, the buildings are made without validation.
             if (entity is RailsEntity || entity is RailBridgeEntity || entity is TrainDepotEntity) return new RemoveRails(Main.World.build_data) { override_validation = true };
             else if (entity is RailSignalEntity) return new RemoveRailSignal(Main.World.build_data);
-            else if (entity is StationEntity) return new RemoveStation(Main.World.build_data);
+            else if (entity is StationEntity) return new RemoveStation(Main.World.build_data, false);
             else if (entity is StationPlatformEntity) return new RemoveStationPlatform(Main.World.build_data);
             else if (entity is BridgeEntity) return new RemoveBridge(Main.World.build_data);
             else if (entity is DepositEntity) return new RemoveStructure(Main.World.build_data, typeof(DepositUser), false);
             else if (entity is TreeEntity tree) return new RemoveTree(Main.World.build_data, tree);
             else if (entity is DecoEntity deco) return new RemoveDeco(Main.World.build_data, deco);
-            else if (entity is FactoryEntity) return new RemoveFactory(Main.World.build_data);
+            else if (entity is FactoryEntity) return new RemoveFactory(Main.World.build_data, false);
             else if (entity is PlantationEntity || entity is FactoryExpansionEntity) return new RemoveFactoryExpansionUser(Main.World.build_data, true);
             else if (entity is DistributionCenterEntity) return new RemoveDistributionCenter(Main.World.build_data);
-            else if (entity is WarehouseEntity) return new RemoveWarehouse(Main.World.build_data);
+            else if (entity is WarehouseEntity) return new RemoveWarehouse(Main.World.build_data, false);
             else if (entity is WarehouseExpansionEntity) return new RemoveStructure(Main.World.build_data, typeof(WarehouseExpansionUser), false, () => RemoveAction(items));
             else if (entity is RoadEntity) return new RemoveRoad(Main.World.build_data);
-            else if (entity is CityHallEntity) return new RemoveCity(Main.World.build_data);
+            else if (entity is CityHallEntity) return new RemoveCity(Main.World.build_data, false);
             else if (entity is ResidentialBuildingEntity) return new RemoveStructure(Main.World.build_data, typeof(ResidentialBuildingUser), true, () => RemoveAction(items));
             else if (entity is CommercialBuildingEntity) return new RemoveStructure(Main.World.build_data, typeof(CommercialBuildingEntity), false, () => RemoveAction(items));
             else if (entity is ServiceBuildingEntity) return new RemoveStructure(Main.World.build_data, typeof(ServiceBuildingEntity), false, () => RemoveAction(items));
