@@ -2475,6 +2475,7 @@ namespace Sweet_Transit.World
             }
 
             this.signal_segments.Clear();
+            BuildRails.IncrementNoPath();
 
             this.Limitations.D_trains = trains;
             this.Limitations.D_rails = rails;

@@ -157,6 +157,7 @@ namespace Sweet_Transit.World.Build
             base.Apply();
 
             Main.World.remove_tasks.Add(() => RemoveRailSignal.RemoveTask(_segments, _trains), true);
+            Main.World.remove_tasks.Add(() => BuildRails.IncrementNoPath(), true);
         }
 
         public override void Invalidate()
