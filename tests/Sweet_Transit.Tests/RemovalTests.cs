@@ -1,0 +1,118 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using STMG.UI.Control;
+using KeyState = STMG.Utility.KeyState;
+using STMG.Drawing;
+using Sweet_Transit.Entity;
+using Sweet_Transit.World;
+using Sweet_Transit.World.Build;
+using Sweet_Transit.World.User;
+using Xunit;
+
+namespace Sweet_Transit.Tests {
+    [Collection("Game")]
+    public class RemovalTests {
+        static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17));
+
+        static IEnumerable<IControl> Tree(IControl control) {
+            yield return control;
+            for(int i = 0; i < control.Count; i++)
+                foreach(IControl child in Tree(control[i]))
+                    yield return child;
+        }
+
+        // The UI's part of a frame, after the world's (Main.Update): the controls' updates, then the mouse.
+        static void UIFrame(bool mouse_input) {
+            Main.ui.Update(Main.mouse, frame, mouse_input);
+        }
+
+        // The world's part of a frame in build mode (GameWorld.Update: the build data's update) with
+        // the mouse over a world position. The remove tool's hints go to the build HUD under the
+        // graphics device's lock (BuildCostUI.AddItem) and the popup keeps to the back buffer, so an
+        // empty device stands in, as in WorldDriver.Frame (the whole world update would play sounds).
+        static void Mouse(KeyState left, Vector3 at) {
+            var graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
+            typeof(GraphicsDeviceManager).GetField("_graphicsDevice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(graphics, RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDevice)));
+            Main.mouse.left = left;
+            Main.mouse.mouse_world = Main.mouse.mouse_world_raw = at;
+            Main.mouse.mouse_world_clamped = WorldChunkHandler.ClampToTile(at);
+            if(left == KeyState.Pressed)
+                Main.mouse.mouse_world_left = at;
+            Main.graphics = graphics;
+            try {
+                Main.World.build_data.Update();
+            } finally {
+                Main.graphics = null;
+            }
+        }
+
+        [Fact]
+        public void A_building_is_removed_through_the_confirmation_popup() {
+            WorldDriver.NewWorld(1720, 2);
+            Vector3 at = WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1);
+            WorldDriver.Build(Main.data.Factories["sawmill"], 0, at);
+            var sawmill = (FactoryUser)WorldChunkHandler.GetUser(at).objects.Locked;
+            // The popups' layer, as Main.Initialize adds it over the other UI.
+            if(Main.ui_tooltip == null) {
+                Main.ui_tooltip = new ControlCollection(ContentRectangle.Stretched);
+                Main.ui.AddControl(Main.ui_tooltip);
+            }
+            int popups = Main.ui_tooltip.Count;
+
+            // The remove tool (Delete key: build mode, remove, general), a click on the sawmill: the
+            // release opens the popup in the world's update, and the UI's update of that frame follows.
+            WorldDriver.BuildMode(BuildID.Rails, 0);
+            Main.World.build_data.remove_general = true;
+            Main.World.build_data.Remove_mode = true;
+            Mouse(KeyState.Up, at);
+            Mouse(KeyState.Pressed, at);
+            UIFrame(false);
+            Mouse(KeyState.Released, at);
+            UIFrame(false);
+            Assert.Equal(popups + 1, Main.ui_tooltip.Count);
+            Assert.False(sawmill.destroyed);
+
+            // A press on Destroy (the engraved buttons act on the press), then a frame of the world.
+            var destroy = (Button)Tree(Main.ui_tooltip[popups]).First(c => c is Button b && ((Label)b.Content).Text == Main.data.Localization.GetBuildMode("destroy"));
+            destroy.OnButtonPress.Invoke();
+            WorldDriver.Advance(1);
+            Assert.True(sawmill.destroyed);
+            Assert.Null(WorldChunkHandler.GetUser(at).objects.Locked);
+        }
+
+        // The scenario's connect step (ScenarioTutorial.GetConnectTask) asks the selected entrance for
+        // a destination its arrows found a path to; an arrow looks again when drawn after the rails
+        // changed (BuildRails.No_path_id). It looks before it draws; headless its sprites are missing,
+        // so the drawing itself fails after the look.
+        static bool Connected(TrainSpawnerUser entrance) {
+            try {
+                entrance.DrawDestinations(Main.World.camera, new DrawBatchLayer<VertexPositionColorTexture, DrawTexture>());
+            } catch(NullReferenceException) { }
+            return entrance.Valid() > 0;
+        }
+
+        [Fact]
+        public void Removing_the_rails_that_join_the_scenario_spawners_fails_its_connect_check_again() {
+            WorldMaker.Load(Main.data.Scenarios[0].Path, true);
+            TrainSpawnerUser entrance = Main.World.train_spawners.Items.First(spawner => spawner != null && spawner.Spawner);
+            TrainSpawnerUser exit = (TrainSpawnerUser)entrance.items[0].route[0].Rails;
+            Vector3[] rails = Enumerable.Range(1, (int)(exit.position.X - entrance.position.X) - 1).Select(x => entrance.position + new Vector3(x, 0, 0)).ToArray();
+            WorldDriver.Build(Main.data.Rails[0], 0, rails);
+            Main.World.selected.Select(entrance);
+            Assert.True(Connected(entrance));
+
+            // A click of the rails remove tool on one rail of the line.
+            WorldDriver.BuildMode(BuildID.Rails, 0);
+            Main.World.build_data.Remove_mode = true;
+            Vector3 at = rails[rails.Length / 2];
+            Mouse(KeyState.Up, at);
+            Mouse(KeyState.Pressed, at);
+            Mouse(KeyState.Released, at);
+            WorldDriver.Advance(1);
+            Assert.Null(WorldChunkHandler.GetUser(at).GetRailsUser());
+            Assert.False(Connected(entrance));
+        }
+    }
+}
