@@ -1,5 +1,3 @@
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using STMG.UI.Control;
@@ -16,13 +14,6 @@ namespace Sweet_Transit.Tests {
     public class RemovalTests {
         static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17));
 
-        static IEnumerable<IControl> Tree(IControl control) {
-            yield return control;
-            for(int i = 0; i < control.Count; i++)
-                foreach(IControl child in Tree(control[i]))
-                    yield return child;
-        }
-
         // The UI's part of a frame, after the world's (Main.Update): the controls' updates, then the mouse.
         static void UIFrame(bool mouse_input) {
             Main.ui.Update(Main.mouse, frame, mouse_input);
@@ -33,8 +24,7 @@ namespace Sweet_Transit.Tests {
         // graphics device's lock (BuildCostUI.AddItem) and the popup keeps to the back buffer, so an
         // empty device stands in, as in WorldDriver.Frame (the whole world update would play sounds).
         static void Mouse(KeyState left, Vector3 at) {
-            var graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
-            typeof(GraphicsDeviceManager).GetField("_graphicsDevice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(graphics, RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDevice)));
+            var graphics = WorldDriver.StandInGraphics();
             Main.mouse.left = left;
             Main.mouse.mouse_world = Main.mouse.mouse_world_raw = at;
             Main.mouse.mouse_world_clamped = WorldChunkHandler.ClampToTile(at);
@@ -75,7 +65,7 @@ namespace Sweet_Transit.Tests {
             Assert.False(sawmill.destroyed);
 
             // A press on Destroy (the engraved buttons act on the press), then a frame of the world.
-            var destroy = (Button)Tree(Main.ui_tooltip[popups]).First(c => c is Button b && ((Label)b.Content).Text == Main.data.Localization.GetBuildMode("destroy"));
+            var destroy = (Button)WorldDriver.Controls(Main.ui_tooltip[popups]).First(c => c is Button b && ((Label)b.Content).Text == Main.data.Localization.GetBuildMode("destroy"));
             destroy.OnButtonPress.Invoke();
             WorldDriver.Advance(1);
             Assert.True(sawmill.destroyed);

@@ -101,8 +101,7 @@ namespace Sweet_Transit.Tests {
         static void Frame() {
             // The rails tool's search fills the build HUD's cost list under the graphics device's lock
             // (BuildCostUI.AddItem); headless there is no device, so an empty one stands in for the lock.
-            var graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
-            typeof(GraphicsDeviceManager).GetField("_graphicsDevice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(graphics, RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDevice)));
+            var graphics = StandInGraphics();
             // The world's update starts the search on a worker at once (BuildRails.Update), but the stand-in
             // is set only after it (with Main.graphics set, GameWorld.Update does its drawing and sound
             // work), so till then the workers take no background task: a search without the stand-in throws
@@ -120,6 +119,13 @@ namespace Sweet_Transit.Tests {
             } finally {
                 Main.graphics = null;
             }
+        }
+
+        // A device manager holding an empty device, for code that only locks Main.graphics.GraphicsDevice.
+        internal static GraphicsDeviceManager StandInGraphics() {
+            var graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
+            typeof(GraphicsDeviceManager).GetField("_graphicsDevice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(graphics, RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDevice)));
+            return graphics;
         }
 
         // Every control of a panel's tree, the panel first, in the order the tree holds them.
