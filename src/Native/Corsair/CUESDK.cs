@@ -130,8 +130,9 @@ public static class CUESDK
 
         var answer = SetStateNative(name);
 
-        // On failure no state is left active, the old one having been cleared natively.
-        state_old = answer ? name : "";
+        // On failure the old name is kept, even though it was already cleared natively.
+        if (answer)
+            state_old = name;
 
         in_progress = false;
         return answer;
