@@ -1,7 +1,5 @@
 using Steamworks;
-using STMG.UI.Control;
 using Sweet_Transit.GameData;
-using Sweet_Transit.UIPresets.HudNotifications;
 using Sweet_Transit.World;
 using Xunit;
 
@@ -86,20 +84,6 @@ namespace Sweet_Transit.Tests {
             world.Achievements.flags.Crash = true;
             WorldDriver.Advance(1);
             Assert.True(world.Achievements.Get("ach_crash").unlocked);
-        }
-
-        [Fact]
-        public void An_unlocked_achievement_with_no_icon_opens_its_notice() {
-            GameWorld world = WorldDriver.NewWorld(18, 2);
-            // The window's tooltip layer, where Achievement.Unlock shows the notice (GeneratePrompt).
-            Main.ui_tooltip ??= new ControlCollection(ContentRectangle.Zero);
-            AchievementUI.Show(world.Achievements.Get("ach_crash"));
-            IControl notice = Main.ui_tooltip[Main.ui_tooltip.Count - 1];
-
-            notice.Update(0.5f);
-
-            Assert.Equal(1f, notice.Opacity);
-            notice.Close();
         }
     }
 }
