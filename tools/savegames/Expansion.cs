@@ -17,9 +17,10 @@ using static Tools;
 // the village's block at x 115 and joins the bend at x 146; the warehouse's block links up to it at x 130, east
 // of a wood train standing at the warehouse, which backs out that way. A passing place on z 148 (x 132-145)
 // doubles the line between the bend and the warehouse. Signals: one each way at x 116 (village | warehouse);
-// eastwards on the east track (x 118, 126, 134, 139, a chain signal at x 145); westwards into the line's two
-// tracks (x 144) and out of them (x 133); at (155,153) a chain signal southwards and a signal northwards. Trains
-// meeting pass each other, and the depot's exit block (the village's) comes free. The coal train on
+// eastwards on the east track (x 118, 128, 134, a chain signal at x 145); a chain signal each way at x 147,
+// between the bend and the junction; westwards into the line's two tracks (x 144) and out of them (x 133); at
+// (155,153) a chain signal southwards and a signal northwards. Trains meeting pass each other, and the depot's
+// exit block (the village's) comes free. The coal train on
 // routes[0]; routes[1] (coal, for the train the tutorial spawns from "train"), both unloading for 20 s;
 // routes[2] (village <-> warehouse). The player adds the sawmill (factories[3]), plantation, storage, the
 // station (the last station) and platforms, the station track x 157 z 146-151 (station_rails); "rails" then
@@ -28,17 +29,17 @@ using static Tools;
 // (RailsEnd), then splits the loop from the line with two signals facing north (Separate). Tiles (x, z), not
 // to scale:
 //   x 102    109 115 121    130 134 139    146 148      155 157 160
-//                 .=====>===.===>===>==>=.   .-------.           z 144 east track, player's link
-//   DDDD=====SS===|====SS=======<========<.*=.      |pp         z 146 line, (148,146)
+//                 .=====>===.===>======>=.   .-------.           z 144 east track, player's link
+//   DDDD=====SS===|====SS=======<=======<.#*=.      |pp         z 146 line, (148,146)
 //                                `===<===='                     z 148 passing place
 //          SSpp    t   SSppp   PP  |QQ  c      \     |ppSSFFtt   z 147-151 stations, platforms, farms,
 //        CC hhhh       WW      PP   QQ          \    |pp SSFF    station track, sawmill, plantation
-//                                                #|   |           z 152-160 line x 155 (#: z 153), link x 157
+//                                                #|   |           z 152-160 line x 155, link x 157
 //                                                *===='           z 162 (155,162)
 //                                            MMSS||               z 166-167 coal mine and station
 //                                                (_)              z 169-173 end loop
-// (t: "train" spawns at x 113; c: the coal train at x 138 on the east track; the plantation and the storage
-// touch the sawmill at x 162 and z 149, as an expansion must.)
+// (t: "train" spawns at x 113; c: the coal train at x 138 on the east track; #: signals each way at x 147 and
+// z 153; the plantation and the storage touch the sawmill at x 162 and z 149, as an expansion must.)
 static class Expansion
 {
     const int Size = 11;
@@ -46,7 +47,7 @@ static class Expansion
     // mine, end loop.
     static readonly (int x, int z, int w, int h)[] areas = { (101, 144, 49, 4), (131, 147, 16, 2), (105, 147, 32, 5), (146, 143, 20, 20), (150, 162, 7, 10), (154, 169, 4, 5) };
 
-    public static void Make(string outdir, uint seed)
+    public static void Make(string outdir, uint seed, int wood_at)
     {
         bool found = false;
         for (uint tries = 0; tries < 2000 && !found; tries++, seed++)
@@ -93,13 +94,18 @@ static class Expansion
         // Signals face one way (a signalled rail is entered only on a signal's side): one each way between the
         // village's and the warehouse's blocks; eastwards on the east track; westwards into and out of the
         // line's two tracks west of the bend, where trains bound for the warehouse wait side by side. A chain
-        // signal lets a train pass only when the block past the next signal is free too: from the east track
-        // and southwards at (155,153) a train goes onto the single track to the end loop only when it can go
-        // through to its stop or the station track, so none waits there for a train coming back.
+        // signal lets a train pass only when the block past the next signal is free too: from the east track,
+        // eastwards at x 147 and southwards at (155,153) a train goes through the junction and the bend onto
+        // the single track to the end loop only when it can go through to its stop or the station track, so
+        // none waits there for a train coming back. Westwards at x 147 a train from the bend or the station
+        // track goes on only when one of the line's two tracks is free: a train stopped at a chain signal looks
+        // for its path again and takes the free track (at a plain signal it waits for the track it chose when
+        // it left its station). Each block a train waits in holds a whole wood train (7.5 tiles): the east
+        // track's blocks x 118-128 and x 134-145 keep its tail out of the village's and the warehouse's.
         Build(Main.data.RailSignals["rail_signal"], null, 0, true, at + new Vector3(14, 0, 2));
         Build(Main.data.RailSignals["rail_signal"], null, 4, true, at + new Vector3(14, 0, 2));
-        Signals("rail_signal", false, (118, 144, 2), (126, 144, 2), (134, 144, 2), (139, 144, 2), (144, 146, 0), (133, 146, 0), (155, 153, 3));
-        Signals("rail_chain_signal", false, (155, 153, 1));
+        Signals("rail_signal", false, (118, 144, 2), (128, 144, 2), (134, 144, 2), (144, 146, 0), (133, 146, 0), (155, 153, 3));
+        Signals("rail_chain_signal", false, (155, 153, 1), (147, 146, 2), (147, 146, 0));
         Diagonal("rail_chain_signal", 145, 145, new Vector3(1, 0, 1));
         Diagonal("rail_signal", 144, 147, new Vector3(-1, 0, 1));
         Diagonal("rail_signal", 133, 147, new Vector3(-1, 0, -1));
@@ -150,8 +156,8 @@ static class Expansion
         Map(P(100, 142), 67, 30);
         // The tutorial's trains together: the coal train, "train" on routes[1] (step 5), a passenger train on
         // the route between the village's station and the new one (step 21: GetRoutePeople asks for those two)
-        // and a wood train (step 23) from the depot; each must keep moving, and the depot's exit must come free
-        // for the next train.
+        // and a wood train (step 23) from the depot, ordered `wood_at` seconds in (other times give the trains
+        // other meetings); each must keep moving, and the depot's exit must come free for the next train.
         groups.Build("train");
         groups.last_train.Navigation.SetRoute(world.routes[1]);
         var depot = world.depots.GetFirst();
@@ -162,8 +168,9 @@ static class Expansion
         var moved = new Dictionary<int, (float distance, int minute)>();
         for (int minute = 1; minute <= 20; minute++)
         {
-            if (minute == 3) depot.queue.Add(wood);
-            world.ForceUpdate(3600);
+            int before = wood_at - (minute - 1) * 60;
+            if (before >= 0 && before < 60) { world.ForceUpdate(before * 60); depot.queue.Add(wood); world.ForceUpdate(3600 - before * 60); }
+            else world.ForceUpdate(3600);
             var line = new System.Text.StringBuilder($"min {minute,2} depot exit free {!depot.Connection_start.signal_segment.Reserved}, queue {depot.queue.Count}:");
             for (int i = 0; i < world.trains.Capacity; i++)
                 if (world.trains[i] is Train t)
