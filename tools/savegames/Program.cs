@@ -34,6 +34,8 @@ static class Program
             return;
         }
         GameSettings.TryGetLanguage();
+        // As Program.Main does before its headless run: a worker's error is recorded under this lock.
+        Sweet_Transit.Helper.ErrorHandler.mutex = new();
         Sweet_Transit.Main.InitialiseForTests();
         if (args[0] == "world") World(args[1], int.Parse(args[2]), uint.Parse(args[3]));
         if (args[0] == "basics") Basics.Make(args[1], uint.Parse(args[2]));
