@@ -113,8 +113,9 @@ namespace STMG.UI.Control
         public override IControl GetMouseTarget(Vector2 point)
         {
             if (!Mouse_visible || Closing) return null;
-            // A plain leaf laid over its siblings (a trim image) does not hide the ones below it
-            // that take the mouse; it is the target only when none of them is hit.
+            // A plain leaf laid over its siblings (a trim image), or one of a child's own reaching out
+            // of that child's box over them (a build list item's selection ring), does not hide the
+            // ones below it that take the mouse; it is the target only when none of them is hit.
             IControl cover = null;
             for (int i = children.Count - 1; i >= 0; i--)
             {
@@ -122,7 +123,7 @@ namespace STMG.UI.Control
                 if (!Shown(child)) continue;
                 IControl target = child.GetMouseTarget(point);
                 if (target == null) continue;
-                if (target == child && child.Count == 0 && !UIHandler.TakesMouse(child))
+                if (target.Count == 0 && !UIHandler.TakesMouse(target) && (target == child || !child.Contains(point)))
                 {
                     cover ??= target;
                     continue;
