@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using STMG.UI;
 using STMG.UI.Control;
 using KeyState = STMG.Utility.KeyState;
 using STMG.Drawing;
@@ -70,6 +71,38 @@ namespace Sweet_Transit.Tests {
             WorldDriver.Advance(1);
             Assert.True(sawmill.destroyed);
             Assert.Null(WorldChunkHandler.GetUser(at).objects.Locked);
+        }
+
+        // A window's close button closes it on the press (ButtonPresets.EngravingIcon), here over the map
+        // with the sawmill tool: the world reads whether the mouse is on the UI from the UI's last frame
+        // (Main.Update), so the release that ends the press must find it there and build nothing. The UI
+        // is a new one, as Main.InitialiseForTests makes it, so no other window lies under the mouse.
+        [Fact]
+        public void The_release_of_a_press_that_closed_a_window_builds_nothing_under_it() {
+            WorldDriver.NewWorld(1721, 2);
+            Vector3 at = WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1);
+            var window = new Panel(new ContentRectangle(0, 0, 100, 100));
+            var close = new Button(ContentRectangle.Stretched) { button_press_on_release = false };
+            close.OnButtonPress += () => window.Close();
+            window.TransferContent(close);
+            UIHandler ui = Main.ui;
+            Main.ui = new UIHandler(null, Main.keys);
+            Main.ui.AddControl(window);
+            Main.mouse.mouse_screen = new Vector2(50, 50);
+
+            try {
+                WorldDriver.BuildMode(BuildID.Factory, Main.data.Factories["sawmill"].Threshold_id);
+                foreach(KeyState left in new[] { KeyState.Up, KeyState.Pressed, KeyState.Hold, KeyState.Released, KeyState.Up }) {
+                    Mouse(left, at);
+                    UIFrame(true);
+                    Main.mouse.on_ui = Main.ui.Mouse_on;
+                }
+                Assert.Null(window.Ui);
+                Assert.Null(WorldChunkHandler.GetUser(at).objects.Locked);
+            } finally {
+                Main.ui = ui;
+                WorldDriver.SetBuildMode(false);
+            }
         }
 
         // The scenario's connect step (ScenarioTutorial.GetConnectTask) asks the selected entrance for

@@ -74,7 +74,7 @@ namespace Sweet_Transit.Tests {
             Main.World.build_data.SetBuildMode(build_id, entity_id);
         }
 
-        static void SetBuildMode(bool on) => typeof(GameWorld).GetProperty(nameof(GameWorld.Build_mode)).SetValue(Main.World, on);
+        public static void SetBuildMode(bool on) => typeof(GameWorld).GetProperty(nameof(GameWorld.Build_mode)).SetValue(Main.World, on);
 
         // One frame of the game with the left button in that state over a world position, as Main.Update
         // reads the mouse (InputMouse.Update: the press origin is kept on the frame the button goes down)

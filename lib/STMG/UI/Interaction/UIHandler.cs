@@ -196,7 +196,9 @@ namespace STMG.UI
 			time_since_press += Frame_time;
 
 			IControl target = mouse_input ? root.GetMouseTarget(position) : null;
-			Mouse_on = target != null;
+			// A press a control took keeps the mouse on the UI till its release, though the control has
+			// closed or the mouse left it: the game reads Mouse_on to keep that release off the map.
+			Mouse_on = target != null || pressed != null;
 			SetHover(target);
 
 			// Counts over the map too: the game shows a hovered building's tooltip by it (UserSelection).
