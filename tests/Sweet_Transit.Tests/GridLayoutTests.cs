@@ -3,7 +3,9 @@ using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using STMG.UI;
 using STMG.UI.Control;
+using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.MainMenu;
+using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.World;
 using Xunit;
 
@@ -37,6 +39,27 @@ namespace Sweet_Transit.Tests {
             } finally {
                 new_game.Main_control.Close();
             }
+        }
+
+        // A village hall's Upgrade tooltip lists its requirements as CityHallContext gives them: each
+        // line's name and value share the stats grid's one column (left and right aligned in it), which
+        // spans the panel (GetStats sizes it to fit both), so each value ends at the grid's right edge,
+        // and the lines stand one under the other.
+        [Fact]
+        public void Upgrade_tooltip_requirements_read_one_item_a_line() {
+            TooltipPreset tooltip = TooltipPreset.GetAdvanced(Main.data.Localization.GetGeneral("upgrade_to"));
+            tooltip.AddStats(Main.data.Localization.GetGeneral("requirements"), 2,
+                new TooltipListItem(Main.data.Localization.GetCityUI("inhabitants"), () => "0/200"),
+                new TooltipListItem(Main.data.Localization.GetCityUI("happiness"), () => "100%/100%"));
+            tooltip.Main_control.Layout(new ContentSize(0, 0, 1920, 1080, 1));
+
+            Label[] labels = WorldDriver.Controls(tooltip.Main_control).OfType<Label>().ToArray();
+            Label Find(string text) => labels.Single(label => label.Text == text);
+            Label inhabitants = Find(Main.data.Localization.GetCityUI("inhabitants")), happiness = Find(Main.data.Localization.GetCityUI("happiness"));
+            Grid grid = (Grid)inhabitants.Parent;
+            foreach(Label value in new[] { Find("0/200"), Find("100%/100%") })
+                Assert.InRange(value.Location.X + value.Size.X, grid.Location.X + grid.Size.X - 1, grid.Location.X + grid.Size.X + 1);
+            Assert.True(happiness.Location.Y >= inhabitants.Location.Y + inhabitants.Size.Y, $"'Happiness' at y {happiness.Location.Y}, 'Inhabitants' ends at {inhabitants.Location.Y + inhabitants.Size.Y}");
         }
     }
 }

@@ -5,11 +5,11 @@ namespace STMG.UI.Control
 {
     /// <summary>
     /// Columns and rows, each Absolute (a size in the grid's units), Content (as big as the largest child
-    /// placed in it alone; empty, 0) or Relative (a weight: the relative ones share what the others leave,
-    /// in proportion). A child fills its cell, or its span of cells, and aligns in it by its own rectangle.
-    /// A grid given no size on an axis it does not stretch on takes the size of its parts there, each
-    /// relative part at least as big as its content (once placed, and not in a Grid or Stack: their cell
-    /// or slot sizes it).
+    /// placed in it alone; empty, 0; on an axis with no relative part they share what is left) or Relative
+    /// (a weight: the relative ones share what the others leave, in proportion). A child fills its cell,
+    /// or its span of cells, and aligns in it by its own rectangle. A grid given no size on an axis it does
+    /// not stretch on takes the size of its parts there, each relative part at least as big as its content
+    /// (once placed, and not in a Grid or Stack: their cell or slot sizes it).
     /// </summary>
     public class Grid : ControlCollection
     {
@@ -184,24 +184,26 @@ namespace STMG.UI.Control
             }
         }
 
-        // Edges of the parts along one axis: start, then the end of each part.
+        // Edges of the parts along one axis: start, then the end of each part. With no relative part on
+        // the axis, the content parts share what is left in equal shares (a tooltip's stats grid, one
+        // content column in a stretched grid, spans the panel).
         static float[] Positions(Part[] parts, float[] content, float start, float length, float zoom)
         {
-            float fixed_size = 0, weights = 0;
+            float fixed_size = 0, weights = 0, contents = 0;
             for (int i = 0; i < parts.Length; i++)
             {
                 Part p = parts[i];
                 if (p.type == SizeType.Absolute) fixed_size += p.value * zoom;
-                else if (p.type == SizeType.Content) fixed_size += content[i] * zoom;
+                else if (p.type == SizeType.Content) { fixed_size += content[i] * zoom; contents++; }
                 else weights += Math.Max(p.value, 0);
             }
-            float free = Math.Max(0, length - fixed_size);
+            float free = Math.Max(0, length - fixed_size), share = weights == 0 && contents > 0 ? free / contents : 0;
             var edges = new float[parts.Length + 1];
             edges[0] = start;
             for (int i = 0; i < parts.Length; i++)
             {
                 Part p = parts[i];
-                float size = p.type == SizeType.Absolute ? p.value * zoom : p.type == SizeType.Content ? content[i] * zoom : weights > 0 ? free * Math.Max(p.value, 0) / weights : 0;
+                float size = p.type == SizeType.Absolute ? p.value * zoom : p.type == SizeType.Content ? content[i] * zoom + share : weights > 0 ? free * Math.Max(p.value, 0) / weights : 0;
                 edges[i + 1] = edges[i] + size;
             }
             return edges;
