@@ -1048,7 +1048,7 @@ namespace Sweet_Transit.UIPresets
                 {
                     if(req.Reserved == _train)
                     {
-                        _label.Text = Main.data.Localization.GetHUD("signal_reserved");
+                        _label.Text = Main.data.Localization.GetHUD("signal_reserved").Replace("{train}", _train.name);
                     }
                     else
                     {
