@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 using STMG.UI;
 using STMG.UI.Control;
 using KeyState = STMG.Utility.KeyState;
@@ -39,21 +40,16 @@ namespace Sweet_Transit.Tests {
             }
         }
 
-        [Fact]
-        public void A_building_is_removed_through_the_confirmation_popup() {
-            WorldDriver.NewWorld(1720, 2);
-            Vector3 at = WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1);
-            WorldDriver.Build(Main.data.Factories["sawmill"], 0, at);
-            var sawmill = (FactoryUser)WorldChunkHandler.GetUser(at).objects.Locked;
-            // The popups' layer, as Main.Initialize adds it over the other UI.
+        // The remove tool (Delete key: build mode, remove, general), a click on a world position: the
+        // release opens the popup in the world's update, and the UI's update of that frame follows. The
+        // popups' layer is made as Main.Initialize adds it over the other UI, and emptied of a popup an
+        // earlier test left open. Gives the open popup's Destroy button.
+        static Button ClickToRemove(Vector3 at) {
             if(Main.ui_tooltip == null) {
                 Main.ui_tooltip = new ControlCollection(ContentRectangle.Stretched);
                 Main.ui.AddControl(Main.ui_tooltip);
             }
-            int popups = Main.ui_tooltip.Count;
-
-            // The remove tool (Delete key: build mode, remove, general), a click on the sawmill: the
-            // release opens the popup in the world's update, and the UI's update of that frame follows.
+            Main.ui_tooltip.Clear();
             WorldDriver.BuildMode(BuildID.Rails, 0);
             Main.World.build_data.remove_general = true;
             Main.World.build_data.Remove_mode = true;
@@ -62,15 +58,48 @@ namespace Sweet_Transit.Tests {
             UIFrame(false);
             Mouse(KeyState.Released, at);
             UIFrame(false);
-            Assert.Equal(popups + 1, Main.ui_tooltip.Count);
+            Assert.Equal(1, Main.ui_tooltip.Count);
+            return (Button)WorldDriver.Controls(Main.ui_tooltip[0]).First(c => c is Button b && ((Label)b.Content).Text == Main.data.Localization.GetBuildMode("destroy"));
+        }
+
+        [Fact]
+        public void A_building_is_removed_through_the_confirmation_popup() {
+            WorldDriver.NewWorld(1720, 2);
+            Vector3 at = WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1);
+            WorldDriver.Build(Main.data.Factories["sawmill"], 0, at);
+            var sawmill = (FactoryUser)WorldChunkHandler.GetUser(at).objects.Locked;
+
+            Button destroy = ClickToRemove(at);
             Assert.False(sawmill.destroyed);
 
             // A press on Destroy (the engraved buttons act on the press), then a frame of the world.
-            var destroy = (Button)WorldDriver.Controls(Main.ui_tooltip[popups]).First(c => c is Button b && ((Label)b.Content).Text == Main.data.Localization.GetBuildMode("destroy"));
             destroy.OnButtonPress.Invoke();
             WorldDriver.Advance(1);
             Assert.True(sawmill.destroyed);
             Assert.Null(WorldChunkHandler.GetUser(at).objects.Locked);
+        }
+
+        // A depot (three parts at least, BuildTrainDepot) with no train in it asks first too
+        // (RemoveRails.Needs_validation), and ctrl+z builds it again.
+        [Fact]
+        public void An_empty_depot_is_removed_through_the_confirmation_popup_and_ctrl_z_brings_it_back() {
+            WorldDriver.NewWorld(1722, 2);
+            Vector3 at = WorldDriver.FindLand(5, 5) + new Vector3(2, 0, 2);
+            WorldDriver.Build(Main.data.TrainDepots[0], 0, at - Vector3.UnitX, at, at + Vector3.UnitX);
+            var depot = (TrainDepotUser)WorldChunkHandler.GetUser(at).objects.Locked;
+
+            Button destroy = ClickToRemove(at);
+            Assert.False(depot.destroyed);
+            destroy.OnButtonPress.Invoke();
+            WorldDriver.Advance(1);
+            Assert.True(depot.destroyed);
+
+            // Back to the rails tool (Delete again), its hints blocked as WorldDriver.BuildMode has them:
+            // the remove tool makes its mode anew each frame, and its hints need the build HUD.
+            Main.World.build_data.build_cost_ui.block_tips = true;
+            Main.World.build_data.Remove_mode = false;
+            WorldDriver.Keys(Keys.LeftControl, Keys.Z);
+            Assert.IsType<TrainDepotUser>(WorldChunkHandler.GetUser(at).objects.Locked);
         }
 
         // A window's close button closes it on the press (ButtonPresets.EngravingIcon), here over the map

@@ -17,10 +17,11 @@ namespace Sweet_Transit.World.Build
 
         public override EntityWithIcon Entity => null;
         /// <summary>
-        /// Validation is requested only for more than 20 items, or when exactly one item is queued
-        /// and it is a depot. override_validation suppresses it entirely.
+        /// Validation is requested only for more than 20 items, or when the queued items are a
+        /// depot's parts (AddTrainDepotItem queues them all, so never one item alone).
+        /// override_validation suppresses it entirely.
         /// </summary>
-        public override bool Needs_validation => !override_validation && (build_data.Remove_items.Count > 20 || (build_data.Remove_items.Count == 1 && build_data.Remove_items[0].world_user is TrainDepotUser));
+        public override bool Needs_validation => !override_validation && (build_data.Remove_items.Count > 20 || (build_data.Remove_items.Count > 0 && build_data.Remove_items[0].world_user is TrainDepotUser));
         /// <summary>
         /// History is recorded only when no confirmation is pending, so a confirmed removal does
         /// not record twice.
