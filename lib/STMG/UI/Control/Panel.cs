@@ -60,7 +60,13 @@ namespace STMG.UI.Control
                     effect_layer.Draw();
                     effect_layer.Clear();
                 }
-                else if (use_multi_texture && Layer_multi_texture != null) graphics.Draw(Layer_multi_texture, bounds, c, multi_texture_offset, Zoom);
+                else if (use_multi_texture && Layer_multi_texture != null)
+                {
+                    // What the window drew before the panel (a menu's blurred view) goes first, so
+                    // the panel lies over it: the multi-texture layer is drawn before the plain one.
+                    if (layer.Batches_count > 0) Scissors.Flush(layer);
+                    graphics.Draw(Layer_multi_texture, bounds, c, multi_texture_offset, Zoom);
+                }
                 else graphics.Draw(layer, bounds, c, Zoom);
             }
             DrawContent(layer, opacity, offset);
