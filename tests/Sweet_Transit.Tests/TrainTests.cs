@@ -1,4 +1,7 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
+using Sweet_Transit.UIPresets.TrainDepot;
 using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
 using Sweet_Transit.World.TrainData;
@@ -82,6 +85,24 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(0, train.Navigation.Current_node_id);
             Assert.True(train.wagons[0].ConnectsToStation(line.warehouse_station), "train waits at the warehouse station");
             Assert.Equal(0, train.wagons[0].Goods.Amount);
+        }
+
+        // As the upgrade window's Confirm replaces a train with the chosen wagons: the new train
+        // comes out of the depot in the colour the player gave the old one.
+        [Fact]
+        public void An_upgraded_train_keeps_its_colour() {
+            WorldDriver.NewWorld(1234, 4);
+            TrainLine line = TrainLine.Build();
+            Train train = line.BuyTrain();
+            train.tint = Color.Red;
+            var ui = (TrainUpgradeUI)RuntimeHelpers.GetUninitializedObject(typeof(TrainUpgradeUI));
+            typeof(TrainUpgradeUI).GetField("item_change", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ui, new WagonList(train.wagons));
+            typeof(TrainUpgradeUI).GetField("depot", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ui, line.depot);
+            typeof(TrainUpgradeUI).GetMethod("Upgrade", BindingFlags.NonPublic | BindingFlags.Instance, new[] { typeof(Train) }).Invoke(ui, new object[] { train });
+
+            WorldDriver.Advance(60);
+            Assert.True(train.destroyed);
+            Assert.Equal(Color.Red, Main.World.trains.GetLast().tint);
         }
 
         [Fact]

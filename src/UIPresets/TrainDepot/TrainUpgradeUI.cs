@@ -923,11 +923,10 @@ namespace Sweet_Transit.UIPresets.TrainDepot
             // Both the train's destruction and the queue entry happen only after CanUpgrade(train)
             // has already charged the cost. The train is destroyed through remove_tasks rather
             // than immediately, so a caller that is still walking the train list or a route's
-            // users does not see it vanish mid-loop.
-            TrainQueueItem queue_item = new TrainQueueItem(item_change.Copy());
+            // users does not see it vanish mid-loop. The entry is made from the train, so the new
+            // one keeps its name, tint and drive direction; only the wagons change.
+            TrainQueueItem queue_item = new TrainQueueItem(train) { wagons = item_change.Copy() };
             queue_item.route = train.Navigation.Route;
-            queue_item.direction = train.Drive_direction;
-            queue_item.name = train.name;
 
             Main.World.remove_tasks.Add(train.Destroy, true);
             depot.queue.Add(queue_item);
