@@ -87,6 +87,17 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(0, train.wagons[0].Goods.Amount);
         }
 
+        // A train bought while the warehouse holds no coal leaves the depot with an empty tank and
+        // is listed among the HUD's problems (HudProblemsUI reads Problems.Fuel).
+        [Fact]
+        public void A_train_that_starts_without_fuel_is_listed_as_a_fuel_problem() {
+            WorldDriver.NewWorld(1234, 4);
+            TrainLine line = TrainLine.Build();
+            Train train = line.BuyTrain();
+            Assert.Equal(0, train.fuel.Containers[0].Amount);
+            Assert.Equal(1, Main.World.Problems.Fuel.Count());
+        }
+
         // As the upgrade window's Confirm replaces a train with the chosen wagons: the new train
         // comes out of the depot in the colour the player gave the old one.
         [Fact]

@@ -88,7 +88,9 @@ namespace Sweet_Transit.World.User
         private float angle;
         public int direction;
         public bool inverted;
-        public bool fuel;
+        // Starts true, so a wagon whose tank is empty from the start is registered as a fuel
+        // problem on the train's first power calculation.
+        public bool fuel = true;
         
         private DynamicParticleUser[] particles;
         private byte[] people_lock;
