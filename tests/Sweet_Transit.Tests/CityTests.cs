@@ -51,7 +51,7 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(start, house.Inhabitants);
         }
 
-        // The village threshold unlocks the market at 50 laborers.
+        // The village threshold unlocks the market at 50 laborers; it can then be built there.
         [Fact]
         public void The_market_unlocks_once_the_village_has_grown_to_its_threshold() {
             WorldDriver.NewWorld(1234, 4);
@@ -64,6 +64,9 @@ namespace Sweet_Transit.Tests {
             WorldDriver.Advance(60 * 30);
             Assert.True(hall.inhabitants.Count >= 50, $"{hall.inhabitants.Count} inhabitants");
             Assert.True(hall.Threshold.GetUnlock("market").Unlocked);
+            // The hall's build list offers a city item only when the world has it unlocked too
+            // (BuildListUI.GetCity), and a new world's start list holds the market.
+            Assert.True(Main.World.threshold.Service_buildings[Main.data.ServiceBuildings["market"].Threshold_id].Unlocked);
         }
     }
 }
