@@ -78,6 +78,17 @@ namespace STMG.UI.Control
 			OnLoseFocus.Invoke();
 		}
 
+		// The text grown by its margin takes the mouse, within the area its parent gives it: a large
+		// margin (the save name, a search box) lets a press anywhere in the field give the focus.
+		public override IControl GetMouseTarget(Vector2 point) {
+			if(!Mouse_visible || Closing || mouse_pass) return null;
+			FloatSpace m = Margin;
+			Vector2 location = Location, size = Size;
+			bool inside = point.X >= location.X - m.left && point.Y >= location.Y - m.top &&
+				point.X < location.X + size.X + m.right && point.Y < location.Y + size.Y + m.bottom;
+			return Contains(point) || (inside && has_area && last_area.Contains(point)) ? this : null;
+		}
+
 		// Which character boundary a screen x is nearest to.
 		int GetIndexAt(float x) {
 			string text = Text;
