@@ -27,6 +27,9 @@ namespace STMG.UI.Control
 		int anchor;
 		float blink_time;
 		internal bool focused;
+		// Whether the mouse places the caret: not while the press that gave the focus is held, so the
+		// whole text it selected stays selected and typing replaces it.
+		bool placing;
 
 		public TextBlock(IFont font) : base(font) {
 			button = MouseButton.Left;
@@ -67,6 +70,7 @@ namespace STMG.UI.Control
 
 		internal void GetFocus() {
 			focused = true;
+			placing = false;
 			blink_time = 0;
 			SelectAll();
 			OnGetFocus.Invoke();
@@ -104,13 +108,14 @@ namespace STMG.UI.Control
 		}
 
 		internal void MousePress(Vector2 mouse, bool extend) {
+			placing = true;
 			caret = GetIndexAt(mouse.X);
 			if(!extend) anchor = caret;
 			blink_time = 0;
 		}
 
 		internal void MouseHold(Vector2 mouse) {
-			caret = GetIndexAt(mouse.X);
+			if(placing) caret = GetIndexAt(mouse.X);
 		}
 
 		/// <summary> Whether a typed character is taken (a number block takes only a number's). </summary>

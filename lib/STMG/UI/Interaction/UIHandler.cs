@@ -306,7 +306,7 @@ namespace STMG.UI
 			if(control == null) return;
 			if(control is TextBlock text_block) {
 				if(Focused != text_block) Focus(text_block);
-				text_block.MousePress(position, keys != null && keys.Shift);
+				else text_block.MousePress(position, keys != null && keys.Shift);
 			}
 			if(pressed != null) {
 				// Another button was already down on a control: that press ends here.
