@@ -5,12 +5,14 @@ using STMG.UI;
 using STMG.UI.Control;
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
+using Sweet_Transit.UIPresets.MainMenu;
 using Sweet_Transit.UIPresets.Station;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.World;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
+using STVisual.Utility;
 using Xunit;
 
 namespace Sweet_Transit.Tests {
@@ -67,6 +69,48 @@ namespace Sweet_Transit.Tests {
             Assert.Contains("1.", Texts(stack[2]));
             Assert.True(stack[2].Location.Y < stack[1].Location.Y && stack[1].Location.Y < stack[0].Location.Y,
                 $"header {stack[2].Location.Y}, action {stack[1].Location.Y}, conditions {stack[0].Location.Y}");
+        }
+
+        // The save screen's name box (LoadSaveUI.GetSaveNameControl) in a window: a press in the box
+        // beside its text gives it the focus with the default name selected, so the typed name
+        // replaces it and is the name the game saves under (GetSaveName). The press is at the box's
+        // left end, beside the centred text.
+        [Fact]
+        public void A_name_typed_after_a_press_in_the_save_name_box_is_the_save_name() {
+            WorldDriver.NewWorld(1722, 2);
+            var save = (LoadSaveUI)RuntimeHelpers.GetUninitializedObject(typeof(LoadSaveUI));
+            void Set(string name, object value) => typeof(LoadSaveUI).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(save, value);
+            Set("save_name", Main.data.Localization.GetMainMenu("save_name"));
+            Set("path", GameData.Data.GetSaveGamePath());
+            Set("browser_paths", new GrowArray<string>(8));
+            Set("preview", new Image(null));
+            Set("selection", new Image(null));
+            Set("info_grid", new Grid(ContentRectangle.Stretched, 1));
+            object Call(string name, params object[] args) => typeof(LoadSaveUI).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(save, args);
+            var window = new Panel(new ContentRectangle(0, 0, 400, 40));
+            window.TransferContent((IControl)Call("GetSaveNameControl"));
+            // As the browser's first listing does (RepopulateBrowseStack): the default name is selected.
+            Call("SetSaveName", Main.data.Localization.GetMainMenu("save_name"));
+            UIHandler ui = Main.ui;
+            Main.ui = new UIHandler(null, Main.keys);
+            Main.ui.AddControl(window);
+            Main.pointer ??= new Helper.PointerControl();
+            Main.mouse.mouse_screen = new Vector2(20, 20);
+
+            try {
+                foreach(STMG.Utility.KeyState left in new[] { STMG.Utility.KeyState.Up, STMG.Utility.KeyState.Pressed, STMG.Utility.KeyState.Hold, STMG.Utility.KeyState.Released }) {
+                    Main.mouse.left = left;
+                    Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
+                }
+                // The window's typed characters (InputKey.InitialiseTyping), read by the next input update.
+                ((System.Text.StringBuilder)typeof(STMG.Utility.InputKey).GetField("typing", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Main.keys)).Append("run1");
+                Main.keys.Update(true, 1);
+                Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
+
+                Assert.Equal("run1", Call("GetSaveName"));
+            } finally {
+                Main.ui = ui;
+            }
         }
     }
 }
