@@ -145,8 +145,9 @@ namespace Sweet_Transit.World
             {
                 this.last_save_name = (string)stream;
 
-                // An empty or missing save path is cleared to null.
-                if (this.last_save_name == "" || !File.Exists(this.last_save_name))
+                // An empty or missing save path is cleared to null. It is kept relative to the save
+                // folder (WorldMaker.Save).
+                if (this.last_save_name == "" || !File.Exists(Data.GetSaveGamePath() + this.last_save_name))
                 {
                     this.last_save_name = null;
                 }

@@ -57,10 +57,11 @@ namespace Sweet_Transit.UIPresets.MainMenu
 		{
 			sort = Main.settings.sort;
 
-			if(Main.World != null && Main.World.last_save_name != null && File.Exists(Main.World.last_save_name))
+			// last_save_name is kept relative to the save folder (WorldMaker.Save).
+			if(Main.World != null && Main.World.last_save_name != null && File.Exists(Data.GetSaveGamePath() + Main.World.last_save_name))
 			{
 				save_name = Path.GetFileNameWithoutExtension(Main.World.last_save_name);
-				selected = Main.World.last_save_name;
+				selected = Data.GetSaveGamePath() + Main.World.last_save_name;
 				// Derives the folder by cutting "<name>.save" out of the full path, so the folder
 				// keeps its trailing separator; every occurrence of that text is removed, not only
 				// the last one.
