@@ -43,8 +43,10 @@ namespace Sweet_Transit.Tests {
         // The remove tool (Delete key: build mode, remove, general), a click on a world position: the
         // release opens the popup in the world's update, and the UI's update of that frame follows. The
         // popups' layer is made as Main.Initialize adds it over the other UI, and emptied of a popup an
-        // earlier test left open. Gives the open popup's Destroy button.
-        static Button ClickToRemove(Vector3 at) {
+        // earlier test left open. The building stands till a press on the popup's Destroy (the engraved
+        // buttons act on the press) and the world's frame after it.
+        static void RemoveThroughPopup(Vector3 at) {
+            WorldUser user = WorldChunkHandler.GetUser(at).objects.Locked;
             if(Main.ui_tooltip == null) {
                 Main.ui_tooltip = new ControlCollection(ContentRectangle.Stretched);
                 Main.ui.AddControl(Main.ui_tooltip);
@@ -59,7 +61,11 @@ namespace Sweet_Transit.Tests {
             Mouse(KeyState.Released, at);
             UIFrame(false);
             Assert.Equal(1, Main.ui_tooltip.Count);
-            return (Button)WorldDriver.Controls(Main.ui_tooltip[0]).First(c => c is Button b && ((Label)b.Content).Text == Main.data.Localization.GetBuildMode("destroy"));
+            var destroy = (Button)WorldDriver.Controls(Main.ui_tooltip[0]).First(c => c is Button b && ((Label)b.Content).Text == Main.data.Localization.GetBuildMode("destroy"));
+            Assert.False(user.destroyed);
+            destroy.OnButtonPress.Invoke();
+            WorldDriver.Advance(1);
+            Assert.True(user.destroyed);
         }
 
         [Fact]
@@ -67,15 +73,9 @@ namespace Sweet_Transit.Tests {
             WorldDriver.NewWorld(1720, 2);
             Vector3 at = WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1);
             WorldDriver.Build(Main.data.Factories["sawmill"], 0, at);
-            var sawmill = (FactoryUser)WorldChunkHandler.GetUser(at).objects.Locked;
+            Assert.IsType<FactoryUser>(WorldChunkHandler.GetUser(at).objects.Locked);
 
-            Button destroy = ClickToRemove(at);
-            Assert.False(sawmill.destroyed);
-
-            // A press on Destroy (the engraved buttons act on the press), then a frame of the world.
-            destroy.OnButtonPress.Invoke();
-            WorldDriver.Advance(1);
-            Assert.True(sawmill.destroyed);
+            RemoveThroughPopup(at);
             Assert.Null(WorldChunkHandler.GetUser(at).objects.Locked);
         }
 
@@ -86,13 +86,9 @@ namespace Sweet_Transit.Tests {
             WorldDriver.NewWorld(1722, 2);
             Vector3 at = WorldDriver.FindLand(5, 5) + new Vector3(2, 0, 2);
             WorldDriver.Build(Main.data.TrainDepots[0], 0, at - Vector3.UnitX, at, at + Vector3.UnitX);
-            var depot = (TrainDepotUser)WorldChunkHandler.GetUser(at).objects.Locked;
+            Assert.IsType<TrainDepotUser>(WorldChunkHandler.GetUser(at).objects.Locked);
 
-            Button destroy = ClickToRemove(at);
-            Assert.False(depot.destroyed);
-            destroy.OnButtonPress.Invoke();
-            WorldDriver.Advance(1);
-            Assert.True(depot.destroyed);
+            RemoveThroughPopup(at);
 
             // Back to the rails tool (Delete again), its hints blocked as WorldDriver.BuildMode has them:
             // the remove tool makes its mode anew each frame, and its hints need the build HUD.
