@@ -31,13 +31,13 @@ namespace Sweet_Transit.UIPresets
                 // dragging past either end pins the value at min or max.
                 mouse_y = Math.Clamp(mouse_y / _track.Zoom, 0, _track.Size_local.Y);
 
-                // The container is top-aligned, so an offset of minus the track height puts the
-                // knob at the bottom (min) and zero puts it at the top (max).
+                // The container is bottom-aligned, so an offset of minus the track height puts the
+                // knob at the top (max) and zero puts it at the bottom (min).
                 _button_container.Location_local = new Vector2(0, mouse_y - _track.Size_local.Y);
 
-                // Maps the knob back to a value: a location of 0 gives max, a location of minus
-                // the track height gives min. With min 0, max 10 and a track of 100, a mouse at 25
-                // gives location -75 and value 2.5.
+                // Maps the knob back to a value: a location of 0 gives min, a location of minus
+                // the track height gives max. With min 0, max 10 and a track of 100, a mouse at 25
+                // gives location -75 and value 7.5.
                 set.Invoke(-_button_container.Location_local.Y / _track.Size_local.Y * (max - min) + min);
             };
             _track.OnUpdate += () =>
@@ -60,13 +60,14 @@ namespace Sweet_Transit.UIPresets
             Panel track = new Panel(new ContentRectangle(0, 0, 9, 0, 1), GraphicsCollection.Panel_slider_track_slim)
             {
                 horizontal_alignment = HorizontalAlignment.CENTER,
-                vertical_alignment = VerticalAlignment.BOTTOM,
+                // Stretched, the track keeps its laid-out height in Size_local, which places the knob.
+                vertical_alignment = VerticalAlignment.Stretch,
                 Margin_local = new FloatSpace(16, 12)
             };
 
             button_container = new ControlContainer(ContentRectangle.Zero);
             button_container.horizontal_alignment = HorizontalAlignment.CENTER;
-            button_container.vertical_alignment = VerticalAlignment.TOP;
+            button_container.vertical_alignment = VerticalAlignment.BOTTOM;
             // Hiding the container from the mouse makes the track, not the knob, receive press and
             // hold events.
             button_container.Mouse_visible = false;
