@@ -58,6 +58,22 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(1f, world.Limitations.M_upkeep);
         }
 
+        // Text where a command reads a number is read as 0, which the commands pass over: the zoom
+        // stays and no new world is made (the parser threw on it and the game closed).
+        [Fact]
+        public void A_command_given_text_that_is_not_a_number_leaves_the_world_as_it_was() {
+            GameWorld world = WorldDriver.NewWorld(44, 2);
+            float zoom = world.camera.Zoom;
+            ConsoleUI console = Open();
+
+            console.Parse("zoom abc");
+            console.Parse("world big");
+
+            Assert.Equal(new[] { ">zoom abc", ">world big" }, Lines(console));
+            Assert.Same(world, Main.World);
+            Assert.Equal(zoom, world.camera.Zoom);
+        }
+
         // A line is a 0-wide row in the lines' Stack, itself 0-wide in the scroll Grid's cell: each
         // takes the width its cell gives, so the Stack (Optimized) keeps the line for drawing.
         [Fact]

@@ -6,7 +6,8 @@ namespace STVisual.Utility
     /// <summary>
     /// Evaluates arithmetic text: numbers (invariant culture, "." decimals), + - * / % ^,
     /// unary minus and brackets, with the usual precedence (^ binds right). Spaces are ignored.
-    /// Throws FormatException on anything else.
+    /// Anything else gives 0, which the callers' checks on their values pass over (the console's
+    /// commands ignore a zoom or size of 0).
     /// </summary>
     public static class EquationParser
     {
@@ -16,6 +17,12 @@ namespace STVisual.Utility
         public static int GetInt(string text) => (int)Math.Round(Evaluate(text));
 
         private static double Evaluate(string text)
+        {
+            try { return Solve(text); }
+            catch (FormatException) { return 0; }
+        }
+
+        private static double Solve(string text)
         {
             if (text == null) throw new FormatException("No equation given.");
             // Plain numbers need no parsing pass.
