@@ -21,18 +21,12 @@ namespace Sweet_Transit.Tests {
             Main.ui.Update(Main.mouse, frame, mouse_input);
         }
 
-        // The world's part of a frame in build mode (GameWorld.Update: the build data's update) with
-        // the mouse over a world position. The remove tool's hints go to the build HUD under the
-        // graphics device's lock (BuildCostUI.AddItem) and the popup keeps to the back buffer, so an
-        // empty device stands in, as in WorldDriver.Frame (the whole world update would play sounds).
-        static void Mouse(KeyState left, Vector3 at) {
-            var graphics = WorldDriver.StandInGraphics();
-            Main.mouse.left = left;
-            Main.mouse.mouse_world = Main.mouse.mouse_world_raw = at;
-            Main.mouse.mouse_world_clamped = WorldChunkHandler.ClampToTile(at);
-            if(left == KeyState.Pressed)
-                Main.mouse.mouse_world_left = at;
-            Main.graphics = graphics;
+        // The world's part of a frame in build mode (GameWorld.Update: the build data's update). The
+        // remove tool's hints go to the build HUD under the graphics device's lock (BuildCostUI.AddItem)
+        // and the popup keeps to the back buffer, so an empty device stands in, as in WorldDriver.Frame
+        // (the whole world update would play sounds).
+        static void BuildFrame() {
+            Main.graphics = WorldDriver.StandInGraphics();
             try {
                 Main.World.build_data.Update();
             } finally {
@@ -41,29 +35,29 @@ namespace Sweet_Transit.Tests {
         }
 
         // The remove tool (Delete key: build mode, remove, general), a click on a world position: the
-        // release opens the popup in the world's update, and the UI's update of that frame follows. The
-        // popups' layer is made as Main.Initialize adds it over the other UI, and emptied of a popup an
-        // earlier test left open. The building stands till a press on the popup's Destroy (the engraved
+        // release opens the popup on the popups' layer in the world's update, and the UI's update of
+        // each frame follows. The building stands till a press on the popup's Destroy (the engraved
         // buttons act on the press) and the world's frame after it.
         static void RemoveThroughPopup(Vector3 at) {
             WorldUser user = WorldChunkHandler.GetUser(at).objects.Locked;
-            if(Main.ui_tooltip == null) {
-                Main.ui_tooltip = new ControlCollection(ContentRectangle.Stretched);
-                Main.ui.AddControl(Main.ui_tooltip);
-            }
-            Main.ui_tooltip.Clear();
+            WorldDriver.TooltipLayer();
             WorldDriver.BuildMode(BuildID.Rails, 0);
             Main.World.build_data.remove_general = true;
             Main.World.build_data.Remove_mode = true;
-            Mouse(KeyState.Up, at);
-            Mouse(KeyState.Pressed, at);
-            UIFrame(false);
-            Mouse(KeyState.Released, at);
-            UIFrame(false);
+            foreach(KeyState left in new[] { KeyState.Up, KeyState.Pressed, KeyState.Released }) {
+                WorldDriver.Mouse(left, at, BuildFrame);
+                UIFrame(false);
+            }
             Assert.Equal(1, Main.ui_tooltip.Count);
+            // A second later the popup has slid to its place by the click (RemovealValidationUI.Update).
+            Main.mouse.left = KeyState.Up;
+            for(int i = 0; i < 60; i++)
+                UIFrame(false);
             var destroy = (Button)WorldDriver.Controls(Main.ui_tooltip[0]).First(c => c is Button b && ((Label)b.Content).Text == Main.data.Localization.GetBuildMode("destroy"));
             Assert.False(user.destroyed);
-            destroy.OnButtonPress.Invoke();
+            Main.mouse.mouse_screen = destroy.Location + destroy.Size / 2;
+            Main.mouse.left = KeyState.Pressed;
+            UIFrame(true);
             WorldDriver.Advance(1);
             Assert.True(user.destroyed);
         }
@@ -118,7 +112,7 @@ namespace Sweet_Transit.Tests {
             try {
                 WorldDriver.BuildMode(BuildID.Factory, Main.data.Factories["sawmill"].Threshold_id);
                 foreach(KeyState left in new[] { KeyState.Up, KeyState.Pressed, KeyState.Hold, KeyState.Released, KeyState.Up }) {
-                    Mouse(left, at);
+                    WorldDriver.Mouse(left, at, BuildFrame);
                     UIFrame(true);
                     Main.mouse.on_ui = Main.ui.Mouse_on;
                 }
@@ -155,9 +149,8 @@ namespace Sweet_Transit.Tests {
             WorldDriver.BuildMode(BuildID.Rails, 0);
             Main.World.build_data.Remove_mode = true;
             Vector3 at = rails[rails.Length / 2];
-            Mouse(KeyState.Up, at);
-            Mouse(KeyState.Pressed, at);
-            Mouse(KeyState.Released, at);
+            foreach(KeyState left in new[] { KeyState.Up, KeyState.Pressed, KeyState.Released })
+                WorldDriver.Mouse(left, at, BuildFrame);
             WorldDriver.Advance(1);
             Assert.Null(WorldChunkHandler.GetUser(at).GetRailsUser());
             Assert.False(Connected(entrance));

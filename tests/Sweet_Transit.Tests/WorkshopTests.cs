@@ -47,11 +47,11 @@ namespace Sweet_Transit.Tests {
             button.OnButtonPress.Invoke();
         }
 
-        // The details the Mods panel opens beside a mod's row (FeaturesUI.GetModTooltip), on a fresh tooltip
-        // layer (the window's, where the confirmation and the progress open too). They are kept within the
-        // screen, so an empty Main.graphics stands in for the window.
+        // The details the Mods panel opens beside a mod's row (FeaturesUI.GetModTooltip), on a new popups'
+        // layer (where the confirmation and the progress open too). They are kept within the screen, so an
+        // empty Main.graphics stands in for the window.
         static IControl Tooltip(ModItem mod) {
-            Main.ui_tooltip = new ControlCollection(ContentRectangle.Zero);
+            WorldDriver.TooltipLayer();
             var features = (FeaturesUI)RuntimeHelpers.GetUninitializedObject(typeof(FeaturesUI));
             Main.graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
             try {
@@ -77,7 +77,7 @@ namespace Sweet_Transit.Tests {
             string uploading = Main.data.Localization.GetMod("uploading");
             for(int i = 0; i < 100 && (mod.workshop_id < 0 || WorldDriver.Controls(Main.ui_tooltip).OfType<Label>().Any(label => label.Text == uploading)); i++) {
                 SteamAPI.RunCallbacks();
-                Main.ui_tooltip.Update(0.02f);
+                Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(20)), false);
                 Thread.Sleep(20);
             }
             Assert.DoesNotContain(WorldDriver.Controls(Main.ui_tooltip).OfType<Label>(), label => label.Text == uploading || label.Text == "Failed");

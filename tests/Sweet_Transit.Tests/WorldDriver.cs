@@ -78,14 +78,22 @@ namespace Sweet_Transit.Tests {
 
         // One frame of the game with the left button in that state over a world position, as Main.Update
         // reads the mouse (InputMouse.Update: the press origin is kept on the frame the button goes down)
-        // and then runs the world and its background work.
-        public static void Mouse(KeyState left, Vector3 at) {
+        // and then runs the world and its background work, or the given part of the world's frame.
+        public static void Mouse(KeyState left, Vector3 at, Action frame = null) {
             Main.mouse.left = left;
             Main.mouse.mouse_world = Main.mouse.mouse_world_raw = at;
             Main.mouse.mouse_world_clamped = WorldChunkHandler.ClampToTile(at);
             if(left == KeyState.Pressed)
                 Main.mouse.mouse_world_left = at;
-            Frame();
+            (frame ?? Frame)();
+        }
+
+        // The popups' layer (Main.ui_tooltip), made anew as Main.Initialize adds it over the other UI;
+        // the one an earlier test made goes, with what it holds.
+        public static void TooltipLayer() {
+            Main.ui_tooltip?.Close();
+            Main.ui_tooltip = new ControlCollection(ContentRectangle.Stretched);
+            Main.ui.AddControl(Main.ui_tooltip);
         }
 
         // One frame with these keys down, then one with them let go, as the window's key events reach
