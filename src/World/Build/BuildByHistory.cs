@@ -152,7 +152,7 @@ namespace Sweet_Transit.World.Build
         public static IBuildMode GetRemoveByEntity(EntityBase entity, BuildItemSettings[] items)
         {
             // Replays skip the confirmation (the popup's Destroy and undo both come here): rails,
-            // rail bridges and depots share one remover, the buildings are made without validation.
+            // rail bridges and depots share one remover, and each remover is made without validation.
             if (entity is RailsEntity || entity is RailBridgeEntity || entity is TrainDepotEntity) return new RemoveRails(Main.World.build_data) { override_validation = true };
             else if (entity is RailSignalEntity) return new RemoveRailSignal(Main.World.build_data);
             else if (entity is StationEntity) return new RemoveStation(Main.World.build_data, false);
