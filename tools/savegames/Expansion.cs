@@ -20,14 +20,13 @@ using static Tools;
 // eastwards on the east track (x 118, 128, 134, a chain signal at x 145); a chain signal each way at x 147,
 // between the bend and the junction; westwards into the line's two tracks (x 144) and out of them (x 133); at
 // (155,153) a chain signal southwards and a signal northwards. Trains meeting pass each other, and the depot's
-// exit block (the village's) comes free. The coal train on
-// routes[0]; routes[1] (coal, for the train the tutorial spawns from "train"), both unloading for 20 s;
-// routes[2] (village <-> warehouse). The player adds the sawmill (factories[3]), plantation, storage, the
-// station (the last station) and platforms, the station track x 157 z 146-151 (station_rails); "rails" then
-// puts a switch curve beside the line's straight at (155,162) and at (148,146). The player links the track's
-// south end to the first (RailsStart: trains come north from the end loop) and its north end to the second
-// (RailsEnd), then splits the loop from the line with two signals facing north (Separate). Tiles (x, z), not
-// to scale:
+// exit block (the village's) comes free. The coal train on routes[0]; routes[1] (coal, for the train the
+// tutorial spawns from "train"), both unloading for 20 s; routes[2] (village <-> warehouse). The player adds
+// the sawmill (factories[3]), plantation, storage, the station (the last station) and platforms, the station
+// track x 157 z 146-151 (station_rails); "rails" then puts a switch curve beside the line's straight at
+// (155,162) and at (148,146). The player links the track's south end to the first (RailsStart: trains come
+// north from the end loop) and its north end to the second (RailsEnd), then splits the loop from the line with
+// two signals facing north (Separate). Tiles (x, z), not to scale:
 //   x 102    109 115 121    130 134 139    146 148      155 157 160
 //                 .=====>===.===>======>=.   .-------.           z 144 east track, player's link
 //   DDDD=====SS===|====SS=======<=======<.#*=.      |pp         z 146 line, (148,146)
@@ -47,7 +46,7 @@ static class Expansion
     // mine, end loop.
     static readonly (int x, int z, int w, int h)[] areas = { (101, 144, 49, 4), (131, 147, 16, 2), (105, 147, 32, 5), (146, 143, 20, 20), (150, 162, 7, 10), (154, 169, 4, 5) };
 
-    public static void Make(string outdir, uint seed, int wood_at)
+    public static void Make(string outdir, uint seed)
     {
         bool found = false;
         for (uint tries = 0; tries < 2000 && !found; tries++, seed++)
@@ -156,8 +155,8 @@ static class Expansion
         Map(P(100, 142), 67, 30);
         // The tutorial's trains together: the coal train, "train" on routes[1] (step 5), a passenger train on
         // the route between the village's station and the new one (step 21: GetRoutePeople asks for those two)
-        // and a wood train (step 23) from the depot, ordered `wood_at` seconds in (other times give the trains
-        // other meetings); each must keep moving, and the depot's exit must come free for the next train.
+        // and a wood train (step 23) from the depot, ordered 120 s in (other times give the trains other
+        // meetings); each must keep moving, and the depot's exit must come free for the next train.
         groups.Build("train");
         groups.last_train.Navigation.SetRoute(world.routes[1]);
         var depot = world.depots.GetFirst();
@@ -168,9 +167,8 @@ static class Expansion
         var moved = new Dictionary<int, (float distance, int minute)>();
         for (int minute = 1; minute <= 20; minute++)
         {
-            int before = wood_at - (minute - 1) * 60;
-            if (before >= 0 && before < 60) { world.ForceUpdate(before * 60); depot.queue.Add(wood); world.ForceUpdate(3600 - before * 60); }
-            else world.ForceUpdate(3600);
+            if (minute == 3) depot.queue.Add(wood);
+            world.ForceUpdate(3600);
             var line = new System.Text.StringBuilder($"min {minute,2} depot exit free {!depot.Connection_start.signal_segment.Reserved}, queue {depot.queue.Count}:");
             for (int i = 0; i < world.trains.Capacity; i++)
                 if (world.trains[i] is Train t)

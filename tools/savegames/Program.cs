@@ -4,8 +4,7 @@
 //   dotnet run --project tools/savegames -- world Background 8 1234      (a generated world, 8x8 chunks)
 //   dotnet run --project tools/savegames -- basics <folder> 33           (TutorialBasics.save, tutorial_basics.txt)
 //   dotnet run --project tools/savegames -- village <folder> 33          (TutorialVillage.save, TutorialVillageSta.save, tutorial_village.txt)
-//   dotnet run --project tools/savegames -- expansion <folder> 100 [120] (TutorialExpansion.save, tutorial_expansion.txt; the
-//                                                                      second its trains' run orders the wood train at)
+//   dotnet run --project tools/savegames -- expansion <folder> 100       (TutorialExpansion.save, tutorial_expansion.txt)
 //   dotnet run --project tools/savegames -- signals <folder> 33          (TutorialSignals.save, tutorial_signals.txt: every step's scene, each
 //                                                                      checked without and with the player's signals)
 //   dotnet run --project tools/savegames -- scenario <folder> 5          (ScenarioFirstLine.save: two train spawners to join by rail)
@@ -40,7 +39,7 @@ static class Program
         if (args[0] == "world") World(args[1], int.Parse(args[2]), uint.Parse(args[3]));
         if (args[0] == "basics") Basics.Make(args[1], uint.Parse(args[2]));
         if (args[0] == "village") Village.Make(args[1], uint.Parse(args[2]));
-        if (args[0] == "expansion") Expansion.Make(args[1], uint.Parse(args[2]), args.Length > 3 ? int.Parse(args[3]) : 120);
+        if (args[0] == "expansion") Expansion.Make(args[1], uint.Parse(args[2]));
         if (args[0] == "signals") Signals.Make(args[1], uint.Parse(args[2]));
         if (args[0] == "scenario") Scenario.Make(args[1], uint.Parse(args[2]));
         if (args[0] == "check") Check(args[1], args[2], args[3..]);
