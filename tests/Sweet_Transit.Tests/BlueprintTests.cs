@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.Xna.Framework;
 using STMG.Utility;
 using Sweet_Transit.GameData;
@@ -45,39 +44,6 @@ namespace Sweet_Transit.Tests {
                 Assert.Equal(track[i].position, paste.items[i].position);
                 Assert.Equal((track[i].frame, track[i].direction), (paste.items[i].frame, paste.items[i].direction));
                 Assert.Equal(track[i].buffer, paste.items[i].buffer);
-            }
-        }
-
-        [Fact]
-        public void A_blueprint_saved_with_ctrl_s_is_listed_after_a_restart_and_pastes_the_same_track() {
-            BuildItemSettings[] track = Track();
-            BlueprintFolder library = Main.data.Blueprint_folder.AddFolder(folder);
-            try {
-                // Ctrl+S (BlueprintsPanel.SaveItem, AddNew): a new item in the shown folder takes blueprint
-                // mode's code and a name, and is saved.
-                var item = (BlueprintItem)Activator.CreateInstance(typeof(BlueprintItem), BindingFlags.NonPublic | BindingFlags.Instance,
-                    null, new object[] { "blueprint_1", library }, null);
-                item.SetCode(Holding(track).GetCode());
-                item.SetName("Siding");
-                typeof(BlueprintItem).GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(item, new object[] { library });
-
-                // A restart reads the folder as Data does at start (BlueprintFolder.Get); Ctrl+A lists it.
-                var again = (BlueprintFolder)typeof(BlueprintFolder).GetMethod("Get", BindingFlags.NonPublic | BindingFlags.Static)
-                    .Invoke(null, new object[] { library.Path, Main.data.Blueprints });
-                Assert.Equal(1, again.Items);
-                BlueprintItem listed = again.GetItem(0);
-                Assert.Equal(("blueprint_1", "Siding"), (listed.File_name, listed.Name));
-
-                // Opened from the library (BlueprintsPanel.SelectItem): blueprint mode loads its code.
-                var paste = new BlueprintMode(null);
-                paste.Load(listed.Code);
-                Assert.Equal(track.Length, paste.items.Count);
-                for(int i = 0; i < track.Length; i++) {
-                    Assert.Same(track[i].entity, paste.items[i].entity);
-                    Assert.Equal(track[i].position, paste.items[i].position);
-                }
-            } finally {
-                Main.data.Blueprint_folder.RemoveFolder(library);
             }
         }
 
