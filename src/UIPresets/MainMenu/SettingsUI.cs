@@ -762,7 +762,8 @@ namespace Sweet_Transit.UIPresets.MainMenu
         protected override IControl GetControlBody(ScrollPresets scroll)
         {
             Grid grid = new Grid(ContentRectangle.Stretched, 2, 1, SizeType.Relative);
-            grid.SetColumn(1, SizeType.Absolut, SettingsUI.Height_buttons);
+            // The value column holds a four-character value such as 0.49 after its left margin.
+            grid.SetColumn(1, SizeType.Absolut, 60);
             grid.mouse_pass = false;
 
             Button _button;
