@@ -484,8 +484,8 @@ namespace STMG.UI.Control
             // size 0 fills what the collection gives it; in a container (a Panel) it stays 0, and so does
             // a control placed by absolute position (a tutorial arrow, a tooltip's anchor: a point). Placed by
             // hand at an offset on an axis, it is a point there (the challenge bar's star markers). A stack
-            // whose items all stretch across it has no size there of its own, so it fills in a container
-            // too (the city panel's inhabitant rows).
+            // left at 0 on an axis (its items all stretch across it, or it holds none) has no size there of
+            // its own, so it fills in a container too (the city panel's inhabitant rows).
             bool fills = (Parent is ControlCollection || this is Stack) && !rectangle.absolute_position, cell = Parent is Grid || Parent is Stack;
             float width = fills && local.width == 0 && (cell || local.x == 0) ? Math.Max(0, area.width - left - right) : local.width * zoom, x;
             switch (rectangle.horizontal_alignment)
