@@ -262,6 +262,9 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 			var grid = new Grid(ContentRectangle.Zero, 13, 1, SizeType.Content);
 			grid.horizontal_alignment = HorizontalAlignment.Left;
 			grid.vertical_alignment = VerticalAlignment.Middle;
+			// The left margin keeps the state label clear of the panel's trim, which covers the
+			// strip's first units.
+			grid.Margin_local = new FloatSpace(16, 0);
 			// The odd columns 1..11 are narrow separators 3 wide, and the even columns
 			// 2..12 hold buttons 40 wide. Column 0 is as wide as the state label's text.
 			for (int i = 1; i < grid.Columns_count - 1; i+=2)
