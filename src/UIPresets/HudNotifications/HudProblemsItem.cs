@@ -178,7 +178,7 @@ namespace Sweet_Transit.UIPresets.HudNotifications
 		private void GetMainControl()
 		{
 			main_panel = new Panel(new ContentRectangle(-200, 0, 200, 60), GraphicsCollection.Panel_dark_grey);
-			main_panel.horizontal_alignment = HorizontalAlignment.Right;
+			main_panel.horizontal_alignment = HorizontalAlignment.Left;
 			main_panel.Opacity = 0;
 			main_panel.Margin_local = new STVisual.Utility.FloatSpace(11, 4);
 			main_panel.use_multi_texture = true;

@@ -46,12 +46,12 @@ namespace Sweet_Transit.UIPresets.HudNotifications
 
         void GetMainControl()
         {
-            // Starts 200 wide and offset left by its own width so it sits flush against the right
-            // edge; GetHeader may widen it.
+            // Starts 200 wide and offset left by its own width, from where it slides in to sit
+            // against the list's left edge like the other rows; GetHeader may widen it.
             main_panel = new STMG.UI.Control.Panel(
                 new ContentRectangle(-200f, 0f, 200f, 70f, 1f),
                 GraphicsCollection.Panel_dark_grey);
-            main_panel.horizontal_alignment = HorizontalAlignment.right;
+            main_panel.horizontal_alignment = HorizontalAlignment.left;
             // Starts invisible; the close animation slides it 200 right while fading to 0 over
             // 0.2s.
             main_panel.Opacity = 0f;

@@ -42,7 +42,7 @@ namespace Sweet_Transit.UIPresets.HudNotifications
             main_panel = new Panel(new ContentRectangle(-200, 0, 200, 70), GraphicsCollection.Panel_dark_grey);
             main_panel.Opacity = 0;
             main_panel.Margin_local = new STVisual.Utility.FloatSpace(11, 4);
-            main_panel.horizontal_alignment = HorizontalAlignment.Right;
+            main_panel.horizontal_alignment = HorizontalAlignment.Left;
             main_panel.use_multi_texture = true;
             // Any mouse button triggers the press handler, so any click dismisses it.
             main_panel.button = MouseButton.All;
