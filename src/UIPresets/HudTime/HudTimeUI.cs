@@ -291,7 +291,8 @@ namespace Sweet_Transit.UIPresets.HudTime
 				Color = Color.Black * 0.5f,
 				horizontal_alignment = HorizontalAlignment.Stretch,
 				vertical_alignment = VerticalAlignment.Stretch,
-				Margin_local = new FloatSpace(top: 16, left: 55, right: 70, bottom: 19),
+				// The top margin puts the slider under the title (16 from the top, one line high).
+				Margin_local = new FloatSpace(top: 40, left: 55, right: 70, bottom: 19),
 				Value = Main.World.time.fake_time_of_day
 			};
 			_slider.OnValueChange += () => { Main.World.time.fake_time_of_day = _slider.Value; };
