@@ -107,7 +107,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             collection.Transfer(container_name);
 
             label_name = LabelPresets.GetDefault("", 15);
-            label_name.vertical_alignment = VerticalAlignment.Top;
+            label_name.vertical_alignment = VerticalAlignment.Center;
             label_name.Color = LabelPresets.Color_gold;
             container_name.TransferContent(label_name);
 
