@@ -38,11 +38,11 @@ namespace Sweet_Transit.UIPresets
 
         private float hue, sat;
         /// <summary>
-        /// Values the user last set with a slider, or -1 when the wheel or a palette swatch was
-        /// used. SetColor restores them after converting RGB back to HSV, so rounding cannot shift
-        /// a slider the user is holding.
+        /// Values the user last set with a slider, or -1 before that and when the wheel or a palette
+        /// swatch was used. SetColor restores them after converting RGB back to HSV, so rounding
+        /// cannot shift a slider the user is holding.
         /// </summary>
-        private float lhue = -1, lsat = -1, lval = 1;
+        private float lhue = -1, lsat = -1, lval = -1;
 
         /// <summary>
         /// Shared by every picker instance and reloaded from disk each time a picker is
