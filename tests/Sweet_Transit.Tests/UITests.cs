@@ -115,8 +115,8 @@ namespace Sweet_Transit.Tests {
 
         [Fact]
         public void The_colour_picker_opened_on_a_dark_colour_keeps_its_brightness() {
-            // As ColorPicker.OpenColorPicker starts it on a train's colour; a slider's change and the palette's
-            // add button take the picker's colour from GetColor.
+            // As ColorPicker.OpenColorPicker starts it on a train's colour; a slider's change and the
+            // palette's add button take the picker's colour from GetColor.
             var picker = new ColorPicker();
             var dark = new Color(100, 64, 1);
             picker.SetColor(dark);
