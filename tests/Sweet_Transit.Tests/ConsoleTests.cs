@@ -1,7 +1,9 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
 using STMG.UI;
 using STMG.UI.Control;
+using STMG.Utility;
 using Sweet_Transit.UIPresets.Console;
 using Sweet_Transit.World;
 using Xunit;
@@ -12,11 +14,12 @@ namespace Sweet_Transit.Tests {
     [Collection("Game")]
     public class ConsoleTests {
         // The console's constructor also loads its font on the graphics device and builds its input row,
-        // which need a window; the lines it prints to are built by its own GetMainGrid and GetBody.
+        // which need a window; the window, the lines it prints to and its header are built by its own
+        // GetMainGrid, GetBack, GetBody and GetHeader.
         static ConsoleUI Open() {
             var console = (ConsoleUI)RuntimeHelpers.GetUninitializedObject(typeof(ConsoleUI));
             console.max_lines = 200;
-            foreach(string part in new[] { "GetMainGrid", "GetBody" })
+            foreach(string part in new[] { "GetMainGrid", "GetBack", "GetBody", "GetHeader" })
                 typeof(ConsoleUI).GetMethod(part, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(console, null);
             return console;
         }
@@ -90,6 +93,32 @@ namespace Sweet_Transit.Tests {
             Assert.True(width > 800);
             Assert.Equal(lines.GetRectangle().global.width, width);
             Assert.True((bool)typeof(Stack).GetMethod("Shown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(lines, new object[] { lines[0] }));
+        }
+
+        // The header (GetHeader: a ControlContainer with no content, taking the press and hold) is the
+        // window's handle: dragged in the UI's frames, the window follows the mouse.
+        [Fact]
+        public void The_console_window_moves_with_its_header_when_dragged() {
+            WorldDriver.NewWorld(45, 2);
+            ConsoleUI console = Open();
+            IControl window = console.Main_control;
+            UIHandler ui = Main.ui;
+            Main.ui = new UIHandler(null, Main.keys);
+            Main.ui.SizeChange(new Point(1280, 720));
+            Main.ui.AddControl(window);
+            Vector2 start = window.Location_local, at = start + new Vector2(100, 16);
+
+            try {
+                foreach(var (left, move) in new[] { (KeyState.Up, 0), (KeyState.Pressed, 0), (KeyState.Hold, 40), (KeyState.Released, 40) }) {
+                    Main.mouse.left = left;
+                    Main.mouse.mouse_screen = at + new Vector2(move, move / 2);
+                    Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
+                }
+            } finally {
+                Main.ui = ui;
+            }
+
+            Assert.Equal(start + new Vector2(40, 20), window.Location_local);
         }
     }
 }

@@ -85,7 +85,10 @@ namespace STMG.UI.Control
                 IControl target = content.GetMouseTarget(point);
                 if (target != null) return target;
             }
-            return !mouse_pass && Contains(point) ? this : null;
+            // Where no content is hit, the container is the target when it stops the mouse (mouse_pass
+            // off) or takes it through its own events (a progression tree item, the console's header);
+            // one that does neither lets the mouse through to what lies below it.
+            return (!mouse_pass || UIHandler.TakesMouse(this)) && Contains(point) ? this : null;
         }
 
         public override void Draw(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, float opacity, Vector2 offset)

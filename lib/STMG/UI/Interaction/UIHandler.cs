@@ -500,7 +500,12 @@ namespace STMG.UI
 				tooltip_parent = null;
 				return;
 			}
-			if(tooltip_parent == null || tooltip_parent.Ui == null || tooltip_parent.Closing || !hover.Contains(tooltip_parent)) CloseTooltip();
+			// The mouse is on the control while the control is in the hovered branch, or the control that
+			// takes the mouse for it is (itself or its nearest parent that does: a progression item for
+			// its icon).
+			IControl owner = tooltip_parent;
+			while(owner != null && !TakesMouse(owner)) owner = owner.Parent;
+			if(tooltip_parent == null || tooltip_parent.Ui == null || tooltip_parent.Closing || !hover.Contains(tooltip_parent) && !hover.Contains(owner)) CloseTooltip();
 		}
 
 		#endregion
