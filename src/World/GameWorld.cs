@@ -1117,6 +1117,14 @@ namespace Sweet_Transit.World
                         {
                             this.ToggleBuildMode();
                         }
+                        // While the left button drags, a right click cancels the drag as Escape does
+                        // ("Right click to cancel") and build mode stays.
+                        else if (this.Build_mode && Main.mouse.left == KeyState.Hold_down && Main.mouse.right == KeyState.Pressing)
+                        {
+                            Main.mouse.left_cancel = true;
+                            Main.mouse.left_cancel_this_frame = true;
+                            this.build_data.Invalidate(this.build_data.Build_id, true);
+                        }
 
                         this.UpdateHotkeys();
                     }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using KeyState = STMG.Utility.KeyState;
@@ -97,15 +98,24 @@ namespace Sweet_Transit.Tests {
         // A press on one tile, the mouse moved along a row with the button held, and the release: the
         // rails tool (BuildRails) finds the path while the button is held and the release builds it.
         static Vector3[] DragRails() {
+            Vector3 at = StartRailsDrag();
+            WorldDriver.Mouse(KeyState.Released, at + 8 * Vector3.UnitX);
+            WorldDriver.Mouse(KeyState.Up, at + 8 * Vector3.UnitX);
+            return Line(at, 9, Vector3.UnitX);
+        }
+
+        // The drag up to the release; gives the tile of the press.
+        static Vector3 StartRailsDrag() {
             Vector3 at = WorldDriver.FindLand(10, 3) + new Vector3(0, 0, 1);
             WorldDriver.BuildMode(BuildID.Rails, 0);
+            // The mouse's update with the buttons up lets go of the click that picked the tool, which
+            // SetBuildMode drops.
+            Main.mouse.Update(new Rectangle(0, 0, 960, 540), true);
             WorldDriver.Mouse(KeyState.Up, at);
             WorldDriver.Mouse(KeyState.Pressed, at);
             for(int i = 1; i <= 8; i++)
                 WorldDriver.Mouse(KeyState.Hold, at + i * Vector3.UnitX);
-            WorldDriver.Mouse(KeyState.Released, at + 8 * Vector3.UnitX);
-            WorldDriver.Mouse(KeyState.Up, at + 8 * Vector3.UnitX);
-            return Line(at, 9, Vector3.UnitX);
+            return at;
         }
 
         [Fact]
@@ -114,6 +124,30 @@ namespace Sweet_Transit.Tests {
             Vector3[] rails = DragRails();
             for(int i = 1; i < rails.Length - 1; i++)
                 Assert.True(Rail(rails[i]) != null && Joined(Rail(rails[i]), Rail(rails[i + 1])), $"rails {i} and {i + 1} built and joined");
+        }
+
+        // "Right click to cancel": a right press while the left drags rails clears the preview, drops the
+        // left press and build mode stays; the left's release, read by the mouse's own update
+        // (InputMouse.Update, the frame before with the left down), builds nothing.
+        [Fact]
+        public void A_right_press_during_a_rails_drag_cancels_it() {
+            WorldDriver.NewWorld(1234, 4);
+            Vector3 at = StartRailsDrag(), end = at + 8 * Vector3.UnitX;
+            Assert.NotEqual(0, Main.World.build_data.Items.Count);
+            Main.mouse.right = KeyState.Pressed;
+            WorldDriver.Mouse(KeyState.Hold, end);
+            Main.mouse.right = KeyState.Up;
+            Assert.Equal(0, Main.World.build_data.Items.Count);
+            // The press is dropped: the left reads Up till it is let go.
+            Assert.True(Main.mouse.left_cancel);
+
+            typeof(STMG.Utility.InputMouse).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Main.mouse, new MouseState(0, 0, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            Main.mouse.Update(new Rectangle(0, 0, 960, 540), true);
+            WorldDriver.Mouse(Main.mouse.left, end);
+
+            foreach(Vector3 rail in Line(at, 9, Vector3.UnitX))
+                Assert.Null(Rail(rail));
+            Assert.True(Main.World.Build_mode);
         }
 
         [Fact]
