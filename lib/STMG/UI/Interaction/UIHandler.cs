@@ -476,9 +476,14 @@ namespace STMG.UI
 			return nested.Exists(n => n.parent != null && IsInside(n.parent, control) && n.control.Ui != null && !n.control.Closing);
 		}
 
-		/// <summary> Shows a tooltip for a control: it closes once the mouse is no longer on the control. </summary>
+		/// <summary>
+		/// Shows a tooltip for a control: it closes once the mouse is no longer on the control, so the
+		/// mouse passes through it (one pushed back over its control onto the screen leaves the mouse on
+		/// the control). A tooltip the mouse uses is opened as a nested control.
+		/// </summary>
 		public void SetTooltip(IControl tooltip, IControl control) {
 			if(this.tooltip != null && this.tooltip != tooltip) CloseTooltip();
+			tooltip.Mouse_visible = false;
 			this.tooltip = tooltip;
 			tooltip_parent = control;
 		}
