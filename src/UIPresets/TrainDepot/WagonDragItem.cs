@@ -139,7 +139,7 @@ internal class WagonDragItem
         // edge lies past the cursor gives the insert index. Widths 40, 40 with the cursor 50 in:
         // 50-40=10, 10-40=-30, so Id=1.
         float diff = Main.mouse.mouse_screen.X - rec.global.x;
-        diff -= Parent.wagons.Location.X;
+        diff -= Parent.wagons.Location.X - rec.global.x;
         if (Parent.wagon_sprites.Count > 0)
         {
             diff -= Parent.wagon_sprites[0].main_control.Size.X;
