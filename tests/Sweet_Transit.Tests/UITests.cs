@@ -5,10 +5,12 @@ using STMG.UI;
 using STMG.UI.Control;
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
+using Sweet_Transit.UIPresets.HudTime;
 using Sweet_Transit.UIPresets.MainMenu;
 using Sweet_Transit.UIPresets.Station;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.TrainAndRoute;
+using Sweet_Transit.UIPresets.TrainDepot;
 using Sweet_Transit.World;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
@@ -122,6 +124,84 @@ namespace Sweet_Transit.Tests {
             picker.SetColor(dark);
 
             Assert.Equal(dark, picker.GetColor());
+        }
+
+        // The HUD's Fastest button at the screen's right edge (HudTimeUI's TimeButton.Get): a still mouse
+        // opens its tooltip right of and below it, the screen clamp (TooltipPreset.AddToControlRightBellow)
+        // pushes it back over the button, and it stays open while the button is hovered.
+        [Fact]
+        public void A_tooltip_pushed_over_its_button_stays_open_while_the_button_is_hovered() {
+            UIHandler ui = Main.ui;
+            Main.ui = new UIHandler(null, Main.keys);
+            Main.ui.SizeChange(new Point(1280, 720));
+            Button button = TimeButton.Get(50, GraphicsCollection.Icon_play_faster, () => { }, Main.data.Localization.GetHUD("tooltip_play_x16"));
+            button.Location_local = new Vector2(1230, 0);
+            Main.ui.AddControl(button);
+            WorldDriver.TooltipLayer();
+            Main.graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
+            Main.graphics.PreferredBackBufferWidth = 1280;
+            Main.graphics.PreferredBackBufferHeight = 720;
+            Main.mouse.left = STMG.Utility.KeyState.Up;
+            Main.mouse.mouse_screen = new Vector2(1265, 8);
+
+            try {
+                for(int i = 0; i < 30; i++)
+                    Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
+                Assert.Equal(1, Main.ui_tooltip.Count);
+                IControl tooltip = Main.ui_tooltip[0];
+                Assert.True(tooltip.Contains(Main.mouse.mouse_screen), "the tooltip lies under the mouse, over the button");
+                Assert.False(tooltip.Closing);
+            } finally {
+                Main.ui = ui;
+                Main.graphics = null;
+            }
+        }
+
+        // A train's wagon row in a depot's panel (DepotStackItemUI, built as TrainDepotUI lists its trains),
+        // laid out away from the screen's left edge, with two wagons dropped into it as a drag's release
+        // drops them (WagonDragItem.Attach): a wagon dragged with the cursor on the second wagon goes in
+        // after the first.
+        [Fact]
+        public void A_wagon_dragged_past_the_first_wagon_of_a_depot_row_goes_in_after_it() {
+            WorldDriver.NewWorld(1724, 2);
+            const BindingFlags any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            var depot = (TrainDepotUI)RuntimeHelpers.GetUninitializedObject(typeof(TrainDepotUI));
+            typeof(TrainDepotUI).GetField("items_scroll", any).SetValue(depot, RuntimeHelpers.GetUninitializedObject(typeof(ScrollPresets)));
+            Vector3 at = WorldDriver.FindLand(8, 4) + Vector3.UnitX;
+            WorldDriver.Build(Main.data.TrainDepots[0], 0, at - Vector3.UnitX, at, at + Vector3.UnitX);
+            typeof(TrainDepotUI).GetField("user", any).SetValue(depot, WorldChunkHandler.GetUser(at).objects.Locked);
+            Type row_type = typeof(TrainDepotUI).Assembly.GetType("Sweet_Transit.UIPresets.TrainDepot.DepotStackItemUI");
+            Type drag_type = typeof(TrainDepotUI).Assembly.GetType("Sweet_Transit.UIPresets.TrainDepot.WagonDragItem");
+            object row = Activator.CreateInstance(row_type, new TrainQueueItem(new WagonList()), depot);
+            WagonEntity entity = Main.data.Wagons[0];
+            // The headless start loads no sprites, so a wagon's sprite is its box alone
+            // (WagonSprite.GetMainControl), at the row's zoom (DepotStackItemUI.CreateSprite).
+            object Drag() {
+                var sprite = (WagonSprite)RuntimeHelpers.GetUninitializedObject(typeof(WagonSprite));
+                typeof(WagonSprite).GetMethod("GetMainControl", any).Invoke(sprite, new object[] { entity });
+                sprite.main_control.Zoom_local = (float)row_type.GetField("Wagons_zoom").GetValue(null);
+                return Activator.CreateInstance(drag_type, row, 0, new WagonItem(entity), sprite);
+            }
+            // The panel's list of trains (TrainDepotUI.GetBody), and the screen's layer that a dragged wagon
+            // follows the cursor on.
+            var list = new ControlCollection(ContentRectangle.Stretched);
+            list.Transfer((IControl)row_type.GetProperty("Main_control").GetValue(row));
+            list.Layout(new ContentSize(300, 100, 900, 85, 1));
+            Main.ui_gui.Layout(new ContentSize(0, 0, 1280, 720, 1));
+            for(int i = 0; i < 2; i++)
+                drag_type.GetMethod("Attach", any).Invoke(Drag(), new object[] { depot });
+            var sprites = (GrowArray<WagonSprite>)row_type.GetField("wagon_sprites", any).GetValue(row);
+            // The wagons slide to their places (DepotStackItemUI.RearrangeWagons).
+            for(int i = 0; i < sprites.Count; i++)
+                sprites[i].main_control.Update(1);
+            list.Layout(new ContentSize(300, 100, 900, 85, 1));
+            IControl second = sprites[1].main_control;
+            Main.mouse.mouse_screen = second.Location + second.Size / 2;
+
+            object drag = Drag();
+            drag_type.GetMethod("FindPosWithinAParent", any).Invoke(drag, null);
+
+            Assert.Equal(1, drag_type.GetProperty("Id").GetValue(drag));
         }
     }
 }
