@@ -148,7 +148,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
 			float x = 0;
 			for (int i = 0; i < depot_stack.Length; i++)
 				if(depot_stack[i].wagon_sprites.Count > 0)
-					x = Math.Min(x, -depot_stack[i].wagon_sprites.Last.main_control.Location.X / main_control.Zoom + Width / 3f);
+					x = Math.Min(x, -(depot_stack[i].wagon_sprites.Last.main_control.Location.X - depot_stack[i].wagons.Location.X) / main_control.Zoom + Width / 3f);
 			// This keeps the result non-positive for Math.Clamp, which would throw if its minimum
 			// were greater than its maximum.
 			if (x > 0) x = 0;
