@@ -157,51 +157,74 @@ namespace Sweet_Transit.Tests {
             }
         }
 
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        static readonly Type Row_type = typeof(TrainDepotUI).Assembly.GetType("Sweet_Transit.UIPresets.TrainDepot.DepotStackItemUI");
+        static readonly Type Drag_type = typeof(TrainDepotUI).Assembly.GetType("Sweet_Transit.UIPresets.TrainDepot.WagonDragItem");
+
         // A train's wagon row in a depot's panel (DepotStackItemUI, built as TrainDepotUI lists its trains),
-        // laid out away from the screen's left edge, with two wagons dropped into it as a drag's release
-        // drops them (WagonDragItem.Attach): a wagon dragged with the cursor on the second wagon goes in
-        // after the first.
-        [Fact]
-        public void A_wagon_dragged_past_the_first_wagon_of_a_depot_row_goes_in_after_it() {
+        // laid out 310 px from the screen's left edge, with wagons dropped into it as a drag's release drops
+        // them (WagonDragItem.Attach).
+        static (TrainDepotUI depot, object row, GrowArray<WagonSprite> sprites) DepotRow(int wagons) {
             WorldDriver.NewWorld(1724, 2);
-            const BindingFlags any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
             var depot = (TrainDepotUI)RuntimeHelpers.GetUninitializedObject(typeof(TrainDepotUI));
-            typeof(TrainDepotUI).GetField("items_scroll", any).SetValue(depot, RuntimeHelpers.GetUninitializedObject(typeof(ScrollPresets)));
+            typeof(TrainDepotUI).GetField("items_scroll", Any).SetValue(depot, RuntimeHelpers.GetUninitializedObject(typeof(ScrollPresets)));
             Vector3 at = WorldDriver.FindLand(8, 4) + Vector3.UnitX;
             WorldDriver.Build(Main.data.TrainDepots[0], 0, at - Vector3.UnitX, at, at + Vector3.UnitX);
-            typeof(TrainDepotUI).GetField("user", any).SetValue(depot, WorldChunkHandler.GetUser(at).objects.Locked);
-            Type row_type = typeof(TrainDepotUI).Assembly.GetType("Sweet_Transit.UIPresets.TrainDepot.DepotStackItemUI");
-            Type drag_type = typeof(TrainDepotUI).Assembly.GetType("Sweet_Transit.UIPresets.TrainDepot.WagonDragItem");
-            object row = Activator.CreateInstance(row_type, new TrainQueueItem(new WagonList()), depot);
-            WagonEntity entity = Main.data.Wagons[0];
-            // The headless start loads no sprites, so a wagon's sprite is its box alone
-            // (WagonSprite.GetMainControl), at the row's zoom (DepotStackItemUI.CreateSprite).
-            object Drag() {
-                var sprite = (WagonSprite)RuntimeHelpers.GetUninitializedObject(typeof(WagonSprite));
-                typeof(WagonSprite).GetMethod("GetMainControl", any).Invoke(sprite, new object[] { entity });
-                sprite.main_control.Zoom_local = (float)row_type.GetField("Wagons_zoom").GetValue(null);
-                return Activator.CreateInstance(drag_type, row, 0, new WagonItem(entity), sprite);
-            }
+            typeof(TrainDepotUI).GetField("user", Any).SetValue(depot, WorldChunkHandler.GetUser(at).objects.Locked);
+            object row = Activator.CreateInstance(Row_type, new TrainQueueItem(new WagonList()), depot);
             // The panel's list of trains (TrainDepotUI.GetBody), and the screen's layer that a dragged wagon
             // follows the cursor on.
             var list = new ControlCollection(ContentRectangle.Stretched);
-            list.Transfer((IControl)row_type.GetProperty("Main_control").GetValue(row));
+            list.Transfer((IControl)Row_type.GetProperty("Main_control").GetValue(row));
             list.Layout(new ContentSize(300, 100, 900, 85, 1));
             Main.ui_gui.Layout(new ContentSize(0, 0, 1280, 720, 1));
-            for(int i = 0; i < 2; i++)
-                drag_type.GetMethod("Attach", any).Invoke(Drag(), new object[] { depot });
-            var sprites = (GrowArray<WagonSprite>)row_type.GetField("wagon_sprites", any).GetValue(row);
+            for(int i = 0; i < wagons; i++)
+                Drag_type.GetMethod("Attach", Any).Invoke(Drag(row), new object[] { depot });
+            var sprites = (GrowArray<WagonSprite>)Row_type.GetField("wagon_sprites", Any).GetValue(row);
             // The wagons slide to their places (DepotStackItemUI.RearrangeWagons).
             for(int i = 0; i < sprites.Count; i++)
                 sprites[i].main_control.Update(1);
             list.Layout(new ContentSize(300, 100, 900, 85, 1));
+            return (depot, row, sprites);
+        }
+
+        // A wagon picked up to be dragged into the row. The headless start loads no sprites, so its sprite
+        // is its box alone (WagonSprite.GetMainControl), at the row's zoom (DepotStackItemUI.CreateSprite).
+        static object Drag(object row) {
+            WagonEntity entity = Main.data.Wagons[0];
+            var sprite = (WagonSprite)RuntimeHelpers.GetUninitializedObject(typeof(WagonSprite));
+            typeof(WagonSprite).GetMethod("GetMainControl", Any).Invoke(sprite, new object[] { entity });
+            sprite.main_control.Zoom_local = (float)Row_type.GetField("Wagons_zoom").GetValue(null);
+            return Activator.CreateInstance(Drag_type, row, 0, new WagonItem(entity), sprite);
+        }
+
+        // A wagon dragged with the cursor on the row's second wagon goes in after the first.
+        [Fact]
+        public void A_wagon_dragged_past_the_first_wagon_of_a_depot_row_goes_in_after_it() {
+            var (_, row, sprites) = DepotRow(2);
             IControl second = sprites[1].main_control;
             Main.mouse.mouse_screen = second.Location + second.Size / 2;
 
-            object drag = Drag();
-            drag_type.GetMethod("FindPosWithinAParent", any).Invoke(drag, null);
+            object drag = Drag(row);
+            Drag_type.GetMethod("FindPosWithinAParent", Any).Invoke(drag, null);
 
-            Assert.Equal(1, drag_type.GetProperty("Id").GetValue(drag));
+            Assert.Equal(1, Drag_type.GetProperty("Id").GetValue(drag));
+        }
+
+        // The panel's wagon strip scrolls (TrainDepotUI.GetMaxScroll) till a long train's last wagon lies a
+        // third of the panel's width into it.
+        [Fact]
+        public void The_depot_strip_scrolls_till_the_last_wagon_is_a_third_in() {
+            var (depot, row, sprites) = DepotRow(6);
+            var template = (SelectionUITemplate)RuntimeHelpers.GetUninitializedObject(typeof(SelectionUITemplate));
+            template.main_control = new Stack(ContentRectangle.Stretched);
+            template.main_control.Layout(new ContentSize(0, 0, 1280, 720, 1));
+            typeof(TrainDepotUI).GetField("template", Any).SetValue(depot, template);
+            Array stack = Array.CreateInstance(Row_type, 1);
+            stack.SetValue(row, 0);
+            typeof(TrainDepotUI).GetField("depot_stack", Any).SetValue(depot, stack);
+
+            Assert.Equal(TrainDepotUI.Width / 3f - 5 * sprites[0].main_control.Size.X, depot.GetMaxScroll(), 3);
         }
     }
 }
