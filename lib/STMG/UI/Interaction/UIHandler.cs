@@ -386,6 +386,10 @@ namespace STMG.UI
 		public void AddNestedControl(IControl control, IControl parent, bool close_on_parent_press = false, bool close_on_press_outside = true,
 			bool close_on_mouse_leave = false, Action on_close = null, bool close_previous = true) {
 			if(control == null) return;
+			// A menu that closes when the mouse leaves it holds the mouse over its whole box: the mouse
+			// crosses the empty parts beside its narrower rows (a tooltip menu placed beside its control)
+			// to reach them, and there it is on the menu, not on what lies under it.
+			if(close_on_mouse_leave) control.mouse_pass = false;
 			nested.RemoveAll(n => n.control == control);
 			if(close_previous) {
 				foreach(Nested n in nested.ToArray()) {
