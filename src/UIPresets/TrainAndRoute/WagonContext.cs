@@ -152,7 +152,7 @@ public class WagonContext : ContextTemplate
 
         for (int i = 0; i < wagons.Length; i++) {
             wagons[i] = new(_train.wagons[i]);
-            wagons[i].main_control.horizontal_alignment = HorizontalAlignment.Left;
+            wagons[i].main_control.horizontal_alignment = HorizontalAlignment.Center;
             wagons[i].main_control.vertical_alignment = VerticalAlignment.Center;
             // mouse_pass is turned off so the wagon sprite itself receives presses; the right
             // button is added to open the lock options.
@@ -451,7 +451,7 @@ public class WagonContext : ContextTemplate
     STMG.UI.Animation GetAnimation(Vector2 size, float x, float zoom, float opacity, float time)
     {
         Animation animation = AnimationPresets.Bounds(new(x, 0, size.X, size.Y, zoom) {
-            horizontal_alignment = HorizontalAlignment.Left,
+            horizontal_alignment = HorizontalAlignment.Center,
             vertical_alignment = VerticalAlignment.Center
         }, time, Keyframe.EaseOut);
         animation.Add(AnimationPresets.Opacity(opacity, time, Keyframe.EaseOut));
