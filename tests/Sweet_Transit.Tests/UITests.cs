@@ -157,6 +157,88 @@ namespace Sweet_Transit.Tests {
             }
         }
 
+        // Two storage tiles side by side, each opening its tooltip as a menu to its right on a still mouse, as
+        // StorageUI does. The menu is as wide as its widest row (a graph) and its line is centred in it: the mouse
+        // resting on the empty part beside that line, over the next tile, is on the menu, which stays open
+        // (the next tile opens none); once the mouse is off both the menu and its tile, the menu closes.
+        [Fact]
+        public void A_menu_opened_beside_its_tile_stays_open_while_the_mouse_is_on_its_empty_part() {
+            UIHandler ui = Main.ui;
+            Main.ui = new UIHandler(null, Main.keys);
+            Main.ui.SizeChange(new Point(1280, 720));
+            Panel Tile(float x) {
+                var tile = new Panel(new ContentRectangle(x, 100, 120, 120));
+                tile.OnMouseStillTime += () => {
+                    TooltipPreset tooltip = TooltipPreset.GetSimple("1");
+                    tooltip.AddControl(new Panel(new ContentRectangle(0, 0, 300, 60)));
+                    tooltip.as_menu = true;
+                    tooltip.AddToControlRight(tile);
+                };
+                Main.ui.AddControl(tile);
+                return tile;
+            }
+            Panel first = Tile(100), next = Tile(228);
+            WorldDriver.TooltipLayer();
+            Main.graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
+            Main.graphics.PreferredBackBufferWidth = 1280;
+            Main.graphics.PreferredBackBufferHeight = 720;
+            Main.mouse.left = STMG.Utility.KeyState.Up;
+            void Frames(Vector2 mouse) {
+                Main.mouse.mouse_screen = mouse;
+                for(int i = 0; i < 30; i++)
+                    Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
+            }
+
+            try {
+                Frames(first.Location + first.Size / 2);
+                IControl menu = Assert.Single(Main.ui_tooltip.Items);
+                IControl line = Enumerable.Range(0, menu.Count).Select(i => menu[i]).MinBy(row => row.Size.X);
+                var empty = new Vector2(menu.Location.X + 20, line.Location.Y + line.Size.Y / 2);
+                Assert.True(next.Contains(empty) && !line.Contains(empty), "the point beside the line lies over the next tile");
+
+                Frames(empty);
+                Assert.Same(menu, Assert.Single(Main.ui_tooltip.Items));
+                Assert.False(menu.Closing);
+
+                Frames(new Vector2(1000, 600));
+                Assert.True(menu.Closing || menu.Ui == null, "off the menu and its tile, the menu closes");
+            } finally {
+                Main.ui = ui;
+                Main.graphics = null;
+            }
+        }
+
+        // The train panel's wagon strip (WagonContext) of a three-wagon train: as the mouse leaves a hovered
+        // wagon, the train is laid out again (SelectTrain), each wagon placed by its centre around the
+        // strip's middle, so the first wagon lies inside the strip. The headless start loads no sprites, so
+        // each wagon's sprite is its box alone (WagonSprite.GetMainControl).
+        [Fact]
+        public void The_first_wagon_of_a_train_lies_inside_its_panel_strip() {
+            WorldDriver.NewWorld(1725, 2);
+            TrainLine line = TrainLine.Build();
+            line.depot.queue.Add(new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["wagon_st10"]),
+                new WagonItem(Main.data.Wagons["locomotive_st10"]), new WagonItem(Main.data.Wagons["wagon_box_b10"]))));
+            WorldDriver.Advance(1);
+            Train train = Main.World.trains.GetLast();
+            var context = (WagonContext)RuntimeHelpers.GetUninitializedObject(typeof(WagonContext));
+            var strip = new ControlCollection(ContentRectangle.Stretched);
+            var wagons = train.wagons.Select(wagon => {
+                var sprite = (WagonSprite)RuntimeHelpers.GetUninitializedObject(typeof(WagonSprite));
+                typeof(WagonSprite).GetMethod("GetMainControl", Any).Invoke(sprite, new object[] { wagon.entity });
+                strip.Transfer(sprite.main_control);
+                return sprite;
+            }).ToArray();
+            typeof(WagonContext).GetField("user", Any).SetValue(context, train);
+            typeof(WagonContext).GetField("wagons", Any).SetValue(context, wagons);
+
+            typeof(WagonContext).GetMethod("SelectTrain", Any).Invoke(context, new object[] { -1 });
+            foreach(WagonSprite sprite in wagons)
+                sprite.main_control.Update(1);
+            strip.Layout(new ContentSize(0, 0, ContextTemplate.Width, 130, 1));
+
+            Assert.InRange(wagons[0].main_control.Location.X, 0, ContextTemplate.Width - wagons[0].main_control.Size.X);
+        }
+
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         static readonly Type Row_type = typeof(TrainDepotUI).Assembly.GetType("Sweet_Transit.UIPresets.TrainDepot.DepotStackItemUI");
         static readonly Type Drag_type = typeof(TrainDepotUI).Assembly.GetType("Sweet_Transit.UIPresets.TrainDepot.WagonDragItem");
