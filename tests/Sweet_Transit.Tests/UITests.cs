@@ -126,35 +126,49 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(dark, picker.GetColor());
         }
 
-        // The HUD's Fastest button at the screen's right edge (HudTimeUI's TimeButton.Get): a still mouse
-        // opens its tooltip right of and below it, the screen clamp (TooltipPreset.AddToControlRightBellow)
-        // pushes it back over the button, and it stays open while the button is hovered.
-        [Fact]
-        public void A_tooltip_pushed_over_its_button_stays_open_while_the_button_is_hovered() {
+        // A UI of its own on a 1280x720 screen: add places its controls under the tooltip layer, then run goes
+        // with the left button up; the game's UI is put back after.
+        static void InScreenUI(Action add, Action run) {
             UIHandler ui = Main.ui;
             Main.ui = new UIHandler(null, Main.keys);
             Main.ui.SizeChange(new Point(1280, 720));
-            Button button = TimeButton.Get(50, GraphicsCollection.Icon_play_faster, () => { }, Main.data.Localization.GetHUD("tooltip_play_x16"));
-            button.Location_local = new Vector2(1230, 0);
-            Main.ui.AddControl(button);
+            add();
             WorldDriver.TooltipLayer();
             Main.graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
             Main.graphics.PreferredBackBufferWidth = 1280;
             Main.graphics.PreferredBackBufferHeight = 720;
             Main.mouse.left = STMG.Utility.KeyState.Up;
-            Main.mouse.mouse_screen = new Vector2(1265, 8);
-
             try {
-                for(int i = 0; i < 30; i++)
-                    Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
-                Assert.Equal(1, Main.ui_tooltip.Count);
-                IControl tooltip = Main.ui_tooltip[0];
-                Assert.True(tooltip.Contains(Main.mouse.mouse_screen), "the tooltip lies under the mouse, over the button");
-                Assert.False(tooltip.Closing);
+                run();
             } finally {
                 Main.ui = ui;
                 Main.graphics = null;
             }
+        }
+
+        // Half a second of the UI's frames with the mouse still at a point.
+        static void Frames(Vector2 mouse) {
+            Main.mouse.mouse_screen = mouse;
+            for(int i = 0; i < 30; i++)
+                Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
+        }
+
+        // The HUD's Fastest button at the screen's right edge (HudTimeUI's TimeButton.Get): a still mouse
+        // opens its tooltip right of and below it, the screen clamp (TooltipPreset.AddToControlRightBellow)
+        // pushes it back over the button, and it stays open while the button is hovered.
+        [Fact]
+        public void A_tooltip_pushed_over_its_button_stays_open_while_the_button_is_hovered() {
+            InScreenUI(() => {
+                Button button = TimeButton.Get(50, GraphicsCollection.Icon_play_faster, () => { }, Main.data.Localization.GetHUD("tooltip_play_x16"));
+                button.Location_local = new Vector2(1230, 0);
+                Main.ui.AddControl(button);
+            }, () => {
+                Frames(new Vector2(1265, 8));
+                Assert.Equal(1, Main.ui_tooltip.Count);
+                IControl tooltip = Main.ui_tooltip[0];
+                Assert.True(tooltip.Contains(Main.mouse.mouse_screen), "the tooltip lies under the mouse, over the button");
+                Assert.False(tooltip.Closing);
+            });
         }
 
         // Two storage tiles side by side, each opening its tooltip as a menu to its right on a still mouse, as
@@ -163,9 +177,7 @@ namespace Sweet_Transit.Tests {
         // (the next tile opens none); once the mouse is off both the menu and its tile, the menu closes.
         [Fact]
         public void A_menu_opened_beside_its_tile_stays_open_while_the_mouse_is_on_its_empty_part() {
-            UIHandler ui = Main.ui;
-            Main.ui = new UIHandler(null, Main.keys);
-            Main.ui.SizeChange(new Point(1280, 720));
+            Panel first = null, next = null;
             Panel Tile(float x) {
                 var tile = new Panel(new ContentRectangle(x, 100, 120, 120));
                 tile.OnMouseStillTime += () => {
@@ -177,19 +189,7 @@ namespace Sweet_Transit.Tests {
                 Main.ui.AddControl(tile);
                 return tile;
             }
-            Panel first = Tile(100), next = Tile(228);
-            WorldDriver.TooltipLayer();
-            Main.graphics = (GraphicsDeviceManager)RuntimeHelpers.GetUninitializedObject(typeof(GraphicsDeviceManager));
-            Main.graphics.PreferredBackBufferWidth = 1280;
-            Main.graphics.PreferredBackBufferHeight = 720;
-            Main.mouse.left = STMG.Utility.KeyState.Up;
-            void Frames(Vector2 mouse) {
-                Main.mouse.mouse_screen = mouse;
-                for(int i = 0; i < 30; i++)
-                    Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), true);
-            }
-
-            try {
+            InScreenUI(() => (first, next) = (Tile(100), Tile(228)), () => {
                 Frames(first.Location + first.Size / 2);
                 IControl menu = Assert.Single(Main.ui_tooltip.Items);
                 IControl line = Enumerable.Range(0, menu.Count).Select(i => menu[i]).MinBy(row => row.Size.X);
@@ -202,16 +202,12 @@ namespace Sweet_Transit.Tests {
 
                 Frames(new Vector2(1000, 600));
                 Assert.True(menu.Closing || menu.Ui == null, "off the menu and its tile, the menu closes");
-            } finally {
-                Main.ui = ui;
-                Main.graphics = null;
-            }
+            });
         }
 
         // The train panel's wagon strip (WagonContext) of a three-wagon train: as the mouse leaves a hovered
         // wagon, the train is laid out again (SelectTrain), each wagon placed by its centre around the
-        // strip's middle, so the first wagon lies inside the strip. The headless start loads no sprites, so
-        // each wagon's sprite is its box alone (WagonSprite.GetMainControl).
+        // strip's middle, so the first wagon lies inside the strip.
         [Fact]
         public void The_first_wagon_of_a_train_lies_inside_its_panel_strip() {
             WorldDriver.NewWorld(1725, 2);
@@ -222,12 +218,9 @@ namespace Sweet_Transit.Tests {
             Train train = Main.World.trains.GetLast();
             var context = (WagonContext)RuntimeHelpers.GetUninitializedObject(typeof(WagonContext));
             var strip = new ControlCollection(ContentRectangle.Stretched);
-            var wagons = train.wagons.Select(wagon => {
-                var sprite = (WagonSprite)RuntimeHelpers.GetUninitializedObject(typeof(WagonSprite));
-                typeof(WagonSprite).GetMethod("GetMainControl", Any).Invoke(sprite, new object[] { wagon.entity });
+            var wagons = train.wagons.Select(wagon => BoxSprite(wagon.entity)).ToArray();
+            foreach(WagonSprite sprite in wagons)
                 strip.Transfer(sprite.main_control);
-                return sprite;
-            }).ToArray();
             typeof(WagonContext).GetField("user", Any).SetValue(context, train);
             typeof(WagonContext).GetField("wagons", Any).SetValue(context, wagons);
 
@@ -270,12 +263,18 @@ namespace Sweet_Transit.Tests {
             return (depot, row, sprites);
         }
 
-        // A wagon picked up to be dragged into the row. The headless start loads no sprites, so its sprite
-        // is its box alone (WagonSprite.GetMainControl), at the row's zoom (DepotStackItemUI.CreateSprite).
-        static object Drag(object row) {
-            WagonEntity entity = Main.data.Wagons[0];
+        // A wagon's sprite as the headless start can make it: it loads no sprites, so the sprite is its box
+        // alone (WagonSprite.GetMainControl).
+        static WagonSprite BoxSprite(WagonEntity entity) {
             var sprite = (WagonSprite)RuntimeHelpers.GetUninitializedObject(typeof(WagonSprite));
             typeof(WagonSprite).GetMethod("GetMainControl", Any).Invoke(sprite, new object[] { entity });
+            return sprite;
+        }
+
+        // A wagon picked up to be dragged into the row, its sprite at the row's zoom (DepotStackItemUI.CreateSprite).
+        static object Drag(object row) {
+            WagonEntity entity = Main.data.Wagons[0];
+            WagonSprite sprite = BoxSprite(entity);
             sprite.main_control.Zoom_local = (float)Row_type.GetField("Wagons_zoom").GetValue(null);
             return Activator.CreateInstance(Drag_type, row, 0, new WagonItem(entity), sprite);
         }
