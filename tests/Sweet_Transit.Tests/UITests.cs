@@ -7,6 +7,7 @@ using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
 using Sweet_Transit.UIPresets.HudTime;
 using Sweet_Transit.UIPresets.MainMenu;
+using Sweet_Transit.UIPresets.SmartTools;
 using Sweet_Transit.UIPresets.Station;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.TrainAndRoute;
@@ -143,6 +144,7 @@ namespace Sweet_Transit.Tests {
             } finally {
                 Main.ui = ui;
                 Main.graphics = null;
+                Main.mouse.left = STMG.Utility.KeyState.Up;
             }
         }
 
@@ -202,6 +204,27 @@ namespace Sweet_Transit.Tests {
 
                 Frames(new Vector2(1000, 600));
                 Assert.True(menu.Closing || menu.Ui == null, "off the menu and its tile, the menu closes");
+            });
+        }
+
+        // A dropdown opened below a button (Dropdown.PlaceBellow registers it to close on a press outside). Main
+        // hands the UI a press on the map without mouse input: that press closes the dropdown, which stays
+        // open through frames with no press.
+        [Fact]
+        public void A_press_on_the_map_closes_an_open_dropdown() {
+            Dropdown dropdown = new(new Vector2(120, 40));
+            Button button = new Button(new ContentRectangle(100, 100, 120, 40));
+            InScreenUI(() => Main.ui.AddControl(button), () => {
+                dropdown.PlaceBellow(button);
+                Main.mouse.mouse_screen = new Vector2(800, 500);
+                void Frame(STMG.Utility.KeyState left) {
+                    Main.mouse.left = left;
+                    Main.ui.Update(Main.mouse, new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(17)), false);
+                }
+                Frame(STMG.Utility.KeyState.Up);
+                Assert.False(dropdown.Main_control.Closing || dropdown.Main_control.Ui == null, "with no press the dropdown stays open");
+                Frame(STMG.Utility.KeyState.PRESSED);
+                Assert.True(dropdown.Main_control.Closing || dropdown.Main_control.Ui == null, "a press on the map closes it");
             });
         }
 

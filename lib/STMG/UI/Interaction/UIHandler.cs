@@ -234,6 +234,11 @@ namespace STMG.UI
 					IControl wheel = Find(c => !c.OnMouseWheel.Empty);
 					wheel?.OnMouseWheel.Invoke();
 				}
+			} else if(Array.Exists(buttons, b => GetState(mouse, b) == KeyState.PRESSED) && root.GetMouseTarget(position) == null) {
+				// A press handed without mouse input where no control is, a press on the map that goes to
+				// the game, closes what closes on a press outside, as a press on the UI outside it does; it
+				// presses and focuses nothing.
+				ClosePressedOutside(null);
 			}
 		}
 
