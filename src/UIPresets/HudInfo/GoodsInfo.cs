@@ -183,6 +183,7 @@ namespace Sweet_Transit.UIPresets.HudInfo
       Main.ui_tooltip.Transfer(menu.main_control);
       Main.ui.AddNestedControl(menu.main_control, parent);
       ControlPlacement.MoveRightControl(parent, menu.main_control);
+      ControlPlacement.ClampToScreen(menu.main_control, Main.graphics.PreferredBackBufferWidth, Main.graphics.PreferredBackBufferHeight);
     }
 
     private void Add(IControl parent)
