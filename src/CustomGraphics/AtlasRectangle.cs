@@ -19,8 +19,8 @@ namespace Sweet_Transit.CustomGraphics
 		/// <summary>
 		/// Setting Width keeps x and moves x2, so the left edge stays put.
 		/// </summary>
-		public Int32 Width { get => x2 - x; set => x2 = value - x; }
-		public Int32 Height { get => y2 - y; set => y2 = value - y; }
+		public Int32 Width { get => x2 - x; set => x2 = value + x; }
+		public Int32 Height { get => y2 - y; set => y2 = value + y; }
 		#endregion
 		#region Constructors
 		public AtlasRectangle(Int32 x, Int32 y, Int32 width, Int32 height)
