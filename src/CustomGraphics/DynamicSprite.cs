@@ -229,7 +229,7 @@ namespace Sweet_Transit.CustomGraphics
 		internal void ReloadStsi()
 		{
 			med_res.ReloadStsi(stsi.Path_medium ?? stsi.Path, Main.data);
-			high_res.ReloadStsi(stsi.Path, Main.data);
+			high_res?.ReloadStsi(stsi.Path, Main.data);
 		}
 
 		private void PreloadDirections(int frame, int direction, int downscale_needed, DynamicSpriteHandler handler)
