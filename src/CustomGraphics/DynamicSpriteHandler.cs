@@ -67,29 +67,34 @@ namespace Sweet_Transit.CustomGraphics
 				locked = true;
 			}
 
-			for (int i = 0; i < sprites.Count; i++)
-				sprites[i].Update(GetWantedZoom(), this);
-
-			// Requests whose sheet priority has fallen to 0 are cancelled before sorting, so idle
-			// sheets don't take atlas space.
-			for (int i = load_requests.Count - 1; i >= 0 ; i--)
+			try
 			{
-				if (load_requests[i].stsi.priority == 0)
-					RemoveLoadRequest(i);
-			}
+				for (int i = 0; i < sprites.Count; i++)
+					sprites[i].Update(GetWantedZoom(), this);
 
-			if (load_requests.Count > 0)
+				// Requests whose sheet priority has fallen to 0 are cancelled before sorting, so idle
+				// sheets don't take atlas space.
+				for (int i = load_requests.Count - 1; i >= 0 ; i--)
+				{
+					if (load_requests[i].stsi.priority == 0)
+						RemoveLoadRequest(i);
+				}
+
+				if (load_requests.Count > 0)
+				{
+					// Sorted ascending and processed from the end, so the most wanted requests are
+					// inserted first.
+					load_requests.Sort(LoadRequest.Smaller);
+					HandleRequest();
+				}
+
+				for (int i = 0; i < sprites.Count; i++)
+					sprites[i].RefrestPriority();
+			}
+			finally
 			{
-				// Sorted ascending and processed from the end, so the most wanted requests are
-				// inserted first.
-				load_requests.Sort(LoadRequest.Smaller);
-				HandleRequest();
+				locked = false;
 			}
-
-			for (int i = 0; i < sprites.Count; i++)
-				sprites[i].RefrestPriority();
-
-			locked = false;
 		}
 
 		public void Register(DynamicSprite sprite)
