@@ -125,7 +125,7 @@ namespace Sweet_Transit.CustomGraphics
 			
 			// The low or medium stsi is already authored at reduced size, so the file is loaded
 			// unscaled (load_downscale 1) and offsets are scaled back up by the factor. With
-			// *_resize false both stay 0, and ReadStsi would then divide by zero.
+			// *_resize false the file is scaled like the normal path.
 			if(Downscale == 4 && definition.ContainsValue("stsi_low"))
 			{
 				stsi = DefValueUtility.GetPath(definition, "stsi_low", data);
@@ -134,6 +134,11 @@ namespace Sweet_Transit.CustomGraphics
 				{
 					load_downscale = 1;
 					offset_downscale = 4;
+				}
+				else
+				{
+					load_downscale = Downscale;
+					offset_downscale = 1;
 				}
 			}
 			else if (Downscale == 2 && definition.ContainsValue("stsi_medium"))
@@ -144,6 +149,11 @@ namespace Sweet_Transit.CustomGraphics
 				{
 					load_downscale = 1;
 					offset_downscale = 2;
+				}
+				else
+				{
+					load_downscale = Downscale;
+					offset_downscale = 1;
 				}
 			}
 			else
@@ -182,10 +192,13 @@ namespace Sweet_Transit.CustomGraphics
 			Animation_speed = 1;
 			Scale = 1;
 
-			// The definition must be read before GenerateData, because grid size depends on the
-			// Frames and Directions set from it.
-			ReadDefinition(definition, data);
+			// Frames and Directions must be set before GenerateData, because grid size depends on
+			// them; the rest of the definition is applied to the generated rectangles.
+			Directions = definition.GetInt("directions", Directions);
+			Frames = definition.GetInt("frames", Frames);
+			Frames = definition.GetInt("variations", Frames);
 			GenerateData(definition, try_crop);
+			ReadDefinition(definition, data);
 			Crop = definition.GetBool("crop", try_crop);
 		}
 
