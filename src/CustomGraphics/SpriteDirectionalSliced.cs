@@ -51,7 +51,7 @@ namespace Sweet_Transit.CustomGraphics
                 int height = base.Height;
                 for (int i = 0; i < slices.Length; i++)
                 {
-                    height += slices[i].Height;
+                    height = Math.Max(height, slices[i].Height);
                 }
                 return height;
             }
@@ -98,9 +98,9 @@ namespace Sweet_Transit.CustomGraphics
 
         internal override void ReloadStsi(string stsi, Data data)
         {
-            // A reference-driven sprite keeps its array. Otherwise the array is reallocated only
-            // when a reload changed Directions or Frames.
-            if (reference == null && slice_offsets.Length != slice_amount * Directions * Frames)
+            // A reference-driven sprite gets a fresh array on every reload. Otherwise the array is
+            // reallocated only when a reload changed Directions or Frames.
+            if (reference != null || slice_offsets.Length != slice_amount * Directions * Frames)
             {
                 slice_offsets = new Vector2[slice_amount * Directions * Frames];
             }
