@@ -119,7 +119,7 @@ namespace Sweet_Transit.CustomGraphics
                 double bias = Math.Sin(((float)i / Total_directions * 4.0f + 0.5) * Math.PI);
                 for (int j = 0; j < directions; j++)
                 {
-                    offsets[i * directions + j] = sort_offsets[j] * (float)bias;
+                    offsets[i * directions + j] = sort_offsets[j % sort_offsets.Length] * (float)bias;
                 }
             }
             sort_offsets = offsets;
