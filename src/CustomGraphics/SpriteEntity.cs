@@ -274,7 +274,7 @@ public class SpriteEntityLayers : SpriteEntity
     public override void Draw(STMG.Drawing.DrawSpriteCollection<VertexPositionColorTexture, STMG.Drawing.DrawTexture> layer, int frame, int direction, Vector2 center,
         Color color, float zoom, int world_sprite_direction, float sort_offset = 0)
     {
-        base.Draw(layer, frame, direction, center, color, zoom, world_sprite_direction, sort_offset);
+        base.GetDrawSprite(frame, direction, world_sprite_direction).Draw(layer, center, color, zoom, sort_offset);
 
         for (int i = 0; i < layers.Length; i++)
             layers[i].Draw(layer, frame, direction, center, color, zoom, world_sprite_direction, sort_offset);
