@@ -54,7 +54,7 @@ public class SpriteListTexture
             {
                 stream = new FileStream(path, FileMode.Open);
             }
-            catch (IOException) { }
+            catch (IOException) when (File.Exists(path)) { }
         }
 
         stream.Position = frame * 4 + 4;
@@ -332,7 +332,7 @@ public class SpriteListTexture
                 int width = (int)stream;
                 int height = (int)stream;
 
-                ReadData(stream, width, height, downscale);
+                ReadData(new STMG.Utility.ReadingStream(stream.GetData()[stream.pos..]), width, height, downscale);
                 return;
             }
 
