@@ -23,9 +23,10 @@ namespace Sweet_Transit.Entity.AdvancedTerrain
         {
             // The value is mapped against the first item's range, e.g. range 0..10 and value 5
             // gives relative 0.5.
-            float relative = (value - Items[0].Min) / (Items[0].Max - Items[0].Min);
+            float range = Items[0].Max - Items[0].Min;
+            float relative = range != 0f ? (value - Items[0].Min) / range : 0f;
             for (int i = 0; i < Items.Length; i++)
-                Items[i].Set((Items[0].Max - Items[0].Min) * relative + Items[0].Min);
+                Items[i].Set((Items[i].Max - Items[i].Min) * relative + Items[i].Min);
         }
 
         public void Add(CustomProperty item)
