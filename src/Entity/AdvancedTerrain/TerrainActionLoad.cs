@@ -62,8 +62,8 @@ namespace Sweet_Transit.Entity.AdvancedTerrain
             if (rotate != 0)
             {
                 int rotate = this.rotate;
-                // The product is uint and is then cast, giving a rotation of 0 to 3 from the seed.
-                if (rotate == -1) rotate = (int)(settings.Seed * 173) % 4;
+                // The product is uint and is reduced before the cast, giving a rotation of 0 to 3 from the seed.
+                if (rotate == -1) rotate = (int)(settings.Seed * 173 % 4);
                 if (rotate == 1) result.Rotate90();
                 else if (rotate == 2) result.Rotate180();
                 else if (rotate == 3) result.Rotate270();
