@@ -75,9 +75,8 @@ namespace Sweet_Transit.Entity
 
             Map_color = GameData.DefReader.DefValueUtility.GetColor(definition, "map_color", Color.White);
 
-            // Read as an int and stored as a float, so fractional factors in the definition are
-            // not kept.
-            Range_factor = definition.GetInt("range_factor", 1);
+            // Read and stored as a float, so fractional factors in the definition are kept.
+            Range_factor = definition.GetFloat("range_factor", 1f);
             // When no limit is given, bridge length is unbounded.
             Max_length = definition.GetInt("max_length", int.MaxValue);
             Min_length = definition.GetInt("min_length", 0);
