@@ -98,8 +98,6 @@ namespace Sweet_Transit.Entity
             draw.vert_rt = verts[1];
             draw.vert_lb = verts[2];
             draw.vert_rb = verts[3];
-
-            layer.Add(Shape.Texture, verts);
         }
 
         /// <summary>
@@ -131,8 +129,6 @@ namespace Sweet_Transit.Entity
             // Raising the sort position by the same height keeps raised lights ordered with the
             // terrain under them.
             draw.sort_position += height;
-
-            layer.Add(Shape.Texture, verts);
         }
     }
 }
