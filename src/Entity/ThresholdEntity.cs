@@ -102,11 +102,12 @@ namespace Sweet_Transit.Entity
 
         public ThresholdItem(DefValueArray definition, Data data)
         {
-            // A missing definition still yields empty Entities and Gifts arrays so callers can
-            // loop over them, but Services, Opens, Icon and Past_unlocks stay null.
+            // A missing definition still yields empty Entities, Services and Gifts arrays so callers
+            // can loop over them, but Opens, Icon and Past_unlocks stay null.
             if (definition == null)
             {
                 Entities = new EntityReference<EntityWithCost>[0];
+                Services = new EntityReference<ServiceEntity>[0];
                 Gifts = new GoodsCost[0];
                 return;
             }
@@ -152,7 +153,7 @@ namespace Sweet_Transit.Entity
 
         public void OnLoadEnd(Data data)
         {
-            Icon.Get(data);
+            if (Icon != null) Icon.Get(data);
             for (int i = 0; i < Entities.Length; i++)
             {
                 Entities[i].Get(data);
@@ -166,10 +167,10 @@ namespace Sweet_Transit.Entity
                 Gifts[i].OnLoadEnd(data);
             }
 
-            reference.Get(data);
+            if (reference != null) reference.Get(data);
             // A reference name that cannot be resolved is dropped, so LoadReference never runs for
             // it.
-            if (reference.Entity == null)
+            if (reference != null && reference.Entity == null)
             {
                 reference = null;
             }
@@ -389,8 +390,7 @@ namespace Sweet_Transit.Entity
                 throw new LoadingException(Name + " can't open itself");
             }
 
-            // The first item with a matching name wins. If no name matches, the link keeps a null
-            // item.
+            // The first item with a matching name wins. If no name matches, loading stops.
             for (int i = 0; i < all.Length; i++)
             {
                 if (all[i].Name == Opens[item].name)
@@ -399,6 +399,7 @@ namespace Sweet_Transit.Entity
                     return;
                 }
             }
+            throw new LoadingException("Could not found " + Opens[item].name + ".");
         }
 
         /// <summary>
