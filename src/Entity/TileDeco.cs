@@ -195,9 +195,9 @@ namespace Sweet_Transit.Entity
 
             CHash16Bit rng = new CHash16Bit(tile.Variation);
             // This remaps percent into the range 0 to 1. For example, with Chance 0.5 and percent
-            // 0.75 the result is 0.5. A Chance of 1 would divide by zero, but the early return
-            // above only lets percent 1 through in that case.
-            percent = (percent - Chance) / (1.0f - Chance);
+            // 0.75 the result is 0.5. A Chance of 1 would divide by zero, so in that case the
+            // early return above only lets percent 1 through and the result is taken as 1.
+            percent = Chance < 1.0f ? (percent - Chance) / (1.0f - Chance) : 1.0f;
 
             int amount = (int)((((Max - Min) * rng.NextFloat()) + Min) * percent);
             float scaled_offset = 1.0f;
