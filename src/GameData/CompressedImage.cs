@@ -37,7 +37,7 @@ namespace Sweet_Transit.GameData
             FileStream file = null;
             while (file == null)
             {
-                try { file = File.Open(path, FileMode.Open); }
+                try { file = File.Open(path, FileMode.Open, FileAccess.Read); }
                 catch (IOException) { System.Threading.Thread.Sleep(1); }
             }
             
@@ -73,7 +73,7 @@ namespace Sweet_Transit.GameData
             Point selected_size = new Point(original_scale.X / downscale, original_scale.Y / downscale);
             byte[] data = new byte[selected_size.X * selected_size.Y * 4];
             byte[] buffer = new byte[full_size.X * full_size.Y * 4];
-            byte[] buffer_compressed = new byte[buffer.Length];
+            byte[] buffer_compressed = new byte[LZ4Codec.MaximumOutputLength(buffer.Length)];
             switch (downscale)
             {
                 case 1:
@@ -183,7 +183,7 @@ namespace Sweet_Transit.GameData
             byte[][] result = new byte[16][];
             Point full_size = new Point(Original_scale.X / 4, Original_scale.Y / 4);
             byte[] buffer = new byte[full_size.X * full_size.Y * 4];
-            byte[] buffer_compressed = new byte[buffer.Length];
+            byte[] buffer_compressed = new byte[LZ4Codec.MaximumOutputLength(buffer.Length)];
 
             for (int i = 0; i < 16; i++)
             {
@@ -330,15 +330,16 @@ namespace Sweet_Transit.GameData
 
         /// <summary>
         /// Compares only the 8-byte timestamp at the start of the file. Like Load, it retries
-        /// opening every millisecond until it succeeds, catching every exception.
+        /// opening every millisecond while the file is in use; a missing file or denied access
+        /// is thrown to the caller.
         /// </summary>
         public static bool CompareWriteDate(string file, DateTime time)
         {
             FileStream f = null;
             while (f == null)
             {
-                try { f = File.Open(file, FileMode.Open); }
-                catch { System.Threading.Thread.Sleep(1); }
+                try { f = File.Open(file, FileMode.Open, FileAccess.Read); }
+                catch (IOException e) when (!(e is FileNotFoundException || e is DirectoryNotFoundException)) { System.Threading.Thread.Sleep(1); }
             }
             
             byte[] bytes = new byte[8];
