@@ -585,18 +585,16 @@ namespace Sweet_Transit.GameData
 			for (int i = 0; i < Goods.Length; i++)
 				Goods[i].Type_id = i;
 			People = GetEntities<PeopleEntity>();
-			// Type ids are stored as bytes, so at most 256 people types fit; the loop below uses a
-			// byte counter, which would wrap and never end if the count could exceed 255 + 1.
+			// Type ids are stored as bytes, so at most 256 people types fit; the loop below uses an
+			// int counter and casts each id to a byte.
 			if (People.Length > 256)
 				throw new Exception("There can only be 256 types of people in total.");
 			all_people_types = new byte[People.Length];
-			// With People.Length of 256 the byte counter goes 0..255 and then wraps to 0, which is
-			// never below 256, so this loop relies on the check above keeping the count at or
-			// under 255 to terminate.
-			for (byte i = 0; i < People.Length; i++)
+			// The int counter reaches People.Length and ends; every id up to 255 fits in a byte.
+			for (int i = 0; i < People.Length; i++)
             {
-				all_people_types[i] = i;
-				People[i].Type_id = i;
+				all_people_types[i] = (byte)i;
+				People[i].Type_id = (byte)i;
 			}
 
 			UI = GetEntities<UIEntity>();
