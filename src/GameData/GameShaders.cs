@@ -123,7 +123,7 @@ namespace Sweet_Transit.GameData
 
             // The shaders must be assigned to layers before the draw batch setup and colour
             // pushes, because those use the shaders that were just chosen.
-            SetDefaultShaders(Main.batch_system);
+            ForceSetDefaultShaders(Main.batch_system);
 
             DrawBatchSystem<VertexPositionColorTexture, DrawTexture>.SetUp(shader_default, Main.graphics.GraphicsDevice);
             DrawBatchSystem<VertexPositionColor2Texture, DrawMultiTexture>.SetUp(shader_masked, Main.graphics.GraphicsDevice);
@@ -162,8 +162,11 @@ namespace Sweet_Transit.GameData
             // Build mode shows the world through the grayscale shader, so it is reapplied after a
             // reload in place of the default.
             if (Main.World != null && Main.World.Build_mode)
+            {
+                ForceSetDefaultShaders(Main.batch_system);
                 SetBuildModeShaders(Main.batch_system);
-            else SetDefaultShaders(Main.batch_system);
+            }
+            else ForceSetDefaultShaders(Main.batch_system);
 
             Main.ui.SetMultiTextureShader(shader_multiply);
             DrawBatchSystem<VertexPositionColorTexture, DrawTexture>.SetUp(shader_default, Main.graphics.GraphicsDevice);
