@@ -148,7 +148,7 @@ namespace Sweet_Transit.GameData
 
             while (file == null)
             {
-                try { file = File.Open(path, FileMode.Open); }
+                try { file = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read); }
                 catch { }
             }
 
