@@ -83,7 +83,7 @@ namespace Sweet_Transit.GameData
             }
             catch
             {
-
+                Highscores = new Highscore[0];
             }
         }
         /// <summary>
