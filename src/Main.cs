@@ -571,7 +571,7 @@ namespace Sweet_Transit {
 				case SharpDX.Direct3D.FeatureLevel.Level_9_1:
 				case SharpDX.Direct3D.FeatureLevel.Level_9_2: {
 					AtlasMaker.max_size = 2048;
-					settings.texture_resolution = TextureResolution.Medium;
+					if(settings != null) settings.texture_resolution = TextureResolution.Medium;
 				} break;
 				case SharpDX.Direct3D.FeatureLevel.Level_9_3: {
 					AtlasMaker.max_size = 4096;
