@@ -91,7 +91,7 @@ namespace Sweet_Transit.UIPresets
             var keyframes = new Timeline();
             keyframes.AddKeyframe(new Keyframe(to, curve), seconds);
             keyframes.OnInterpolate = InterpolateZoom;
-            keyframes.GetFirstKey = (control) => control.Local_zoom;
+            keyframes.GetFirstKey = (control) => control.Zoom_local;
             animation.SetKeyframes(keyframes);
 
             return animation;

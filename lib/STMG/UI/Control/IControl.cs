@@ -121,8 +121,6 @@ namespace STMG.UI.Control
             set => rectangle.local.zoom = value;
         }
 
-        public float Local_zoom => rectangle.local.zoom;
-
         public FloatSpace Margin_local
         {
             get => (object)rectangle.local.margin == null ? new FloatSpace(0) : rectangle.local.margin;
