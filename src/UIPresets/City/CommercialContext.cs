@@ -89,6 +89,8 @@ namespace Sweet_Transit.UIPresets.City
             // below are null and must not be touched.
             if (entity.Speed <= 0) { return; }
 
+            GetEfficiency();
+
             if (user.Producing && Main.World.state == GameWorld.State.Play)
             {
                 //Gear animation
