@@ -24,7 +24,7 @@ namespace Sweet_Transit.UIPresets.Console
 
             if(arguments.Length == 0)
             {
-                console.WriteLine(Main.World.resource_cheats.ToString());
+                console.WriteLine(Main.data.Localization.show_key.ToString());
                 return;
             }
 
