@@ -67,6 +67,11 @@ namespace Sweet_Transit.UIPresets.Console
             else if (arguments[0] == "window")
             {
                 // Needs two arguments after "window"; sizes of 100 or less are ignored.
+                if (arguments.Length < 3)
+                {
+                    console.WriteLine("Usage: window <width> <height>");
+                    return;
+                }
                 int x = STVisual.Utility.EquationParser.GetInt(arguments[1]);
                 int y = STVisual.Utility.EquationParser.GetInt(arguments[2]);
 
