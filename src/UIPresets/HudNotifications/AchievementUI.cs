@@ -93,6 +93,7 @@ namespace Sweet_Transit.UIPresets.HudNotifications
 
 			var open_animation = AnimationPresets.Opacity(1f, 0.2f, Keyframe.EaseIn);
 			open_animation.Add(AnimationPresets.Location(new(0f, -Height), 0.2f, Keyframe.EaseIn));
+			main_panel.SetAnimation(open_animation);
 
 			grid = new Grid(ContentRectangle.Stretched, 2, 6);
 			grid.SetColumn(0, SizeType.Independent, 500f);
