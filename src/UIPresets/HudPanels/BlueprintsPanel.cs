@@ -683,9 +683,9 @@ namespace Sweet_Transit.UIPresets.HudPanels
             {
                 BlueprintFolder item = selected.Item as BlueprintFolder;
 
-                // The target path is built by replacing the folder name inside its full path;
-                // every occurrence of the name in the path is replaced, not only the last segment.
-                if (folder_name.Text != item.Name && Directory.Exists(item.Path.Replace(item.Name, folder_name.Text)))
+                // The target path is the one Save moves the folder to: its parent path with the
+                // new name as the last segment.
+                if (folder_name.Text != item.Name && Directory.Exists(item.Path.Substring(0, item.Path.LastIndexOf(Path.DirectorySeparatorChar) + 1) + folder_name.Text))
                 {
                     folder_name.Color = LabelPresets.Color_red;
                     return;
@@ -786,7 +786,7 @@ namespace Sweet_Transit.UIPresets.HudPanels
                 else
                 {
                     BlueprintFolder item = selected.Item as BlueprintFolder;
-                    item.SetPath(item.Path.Replace(item.Name, folder_name.Text));
+                    item.SetPath(item.Path.Substring(0, item.Path.LastIndexOf(Path.DirectorySeparatorChar) + 1) + folder_name.Text);
                 }
             }
             catch
@@ -923,23 +923,21 @@ namespace Sweet_Transit.UIPresets.HudPanels
 
         private void AddNew(string code)
         {
-            // Picks the first free name blueprint_1, blueprint_2, and so on, in the folder shown
-            // when the button was pressed.
-            string name = "blueprint_1";
-            if (File.Exists(BlueprintItem.GetPath(folder.Last, name)))
-            {
-                int i = 2;
-                while (File.Exists(BlueprintItem.GetPath(folder.Last, name = $"blueprint_{i}"))) i++;
-            }
-
-            // Then climbs out of locked folders, since files cannot be written there; the free
-            // name was checked against the starting folder, so after climbing it may match an
-            // existing file.
+            // First climbs out of locked folders, since files cannot be written there.
             folder.Last.Validate();
             while (folder.Last.Locked && folder.Count > 1)
             {
                 folder.Count--;
                 folder.Last.Validate();
+            }
+
+            // Then picks the first free name blueprint_1, blueprint_2, and so on, in the folder
+            // the file will be written to.
+            string name = "blueprint_1";
+            if (File.Exists(BlueprintItem.GetPath(folder.Last, name)))
+            {
+                int i = 2;
+                while (File.Exists(BlueprintItem.GetPath(folder.Last, name = $"blueprint_{i}"))) i++;
             }
 
             BlueprintItem item = new BlueprintItem(name, folder.Last);
