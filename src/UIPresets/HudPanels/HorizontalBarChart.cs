@@ -282,7 +282,7 @@ public class HorizontalBarChart
 			// the lowest allowed value (200 - 400 = -200 in the example), so no empty space shows
 			// below the last row.
 			float max_y = MathF.Max(items_collection.Location_local.Y, content_size - used_size);
-			if (items_collection.Location_local.Y < max_y) return;
+			if (items_collection.Location_local.Y >= max_y) return;
 
 			items_collection.SetAnimation(AnimationPresets.Location(new Vector2(0, max_y), 0.1f, null));
 
