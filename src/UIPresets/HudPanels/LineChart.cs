@@ -50,8 +50,8 @@ namespace Sweet_Transit.UIPresets.HudPanels
 				if (items[i].Item.Entity == entity)
 				{
 					items[i].Highlight(1f);
-					// Stores an index into items, but Update sorts items, so after a sort this
-					// index can point at a different entry.
+					// Stores an index into items; Update sorts items and then finds this
+					// entry's new index.
 					priority = i;
 				}
 				else
@@ -92,8 +92,14 @@ namespace Sweet_Transit.UIPresets.HudPanels
 				}
 			}
 
+			ChartItem? highlighted = priority >= 0 ? items[priority] : null;
 			// Sorting uses Value from the Update calls above, so it must run after them.
 			Array.Sort(items);
+
+			if (highlighted != null)
+			{
+				priority = Array.IndexOf(items, highlighted);
+			}
 			int count = 0;
 
 			for (int i = 0; i < items.Length; i++)
