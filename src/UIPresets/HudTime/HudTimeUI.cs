@@ -93,7 +93,11 @@ namespace Sweet_Transit.UIPresets.HudTime
 		/// <summary> Disables world fake time </summary>
 		public static void DisableTimeControl()
 		{
-			if (UI is not null && Main.World.time.use_fake_time_of_day) { UI.ToggleTimeControl(); }
+			if (UI is not null && Main.World.time.use_fake_time_of_day)
+			{
+				if (UI.time_control is null) { Main.World.time.use_fake_time_of_day = false; }
+				else { UI.ToggleTimeControl(); }
+			}
 		}
 
 		/// <summary> Enables world fake time </summary>
