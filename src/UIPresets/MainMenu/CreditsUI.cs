@@ -34,6 +34,8 @@ public class CreditsUI
 
     Vector2 drag_offset;
 
+    bool closed;
+
     CreditsUI()
     {
         GetMainPanel();
@@ -50,6 +52,11 @@ public class CreditsUI
 
     void Close()
     {
+        if (closed)
+            return;
+        closed = true;
+
+        stack.OnUpdate -= LoadText;
         main_panel.CloseWithAnimation(true);
 
         // important to clean up them graphic !!
