@@ -1095,7 +1095,8 @@ namespace Sweet_Transit.UIPresets.MainMenu
 		{
 			// Gives the name relative to the save root, without the extension, which may include
 			// subfolders, for example "folder/name".
-			return selected.Replace(".save", "").Replace(Data.GetSaveGamePath(), "");
+			string name = selected.EndsWith(".save") ? selected.Substring(0, selected.Length - ".save".Length) : selected;
+			return name.Replace(Data.GetSaveGamePath(), "");
 		}
 
 		private bool ValidToSave(Label label)
