@@ -102,10 +102,10 @@ public class SavingUI
 
         //After time
         if (!reference.Finished || time_passed < 300) return;
+        main_control.OnUpdate -= Update;
 
         label.Text = Main.data.Localization.GetGeneral("saved");
-        // Runs every frame that passes the check, so it can fire more than once until the close
-        // animation removes the control.
+        // Runs once; the update handler is detached above before the close animation starts.
         after_save?.Invoke();
 
         //Animation
