@@ -554,13 +554,13 @@ namespace Sweet_Transit.UIPresets.MainMenu
         }
 
         /// <summary>
-        /// Finds any binding with the same key and modifiers, or a default KeyData (key 0) if none.
+        /// Finds any other binding with the same key and modifiers, or a default KeyData (key 0) if none.
         /// </summary>
         private KeyData KeyExists(KeyData key)
         {
             for (int i = 0; i < Main.keys.Key_data.Length; i++)
             {
-                if (Compare(key, Main.keys.Key_data[i]))
+                if (Main.keys.Key_data[i].array_id != key.array_id && Compare(key, Main.keys.Key_data[i]))
                 {
                     return Main.keys.Key_data[i];
                 }
