@@ -227,7 +227,7 @@ namespace Sweet_Transit.UIPresets
                 content.Location_local = new Vector2(content.Location_local.X, y);
             // Keeps the thumb inside the track even when the content was placed beyond the range.
             if (y < -max_vertical_scroll) y = -max_vertical_scroll;
-            float trackFactor = (vertical_thumb.Parent.Parent.Size_local.Y - vertical_thumb.Parent.Margin_local.Height - vertical_thumb.Size_local.Y) * (-y / max_vertical_scroll);
+            float trackFactor = (vertical_thumb.Parent.Parent.Size_local.Y - vertical_thumb.Parent.Margin_local.Height - vertical_thumb.Size_local.Y) * (max_vertical_scroll > 0 ? -y / max_vertical_scroll : 0);
             vertical_thumb.Location_local =  new Vector2(vertical_thumb.Location_local.X, trackFactor);
             
             OnScroll?.Invoke();
@@ -237,7 +237,7 @@ namespace Sweet_Transit.UIPresets
         {
             // Thumb length falls as the scroll range grows, then is clamped to min and, when max
             // is positive, to max.
-            float proportion = (main_control.Size_local.Y / max_vertical_scroll) * (main_control.Size_local.Y) * percent;
+            float proportion = max_vertical_scroll > 0 ? (main_control.Size_local.Y / max_vertical_scroll) * (main_control.Size_local.Y) * percent : main_control.Size_local.Y;
             proportion = proportion < min ? min : proportion;
 
             if (max > 0)
