@@ -422,6 +422,7 @@ public class Dropdown
                 items[a].control.Mouse_visible = true;
             }
 
+            item_count = items.Length;
             if (items.Length < max_items)
                 items_container.Size_local = new Vector2(0, item_height * items.Length);
             else
@@ -461,6 +462,8 @@ public class Dropdown
 
             items_collection.Size_local = new Vector2(0, item_height * item_count);
         }
+
+        UpdateScroll();
     }
 
 }
