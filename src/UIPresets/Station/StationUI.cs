@@ -954,7 +954,7 @@ namespace Sweet_Transit.UIPresets.Station
 				size = Math.Max(body.Location_local.Y, limit - size);
 				// Still inside the valid range, so the scroll position is kept instead of
 				// animating.
-				if (body.Location_local.Y < size)
+				if (body.Location_local.Y >= size)
 				{
 					return;
 				}
