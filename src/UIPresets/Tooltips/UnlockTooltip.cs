@@ -45,8 +45,8 @@ namespace Sweet_Transit.UIPresets.Tooltips
         }
 
         /// <summary>
-        /// The condition part is built without the unlock button, so the list below adds that
-        /// button only once.
+        /// The condition part is built without the unlock button and badge, so the list below
+        /// adds each only once.
         /// </summary>
         public static void AttachUnlockTree(IControl parent, ThresholdCondition condition)
         {
@@ -146,10 +146,11 @@ namespace Sweet_Transit.UIPresets.Tooltips
 
             }
 
-            AddAchievement(tooltip, condition);
+            // The cheats flag lets AttachUnlockTree keep the badge and button off this part,
+            // because the unlock list adds its own.
+            if (cheats)
+                AddAchievement(tooltip, condition);
 
-            // The cheats flag lets AttachUnlockTree keep the button off this part, because the
-            // unlock list adds its own.
             if (Main.World.edit_mode && cheats)
                 AddCheats(tooltip, condition);
 
