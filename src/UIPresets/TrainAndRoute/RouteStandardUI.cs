@@ -28,9 +28,9 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             GetAddDestination();
             Relocate();
 
-            // Layout and scroll range depend on the panel size, so they are rebuilt on every
+            // Layout and scroll range depend on the viewport size, so they are rebuilt on every
             // resize.
-            main_control.OnSizeChange += delegate { Relocate(); };
+            scroll.Main_control.OnSizeChange += delegate { Relocate(); };
         }
         public void UpdateDestinations()
         {
@@ -120,7 +120,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             {
                 // When the previous stop extends, this item is pulled up by 12 so the two overlap,
                 // and later items shift up with it.
-                if (Items.Count > 1 && i > 0 && route[i - 1].Extends)
+                if (Items.Count > 1 && i > 0 && Items[i - 1].Node.Extends)
                     pos_y -= 12;
 
                 // The dragged item keeps its slot position in y, but its control is not animated,
@@ -212,10 +212,10 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             // it.
             for (int i = Items.Count - 1; i >= 0; i--)
             {
-                int id = Find(Items[i].Node);
-                if (id == -1) RemoveNode(i);
-                else Items[i].SetId(id);
+                if (Find(Items[i].Node) == -1) RemoveNode(i);
             }
+            for (int i = 0; i < Items.Count; i++)
+                Items[i].SetId(Find(Items[i].Node));
 
             // Items are ordered by their new route index before any gaps are filled.
             Items.Sort((a, b) => a.Id < b.Id);
@@ -225,6 +225,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
                 {
                     var item = new RouteDestinationUI(route[i], i, this);
                     Items.Add(item);
+                    Items.Sort((a, b) => a.Id < b.Id);
                     main_control.Transfer(item.Main_control);
                 }
             }
