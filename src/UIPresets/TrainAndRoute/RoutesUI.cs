@@ -233,6 +233,10 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             }
 
             RoutesUI.Route = route;
+            if (main == null)
+            {
+                return;
+            }
             main.name.Text = route.name;
             main.GetStandard();
         }
