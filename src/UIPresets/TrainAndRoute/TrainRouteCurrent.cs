@@ -55,7 +55,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
         }
 
         //set queued ui
-        public void SetId(int id) { Id = id; label_id.Text = Id.ToString() + "."; }
+        public void SetId(int id) { Id = id; label_id.Text = (Id + 1).ToString() + "."; }
         public void InvalidateName() { SetName(); }
         public void InvalidateConditions() { ValidateConditionsHeight(); }
 
