@@ -1127,6 +1127,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
                     button_add.Enabled = false;
 
                     button_add.SetAnimation(AnimationPresets.Opacity(0, 0.15f));
+                    button_edit.SetAnimation(AnimationPresets.Opacity(1, 0.15f));
                 }
                 else if (user.Navigation.Route == null && button_close.Enabled)
                 {
@@ -1134,6 +1135,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
                     button_add.Enabled = Main.World.Limitations.Routes;
 
                     button_edit.SetAnimation(AnimationPresets.Opacity(0, 0.15f));
+                    button_add.SetAnimation(AnimationPresets.Opacity(1, 0.15f));
                 }
             };
 
