@@ -234,7 +234,7 @@ public class WagonContext : ContextTemplate
                 for (int i = 0; i < p_entity.Length; i++) {
                     // Types already in the lock are left out, so the list offers only a change.
                     if (!wagon.ContainsPassengerLock(p_entity[i].People.Entity.Type_id)) {
-                        p_items.Add(new(i, p_entity[i].People.Entity.Translated_name));
+                        p_items.Add(new(p_entity[i].People.Entity.Type_id, p_entity[i].People.Entity.Translated_name));
                     }
                 }
 
