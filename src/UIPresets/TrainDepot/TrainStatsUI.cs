@@ -45,8 +45,8 @@ namespace Sweet_Transit.UIPresets.TrainDepot {
 				front_power.Text = "";
 				back_power.Text = "";
 				// In the compact layout these two labels are never created and stay null, so every
-				// write to them must sit behind this same setting check.
-				if(!Main.settings.compact_ui) {
+				// write to them must first check that they exist.
+				if(braking_power != null) {
 					braking_power.Text = "";
 					mass.Text = "";
 				}
@@ -57,7 +57,9 @@ namespace Sweet_Transit.UIPresets.TrainDepot {
 			// numbers shown; e.g. 12.37 becomes 12.3 and still fits a depot of 12.34, which is
 			// also shown as 12.3.
 			float train_length = ((int)(item.GetTileLength() * 10)) / 10f;
-			depot_length = ((int)(depot_length * 10)) / 10f;
+			if(depot_length < float.MaxValue) {
+				depot_length = ((int)(depot_length * 10)) / 10f;
+			}
 
             if(train_length <= depot_length){
                 length_tiles.Color = LabelPresets.Color_silver;
@@ -79,7 +81,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot {
 			bridge_speed.Text = StrConversions.GetSpeed(item.GetBridgeSpeed());
 			front_power.Text = StrConversions.GetPower(item.GetFrontPower());
 			back_power.Text = StrConversions.GetPower(item.GetBackPower());
-			if(!Main.settings.compact_ui) {
+			if(braking_power != null) {
 				braking_power.Text = StrConversions.GetPower(item.GetBrakingPower());
 				mass.Text = StrConversions.GetMass(item.GetMass());
 			}
