@@ -352,7 +352,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
                         AddRemoveCost(users[i].Parent);
                     }
                     price_upkeep.Invert();
-                    AddCost(users.Count);
+                    AddCost(System.Math.Min(users.Count, count));
                     break;
                 default:
                     TrainData.WagonList item = (TrainData.WagonList)target_obj;
