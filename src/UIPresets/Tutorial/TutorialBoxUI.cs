@@ -103,9 +103,10 @@ namespace Sweet_Transit.UIPresets.Tutorial
         public void FinishAndClose()
         {
             finished = FinishState.ReadyToClose;
-            // This calls on_finish directly with no null check. If Finished() has already invoked
-            // and cleared it, this throws.
-            on_finish();
+            // on_finish is nulled after the call, so a later Finished() poll does not invoke it
+            // again.
+            on_finish?.Invoke();
+            on_finish = null;
             Close();
         }
         // Triggers the appearing animation & becomes the active task.
@@ -481,7 +482,7 @@ namespace Sweet_Transit.UIPresets.Tutorial
             // If any task is still open, the Next button only appears once the tasks complete.
             // Building is blocked at that point so the result is not changed before Next is
             // pressed.
-            if (!finish_invalid) on_finish_task = () => { Main.World.build_data.BlockBuild(); AddNextButton(); };
+            if (!finish_invalid) on_finish_task = () => { Main.World.build_data.BlockBuild(); AddNextButton(); AutoSize(); };
             else AddNextButton();
         }
         // Adds next-back button to the tutorial. If conditions are already met, then it just finishes, otherwise it displays next-back.
