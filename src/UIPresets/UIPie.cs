@@ -25,7 +25,7 @@ namespace Sweet_Transit.UIPresets
             {
                 if (graphics == value) return;
                 graphics = value;
-                // A changed sprite needs a redraw. Changing progress does not call MakeDirtyDraw.
+                // A changed sprite needs a redraw.
                 MakeDirtyDraw();
             }
         }
@@ -39,6 +39,7 @@ namespace Sweet_Transit.UIPresets
                 if (value < 0) progress = 0;
                 else if (value > 1) progress = 1;
                 else progress = value;
+                MakeDirtyDraw();
             }
         }
 
