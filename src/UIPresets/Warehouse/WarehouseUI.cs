@@ -188,7 +188,10 @@ public class WarehouseUI
 		{
 			if (containers[i] != null && containers[i].Container == container)
 			{
-				containers[i].Update(container, graph.Grows(i));
+				if (graph == null)
+					containers[i].Update(container);
+				else
+					containers[i].Update(container, graph.Grows(i));
 				return true;
 			}
 		}
