@@ -547,8 +547,8 @@ namespace Sweet_Transit.World
         /// </summary>
         private byte AchievementsDisabled()
         {
-            if (Main.World.Limitations.M_storage > 1f || Main.World.Limitations.M_taxes > 1f || Main.World.Limitations.M_build_cost > 1f
-                || Main.World.Limitations.M_upkeep > 1f || Main.World.threshold.Entity != Main.data.Thresholds[0])
+            if (Main.World.Limitations.M_storage > 1f || Main.World.Limitations.M_taxes > 1f || Main.World.Limitations.M_build_cost < 1f
+                || Main.World.Limitations.M_upkeep < 1f || Main.World.threshold.Entity != Main.data.Thresholds[0])
             {
                 if (Main.World.Limitations.M_storage > 2f || Main.World.Limitations.M_upkeep < 1f || Main.World.Limitations.M_build_cost < 0.5f)
                     return 2;
