@@ -238,12 +238,13 @@ public class BuildBridge : BuildMode
     }
 
     /// <summary>
-    /// Parts is only added to here, so this relies on Update having reset it to zero first.
+    /// Parts is recounted here from the buildable items, replacing the tile count set by the drag.
     /// </summary>
     public override void ValidateItems()
     {
         base.ValidateItems();
         valid = User is IBridgeHolder;
+        parts = 0;
         for (int i = 0; i < build_data.Items.Count; i++)
         {
             if (build_data.Items[i].Can_build)
