@@ -169,10 +169,10 @@ namespace Sweet_Transit.World.Build
             else if (entity is RoadEntity) return new RemoveRoad(Main.World.build_data);
             else if (entity is CityHallEntity) return new RemoveCity(Main.World.build_data, false);
             else if (entity is ResidentialBuildingEntity) return new RemoveStructure(Main.World.build_data, typeof(ResidentialBuildingUser), true, () => RemoveAction(items));
-            else if (entity is CommercialBuildingEntity) return new RemoveStructure(Main.World.build_data, typeof(CommercialBuildingEntity), false, () => RemoveAction(items));
-            else if (entity is ServiceBuildingEntity) return new RemoveStructure(Main.World.build_data, typeof(ServiceBuildingEntity), false, () => RemoveAction(items));
-            else if (entity is CityStorageEntity) return new RemoveStructure(Main.World.build_data, typeof(CityStorageEntity), false, () => RemoveAction(items));
-            else if (entity is CityDecorationEntity) return new RemoveStructure(Main.World.build_data, typeof(CityDecorationEntity), false, () => RemoveAction(items));
+            else if (entity is CommercialBuildingEntity) return new RemoveStructure(Main.World.build_data, typeof(CommercialBuildingUser), false, () => RemoveAction(items));
+            else if (entity is ServiceBuildingEntity) return new RemoveStructure(Main.World.build_data, typeof(ServiceBuildingUser), false, () => RemoveAction(items));
+            else if (entity is CityStorageEntity) return new RemoveStructure(Main.World.build_data, typeof(CityStorageUser), false, () => RemoveAction(items));
+            else if (entity is CityDecorationEntity) return new RemoveStructure(Main.World.build_data, typeof(CityDecorationUser), false, () => RemoveAction(items));
             else if (entity is ManMadeDecorEntity) return new RemoveManMadeDecor(Main.World.build_data);
             // Null means this entity type has no remover.
             return null;
