@@ -130,14 +130,14 @@ namespace Sweet_Transit.World.Build
         {
             // ApplyCost repeats the coin check because it charges the combined cost from the last
             // check; call Update first so those figures are current.
-            if (Main.World == null || !Main.World.loaded || Main.World.edit_mode || Main.World.warehouse == null || combined_coins_cost > Main.World.wealth.Coins)
+            if (Main.World == null || !Main.World.loaded || Main.World.edit_mode || combined_coins_cost > Main.World.wealth.Coins)
                 return;
             if (combined_coins_cost > 0)
                 Main.World.wealth.Remove(combined_coins_cost);
             else if (combined_coins_cost <= 0)
                 Main.World.wealth.Add(-combined_coins_cost);
             // An infinite warehouse still pays or receives coins, but its goods are never changed.
-            if (Main.World.warehouse.Infinite)
+            if (Main.World.warehouse == null || Main.World.warehouse.Infinite)
                 return;
             for (int i = 0; i < combined_cost.Count; i++)
                 WarehousesRemoveGoods(combined_cost[i]);
