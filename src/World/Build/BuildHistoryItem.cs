@@ -120,7 +120,7 @@ namespace Sweet_Transit.World.Build
 		}
 
 		/// <summary>
-		/// Treats an item as a duplicate when an earlier item refers to the same world user. It
+		/// Treats an item as a duplicate when an earlier item not yet marked invalid refers to the same world user. It
 		/// also marks that earlier item invalid, so the first of the pair drops out of later
 		/// Can_build checks, while the later one passes this test.
 		/// </summary>
@@ -130,7 +130,7 @@ namespace Sweet_Transit.World.Build
 
 			for (int i = 0; i < id; i++)
 			{
-				if (items[i].world_user == items[id].world_user)
+				if (!items[i].invalid && items[i].world_user == items[id].world_user)
 				{
 					items.Items[i].invalid = true;
 					return true;
