@@ -143,7 +143,7 @@ namespace Sweet_Transit.World.Build
 			data.direction = build_data.direction;
 			// The station position is kept so GetParent can find the station again through its
 			// tile.
-			data.buffer = Main.World.selected.User_parent.position;
+			data.buffer = station.position;
 			data.invalid = !Valid(tile, station);
 
 			if (data.invalid)
