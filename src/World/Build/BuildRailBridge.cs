@@ -155,6 +155,7 @@ namespace Sweet_Transit.World.Build
             // Counts buildable items into parts. The later loop uses parts to find the first and
             // last non-dummy items, which are the ones that must pass the ramp test.
             int buffers = 0;
+            parts = 0;
             for (int i = 0; i < build_data.Items.Count; i++)
             {
                 if (!build_data.Items[i].Can_build)
