@@ -810,7 +810,8 @@ namespace Sweet_Transit.World.Build {
 						nodes[i].path_cost = current_node.path_cost + GetRailDistance(nodes[i].variation);
 						nodes[i].goal_cost = GetPreciseTargetDistance(nodes[i].tile.Position, goal.tile.Position);
 						nodes[i].parent = current_node;
-						open_set.Add(nodes[i]);
+						lock(open_set)
+							open_set.Add(nodes[i]);
 					}
 				}
 			}
