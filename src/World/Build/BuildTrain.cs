@@ -95,25 +95,25 @@ public class BuildTrain : BuildMode
     }
     public override void ValidateItems()
     {
-        // Only item 0 is checked, on every pass of the loop.
+        // Each item that sits on rails is checked.
         if (avoid_validation) return;
 
         var items = build_data.Items;
         for (int i = 0; i < items.Count; i++)
         {
-            if (build_data.Items[0].world_user is IRailsUser user)
+            if (build_data.Items[i].world_user is IRailsUser user)
             {
                 if (train == null)
                 {
                     train = user.Connection_start.signal_segment.Train ?? user.Connection_end.signal_segment.Train;
                     // On a segment that already holds a train, a standalone wagon preview is
                     // marked invalid.
-                    items.Items[0].invalid = train != null;
+                    items.Items[i].invalid = train != null;
                 }
                 else
                 {
                     // Both ends of the rails must be reservable by the existing train.
-                    items.Items[0].invalid = !user.Connection_start.signal_segment.CanReserve(train) || !user.Connection_end.signal_segment.CanReserve(train);
+                    items.Items[i].invalid = !user.Connection_start.signal_segment.CanReserve(train) || !user.Connection_end.signal_segment.CanReserve(train);
                 }
             }
         }
