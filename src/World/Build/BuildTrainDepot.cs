@@ -38,6 +38,7 @@ public class BuildTrainDepot : BuildMode
 
         parts = 0;
         valid = true;
+        front = null;
 
         Vector3 start = WorldChunkHandler.ClampToTile(Main.mouse.mouse_world_left);
         // Dragging only starts once the pressed point and the mouse are on different tiles;
