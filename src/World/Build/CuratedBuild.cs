@@ -236,8 +236,8 @@ namespace Sweet_Transit.World.Build
         {
             for (int i = 0; i < data.Children.Count; i++)
             {
-                // Reads Children[0] of each group, so a group with no children would fail here.
-                if (data.Children[i].Children[0].GetString("entity") == entity && data.Children[i].GetBool("remove") == remove)
+                // Reads Children[0] of each group, so groups with no children are passed over.
+                if (data.Children[i].Children.Count > 0 && data.Children[i].Children[0].GetString("entity") == entity && data.Children[i].GetBool("remove") == remove)
                 {
                     return data.Children[i];
                 }
