@@ -54,7 +54,7 @@ public class RemoveDeco : BuildMode
         {
             if (CanRemove((WorldUser)collisions[i].user))
             {
-                build_data.Remove_items.Add(new BuildItemSettings { world_user = (WorldUser)collisions[i].user });
+                AddDeco(collisions[i].user as DecoUser);
             }
         }
         build_data.build_cost_ui.AddItems(build_data.Items, false);
