@@ -13,7 +13,7 @@ public class RemoveFactoryExpansionUser : RemoveStructure
 
     public override void Apply()
     {
-        FactoryUser factory = GetFactory();
+        FactoryUser factory = build_data.Remove_items.Count == 0 ? null : GetFactory();
         // Needs both an item and a resolvable factory; either missing makes the whole apply a
         // no-op.
         if (build_data.Remove_items.Count == 0 || factory == null)
