@@ -299,9 +299,10 @@ namespace Sweet_Transit.World.Build
                     !Main.World.threshold.Bridges[bridge.entity.Threshold_id].Unlocked) return false;
                 Main.World.build_data.SetBuildMode(BuildID.Bridge, bridge.entity.Threshold_id);
             }
+            else return false;
 
-            // This is reached by every matched type and also by a type that matched none of the
-            // cases, which still returns true.
+            // This is reached by every matched type; a type that matched none of the cases
+            // returns false above.
             BuildHud.List_type = BuildHud.ListType.Selection;
             BuildHud.Reopen();
             return true;
