@@ -143,7 +143,8 @@ namespace Sweet_Transit.World.Build
             // treated as a build item.
             if (build_data.Remove_items.Count > 0 && build_data.Remove_items[0].entity is RoadEntity) build_data.Remove_items.CopyTo(build_data.Items);
 
-            // Assumes at least one item; the first item's entity becomes the mode's target.
+            // With no items there is nothing to validate; otherwise the first item's entity becomes the mode's target.
+            if (build_data.Items.Count == 0) return;
             entity = build_data.Items[0].entity;
 
             for (int i = 0; i < build_data.Items.Count; i++)
