@@ -102,6 +102,7 @@ namespace Sweet_Transit.World
             {
                 this.position = position;
                 this.zoom = zoom;
+                Name = name;
 
                 // Each segment takes 5 time units by default.
                 time = 5;
