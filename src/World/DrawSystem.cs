@@ -139,6 +139,10 @@ namespace Sweet_Transit.World
 
 		public void PrepareDraw(DrawBatchSystem<VertexPositionColorTexture, DrawTexture> batch_system, Camera camera, int width, int height, RenderTarget2D output)
 		{
+			if (sound_merge_action != null && !sound_merge_action.Finished)
+			{
+				sound_merge_action.Complete(ErrorHandler.CheckForCrash);
+			}
 			Clear();
 			this.batch_system = batch_system;
 			this.camera = camera;
