@@ -1370,6 +1370,8 @@ namespace Sweet_Transit.World
                 length = this.trains.count;
             }
 
+            GameWorld.action_references.EnsureCapacity(GameWorld.action_references.Count + length);
+
             for (int i = 0; i < length; i++)
             {
                 int t = i;
@@ -2184,7 +2186,7 @@ namespace Sweet_Transit.World
                 {
                     ConsoleUI.Toggle();
                 }
-                else if (Main.keys.GetKey(Keys.D, KeyState.Pressing)) // Reload sprites.
+                else if (Main.keys.GetKey(Keys.D, KeyState.Pressing) && Data.DevTools()) // Reload sprites.
                 {
                     Main.data.Entity_sprites.ReloadStsi();
                     Main.data.Shape_sprites.ReloadStsi();
