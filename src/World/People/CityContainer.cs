@@ -484,6 +484,7 @@ namespace Sweet_Transit.World.People
 			// Item contents are not saved; only the array size is restored.
 			items = new Person[stream];
 			int spaces_length = stream;
+			spaces = new GrowArray<Space>(8);
 			spaces.EnsureCapacity(spaces_length);
 
 			for (int i = 0; i < spaces_length; i++)
