@@ -99,8 +99,8 @@ namespace Sweet_Transit.World.People
 				}
 			}
 
-			// An empty container divides by zero.
-			return val / Count;
+			// An empty container gives zero.
+			return Count > 0 ? val / Count : val;
 		}
 
 		/// <summary>
