@@ -361,7 +361,7 @@ namespace Sweet_Transit.World.People
             int buildings_analized = 0;
             while (buildings_analized < buildings.count)
             {
-                n = (n + 1) % buildings.count;
+                n = (n + 1) % buildings.Capacity;
                 // Empty slots do not count toward buildings_analized, so the loop ends after
                 // exactly buildings.count filled slots have been checked.
                 if (buildings[n] == null) continue;
@@ -400,7 +400,11 @@ namespace Sweet_Transit.World.People
                                         // A new destination is picked per person, since the
                                         // request just added changes the scores.
                                         city = GetACity();
-                                        if (city == Provide_rest) return;
+                                        if (city == Provide_rest)
+                                        {
+                                            residence.locked = false;
+                                            return;
+                                        }
                                     }
                                 }
                             }
@@ -836,7 +840,7 @@ namespace Sweet_Transit.World.People
                                 n = GetTraveler(navigation.Route, travelers[track], n, types);
                                 if (n == -1) break;
                             }
-                            if (amount__ == 0) break;
+                            if (amount__ == 0 || with.Full) break;
                         }
                     }
                     track++;
@@ -866,7 +870,7 @@ namespace Sweet_Transit.World.People
                                 n = GetTravelerIndirect(navigation.Route, travelers[track], n, types);
                                 if (n == -1) break;
                             }
-                            if (amount__ == 0) return made_transfers;
+                            if (amount__ == 0 || with.Full) return made_transfers;
                         }
                     }
                     track++;
