@@ -119,6 +119,9 @@ namespace Sweet_Transit.World.People {
                     // resting and working totals lose this person exactly once.
                     if (!city.items[i].Alive) { // Starved to death.
                         Count--;
+                        if (last > i) {
+                            last = i;
+                        }
                         city.ChangePeople(-1, type);
                         if (city[i].At_residence) {
                             city.ChangeResting(-1, type);
@@ -140,14 +143,19 @@ namespace Sweet_Transit.World.People {
             bool found = false;
             for (int i = space.position; i < space.End; i++) {
                 if (city[i].Alive && city.items[i].At_residence) {
+                    byte old_rest = city[i].Rest;
+                    city.items[i].ChangeRest(amount);
                     if (!city[i].Alive) { // Starved to death.
                         Count--;
+                        if (last > i) {
+                            last = i;
+                        }
                         city.ChangePeople(-1, type);
-                        city.ChangeResting(-1, type);
+                        if (old_rest < 255) {
+                            city.ChangeResting(-1, type);
+                        }
                     }
                     else {
-                        byte old_rest = city[i].Rest;
-                        city.items[i].ChangeRest(amount);
                         if (city[i].Rest == 255) {
                             if (city[i].Rest != old_rest) {
                                 city.ChangeResting(-1, type);
