@@ -168,9 +168,9 @@ namespace Sweet_Transit.World.Pollution
 			// 1, starting at tile 16 + 16 * tiles_size.X.
 			int start = ((id % dirty_size.X) * tiles_per_dirty) + ((id / dirty_size.X) * tiles_size.X * tiles_per_dirty);
 
-			for (int x = 0; x < tiles_per_dirty; x++)
+			for (int x = 0; x < tiles_per_dirty && x < tiles_size.X; x++)
 			{
-				for (int y = 0; y < tiles_per_dirty; y++)
+				for (int y = 0; y < tiles_per_dirty && y < tiles_size.Y; y++)
 				{
 					UpdateTile(start + x + y * tiles_size.X);
 				}
@@ -185,9 +185,9 @@ namespace Sweet_Transit.World.Pollution
 		{
 			int start = ((id % dirty_size.X) * tiles_per_dirty) + ((id / dirty_size.X) * tiles_size.X * tiles_per_dirty);
 
-			for (int x = 0; x < tiles_per_dirty; x++)
+			for (int x = 0; x < tiles_per_dirty && x < tiles_size.X; x++)
 			{
-				for (int y = 0; y < tiles_per_dirty; y++)
+				for (int y = 0; y < tiles_per_dirty && y < tiles_size.Y; y++)
 				{
 					if (tiles[start + x + y * tiles_size.X].UpdateEnd())
 					{
