@@ -31,7 +31,7 @@ namespace Sweet_Transit.World.Pollution
 		/// </summary>
 		public void Update()
 		{
-			// Producer change is added to the buffer here and again in UpdateEnd.
+			// Producer change is added to the buffer here and applied in UpdateEnd.
 			buffer += change;
 		}
 
@@ -42,7 +42,7 @@ namespace Sweet_Transit.World.Pollution
 		{
 			float previous = Amount;
 			// Amount never goes below zero; the buffer empties every end stage.
-			Amount = MathF.Max(Amount + buffer + change, 0);
+			Amount = MathF.Max(Amount + buffer, 0);
 			buffer = 0;
 			// Changes of 0.01 or less count as settled, which lets the system finish.
 			return MathF.Abs(previous - Amount) > 0.01f;
