@@ -76,6 +76,7 @@ namespace Sweet_Transit.World.Power
 
 			producers.Remove(producer);
 			producer.system = null;
+			dirty = true;
 		}
 
 		/// <summary>
@@ -135,7 +136,7 @@ namespace Sweet_Transit.World.Power
 		/// </summary>
 		private void CalculateDemand()
 		{
-			// The demand list is rebuilt only when flagged, in Add.
+			// The demand list is rebuilt only when flagged, in Add and Remove.
 			if (dirty)
 			{
 				list = DemandList.GetList(producers);
