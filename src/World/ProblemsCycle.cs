@@ -63,19 +63,22 @@ public class ProblemsCycle
     /// </summary>
     public WorldUser GetTheNextProblem()
     {
-        if (items.Count == 0) return null;
-        // The modulo keeps last in range after Unregister shrinks the list.
-        int next_id = last % items.Count;
+        lock (this)
+        {
+            if (items.Count == 0) return null;
+            // The modulo keeps last in range after Unregister shrinks the list.
+            int next_id = last % items.Count;
 
-        if (items[next_id].Finished)
-        {
-            items[next_id].Invalidate();
-            last = (last % items.Count + 1) % items.Count;
-            return items[last].GetNextItem();
-        }
-        else
-        {
-            return items[next_id].GetNextItem();
+            if (items[next_id].Finished)
+            {
+                items[next_id].Invalidate();
+                last = (last % items.Count + 1) % items.Count;
+                return items[last].GetNextItem();
+            }
+            else
+            {
+                return items[next_id].GetNextItem();
+            }
         }
     }
 
