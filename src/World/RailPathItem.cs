@@ -29,15 +29,18 @@ public struct RailPathItem
         // A side with no signal segment cannot be reserved.
         if (reservation_start.Segment == null || reservation_end.Segment == null) return false;
 
-        // Both ends are checked and pre-reserved under one lock, so no other train can take one
+        // Both ends are checked and pre-reserved under the rail's lock, so no other train can take one
         // end in between; both ends or neither are reserved.
-        lock (reservation_start.Segment)
+        lock (Connection.Parent)
         {
-            if (reservation_start.CanReserve(train) && reservation_end.CanReserve(train))
+            lock (reservation_start.Segment)
             {
-                reservation_start.PreReserve(train);
-                reservation_end.PreReserve(train);
-                return true;
+                if (reservation_start.CanReserve(train) && reservation_end.CanReserve(train))
+                {
+                    reservation_start.PreReserve(train);
+                    reservation_end.PreReserve(train);
+                    return true;
+                }
             }
         }
 
