@@ -223,11 +223,13 @@ namespace Sweet_Transit.World
 		{
 			public RailSignalUser Signal { get; private set; }
 			public bool Reserved { get; private set; }
+			private Train train;
 
 			public Reservation(RailSignalUser signal)
 			{
 				Signal = signal;
 				Reserved = false;
+				train = null;
 			}
 
 			/// <summary>
@@ -245,6 +247,7 @@ namespace Sweet_Transit.World
 				if (segment.Segment != null && segment.CanReserve(train))
 				{
 					Reserved = true;
+					this.train = train;
 					segment.Reserve(train);
 				}
 			}
@@ -265,12 +268,13 @@ namespace Sweet_Transit.World
 				}
 
 				TrainReservationWrap segment = Signal.GetFrontConnection().signal_segment;
-				if (segment.Reserved)
+				if (segment.Reserved && segment.Train == train)
 				{
-					// Releases whichever train currently holds the segment, not necessarily the
-					// one reserved through this entry.
+					// Releases the segment only while it is still held by the train reserved
+					// through this entry.
 					segment.Unreserve(segment.Train);
 				}
+				train = null;
 			}
 		}
 	}
