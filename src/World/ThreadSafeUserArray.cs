@@ -29,7 +29,7 @@ public class ThreadSafeUserArray<T> where T : WorldUser
     public int Capacity => items.Length;
 
     public ThreadSafeUserArray(int initial_count = 8) => items = new T[initial_count];
-    public ThreadSafeUserArray(SavingHeader header, ReadingStream stream) => SetData(header, stream);
+    public ThreadSafeUserArray(SavingHeader header, ReadingStream stream) : this() => SetData(header, stream, true);
 
     public T this[int i] => items[i];
 
