@@ -449,8 +449,8 @@ namespace Sweet_Transit.World
             LockUp(Train_depots);
             LockUp(Warehouses);
             LockUp(Warehouse_expansions);
-            // Distribution centers and blueprints are not locked here, so they keep their state
-            // across a threshold change.
+            LockUp(Distribution_centers);
+            LockUp(Blueprints);
             LockUp(Goods);
             LockUp(People);
         }
