@@ -105,7 +105,7 @@ namespace Sweet_Transit.World.TrainData
                         {
                             // The start rail is the one exception: when it is behind a signal the
                             // front has not yet passed, it is left unreserved on purpose.
-                            if (i != start || !(rails[i].Signals > 0 && FrontRailPastSignal(i)))
+                            if (i != start || !(rails[i].Signals > 0 && !FrontRailPastSignal(i)))
                             {
                                 RecalculateReservation(start, end);
                                 return;
