@@ -212,7 +212,7 @@ namespace Sweet_Transit.World.TrainData
                 {
                     Node other = node.GetNext(connection, GetClosestStation(connection.Position, station.Name), train, station);
                     if (other == null)
-                        break;
+                        continue;
                     if (!other.connection.signal_segment.CanReserve(train))
                         clear = true;
                     if (!other.Rail.ConnectsToStation(station))
@@ -276,7 +276,7 @@ namespace Sweet_Transit.World.TrainData
                 if (next.connection.Connections != null)
                     foreach (RailsConnection connection in next.connection.Connections)
                     {
-                        Node node = next.GetNextCheap(connection, start.Parent.User.position);
+                        Node node = next.GetNextCheap(connection, end.Parent.User.position);
                         if (node == null || close.Contains(node))
                             continue;
                         open.Add(node);
