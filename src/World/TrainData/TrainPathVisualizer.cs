@@ -68,6 +68,7 @@ namespace Sweet_Transit.World.TrainData
 
         private void DrawMap(Camera camera, DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, Color color)
         {
+            RouteTraceUser[] users = this.users;
             if (users == null)
             {
                 // The draw hook removes itself once there is nothing left to draw.
