@@ -35,6 +35,9 @@ namespace Sweet_Transit.World.TrainData {
         public void PreReserve(Train train) {
             lock(this) {
                 if(CanReserve(train)) {
+                    if(Train != train) {
+                        Amount = 0;
+                    }
                     Train = train;
                 }
             }
@@ -46,11 +49,14 @@ namespace Sweet_Transit.World.TrainData {
                 }
                 // Lights change only on the move from 0 to 1 reservation; later reserves by the
                 // same train just add to the count.
-                if(Amount == 0) {
-                    segment.UpdateSignalLights();
+                if(Train != train) {
+                    Amount = 0;
                 }
                 Train = train;
                 Amount += 1;
+                if(Amount == 1) {
+                    segment.UpdateSignalLights();
+                }
             }
         }
         public void Unreserve(Train train, SignalSegment segment) {
