@@ -230,10 +230,11 @@ namespace Sweet_Transit.World.TrainData
 
         public void SetDestinationAction(TrainRoute route, Action action)
         {
+            Action old_action = Destination_action;
             Destination_action = action;
-            // Revalidates when either the old or the new action is SwapTravelers, because the old
-            // value has already been overwritten before the check.
-            if (Destination_action == Action.SwapTravelers || action == Action.SwapTravelers)
+            // Revalidates when either the old or the new action is SwapTravelers; the old value is
+            // kept before it is overwritten.
+            if (old_action == Action.SwapTravelers || action == Action.SwapTravelers)
             {
                 route.ValidateTravelRoute();
             }
