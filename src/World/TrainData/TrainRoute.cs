@@ -192,6 +192,7 @@ namespace Sweet_Transit.World.TrainData {
             RemoveFromStations();
             int index = route.Find((x) => { return x == item; });
             if(index == -1) {
+                AddToStations();
                 return;
             }
             route.RemoveAt(index);
@@ -211,6 +212,8 @@ namespace Sweet_Transit.World.TrainData {
             }
             if(travel_route) {
                 ValidateTravelRoute();
+            } else {
+                AddToStations();
             }
         }
         public void Connect(TrainNavigation user) {
