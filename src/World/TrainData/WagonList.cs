@@ -39,7 +39,7 @@ namespace Sweet_Transit.World.TrainData
         /// </summary>
         public void SetPassengers(byte[] passengers = null)
         {
-            if (passengers == null || entity.Passengers.Length == 1)
+            if (passengers == null || entity == null || entity.Passengers.Length == 1)
             {
                 People_lock = null;
                 return;
