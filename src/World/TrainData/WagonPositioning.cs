@@ -153,11 +153,13 @@ namespace Sweet_Transit.World.TrainData
                         }
                         else
                         {
-                            target = GetNextPathTarget();
-                            if (target == null)
+                            RailsConnection next = GetNextPathTarget();
+                            if (next == null)
                             {
+                                point = 0;
                                 break;
                             }
+                            target = next;
                         }
                         // A piece entered from its start side measures distance from the far end,
                         // so the overflow is turned into Total_distance minus the overflow.
@@ -182,11 +184,13 @@ namespace Sweet_Transit.World.TrainData
                         }
                         else
                         {
-                            target = GetNextPathTarget();
-                            if (target == null)
+                            RailsConnection next = GetNextPathTarget();
+                            if (next == null)
                             {
+                                point = target.Parent.Total_distance;
                                 break;
                             }
+                            target = next;
                         }
 
                         if (target.Start)
