@@ -24,8 +24,8 @@ namespace Sweet_Transit.World.TrainData
         public WaitUntilCondition(DefValueArray definition)
         {
             Is_and = definition.GetBool("and", false);
-            // Read with GetInt, so a fractional time in a definition is truncated.
-            time = definition.GetInt("time", 0);
+            // Read with GetFloat, so a fractional time in a definition is kept.
+            time = definition.GetFloat("time", 0f);
         }
 
         //Functions
