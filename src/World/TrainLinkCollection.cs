@@ -120,18 +120,21 @@ namespace Sweet_Transit.World
         }
 
         /// <summary>
-        /// Reads without the lock used by Add and Remove.
+        /// Reads under the same lock used by Add and Remove.
         /// </summary>
         public void Draw(Camera camera, DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer)
         {
-            ushort count = 0;
+            lock(this) 
+            {
+                ushort count = 0;
 
-            for (ushort i = 0; count < this.count; i++)
-                if (items[i].Valid) 
-                {
-                    count++;
-                    items[i].Train.DrawMap(camera, layer);
-                }
+                for (ushort i = 0; count < this.count; i++)
+                    if (items[i].Valid) 
+                    {
+                        count++;
+                        items[i].Train.DrawMap(camera, layer);
+                    }
+            }
         }
     }
 }
