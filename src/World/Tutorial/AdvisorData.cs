@@ -563,7 +563,7 @@ internal class AdvisorLogistics
         StationUser? u = Main.World.selected.User as StationUser;
         if (u != null && u.entity.Platforms.Length > 0)
         {
-            advisor.Tooltip.AddCurationHelp(BuildID.FactoryExpansion, (StationPlatformEntity)u.entity.Platforms[0]);
+            advisor.Tooltip.AddCurationHelp(BuildID.StationPlatform, (StationPlatformEntity)u.entity.Platforms[0]);
         }
     }
 
