@@ -331,6 +331,16 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 
 	private bool ActionsCompleted()
 	{
+		if (!NewCompleted())
+		{
+			GoBack();
+			return false;
+		}
+		FindRoute();
+		if (route != RoutesUI.Route)
+		{
+			return false;
+		}
 		// Both stations must still be on the route. Otherwise the lesson drops back a step.
 		if (!DestinationsCompleted(Main.World.cities[0].Connected_stations[0]) || !DestinationsCompleted(Main.World.factories[2].Connected_stations[0]))
 		{
@@ -400,9 +410,13 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 
 	private bool ConditionsCompleted()
 	{
+		BasicsTutorialSystem.Steps _step = system.step;
 		if (!ActionsCompleted())
 		{
-			GoBack();
+			if (system.step == _step && route == RoutesUI.Route)
+			{
+				GoBack();
+			}
 			return false;
 		}
 		FindRoute();
@@ -474,9 +488,13 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 
 	private bool AssignCompleted()
 	{
+		BasicsTutorialSystem.Steps _step = system.step;
 		if (!ConditionsCompleted())
 		{
-			GoBack();
+			if (system.step == _step && route == RoutesUI.Route)
+			{
+				GoBack();
+			}
 			return false;
 		}
 		FindRoute();
