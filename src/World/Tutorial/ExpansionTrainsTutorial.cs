@@ -373,7 +373,7 @@ namespace Sweet_Transit.World.Tutorial
             }
             else if (!TrainDepotCompleted() || TrainPresetUI.main.Item == null)
                 return GetTrainDepotText();
-            else if (flag < 2)
+            else if (flag < 2 || flag == 200)
             {
                 if (flag < 1 || flag > 2)
                 {
@@ -700,11 +700,10 @@ namespace Sweet_Transit.World.Tutorial
 
         private StationUser GetVillageStation()
         {
-            // The loops run to Capacity and call GetAttached on every slot without a null check,
-            // so every slot up to Capacity is expected to hold a station. Returns null when no
-            // station matches.
+            // The loops run to Capacity and skip empty slots. Returns null when no station
+            // matches.
             for (int i = 0; i < Main.World.stations.Capacity; i++)
-                if (Main.World.stations[i].GetAttached() is CityHallUser)
+                if (Main.World.stations[i] != null && Main.World.stations[i].GetAttached() is CityHallUser)
                     return Main.World.stations[i];
 
             return null;
@@ -713,7 +712,7 @@ namespace Sweet_Transit.World.Tutorial
         private StationUser GetWarehouseStation()
         {
             for (int i = 0; i < Main.World.stations.Capacity; i++)
-                if (Main.World.stations[i].GetAttached() == Main.World.warehouse)
+                if (Main.World.stations[i] != null && Main.World.stations[i].GetAttached() == Main.World.warehouse)
                     return Main.World.stations[i];
 
             return null;
