@@ -387,11 +387,19 @@ namespace Sweet_Transit.World.Tutorial
             {
                 Main.World.threshold.Rail_signals[Main.data.RailSignals["rail_signal"].Threshold_id].Unlock();
             }
+            else
+            {
+                Main.World.threshold.Rail_signals[Main.data.RailSignals["rail_signal"].Threshold_id].Lock();
+            }
 
             // The chain signal is unlocked from ChainIntro on, except in ObjRail.
             if (step >= Steps.ChainIntro && step != Steps.ObjRail)
             {
                 Main.World.threshold.Rail_signals[Main.data.RailSignals["rail_chain_signal"].Threshold_id].Unlock();
+            }
+            else
+            {
+                Main.World.threshold.Rail_signals[Main.data.RailSignals["rail_chain_signal"].Threshold_id].Lock();
             }
 
             BuildHud.OnUnlock();
