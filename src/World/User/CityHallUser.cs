@@ -864,7 +864,7 @@ namespace Sweet_Transit.World.User
 			if (!all)
 				return _sum;
 			else
-				return _sum + GetServicesRevenue() + GetCommercialRevenue() + travelers;
+				return _sum + GetServicesRevenue() + GetCommercialRevenue() + travel_tax;
 		}
 		public int GetServicesRevenue()
 		{
