@@ -515,6 +515,8 @@ namespace Sweet_Transit.World.User
             // New reservation and outputs for the new entity. Reserved inputs and fractional
             // output progress are not carried over.
             inputs = new ContainerReservation(City, entity.Input);
+            last_output = new int[entity.Output.Length];
+            last_input = new int[entity.Input.Length];
             outputs = new Container[entity.Output.Length];
             outputs_factor = new float[outputs.Length];
             for (int i = 0; i < outputs.Length; i++)
