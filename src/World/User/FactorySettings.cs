@@ -595,9 +595,8 @@ namespace Sweet_Transit.World.User
 					continue;
 				}
 
-				// Index moves on twice here, so a building getting a worker also causes the next
-				// one to be skipped in this pass.
-				fitting_buildings[index++].workers++;
+				// Index moves on once here, so each building gets at most one worker in this pass.
+				fitting_buildings[index].workers++;
 
 				amount--;
 				index++;
