@@ -210,7 +210,7 @@ namespace Sweet_Transit.World.User
             // does not decrement again.
             Entity = null;
 
-            if (entity == null || entity.Dummy)
+            if (entity == null || entity.Dummy || Id_parent == int.MinValue)
                 return;
 
             lock(Main.World.threshold.Roads)
