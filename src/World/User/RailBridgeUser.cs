@@ -338,9 +338,9 @@ namespace Sweet_Transit.World.User
 			// The piece can go only if every bridge chained along both ends can go, together with
 			// the first non-bridge rail reached on each side.
 			bool res = RailsUtility.CanDestroyRail(this) && base.CanDestroy();
-			// An end with no links returns true at once and skips every check, including res.
+			// An end with no links returns at once with the result of the checks made so far.
 			if (Connection_end.Connections == null)
-				return true;
+				return res;
 
 			// The walk follows only the first link at each joint.
 			RailsConnection connect = Connection_end.Connections[0].GetOposite();
@@ -354,7 +354,7 @@ namespace Sweet_Transit.World.User
 			res &= RailsUtility.CanDestroyRail(connect.Parent);
 
 			if (Connection_start.Connections == null)
-				return true;
+				return res;
 			connect = Connection_start.Connections[0].GetOposite();
 			while (connect.Parent is RailBridgeUser)
 			{
