@@ -383,9 +383,10 @@ namespace Sweet_Transit.World.User
             RegisterUpkeepStats(-1);
             if (inputs != null)
                 inputs.RemoveCapacity(City, entity.Input);
-            // Unlike destroy, this takes off the inhabitant capacity for each upgraded building,
-            // whatever the type count.
-            City.inhabitants_capacity -= entity.Inhabitants_capacity;
+            // As in destroy, the inhabitant capacity is taken off only when the last building of
+            // its type in the city is gone.
+            if (City.Threshold.Service_buildings[entity.Threshold_id].Built == 0)
+                City.inhabitants_capacity -= entity.Inhabitants_capacity;
             entity.RemoveWorldUpkeep();
             ClearEntrances();
 
@@ -395,7 +396,8 @@ namespace Sweet_Transit.World.User
             entity.AddWorldUpkeep();
             SetEntrances();
             this.RedrawMap();
-            City.inhabitants_capacity += entity.Inhabitants_capacity;
+            if (City.Threshold.Service_buildings[entity.Threshold_id].Built == 0)
+                City.inhabitants_capacity += entity.Inhabitants_capacity;
             InvokeOnTiles((_tile) => _tile.InvalidateGraphics());
 
             inputs = new ContainerReservation(City, entity.Input);
