@@ -1107,6 +1107,8 @@ namespace Sweet_Transit.World.User
                 TileEntity ent = header.GetEntity<TileEntity>(stream);
                 if (ent != null)
                     biome_tile = (ushort)ent.Threshold_id;
+                else
+                    biome_tile = ushort.MaxValue;
                 fertility = stream;
             }
         }
