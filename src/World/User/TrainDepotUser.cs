@@ -530,9 +530,9 @@ namespace Sweet_Transit.World.User
 			switch (Direction % 2)
 			{
 				case 0:
-					// Along X the point is measured back from the end connection, so position.X
-					// equal to end.X gives 1 before clamping.
-					return MathHelper.Clamp(1 - position.X + Connection_end.Position.X, 0, l);
+					// Along X the point is measured from the start connection, so position.X
+					// equal to start.X gives 0 before clamping.
+					return MathHelper.Clamp(position.X - Connection_start.Position.X, 0, l);
 				default:
 					return MathHelper.Clamp(position.Z - Connection_start.Position.Z, 0, l);
 			}
