@@ -295,8 +295,8 @@ namespace Sweet_Transit.World.User
 					{
 						items[i].id = -1;
 						items[i].Destroy();
-						// Removed slots are set to null here and compacted by CleanUp. The ids of
-						// the remaining users are not renumbered.
+						// Removed slots are set to null here and compacted by CleanUp, which also
+						// renumbers the ids of the remaining users.
 						items[i] = null;
 						new_count--;
 					}
@@ -312,6 +312,7 @@ namespace Sweet_Transit.World.User
 					return;
 				}
 				CleanUp(new_count);
+				UpdateFlags();
 			}
 		}
 
@@ -529,7 +530,10 @@ namespace Sweet_Transit.World.User
 			for (int i = 0, j = 0; i < items.Length; i++)
 			{
 				if (items[i] != null)
-					new_array[j++] = items[i];
+				{
+					new_array[j] = items[i];
+					new_array[j].id = j++;
+				}
 			}
 
 			items = new_array;
@@ -559,12 +563,12 @@ namespace Sweet_Transit.World.User
 					continue;
 
 				Has_rails = true;
-				// The first rail bridge found sets the bridge flags and ends the scan, so any
-				// rails after it are not examined.
+				// A rail bridge sets the bridge flags and the scan goes on over the remaining
+				// users.
 				if (rails.Variation > 4)
 				{
 					SetBridgeFlags(rails);
-					return;
+					continue;
 				}
 			}
 		}
