@@ -2076,7 +2076,7 @@ namespace Sweet_Transit.World.User
         }
         public override void SetDataCustom(SavingHeader header, STMG.Utility.ReadingStream stream)
         {
-            SetTile(new Vector3((float)stream, 0, (float)stream));
+            SetTile(new Vector3((int)stream, 0, (int)stream));
 
             if (entity.Particles != null)
             {
