@@ -131,7 +131,7 @@ namespace Sweet_Transit.World.User
 		{
 			vector.Normalize();
 			// Returns the angle in degrees, shifted down by 90.
-			return ((float)Math.Atan2(1.0, -vector.Y) * (180f / (float)Math.PI)) % 360f - 90f;
+			return ((float)Math.Atan2(Math.Sqrt(vector.X * vector.X + vector.Z * vector.Z), -vector.Y) * (180f / (float)Math.PI)) % 360f - 90f;
 		}
 
 		public static float GetPlaneAngle(Vector3 vector)
