@@ -588,10 +588,13 @@ namespace Sweet_Transit.World.Walkers
 
                         // Shop around current tile
                         var com = GetCommercial(user.tile);
-                        // Shopping at an adjacent shop happens directly, without a child walker;
-                        // last_shop is reset only when a child spawned here finishes.
+                        // Shopping at an adjacent shop happens directly, without a child walker,
+                        // and restarts the shop cooldown.
                         if (com != null && com.Storage != null)
+                        {
                             SpendAtShop(com);
+                            user.last_shop = Main.World.time.Second_gametime;
+                        }
 
                         // Spawn child
                         if (result != null)
