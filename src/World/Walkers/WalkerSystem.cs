@@ -144,7 +144,7 @@ public class WalkerSystem
     }
 
     /// <summary>
-    /// Reserves a slot under the lock, then fills its position and first target outside it.
+    /// Reserves a slot and fills its position and first target, all under the lock.
     /// </summary>
     public void Add(Vector3 spawn, WorldUser target, PopWorkerEntity entity)
     {
@@ -167,10 +167,10 @@ public class WalkerSystem
             id = last++;
 
             data[id] = new WalkerData(spawn, target, entity);
-        }
 
-        if(id != -1)
-            Add(spawn, id);
+            if(id != -1)
+                Add(spawn, id);
+        }
     }
 
     public void Add(WalkingNode spawn, WorldUser target, PopWorkerEntity entity)
@@ -192,10 +192,10 @@ public class WalkerSystem
             id = last++;
 
             data[id] = new WalkerData(spawn, target, entity);
-        }
 
-        if(id != -1)
-            Add(spawn, id);
+            if(id != -1)
+                Add(spawn, id);
+        }
     }
 
     public void Add(GrowArray<WalkingNode> path, PopWorkerEntity entity)
@@ -217,10 +217,10 @@ public class WalkerSystem
             id = last++;
 
             data[id] = new WalkerData(path, entity);
-        }
 
-        if(id != -1)
-            Add(path, id);
+            if(id != -1)
+                Add(path, id);
+        }
     }
 
     /// <summary>
@@ -253,6 +253,7 @@ public class WalkerSystem
             data[i].Invalidate();
         }
         count = 0;
+        last = 0;
     }
 
     /// <summary>
@@ -290,6 +291,8 @@ public class WalkerSystem
     /// </summary>
     void ExtendCapacity(int amount)
     {
+        if(amount < 1)
+            amount = 1;
         if(max < amount)
         {
             amount = max;
