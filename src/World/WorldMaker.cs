@@ -436,7 +436,12 @@ namespace Sweet_Transit.World
                     if (_attempt > 0)
                         Thread.Sleep(100);
                     else
-                        break;
+                    {
+                        IControl move_alert = AknowledgeUI.Get(Main.data.Localization.GetGeneral("error_saving"), Main.data.Localization.GetGeneral("error_saving_info").Replace("{file}", _temp_name), ExitSaving, () => TrySaveAgain(name),
+                            Main.data.Localization.GetGeneral("cancel"), Main.data.Localization.GetGeneral("try_again"));
+                        Main.ui_tooltip.Transfer(move_alert);
+                        return false;
+                    }
                 }
             }
             return true;
