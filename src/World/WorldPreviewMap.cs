@@ -143,9 +143,16 @@ namespace Sweet_Transit.World
             // Actions are run without the lock first, then the remainder under it before clearing,
             // so actions added during the first pass still run.
             int i = 0;
-            while (i < actions.Count)
+            while (true)
             {
-                actions[i++]();
+                Action _action;
+                lock (actions)
+                {
+                    if (i >= actions.Count)
+                        break;
+                    _action = actions[i++];
+                }
+                _action();
             }
 
             lock (actions)
