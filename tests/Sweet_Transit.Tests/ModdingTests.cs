@@ -76,6 +76,18 @@ namespace Sweet_Transit.Tests {
         }
 
         [Fact]
+        public void A_stage_without_a_start_loads() {
+            Mod("test_stage", "",
+                "Definition {\n name = test_stage\n type = Threshold\n Unlocks {\n  unlock_quarry {\n   Entities {\n    quarry\n   }\n  }\n }\n}\n");
+            Main.settings.mods_alternative_path = new[] { folder };
+
+            Start();
+
+            Assert.Empty(Main.data.Thresholds["test_stage"].Start.Entities);
+            Assert.Equal("quarry", Main.data.Thresholds["test_stage"].Unlockables[0].Entities[0].Entity.name);
+        }
+
+        [Fact]
         public void A_definition_is_not_replaced_by_one_of_another_type() {
             Mod("test_other_type", "", "Definition {\n name = coal\n type = Rails\n}\n");
             // The loader's merge of one .define file (Loading.LoadDefinition), on this thread rather than a
