@@ -325,13 +325,13 @@ public class CityUI {
         }
 
         if (InhabitantsMatches()) {
-            for (byte i = 0; i < inhabitants.Length; i++) {
-                inhabitants[i]?.Update(user, i);
+            for (int i = 0; i < inhabitants.Length; i++) {
+                inhabitants[i]?.Update(user, (byte)i);
             }
         }
         else {
             int count = 0;
-            for (byte i = 0; i < inhabitants.Length; i++)
+            for (int i = 0; i < inhabitants.Length; i++)
                 if (inhabitants[i] != null) count++;
 
             // The scrolling layout is used only when more than three resident groups exist, since
@@ -405,15 +405,15 @@ public class CityUI {
     private bool InhabitantsMatches() {
         bool values_matches = true;
 
-        for (byte i = 0; i < inhabitants.Length; i++) {
-            if (user.inhabitants.GetCountByType(i) == 0) {
+        for (int i = 0; i < inhabitants.Length; i++) {
+            if (user.inhabitants.GetCountByType((byte)i) == 0) {
                 if (inhabitants[i] != null) {
                     inhabitants[i] = null;
                     values_matches = false;
                 }
             }
             else if (inhabitants[i] == null) {
-                inhabitants[i] = new(user, i);
+                inhabitants[i] = new(user, (byte)i);
                 values_matches = false;
             }
         }

@@ -32,13 +32,13 @@ namespace Sweet_Transit.UIPresets.Console
             Main.World.stations.Invoke((_station) => { AddPeople(_counter, _station, city.Global_id); });
             city.buildings.Invoke((_building) => { AddPeopleFinal(_counter, _building); });
 
-            for (byte i = 0; i < Main.data.People.Length; i++)
+            for (int i = 0; i < Main.data.People.Length; i++)
             {
                 // Travelers and visitors are compared once per person type, so a mismatch there is
                 // printed once for every type.
-                Assert(console, _counter.count[i], city.inhabitants.GetCountByType(i), city.name + " total people");
-                Assert(console, _counter.working[i], city.inhabitants.GetWorkingByType(i), city.name + " working");
-                Assert(console, _counter.resting[i], city.inhabitants.GetRestingByType(i), city.name + " resting");
+                Assert(console, _counter.count[i], city.inhabitants.GetCountByType((byte)i), city.name + " total people");
+                Assert(console, _counter.working[i], city.inhabitants.GetWorkingByType((byte)i), city.name + " working");
+                Assert(console, _counter.resting[i], city.inhabitants.GetRestingByType((byte)i), city.name + " resting");
                 Assert(console, _counter.travellers, city.travelers, city.name + " travelers");
                 Assert(console, _counter.visitors, city.visitors, city.name + " visitors");
             }

@@ -51,13 +51,13 @@ namespace Sweet_Transit.UIPresets.Tooltips
 
             // Classes with zero population are skipped, so an empty world shows only the separator
             // and a total line.
-            for (byte p = 0; p < Main.data.People.Length; p++)
+            for (int p = 0; p < Main.data.People.Length; p++)
             {
-                if (Main.World.threshold.Population[p] > 0)
+                if (Main.World.threshold.Population[(byte)p] > 0)
                 {
                     // Copies the loop variable so each lambda reads its own class; capturing p
                     // would leave every lambda reading the final loop value.
-                    byte index = p;
+                    byte index = (byte)p;
                     Add(collection, Main.data.People[p].Translated_name, () => Main.World.threshold.Population[index], ref position);
                 }
             }

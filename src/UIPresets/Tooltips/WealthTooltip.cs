@@ -44,10 +44,10 @@ namespace Sweet_Transit.UIPresets.Tooltips
 		{
 			var _size = new Vector3(0f, 8f, 0f);
 
-			for(byte i = 0; i < Main.data.People.Length; i++)
+			for(int i = 0; i < Main.data.People.Length; i++)
 			{
 				// Population groups with nobody in them get no tax row.
-				if(Main.World.threshold.Population[i] > 0)
+				if(Main.World.threshold.Population[(byte)i] > 0)
 				{
 					// Copy the loop index so each closure reads its own group rather than the
 					// shared loop variable.

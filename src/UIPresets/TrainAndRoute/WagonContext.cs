@@ -543,11 +543,11 @@ public class WagonContext : ContextTemplate
         // only invalidated, so their controls can be shown again.
         if (passengers == null) {
             passengers = new PassengerLink[Main.data.People.Length];
-            for (byte i = 0; i < passengers.Length; i++) {
-                passengers[i] = new(i, people[i]);
+            for (int i = 0; i < passengers.Length; i++) {
+                passengers[i] = new((byte)i, people[i]);
             }
         } else {
-            for (byte i = 0; i < passengers.Length; i++) {
+            for (int i = 0; i < passengers.Length; i++) {
                 passengers[i].Invalidate();
             }
         }

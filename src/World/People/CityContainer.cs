@@ -133,13 +133,12 @@ namespace Sweet_Transit.World.People
 		/// </summary>
 		public void UpdateGraphs()
 		{
-			// A byte index allows at most 256 types.
-			for (byte i = 0; i < count_by_type.Length; i++)
+			for (int i = 0; i < count_by_type.Length; i++)
 			{
-				Total[i].Write(GetCountByType(i));
-				Rested[i].Write(GetRestedByType(i));
-				Resting[i].Write(GetRestingByType(i));
-				Working[i].Write(GetWorkingByType(i));
+				Total[i].Write(GetCountByType((byte)i));
+				Rested[i].Write(GetRestedByType((byte)i));
+				Resting[i].Write(GetRestingByType((byte)i));
+				Working[i].Write(GetWorkingByType((byte)i));
 			}
 
 			Total[Total.Length - 1].Write(Count);
@@ -254,9 +253,9 @@ namespace Sweet_Transit.World.People
 		{
 			int count = 0;
 
-			for (byte i = 0; i < count_by_type.Length; i++)
+			for (int i = 0; i < count_by_type.Length; i++)
 			{
-				count += GetRestedByType(i);
+				count += GetRestedByType((byte)i);
 			}
 
 			return count;
@@ -269,9 +268,9 @@ namespace Sweet_Transit.World.People
 		{
 			int count = 0;
 
-			for (byte i = 0; i < count_by_type.Length; i++)
+			for (int i = 0; i < count_by_type.Length; i++)
 			{
-				count += GetRestingByType(i);
+				count += GetRestingByType((byte)i);
 			}
 
 			return count;
@@ -284,9 +283,9 @@ namespace Sweet_Transit.World.People
 		{
 			int count = 0;
 
-			for (byte i = 0; i < count_by_type.Length; i++)
+			for (int i = 0; i < count_by_type.Length; i++)
 			{
-				count += GetWorkingByType(i);
+				count += GetWorkingByType((byte)i);
 			}
 
 			return count;

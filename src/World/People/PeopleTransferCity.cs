@@ -109,7 +109,7 @@ namespace Sweet_Transit.World.People
                 return;
             // The growth check runs every frame, but the residence request is limited to once per
             // second.
-            for (byte type = 0; type < workers.Length; type++)
+            for (int type = 0; type < workers.Length; type++)
             {
                 if (workers[type].Full)
                 {
@@ -118,7 +118,7 @@ namespace Sweet_Transit.World.People
                     lock (workers[type])
                         workers[type].ChangeSize(workers[type].Capacity * 2);
                 }
-                else if (workers[type].Count < workers_limit[type] && Main.World.time.New_second && !City.CanGrow(type))
+                else if (workers[type].Count < workers_limit[type] && Main.World.time.New_second && !City.CanGrow((byte)type))
                 {
                     // may not be the most efficient way, but it cuts citizen life time by a lot
                     buildings.Invoke((ResidentialBuildingUser _residence) =>
@@ -141,10 +141,10 @@ namespace Sweet_Transit.World.People
                     // Only the whole completed periods are taken, so a fractional part carries
                     // over to the next frame.
                     travelers_timer.progress -= times;
-                    for (byte type = 0; type < travelers.Length; type++)
+                    for (int type = 0; type < travelers.Length; type++)
                     {
-                        if (CanGetTraveler(type))
-                            GetATraveler(times, type);
+                        if (CanGetTraveler((byte)type))
+                            GetATraveler(times, (byte)type);
                     }
                 }
             }
@@ -458,10 +458,10 @@ namespace Sweet_Transit.World.People
             if (travelers == null)
             {
                 travelers = new PersonLinkContainer[Main.data.People.Length];
-                for (byte i = 0; i < travelers.Length; i++)
+                for (int i = 0; i < travelers.Length; i++)
                 {
                     // Capacity per type is the sum of Travelers over buildings housing that type.
-                    travelers[i] = new(GetTravelersCount(i));
+                    travelers[i] = new(GetTravelersCount((byte)i));
                 }
                 visitors = new(GetVisitorsCount());
                 // The indirect container starts at the visitor capacity and is doubled in
@@ -471,9 +471,9 @@ namespace Sweet_Transit.World.People
             else lock (visitors) 
             {
                 visitors = UpdateCapacity(visitors, GetVisitorsCount());
-                for (byte i = 0; i < travelers.Length; i++)
+                for (int i = 0; i < travelers.Length; i++)
                 {
-                    travelers[i] = UpdateCapacity(travelers[i], GetTravelersCount(i));
+                    travelers[i] = UpdateCapacity(travelers[i], GetTravelersCount((byte)i));
                 }
             }
         }

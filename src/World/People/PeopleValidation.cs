@@ -50,9 +50,9 @@ namespace Sweet_Transit.World.People
         {
             // SetDataType takes deltas, so each value is the recount minus the current stored
             // count: for example, a recount of 40 against a stored 37 passes +3.
-            for (byte i = 0; i < Main.data.People.Length; i++)
+            for (int i = 0; i < Main.data.People.Length; i++)
             {
-                city.inhabitants.SetDataType(i, counter.count[i] - city.inhabitants.GetCountByType(i), counter.resting[i] - city.inhabitants.GetRestingByType(i), counter.working[i] - city.inhabitants.GetWorkingByType(i));
+                city.inhabitants.SetDataType((byte)i, counter.count[i] - city.inhabitants.GetCountByType((byte)i), counter.resting[i] - city.inhabitants.GetRestingByType((byte)i), counter.working[i] - city.inhabitants.GetWorkingByType((byte)i));
             }
             city.travelers = counter.travellers;
             city.visitors = counter.visitors;

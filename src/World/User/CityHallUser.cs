@@ -909,10 +909,10 @@ namespace Sweet_Transit.World.User
 			if (Inhabitants == 0) return 1;
 			float total = 0;
 			int types = 0;
-			for (byte i = 0; i < Main.data.People.Length; i++)
-				if (inhabitants.GetCountByType(i) > 0)
+			for (int i = 0; i < Main.data.People.Length; i++)
+				if (inhabitants.GetCountByType((byte)i) > 0)
 				{
-					total += GetHappinessByType(i);
+					total += GetHappinessByType((byte)i);
 					types++;
 				}
 			return total / types;

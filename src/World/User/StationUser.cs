@@ -225,9 +225,9 @@ namespace Sweet_Transit.World.User
                 {
                     ClearPeople();
 
-                    for (byte i = 0; i < city.workers.Length; i++)
+                    for (int i = 0; i < city.workers.Length; i++)
                     {
-                        UpdatePeople(i, city.workers[i].Count);
+                        UpdatePeople((byte)i, city.workers[i].Count);
                     }
                 }
             }
@@ -248,9 +248,9 @@ namespace Sweet_Transit.World.User
                     distribution.AddWaiting(temp);
                 }
                 
-                for (byte i = 0; i < temp.Length; i++)
+                for (int i = 0; i < temp.Length; i++)
                 {
-                    UpdatePeople(i, temp[i]);
+                    UpdatePeople((byte)i, temp[i]);
                 }
             }
         }
