@@ -77,6 +77,17 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(zoom, world.camera.Zoom);
         }
 
+        // "window" takes a width and a height; given fewer, it says how it is used (it threw and the game
+        // closed).
+        [Fact]
+        public void The_window_command_without_both_sizes_prints_its_usage() {
+            ConsoleUI console = Open();
+
+            console.Parse("window 800");
+
+            Assert.Equal(new[] { ">window 800", "Usage: window <width> <height>" }, Lines(console));
+        }
+
         // A line is a 0-wide row in the lines' Stack, itself 0-wide in the scroll Grid's cell: each
         // takes the width its cell gives, so the Stack (Optimized) keeps the line for drawing.
         [Fact]

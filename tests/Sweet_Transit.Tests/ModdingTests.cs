@@ -75,6 +75,28 @@ namespace Sweet_Transit.Tests {
             Assert.Null(Main.data.Goods["test_goods_nobody_has"]);
         }
 
+        // A mod's image is kept beside it as an LZ4 cache (ImageLoader, CompressedImage) that the next start
+        // reads; noise does not compress, and its tiles must still fit (they were cut off and read back
+        // as corrupt).
+        [Fact]
+        public void An_image_that_does_not_compress_reads_back_from_its_cache() {
+            string png = Path.Combine(folder, "test_art", "noise.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(png));
+            var random = new Random(7);
+            using(var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(64, 64)) {
+                for(int y = 0; y < image.Height; y++)
+                    for(int x = 0; x < image.Width; x++)
+                        image[x, y] = new SixLabors.ImageSharp.PixelFormats.Rgba32((byte)random.Next(256), (byte)random.Next(256), (byte)random.Next(256), (byte)random.Next(256));
+                SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, png);
+            }
+
+            var loaded = ImageLoader.GetAndCompress(png, 1, true).Load().GetData();
+            var cached = ImageLoader.GetAndCompress(png, 1, true).Load().GetData();
+
+            Assert.True(File.Exists(Path.ChangeExtension(png, ImageLoader.exported_extension)));
+            Assert.Equal(loaded, cached);
+        }
+
         [Fact]
         public void A_stage_without_a_start_loads() {
             Mod("test_stage", "",

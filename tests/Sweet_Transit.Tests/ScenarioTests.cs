@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using Sweet_Transit.Entity;
+using Sweet_Transit.GameData;
 using Sweet_Transit.UIPresets.Challenge;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
@@ -37,6 +38,19 @@ namespace Sweet_Transit.Tests {
             int length = (int)(exit.position.X - entrance.position.X) - 1;
             WorldDriver.Build(Main.data.Rails[0], 0, Enumerable.Range(1, length).Select(x => entrance.position + new Vector3(x, 0, 0)).ToArray());
             Assert.True(Run() >= scenario.Stars[0]);
+        }
+
+        // The high scores (ScenarioData, scenario.dat) that the end of a challenge compares its result
+        // with: a file cut short reads as no scores (the scores stayed unset and the lookup threw).
+        [Fact]
+        public void A_score_file_cut_short_reads_as_no_scores() {
+            string path = Data.GetAppDataPath() + "scenario.dat";
+            File.WriteAllBytes(path, new byte[] { 1 });
+            try {
+                Assert.Equal(0, ScenarioData.Get().Get(Main.data.Scenarios[0].name).Score);
+            } finally {
+                File.Delete(path);
+            }
         }
     }
 }
