@@ -74,6 +74,24 @@ namespace Sweet_Transit.Tests {
                 $"header {stack[2].Location.Y}, action {stack[1].Location.Y}, conditions {stack[0].Location.Y}");
         }
 
+        // A depot's train stats (TrainStatsUI, as TrainPresetUI builds and refreshes them) made with the compact
+        // setting on, which leaves out the braking power and mass rows, and refreshed after it is turned off.
+        [Fact]
+        public void Train_stats_made_compact_refresh_after_the_compact_setting_is_turned_off() {
+            WorldDriver.NewWorld(1726, 2);
+            bool compact = Main.settings.compact_ui;
+            Main.settings.compact_ui = true;
+            var stats = new TrainStatsUI();
+            Main.settings.compact_ui = false;
+            try {
+                stats.Update(new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]))), 10);
+            } finally {
+                Main.settings.compact_ui = compact;
+            }
+
+            Assert.Contains("x1", Texts(stats.Main_control));
+        }
+
         // The save screen's name box (LoadSaveUI.GetSaveNameControl) in a window: a press in the box
         // beside its text gives it the focus with the default name selected, so the typed name
         // replaces it and is the name the game saves under (GetSaveName). The press is at the box's
