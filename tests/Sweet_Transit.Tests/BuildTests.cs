@@ -97,16 +97,16 @@ namespace Sweet_Transit.Tests {
 
         // A press on one tile, the mouse moved along a row with the button held, and the release: the
         // rails tool (BuildRails) finds the path while the button is held and the release builds it.
-        static Vector3[] DragRails() {
-            Vector3 at = StartRailsDrag();
+        static Vector3[] DragRails(Vector3? from = null) {
+            Vector3 at = StartRailsDrag(from);
             WorldDriver.Mouse(KeyState.Released, at + 8 * Vector3.UnitX);
             WorldDriver.Mouse(KeyState.Up, at + 8 * Vector3.UnitX);
             return Line(at, 9, Vector3.UnitX);
         }
 
-        // The drag up to the release; gives the tile of the press.
-        static Vector3 StartRailsDrag() {
-            Vector3 at = WorldDriver.FindLand(10, 3) + new Vector3(0, 0, 1);
+        // The drag up to the release, along a row of free land unless given; gives the tile of the press.
+        static Vector3 StartRailsDrag(Vector3? from = null) {
+            Vector3 at = from ?? WorldDriver.FindLand(10, 3) + new Vector3(0, 0, 1);
             WorldDriver.BuildMode(BuildID.Rails, 0);
             // The mouse's update with the buttons up lets go of the click that picked the tool, which
             // SetBuildMode drops.
@@ -161,6 +161,62 @@ namespace Sweet_Transit.Tests {
             Assert.Null(Rail(rails[4]));
             WorldDriver.Keys(Keys.LeftControl, Keys.LeftShift, Keys.Z);
             Assert.Equal(built, Snapshot(rails[4]));
+        }
+
+        // A new world has no warehouse yet; the rails tool still charges the rails' coins.
+        [Fact]
+        public void Rails_built_before_a_warehouse_are_charged_their_coins() {
+            GameWorld world = WorldDriver.NewWorld(1234, 4);
+            Assert.Null(world.warehouse);
+            int coins = world.wealth.Coins;
+            DragRails();
+            Assert.True(world.wealth.Coins < coins, $"{coins} -> {world.wealth.Coins}");
+        }
+
+        static bool HasDeco(Vector3 at) {
+            TileUser tile = WorldChunkHandler.GetUser(at);
+            for(int i = 0; i < tile.objects.Count; i++)
+                if(tile.objects[i] is DecoUser)
+                    return true;
+            return false;
+        }
+
+        // A bush on the edge between two tiles lies under two pieces of a rails drag, so the drag's
+        // remove list holds it twice; ctrl+z plants it again.
+        [Fact]
+        public void A_bush_under_two_rail_pieces_comes_back_with_ctrl_z() {
+            WorldDriver.NewWorld(1234, 4);
+            Vector3 from = WorldDriver.FindLand(10, 3) + new Vector3(0, 0, 1), at = from + new Vector3(4.5f, 0, 0);
+            TileUser tile = WorldChunkHandler.GetUser(at);
+            tile.AddUser(new DecoUser(tile, new BuildItemSettings() { entity = Main.data.Deco["bush"], position = at, tile = tile }));
+            Vector3[] rails = DragRails(from);
+            Assert.NotNull(Rail(rails[4]));
+            Assert.False(HasDeco(at));
+
+            WorldDriver.Keys(Keys.LeftControl, Keys.Z);
+            Assert.Null(Rail(rails[4]));
+            Assert.True(HasDeco(at));
+        }
+
+        // The depot tool lays a rail behind the depot's front where one fits. A drag that first runs
+        // along X and then turns to start from existing rails lays none behind its first direction.
+        [Fact]
+        public void A_depot_drag_turned_to_existing_rails_lays_no_rails_behind_its_first_direction() {
+            WorldDriver.NewWorld(1234, 4);
+            Vector3 at = WorldDriver.FindLand(9, 9) + new Vector3(4, 0, 4);
+            WorldDriver.Build(Main.data.Rails[0], 1, at - Vector3.UnitZ, at - 2 * Vector3.UnitZ);
+            WorldDriver.BuildMode(BuildID.TrainDepot, Main.data.TrainDepots[0].Threshold_id);
+            Main.mouse.Update(new Rectangle(0, 0, 960, 540), true);
+            WorldDriver.Mouse(KeyState.Up, at, RemovalTests.BuildFrame);
+            WorldDriver.Mouse(KeyState.Pressed, at, RemovalTests.BuildFrame);
+            for(int i = 1; i <= 3; i++)
+                WorldDriver.Mouse(KeyState.Hold, at + i * Vector3.UnitX, RemovalTests.BuildFrame);
+            for(int i = 1; i <= 3; i++)
+                WorldDriver.Mouse(KeyState.Hold, at + i * Vector3.UnitZ, RemovalTests.BuildFrame);
+            WorldDriver.Mouse(KeyState.Released, at + 3 * Vector3.UnitZ, RemovalTests.BuildFrame);
+
+            Assert.IsType<TrainDepotUser>(WorldChunkHandler.GetUser(at).objects.Locked);
+            Assert.Null(Rail(at - Vector3.UnitX));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Sweet_Transit.Tests {
         // remove tool's hints go to the build HUD under the graphics device's lock (BuildCostUI.AddItem)
         // and the popup keeps to the back buffer, so an empty device stands in, as in WorldDriver.Frame
         // (the whole world update would play sounds).
-        static void BuildFrame() {
+        internal static void BuildFrame() {
             Main.graphics = WorldDriver.StandInGraphics();
             try {
                 Main.World.build_data.Update();
