@@ -239,8 +239,8 @@ namespace Sweet_Transit.World.People
                 total += items[i].Rest / 255f;
             }
             Count = Count;
-            // With Count 0 the result is NaN.
-            return total / Count;
+            // An empty container gives zero.
+            return Count > 0 ? total / Count : total;
         }
 
         public float GetRestByCapacity()
