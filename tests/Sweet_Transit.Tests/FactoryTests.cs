@@ -41,5 +41,19 @@ namespace Sweet_Transit.Tests {
             Assert.False(farm.Settings.Workers.Full());
             Assert.Equal(0, farm.Settings.Output[0].Amount);
         }
+
+        // A polluting building adds its entity's pollution to each of its tiles as a change
+        // (StructureUser.MarkLocked); a frame adds the change to the tile once. A world one chunk
+        // wide has a pollution grid of 8 by 8, smaller than one 16 by 16 update block.
+        [Fact]
+        public void A_pollution_source_adds_its_change_once_a_frame_also_on_a_world_one_chunk_wide() {
+            WorldDriver.NewWorld(1234, 1);
+            TileUser tile = WorldChunkHandler.GetUser(new Vector3(8, 0, 8));
+            var at = new Vector2(tile.X, tile.Y);
+            Main.World.pollution.AddChange(at, 1f);
+
+            WorldDriver.Advance(1);
+            Assert.Equal(1f, Main.World.pollution.GetAmount(at));
+        }
     }
 }
