@@ -69,6 +69,26 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(7, ((WaitCondition)back[0].Conditions[0]).wait_seconds);
         }
 
+        // A segment that a removed train still held twice goes to the next train that reserves it;
+        // once that train lets it go again, the segment is free.
+        [Fact]
+        public void A_segment_still_held_by_a_removed_train_is_free_after_the_next_train_leaves_it() {
+            WorldDriver.NewWorld(1234, 4);
+            TrainLine line = TrainLine.Build();
+            SignalSegment segment = WorldChunkHandler.GetUser(line.at + new Vector3(20, 0, 2)).GetRailsUser().Connection_start.signal_segment.Segment;
+            var slot = new TrainReservation();
+            Train first = line.BuyTrain();
+            slot.Reserve(first, segment);
+            slot.Reserve(first, segment);
+            first.Destroy();
+            WorldDriver.Advance(1);
+
+            Train second = line.BuyTrain();
+            slot.Reserve(second, segment);
+            slot.Unreserve(second, segment);
+            Assert.False(slot.Reserved);
+        }
+
         [Fact]
         public void A_load_until_full_condition_holds_the_train_at_a_stop_that_has_no_goods() {
             GameWorld world = WorldDriver.NewWorld(1234, 4);
