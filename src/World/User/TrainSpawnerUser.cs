@@ -379,7 +379,7 @@ namespace Sweet_Transit.World.User
 			// length.
 			if (Direction % 2 == 0)
 			{
-				return MathHelper.Clamp(1f - position.X + Connection_end.Position.X, 0f, num);
+				return MathHelper.Clamp(position.X - Connection_start.Position.X, 0f, num);
 			}
 			return MathHelper.Clamp(position.Z - Connection_start.Position.Z, 0f, num);
 		}
