@@ -228,12 +228,18 @@ namespace Sweet_Transit.World
             int checker = 10;
             while (i < actions.Count)
             {
-                if (actions[i] != null)
+                // Entries are taken under the lock, as workers may be appending to the list and
+                // growing it meanwhile. Taken entries are nulled rather than removed, so the loop
+                // can stop part way without shifting the list that workers append to.
+                Action _action;
+                lock (actions)
                 {
-                    actions[i]();
-                    // Completed entries are nulled rather than removed, so the loop can stop part
-                    // way without shifting the list that workers append to.
+                    _action = actions[i];
                     actions[i] = null;
+                }
+                if (_action != null)
+                {
+                    _action();
                     i++;
 
                     if (--checker == 0)
