@@ -167,7 +167,8 @@ namespace Sweet_Transit.UIPresets.MainMenu
             // whichever name is used.
             if (Main.World.last_save_name != null)
             {
-                WorldMaker.Save(Main.World, Main.World.last_save_name.Replace(".save", ""), true, false);
+                string name = Main.World.last_save_name;
+                WorldMaker.Save(Main.World, name.EndsWith(".save") ? name.Substring(0, name.Length - ".save".Length) : name, true, false);
             }
             else
             {
