@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework.Input;
 using STMG.Utility;
 using Sweet_Transit.GameData;
@@ -76,6 +78,21 @@ namespace Sweet_Transit.Tests {
             GameSettings.Load();
 
             Assert.Equal(new[] { "/mods/one" }, Main.settings.mods_alternative_path);
+        }
+
+        // The settings screen's hotkey row capturing a key for a binding (SettingsHotkeyItem.UpdateHotkeyChange)
+        // looks for a clashing binding first (KeyExists): pressing the key the binding already has clashes with
+        // no other, so no override dialog comes up whose confirmation would remove the binding.
+        [Fact]
+        public void A_binding_given_its_own_key_again_clashes_with_no_other_binding() {
+            Main.keys = InputKey.Get();
+            KeyData quick_save = Main.keys.GetKeyData((int)SpecificKeys.Quick_Save, 0);
+            Type row = typeof(Main).Assembly.GetType("Sweet_Transit.UIPresets.MainMenu.SettingsHotkeyItem");
+
+            var clash = (KeyData)row.GetMethod("KeyExists", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(RuntimeHelpers.GetUninitializedObject(row), new object[] { quick_save });
+
+            Assert.Equal(Keys.None, clash.key);
         }
 
         [Fact]
