@@ -106,7 +106,7 @@ namespace Sweet_Transit.CustomGraphics
                 Vector2 offset = Crop(data, width, ref rectangle, alpha_threshold);
                 // The pixel shift is scaled by the first sprite's Downscale, so every frame in the
                 // holder is assumed to share that factor.
-                sprite_offsets[i] -= offset * (float)references[0].reference.Downscale;
+                sprite_offsets[i] -= offset * references[0].reference.Downscale;
                 rectangle.y += atlas.Height * index_y;
                 rectangle.y2 += atlas.Height * index_y;
                 original[i] = (Rectangle)rectangle;

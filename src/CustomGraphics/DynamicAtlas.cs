@@ -317,7 +317,7 @@ namespace Sweet_Transit.CustomGraphics
 
         private void GenerateTree()
         {
-            tree = new DynamicRectTree((AtlasRectangle)Rectangle);
+            tree = new DynamicRectTree(Rectangle);
 
             // When the chunk's top-left corner lies inside the static region, that overlap is
             // reserved in the tree first so dynamic frames never cover it.

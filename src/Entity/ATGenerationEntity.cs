@@ -95,7 +95,7 @@ namespace Sweet_Transit.Entity
         {
             // Row-major index into the buffer. Only the upper bound is checked, so tiles past the
             // end get null.
-            int index = tile.X + tile.Y * (int)buffer!.Width;
+            int index = tile.X + tile.Y * buffer!.Width;
             if (index >= buffer.Items.Length)
                 return null;
 
@@ -123,7 +123,7 @@ namespace Sweet_Transit.Entity
         }
         public void GetDeposits(uint seed, TileUser tile, CHash16Bit random, GrowArray<Vector2>[] deposits)
         {
-            TerrainData.Item item = buffer!.Items[tile.X + tile.Y * (int)buffer.Width];
+            TerrainData.Item item = buffer!.Items[tile.X + tile.Y * buffer.Width];
             item.GetDeposits(tile, random, deposits);
         }
         public void SaveDeposits(int id, GrowArray<Vector2>[] deposits)
@@ -134,7 +134,7 @@ namespace Sweet_Transit.Entity
         {
             // Buffer area in whole chunks. If chunk_size were 16, a 512 by 512 buffer would give
             // 1024.
-            int largest = (int)buffer!.Width * (int)buffer!.Height / Chunk.chunk_size / Chunk.chunk_size;
+            int largest = buffer!.Width * buffer!.Height / Chunk.chunk_size / Chunk.chunk_size;
             for (int i = 0; i < Main.data.Deposits.Length; i++)
             {
                 var rand = random.GetThreadCopy();
@@ -190,7 +190,7 @@ namespace Sweet_Transit.Entity
         }
         public void GetUsers(CollisionCollectionLayers collisions, uint seed, TileUser tile, CHash16Bit random)
         {
-            TerrainData.Item item = buffer!.Items[tile.X + tile.Y * (int)buffer.Width];
+            TerrainData.Item item = buffer!.Items[tile.X + tile.Y * buffer.Width];
             item.GetTrees(collisions, tile, random);
         }
         public void Unload()

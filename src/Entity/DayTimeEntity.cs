@@ -281,7 +281,7 @@ public class DayTimeEntity : EntityWithIcon
     /// </summary>
     public static byte GetAtmosphereAlpha(byte alpha, float zoom)
     {
-        return (byte)(((float)alpha / 255f) * GetAtmoshpereAlpha(zoom) * 255);
+        return (byte)((alpha / 255f) * GetAtmoshpereAlpha(zoom) * 255);
     }
 
     public Color GetCloudsColor(float time_value)

@@ -28,7 +28,7 @@ public class ServiceBuildingEntity : CityBuildingEntity {
 		Storage = GoodsContainerEntity.GetArray(new DefValueArray());
 		// The null cast picks the DefValueArray overload, giving the array used when no Workforce
 		// is defined.
-		Workforce = PeopleContainerEntity.GetArray((DefValueArray)null);
+		Workforce = PeopleContainerEntity.GetArray(null);
 		Input = FactoryGoodsEntity.GetFactoryArray(new DefValueArray());
 	}
 

@@ -51,14 +51,14 @@ namespace Sweet_Transit.UIPresets
 
             // Only the alpha of the incoming colour is used, as a fade on the corner colours; for
             // example, A=128 scales each corner by about 0.5.
-            float opacity = (float)(color.A) / 255f;
+            float opacity = color.A / 255f;
 
             VertexPositionColorTexture[] vert = new VertexPositionColorTexture[4]
             {
                 new VertexPositionColorTexture(new Vector3(destination.x1, destination.y1, 0), this.colors[0] * opacity, new Vector2(0f, 0f)),
-                new VertexPositionColorTexture(new Vector3(destination.x2, (float) destination.y1, 0f), this.colors[1] * opacity, new Vector2(1f, 0f)),
-                new VertexPositionColorTexture(new Vector3((float) destination.x1, (float) destination.y2, 0f), this.colors[2] * opacity, new Vector2(0f, 1f)),
-                new VertexPositionColorTexture(new Vector3((float) destination.x2, destination.y2, 0f), this.colors[3] * opacity, new Vector2(1f, 1f))
+                new VertexPositionColorTexture(new Vector3(destination.x2, destination.y1, 0f), this.colors[1] * opacity, new Vector2(1f, 0f)),
+                new VertexPositionColorTexture(new Vector3(destination.x1, destination.y2, 0f), this.colors[2] * opacity, new Vector2(0f, 1f)),
+                new VertexPositionColorTexture(new Vector3(destination.x2, destination.y2, 0f), this.colors[3] * opacity, new Vector2(1f, 1f))
             };
             layer.Add(texture, vert);
         }

@@ -190,7 +190,7 @@ namespace Sweet_Transit.UIPresets
 
                 // Fits the icon into the 40×40 cell keeping its aspect, e.g. a 20×40 icon gives
                 // 20×40, an 80×40 one gives 40×20.
-                float ratio = (float)options[i].icon.Width / (float)options[i].icon.Height;
+                float ratio = options[i].icon.Width / (float)options[i].icon.Height;
                 if(ratio < 1) image.Size_local = new Vector2(image.Size_local.X * ratio, image.Size_local.Y);
                 else image.Size_local = new Vector2(image.Size_local.X, image.Size_local.Y / ratio);
 

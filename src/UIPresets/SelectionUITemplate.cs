@@ -256,7 +256,7 @@ namespace Sweet_Transit.UIPresets
             float num = text.GetSizeText.X / 2f + pen_control.Size_local.X;
             pen_control.Location_local = new Vector2(MathHelper.Min(num, max_width), 0f);
             // Beyond max_width the pen is clamped to max_width and made fully transparent.
-            pen_control.Opacity = ((!(num > (float)max_width)) ? 1 : 0);
+            pen_control.Opacity = ((!(num > max_width)) ? 1 : 0);
         }
 
         private IControl GetHeaderControl()

@@ -97,15 +97,15 @@ namespace Sweet_Transit.UIPresets
             VertexPositionColorTexture[] array = new VertexPositionColorTexture[num * 4];
             for (int i = 0; i < num; i++)
             {
-                float num2 = 1f / (float)num * i;
-                float num3 = 1f / (float)num * (i + 1);
-                float num4 = destination.y2 - destination.Height / (float)history.max * (float)history.GetStep(i);
-                float num5 = destination.y2 - destination.Height / (float)history.max * (float)history.GetStep(i + 1);
+                float num2 = 1f / num * i;
+                float num3 = 1f / num * (i + 1);
+                float num4 = destination.y2 - destination.Height / history.max * history.GetStep(i);
+                float num5 = destination.y2 - destination.Height / history.max * history.GetStep(i + 1);
                 int num6 = i * 4;
                 // Top vertices brighten with the value and with distance along x, from 0.4 up to
                 // 1.0. Bottom vertices brighten only with distance along x, from 0.4 to 0.7.
-                array[num6].Color = color * (0.4f + 0.3f / (float)history.max * (float)history.GetStep(i) + num2 * 0.3f);
-                array[num6 + 1].Color = color * (0.4f + 0.3f / (float)history.max * (float)history.GetStep(i + 1) + num3 * 0.3f);
+                array[num6].Color = color * (0.4f + 0.3f / history.max * history.GetStep(i) + num2 * 0.3f);
+                array[num6 + 1].Color = color * (0.4f + 0.3f / history.max * history.GetStep(i + 1) + num3 * 0.3f);
                 array[num6 + 2].Color = color * (0.4f + num2 * 0.3f);
                 array[num6 + 3].Color = color * (0.4f + num3 * 0.3f);
                 // Only after the colours use the 0..1 fractions are they converted to screen x.
@@ -127,14 +127,14 @@ namespace Sweet_Transit.UIPresets
             // Each segment takes three quads of 4 vertices. The solid line is Line_thickness
             // thick, with a Gradient-high fade above it and another below it.
             VertexPositionColorTexture[] array = new VertexPositionColorTexture[num * 12];
-            float num2 = (float)Line_thickness * zoom;
-            float num3 = (float)Gradient * zoom;
+            float num2 = Line_thickness * zoom;
+            float num3 = Gradient * zoom;
             for (int i = 0; i < num; i++)
             {
-                float num4 = destination.Width / (float)num * i + destination.x1;
-                float num5 = destination.Width / (float)num * (i + 1) + destination.x1;
-                float num6 = destination.y2 - destination.Height / (float)history.max * (float)history.GetStep(i);
-                float num7 = destination.y2 - destination.Height / (float)history.max * (float)history.GetStep(i + 1);
+                float num4 = destination.Width / num * i + destination.x1;
+                float num5 = destination.Width / num * (i + 1) + destination.x1;
+                float num6 = destination.y2 - destination.Height / history.max * history.GetStep(i);
+                float num7 = destination.y2 - destination.Height / history.max * history.GetStep(i + 1);
                 int num8 = i * 12;
                 FillColors(array, num8, color);
                 // The upper band fades from transparent at its top to solid at the line. The lower

@@ -187,13 +187,13 @@ namespace Sweet_Transit.UIPresets
 
                 // The knob is placed from the rounded value, so it jumps to the step position
                 // instead of following the mouse exactly.
-                _button_container.Location_local = new Vector2((float)(value - min) / (float)(max - min) * _track.Size_local.X, 0);
+                _button_container.Location_local = new Vector2((value - min) / (float)(max - min) * _track.Size_local.X, 0);
             };
             _track.OnUpdate += () =>
             {
                 int value = Math.Clamp(get.Invoke(), min, max);
 
-                _button_container.Location_local = new Vector2((float)(value - min) / (float)(max - min) * _track.Size_local.X, 0);
+                _button_container.Location_local = new Vector2((value - min) / (float)(max - min) * _track.Size_local.X, 0);
             };
             return _track;
         }

@@ -231,7 +231,7 @@ namespace Sweet_Transit.World
             }
 
             using (System.IO.FileStream swc1 = new System.IO.FileStream(Data.GetAppDataPath() + "d1.dat", System.IO.FileMode.Create))
-                ((STVisual.IO.SavingStream)write).Write(swc1);
+                write.Write(swc1);
         }
 
         /// <summary>

@@ -599,8 +599,8 @@ namespace Sweet_Transit.World
                 }
                 else
                 {
-                    stream += (int)tracking.Get_user.tile.X;
-                    stream += (int)tracking.Get_user.tile.Y;
+                    stream += tracking.Get_user.tile.X;
+                    stream += tracking.Get_user.tile.Y;
                     stream += tracking.Get_user.position;
                 }
             }

@@ -667,7 +667,7 @@ namespace Sweet_Transit.World
                 this.cheated = true;
             }
 
-            this.World_size_local = new Point((int)settings.Width, (int)settings.Length);
+            this.World_size_local = new Point(settings.Width, settings.Length);
             // Pixel size is the chunk count times Chunk.chunk_size on each axis.
             this.World_size = new Point(this.World_size_local.X * Chunk.chunk_size, this.World_size_local.Y * Chunk.chunk_size);
 
@@ -692,8 +692,8 @@ namespace Sweet_Transit.World
             this.chunks = new Chunk[settings.Width * settings.Length];
             // One collision layer per CollisionLayer value, over the whole world in pixels, with a
             // cell size of 8.
-            this.collisions = new CollisionCollectionLayers(Enum.GetValues(typeof(CollisionLayer)).Length, (int)(settings.Width * Chunk.chunk_size), (int)(settings.Length * Chunk.chunk_size), 8);
-            this.rail_connections = new CollisionCollection((int)settings.Width * Chunk.chunk_size, (int)settings.Length * Chunk.chunk_size, rail_connections_area);
+            this.collisions = new CollisionCollectionLayers(Enum.GetValues(typeof(CollisionLayer)).Length, settings.Width * Chunk.chunk_size, settings.Length * Chunk.chunk_size, 8);
+            this.rail_connections = new CollisionCollection(settings.Width * Chunk.chunk_size, settings.Length * Chunk.chunk_size, rail_connections_area);
 
             // The pollution grid has pollution_area (8) cells per chunk on each axis. A 10×20
             // chunk world gives an 80×160 grid.
@@ -2496,7 +2496,7 @@ namespace Sweet_Transit.World
         /// </summary>
         public void IncrementIndirectTravelId()
         {
-            this.Indirect_travel_id = (byte)((this.Indirect_travel_id + 1) % (int)GameWorld.rail_connections_area);
+            this.Indirect_travel_id = (byte)((this.Indirect_travel_id + 1) % rail_connections_area);
         }
         /// <summary>
         /// Each entry links a stamp to a limitation increase, its current value, an icon and a key.

@@ -44,10 +44,10 @@ namespace Sweet_Transit.World
             {
                 if (repeat)
                     return;
-                ((IDrawSprite)Defaults.grid_border.sprite.GetDrawSprite(
+                Defaults.grid_border.sprite.GetDrawSprite(
                     0,
                     Direction,
-                    ChunkDrawHelper.direction_sprite)).Draw(
+                    ChunkDrawHelper.direction_sprite).Draw(
                     layer,
                     camera.WorldToScreen(new(X - 0.5f, 0, Y - 0.5f)),
                     color,
@@ -111,7 +111,7 @@ namespace Sweet_Transit.World
             GridBorder border = new();
 
             if (user is StructureUser structure)
-                border.Add(structure.tile, structure.entity, (int)structure.Direction);
+                border.Add(structure.tile, structure.entity, structure.Direction);
             else if (user is BridgeRampUser ramp)
             {
                 if (ramp.data == null)

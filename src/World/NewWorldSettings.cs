@@ -193,7 +193,7 @@ namespace Sweet_Transit.World
                 stream += deposits[i];
             }
 
-            return Convert.ToBase64String(((STVisual.IO.SavingStream)stream).GetBytes());
+            return Convert.ToBase64String(stream.GetBytes());
         }
 
         public NewWorldSettings(string code)

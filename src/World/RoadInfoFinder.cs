@@ -178,7 +178,7 @@ namespace Sweet_Transit.World
             if (visited != null)
             {
                 if (visited.Id_parent == to.Id_parent)
-                    TryAdd(to, (IRoadUser)visited, visited.Range_factor);
+                    TryAdd(to, visited, visited.Range_factor);
 
                 return;
             }

@@ -37,7 +37,7 @@ namespace Sweet_Transit.World
         {
             error = "";
             entities = new(Main.data.All_entities.Length);
-            end_tasks = new((ThreadWorkers)null);
+            end_tasks = new(null);
         }
 
         #region methods
@@ -52,14 +52,14 @@ namespace Sweet_Transit.World
             if (entity == null)
                 return -2;
 
-            int id = Array.FindIndex(entities.Items, 0, entities.Count, item => (object)item == entity);
+            int id = Array.FindIndex(entities.Items, 0, entities.Count, item => item == entity);
 
             if (id != -1)
                 return id;
 
             lock (this)
             {
-                id = Array.FindIndex(entities.Items, 0, entities.Count, item => (object)item == entity);
+                id = Array.FindIndex(entities.Items, 0, entities.Count, item => item == entity);
 
                 if (id != -1)
                     return id;

@@ -159,8 +159,8 @@ namespace Sweet_Transit.World
                     }
                     else
                     {
-                        stream += (int)Users[i].Get_user.tile.X;
-                        stream += (int)Users[i].Get_user.tile.Y;
+                        stream += Users[i].Get_user.tile.X;
+                        stream += Users[i].Get_user.tile.Y;
                         stream += Users[i].Get_user.position;
                     }
                 }

@@ -61,7 +61,7 @@ namespace Sweet_Transit.World
             {
                 // Entities must all be EntityWithIcon, or this cast throws; the resulting unlock
                 // is shared with the system, not a copy of its state.
-                Unlocks[i] = system.GetUnlock((EntityWithIcon)item.Entities[i].Entity);
+                Unlocks[i] = system.GetUnlock(item.Entities[i].Entity);
             }
         }
 
@@ -74,7 +74,7 @@ namespace Sweet_Transit.World
             Unlocks = new ThresholdUnlock[item.Entities.Length];
             for (int i = 0; i < Unlocks.Length; i++)
             {
-                Unlocks[i] = system.GetUnlock((EntityWithIcon)item.Entities[i].Entity);
+                Unlocks[i] = system.GetUnlock(item.Entities[i].Entity);
             }
         }
 

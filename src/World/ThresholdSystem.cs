@@ -503,7 +503,7 @@ namespace Sweet_Transit.World
             for (int i = 0; i < Entity.Start.Entities.Length; i++)
             {
                 // Start entities must be EntityWithIcon; their unlock bypasses any condition.
-                GetUnlock((EntityWithIcon)Entity.Start.Entities[i].Entity).Unlock();
+                GetUnlock(Entity.Start.Entities[i].Entity).Unlock();
             }
         }
         private ThresholdUnlock GetUnlock(ThresholdUnlock[] array, EntityWithIcon entity)

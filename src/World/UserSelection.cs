@@ -663,8 +663,8 @@ namespace Sweet_Transit.World
             }
             if (User != null)
             {
-                stream += (int)User.Get_user.tile.X;
-                stream += (int)User.Get_user.tile.Y;
+                stream += User.Get_user.tile.X;
+                stream += User.Get_user.tile.Y;
                 stream += User.Get_user.position;
             }
         }

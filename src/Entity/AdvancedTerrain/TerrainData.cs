@@ -59,10 +59,10 @@ namespace Sweet_Transit.Entity.AdvancedTerrain
 				{
 					int id = x + y * Width;
 
-					float richness = (float)texture.Colors[id].R / 255f;
+					float richness = texture.Colors[id].R / 255f;
 					// Green 0 gives -1, 255 gives 1, so water (height below 0) sits in the lower
 					// half of the channel.
-					float height = (float)texture.Colors[id].G / 255f * 2f - 1f;
+					float height = texture.Colors[id].G / 255f * 2f - 1f;
 					int biome = texture.Colors[id].B;
 
 					Items[id] = new Item(richness, height, biome);

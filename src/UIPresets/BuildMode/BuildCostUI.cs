@@ -573,7 +573,7 @@ public class BuildCostUI
     {
         // The row's Y position is taken from the current row count, so the coin row must be added
         // before any goods rows.
-        Stack coins = new Stack(new ContentRectangle(0f, 35f * (float)cost.Count, 0f, 35f, 1f));
+        Stack coins = new Stack(new ContentRectangle(0f, 35f * cost.Count, 0f, 35f, 1f));
         coins.Margin_local = new FloatSpace(20f, 0f);
         coins.Content_direction = Stack.Direction.horizontal;
         coins.mouse_pass = false;
@@ -600,7 +600,7 @@ public class BuildCostUI
 
     private void GetGoods(GoodsEntity goods, int amount)
     {
-        Stack goods_amount = new Stack(new ContentRectangle(0f, 35f * (float)cost.Count, 0f, 35f, 1f));
+        Stack goods_amount = new Stack(new ContentRectangle(0f, 35f * cost.Count, 0f, 35f, 1f));
         goods_amount.Margin_local = new FloatSpace(20f, 0f);
         goods_amount.Content_direction = Stack.Direction.horizontal;
         goods_amount.mouse_pass = false;
@@ -657,7 +657,7 @@ public class BuildCostUI
     {
         // Rows are 40 pixels high at index × 40. Collection width is the widest text plus 40
         // pixels of padding, 20 on each side.
-        ControlCollection item = new ControlCollection(new ContentRectangle(0f, 40f * (float)collection.Count, 0f, 40f, 1f));
+        ControlCollection item = new ControlCollection(new ContentRectangle(0f, 40f * collection.Count, 0f, 40f, 1f));
         item.horizontal_alignment = HorizontalAlignment.Left;
         Label text_item = LabelPresets.GetDefault(text, 15f);
         text_item.Location_local = new Vector2(20f, 0f);
@@ -681,7 +681,7 @@ public class BuildCostUI
         {
             return;
         }
-        ControlCollection item = new ControlCollection(new ContentRectangle(0f, 35f * (float)tooltip.Count, 0f, 35f, 1f));
+        ControlCollection item = new ControlCollection(new ContentRectangle(0f, 35f * tooltip.Count, 0f, 35f, 1f));
         item.horizontal_alignment = HorizontalAlignment.Left;
         if (icon != null)
         {

@@ -416,7 +416,7 @@ namespace Sweet_Transit.UIPresets.City
                     // Assumes workers.Containers and Types are indexed in the same order as
                     // e_workforce.
                     var w_container = workers.Containers[i];
-                    var people_ui = new GoodsUI(Main.data.People[(int)workers.Types[i]], w_container.Count, w_container.Capacity);
+                    var people_ui = new GoodsUI(Main.data.People[workers.Types[i]], w_container.Count, w_container.Capacity);
 
                     people_ui.Main_control.horizontal_alignment = HorizontalAlignment.Center;
                     people_ui.Main_control.vertical_alignment = VerticalAlignment.Center;

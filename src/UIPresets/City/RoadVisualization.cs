@@ -133,7 +133,7 @@ namespace Sweet_Transit.UIPresets.City
                 additional_draw.Clear();
             }
             
-            additional_draw.Add((WorldUser)storage.Structure);
+            additional_draw.Add(storage.Structure);
             AddRoad(roads, (_road) => { return _road.GetStorageStrength(storage); });
 
             Main.World.selected.additional_draw = DrawGhost;

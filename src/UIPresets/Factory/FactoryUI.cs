@@ -367,7 +367,7 @@ namespace Sweet_Transit.UIPresets.Factory
             grid.Transfer(GetGoods(true), 0, 0);
             grid.Transfer(GetGoods(false), 2, 0);
             // The output collection gets the tag 14.
-            output.SetTag((short)14);
+            output.SetTag(14);
 
             // Empty arrays, not null ones, let the first UpdateGoods compare lengths and create
             // every row.

@@ -191,11 +191,11 @@ namespace Sweet_Transit.UIPresets.HudNotifications
 		{
 			icon_sprite = new SpriteDirectional(ImageLoader.Get(path).GetTexture2D(Main.graphics.GraphicsDevice));
 			image.Graphics = icon_sprite;
-			((IControl)image).Size_local = new(icon_sprite.Width, icon_sprite.Height);
+			image.Size_local = new(icon_sprite.Width, icon_sprite.Height);
 			var animation = AnimationPresets.Opacity(1f, 0.2f);
 			animation.Add(AnimationPresets.Zoom(1f, 0.2f));
 			animation.SetOffsetInSeconds(0.1f);
-			((IControl)image).SetAnimation(animation);
+			image.SetAnimation(animation);
 		}
 
 		private void GetBody(Achievement achievement)

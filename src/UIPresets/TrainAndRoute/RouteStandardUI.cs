@@ -289,7 +289,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             }
 
             route_controls = new(this);
-            route_controls.Main_control.SetTag((short)6);
+            route_controls.Main_control.SetTag(6);
 
             main_control.Transfer(route_controls.Main_control);
         }

@@ -109,7 +109,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
 
                 // Compares by reference, so a node that is equal but a different object counts as
                 // a change.
-                if ((object)segments[i].node != route[i]) { return false; }
+                if (segments[i].node != route[i]) { return false; }
 
             }
 
@@ -292,7 +292,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
             for (int i = 0; i < segments.Length; i++)
             {
 
-                if ((object)segments[i].node == node) { return segments[i]; }
+                if (segments[i].node == node) { return segments[i]; }
 
             }
 

@@ -358,7 +358,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
                 {
 
                     // Reused entries are nulled, so the close loop only hits the unused ones.
-                    if (conditions[i] != null && (object)conditions[i].Condition == condition)
+                    if (conditions[i] != null && conditions[i].Condition == condition)
                     {
 
                         RouteConditionUI condition_ui = conditions[i];

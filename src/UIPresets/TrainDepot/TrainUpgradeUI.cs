@@ -408,7 +408,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
         {
             for (int i = 0; i < train.wagons.Length; i++)
             {
-                price.AddRemoveCost((EntityWithCost)train.wagons[i].entity);
+                price.AddRemoveCost(train.wagons[i].entity);
                 price_upkeep.AddUpkeepCost(train.wagons[i].entity);
             }
         }
@@ -422,7 +422,7 @@ namespace Sweet_Transit.UIPresets.TrainDepot
             {
                 for (int j = 0; j < item_change.Count; j++)
                 {
-                    price.AddBuildCost((EntityWithCost)item_change.Wagons[j].entity);
+                    price.AddBuildCost(item_change.Wagons[j].entity);
                     price_upkeep.AddUpkeepCost(item_change.Wagons[j].entity);
                 }
             }
@@ -947,11 +947,11 @@ namespace Sweet_Transit.UIPresets.TrainDepot
             BuildCost price = new BuildCost();
             for (int i = 0; i < train.wagons.Length; i++)
             {
-                price.AddRemoveCost((EntityWithCost)train.wagons[i].entity);
+                price.AddRemoveCost(train.wagons[i].entity);
             }
             for (int i = 0; i < item_change.Count; i++)
             {
-                price.AddBuildCost((EntityWithCost)item_change[i].entity);
+                price.AddBuildCost(item_change[i].entity);
             }
             price.Update();
 

@@ -590,9 +590,9 @@ namespace Sweet_Transit.UIPresets.Tutorial
             Image image = new Image(frames[0]);
             Image next = new Image(frames[0]);
             Vector2 size = new Vector2(568, 568f * frames[0].Height / frames[0].Width);
-            ((IControl)image).Size_local = size;
-            ((IControl)next).Size_local = size;
-            ((IControl)next).Opacity = 0;
+            image.Size_local = size;
+            next.Size_local = size;
+            next.Opacity = 0;
             _collection.Transfer(image);
             _collection.Transfer(next);
             panel.TransferContent(_collection);
@@ -607,7 +607,7 @@ namespace Sweet_Transit.UIPresets.Tutorial
                     float passed = time - frame * frame_seconds;
                     image.Graphics = frames[frame % frames.Count];
                     next.Graphics = frames[(frame + 1) % frames.Count];
-                    ((IControl)next).Opacity = fade_seconds > 0 ? Math.Clamp((passed - frame_seconds + fade_seconds) / fade_seconds, 0f, 1f) : 0f;
+                    next.Opacity = fade_seconds > 0 ? Math.Clamp((passed - frame_seconds + fade_seconds) / fade_seconds, 0f, 1f) : 0f;
                 };
             }
             AddControl(panel);

@@ -1448,7 +1448,7 @@ public class BlueprintMode : BuildMode
             if (items[i].dummy) continue;
             // The index is narrowed through ushort, so a table with more than 65535 distinct
             // entities would wrap.
-            data.Add((int)(ushort)entities.Find(e => e == items[i].entity));
+            data.Add((ushort)entities.Find(e => e == items[i].entity));
             data.Add(items[i].position);
             // Frame is stored modulo 256 and direction modulo 8, since each travels as one byte.
             // Signal directions run 0–7 and other directions 0–3, so both fit.

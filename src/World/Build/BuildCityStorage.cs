@@ -32,7 +32,7 @@ namespace Sweet_Transit.World.Build
             // No preview when the first item cannot be built.
             if (!build_data.Items[0].Can_build) return;
 
-            dummy = new User.CityStorageUser(build_data.Items[0].tile, entity, (byte)build_data.Items[0].direction, (int)city_hall.Global_id);
+            dummy = new User.CityStorageUser(build_data.Items[0].tile, entity, (byte)build_data.Items[0].direction, city_hall.Global_id);
             dummy.GetFinder(true).PopulateDummy();
             remove_info_finder = dummy.GetFinder(false);
         }

@@ -285,7 +285,7 @@ namespace Sweet_Transit.World.Build
                     // nothing is added when it has no data or is already destroyed.
                     if (depot.Data != null && !depot.destroyed)
                         for (int i = 0; i < depot.Data.Items; i++)
-                            AddRemoveCost((EntityWithCost)depot.Entity);
+                            AddRemoveCost(depot.Entity);
                     return;
                 }
                 else if (remove_items[0].world_user is DistributionCenterUser)

@@ -827,7 +827,7 @@ namespace Sweet_Transit.World.Build
             VectorRectangle rect = new VectorRectangle(0.95f, 2.95f);
             // Direction 0 is Up, so Up and Down use a wide rectangle and Left and Right use a tall
             // one.
-            if ((int)direction == 0 || direction == Direction.Down)
+            if (direction == 0 || direction == Direction.Down)
                 rect = new VectorRectangle(2.95f, 0.95f);
             CollisionPosition collis = new CollisionPosition(tile.Position, new CollisionRectangle(rect), null);
             valid &= !BuildTest.Collides(collis);

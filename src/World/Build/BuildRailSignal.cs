@@ -315,7 +315,7 @@ namespace Sweet_Transit.World.Build
         /// </summary>
         private static IRailsUser GetRail(TileUser tile)
         {
-            IRailsUser rail = (IRailsUser)tile.GetRailsUser();
+            IRailsUser rail = tile.GetRailsUser();
             if (tile.objects.Has_rail_bridge && rail.Variation < 4)
             {
                 for (int i = 1; i < tile.objects.Count; i++)

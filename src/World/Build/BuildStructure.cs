@@ -984,7 +984,7 @@ namespace Sweet_Transit.World.Build
         /// <returns>True if A and B intersect.</returns>
         public static bool CheckIfConnects(BuildItemSettings a, StructureUser b)
         {
-            return CheckIfConnects(a.entity as StructureEntity, a.position, a.direction, b.entity, b.position, (int)b.Direction);
+            return CheckIfConnects(a.entity as StructureEntity, a.position, a.direction, b.entity, b.position, b.Direction);
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace Sweet_Transit.World.Build
         {
             // Invalid when a warehouse already exists, when the structure test fails, or outside
             // edit mode while a scenario tutorial runs.
-            settings.invalid |= (Main.World.warehouse != null || !BuildTest.Structure(settings.tile, entity, (Vector3)settings.position, settings.direction, can_build_on_land, can_build_on_water) ||
+            settings.invalid |= (Main.World.warehouse != null || !BuildTest.Structure(settings.tile, entity, settings.position, settings.direction, can_build_on_land, can_build_on_water) ||
                 (!Main.World.edit_mode && Main.World.Tutorial is Tutorial.ScenarioSystem));
         }
     }

@@ -104,7 +104,7 @@ public class RemoveStructure : BuildMode
 
 	protected void GenerateParticles(User.StructureUser user)
 	{
-		BuildStructure.GenerateParticles(user.entity, user.tile, (int)user.Direction, GameData.Defaults.particle_remove);
+		BuildStructure.GenerateParticles(user.entity, user.tile, user.Direction, GameData.Defaults.particle_remove);
 	}
 
 	private void UpdateDrag()

@@ -72,7 +72,7 @@ namespace Sweet_Transit.World.Build
                 {
                     for (int i = 0; i < warehouse.Expansions.Count; i++)
                     {
-                        RemoveStructure.AddStructure(build_data, (StructureUser)warehouse.Expansions[i], warehouse);
+                        RemoveStructure.AddStructure(build_data, warehouse.Expansions[i], warehouse);
                     }
                     build_data.history.Record(build_data, history_id);
                     build_data.Remove_items.Clear();

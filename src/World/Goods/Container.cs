@@ -403,7 +403,7 @@ namespace Sweet_Transit.World.Goods {
                     reserved_old = (int) reserved[last_input] - reserved_old;
                     if (reserved_old > 0) {
                         inputs[last_input].Fill(-reserved_old);
-                        (Main.World as GameWorld)?.threshold.Goods_consumed.Write(inputs[last_input].Goods, -reserved_old);
+                        Main.World?.threshold.Goods_consumed.Write(inputs[last_input].Goods, -reserved_old);
                     }
                 }
                 last_input++;

@@ -1057,7 +1057,7 @@ namespace Sweet_Transit.World.People
                     CityHallUser user = route[i].Station.GetAttached() as CityHallUser;
                     // Registers every city whose station this route swaps travelers at, including
                     // this one.
-                    if (user != null) Travel_paths.Register((byte)user.Global_id);
+                    if (user != null) Travel_paths.Register(user.Global_id);
                 }
             }
         }

@@ -330,7 +330,7 @@ namespace Sweet_Transit.World.People
                 if (route[i].Destination_action != TrainRouteNode.Action.Swap
                     && route[i].Destination_action != TrainRouteNode.Action.Unload) continue;
                 if (route[i].Station == null) continue;
-                if ((object)route[i].Station.GetAttached() != city) continue;
+                if (route[i].Station.GetAttached() != city) continue;
                 return true;
             }
             return false;

@@ -20,7 +20,7 @@ namespace Sweet_Transit.World.TrainData {
         public float End_cost => end_cost;
 
         public Node GetNext(RailsConnection connection, Vector3 end, Train train, StationUser station) {
-            IRailsUser rail = (IRailsUser)connection.Parent;
+            IRailsUser rail = connection.Parent;
             // Picks the signal facing this connection: direction 1 when the connection is at the
             // rail's end, 0 otherwise.
             RailSignalUser signal = rail.GetSignal((SignalDirection)(connection.End ? 1 : 0));
@@ -82,7 +82,7 @@ namespace Sweet_Transit.World.TrainData {
         /// distance only.
         /// </summary>
         public Node GetNextCheap(RailsConnection connection, Vector3 end) {
-            IRailsUser rail = (IRailsUser)connection.Parent;
+            IRailsUser rail = connection.Parent;
 
             Node node = new() {
                 connection = connection.GetOposite(),

@@ -324,7 +324,7 @@ namespace Sweet_Transit.World.TrainData
                 station = null;
             // Searching is skipped only when both targets are null after destroyed ones are
             // dropped; the cast compares references.
-            if ((object)rail != station)
+            if (rail != station)
                 FindPath(rail, station, append);
         }
 

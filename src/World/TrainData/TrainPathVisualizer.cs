@@ -45,7 +45,7 @@ namespace Sweet_Transit.World.TrainData
                 rail = null;
             if (station != null && station.destroyed)
                 station = null;
-            if ((object)rail != station)
+            if (rail != station)
                 FindPath(rail, station);
         }
 

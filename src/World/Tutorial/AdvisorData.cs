@@ -228,7 +228,7 @@ internal static class AdvisorFactories
     {
         // Applies only while placing a factory, not removing.
         if (system.data.coal_mine || !Main.World.Build_mode || Main.World.build_data.Remove_mode || Main.World.build_data.Build_id != BuildID.Factory) return false;
-        FactoryEntity h = (FactoryEntity)Main.data.Factories["coal_mine"];
+        FactoryEntity h = Main.data.Factories["coal_mine"];
         // Once a coal mine exists both the coal and expansion hints are marked seen, so an
         // experienced player is not shown them.
         if (Main.World.threshold.Factories[h.Threshold_id].Built > 0)
@@ -246,7 +246,7 @@ internal static class AdvisorFactories
         advisor.Tooltip = new TutorialBoxUI(() => advisor.system.data.coal_mine = true, 200);
         advisor.Tooltip.AddHeader(Main.data.Localization.GetTutorial("advice"));
         advisor.Tooltip.AddDescription(Main.data.Localization.GetTutorial("tip_coal"));
-        GoodsEntity? g = (GoodsEntity)Main.data.Goods["coal"];
+        GoodsEntity? g = Main.data.Goods["coal"];
         if (g != null && g.Chains != null)
         {
             for (int i = 0; i < g.Chains.Length; i++) advisor.Tooltip.AddControl(GoodsTooltip.GetChainPanel(g.Chains[i]));
@@ -258,7 +258,7 @@ internal static class AdvisorFactories
     private static bool CanGetSawmill(AdvisorTutorialSystem system)
     {
         if (system.data.sawmill || !Main.World.Build_mode || Main.World.build_data.Remove_mode || Main.World.build_data.Build_id != BuildID.Factory) return false;
-        FactoryEntity h = (FactoryEntity)Main.data.Factories["sawmill"];
+        FactoryEntity h = Main.data.Factories["sawmill"];
         if (Main.World.threshold.Factories[h.Threshold_id].Built > 0) system.data.sawmill = true;
         return h != null && Main.World.build_data.Entity_id == h.Threshold_id && Main.World.threshold.Factories[h.Threshold_id].Built == 0;
     }
@@ -268,7 +268,7 @@ internal static class AdvisorFactories
         advisor.Tooltip = new TutorialBoxUI(() => advisor.system.data.sawmill = true, 200);
         advisor.Tooltip.AddHeader(Main.data.Localization.GetTutorial("advice"));
         advisor.Tooltip.AddDescription(Main.data.Localization.GetTutorial("tip_sawmill"));
-        GoodsEntity? g = (GoodsEntity)Main.data.Goods["wood"];
+        GoodsEntity? g = Main.data.Goods["wood"];
         if (g != null && g.Chains != null)
         {
             for (int i = 0; i < g.Chains.Length; i++) advisor.Tooltip.AddControl(GoodsTooltip.GetChainPanel(g.Chains[i]));
@@ -280,7 +280,7 @@ internal static class AdvisorFactories
     private static bool CanGetPotatoes(AdvisorTutorialSystem system)
     {
         if (system.data.potatoes || !Main.World.Build_mode || Main.World.build_data.Remove_mode || Main.World.build_data.Build_id != BuildID.Factory) return false;
-        FactoryEntity h = (FactoryEntity)Main.data.Factories["potato_farm"];
+        FactoryEntity h = Main.data.Factories["potato_farm"];
         if (Main.World.threshold.Factories[h.Threshold_id].Built > 0) system.data.potatoes = true;
         return h != null && Main.World.build_data.Entity_id == h.Threshold_id && Main.World.threshold.Factories[h.Threshold_id].Built == 0;
     }
@@ -290,7 +290,7 @@ internal static class AdvisorFactories
         advisor.Tooltip = new TutorialBoxUI(() => advisor.system.data.potatoes = true, 200);
         advisor.Tooltip.AddHeader(Main.data.Localization.GetTutorial("advice"));
         advisor.Tooltip.AddDescription(Main.data.Localization.GetTutorial("tip_potatoes"));
-        GoodsEntity? g = (GoodsEntity)Main.data.Goods["potatoes"];
+        GoodsEntity? g = Main.data.Goods["potatoes"];
         if (g != null && g.Chains != null)
         {
             for (int i = 0; i < g.Chains.Length; i++) advisor.Tooltip.AddControl(GoodsTooltip.GetChainPanel(g.Chains[i]));

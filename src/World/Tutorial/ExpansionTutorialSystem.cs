@@ -131,7 +131,7 @@ namespace Sweet_Transit.World.Tutorial
             stream += save == null ? 0 : save.Length;
 
             if (save != null && save.Length > 0)
-                ((STVisual.IO.SavingStream)stream).AddBytes(save);
+                stream.AddBytes(save);
         }
 
         public override void SetData(SavingHeader header, STMG.Utility.ReadingStream stream)
@@ -152,7 +152,7 @@ namespace Sweet_Transit.World.Tutorial
 
             int length = (int)stream;
             if (length > 0)
-                save = ((STVisual.IO.ReadingStream)stream).ReadBytes(length);
+                save = stream.ReadBytes(length);
         }
 
         public void SetLimitations()

@@ -136,8 +136,8 @@ namespace Sweet_Transit.World.Tutorial
             // The extra 80+16 px of height places the box below the time panel; both sizes scale
             // with GUI zoom.
             size.height = HudTimeUI.Height + 80 + 16;
-            size.width *= (ui_gui as IControl).Zoom;
-            size.height *= (ui_gui as IControl).Zoom;
+            size.width *= ui_gui.Zoom;
+            size.height *= ui_gui.Zoom;
 
             size.x = graphics.PreferredBackBufferWidth - size.width;
             return size;
@@ -168,8 +168,8 @@ namespace Sweet_Transit.World.Tutorial
         {
             // Places the box below the info bar: 141 px scaled plus a 32 px gap, shifted 200
             // scaled px left of centre.
-            float y = 141 * (ui_gui as IControl).Zoom + 32;
-            return new Vector2(Main.graphics.PreferredBackBufferWidth / 2f, y) + new Vector2(-200, 0) * (ui_gui as IControl).Zoom;
+            float y = 141 * ui_gui.Zoom + 32;
+            return new Vector2(Main.graphics.PreferredBackBufferWidth / 2f, y) + new Vector2(-200, 0) * ui_gui.Zoom;
         }
 
         private void GetUnlockables()

@@ -278,7 +278,7 @@ public class AnimalUser : WorldUser
         if(animation >= end)
         {
             animation = 0;
-            animation_time = (float)(10 * entity.Idle.Animation_loop);
+            animation_time = 10 * entity.Idle.Animation_loop;
             state = State.Idling;
         }
     }

@@ -141,7 +141,7 @@ public class BridgeRampUser : WorldUser, ICollisionCheckUser, IRoadUser
         }
         // The water mask is drawn only when the tile below is water, on layer 10.
         if (tile[ChunkDrawHelper.t_bottom].Is_water && entity.Ramp_water_mask != null)
-            ((IDrawSprite)entity.Ramp_water_mask.Sprite.GetDrawSprite((int)tile.Variation, Direction, ChunkDrawHelper.direction_sprite))
+            entity.Ramp_water_mask.Sprite.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)
                 .Draw(layers[10], screen_position, Color.White, camera.Zoom, 0, DrawFlag.None);
 
         // Check connection issue
@@ -213,16 +213,16 @@ public class BridgeRampUser : WorldUser, ICollisionCheckUser, IRoadUser
 
         SpriteEntity ramp = entity.Ramp_bottom;
         if (ramp != null)
-            ((IDrawSprite)ramp.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite))
+            ramp.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)
                 .Draw(layers[23], screen_position, color, camera.Zoom, 0, DrawFlag.None);
 
         SpriteEntity spr_ramp_top = entity.Ramp_top;
         if (spr_ramp_top != null)
-            ((IDrawSprite)spr_ramp_top.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)).Draw(layers[23], screen_position, color, camera.Zoom, 0, DrawFlag.Bridge);
+            spr_ramp_top.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[23], screen_position, color, camera.Zoom, 0, DrawFlag.Bridge);
 
         SpriteEntity spr_ramp_front = entity.Ramp_front;
         if (spr_ramp_front != null)
-            ((IDrawSprite)spr_ramp_front.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)).Draw(layers[23], screen_position, color, camera.Zoom, 0, DrawFlag.None);
+            spr_ramp_front.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[23], screen_position, color, camera.Zoom, 0, DrawFlag.None);
 
         // Connection problems
         if (!Connects)
@@ -251,17 +251,17 @@ public class BridgeRampUser : WorldUser, ICollisionCheckUser, IRoadUser
 
         SpriteEntity spr_ramp_bottom = entity.Ramp_bottom;
         if (spr_ramp_bottom != null)
-            ((IDrawSprite)spr_ramp_bottom.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite))
+            spr_ramp_bottom.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)
                 .Draw(layers[2], screen_position, color, camera.Zoom, 0, DrawFlag.None);
 
         SpriteEntity spr_ramp_top = entity.Ramp_top;
         if (spr_ramp_top != null)
-            ((IDrawSprite)spr_ramp_top.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite))
+            spr_ramp_top.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)
                 .Draw(layers[2], screen_position, color, camera.Zoom, 0, DrawFlag.None);
 
         SpriteEntity spr_ramp_front = entity.Ramp_front;
         if (spr_ramp_front != null)
-            ((IDrawSprite)spr_ramp_front.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite))
+            spr_ramp_front.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite)
                 .Draw(layers[2], screen_position, color, camera.Zoom, 0, DrawFlag.None);
 
         // Only the start ramp draws the rest of the bridge, so the end ramp and spans are drawn

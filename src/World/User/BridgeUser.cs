@@ -89,7 +89,7 @@ namespace Sweet_Transit.World.User
             {
                 //watermask
                 if (entity.Bridge_water_mask != null)
-                    entity.Bridge_water_mask.Sprite.GetDrawSprite((int)tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[10], position, Color.White, camera.Zoom);
+                    entity.Bridge_water_mask.Sprite.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[10], position, Color.White, camera.Zoom);
             }
         }
         protected override void DoDrawBuildMode(Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id)

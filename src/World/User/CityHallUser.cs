@@ -1236,15 +1236,15 @@ namespace Sweet_Transit.World.User
 			stream += Roads.count;
 			Roads.Invoke(user =>
 			{
-				stream += (int)user.tile.X;
-				stream += (int)user.tile.Y;
+				stream += user.tile.X;
+				stream += user.tile.Y;
 			});
 			bridges.GetData(header, stream);
 			stream += buildings.count;
 			buildings.Invoke(user =>
 			{
-				stream += (int)user.tile.X;
-				stream += (int)user.tile.Y;
+				stream += user.tile.X;
+				stream += user.tile.Y;
 			});
 			buildings.GetDataCustom(header, stream);
 			goods.GetData(header, stream);

@@ -901,8 +901,8 @@ namespace Sweet_Transit.World.User
             {
                 // Roads are saved as integer tile X and Y and read back through Point(stream,
                 // stream) in the same order.
-                stream += (int)user.tile.X;
-                stream += (int)user.tile.Y;
+                stream += user.tile.X;
+                stream += user.tile.Y;
             });
             goods.GetData(header, stream);
             // A flag is written, followed by the first factory's entity only when there is one. On

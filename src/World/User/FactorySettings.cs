@@ -733,8 +733,8 @@ namespace Sweet_Transit.World.User
 
 			Roads.Invoke((RoadUser user) =>
 			{
-				stream += (int)user.tile.X;
-				stream += (int)user.tile.Y;
+				stream += user.tile.X;
+				stream += user.tile.Y;
 			});
 		}
 

@@ -779,7 +779,7 @@ namespace Sweet_Transit.World.User
                 return;
 
             BuildItemSettings settings = BuildStructure.StructureSettings(tile,
-                (StructureEntity)entity.Deposit.Entity, Direction, 0, true, false);
+                entity.Deposit.Entity, Direction, 0, true, false);
             DepositUser temp = new(tile, settings);
             settings.tile.SetUser(temp);
         }
@@ -970,7 +970,7 @@ namespace Sweet_Transit.World.User
         public void AddWaiting(int[] waiting)
         {
             for (int i = 0; i < Settings.Workers.Types.Length; i++)
-                waiting[(int)Settings.Workers.Types[i]] += Settings.Workers.Containers[i].GetTired();
+                waiting[Settings.Workers.Types[i]] += Settings.Workers.Containers[i].GetTired();
         }
 
         public void MarkForCityUpdate() => city_dirty = true;

@@ -139,7 +139,7 @@ namespace Sweet_Transit.World.User
 
             if (tile.objects.Has_rails)
                 flag = DrawFlag.Bridge;
-            ((IDrawSprite)sprite).Draw(layers[23],screen,color,camera.Zoom,0f,flag);
+            sprite.Draw(layers[23],screen,color,camera.Zoom,0f,flag);
 
             //Draw unconnected
             if(!connects)
@@ -151,7 +151,7 @@ namespace Sweet_Transit.World.User
 
             //Draw
             IDrawSpriteEntity sprite = Entity.Sprite.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite);
-            ((IDrawSprite)sprite).Draw(layers[2],screen,color,camera.Zoom,0f,DrawFlag.None);
+            sprite.Draw(layers[2],screen,color,camera.Zoom,0f,DrawFlag.None);
         }
         public void DrawCollision(Camera camera, DrawBatchLayer<Microsoft.Xna.Framework.Graphics.VertexPositionColorTexture, DrawTexture> layer, Color color)
         {
@@ -171,7 +171,7 @@ namespace Sweet_Transit.World.User
             base.OnCreate(tile);
             // Collision is registered before the Dummy check, so dummy decorations still collide
             // and DoDestroy always removes the entry.
-            collision_position = new CollisionPosition((Vector3)position, Collision, this);
+            collision_position = new CollisionPosition(position, Collision, this);
             Chunk.World.collisions[1].Add(collision_position);
 
             if (Entity.Dummy)

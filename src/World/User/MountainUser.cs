@@ -63,7 +63,7 @@ namespace Sweet_Transit.World.User
         protected override void DoDrawBuildMode(Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id)
         {
             Vector2 screen = camera.WorldToScreen(position);
-            ((IDrawSprite)draw_sprite).Draw(layers[23], screen, BuildData.Color_world_not_important, camera.Zoom, 0f, DrawFlag.None);
+            draw_sprite.Draw(layers[23], screen, BuildData.Color_world_not_important, camera.Zoom, 0f, DrawFlag.None);
         }
 
         /*Set_sprites*/

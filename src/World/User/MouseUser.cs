@@ -49,7 +49,7 @@ namespace Sweet_Transit.World.User
 
             if(draw_sprite != null)
             {
-                ((IDrawSprite)draw_sprite.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite)).Draw(layers[23], screen_pos, Color.White, camera.Zoom, 0f, DrawFlag.None);
+                draw_sprite.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).Draw(layers[23], screen_pos, Color.White, camera.Zoom, 0f, DrawFlag.None);
             }
 
             if (reflection != null)

@@ -1192,7 +1192,7 @@ namespace Sweet_Transit.World.User
             {
                 get
                 {
-                    return (float)this.overgrow / 255f;
+                    return overgrow / 255f;
                 }
             }
 
@@ -1209,11 +1209,11 @@ namespace Sweet_Transit.World.User
                 int num = Main.World.time.Second_gametime % 65535;
                 // Handles the wrap of the modulo clock. For example, last_rail 65530 and a current
                 // value of 5 becomes 65540, giving 10 elapsed seconds.
-                if (num < (int)this.last_rail)
+                if (num < last_rail)
                 {
                     num += 65535;
                 }
-                int num2 = (int)((float)(num - (int)this.last_rail) * rate);
+                int num2 = (int)((num - last_rail) * rate);
                 // When the growth rounds down to zero, last_rail is left as it is so that the
                 // fractional time keeps adding up across calls. Advancing it here would mean a
                 // slow rate never grows at all.
@@ -1231,13 +1231,13 @@ namespace Sweet_Transit.World.User
             public void Mark(byte step)
             {
                 int num = Main.World.time.Second_gametime % 65535;
-                if (num < (int)this.last_rail)
+                if (num < last_rail)
                 {
                     num += 65535;
                 }
                 // A mark in the same game second as the last update does nothing, so repeated
                 // marks within one second trim only once.
-                if (num - (int)this.last_rail == 0)
+                if (num - last_rail == 0)
                 {
                     return;
                 }

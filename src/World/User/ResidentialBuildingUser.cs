@@ -49,7 +49,7 @@ namespace Sweet_Transit.World.User {
         public override ResidenceContainer Residence => this.people;
         public override WorldUser Get_select_user => this.City;
         public int Taxes => this.last_tax;
-        public int Second_until_restock => 60 - (int)((double)this.goods_timer.progress * 60.0);
+        public int Second_until_restock => 60 - (int)(goods_timer.progress * 60.0);
         public float Service_efficiency => this.service_efficiency;
         public bool Can_grow => this.can_grow;
         protected override bool draw_particles => this.Inhabitants > 0;
@@ -57,7 +57,7 @@ namespace Sweet_Transit.World.User {
         public ResidentialBuildingUser() => this.stations = new GrowArray<PeopleTransferCity>(1);
         public ResidentialBuildingUser(ResidentialBuildingEntity entity, int id_city) {
             this.Entity = entity;
-            this.entity = (StructureEntity)entity;
+            this.entity = entity;
             this.Id_city = id_city;
             this.people = this.City.inhabitants.GetResidence(this.Entity.Inhabitants);
             this.max_inhabitants = this.Entity.Initial_inhabitants;
@@ -70,12 +70,12 @@ namespace Sweet_Transit.World.User {
             this.goods_timer = new STVisual.Utility.Timer(1f);
             // The starting goods progress is spread by tile variation, from 0 up to 74/75, so
             // neighbouring buildings do not all restock on the same frame.
-            this.goods_timer.progress = (float)((double)(tile.Variation % 75) / 75.0);
+            this.goods_timer.progress = (float)(tile.Variation % 75 / 75.0);
             this.people = this.City.inhabitants.GetResidence(this.Entity.Inhabitants);
             this.max_inhabitants = this.Entity.Initial_inhabitants;
             this.stations = new GrowArray<PeopleTransferCity>(1);
             this.Happiness = 1f;
-            this.people.AddPeople(this.City.inhabitants, this.People_type, this.Entity.Inhabitants_start, this.Id_building, (byte)127);
+            this.people.AddPeople(this.City.inhabitants, this.People_type, this.Entity.Inhabitants_start, this.Id_building, 127);
         }
         protected override void DoDrawBuildMode(
           Camera camera,
@@ -116,7 +116,7 @@ namespace Sweet_Transit.World.User {
         }
         private bool DrawServiceProblem(Camera camera, DrawSpriteCollectionLayers layers) {
             for (int index = 0; index < this.Entity.Service_needed.Length; ++index) {
-                if (this.City.Threshold.Services[this.Entity.Service_needed[index].Entity.Threshold_id].Unlocked && ((int)this.services_provided & 1 << index) == 0) {
+                if (this.City.Threshold.Services[this.Entity.Service_needed[index].Entity.Threshold_id].Unlocked && (services_provided & 1 << index) == 0) {
                     WorldProblemIcons.Service(this, (ServiceEntity)this.Entity.Service_needed[index], camera, layers);
                     return true;
                 }
@@ -155,7 +155,7 @@ namespace Sweet_Transit.World.User {
         }
         private bool ShowServiceProblem() {
             for (int index = 0; index < this.Entity.Service_needed.Length; ++index) {
-                if (this.City.Threshold.Services[this.Entity.Service_needed[index].Entity.Threshold_id].Unlocked && ((int)this.services_provided & 1 << index) == 0) {
+                if (this.City.Threshold.Services[this.Entity.Service_needed[index].Entity.Threshold_id].Unlocked && (services_provided & 1 << index) == 0) {
                     ProblemTooltips.Service(this, (ServiceEntity)this.Entity.Service_needed[index]);
                     return true;
                 }
@@ -191,9 +191,9 @@ namespace Sweet_Transit.World.User {
             // threshold.
             if ((double)happiness != (double)this.Happiness) {
                 if ((double)this.Happiness < 0.800000011920929 && (double)happiness >= 0.800000011920929)
-                    Main.World.Problems.Happiness.Register((WorldUser)this);
+                    Main.World.Problems.Happiness.Register(this);
                 else if ((double)this.Happiness >= 0.800000011920929 && (double)happiness < 0.800000011920929)
-                    Main.World.Problems.Happiness.Unregister((CityBuildingUser)this);
+                    Main.World.Problems.Happiness.Unregister(this);
             }
             if (!this.Connects || this.invalid_road != RoadState.Valid)
                 return;
@@ -201,7 +201,7 @@ namespace Sweet_Transit.World.User {
             // tick, so only the whole rest units gained this frame are handed out. For example,
             // progress going from 0.30 to 0.34 with a combined rest factor of 100 gives 30 then
             // 34, so 4 units.
-            int num1 = (int)((double)this.grow_timer.progress * (double)this.Entity.Inhabitants_rest_modifier * (double)this.GetRestSpeed());
+            int num1 = (int)(grow_timer.progress * (double)this.Entity.Inhabitants_rest_modifier * (double)this.GetRestSpeed());
             float num2 = this.Entity.Inhabitants_grow_speed * Main.World.time.Frame_speed * this.Happiness;
             // Adding 0.05 before truncating means happiness of 0.95 or more counts as content;
             // below that, growth is scaled by the unhappy factor.
@@ -211,7 +211,7 @@ namespace Sweet_Transit.World.User {
             // Dividing frame speed by 60 twice makes one goods cycle take 3600 units of frame
             // speed, which Second_until_restock reports as 60 steps.
             this.goods_timer.Tick(Main.World.time.Frame_speed / 60f / 60f);
-            int num3 = (int)((double)this.grow_timer.progress * (double)this.Entity.Inhabitants_rest_modifier * (double)this.GetRestSpeed()) - num1;
+            int num3 = (int)(grow_timer.progress * (double)this.Entity.Inhabitants_rest_modifier * (double)this.GetRestSpeed()) - num1;
             lock (this) {
                 if (num3 > 0 && this.people.ChangeRestAtResidence(this.City.inhabitants, this.People_type, num3)) {
                     this.Rested = this.people.GetRestedAtHome(this.City.inhabitants);
@@ -226,7 +226,7 @@ namespace Sweet_Transit.World.User {
                 this.UpdateGoodsNeed(finishedTimes1);
                 // The last argument is true when efficiency was already below 1.
                 this.service_efficiency = this.GetServiceEfficiency(this.Entity.Service_needed, ref this.services_provided, (double)this.Service_efficiency < 1.0);
-                if ((double)this.service_efficiency > 0.0)
+                if (service_efficiency > 0.0)
                     this.SpawnServiceWalker();
             }
             int finishedTimes2 = this.grow_timer.GetFinishedTimes();
@@ -234,7 +234,7 @@ namespace Sweet_Transit.World.User {
                 this.grow_timer.ResetGoal(finishedTimes2);
                 this.UpdatePeople(finishedTimes2);
                 this.Rested = this.people.GetRestedAtHome(this.City.inhabitants);
-                this.workers = (byte)System.Math.Min((int)this.entity.Workers.Limit, this.Inhabitants);
+                this.workers = (byte)System.Math.Min(entity.Workers.Limit, this.Inhabitants);
                 // A station state of InvalidButWorking lasts only until the next grow cycle and
                 // then falls back to Invalid, unless UpdateStationState marks it again before
                 // then.
@@ -258,7 +258,7 @@ namespace Sweet_Transit.World.User {
             else if (this.Rested > 0) {
                 for (int index = 0; index < this.stations.Count; ++index) {
                     // This return also skips UpdateUpkeep for the frame.
-                    if (this.stations[index].workers[(int)this.People_type].Count < this.stations[index].workers_limit[(int)this.People_type])
+                    if (this.stations[index].workers[People_type].Count < this.stations[index].workers_limit[People_type])
                         return;
                 }
                 this.City.Relocator.RegisterProvider(this);
@@ -268,25 +268,25 @@ namespace Sweet_Transit.World.User {
         private void UpdatePollution() {
             if ((double)Main.World.pollution.GetAmount(new Vector2(this.position.X, this.position.Z)) > 0.5) {
                 if (!this.polluted) {
-                    Main.World.Problems.Pollution.Register((WorldUser)this);
+                    Main.World.Problems.Pollution.Register(this);
                     this.polluted = true;
                 }
                 // While polluted, the limit is reduced on every update, but UpdateGoodsNeed resets
                 // it to the initial count on each goods cycle, so the reduction only builds up
                 // between cycles.
-                this.max_inhabitants = (int)((double)this.max_inhabitants * (double)Sweet_Transit.GameData.Defaults.pollution_debuff + 0.5);
+                this.max_inhabitants = (int)(max_inhabitants * (double)Sweet_Transit.GameData.Defaults.pollution_debuff + 0.5);
             }
             else {
                 if (!this.polluted)
                     return;
-                Main.World.Problems.Pollution.Unregister((CityBuildingUser)this);
+                Main.World.Problems.Pollution.Unregister(this);
                 this.polluted = false;
             }
         }
         public void UpdatePerSecond() => this.happiness_flags.Update(this);
         private float GetHappiness() {
             float num1 = this.service_efficiency + this.City.Attractiveness_happiness;
-            if (!this.can_grow && (double)this.City.Inhabitants > (double)Sweet_Transit.GameData.Defaults.no_work_threshold)
+            if (!this.can_grow && City.Inhabitants > (double)Sweet_Transit.GameData.Defaults.no_work_threshold)
                 num1 += Sweet_Transit.GameData.Defaults.no_work_happiness;
             if (Main.World.cities.count > 1) {
                 if (this.City.Flags.Can_travel) {
@@ -306,7 +306,7 @@ namespace Sweet_Transit.World.User {
         private float GetGoodsHappiness() {
             // When every good that has been needed since the last clear is provided, the sum below
             // would be zero anyway, so it is skipped.
-            if (((int)this.happiness_flags.Goods_provided & (int)this.goods_provided) == (int)this.happiness_flags.Goods_provided)
+            if ((happiness_flags.Goods_provided & goods_provided) == happiness_flags.Goods_provided)
                 return 0.0f;
             float goodsHappiness = 0.0f;
             for (int id = 0; id < this.Entity.Goods_needed.Length; ++id) {
@@ -316,7 +316,7 @@ namespace Sweet_Transit.World.User {
             return goodsHappiness;
         }
         public void GetGoodsMissingStats(GrowArray<TooltipListItem> stats) {
-            if (((int)this.happiness_flags.Goods_provided & (int)this.goods_provided) == (int)this.happiness_flags.Goods_provided)
+            if ((happiness_flags.Goods_provided & goods_provided) == happiness_flags.Goods_provided)
                 return;
             for (int id = 0; id < this.Entity.Goods_needed.Length; ++id) {
                 if (!this.IsGoodsProvided(id) && this.happiness_flags.AreGoodsNeeded(id)) {
@@ -324,7 +324,7 @@ namespace Sweet_Transit.World.User {
                     string str = Main.data.Localization.GetCityUI("need_goods").Replace("{goods}", this.Entity.Goods_needed[id].Goods.Entity.Translated_name);
                     // The lambda captures a copy per iteration through the local change, so each
                     // tooltip line shows its own value.
-                    Func<string> func = (Func<string>)(() => StrConversions.PercentChange(change));
+                    Func<string> func = () => StrConversions.PercentChange(change);
                     stats.Add(new TooltipListItem(str, func));
                 }
             }
@@ -338,14 +338,14 @@ namespace Sweet_Transit.World.User {
             // upkeep; later frames do nothing until a road appears.
             if (this.invalid_road == RoadState.Invalid && !this.HasARoad(this.City)) {
                 this.invalid_road = RoadState.InvalidMarked;
-                Main.World.Problems.Road.Register((WorldUser)this);
+                Main.World.Problems.Road.Register(this);
                 this.UnregisterUpkeep();
             }
             else {
                 if (!this.HasARoad(this.City))
                     return;
                 if (this.invalid_road == RoadState.InvalidMarked)
-                    Main.World.Problems.Road.Unregister((CityBuildingUser)this);
+                    Main.World.Problems.Road.Unregister(this);
                 this.invalid_road = RoadState.Valid;
                 this.service_efficiency = this.GetServiceEfficiency(this.Entity.Service_needed, ref this.services_provided, (double)this.Service_efficiency < 1.0);
                 this.AddToStations();
@@ -379,7 +379,7 @@ namespace Sweet_Transit.World.User {
             // counts only when the full consumption for all elapsed cycles can be paid from the
             // city stock.
             this.happiness_flags.ClearGoodsProvided();
-            this.goods_provided = (short)0;
+            this.goods_provided = 0;
             this.max_inhabitants = this.Entity.Initial_inhabitants;
             int num1 = this.Entity.Tax;
             int index1;
@@ -405,29 +405,29 @@ namespace Sweet_Transit.World.User {
             // People leave when there are too many, or when happiness is under 0.5 and the count
             // is above limit times happiness. For example, a limit of 40 at happiness 0.4 allows
             // 16 people. One person leaves every Move_out_rate cycles.
-            if (this.Inhabitants > this.max_inhabitants || (double)this.Happiness < 0.5 && (double)this.Inhabitants > (double)this.max_inhabitants * (double)this.Happiness) {
+            if (this.Inhabitants > this.max_inhabitants || (double)this.Happiness < 0.5 && Inhabitants > max_inhabitants * (double)this.Happiness) {
                 ++this.last_move_out;
-                if ((int)this.last_move_out % (int)this.Entity.Move_out_rate == 0) {
-                    this.last_move_out = (byte)0;
+                if (last_move_out % Entity.Move_out_rate == 0) {
+                    this.last_move_out = 0;
                     ResidentialBuildingUser obj1 = this;
                     lock (obj1)
                         this.people.Kill(this.City.inhabitants, this.People_type);
                 }
             }
             else
-                this.last_move_out = (byte)0;
+                this.last_move_out = 0;
             if (this.Inhabitants == 0) {
-                this.goods_provided = (short)0;
+                this.goods_provided = 0;
                 this.happiness_flags.ClearGoodsProvided();
             }
             // Tax per person is the base tax plus the tax of each provided good, scaled by
             // happiness and rounded. The city total first removes the previous amount so this
             // building is never counted twice.
-            int num2 = (int)((double)num1 * (double)this.GetTaxPercentageByHappiness() + 0.5);
+            int num2 = (int)(num1 * (double)this.GetTaxPercentageByHappiness() + 0.5);
             this.tax_per_person = num2;
             // The multiplier is applied to the person count and rounded before multiplying by tax,
             // unlike the other places where it is applied to the product.
-            int num3 = num2 * (int)((double)this.people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
+            int num3 = num2 * (int)(people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
             int[] taxes1 = this.City.taxes;
             lock (taxes1) {
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
@@ -446,7 +446,7 @@ namespace Sweet_Transit.World.User {
             float num = 1f;
             int int32 = (int)((double)this.Happiness * 100.0);
             for (int index = 0; index < items.Length; index += 2) {
-                int threshold = (int)((double)items[index] * 100.0);
+                int threshold = (int)(items[index] * 100.0);
                 if (threshold > 100 && int32 >= threshold)
                     return items[index + 1];
                 if (threshold < 100) {
@@ -463,7 +463,7 @@ namespace Sweet_Transit.World.User {
             // A value of -1 or anything above the free space fills the residence to the top.
             if (amount == -1 || amount > this.people.Space_left)
                 amount = this.people.Space_left;
-            this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, amount, this.Id_building, (byte)127);
+            this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, amount, this.Id_building, 127);
             lock (this.City.taxes) {
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
                 this.last_tax = this.tax_per_person * this.people.Count;
@@ -471,7 +471,7 @@ namespace Sweet_Transit.World.User {
             }
             if (this.can_grow)
                 return;
-            Main.World.Problems.Work.Unregister((CityBuildingUser)this);
+            Main.World.Problems.Work.Unregister(this);
             this.can_grow = true;
         }
         private void UpdatePeople(int times) {
@@ -493,26 +493,26 @@ namespace Sweet_Transit.World.User {
                         return;
                     }
                     else {
-                        this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, times, this.Id_building, (byte)127);
+                        this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, times, this.Id_building, 127);
                         int[] taxes = this.City.taxes;
                         lock (taxes) {
                             this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
                             // Here the tax multiplier is applied to the product of tax and person
                             // count, then rounded.
-                            this.last_tax = (int)((double)this.tax_per_person * (double)this.people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
+                            this.last_tax = (int)(tax_per_person * (double)this.people.Count * Main.World.Limitations.M_taxes + 0.5);
                             this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] += this.last_tax;
                         }
                     }
                 }
                 else {
                     if (this.can_grow) {
-                        Main.World.Problems.Work.Register((WorldUser)this);
+                        Main.World.Problems.Work.Register(this);
                         this.can_grow = false;
                     }
                     return;
                 }
             }
-            else if ((double)this.City.Inhabitants > (double)this.City.Inhabitants_capacity && this.people.Count > 0) {
+            else if (City.Inhabitants > (double)this.City.Inhabitants_capacity && this.people.Count > 0) {
                 for (int index = 0; index < this.people.Count; ++index) {
                     if (this.City.inhabitants[index + this.people.Space_position].Alive && this.City.inhabitants[index + this.people.Space_position].At_residence) {
                         this.people.Kill(this.City.inhabitants, this.People_type, index + this.people.Space_position);
@@ -524,7 +524,7 @@ namespace Sweet_Transit.World.User {
             // problem is cleared.
             if (this.can_grow)
                 return;
-            Main.World.Problems.Work.Unregister((CityBuildingUser)this);
+            Main.World.Problems.Work.Unregister(this);
             this.can_grow = true;
         }
         public void SpawnWanderer() {
@@ -536,13 +536,13 @@ namespace Sweet_Transit.World.User {
             // The walker choice comes from game time, so it varies without a random generator.
             int index = (int)Main.World.time.Second_factor * 363 + Main.World.time.Seconds_passed;
             ++this.wanderers;
-            this.City.walkers.Add(this.entrances[roadEntrance], (WorldUser)null, this.Entity.Inhabitants_type.Entity.Walkers[index % this.Entity.Inhabitants_type.Entity.Walkers.Length].Entity);
+            this.City.walkers.Add(this.entrances[roadEntrance], null, this.Entity.Inhabitants_type.Entity.Walkers[index % this.Entity.Inhabitants_type.Entity.Walkers.Length].Entity);
         }
         private void SpawnServiceWalker() {
             if (this.Inhabitants == 0)
                 return;
-            if (this.services_provided == (short)0) {
-                this.SpawnWalker((WorldUser)this.City);
+            if (this.services_provided == 0) {
+                this.SpawnWalker(City);
             }
             else {
                 int nextInt = (int)Main.World.time.Second_factor * 256;
@@ -563,10 +563,10 @@ namespace Sweet_Transit.World.User {
             int nextInt = (int)Main.World.time.Second_factor * 256;
             for (int index1 = 0; index1 < this.entrances.Length; ++index1) {
                 int index2 = (index1 + nextInt) % this.entrances.Length;
-                for (int index3 = 0; index3 < (int)this.entrances[index2].Connections; ++index3) {
+                for (int index3 = 0; index3 < entrances[index2].Connections; ++index3) {
                     IRoadUser parent = this.entrances[index2][index3].Parent as IRoadUser;
                     if (parent != null && parent.Stations.Count > 0) {
-                        this.TrySpawnWalker((WorldUser)parent.Stations[nextInt % parent.Stations.Count].User, index2);
+                        this.TrySpawnWalker(parent.Stations[nextInt % parent.Stations.Count].User, index2);
                         return;
                     }
                 }
@@ -579,7 +579,7 @@ namespace Sweet_Transit.World.User {
             for (int index2 = 0; index2 < this.stations.Count; ++index2) {
                 // The station picked is the one with the fewest workers of this people type that
                 // still has room; ties keep the earlier one.
-                if (this.Workers(this.stations[index2]) < this.stations[index2].workers_limit[(int)this.People_type] && (index1 == -1 || this.Workers(this.stations[index2]) < this.Workers(this.stations[index1])))
+                if (this.Workers(this.stations[index2]) < this.stations[index2].workers_limit[People_type] && (index1 == -1 || this.Workers(this.stations[index2]) < this.Workers(this.stations[index1])))
                     index1 = index2;
             }
             if (index1 == -1)
@@ -587,16 +587,16 @@ namespace Sweet_Transit.World.User {
             lock (this) {
                 for (int index3 = this.Residence.Space_position; index3 < this.Residence.Space_end; ++index3) {
                     // Only a fully rested person at home is sent, and at most one per call.
-                    if (this.City.inhabitants[index3].At_residence && this.City.inhabitants[index3].Alive && this.City.inhabitants[index3].Rest >= (byte)byte.MaxValue) {
-                        lock (this.stations[index1].workers[(int)this.People_type]) {
-                            if (!this.stations[index1].workers[(int)this.People_type].Full)
-                                this.City.inhabitants.TransferTo(index3, this.stations[index1].workers[(int)this.People_type]);
+                    if (this.City.inhabitants[index3].At_residence && this.City.inhabitants[index3].Alive && this.City.inhabitants[index3].Rest >= byte.MaxValue) {
+                        lock (this.stations[index1].workers[People_type]) {
+                            if (!this.stations[index1].workers[People_type].Full)
+                                this.City.inhabitants.TransferTo(index3, this.stations[index1].workers[People_type]);
                         }
                         if (this.entity.Walkers == null)
                             break;
                         int nextInt = (int)Main.World.time.Second_factor * 256;
                         // The entrance index comes from game time and assumes entrances are set.
-                        this.TrySpawnWalker((WorldUser)this.stations[index1].Parent, nextInt % this.entrances.Length);
+                        this.TrySpawnWalker(stations[index1].Parent, nextInt % this.entrances.Length);
                         break;
                     }
                 }
@@ -608,13 +608,13 @@ namespace Sweet_Transit.World.User {
                 // Each slot is checked under the container lock, so a full container simply skips
                 // the rest of the people without an early exit.
                 lock (_container) {
-                    if (!_container.Full && this.City.inhabitants[spacePosition].At_residence && this.City.inhabitants[spacePosition].Alive && this.City.inhabitants[spacePosition].Rest >= (byte)byte.MaxValue)
+                    if (!_container.Full && this.City.inhabitants[spacePosition].At_residence && this.City.inhabitants[spacePosition].Alive && this.City.inhabitants[spacePosition].Rest >= byte.MaxValue)
                         this.City.inhabitants.TransferTo(spacePosition, _container);
                     ++spacePosition;
                 }
             }
         }
-        private int Workers(PeopleTransferCity station) => station.workers[(int)this.People_type].Count;
+        private int Workers(PeopleTransferCity station) => station.workers[People_type].Count;
         internal void SpawnWalker(WorldUser target) {
             if (this.Inhabitants <= 0)
                 return;
@@ -659,7 +659,7 @@ namespace Sweet_Transit.World.User {
         }
         private void SetStationState(ResidentialBuildingUser.StationState state) {
         }
-        public void ForceGrow(int amount) => this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, amount, this.Id_building, (byte)127);
+        public void ForceGrow(int amount) => this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, amount, this.Id_building, 127);
         /// <summary>
         /// Every counter that AfterCityAdded raised is lowered here: storage capacity, goods
         /// upkeep, built count and tax.
@@ -686,12 +686,12 @@ namespace Sweet_Transit.World.User {
                 }
             }
             base.DoDestroy();
-            Main.World.Problems.Happiness.Unregister((CityBuildingUser)this);
+            Main.World.Problems.Happiness.Unregister(this);
             if (!this.can_grow)
-                Main.World.Problems.Work.Unregister((CityBuildingUser)this);
+                Main.World.Problems.Work.Unregister(this);
             if (!this.polluted)
                 return;
-            Main.World.Problems.Pollution.Unregister((CityBuildingUser)this);
+            Main.World.Problems.Pollution.Unregister(this);
         }
         protected override void AfterCityAdded() {
             if (!this.entity.Dummy) {
@@ -710,12 +710,12 @@ namespace Sweet_Transit.World.User {
             if (this.tax_per_person != -1)
                 return;
             this.tax_per_person = this.Entity.Tax;
-            this.last_tax = (int)((double)(this.tax_per_person * this.people.Count) * (double)Main.World.Limitations.M_taxes + 0.5);
+            this.last_tax = (int)(this.tax_per_person * this.people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
             int[] taxes = this.City.taxes;
             lock (taxes)
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] += this.last_tax;
         }
-        public void Upgrade() => this.Upgrade((ResidentialBuildingEntity)null);
+        public void Upgrade() => this.Upgrade(null);
         public void Upgrade(ResidentialBuildingEntity upgrade) {
             upgrade = upgrade ?? this.Entity.Upgrade.Entity;
             if (upgrade == null || !this.tile.CanChunkBuild())
@@ -750,12 +750,12 @@ namespace Sweet_Transit.World.User {
             this.entity.RemoveWorldUpkeep();
             this.ClearEntrances();
             this.Entity = upgrade;
-            this.entity = (StructureEntity)this.Entity;
+            this.entity = Entity;
             this.entity.AddWorldUpkeep();
             this.SetEntrances();
             this.RedrawMap();
             this.happiness_flags.ClearGoodsProvided();
-            this.InvokeOnTiles((Action<TileUser>)(_tile => _tile.InvalidateGraphics()));
+            this.InvokeOnTiles(_tile => _tile.InvalidateGraphics());
             for (int index = 0; index < this.Entity.Goods_needed.Length; ++index)
                 this.City.Goods_stats.RegisterUpkeep(this.Entity.Goods_needed[index].Consumes, this.Entity.Goods_needed[index].Goods.Entity);
             // This container holds only the count and is replaced in FinishUpgrade, so the tax set
@@ -767,7 +767,7 @@ namespace Sweet_Transit.World.User {
                 this.City.Threshold.Residential_buildings[this.entity.Threshold_id].Built++;
             }
             this.tax_per_person = this.Entity.Tax;
-            this.last_tax = (int)((double)(this.tax_per_person * this.people.Count) * (double)Main.World.Limitations.M_taxes + 0.5);
+            this.last_tax = (int)(this.tax_per_person * this.people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
             int[] taxes1 = this.City.taxes;
             lock (taxes1)
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] += this.last_tax;
@@ -780,7 +780,7 @@ namespace Sweet_Transit.World.User {
             if (Main.World.selected.User != this)
                 return;
             Main.World.selected.Deselect();
-            Main.World.selected.Select((ISelectable)this);
+            Main.World.selected.Select(this);
         }
         public void FinishUpgrade() {
             int count = this.people.Count;
@@ -788,9 +788,9 @@ namespace Sweet_Transit.World.User {
             // If the city cannot grow this people type, the moved residents are not re-added.
             if (!this.City.CanGrow(this.Entity.Inhabitants_type.Entity.Type_id))
                 return;
-            this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, count, this.Id_building, (byte)127);
+            this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, count, this.Id_building, 127);
         }
-        public override ContextTemplate GetContextControl() => (ContextTemplate)new ResidenceContext(this);
+        public override ContextTemplate GetContextControl() => new ResidenceContext(this);
         public int GetServicesCount() {
             if (this.destroyed || this.City == null)
                 return 0;
@@ -807,8 +807,8 @@ namespace Sweet_Transit.World.User {
         public int GetWorking() => this.people.GetWorking(this.City.inhabitants);
         public void ChangeRest(int amount) => this.people.ChangeRest(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, amount);
         public float GetRestSpeed() => this.GetValueByHappiness(this.Entity.Rest_happiness_influence);
-        public bool IsGoodsProvided(int id) => ((int)this.goods_provided & 1 << id) > 0;
-        public override bool IsServiceProvided(int id) => ((int)this.services_provided & 1 << id) > 0;
+        public bool IsGoodsProvided(int id) => (goods_provided & 1 << id) > 0;
+        public override bool IsServiceProvided(int id) => (services_provided & 1 << id) > 0;
         public bool IsServiceProvided(ServiceEntity service) {
             for (int index = 0; index < this.Entity.Service_needed.Length; ++index) {
                 if (this.Entity.Service_needed[index].Entity == service)
@@ -858,7 +858,7 @@ namespace Sweet_Transit.World.User {
                 this.City.inhabitants[spacePosition].GetData(stream);
         }
         public override void SetData(SavingHeader header, ReadingStream stream) {
-            int num1 = (int)(byte)stream;
+            int num1 = (byte)stream;
             base.SetData(header, stream);
             this.Entity = this.entity as ResidentialBuildingEntity;
             this.grow_timer = new STVisual.Utility.Timer(1f);
@@ -873,7 +873,7 @@ namespace Sweet_Transit.World.User {
             this.goods_provided = (short)stream;
             this.services_provided = (short)stream;
             if ((double)this.Happiness < 0.800000011920929)
-                Main.World.Problems.Happiness.Register((WorldUser)this);
+                Main.World.Problems.Happiness.Register(this);
             // Saves up to version 0.1.55 have no happiness flags, so the flags keep their default
             // values.
             if (!(header.version > new STVisual.Utility.Version(0U, 1U, 55U)))
@@ -906,18 +906,18 @@ namespace Sweet_Transit.World.User {
         private struct HappinessFlags {
             private byte travel;
             public short Goods_provided { get; private set; }
-            public bool Can_travel => this.travel > (byte)0;
+            public bool Can_travel => this.travel > 0;
             public HappinessFlags(ReadingStream stream) {
                 this.travel = (byte)(int)(byte)stream;
                 this.Goods_provided = (short)stream;
             }
             public void Update(ResidentialBuildingUser residence) {
-                if (this.travel > (byte)0)
+                if (this.travel > 0)
                     --this.travel;
                 this.Goods_provided |= residence.goods_provided;
             }
-            public bool AreGoodsNeeded(int id) => ((int)this.Goods_provided & 1 << id) > 0;
-            public void ClearGoodsProvided() => this.Goods_provided = (short)0;
+            public bool AreGoodsNeeded(int id) => (Goods_provided & 1 << id) > 0;
+            public void ClearGoodsProvided() => this.Goods_provided = 0;
             public void SetCanTravel(bool value) => this.travel = value ? byte.MaxValue : (byte)0;
             public void GetData(SavingStream stream) {
                 stream += this.travel;

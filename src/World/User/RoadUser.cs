@@ -256,7 +256,7 @@ namespace Sweet_Transit.World.User
         public void ShowTooltip()
         {
             if (!connects)
-                ProblemTooltips.Connection((WorldUser)this);
+                ProblemTooltips.Connection(this);
         }
 
         protected override void DoDestroy()

@@ -466,7 +466,7 @@ namespace Sweet_Transit.World.User
         public void SpawnWanderer()
         {
             // Walkers are limited to the smaller of entity.Wanderers and the current worker count.
-            if (entity.Walkers == null || entrances == null || wanderers >= MathHelper.Min(entity.Wanderers, (int)Workers.Count())) return;
+            if (entity.Walkers == null || entrances == null || wanderers >= MathHelper.Min(entity.Wanderers, Workers.Count())) return;
             int entrance = GetRoadEntrance();
             if (entrance == -1) return;
 

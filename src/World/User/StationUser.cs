@@ -53,7 +53,7 @@ namespace Sweet_Transit.World.User
         /// <summary>
         /// The count is platforms, bridges and decor plus one for the station building itself.
         /// </summary>
-        public int Buildings => ((GrowArray<StationPlatformUser>)platforms).Count + bridges.Count + man_made.Count + 1;
+        public int Buildings => platforms.Count + bridges.Count + man_made.Count + 1;
 
         public WorldUser User => this;
 
@@ -257,7 +257,7 @@ namespace Sweet_Transit.World.User
 
         private void ClearPeople()
         {
-            for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+            for (int i = 0; i < platforms.Count; i++)
             {
                 for (int j = 0; j < platforms[i].waiting.Length; j++)
                 {
@@ -268,7 +268,7 @@ namespace Sweet_Transit.World.User
 
         private void UpdatePeople(byte id, int count)
         {
-            if (count == 0 || ((GrowArray<StationPlatformUser>)platforms).Count == 0)
+            if (count == 0 || platforms.Count == 0)
             {
                 return;
             }
@@ -279,7 +279,7 @@ namespace Sweet_Transit.World.User
 
             // The even share is capped at 255 because each waiting slot is a byte; anything above
             // that stays in count and is spread one by one below.
-            int peoples = count / ((GrowArray<StationPlatformUser>)platforms).Count;
+            int peoples = count / platforms.Count;
             if (peoples > 255)
             {
                 peoples = 255;
@@ -289,7 +289,7 @@ namespace Sweet_Transit.World.User
 
             if (peoples > 0)
             {
-                for (i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+                for (i = 0; i < platforms.Count; i++)
                 {
                     // The byte addition wraps silently if a slot already holds a value near 255,
                     // so the slots must be cleared with ClearPeople before the counts are spread
@@ -305,7 +305,7 @@ namespace Sweet_Transit.World.User
             // can then walk the platforms many times.
             for (i = 0; count > 0; i++, count--)
             {
-                int loop = i % ((GrowArray<StationPlatformUser>)platforms).Count;
+                int loop = i % platforms.Count;
                 platforms[loop].waiting[id]++;
             }
         }
@@ -314,7 +314,7 @@ namespace Sweet_Transit.World.User
         {
             base.DrawGhost(camera, layers, color);
 
-            for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+            for (int i = 0; i < platforms.Count; i++)
             {
                 platforms[i].DrawGhost(camera, layers, color);
             }
@@ -504,7 +504,7 @@ namespace Sweet_Transit.World.User
 
             // Children are destroyed from the last to the first, which keeps the loop valid if
             // Destroy removes an item from its list.
-            for (int i = ((GrowArray<StationPlatformUser>)platforms).Count - 1; i >= 0; i--)
+            for (int i = platforms.Count - 1; i >= 0; i--)
             {
                 platforms[i].Destroy();
             }
@@ -546,12 +546,12 @@ namespace Sweet_Transit.World.User
                 Sweet_Transit.World.Build.RemoveBridge.GenerateParticles(bridges[i]);
             }
 
-            for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+            for (int i = 0; i < platforms.Count; i++)
             {
                 BuildStructure.GenerateRemoveParticles(platforms[i].tile);
             }
 
-            BuildStructure.GenerateParticles(entity, tile, (int)Direction, Defaults.particle_remove);
+            BuildStructure.GenerateParticles(entity, tile, Direction, Defaults.particle_remove);
         }
 
         public override void OnSelect()
@@ -584,7 +584,7 @@ namespace Sweet_Transit.World.User
             DistributionCenterUser distribution = null;
             ITransferPoint transfer = null;
 
-            for (int i = 0; i < ((GrowArray<CollisionPosition>)positions).Count; i++)
+            for (int i = 0; i < positions.Count; i++)
             {
                 if (positions[i].user is ISelectable user && user.Get_select_user is ITransferPointGet trans && ConnectionValid(trans.Get_user))
                 {
@@ -631,7 +631,7 @@ namespace Sweet_Transit.World.User
         {
             TileUser tile = WorldChunkHandler.GetUser(position);
             // A building locked on the tile takes precedence over a road on the same tile.
-            WorldUser user = (WorldUser)tile.objects.Locked ?? tile.GetUser<RoadUser>();
+            WorldUser user = tile.objects.Locked ?? tile.GetUser<RoadUser>();
 
             if (user is ITransferPointGet && (user as ITransferPointGet) is ITransferPointGet get && ConnectionValid(get.Get_select_user))
             {
@@ -690,7 +690,7 @@ namespace Sweet_Transit.World.User
                 // created yet during a load.
                 if (platforms != null)
                 {
-                    for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+                    for (int i = 0; i < platforms.Count; i++)
                     {
                         platforms[i].SetEntrances(city.walker_nodes);
                     }
@@ -766,7 +766,7 @@ namespace Sweet_Transit.World.User
 
             if (platforms != null)
             {
-                for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+                for (int i = 0; i < platforms.Count; i++)
                 {
                     platforms[i].ClearEntrances();
                 }
@@ -848,7 +848,7 @@ namespace Sweet_Transit.World.User
             // calls it for candidates that are not the attached building.
             Has_valid_connection = false;
 
-            for (int i = 0; i < ((GrowArray<CollisionPosition>)positions).Count; i++)
+            for (int i = 0; i < positions.Count; i++)
             {
                 if (positions[i].user is ISelectable selectable && selectable.Get_select_user == user && selectable.Connects)
                 {
@@ -936,7 +936,7 @@ namespace Sweet_Transit.World.User
 
             if (platforms != null)
             {
-                for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+                for (int i = 0; i < platforms.Count; i++)
                 {
                     if (platforms[i].Connects)
                     {
@@ -991,7 +991,7 @@ namespace Sweet_Transit.World.User
         {
             ConnectionChecking tester = new();
 
-            for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+            for (int i = 0; i < platforms.Count; i++)
             {
                 platforms[i].Connects = false;
                 tester.Add(new(platforms[i]));
@@ -1030,7 +1030,7 @@ namespace Sweet_Transit.World.User
         {
             ConnectionChecking tester = new();
 
-            for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+            for (int i = 0; i < platforms.Count; i++)
             {
                 if (!platforms[i].Connects)
                 {
@@ -1075,7 +1075,7 @@ namespace Sweet_Transit.World.User
 
             int problems = 0;
 
-            ((GrowArray<StationPlatformUser>)platforms).Invoke(
+            platforms.Invoke(
                 _user => problems += !_user.Connects ? 1 : 0);
             man_made.Invoke(_user => problems += !_user.Connects ? 1 : 0);
             // A bridge counts as one problem, judged only by its start ramp.
@@ -1098,7 +1098,7 @@ namespace Sweet_Transit.World.User
 
             // Platforms are searched first, then decor, then bridge ramps, matching the order the
             // problems were counted in.
-            temp = ((GrowArray<StationPlatformUser>)platforms).ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref id), null);
+            temp = platforms.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref id), null);
             if (temp != null) return temp;
 
             temp = man_made.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref id), null);
@@ -1220,7 +1220,7 @@ namespace Sweet_Transit.World.User
         {
             ContainerDynamic storage = new();
 
-            for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+            for (int i = 0; i < platforms.Count; i++)
             {
                 if (!platforms[i].Connects)
                 {
@@ -1437,9 +1437,9 @@ namespace Sweet_Transit.World.User
                 stream += worlduser.position.Z;
             }
 
-            stream += ((GrowArray<StationPlatformUser>)platforms).Count;
+            stream += platforms.Count;
 
-            for (int i = 0; i < ((GrowArray<StationPlatformUser>)platforms).Count; i++)
+            for (int i = 0; i < platforms.Count; i++)
             {
                 stream += platforms[i].position.X;
                 stream += platforms[i].position.Z;

@@ -654,7 +654,7 @@ namespace Sweet_Transit.World.User
             lock (this)
                 objects.Add(item);
             item.OnCreate(this);
-            WorldChunkHandler.GetChunk(new Point((int)X, (int)Y)).Redraw_map = true;
+            WorldChunkHandler.GetChunk(new Point(X, Y)).Redraw_map = true;
             Last_rotation = -1;
         }
         public void AddUserBack(WorldUser item)
@@ -662,7 +662,7 @@ namespace Sweet_Transit.World.User
             lock (this)
                 objects.AddBack(item);
             item.OnCreate(this);
-            WorldChunkHandler.GetChunk(new Point((int)X, (int)Y)).Redraw_map = true;
+            WorldChunkHandler.GetChunk(new Point(X, Y)).Redraw_map = true;
             Last_rotation = -1;
         }
         public void SetUser(WorldUser item)
@@ -670,7 +670,7 @@ namespace Sweet_Transit.World.User
             lock (this)
                 objects.Clear();
             AddUser(item);
-            WorldChunkHandler.GetChunk(new Point((int)X, (int)Y)).Redraw_map = true;
+            WorldChunkHandler.GetChunk(new Point(X, Y)).Redraw_map = true;
             Last_rotation = -1;
         }
         /// <summary>
@@ -830,7 +830,7 @@ namespace Sweet_Transit.World.User
                 if (Variation / 256f < Visual_entity.Big_chance)
                     SetBig(prepare_info);
             }
-            WorldChunkHandler.GetChunk(new Point((int)X, (int)Y)).Redraw_map = true;
+            WorldChunkHandler.GetChunk(new Point(X, Y)).Redraw_map = true;
             if (prepare_info)
                 PrepareTileGraphics(first);
             else
@@ -924,7 +924,7 @@ namespace Sweet_Transit.World.User
         {
             lock (this)
                 objects.RemoveAt(ref id);
-            WorldChunkHandler.GetChunk(new Point((int)X, (int)Y)).Redraw_map = true;
+            WorldChunkHandler.GetChunk(new Point(X, Y)).Redraw_map = true;
         }
 
         /// <summary>
@@ -959,7 +959,7 @@ namespace Sweet_Transit.World.User
         }
         public ref Chunk GetChunk()
         {
-            return ref WorldChunkHandler.GetChunk(new Point((int)X, (int)Y));
+            return ref WorldChunkHandler.GetChunk(new Point(X, Y));
         }
         public void AddChunkUI(IUIDrawUser user)
         {

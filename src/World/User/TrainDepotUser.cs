@@ -300,7 +300,7 @@ namespace Sweet_Transit.World.User
 			{
 				// Registered every update while blocked; a later successful build unregisters it,
 				// as does destroying the depot.
-				Main.World.Problems.Depot_route_blocked.Register((WorldUser)this);
+				Main.World.Problems.Depot_route_blocked.Register(this);
 			}
 		}
 
@@ -379,7 +379,7 @@ namespace Sweet_Transit.World.User
 		public override void OnDeselect()
 		{
 			base.OnDeselect();
-			Main.World.UIRemove((WorldUser)this);
+			Main.World.UIRemove(this);
 		}
 
 		public override void OnCreate(TileUser tile)

@@ -163,7 +163,7 @@ namespace Sweet_Transit.World.User
 		/// </summary>
 		public float Total_distance { get => 1000f; }
 		public int Variation { get => 0; }
-		public int Direction { get => (int)direction; }
+		public int Direction { get => direction; }
 		public int Signals { get => 0; }
 		public Color Map_color { get => Entity.Map_color; }
 		public TrainSpawnerUser()

@@ -72,19 +72,19 @@ namespace Sweet_Transit.World.User
 			{
 				// The color id offsets the phase by 1/32 per step, and color_id % 8 adds up to
 				// 0.0875 to the speed. Neighbouring trees therefore do not sway in sync.
-				float angle = Main.World.time.Second_gametime + Main.World.time.Second_gametime_factor + (float)color_id / 32f;
+				float angle = Main.World.time.Second_gametime + Main.World.time.Second_gametime_factor + color_id / 32f;
 				// The result lies within plus or minus Wind_strength.
-				angle = (float)Math.Sin(angle * (entity.Wind_speed + (float)(color_id % 8) / 10f / 8f) * Math.PI) * entity.Wind_strength;
+				angle = (float)Math.Sin(angle * (entity.Wind_speed + color_id % 8 / 10f / 8f) * Math.PI) * entity.Wind_strength;
 
 				entity.Foliage.Trunk?.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).DrawAngle(layers, screen_pos, Color.White, 23, 8, 5, angle, zoom);
 				// Leaf colors cycle by color id. An empty Leaf_colors array would make the modulo
 				// throw.
-				entity.Foliage.Leafs?.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).DrawAngle(layers[(byte)23], screen_pos, entity.Foliage.Leaf_colors[color_id % entity.Foliage.Leaf_colors.Length], angle, zoom, 0.01f);
+				entity.Foliage.Leafs?.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).DrawAngle(layers[23], screen_pos, entity.Foliage.Leaf_colors[color_id % entity.Foliage.Leaf_colors.Length], angle, zoom, 0.01f);
 			}
 			else if (zoom > ((color_id + variation) * 0.3218f) % Defaults.tree_sway_zoom)
 			{
 				entity.Foliage.Trunk?.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).Draw(layers, screen_pos, Color.White, 23, 8, 5, zoom, 0f);
-				entity.Foliage.Leafs?.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).Draw(layers[(byte)23], screen_pos, entity.Foliage.Leaf_colors[color_id % entity.Foliage.Leaf_colors.Length], zoom, 0.01f);
+				entity.Foliage.Leafs?.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).Draw(layers[23], screen_pos, entity.Foliage.Leaf_colors[color_id % entity.Foliage.Leaf_colors.Length], zoom, 0.01f);
 			}
 		}
 
@@ -104,7 +104,7 @@ namespace Sweet_Transit.World.User
 					color = Color.Lerp(color, BuildData.Color_helpers, -entity.Pollution);
 			}
 
-			DrawColor(camera, layers[(byte)23], color, screen_pos);
+			DrawColor(camera, layers[23], color, screen_pos);
 
 			mask?.Draw(layers[10], screen_pos, Color.White, camera.Zoom);
 
@@ -143,8 +143,8 @@ namespace Sweet_Transit.World.User
 		{
 			if (camera.Zoom > Defaults.tree_sway_zoom)
 			{
-				float angle = Main.World.time.Second_gametime + Main.World.time.Second_gametime_factor + (float)color_id / 32f;
-				angle = (float)Math.Sin(angle * (entity.Wind_speed + (float)(color_id % 8) / 10f / 8f) * Math.PI) * entity.Wind_strength;
+				float angle = Main.World.time.Second_gametime + Main.World.time.Second_gametime_factor + color_id / 32f;
+				angle = (float)Math.Sin(angle * (entity.Wind_speed + color_id % 8 / 10f / 8f) * Math.PI) * entity.Wind_strength;
 
 				entity.Foliage.Trunk?.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).DrawAngle(layer, screen_pos, color, angle, camera.Zoom, 0f);
 				entity.Foliage.Leafs?.GetDrawSprite(variation, direction, ChunkDrawHelper.direction_sprite).DrawAngle(layer, screen_pos, color, angle, camera.Zoom, 0.01f);

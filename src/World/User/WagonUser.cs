@@ -1992,8 +1992,8 @@ namespace Sweet_Transit.World.User
         }
         public override void GetDataCustom(SavingHeader header, STMG.Utility.SavingStream stream)
         {
-            stream += (int)tile.X;
-            stream += (int)tile.Y;
+            stream += tile.X;
+            stream += tile.Y;
             Passengers.GetData(header, stream);
         }
 

@@ -98,7 +98,7 @@ namespace Sweet_Transit.World.User
             float angle = UserBase.GetAngle(new Vector2(position.X, position.Z), new Vector2(this.position.X, this.position.Z));
             // Direction comes from the move step, so it must be computed before position is
             // overwritten; +0.5 rounds to the nearest direction.
-            direction = (byte)((float)this.entity.Animation.Sprite.Directions * angle + 0.5f);
+            direction = (byte)(entity.Animation.Sprite.Directions * angle + 0.5f);
             this.position = position;
         }
 

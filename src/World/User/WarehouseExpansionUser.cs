@@ -81,7 +81,7 @@ namespace Sweet_Transit.World.User
         {
             if (!connects)
             {
-                ProblemTooltips.Connection((WorldUser)this);
+                ProblemTooltips.Connection(this);
             }
         }
 

@@ -542,7 +542,7 @@ namespace Sweet_Transit.World.User
                 Sweet_Transit.World.Build.RemoveBridge.GenerateParticles(bridges[i]);
 
             for (int i = 0; i < expansions.Count; i++)
-                BuildStructure.GenerateParticles(expansions[i].entity, expansions[i].tile, (int)expansions[i].Direction, Defaults.particle_remove);
+                BuildStructure.GenerateParticles(expansions[i].entity, expansions[i].tile, expansions[i].Direction, Defaults.particle_remove);
 
             for (int id = 0, i = 0; i < Roads.count; id++)
                 if (Roads[id] != null)
@@ -551,7 +551,7 @@ namespace Sweet_Transit.World.User
                     BuildStructure.GenerateRemoveParticles(Roads[id].tile);
                 }
 
-            BuildStructure.GenerateParticles(entity, tile, (int)Direction, Defaults.particle_remove);
+            BuildStructure.GenerateParticles(entity, tile, Direction, Defaults.particle_remove);
         }
 
         #region Exclusive
@@ -622,8 +622,8 @@ namespace Sweet_Transit.World.User
             stream += Roads.count;
             Roads.Invoke((user) =>
             {
-                stream += (int)user.tile.X;
-                stream += (int)user.tile.Y;
+                stream += user.tile.X;
+                stream += user.tile.Y;
             });
         }
         public override void SetData(SavingHeader header, STMG.Utility.ReadingStream stream)

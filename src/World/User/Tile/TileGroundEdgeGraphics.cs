@@ -19,7 +19,7 @@ namespace Sweet_Transit.World.User.Tile
 
 			// GetOutOfMapSprite returns null for a tile with all four neighbors, so this cast and
 			// the draws after it expect only tiles on the map edge.
-			IDrawSprite draw = (IDrawSprite)GetOutOfMapSprite(tile);
+			IDrawSprite draw = GetOutOfMapSprite(tile);
 			draw.Draw(layers[(int)DrawLayers.OutOfMap], center, Color.White, camera.Zoom);
 			draw.Draw(layers[(int)DrawLayers.Ground], center, Color.Black, camera.Zoom);
 		}
@@ -29,7 +29,7 @@ namespace Sweet_Transit.World.User.Tile
 
 			base.DoDrawBuildMode(camera, layers, build_id, tile);
 
-			IDrawSprite draw = (IDrawSprite)GetOutOfMapSprite(tile);
+			IDrawSprite draw = GetOutOfMapSprite(tile);
 			draw.Draw(layers[(int)DrawLayers.OutOfMap], center, Color.White, camera.Zoom);
 			// note: map chunk textures don't get baked in build mode
 		}
@@ -41,35 +41,35 @@ namespace Sweet_Transit.World.User.Tile
 			// direction numbers are not in the same order for corners and sides.
 			if (tile[ChunkDrawHelper.t_top_left] == null && tile[ChunkDrawHelper.t_top_right] == null)
 			{
-				return Defaults.Out_of_map.corner.GetDrawSprite((int)tile.Variation, 0);
+				return Defaults.Out_of_map.corner.GetDrawSprite(tile.Variation, 0);
 			}
 			else if (tile[ChunkDrawHelper.t_top_left] == null && tile[ChunkDrawHelper.t_bottom_left] == null)
 			{
-				return Defaults.Out_of_map.corner.GetDrawSprite((int)tile.Variation, 1);
+				return Defaults.Out_of_map.corner.GetDrawSprite(tile.Variation, 1);
 			}
 			else if (tile[ChunkDrawHelper.t_top_right] == null && tile[ChunkDrawHelper.t_bottom_right] == null)
 			{
-				return Defaults.Out_of_map.corner.GetDrawSprite((int)tile.Variation, 3);
+				return Defaults.Out_of_map.corner.GetDrawSprite(tile.Variation, 3);
 			}
 			else if (tile[ChunkDrawHelper.t_bottom_left] == null && tile[ChunkDrawHelper.t_bottom_right] == null)
 			{
-				return Defaults.Out_of_map.corner.GetDrawSprite((int)tile.Variation, 2);
+				return Defaults.Out_of_map.corner.GetDrawSprite(tile.Variation, 2);
 			}
 			else if (tile[ChunkDrawHelper.t_top_left] == null)
 			{
-				return Defaults.Out_of_map.sides.GetDrawSprite((int)tile.Variation, 1);
+				return Defaults.Out_of_map.sides.GetDrawSprite(tile.Variation, 1);
 			}
 			else if (tile[ChunkDrawHelper.t_top_right] == null)
 			{
-				return Defaults.Out_of_map.sides.GetDrawSprite((int)tile.Variation, 0);
+				return Defaults.Out_of_map.sides.GetDrawSprite(tile.Variation, 0);
 			}
 			else if (tile[ChunkDrawHelper.t_bottom_right] == null)
 			{
-				return Defaults.Out_of_map.sides.GetDrawSprite((int)tile.Variation, 3);
+				return Defaults.Out_of_map.sides.GetDrawSprite(tile.Variation, 3);
 			}
 			else if (tile[ChunkDrawHelper.t_bottom_left] == null)
 			{
-				return Defaults.Out_of_map.sides.GetDrawSprite((int)tile.Variation, 2);
+				return Defaults.Out_of_map.sides.GetDrawSprite(tile.Variation, 2);
 			}
 			return null;
 		}

@@ -15,7 +15,7 @@ namespace Sweet_Transit.World.User.Tile
         public override void DoDraw(Camera camera, DrawSpriteCollectionLayers layers, TileUser tile)
         {
             Vector2 draw_pos = camera.WorldToScreen(tile.Position);
-            ((IDrawSprite)TileGroundEdgeGraphics.GetOutOfMapSprite(tile)).Draw(layers[(int)DrawLayers.OutOfMap], draw_pos, Color.White, camera.Zoom);
+            TileGroundEdgeGraphics.GetOutOfMapSprite(tile).Draw(layers[(int)DrawLayers.OutOfMap], draw_pos, Color.White, camera.Zoom);
 
             WaterMask top = GetOutOfMapBottomSprite(tile);
             if (top != null)
@@ -29,7 +29,7 @@ namespace Sweet_Transit.World.User.Tile
         public override void DoDrawBuildMode(Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id, TileUser tile)
         {
             Vector2 draw_pos = camera.WorldToScreen(tile.Position);
-            ((IDrawSprite)TileGroundEdgeGraphics.GetOutOfMapSprite(tile)).Draw(layers[(int)DrawLayers.OutOfMap], draw_pos, Color.White, camera.Zoom);
+            TileGroundEdgeGraphics.GetOutOfMapSprite(tile).Draw(layers[(int)DrawLayers.OutOfMap], draw_pos, Color.White, camera.Zoom);
 
             WaterMask top = GetOutOfMapBottomSprite(tile);
             if (top != null)
