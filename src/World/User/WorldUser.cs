@@ -1,216 +1,161 @@
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
-using Sweet_Transit.CustomGraphics;
-using Sweet_Transit.CustomGraphics.Drawing;
+using Sweet_Transit.Entity;
 using Sweet_Transit.World.Build;
+using Sweet_Transit.World.Walkers;
 using STMG.Drawing;
-using STMG.Utility;
-using System;
+using STMG.UI.Control;
+using Sweet_Transit.UIPresets;
+using Microsoft.Xna.Framework.Graphics;
+using Sweet_Transit.CustomGraphics.Drawing;
 
 namespace Sweet_Transit.World.User
 {
-	/// <summary>
-	/// These values are written to save files. Only append new members, and add each matching type
-	/// to type_list at the same position.
-	/// </summary>
-	public enum UserID : byte
-	{
-		Rails,
-		Wagon,
-		StationPlatform,
-		Structure,
-		Station,
-		Factory,
-		RailSignal,
-		TrainDepot,
-		Road,
-		CityHall,
-		CityBuilding,
-		Tree,
-		Deposit,
-		FactoryExpansion,
-		Plantation,
-		ResidentialBuilding,
-		CommercialBuilding,
-		ServiceBuilding,
-		CityDecoration,
-		Mountain,
-		RailBridgeRamp,
-		RailBridge,
-		Warehouse,
-		WarehouseExpansion,
-		Bridge,
-		BridgeRamp,
-		Deco,
-		CityStorage,
-		DistributionCenter,
-		TrainSpawner,
-		ManMadeDecoration
-	}
+    /// <summary>
+    /// Base type for every placed world object. It handles the destroy flow, build and remove
+    /// costs, and walker entrance nodes.
+    /// </summary>
+    public abstract class WorldUser : UserBase, IWorldUserInfo
+    {
+        public abstract EntityWithCost Cost_entity { get; }
 
-	public abstract class UserBase
-	{
-		#region Implement for all world users
+        public TileUser tile;
+        public int id;
+        public bool destroyed;
+        public Vector3 position;
 
-		/// <summary>
-		/// Draws this user.
-		/// </summary>
-		/// <param name="camera">The camera to use.</param>
-		protected abstract void DoDraw(Camera camera, DrawSpriteCollectionLayers layers);
+        public virtual Vector3 Get_user_position => position;
+        public virtual WorldUser Get_user => this;
+        public virtual TileEntity Get_tile_entity => null;
 
-		/// <summary>
-		/// Draws this user at build mode.
-		/// </summary>
-		/// <param name="camera">The camera to use.</param>
-		protected abstract void DoDrawBuildMode(Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id);
+        public WorldUser() { }
+        public WorldUser(Vector3 position, TileUser tile)
+        {
+            this.tile = tile;
+            this.position = position;
+        }
 
-		/// <summary>
-		/// Draws UI parts of this user.
-		/// </summary>
-		protected abstract void DoDrawUI(Camera camera, DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> layer);
 
-		/// <summary>
-		/// Draws this user to map.
-		/// </summary>
-		/// <param name="buffer">The color buffer.</param>
-		/// <param name="offset">The buffer offset.</param>
-		/// <param name="length">The buffer width length.</param>
-		/// <param name="tile">The tile to draw from.</param>
-		public abstract void DrawMap(Color[] buffer, int offset, int length, TileUser tile);
+        public virtual void DrawGhost(Camera camera, DrawSpriteCollectionLayers layers, Color color) { }
+        protected override void DoDrawUI(Camera camera, DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> layer)
+        {
+        }
+        public override void DrawMap(Color[] buffer, int offset, int length, TileUser tile)
+        {
+        }
+        public virtual void DrawSelection(Camera camera, DrawSpriteCollectionLayers layers) { }
+        public virtual void DrawSelectionMap(Camera camera, DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, Color color) { }
 
-		/// <summary>
-		/// Gets data.
-		/// </summary>
-		public abstract void GetData(SavingHeader header, SavingStream stream);
+        public virtual void Update() { }
+        public virtual void UpdateControl() { }
+        public virtual void SetSprites() { }
 
-		/// <summary>
-		/// Sets Data.
-		/// </summary>
-		public abstract void SetData(SavingHeader header, ReadingStream stream);
-		#endregion
-		#region Default methods
+        /// <summary>
+        /// Also clears "destroyed", so an object that is created again becomes live again.
+        /// </summary>
+        public virtual void OnCreate(TileUser tile)
+        {
+            this.tile = tile;
+            this.destroyed = false;
 
-		/// <summary>
-		/// Draws this user.
-		/// </summary>
-		/// <param name="camera">The camera to use.</param>
-		public void Draw(Camera camera, DrawSpriteCollectionLayers layers)
-		{
-			DoDraw(camera, layers);
-		}
+            Cost_entity?.AddWorldUpkeep();
+        }
+        public virtual ContextTemplate GetContextControl()
+        {
+            return null;
+        }
+        public virtual void OnSelect() { }
 
-		/// <summary>
-		/// Draws this user at build mode.
-		/// </summary>
-		/// <param name="camera">The camera to use.</param>
-		public void DrawBuildMode(Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id)
-		{
-			DoDrawBuildMode(camera, layers, build_id);
-		}
+        public virtual void OnDeselect() { }
 
-		/// <summary>
-		/// Draws UI parts of this user.
-		/// </summary>
-		public void DrawUI(Camera camera, DrawSpriteCollection<VertexPositionColorTexture, DrawTexture> layer)
-		{
-			DoDrawUI(camera, layer);
-		}
+        /// <summary>
+        /// Runs only once per object. "destroyed" is set before DoDestroy, so destroying the object
+        /// again inside DoDestroy does nothing. Upkeep is removed last.
+        /// </summary>
+        public void Destroy()
+        {
+            if (destroyed || !CanDestroy())
+                return;
 
-		/// <summary>
-		/// Draws a plane map of given color.
-		/// </summary>
-		protected void DrawMapFlat(Color[] buffer, int offset, int length, Color color)
-		{
-			buffer[offset] = ColorUtility.Blend(color, buffer[offset]);
-			buffer[offset + 1] = ColorUtility.Blend(color, buffer[offset + 1]);
-			buffer[offset + length] = ColorUtility.Blend(color, buffer[offset + length]);
-			buffer[offset + length + 1] = ColorUtility.Blend(color, buffer[offset + length + 1]);
-		}
+            destroyed = true;
 
-		public static float GetVerticalAngle(Vector3 vector)
-		{
-			vector.Normalize();
-			// Returns the angle in degrees, shifted down by 90.
-			return ((float)Math.Atan2(Math.Sqrt(vector.X * vector.X + vector.Z * vector.Z), -vector.Y) * (180f / (float)Math.PI)) % 360f - 90f;
-		}
+            if (Main.World.selected.User_parent == this)
+                Main.World.selected.Deselect();
 
-		public static float GetPlaneAngle(Vector3 vector)
-		{
-			vector.Normalize();
-			return ((float)Math.Atan2(vector.X, -vector.Z) * (180f / (float)Math.PI)) % 360f - 90f;
-		}
-		#endregion
-		public static float GetAngle(Vector2 start_point, Vector2 end_point)
-		{
-			Vector2 difference = start_point - end_point;
-			// Returns the angle as a fraction of a full turn. The + 0.5 in degrees rounds to the
-			// nearest degree when the fraction is later scaled back up.
-			return ((360f - (float)Math.Atan2(difference.X, -difference.Y) * (180f / (float)Math.PI) + 450f) % 360f + 0.5f) / 360f;
-		}
+            DoDestroy();
 
-		public static float GetAngle(Vector3 start_point, Vector3 end_point)
-		{
-			// Only X and Z are used; height is ignored.
-			return GetAngle(new Vector2(start_point.X, start_point.Z), new Vector2(end_point.X, end_point.Z));
-		}
-	}
+            Cost_entity?.RemoveWorldUpkeep();
+        }
+        protected abstract void DoDestroy();
+        public virtual bool CanDestroy()
+        {
+            return !destroyed;
+        }
 
-	public static class UserGet
-	{
-		#region Different Users
-		/// <summary>
-		/// Gets a user by the type id.
-		/// </summary>
-		public static UserBase ByID(byte id)
-		{
-			// Every listed type needs a public parameterless constructor. SetData fills in the
-			// fields afterwards.
-			return (UserBase)UserType((UserID)id).GetConstructor(new Type[]{ }).Invoke(null);
-		}
+        public void ApplyRemoveCost()
+        {
+            var cost = new BuildCost();
+            cost.AddRemoveCost(Cost_entity);
 
-		public static Type UserType(UserID id)
-		{
-			return type_list[(int)id];
-		}
-		#endregion
-		#region Type list
-		/// <summary>
-		/// The index of each type must equal its UserID value.
-		/// </summary>
-		private static Type[] type_list =
-		{
-			typeof(RailsUser),
-			typeof(WagonUser),
-			typeof(StationPlatformUser),
-			typeof(StructureUser),
-			typeof(StationUser),
-			typeof(FactoryUser),
-			typeof(RailSignalUser),
-			typeof(TrainDepotUser),
-			typeof(RoadUser),
-			typeof(CityHallUser),
-			typeof(CityBuildingUser),
-			typeof(TreeUser),
-			typeof(DepositUser),
-			typeof(FactoryExpansionUser),
-			typeof(PlantationUser),
-			typeof(ResidentialBuildingUser),
-			typeof(CommercialBuildingUser),
-			typeof(ServiceBuildingUser),
-			typeof(CityDecorationUser),
-			typeof(MountainUser),
-			typeof(RailBridgeRampUser),
-			typeof(RailBridgeUser),
-			typeof(WarehouseUser),
-			typeof(WarehouseExpansionUser),
-			typeof(BridgeUser),
-			typeof(BridgeRampUser),
-			typeof(DecoUser),
-			typeof(CityStorageUser),
-			typeof(DistributionCenterUser),
-			typeof(TrainSpawnerUser),
-			typeof(ManMadeDecorUser),
-		};
-		#endregion
-	}
+            cost.Update();
+            cost.ApplyCost();
+        }
+        public void ApplyBuildCost()
+        {
+            var cost = new BuildCost();
+            cost.AddBuildCost(Cost_entity);
+
+            cost.Update();
+            cost.ApplyCost();
+        }
+        /// <summary>
+        /// Outside remove mode every object is valid. In remove mode an object is valid only if it
+        /// can be destroyed.
+        /// </summary>
+        public bool BuildModeValid()
+        {
+            return !Main.World.build_data.Remove_mode || CanDestroy();
+        }
+
+        public abstract bool CheckIfValid();
+
+        public WalkingNode[] GetEntrances(WalkingNodeSystem walker_nodes, WalkingNodeEntrances entrances_data, int variation, int direction)
+        {
+            if (!GameSettings.People_loaded || entrances_data.Circles == null)
+                return null;
+
+            // Circles holds one block per variation, so each block has Length / Variations nodes.
+            // With 8 circles and 2 variations, each variation uses 4 nodes.
+            var nodes = new WalkingNode[entrances_data.Circles.Length / entrances_data.Variations];
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                // Because of operator precedence this reads as i + ((variation % Variations) *
+                // nodes.Length). For example, variation 3, 2 variations and 4 nodes gives id = i +
+                // 4.
+                int id = i + variation % entrances_data.Variations * nodes.Length;
+                var offset = Vector3.Zero;
+                offset.X += entrances_data.Circles[id].X;
+                offset.Y += entrances_data.Circles[id].Y;
+                offset.Z += entrances_data.Circles[id].Z;
+                // Rotates the offset by a quarter turn for each direction step, then translates it
+                // to the object's position.
+                offset = StaticParticleEntity.Rotate(offset, MathHelper.ToRadians(direction * 90));
+                offset += this.position;
+
+                nodes[i] = walker_nodes.Add(this, entrances_data.Circles[id].W, offset);
+            }
+
+            // Connections lists pairs of local node indices in the form (from, to).
+            if (entrances_data.Connections != null)
+                for (int i = 0; i < entrances_data.Connections.Length; i += 2)
+                    nodes[entrances_data.Connections[i]].AddConnection(nodes[entrances_data.Connections[i + 1]]);
+
+            return nodes;
+        }
+
+        public virtual void OnGetEnd() { }
+        public virtual void OnSetEnd() { }
+
+        public virtual void GetDataCustom(SavingHeader header, STMG.Utility.SavingStream stream) { }
+        public virtual void SetDataCustom(SavingHeader header, STMG.Utility.ReadingStream stream) { }
+    }
 }
