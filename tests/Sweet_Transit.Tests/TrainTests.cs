@@ -139,7 +139,7 @@ namespace Sweet_Transit.Tests {
         [Fact]
         public void A_train_buy_is_charged_its_wagons_and_refused_without_the_money() {
             GameWorld world = WorldDriver.NewWorld(1234, 4);
-            // Costs are charged once a warehouse exists.
+            // A started world has its warehouse (costs are charged with or without one).
             WorldDriver.Build(Main.data.Warehouses[0], 0, WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1));
             var item = new TrainQueueItem(new WagonList(new WagonItem(Main.data.Wagons["locomotive_st10"]), new WagonItem(Main.data.Wagons["wagon_flat_f10"])));
 
