@@ -84,39 +84,39 @@ namespace Sweet_Transit.CustomGraphics.Drawing
                 offset.X += (trim.x1 - trim.x2) / 2 * sprite.Downscale;
                 offset.Y += (trim.y1 - trim.y2) / 2 * sprite.Downscale;
             }
-            Vector4 uVs = new Vector4(vectorRectangle.x1 / Texture.Width, vectorRectangle.y1 / Texture.Height, vectorRectangle.x2 / Texture.Width, vectorRectangle.y2 / Texture.Height);
+            Vector4 uvs = new Vector4(vectorRectangle.x1 / Texture.Width, vectorRectangle.y1 / Texture.Height, vectorRectangle.x2 / Texture.Width, vectorRectangle.y2 / Texture.Height);
             // The flip swaps U values instead of corner positions, and mirrors the offset so the
             // sprite stays anchored about the centre.
             if (sprite.Fliped_x(frame))
             {
-                float value = uVs.X;
-                uVs.X = uVs.Z;
-                uVs.Z = value;
+                float left_u = uvs.X;
+                uvs.X = uvs.Z;
+                uvs.Z = left_u;
                 offset.X = 0f - offset.X;
             }
             if (sprite.Fliped_y(frame))
             {
-                float value2 = uVs.Y;
-                uVs.Y = uVs.W;
-                uVs.W = value2;
+                float top_v = uvs.Y;
+                uvs.Y = uvs.W;
+                uvs.W = top_v;
                 offset.Y = 0f - offset.Y;
             }
-            uv[0] = new Vector2(uVs.X, uVs.Y);
-            uv[1] = new Vector2(uVs.Z, uVs.Y);
-            uv[2] = new Vector2(uVs.X, uVs.W);
-            uv[3] = new Vector2(uVs.Z, uVs.W);
+            uv[0] = new Vector2(uvs.X, uvs.Y);
+            uv[1] = new Vector2(uvs.Z, uvs.Y);
+            uv[2] = new Vector2(uvs.X, uvs.W);
+            uv[3] = new Vector2(uvs.Z, uvs.W);
             // Corners are placed around offset, with the rectangle centred on it, in full-size
             // units times Scale.
-            Vector4 vector = new Vector4(offset.X - vectorRectangle.Width / 2f * sprite.Downscale, offset.Y - vectorRectangle.Height / 2f * sprite.Downscale, vectorRectangle.Width * sprite.Downscale, vectorRectangle.Height * sprite.Downscale);
-            vector *= sprite.Scale;
+            Vector4 bounds = new Vector4(offset.X - vectorRectangle.Width / 2f * sprite.Downscale, offset.Y - vectorRectangle.Height / 2f * sprite.Downscale, vectorRectangle.Width * sprite.Downscale, vectorRectangle.Height * sprite.Downscale);
+            bounds *= sprite.Scale;
             // A zero-sized frame leaves the screen corners as they were, which is all zero on
             // first construction, so the quad draws nothing.
-            if (!(vector.W == 0f || vector.Z == 0f))
+            if (!(bounds.W == 0f || bounds.Z == 0f))
             {
-                screen[0] = new Vector2(vector.X, vector.Y);
-                screen[1] = new Vector2(vector.X + vector.Z, vector.Y);
-                screen[2] = new Vector2(vector.X, vector.Y + vector.W);
-                screen[3] = new Vector2(vector.X + vector.Z, vector.Y + vector.W);
+                screen[0] = new Vector2(bounds.X, bounds.Y);
+                screen[1] = new Vector2(bounds.X + bounds.Z, bounds.Y);
+                screen[2] = new Vector2(bounds.X, bounds.Y + bounds.W);
+                screen[3] = new Vector2(bounds.X + bounds.Z, bounds.Y + bounds.W);
             }
         }
         /// <summary>
@@ -207,18 +207,18 @@ namespace Sweet_Transit.CustomGraphics.Drawing
             settings.vert_rt.TextureCoordinate = uv[1];
             settings.vert_lb.TextureCoordinate = uv[2];
             settings.vert_rb.TextureCoordinate = uv[3];
-            Vector2 screenCoord = camera.WorldToScreen(new Vector3(GetRotatedX(screen[0].X, screen[0].Y, angle), 0, GetRotatedY(screen[0].X, screen[0].Y, angle)) * scale + center);
-            Vector2 screenCoord2 = camera.WorldToScreen(new Vector3(GetRotatedX(screen[1].X, screen[1].Y, angle), 0, GetRotatedY(screen[1].X, screen[1].Y, angle)) * scale + center);
-            Vector2 screenCoord3 = camera.WorldToScreen(new Vector3(GetRotatedX(screen[2].X, screen[2].Y, angle), 0, GetRotatedY(screen[2].X, screen[2].Y, angle)) * scale + center);
-            Vector2 screenCoord4 = camera.WorldToScreen(new Vector3(GetRotatedX(screen[3].X, screen[3].Y, angle), 0, GetRotatedY(screen[3].X, screen[3].Y, angle)) * scale + center);
-            settings.vert_lt.Position.X = screenCoord.X;
-            settings.vert_lt.Position.Y = screenCoord.Y;
-            settings.vert_rt.Position.X = screenCoord2.X;
-            settings.vert_rt.Position.Y = screenCoord2.Y;
-            settings.vert_lb.Position.X = screenCoord3.X;
-            settings.vert_lb.Position.Y = screenCoord3.Y;
-            settings.vert_rb.Position.X = screenCoord4.X;
-            settings.vert_rb.Position.Y = screenCoord4.Y;
+            Vector2 screen_lt = camera.WorldToScreen(new Vector3(GetRotatedX(screen[0].X, screen[0].Y, angle), 0, GetRotatedY(screen[0].X, screen[0].Y, angle)) * scale + center);
+            Vector2 screen_rt = camera.WorldToScreen(new Vector3(GetRotatedX(screen[1].X, screen[1].Y, angle), 0, GetRotatedY(screen[1].X, screen[1].Y, angle)) * scale + center);
+            Vector2 screen_lb = camera.WorldToScreen(new Vector3(GetRotatedX(screen[2].X, screen[2].Y, angle), 0, GetRotatedY(screen[2].X, screen[2].Y, angle)) * scale + center);
+            Vector2 screen_rb = camera.WorldToScreen(new Vector3(GetRotatedX(screen[3].X, screen[3].Y, angle), 0, GetRotatedY(screen[3].X, screen[3].Y, angle)) * scale + center);
+            settings.vert_lt.Position.X = screen_lt.X;
+            settings.vert_lt.Position.Y = screen_lt.Y;
+            settings.vert_rt.Position.X = screen_rt.X;
+            settings.vert_rt.Position.Y = screen_rt.Y;
+            settings.vert_lb.Position.X = screen_lb.X;
+            settings.vert_lb.Position.Y = screen_lb.Y;
+            settings.vert_rb.Position.X = screen_rb.X;
+            settings.vert_rb.Position.Y = screen_rb.Y;
         }
         public virtual void DrawArrow(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, Vector2 start, Vector2 end, Color color, float zoom = 1f)
         {
@@ -239,11 +239,11 @@ namespace Sweet_Transit.CustomGraphics.Drawing
             float angle = MathHelper.ToRadians((GetAngle(start, end) * 360f) + 90f);
             // Stretches the sprite's height to the start to end distance while the width uses
             // zoom. A zero-height frame divides by zero here.
-            float num = Vector2.Distance(start, end) / (screen[2].Y - screen[0].Y);
-            settings.vert_lt.Position = GetPosition(screen[0].X * zoom, screen[0].Y * num, angle, center);
-            settings.vert_rt.Position = GetPosition(screen[1].X * zoom, screen[1].Y * num, angle, center);
-            settings.vert_lb.Position = GetPosition(screen[2].X * zoom, screen[2].Y * num, angle, center);
-            settings.vert_rb.Position = GetPosition(screen[3].X * zoom, screen[3].Y * num, angle, center);
+            float height_scale = Vector2.Distance(start, end) / (screen[2].Y - screen[0].Y);
+            settings.vert_lt.Position = GetPosition(screen[0].X * zoom, screen[0].Y * height_scale, angle, center);
+            settings.vert_rt.Position = GetPosition(screen[1].X * zoom, screen[1].Y * height_scale, angle, center);
+            settings.vert_lb.Position = GetPosition(screen[2].X * zoom, screen[2].Y * height_scale, angle, center);
+            settings.vert_rb.Position = GetPosition(screen[3].X * zoom, screen[3].Y * height_scale, angle, center);
             layer.Add(settings);
         }
         /// <summary>
@@ -380,9 +380,9 @@ namespace Sweet_Transit.CustomGraphics.Drawing
         /// </summary>
         private static Vector3 GetPosition(float x, float y, float angle, Vector2 offset)
         {
-            float num = (float)Math.Cos(angle);
-            float num2 = (float)Math.Sin(angle);
-            return new Vector3(num * x + num2 * y + offset.X, num * y - num2 * x + offset.Y, 0f);
+            float cos = (float)Math.Cos(angle);
+            float sin = (float)Math.Sin(angle);
+            return new Vector3(cos * x + sin * y + offset.X, cos * y - sin * x + offset.Y, 0f);
         }
         private static float GetRotatedX(float x, float y, float angle)
         {
