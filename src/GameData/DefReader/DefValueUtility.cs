@@ -144,27 +144,27 @@ namespace Sweet_Transit.GameData.DefReader
 
         public static void Write(this DefValueArray value_array, string name, Color value)
         {
-            DefValue value1 = new DefValue();
-            value1.name = name;
+            DefValue entry = new DefValue();
+            entry.name = name;
             // Alpha is not written, so a colour read back from this is opaque.
-            value1.value = $"{value.R}, {value.G}, {value.B}";
-            value_array.Values.Add(value1);
+            entry.value = $"{value.R}, {value.G}, {value.B}";
+            value_array.Values.Add(entry);
         }
         public static void Write(this DefValueArray value_array, string name, Vector3 value)
         {
-            DefValue value1 = new DefValue();
-            value1.name = name;
-            value1.value = $"{value.X}, {value.Y}, {value.Z}";
-            value_array.Values.Add(value1);
+            DefValue entry = new DefValue();
+            entry.name = name;
+            entry.value = $"{value.X}, {value.Y}, {value.Z}";
+            value_array.Values.Add(entry);
         }
 
         public static Color GetColor(this DefValue value)
         {
-            int[] array = value.GetIntArray(',');
+            int[] numbers = value.GetIntArray(',');
             // Three numbers give RGB, four give RGBA, and any other count gives white.
-            return array.Length switch {
-                3 => new Color(array[0], array[1], array[2]),
-                4 => new Color(array[0], array[1], array[2], array[3]),
+            return numbers.Length switch {
+                3 => new Color(numbers[0], numbers[1], numbers[2]),
+                4 => new Color(numbers[0], numbers[1], numbers[2], numbers[3]),
                 _ => Color.White
             };
         }
@@ -194,52 +194,52 @@ namespace Sweet_Transit.GameData.DefReader
         }
         public static Version GetVersion(this DefValue value)
         {
-            int[] array = value.GetIntArray(',');
+            int[] numbers = value.GetIntArray(',');
             // Missing minor and patch parts default to 0.
-            return array.Length switch {
-                3 => new Version((uint)array[0], (uint)array[1], (uint)array[2]),
-                2 => new Version((uint)array[0], (uint)array[1], 0),
-                1 => new Version((uint)array[0], 0, 0),
+            return numbers.Length switch {
+                3 => new Version((uint)numbers[0], (uint)numbers[1], (uint)numbers[2]),
+                2 => new Version((uint)numbers[0], (uint)numbers[1], 0),
+                1 => new Version((uint)numbers[0], 0, 0),
                 _ => new()
             };
         }
         public static Vector2 GetVector2(this DefValue value)
         {
-            float[] array = value.GetFloatArray(',');
+            float[] numbers = value.GetFloatArray(',');
             // Fewer numbers than components throws an index error, with no default applied.
-            return new Vector2(array[0], array[1]);
+            return new Vector2(numbers[0], numbers[1]);
         }
         public static Vector3 GetVector3(this DefValue value)
         {
-            float[] array = value.GetFloatArray(',');
-            return new Vector3(array[0], array[1], array[2]);
+            float[] numbers = value.GetFloatArray(',');
+            return new Vector3(numbers[0], numbers[1], numbers[2]);
         }
         public static Vector3[] GetVector3Array(this DefValue value)
         {
-            float[] array = value.GetFloatArray(',');
+            float[] numbers = value.GetFloatArray(',');
             // Extra numbers after the last full group are dropped.
-            var result = new Vector3[array.Length / 3];
+            var result = new Vector3[numbers.Length / 3];
             for (int i = 0; i < result.Length; i++)
-                result[i] = new Vector3(array[i * 3], array[i * 3 + 1], array[i * 3 + 2]);
+                result[i] = new Vector3(numbers[i * 3], numbers[i * 3 + 1], numbers[i * 3 + 2]);
             return result;
         }
         public static Vector4 GetVector4(this DefValue value)
         {
-            float[] array = value.GetFloatArray(',');
-            return new Vector4(array[0], array[1], array[2], array[3]);
+            float[] numbers = value.GetFloatArray(',');
+            return new Vector4(numbers[0], numbers[1], numbers[2], numbers[3]);
         }
         public static Vector4[] GetVector4Array(this DefValue value)
         {
-            float[] array = value.GetFloatArray(',');
-            var result = new Vector4[array.Length / 4];
+            float[] numbers = value.GetFloatArray(',');
+            var result = new Vector4[numbers.Length / 4];
             for (int i = 0; i < result.Length; i++)
-                result[i] = new Vector4(array[i * 4], array[i * 4 + 1], array[i * 4 + 2], array[i * 4 + 3]);
+                result[i] = new Vector4(numbers[i * 4], numbers[i * 4 + 1], numbers[i * 4 + 2], numbers[i * 4 + 3]);
             return result;
         }
         public static Rectangle GetRectangle(this DefValue value)
         {
-            int[] array = value.GetIntArray(',');
-            return new Rectangle(array[0], array[1], array[2], array[3]);
+            int[] numbers = value.GetIntArray(',');
+            return new Rectangle(numbers[0], numbers[1], numbers[2], numbers[3]);
         }
         public static long GetPower(this DefValue value)
         {
@@ -252,21 +252,21 @@ namespace Sweet_Transit.GameData.DefReader
         /// </summary>
         public static long GetPower(string text)
         {
-            string num = text;
-            for (int i = 0; i < num.Length; i++)
+            string number = text;
+            for (int i = 0; i < number.Length; i++)
             {
-                if (char.IsLetter(num[i]))
+                if (char.IsLetter(number[i]))
                 {
-                    num = num[0..i];
+                    number = number[0..i];
                     break;
                 }
             }
-            long result = EquationParser.GetInt(num);
+            long result = EquationParser.GetInt(number);
             // Replace removes every copy of the number text, not only the first one.
-            num = text.Replace(num, "").Trim().ToLower();
-            if (num == "mw")
+            string unit = text.Replace(number, "").Trim().ToLower();
+            if (unit == "mw")
                 result *= 1000;
-            else if (num == "gw")
+            else if (unit == "gw")
                 result *= 1000000;
             return result;
         }
