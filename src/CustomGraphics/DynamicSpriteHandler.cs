@@ -161,7 +161,7 @@ namespace Sweet_Transit.CustomGraphics
 		private void HandleRequest()
 		{
 			int failed = 0;
-			int i2 = 0;
+			int completed = 0;
 			for (int i = load_requests.Count - 1; i >= 0; i--)
 			{
 				if (World.WorldMaker.Saving == World.WorldMaker.State.Saving)
@@ -196,7 +196,7 @@ namespace Sweet_Transit.CustomGraphics
 						load_requests.RemoveAt(i);
 					// At most Max_completed inserts per tick, and a fortieth of that (50 at the
 					// default) with power saving on.
-					if (++i2 >= Max_completed || Main.settings.power_saving && i2 >= Max_completed / 40)
+					if (++completed >= Max_completed || Main.settings.power_saving && completed >= Max_completed / 40)
 						return;
 				}
 			}
