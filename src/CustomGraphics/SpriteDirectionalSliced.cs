@@ -206,10 +206,10 @@ namespace Sweet_Transit.CustomGraphics
 
         private static void GenerateSlices(SpriteDirectional sprite, int part, int count, bool invert, Vector2[] slice_offsets, float offset_bias)
         {
-            // For the 8+ direction case, w and x bound the range whose Y sign stays positive. With
-            // 16 directions, w = 2 and x = 10.
-            int w = sprite.Directions / 8;
-            int x = (int)(sprite.Directions / 8.0f * 5);
+            // For the 8+ direction case, directions from keep_first to keep_last keep the Y sign
+            // and the others flip it. With 16 directions, keep_first = 2 and keep_last = 10.
+            int keep_first = sprite.Directions / 8;
+            int keep_last = (int)(sprite.Directions / 8.0f * 5);
             float rotation_speed = 360.0f / sprite.Directions;
             for (int direction = 0; direction < sprite.Directions; direction++)
             {
@@ -253,7 +253,7 @@ namespace Sweet_Transit.CustomGraphics
                         // For many directions, depth follows the sine of the heading plus 45°.
                         double sin = Math.Sin(MathHelper.ToRadians(rotation_speed * direction + 45));
                         slice_offsets[offset_id].Y = (invert_offset ? (float)sin : -(float)sin) * (sprite.Rectangle[id].Width / 2.0f - shift - width / 2.0f) * sprite.Downscale;
-                        if (direction < w || direction > x)
+                        if (direction < keep_first || direction > keep_last)
                         {
                             slice_offsets[offset_id].Y = -slice_offsets[offset_id].Y;
                         }
