@@ -145,10 +145,10 @@ namespace Sweet_Transit.CustomGraphics
                     GraphicsWrap.SetData(Atlas.texture.Texture_safe, (Rectangle)rectangle, dxt5.Data, 0, dxt5.Data.Length);
                     break;
                 case TextureType.DXT5RGAlpha:
-                    DXT5 dxt5_2 = new DXT5((rectangle.Width + 3) / 4 * 4, (rectangle.Height + 3) / 4 * 4);
-                    dxt5_2.WriteShape(texture.texture, texture.Source, Point.Zero);
+                    DXT5 dxt5_shape = new DXT5((rectangle.Width + 3) / 4 * 4, (rectangle.Height + 3) / 4 * 4);
+                    dxt5_shape.WriteShape(texture.texture, texture.Source, Point.Zero);
                     WaitForChance();
-                    GraphicsWrap.SetData(Atlas.texture.Texture_safe, (Rectangle)rectangle, dxt5_2.Data, 0, dxt5_2.Data.Length);
+                    GraphicsWrap.SetData(Atlas.texture.Texture_safe, (Rectangle)rectangle, dxt5_shape.Data, 0, dxt5_shape.Data.Length);
                     break;
                 case TextureType.DXT1:
                     DXT1 dxt1 = new DXT1((rectangle.Width + 3) / 4 * 4, (rectangle.Height + 3) / 4 * 4);
@@ -157,10 +157,10 @@ namespace Sweet_Transit.CustomGraphics
                     GraphicsWrap.SetData(Atlas.texture.Texture_safe, (Rectangle)rectangle, dxt1.Data, 0, dxt1.Data.Length);
                     break;
                 case TextureType.Shadows:
-                    DXT1 dxt1_2 = new DXT1((rectangle.Width + 3) / 4 * 4, (rectangle.Height + 3) / 4 * 4);
-                    dxt1_2.WriteShadow(texture.texture, texture.Source, Point.Zero);
+                    DXT1 dxt1_shadow = new DXT1((rectangle.Width + 3) / 4 * 4, (rectangle.Height + 3) / 4 * 4);
+                    dxt1_shadow.WriteShadow(texture.texture, texture.Source, Point.Zero);
                     WaitForChance();
-                    GraphicsWrap.SetData(Atlas.texture.Texture_safe, (Rectangle)rectangle, dxt1_2.Data, 0, dxt1_2.Data.Length);
+                    GraphicsWrap.SetData(Atlas.texture.Texture_safe, (Rectangle)rectangle, dxt1_shadow.Data, 0, dxt1_shadow.Data.Length);
                     break;
             }
         }
