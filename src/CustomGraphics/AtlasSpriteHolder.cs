@@ -49,23 +49,23 @@ namespace Sweet_Transit.CustomGraphics
                 reference.GetType() == typeof(SpriteDirectionalSliced) ||
                 reference.GetType() == typeof(SpriteDirectionalSlicedSmart))
             {
-                SpriteDirectional ass = (SpriteDirectional)reference;
-                sprite_rectangles.AddRange(ass.Rectangle);
-                sprite_offsets.AddRange(ass.Offset);
+                SpriteDirectional sprite_di = (SpriteDirectional)reference;
+                sprite_rectangles.AddRange(sprite_di.Rectangle);
+                sprite_offsets.AddRange(sprite_di.Offset);
             }
             else if (reference.GetType() == typeof(SpritePanel))
             {
-                SpritePanel ass = (SpritePanel)reference;
+                SpritePanel sprite_panel = (SpritePanel)reference;
                 // A panel is stored as one rectangle running from the top-left of its first piece
                 // to the bottom-right of its ninth, with no offset.
-                sprite_rectangles.Add(new Rectangle(ass.Rectangle[0].X, ass.Rectangle[0].Y, ass.Rectangle[8].Right, ass.Rectangle[8].Bottom));
+                sprite_rectangles.Add(new Rectangle(sprite_panel.Rectangle[0].X, sprite_panel.Rectangle[0].Y, sprite_panel.Rectangle[8].Right, sprite_panel.Rectangle[8].Bottom));
                 sprite_offsets.Add(Vector2.Zero);
             }
             else if (reference.GetType() == typeof(SpriteSingle))
             {
-                SpriteSingle ass = (SpriteSingle)reference;
-                sprite_rectangles.Add(ass.Rectangle);
-                sprite_offsets.Add(ass.Offset);
+                SpriteSingle sprite_sing = (SpriteSingle)reference;
+                sprite_rectangles.Add(sprite_sing.Rectangle);
+                sprite_offsets.Add(sprite_sing.Offset);
             }
             container.count = sprite_rectangles.Count - container.start;
             references.Add(container);
@@ -294,10 +294,10 @@ namespace Sweet_Transit.CustomGraphics
                 }
                 else if (sprite.GetType() == typeof(SpritePanel))
                 {
-                    SpritePanel sprite_3_p = (SpritePanel)sprite;
+                    SpritePanel sprite_panel = (SpritePanel)sprite;
                     // A panel keeps its nine-part layout and is only moved to the location of the
                     // first atlas rectangle.
-                    sprite_3_p.OffsetRectangles(atlas_rectangles[0].Location);
+                    sprite_panel.OffsetRectangles(atlas_rectangles[0].Location);
                 }
                 else if (sprite.GetType() == typeof(SpriteSingle))
                 {
