@@ -249,8 +249,8 @@ public class SpriteListTexture
             var rectangle = new Rectangle((int)stream, (int)stream, (int)stream, (int)stream);
             var origin = new Vector2((float)stream, (float)stream);
 
-            // The 2 passed here matches the padding constant that is added to the reported sizes.
-            sl.sprites[i] = new SpriteTexture(image.GetRectangle(rectangle, 2));
+            // Each frame is cut with the same padding that is added to the reported sizes.
+            sl.sprites[i] = new SpriteTexture(image.GetRectangle(rectangle, padding));
             
             if (medium)
                 stsi.SetSizeMedium(i, rectangle.Width + padding * 2, rectangle.Height + padding * 2);
