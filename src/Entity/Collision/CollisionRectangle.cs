@@ -57,9 +57,9 @@ namespace Sweet_Transit.Entity.Collision
         {
             // VectorRectangle is copied by value and expanded there, so this shape's own rectangle
             // is left unchanged.
-            VectorRectangle vector = rectangle;
-            vector.Expand(amount);
-            return new CollisionRectangle(vector);
+            VectorRectangle expanded = rectangle;
+            expanded.Expand(amount);
+            return new CollisionRectangle(expanded);
         }
 
         /// <summary>
@@ -68,9 +68,9 @@ namespace Sweet_Transit.Entity.Collision
         /// </summary>
         public bool Collides(Vector2 center, Vector2 point)
         {
-            VectorRectangle vector = rectangle;
-            vector.Offset(center.X, center.Y);
-            return vector.Intersects(point.X, point.Y);
+            VectorRectangle shifted = rectangle;
+            shifted.Offset(center.X, center.Y);
+            return shifted.Intersects(point.X, point.Y);
         }
 
         public DynamicArray<CollisionPosition> GetCollisions(CollisionCollection collisions, Vector2 position)
@@ -85,8 +85,8 @@ namespace Sweet_Transit.Entity.Collision
 
         public void Draw(Camera camera, DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, Vector2 position, Color color)
         {
-            VertexPositionColorTexture[] array = CollisionTest.Draw(camera, position, GameData.Defaults.collision_rectangle.sprite, color, Bounds);
-            layer.Add(GameData.Defaults.collision_rectangle.sprite.Texture, array);
+            VertexPositionColorTexture[] vertices = CollisionTest.Draw(camera, position, GameData.Defaults.collision_rectangle.sprite, color, Bounds);
+            layer.Add(GameData.Defaults.collision_rectangle.sprite.Texture, vertices);
         }
     }
 }

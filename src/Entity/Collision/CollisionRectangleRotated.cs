@@ -107,12 +107,12 @@ namespace Sweet_Transit.Entity.Collision
 
         public bool Collides(Vector2 center, Vector2 point)
         {
-            VectorRectangle vector = rectangle;
-            vector.Offset(center.X, center.Y);
+            VectorRectangle shifted = rectangle;
+            shifted.Offset(center.X, center.Y);
             // Turns the point into the rectangle's own frame about the center, then tests it
             // against the unrotated rectangle.
             point = RotatePoint(point - center) + center;
-            return vector.Intersects(point.X, point.Y);
+            return shifted.Intersects(point.X, point.Y);
         }
 
         public DynamicArray<CollisionPosition> GetCollisions(CollisionCollection collisions, Vector2 position)
@@ -149,8 +149,8 @@ namespace Sweet_Transit.Entity.Collision
         public void Draw(Camera camera, DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, Vector2 position, Color color)
         {
             // Drawn with -angle so the sprite turns the same way as the inverse of RotatePoint.
-            VertexPositionColorTexture[] array = CollisionTest.Draw(camera, position, GameData.Defaults.collision_rectangle.sprite, color, rectangle, -angle);
-            layer.Add(GameData.Defaults.collision_rectangle.sprite.Texture, array);
+            VertexPositionColorTexture[] vertices = CollisionTest.Draw(camera, position, GameData.Defaults.collision_rectangle.sprite, color, rectangle, -angle);
+            layer.Add(GameData.Defaults.collision_rectangle.sprite.Texture, vertices);
         }
 
         private static float Min(float a, float b, float c, float d)

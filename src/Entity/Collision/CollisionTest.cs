@@ -340,10 +340,10 @@ namespace Sweet_Transit.Entity.Collision
         {
             Vector2[] vertices = CollisionRectangleRotated.GetVertices(b, -angle_b);
             Vector2 diff = center_b - center_a;
-            for (int a2 = 0; a2 < vertices.Length; a2++)
+            for (int i = 0; i < vertices.Length; i++)
             {
-                vertices[a2] += diff;
-                vertices[a2] = CollisionRectangleRotated.RotatePoint(vertices[a2], angle_a);
+                vertices[i] += diff;
+                vertices[i] = CollisionRectangleRotated.RotatePoint(vertices[i], angle_a);
             }
 
             return CollidesRect(a, CollisionRectangleRotated.GetBounds(vertices));
