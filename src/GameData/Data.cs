@@ -863,11 +863,11 @@ namespace Sweet_Transit.GameData
 		private void RemoveTexture(int id)
         {
 			TextureHolder[] holder = new TextureHolder[All_textures.Length - 1];
-			int to = 0, from = 0;
-			for (; to < All_textures.Length; to++)
+			int from = 0, to = 0;
+			for (; from < All_textures.Length; from++)
             {
-				if (to != id)
-					holder[from++] = All_textures[to];
+				if (from != id)
+					holder[to++] = All_textures[from];
 			}
 			All_textures = holder;
         }
