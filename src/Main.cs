@@ -597,16 +597,16 @@ namespace Sweet_Transit {
 			// Only the first dropped file is used. DragEnter only shows the move effect for an
 			// existing, valid save file.
 			if(!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
-			var array = (string[])e.Data.GetData(DataFormats.FileDrop);
+			var paths = (string[])e.Data.GetData(DataFormats.FileDrop);
 			string error;
-			if(System.IO.File.Exists(array[0]) && SavingHeader.FileIsValid(array[0], out error)) {
+			if(System.IO.File.Exists(paths[0]) && SavingHeader.FileIsValid(paths[0], out error)) {
 				e.Effect = DragDropEffects.Move;
 			}
 		}
 		public static void DragDrop(object sender, DragEventArgs e) {
 			if(!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
-			var array = (string[])e.Data.GetData(DataFormats.FileDrop);
-			drag_drop_path = array[0];
+			var paths = (string[])e.Data.GetData(DataFormats.FileDrop);
+			drag_drop_path = paths[0];
 		}
 
 		static string drag_drop_path = null;
