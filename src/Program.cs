@@ -278,8 +278,8 @@ namespace Sweet_Transit {
                 // progress is set to 1 so the progress dialog closes.
                 if (new FileInfo(path).Length > 1048576) {
                     ui.UpdateProgress(1);
-                    var control_2 = AknowledgeUI.Get("Failed", $"Preview image is above 1MB.", null, null);
-                    Main.ui_tooltip.Transfer(control_2); ;
+                    var control = AknowledgeUI.Get("Failed", $"Preview image is above 1MB.", null, null);
+                    Main.ui_tooltip.Transfer(control);
                     return;
                 }
                 SteamUGC.SetItemPreview(handle, path);
