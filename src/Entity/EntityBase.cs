@@ -43,16 +43,16 @@ public abstract class EntityBase
             throw new Exception("Entity must have a name");
         }
 
-        STVisual.DefReader.DefValueArray array = definition.GetChild("OldNames");
-        if (array != null)
+        STVisual.DefReader.DefValueArray old_names = definition.GetChild("OldNames");
+        if (old_names != null)
         {
-            for (int i = 0; i < array.Children.Count; i++)
+            for (int i = 0; i < old_names.Children.Count; i++)
             {
                 // Entities may load in parallel, so the shared replacement list is locked for each
                 // add.
                 lock (data.Replacements)
                 {
-                    data.Replacements.Add(new EntityReplacement(array.Children[i].Name.Trim(), this));
+                    data.Replacements.Add(new EntityReplacement(old_names.Children[i].Name.Trim(), this));
                 }
             }
         }

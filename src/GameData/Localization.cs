@@ -320,7 +320,7 @@ namespace Sweet_Transit.GameData
         /// </summary>
         private void Append(string file, bool full)
         {
-            DefValueArray array = DefValueParser.Get(file, false, null, Main.data.constants.ToArray());
+            DefValueArray file_translations = DefValueParser.Get(file, false, null, Main.data.constants.ToArray());
             if (!full)
             {
                 if (translations != null)
@@ -330,17 +330,17 @@ namespace Sweet_Transit.GameData
                     {
                         return;
                     }
-                    mods.AddOrReplaceInformation(array.GetChild("Mods") ?? new DefValueArray(), true);
+                    mods.AddOrReplaceInformation(file_translations.GetChild("Mods") ?? new DefValueArray(), true);
                 }
                 return;
             }
             if (translations == null)
             {
-                translations = array;
+                translations = file_translations;
             }
             else
             {
-                translations.AddOrReplaceInformation(array, true);
+                translations.AddOrReplaceInformation(file_translations, true);
             }
         }
 

@@ -83,8 +83,8 @@ namespace Sweet_Transit.Helper {
             }
 
             using (System.IO.FileStream stream = new System.IO.FileStream(System.IO.Directory.GetCurrentDirectory() + "\\speed_recording.txt", System.IO.FileMode.Create)) {
-                byte[] array = System.Text.Encoding.ASCII.GetBytes(text);
-                stream.Write(array, 0, array.Length);
+                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(text);
+                stream.Write(bytes, 0, bytes.Length);
             }
         }
 
