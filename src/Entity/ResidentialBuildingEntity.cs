@@ -55,11 +55,11 @@ public class ResidentialBuildingEntity : CityBuildingEntity {
 		Service_needed = EntityReference<ServiceEntity>.GetReferenceArray(definition.GetChild("ServiceNeeded"), 0);
 		// GetArray may change this count through ref, and the result becomes Initial_inhabitants,
 		// so the start value is clamped against it rather than against Inhabitants.
-		int goodsConsumption = Inhabitants;
-		Goods_needed = GoodsConsumption.GetArray(definition.GetChild("GoodsNeeded"), ref goodsConsumption);
+		int inhabitants_left = Inhabitants;
+		Goods_needed = GoodsConsumption.GetArray(definition.GetChild("GoodsNeeded"), ref inhabitants_left);
 		Storage = GoodsContainerEntity.GetArrayValues(definition.GetChild("Storage"));
 
-		Initial_inhabitants = goodsConsumption;
+		Initial_inhabitants = inhabitants_left;
 		// Clamped into 0 to Initial_inhabitants; a start larger than that is cut down without an
 		// error.
 		Inhabitants_start = Math.Clamp(definition.GetInt("inhabitants_start", 0), 0, Initial_inhabitants);
