@@ -110,11 +110,11 @@ namespace Sweet_Transit.Entity
             else
                 tile.fertility = (byte)(buffer.Items[index].Tile_richness * 255);
 
-            // Heights below zero get the 65535 marker as biome tile and no ground tile.
+            // Heights below zero get the ushort.MaxValue marker (no biome) as biome tile and no
+            // ground tile.
             if (item.height < 0)
             {
-                ushort id1 = 65535;
-                tile.biome_tile = id1;
+                tile.biome_tile = ushort.MaxValue;
                 return null;
             }
 
@@ -162,9 +162,9 @@ namespace Sweet_Transit.Entity
                 {
                     for (int j = 0; j < remaining; j++)
                     {
-                        int r = rand.NextInt() % buffer.Width;
-                        int s = rand.NextInt() % buffer.Height;
-                        TryPlaceDeposit(new Vector2(r, s), Main.data.Deposits[i]);
+                        int x = rand.NextInt() % buffer.Width;
+                        int y = rand.NextInt() % buffer.Height;
+                        TryPlaceDeposit(new Vector2(x, y), Main.data.Deposits[i]);
                     }
                 }
             }
