@@ -36,10 +36,10 @@ namespace Sweet_Transit.CustomGraphics.Shapes
             Vector2 world_pos_tr = camera.WorldToScreen(new Vector3(topRight.X, 0, bottomLeft.Z));
 
             float min_max_bt = world_min.Y < world_max.Y ? world_min.Y : world_max.Y;
-            float rr_bt = world_pos_bl.Y < world_pos_tr.Y ? world_pos_bl.Y : world_pos_tr.Y;
+            float bl_tr_bt = world_pos_bl.Y < world_pos_tr.Y ? world_pos_bl.Y : world_pos_tr.Y;
             // If the passed diagonal is not the vertical one, the other pair of corners becomes
             // bottom and top.
-            if (min_max_bt > rr_bt)
+            if (min_max_bt > bl_tr_bt)
             {
                 (world_pos_bl, world_min) = (world_min, world_pos_bl);
                 (world_pos_tr, world_max) = (world_max, world_pos_tr);
