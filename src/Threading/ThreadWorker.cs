@@ -61,16 +61,16 @@ class ThreadWorkers : STVisual.Threading.ThreadWorkers
         {
             while (Alive)
             {
-                //First check if any main threads exist
+                //First run every main task
                 while (!tasks.Empty)
                     tasks.PerformAction();
 
-                //Secondly give some time to background threads to do tasks
-                //BG threads attached to this threading will finish before a new main thread activates
-                //But main threads continue to take priority over background threads
+                //Secondly give some time to background tasks
+                //A background task that has started runs to its end before a new main task is taken
+                //But main tasks continue to take priority over background tasks
                 while (!background_tasks.Empty)
                 {
-                    //Break if more threads exist OR if background workers are more than needed
+                    //Break if main tasks arrived OR if the running background tasks reach the background_workers limit
                     if (!tasks.Empty || (background_workers != -1 && background_workers <= background_tasks.alive.Value))
                         break;
 
@@ -78,7 +78,7 @@ class ThreadWorkers : STVisual.Threading.ThreadWorkers
                     background_tasks.PerformAction();
                 }
 
-                //If empty sleep the thread, else process the main thread task
+                //Go back to the main tasks if any arrived; otherwise sleep or leave the pool below
                 if (!tasks.Empty)
                     continue;
 
