@@ -46,15 +46,15 @@ namespace Sweet_Transit.CustomGraphics
 			{
 				float factor = (float)i / (pieces * 4);
 
-				Vector3 _end = start + x_vector * factor * length;
-				Vector3 _start = _end + x_vector * 0.8f;
+				Vector3 tail = start + x_vector * factor * length;
+				Vector3 head = tail + x_vector * 0.8f;
 
-				_end.Y = MathF.Sin(factor * MathF.PI) * height;
+				tail.Y = MathF.Sin(factor * MathF.PI) * height;
 				// The second point is 1/length further along the arc so the arrow follows the
 				// curve's slope.
-				_start.Y = MathF.Sin((factor + 1f / length) * MathF.PI) * height;
+				head.Y = MathF.Sin((factor + 1f / length) * MathF.PI) * height;
 
-				DrawArrow(camera, layer, _end, _start, thickness, x_vector, y_vector, Color.Black * 0.5f);
+				DrawArrow(camera, layer, tail, head, thickness, x_vector, y_vector, Color.Black * 0.5f);
 			}
 
 			for (int i = 0; i < pieces; i++)
@@ -79,13 +79,13 @@ namespace Sweet_Transit.CustomGraphics
 					thick = (length - length * factor - 0.5f) / 5f;
 				}
 
-				Vector3 _end = (end - start) * factor + start;
-				Vector3 _start = _end + x_vector;
+				Vector3 tail = (end - start) * factor + start;
+				Vector3 head = tail + x_vector;
 
-				_end.Y = MathF.Sin(factor * MathF.PI) * height;
-				_start.Y = MathF.Sin((factor + 1f / length) * MathF.PI) * height;
+				tail.Y = MathF.Sin(factor * MathF.PI) * height;
+				head.Y = MathF.Sin((factor + 1f / length) * MathF.PI) * height;
 
-				DrawArrow(camera, layer, _end, _start, thickness, x_vector, y_vector, color * thick);
+				DrawArrow(camera, layer, tail, head, thickness, x_vector, y_vector, color * thick);
 			}
 		}
 
