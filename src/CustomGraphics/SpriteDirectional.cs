@@ -707,8 +707,8 @@ namespace Sweet_Transit.CustomGraphics
 
 		public static VertexPositionColorTexture GetVert(Camera camera, Vector3 position, float offset_x, float offset_z, Color color, float uv_x, float uv_y)
 		{
-			Vector3 position_offset_x = new Vector3(position.X + offset_x, position.Y, position.Z + offset_z);
-			Vector2 position_screen = camera.WorldToScreen(position_offset_x);
+			Vector3 position_offset = new Vector3(position.X + offset_x, position.Y, position.Z + offset_z);
+			Vector2 position_screen = camera.WorldToScreen(position_offset);
 			return new VertexPositionColorTexture(new Vector3(position_screen.X, position_screen.Y, 0), color, new Vector2(uv_x, uv_y));
 		}
 
