@@ -50,8 +50,8 @@ namespace Sweet_Transit.UIPresets
             Image image = new Image(ContentRectangle.Stretched, new SingleFillChartUI(history));
             image.Color = color;
             controlContainer.TransferContent(image);
-            Image image2 = new Image(ContentRectangle.Stretched, GraphicsCollection.Panel_trim_full);
-            controlCollection.Transfer(image2);
+            Image trim = new Image(ContentRectangle.Stretched, GraphicsCollection.Panel_trim_full);
+            controlCollection.Transfer(trim);
             return controlCollection;
         }
 
@@ -79,86 +79,86 @@ namespace Sweet_Transit.UIPresets
 
         private void DrawBackground(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, VectorRectangle destination)
         {
-            VertexPositionColorTexture[] array = new VertexPositionColorTexture[4];
-            FillUvs(array, 0);
-            FillColors(array, 0, Color_background_top, Color_background_bottom);
-            array[0].Position = new Vector3(destination.x1, destination.y1, 0f);
-            array[1].Position = new Vector3(destination.x2, destination.y1, 0f);
-            array[2].Position = new Vector3(destination.x1, destination.y2, 0f);
-            array[3].Position = new Vector3(destination.x2, destination.y2, 0f);
-            layer.Add(Texture, array);
+            VertexPositionColorTexture[] vertices = new VertexPositionColorTexture[4];
+            FillUvs(vertices, 0);
+            FillColors(vertices, 0, Color_background_top, Color_background_bottom);
+            vertices[0].Position = new Vector3(destination.x1, destination.y1, 0f);
+            vertices[1].Position = new Vector3(destination.x2, destination.y1, 0f);
+            vertices[2].Position = new Vector3(destination.x1, destination.y2, 0f);
+            vertices[3].Position = new Vector3(destination.x2, destination.y2, 0f);
+            layer.Add(Texture, vertices);
         }
 
         private void DrawFill(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, VectorRectangle destination, Color color)
         {
             // N values give N - 1 segments, each a quad from the line down to the bottom edge.
             // Heights are scaled by history.max, so a zero max divides by zero.
-            int num = history.Values.Length - 1;
-            VertexPositionColorTexture[] array = new VertexPositionColorTexture[num * 4];
-            for (int i = 0; i < num; i++)
+            int segments = history.Values.Length - 1;
+            VertexPositionColorTexture[] vertices = new VertexPositionColorTexture[segments * 4];
+            for (int i = 0; i < segments; i++)
             {
-                float num2 = 1f / num * i;
-                float num3 = 1f / num * (i + 1);
-                float num4 = destination.y2 - destination.Height / history.max * history.GetStep(i);
-                float num5 = destination.y2 - destination.Height / history.max * history.GetStep(i + 1);
-                int num6 = i * 4;
+                float x_start = 1f / segments * i;
+                float x_end = 1f / segments * (i + 1);
+                float y_start = destination.y2 - destination.Height / history.max * history.GetStep(i);
+                float y_end = destination.y2 - destination.Height / history.max * history.GetStep(i + 1);
+                int first_vertex = i * 4;
                 // Top vertices brighten with the value and with distance along x, from 0.4 up to
                 // 1.0. Bottom vertices brighten only with distance along x, from 0.4 to 0.7.
-                array[num6].Color = color * (0.4f + 0.3f / history.max * history.GetStep(i) + num2 * 0.3f);
-                array[num6 + 1].Color = color * (0.4f + 0.3f / history.max * history.GetStep(i + 1) + num3 * 0.3f);
-                array[num6 + 2].Color = color * (0.4f + num2 * 0.3f);
-                array[num6 + 3].Color = color * (0.4f + num3 * 0.3f);
+                vertices[first_vertex].Color = color * (0.4f + 0.3f / history.max * history.GetStep(i) + x_start * 0.3f);
+                vertices[first_vertex + 1].Color = color * (0.4f + 0.3f / history.max * history.GetStep(i + 1) + x_end * 0.3f);
+                vertices[first_vertex + 2].Color = color * (0.4f + x_start * 0.3f);
+                vertices[first_vertex + 3].Color = color * (0.4f + x_end * 0.3f);
                 // Only after the colours use the 0..1 fractions are they converted to screen x.
-                num2 = num2 * destination.Width + destination.x1;
-                num3 = num3 * destination.Width + destination.x1;
-                FillUvs(array, num6);
-                array[num6].Position = new Vector3(num2, num4, 0f);
-                array[num6 + 1].Position = new Vector3(num3, num5, 0f);
-                array[num6 + 2].Position = new Vector3(num2, destination.y2, 0f);
-                array[num6 + 3].Position = new Vector3(num3, destination.y2, 0f);
+                x_start = x_start * destination.Width + destination.x1;
+                x_end = x_end * destination.Width + destination.x1;
+                FillUvs(vertices, first_vertex);
+                vertices[first_vertex].Position = new Vector3(x_start, y_start, 0f);
+                vertices[first_vertex + 1].Position = new Vector3(x_end, y_end, 0f);
+                vertices[first_vertex + 2].Position = new Vector3(x_start, destination.y2, 0f);
+                vertices[first_vertex + 3].Position = new Vector3(x_end, destination.y2, 0f);
             }
 
-            layer.Add(Texture, array);
+            layer.Add(Texture, vertices);
         }
 
         private void DrawLine(DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer, VectorRectangle destination, Color color, float zoom)
         {
-            int num = history.Values.Length - 1;
+            int segments = history.Values.Length - 1;
             // Each segment takes three quads of 4 vertices. The solid line is Line_thickness
             // thick, with a Gradient-high fade above it and another below it.
-            VertexPositionColorTexture[] array = new VertexPositionColorTexture[num * 12];
-            float num2 = Line_thickness * zoom;
-            float num3 = Gradient * zoom;
-            for (int i = 0; i < num; i++)
+            VertexPositionColorTexture[] vertices = new VertexPositionColorTexture[segments * 12];
+            float thickness = Line_thickness * zoom;
+            float gradient_height = Gradient * zoom;
+            for (int i = 0; i < segments; i++)
             {
-                float num4 = destination.Width / num * i + destination.x1;
-                float num5 = destination.Width / num * (i + 1) + destination.x1;
-                float num6 = destination.y2 - destination.Height / history.max * history.GetStep(i);
-                float num7 = destination.y2 - destination.Height / history.max * history.GetStep(i + 1);
-                int num8 = i * 12;
-                FillColors(array, num8, color);
+                float x_start = destination.Width / segments * i + destination.x1;
+                float x_end = destination.Width / segments * (i + 1) + destination.x1;
+                float y_start = destination.y2 - destination.Height / history.max * history.GetStep(i);
+                float y_end = destination.y2 - destination.Height / history.max * history.GetStep(i + 1);
+                int first_vertex = i * 12;
+                FillColors(vertices, first_vertex, color);
                 // The upper band fades from transparent at its top to solid at the line. The lower
                 // band fades from solid to transparent.
-                FillColors(array, num8 + 4, Color.Transparent, color);
-                FillColors(array, num8 + 8, color, Color.Transparent);
-                FillUvs(array, num8);
-                FillUvs(array, num8 + 4);
-                FillUvs(array, num8 + 8);
-                array[num8].Position = new Vector3(num4, num6, 0f);
-                array[num8 + 1].Position = new Vector3(num5, num7, 0f);
-                array[num8 + 2].Position = new Vector3(num4, num6 + num2, 0f);
-                array[num8 + 3].Position = new Vector3(num5, num7 + num2, 0f);
-                array[num8 + 4].Position = new Vector3(num4, num6 - num3, 0f);
-                array[num8 + 5].Position = new Vector3(num5, num7 - num3, 0f);
-                array[num8 + 6].Position = new Vector3(num4, num6, 0f);
-                array[num8 + 7].Position = new Vector3(num5, num7, 0f);
-                array[num8 + 8].Position = new Vector3(num4, num6 + num2, 0f);
-                array[num8 + 9].Position = new Vector3(num5, num7 + num2, 0f);
-                array[num8 + 10].Position = new Vector3(num4, num6 + num2 + num3, 0f);
-                array[num8 + 11].Position = new Vector3(num5, num7 + num2 + num3, 0f);
+                FillColors(vertices, first_vertex + 4, Color.Transparent, color);
+                FillColors(vertices, first_vertex + 8, color, Color.Transparent);
+                FillUvs(vertices, first_vertex);
+                FillUvs(vertices, first_vertex + 4);
+                FillUvs(vertices, first_vertex + 8);
+                vertices[first_vertex].Position = new Vector3(x_start, y_start, 0f);
+                vertices[first_vertex + 1].Position = new Vector3(x_end, y_end, 0f);
+                vertices[first_vertex + 2].Position = new Vector3(x_start, y_start + thickness, 0f);
+                vertices[first_vertex + 3].Position = new Vector3(x_end, y_end + thickness, 0f);
+                vertices[first_vertex + 4].Position = new Vector3(x_start, y_start - gradient_height, 0f);
+                vertices[first_vertex + 5].Position = new Vector3(x_end, y_end - gradient_height, 0f);
+                vertices[first_vertex + 6].Position = new Vector3(x_start, y_start, 0f);
+                vertices[first_vertex + 7].Position = new Vector3(x_end, y_end, 0f);
+                vertices[first_vertex + 8].Position = new Vector3(x_start, y_start + thickness, 0f);
+                vertices[first_vertex + 9].Position = new Vector3(x_end, y_end + thickness, 0f);
+                vertices[first_vertex + 10].Position = new Vector3(x_start, y_start + thickness + gradient_height, 0f);
+                vertices[first_vertex + 11].Position = new Vector3(x_end, y_end + thickness + gradient_height, 0f);
             }
 
-            layer.Add(Texture, array);
+            layer.Add(Texture, vertices);
         }
 
         private void FillUvs(VertexPositionColorTexture[] vertices, int pos)
@@ -181,11 +181,11 @@ namespace Sweet_Transit.UIPresets
 
         public static void FillColors(VertexPositionColorTexture[] vertices, int pos, Color color)
         {
-            ref VertexPositionColorTexture reference = ref vertices[pos];
-            ref VertexPositionColorTexture reference2 = ref vertices[pos + 1];
-            ref VertexPositionColorTexture reference3 = ref vertices[pos + 2];
-            ref VertexPositionColorTexture reference4 = ref vertices[pos + 3];
-            reference.Color = (reference2.Color = (reference3.Color = (reference4.Color = color)));
+            ref VertexPositionColorTexture top_left = ref vertices[pos];
+            ref VertexPositionColorTexture top_right = ref vertices[pos + 1];
+            ref VertexPositionColorTexture bottom_left = ref vertices[pos + 2];
+            ref VertexPositionColorTexture bottom_right = ref vertices[pos + 3];
+            top_left.Color = (top_right.Color = (bottom_left.Color = (bottom_right.Color = color)));
         }
 
         /// <summary>
@@ -194,12 +194,12 @@ namespace Sweet_Transit.UIPresets
         /// </summary>
         public static void FillColors(VertexPositionColorTexture[] vertices, int pos, Color color_top, Color color_bottom)
         {
-            ref VertexPositionColorTexture reference = ref vertices[pos];
-            ref VertexPositionColorTexture reference2 = ref vertices[pos + 1];
-            reference.Color = (reference2.Color = color_top);
-            ref VertexPositionColorTexture reference3 = ref vertices[pos + 2];
-            ref VertexPositionColorTexture reference4 = ref vertices[pos + 3];
-            reference3.Color = (reference4.Color = color_bottom);
+            ref VertexPositionColorTexture top_left = ref vertices[pos];
+            ref VertexPositionColorTexture top_right = ref vertices[pos + 1];
+            top_left.Color = (top_right.Color = color_top);
+            ref VertexPositionColorTexture bottom_left = ref vertices[pos + 2];
+            ref VertexPositionColorTexture bottom_right = ref vertices[pos + 3];
+            bottom_left.Color = (bottom_right.Color = color_bottom);
         }
     }
 }
