@@ -208,13 +208,13 @@ public class BuildCostUI
             }
             // The cost block is at least 100 pixels wide, and each row is 35 pixels high. Three
             // cost lines give a height of 105.
-            float num = 100f;
+            float width = 100f;
             for (int j = 0; j < cost.Count; j++)
             {
                 cost[j].TryUpdateSize();
-                num = MathHelper.Max(num, cost[j].Size_local_total.X);
+                width = MathHelper.Max(width, cost[j].Size_local_total.X);
             }
-            cost.Size_local = new Vector2(num, cost.Count * 35f);
+            cost.Size_local = new Vector2(width, cost.Count * 35f);
             // The layout is rebuilt lazily on the next FollowMouse rather than here.
             valid = false;
         }
@@ -303,14 +303,14 @@ public class BuildCostUI
         {
             // Groups items by cost entity, so a list with 3 entries of one kind becomes a single
             // "x3" line.
-            int num = users.Find((UserCount item) => item.entity == items[k].Cost_entity);
-            if (num == -1)
+            int index = users.Find((UserCount item) => item.entity == items[k].Cost_entity);
+            if (index == -1)
             {
                 users.Add(new UserCount(items[k].Cost_entity, items[k]));
             }
             else
             {
-                users[num].users.Add(items[k]);
+                users[index].users.Add(items[k]);
             }
         }
         for (int j = 0; j < users.Count; j++)
@@ -755,20 +755,20 @@ public class BuildCostUI
             }
             else if (items[i].world_user != null && items[i].Can_build)
             {
-                int index2 = items_count.Find((UserCount item) => item.entity == items[i].world_user.Cost_entity);
-                if (index2 == -1)
+                int index = items_count.Find((UserCount item) => item.entity == items[i].world_user.Cost_entity);
+                if (index == -1)
                 {
-                    index2 = items_count.Count;
+                    index = items_count.Count;
                     items_count.Add(new UserCount(items[i].world_user.Cost_entity, items[i].world_user));
                 }
                 else
                 {
-                    items_count[index2].users.Add(items[i].world_user);
+                    items_count[index].users.Add(items[i].world_user);
                 }
                 if (items[i].world_user is RailBridgeRampUser)
                 {
-                    items_count[index2].users.Add(items[i].world_user);
-                    items_count[index2].users.Add(items[i].world_user);
+                    items_count[index].users.Add(items[i].world_user);
+                    items_count[index].users.Add(items[i].world_user);
                 }
             }
         }
