@@ -144,9 +144,9 @@ namespace Sweet_Transit.UIPresets.HudNotifications
 		}
 		private void Update(Panel panel, Label label)
 		{
-			int num = GetProblemsCount();
+			int problems = GetProblemsCount();
 
-			if (num == 0)
+			if (problems == 0)
 			{
 				// Fades out only when fully shown, so the fade isn't restarted on every update
 				// while the count stays at zero.
@@ -154,7 +154,7 @@ namespace Sweet_Transit.UIPresets.HudNotifications
 				return;
 			}
 
-			label.Text = num.CleanNumber();
+			label.Text = problems.CleanNumber();
 			// Badge width follows the text plus 12 padding, so it grows as the digits increase.
 			panel.Size_local = new Vector2(label.GetSizeText.X + 12, 30);
 
