@@ -136,7 +136,7 @@ internal class PassengerLink
 
     private static int GetTired(DPersonLinkContainer container, byte type)
     {
-        int num = 0;
+        int tired = 0;
         for (int i = 0; i < container.Count; i++)
         {
             // Rest below 255 counts as tired for this tile's type.
@@ -144,11 +144,11 @@ internal class PassengerLink
             {
                 if (container[i].Type == type)
                 {
-                    num++;
+                    tired++;
                 }
             }
         }
-        return num;
+        return tired;
     }
 
     // Animation
