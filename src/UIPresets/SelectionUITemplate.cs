@@ -253,10 +253,10 @@ namespace Sweet_Transit.UIPresets
         {
             // The text is centred, so its right edge is at half its width; the pen goes one pen
             // width further. With 200 px text and a 32 px pen that is 132.
-            float num = text.GetSizeText.X / 2f + pen_control.Size_local.X;
-            pen_control.Location_local = new Vector2(MathHelper.Min(num, max_width), 0f);
+            float pen_x = text.GetSizeText.X / 2f + pen_control.Size_local.X;
+            pen_control.Location_local = new Vector2(MathHelper.Min(pen_x, max_width), 0f);
             // Beyond max_width the pen is clamped to max_width and made fully transparent.
-            pen_control.Opacity = ((!(num > max_width)) ? 1 : 0);
+            pen_control.Opacity = ((!(pen_x > max_width)) ? 1 : 0);
         }
 
         private IControl GetHeaderControl()
