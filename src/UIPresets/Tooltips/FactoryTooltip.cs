@@ -19,9 +19,10 @@ namespace Sweet_Transit.UIPresets.Tooltips
             STVisual.Utility.GrowArray<GoodsContainerEntity> storage = new STVisual.Utility.GrowArray<GoodsContainerEntity>(8);
             for (int i = 0; i < entity.Input.Length; i++) storage.Add(entity.Input[i]);
             for (int i = 0; i < entity.Output.Length; i++) storage.Add(entity.Output[i]);
-            // Speed_tooltip is taken as batches per second, so batch_time is minutes per batch: a
-            // speed of 0.5 gives 1 / 30 = 0.0333, which AddProduction turns back into a per-minute
-            // rate. A speed of zero gives an infinite batch time here.
+            // Speed_tooltip is batches per frame at 60 frames a second, so batch_time is seconds
+            // per batch, as FactoryUser.Production_time: a speed of 0.5 gives 1 / 30 = 0.0333 s,
+            // which AddProduction turns into a per-minute rate. A speed of zero gives an infinite
+            // batch time here.
             float batch_time = 1f / (entity.Speed_tooltip * 60f);
          
             AddDeposit(this, entity.Deposit.Entity);
@@ -62,8 +63,9 @@ namespace Sweet_Transit.UIPresets.Tooltips
         {
             STMG.UI.Control.Panel panel = new STMG.UI.Control.Panel(STMG.UI.Control.ContentRectangle.Zero, GraphicsCollection.Panel_paper);
             panel.use_multi_texture = true;
-            // Divides minutes per batch by 60 again, so Amount / speed is the amount per minute.
-            // With batch_time 0.0333, speed becomes 0.000556 and an Amount of 2 shows as 3600 per
+            // speed comes in as batch_time, seconds per batch; divided by 60 it is minutes per
+            // batch, so Amount / speed (Amount * 60 / batch_time) is the amount per minute. With
+            // batch_time 0.0333 s, speed becomes 0.000556 and an Amount of 2 shows as 3600 per
             // minute.
             speed /= 60f;
 
