@@ -20,12 +20,12 @@ namespace Sweet_Transit.UIPresets.Tooltips
     {
         protected ServiceBuildingTooltip(ServiceBuildingEntity entity) : base(entity)
         {
-            // Converts Speed into a per-frame rate at 60 frames per second; a Speed of 0 gives
-            // infinity.
-            float speed = 1f / (entity.Speed * 60);
+            // Speed is per frame at 60 frames per second, so this is seconds per batch; a Speed of
+            // 0 gives infinity.
+            float batch_time = 1f / (entity.Speed * 60);
             // The order of these calls is the order of the panels in the tooltip.
             AddService(entity);
-            AddProduction(this, entity.Input, null, speed);
+            AddProduction(this, entity.Input, null, batch_time);
             ResidentialBuildingTooltip.GetStorage(this, entity.Storage);
             AddWorkforce(this, entity.Workforce);
             GetRoadRange(this, entity.Road_range);
