@@ -429,8 +429,6 @@ public class Dropdown
                 items_container.Size_local = new Vector2(0, item_height * max_items);
 
             items_collection.Size_local = new Vector2(0, item_height * items.Length);
-
-            item_count = items.Length;
         }
         else
         {
