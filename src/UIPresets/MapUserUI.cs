@@ -100,10 +100,10 @@ namespace Sweet_Transit.UIPresets
             DrawArrow(camera_zoom, layer_bottom, position, ref header_position, 30 * scale);
 
             Vector2 text_size = GraphicsCollection.Font_default_bold.MeasureString(user.name, scale);
-            string text2 = StrConversions.CleanNumber(user.Inhabitants);
+            string population = StrConversions.CleanNumber(user.Inhabitants);
             // Measured unscaled and then multiplied, so the size matches the 0.8 factor used when
             // the count is drawn.
-            Vector2 text2_size = GraphicsCollection.Font_default.MeasureString(text2) * scale * 0.8f;
+            Vector2 population_size = GraphicsCollection.Font_default.MeasureString(population) * scale * 0.8f;
 
             float header_width = MathHelper.Max(text_size.X + 50 * scale, 150 * scale);
             Color text_color = (Main.World.selected.User_parent == user ? LabelPresets.Color_gold : LabelPresets.Color_silver);
@@ -115,11 +115,11 @@ namespace Sweet_Transit.UIPresets
             // The name sits 8 px (scaled) above the centre and the population 14 px below,
             // stacking both lines inside the 60 px header.
             GraphicsCollection.Font_default_bold.DrawString(layer_top, user.name, header_position - (text_size / 2) - new Vector2(0, 8) * scale, text_color, scale);
-            GraphicsCollection.Font_default.DrawString(layer_top, text2, header_position - (text2_size / 2) + new Vector2(0, 14) * scale, text_color, scale * 0.8f);
+            GraphicsCollection.Font_default.DrawString(layer_top, population, header_position - (population_size / 2) + new Vector2(0, 14) * scale, text_color, scale * 0.8f);
 
             // The inhabitants icon is placed just left of the centred population text, on the same
             // 14 px offset line.
-            rect = new VectorRectangle(GraphicsCollection.Icon_inhabitants.Width * scale * 0.8f, GraphicsCollection.Icon_inhabitants.Height * scale * 0.8f); rect.Offset(header_position.X - (text2_size.X / 2) - rect.Width / 2, header_position.Y - (text2_size.Y / 2) + (14 * scale) + rect.Height / 2);
+            rect = new VectorRectangle(GraphicsCollection.Icon_inhabitants.Width * scale * 0.8f, GraphicsCollection.Icon_inhabitants.Height * scale * 0.8f); rect.Offset(header_position.X - (population_size.X / 2) - rect.Width / 2, header_position.Y - (population_size.Y / 2) + (14 * scale) + rect.Height / 2);
             GraphicsCollection.Icon_inhabitants.Draw(layer_top, rect, Color.White, scale * 0.8f);
 
             CityHallEntity entity = (CityHallEntity)user.entity;
