@@ -108,9 +108,9 @@ namespace Sweet_Transit.UIPresets.HudTime
 
 		public static Button Get(int width, ISpriteUI icon_graphics, System.Action action, string tooltip)
 		{
-			TimeButton obj = new(width, icon_graphics, tooltip);
-			obj.button.OnButtonPress += action;
-			return obj.button;
+			TimeButton time_button = new(width, icon_graphics, tooltip);
+			time_button.button.OnButtonPress += action;
+			return time_button.button;
 		}
 	}
 }
