@@ -234,12 +234,12 @@ namespace Sweet_Transit.UIPresets.HudInfo
       if (Main_control.Ui.Mouse.Button != MouseButton.Left)
         return;
 
-      ContentRectangle rect = Main_control.Parent.GetRectangleGlobal();
-      ContentRectangle rect2 = Main_control.GetRectangle();
+      ContentRectangle parent_rect = Main_control.Parent.GetRectangleGlobal();
+      ContentRectangle entry_rect = Main_control.GetRectangle();
 
-      if (Main_control.Ui.Mouse.Position.X >= rect.global.x && Main_control.Ui.Mouse.Position.X <= rect.global.x + rect.global.width)
+      if (Main_control.Ui.Mouse.Position.X >= parent_rect.global.x && Main_control.Ui.Mouse.Position.X <= parent_rect.global.x + parent_rect.global.width)
       {
-        int to = (int)((Main_control.Ui.Mouse.Position.X - rect.global.x) / Main_control.Size.X);
+        int to = (int)((Main_control.Ui.Mouse.Position.X - parent_rect.global.x) / Main_control.Size.X);
 
         // Each step of the drag moves this entry to the slot under the cursor. Slot index is the
         // cursor offset over the entry width: with an offset of 130 and a width of 60, the index
@@ -247,24 +247,24 @@ namespace Sweet_Transit.UIPresets.HudInfo
         HudInfoUI.UI.MoveGoodsTo(Visual.Position, to);
         // MoveGoodsTo may reposition this control, so the rectangle read before the move is
         // restored and the drag keeps following the cursor.
-        Main_control.SetRectangle(rect2);
+        Main_control.SetRectangle(entry_rect);
       }
 
       // Converts the screen offset into the parent's local units so it can be compared with local
       // widths.
-      float location_x = (Main_control.Ui.Mouse.Position.X - rect.global.x) / rect.global.zoom;
-      location_x -= rect2.local.width / 2;
+      float location_x = (Main_control.Ui.Mouse.Position.X - parent_rect.global.x) / parent_rect.global.zoom;
+      location_x -= entry_rect.local.width / 2;
 
       // Keeps the dragged entry inside the strip, between 0 and the parent width minus the entry
       // width.
       if (location_x < 0)
         location_x = 0;
-      else if (location_x + rect2.local.width > rect.local.width)
-        location_x = rect.local.width - rect2.local.width;
+      else if (location_x + entry_rect.local.width > parent_rect.local.width)
+        location_x = parent_rect.local.width - entry_rect.local.width;
 
-      rect2.local.x = location_x;
+      entry_rect.local.x = location_x;
 
-      Main_control.SetAnimation(AnimationPresets.Location(rect2.local.Location, 0.2f));
+      Main_control.SetAnimation(AnimationPresets.Location(entry_rect.local.Location, 0.2f));
     }
 
     private void ReleaseDrag()
