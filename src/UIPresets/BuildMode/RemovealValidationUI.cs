@@ -98,19 +98,19 @@ public class RemovealValidationUI
         panel.use_multi_texture = true;
         main_grid.Transfer(panel, 0, 1, 2, 1);
 
-        var button = ButtonPresets.Engraving(ContentRectangle.Stretched, Main.data.Localization.GetBuildMode("destroy"));
-        main_grid.Transfer(button, 1, 1);
-        button.OnButtonPress += Destroy;
-        var text = (Label)button.Content;
-        int width1 = (int)text.GetSizeText.X + 32;
+        var destroy_button = ButtonPresets.Engraving(ContentRectangle.Stretched, Main.data.Localization.GetBuildMode("destroy"));
+        main_grid.Transfer(destroy_button, 1, 1);
+        destroy_button.OnButtonPress += Destroy;
+        var text = (Label)destroy_button.Content;
+        int destroy_width = (int)text.GetSizeText.X + 32;
 
-        var button2 = ButtonPresets.Engraving(ContentRectangle.Stretched, Main.data.Localization.GetGeneral("cancel"));
-        main_grid.Transfer(button2, 0, 1);
-        text = (Label)button2.Content;
-        int width2 = (int)text.GetSizeText.X + 32;
+        var cancel_button = ButtonPresets.Engraving(ContentRectangle.Stretched, Main.data.Localization.GetGeneral("cancel"));
+        main_grid.Transfer(cancel_button, 0, 1);
+        text = (Label)cancel_button.Content;
+        int cancel_width = (int)text.GetSizeText.X + 32;
 
         // Two buttons share the row, so the wider one is doubled to keep both equal.
-        return Max(width1, width2) * 2;
+        return Max(destroy_width, cancel_width) * 2;
     }
 
     //Updates
