@@ -114,7 +114,8 @@ public class ChallengeSimulation
         ends[2] = Main.World.camera.WorldToScreen(new Vector3(0, 0, Main.World.World_size.Y));
         ends[3] = Main.World.camera.WorldToScreen(new Vector3(Main.World.World_size.X, 0, Main.World.World_size.Y));
 
-        // The bounds start at ±10000 px, so any corner projected outside that range is clipped.
+        // min starts at 10000 px and max at -10000 px, so the corners replace them; min stays at
+        // 10000 only when every corner lies beyond it, and max at -10000 likewise.
         Vector2 min = Vector2.One * 10000;
         Vector2 max = -Vector2.One * 10000;
 
@@ -148,10 +149,10 @@ public class ChallengeSimulation
 
         width = Main.game_view.Width / width;
         height = Main.game_view.Height / height;
-        float result = width < height ? width : height;
-        if (result > target_zoom)
+        float fit_zoom = width < height ? width : height;
+        if (fit_zoom > target_zoom)
         {
-            target_zoom = result;
+            target_zoom = fit_zoom;
         }
     }
 
