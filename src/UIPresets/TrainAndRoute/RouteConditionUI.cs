@@ -409,7 +409,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
         {
             CargoCondition _condition = (CargoCondition)Condition;
             // Percent is stored from 0 to 1 and edited as a whole percentage. The + 0.5 rounds on
-            // read, so 0.295 becomes 30 rather than 29.
+            // read, so 0.53, which times 100 is just under 53 as a float, reads 53 rather than 52.
             IControl panel = SliderPresets.GetHorizontalPanel(
                 0, 100, 0, 100,
                 delegate
@@ -573,7 +573,7 @@ namespace Sweet_Transit.UIPresets.TrainAndRoute
         private string GetCargoPercentage(CargoCondition condition)
         {
             // This display truncates and does not round, so it can read one below the slider
-            // value. For example, 0.29 stored as a float can show 28%.
+            // value. For example, 0.53 stored as a float shows 52%.
             return ((int)(condition.percent * 100)) + "%";
         }
 
