@@ -55,8 +55,8 @@ namespace Sweet_Transit.UIPresets.Console
                 pad = Math.Max(pad, ConsoleUI.Commands[i].Name.Length);
             }
 
-            // Two spaces of gap. For example, the longest name "defaults" (8 characters) pads
-            // every name to 10.
+            // Two spaces of gap. For example, without cheats the longest name is "segments" (8
+            // characters), so every name is padded to 10; with cheats "wealth_cap" pads to 12.
             pad += 2;
             for (int i = 0; i < ConsoleUI.Commands.Length; i++)
             {
