@@ -91,8 +91,8 @@ namespace Sweet_Transit.UIPresets.City
                     input_goods[i].UpdateInfo(user.City.GetGoodsContainer((GoodsEntity)user.entity.Input[i].Goods));
                     // Per-minute rate = amount * 60 / Consumption_time, rounded and negated
                     // because it is consumption, e.g. 2 per 30 s gives -4. The second value uses
-                    // integer 60, so if Consumption_time is an integer type it divides as integers
-                    // before multiplying (for 45 s, 60/45 = 1).
+                    // integer 60, and Consumption_time is an int, so it divides as integers before
+                    // multiplying (for 45 s, 60/45 = 1).
                     input_goods[i].UpdateInfo(-(int)(user.entity.Input[i].Amount * (60f / user.Consumption_time) + 0.5f), -(int)(user.entity.Input[i].Amount * (60 / user.Consumption_time) + 0.5f), user.entity.Input[i].Amount);
                 }
             }
