@@ -192,8 +192,8 @@ public class ProductionGoodsUI
         return $"{max_production}/{Main.data.Localization.GetGeneral("unit_minute")}";
     }
     /// <summary>
-    /// 0.01 is added before formatting. For example, a batch amount of 1.994 is shown as at least
-    /// 2.00 instead of 1.99.
+    /// 0.01 is added before formatting, which truncates to two decimals. For example, a batch
+    /// amount of 1.994 is shown as 2 instead of 1.99.
     /// </summary>
     private string GetBatchAmount() => "x" + (batch_amount + 0.01f).CleanNumber();
     
