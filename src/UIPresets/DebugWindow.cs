@@ -213,8 +213,8 @@ public static class DebugWindow {
             float time = Main.World.time.real_time_of_day * 24;
             int minutes = (int)((time - (int)time) * 60);
             time = (int)time;
-            string hours = (minutes < 10 ? "0" : "") + minutes;
-            value.Text = time + ":" + hours;
+            string minutes_text = (minutes < 10 ? "0" : "") + minutes;
+            value.Text = time + ":" + minutes_text;
         }
 
         value.OnUpdate += UpdateTime;
