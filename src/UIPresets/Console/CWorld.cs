@@ -105,8 +105,8 @@ namespace Sweet_Transit.UIPresets.Console
 
         private string GetKM(float value)
         {
-            // Scales tiles to kilometres at 0.0065 km per unit, so 1000 tiles shows as 6.5.
-            return StrConversions.CleanNumber(value * 0.0065f);
+            // Scales tiles to kilometres at 0.0065 km per tile, so 1000 tiles shows as 6.5.
+            return StrConversions.CleanNumber(value * Entity.WagonEntity.Tile_distance_to_km);
         }
     }
 }
