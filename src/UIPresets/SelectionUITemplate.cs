@@ -148,11 +148,11 @@ namespace Sweet_Transit.UIPresets
         {
             // Height 67 holds the 53 px controls bar aligned to the bottom, with the 550 px name
             // plate added after it and centred over it.
-            ControlCollection controlCollection = new ControlCollection(new ContentRectangle(0f, 0f, 0f, 67f));
-            controlCollection.horizontal_alignment = HorizontalAlignment.Stretch;
-            main_control.Transfer(controlCollection);
-            controlCollection.Transfer(GetHeaderControl());
-            controlCollection.Transfer(GetHeaderName(name, can_change_name));
+            ControlCollection header = new ControlCollection(new ContentRectangle(0f, 0f, 0f, 67f));
+            header.horizontal_alignment = HorizontalAlignment.Stretch;
+            main_control.Transfer(header);
+            header.Transfer(GetHeaderControl());
+            header.Transfer(GetHeaderName(name, can_change_name));
         }
 
         private IControl GetHeaderName(string name, bool can_change_name)
@@ -161,18 +161,18 @@ namespace Sweet_Transit.UIPresets
             {
                 horizontal_alignment = HorizontalAlignment.Center
             };
-            Panel controlContainer = new Panel(ContentRectangle.Stretched, GraphicsCollection.Panel_leather_header);
-            controlContainer.Use_scissors = true;
-            controlContainer.use_multi_texture = true;
-            controlContainer.SetTag(1);
-            result.Transfer(controlContainer);
+            Panel plate = new Panel(ContentRectangle.Stretched, GraphicsCollection.Panel_leather_header);
+            plate.Use_scissors = true;
+            plate.use_multi_texture = true;
+            plate.SetTag(1);
+            result.Transfer(plate);
             Panel panel = new Panel(ContentRectangle.Stretched, GraphicsCollection.Panel_leather_header_trim);
             result.Transfer(panel);
             panel.Mouse_visible = false;
             if (can_change_name)
             {
                 ControlCollection stretched = new ControlCollection(ContentRectangle.Stretched);
-                controlContainer.TransferContent(stretched);
+                plate.TransferContent(stretched);
                 // Editable names are capped at 50 characters.
                 TextBlock _header_name_text_label = TextBlockPresets.Get(name, 22f, bold: true);
                 _header_name_text_label.character_limit = 50;
@@ -206,7 +206,7 @@ namespace Sweet_Transit.UIPresets
             {
                 Label label = LabelPresets.GetDefaultBoldCenter(name, 22f);
                 label.Color = LabelPresets.Color_gold;
-                controlContainer.TransferContent(label);
+                plate.TransferContent(label);
                 label.Zoom_local = MathHelper.Min(1.2222222f, 500f / label.Size_local.X);
             }
 
@@ -223,13 +223,13 @@ namespace Sweet_Transit.UIPresets
             Image pen = new Image(GraphicsCollection.Icon_pencil);
             pen.horizontal_alignment = HorizontalAlignment.Center;
             pen.vertical_alignment = VerticalAlignment.Center;
-            ControlContainer controlContainer = new ControlContainer(pen.GetRectangle());
-            controlContainer.Mouse_visible = false;
-            controlContainer.horizontal_alignment = HorizontalAlignment.Center;
-            controlContainer.vertical_alignment = VerticalAlignment.Center;
-            controlContainer.TransferContent(pen);
-            PrepareTextPen(text, controlContainer, pen, max_width);
-            return controlContainer;
+            ControlContainer pen_control = new ControlContainer(pen.GetRectangle());
+            pen_control.Mouse_visible = false;
+            pen_control.horizontal_alignment = HorizontalAlignment.Center;
+            pen_control.vertical_alignment = VerticalAlignment.Center;
+            pen_control.TransferContent(pen);
+            PrepareTextPen(text, pen_control, pen, max_width);
+            return pen_control;
         }
 
         private static void PrepareTextPen(TextBlock text, ControlContainer pen_control, Image pen, int max_width)
