@@ -40,10 +40,10 @@ namespace Sweet_Transit.UIPresets
 
         public static string GetLength(this float value)
         {
-            // The value is a length in tiles; times 0.0065 (WagonEntity.Tile_distance_to_km) it is
-            // in km, and times 10000 then / 10 in metres kept to one decimal by truncation. 1000
-            // tiles gives (int)65000 / 10 = 6500 m.
-            return CleanNumber((int)(value * 0.0065f * 10000) / 10f) + GetMeter();
+            // The value is a length in tiles; times Tile_distance_to_km (0.0065) it is in km, and
+            // times 10000 then / 10 in metres kept to one decimal by truncation. 1000 tiles gives
+            // (int)65000 / 10 = 6500 m.
+            return CleanNumber((int)(value * Entity.WagonEntity.Tile_distance_to_km * 10000) / 10f) + GetMeter();
         }
         public static string GetRounded(this float value)
         {
