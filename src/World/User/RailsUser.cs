@@ -319,16 +319,16 @@ namespace Sweet_Transit.World.User
                 this.signals = null;
                 return;
             }
-            RailSignalUser[] array = new RailSignalUser[this.signals.Length - 1];
-            int num = 0;
+            RailSignalUser[] kept = new RailSignalUser[this.signals.Length - 1];
+            int kept_count = 0;
             for (int i = 0; i < this.signals.Length; i++)
             {
                 if (i != pos)
                 {
-                    array[num++] = this.signals[i];
+                    kept[kept_count++] = this.signals[i];
                 }
             }
-            this.signals = array;
+            this.signals = kept;
         }
 
         /// <summary>
@@ -748,9 +748,9 @@ namespace Sweet_Transit.World.User
             {
                 // The parameter runs from 0 to 1 across the piece, so multiplying by this constant
                 // sweeps an angle from 0 to pi/4 radians (45 degrees) over the curve.
-                float num = point * RailsUser.deg_to_rad;
-                float num2 = (float)Math.Sin(num);
-                num = (float)Math.Cos(num);
+                float angle = point * RailsUser.curve_angle;
+                float sin = (float)Math.Sin(angle);
+                float cos = (float)Math.Cos(angle);
                 // Quadratic-style bump that is zero at both ends and peaks in between. For
                 // example, at point 0.5 it gives 2*0.5*0.25*0.26 + 2*0.25*0.5*0.18 = 0.065 + 0.045
                 // = 0.11.
@@ -759,40 +759,40 @@ namespace Sweet_Transit.World.User
                 {
                     if (direction == 0)
                     {
-                        result += new Vector3(point / 2f - num * curve, 0f, -point - num2 * curve);
+                        result += new Vector3(point / 2f - cos * curve, 0f, -point - sin * curve);
                         return result;
                     }
                     if (direction == 1)
                     {
-                        result += new Vector3(-point - num2 * curve, 0f, -point / 2f + num * curve);
+                        result += new Vector3(-point - sin * curve, 0f, -point / 2f + cos * curve);
                         return result;
                     }
                     if (direction == 2)
                     {
-                        result += new Vector3(-point / 2f + num * curve, 0f, point + num2 * curve);
+                        result += new Vector3(-point / 2f + cos * curve, 0f, point + sin * curve);
                         return result;
                     }
-                    result += new Vector3(point + num2 * curve, 0f, point / 2f - num * curve);
+                    result += new Vector3(point + sin * curve, 0f, point / 2f - cos * curve);
                     return result;
                 }
                 else
                 {
                     if (direction == 0)
                     {
-                        result += new Vector3(-point - num2 * curve, 0f, point / 2f - num * curve);
+                        result += new Vector3(-point - sin * curve, 0f, point / 2f - cos * curve);
                         return result;
                     }
                     if (direction == 1)
                     {
-                        result += new Vector3(point / 2f - num * curve, 0f, point + num2 * curve);
+                        result += new Vector3(point / 2f - cos * curve, 0f, point + sin * curve);
                         return result;
                     }
                     if (direction == 2)
                     {
-                        result += new Vector3(point + num2 * curve, 0f, -point / 2f + num * curve);
+                        result += new Vector3(point + sin * curve, 0f, -point / 2f + cos * curve);
                         return result;
                     }
-                    result += new Vector3(-point / 2f + num * curve, 0f, -point - num2 * curve);
+                    result += new Vector3(-point / 2f + cos * curve, 0f, -point - sin * curve);
                     return result;
                 }
             }
@@ -804,8 +804,8 @@ namespace Sweet_Transit.World.User
         /// </summary>
         private static float GetCurve(float point, float a, float b)
         {
-            float num = 1f - point;
-            return 2f * point * num * num * a + 2f * point * point * num * b;
+            float rest = 1f - point;
+            return 2f * point * rest * rest * a + 2f * point * point * rest * b;
         }
 
         /// <summary>
@@ -841,8 +841,8 @@ namespace Sweet_Transit.World.User
                 case 2:
                 case 3:
                     {
-                        float num = Vector3.Distance(this.Connection_start.Position, this.Connection_end.Position);
-                        return Vector3.Distance(this.Connection_start.Position, position) / num * this.Total_distance;
+                        float end_distance = Vector3.Distance(this.Connection_start.Position, this.Connection_end.Position);
+                        return Vector3.Distance(this.Connection_start.Position, position) / end_distance * this.Total_distance;
                     }
                 default:
                     return 0f;
@@ -956,17 +956,14 @@ namespace Sweet_Transit.World.User
             this.entity = header.GetEntity<RailsEntity>((int)stream);
             this.rail_variation = (int)stream;
             this.direction = (int)stream;
-            int num = (int)stream;
-            if (num > 0)
+            int signal_count = (int)stream;
+            if (signal_count > 0)
             {
-                this.signals = new RailSignalUser[num];
+                this.signals = new RailSignalUser[signal_count];
                 for (int i = 0; i < this.signals.Length; i++)
                 {
-                    int num2 = i;
-                    // The temporary copy of i is not needed; indexing directly with i gives the
-                    // same result.
-                    this.signals[num2] = UserArray.GetUser<RailSignalUser>(header, stream, this.tile);
-                    this.signals[num2].SetData(this);
+                    this.signals[i] = UserArray.GetUser<RailSignalUser>(header, stream, this.tile);
+                    this.signals[i].SetData(this);
                 }
             }
             this.Construct(this.entity, this.direction, this.rail_variation);
@@ -997,13 +994,13 @@ namespace Sweet_Transit.World.User
         /// </summary>
         public static Func<RailsConnection> SetConnectionDataLink(ReadingStream stream)
         {
-            float num = (float)stream;
-            if (num == -1f)
+            float x = (float)stream;
+            if (x == -1f)
             {
                 return new Func<RailsConnection>(() => null);
             }
             Vector3 _position = default(Vector3);
-            _position.X = num;
+            _position.X = x;
             _position.Y = 0f;
             _position.Z = (float)stream;
             int _variation = (int)stream;
@@ -1053,13 +1050,13 @@ namespace Sweet_Transit.World.User
 
         public static Func<IRailsUser> SetDataLink(ReadingStream stream)
         {
-            float num = (float)stream;
-            if (num == -1f)
+            float x = (float)stream;
+            if (x == -1f)
             {
                 return new Func<IRailsUser>(() => null);
             }
             Vector3 _position = default(Vector3);
-            _position.X = num;
+            _position.X = x;
             _position.Y = 0f;
             _position.Z = (float)stream;
             int _variation = (int)stream;
@@ -1077,10 +1074,10 @@ namespace Sweet_Transit.World.User
                     IRailsUser railsUser = (IRailsUser)user.objects[i];
                     // Train spawners are matched as though they were straights, whatever variation
                     // they report.
-                    int num = ((railsUser is TrainSpawnerUser) ? 0 : railsUser.Variation);
+                    int candidate_variation = ((railsUser is TrainSpawnerUser) ? 0 : railsUser.Variation);
                     // Straights and diagonals also match the opposite direction, because both
                     // directions describe the same track. This is consistent with Match.
-                    if (num == variation && (railsUser.Direction == direction || (variation < 2 && railsUser.Direction % 2 == direction % 2)))
+                    if (candidate_variation == variation && (railsUser.Direction == direction || (variation < 2 && railsUser.Direction % 2 == direction % 2)))
                     {
                         return railsUser;
                     }
@@ -1099,7 +1096,7 @@ namespace Sweet_Transit.World.User
 
         private Usage usage;
 
-        private const float deg_to_rad = 0.785398f;
+        private const float curve_angle = 0.785398f;
 
         public static bool Show_segments;
 
@@ -1206,38 +1203,38 @@ namespace Sweet_Transit.World.User
 
             public byte CalculateOvergrow(float rate)
             {
-                int num = Main.World.time.Second_gametime % 65535;
+                int now = Main.World.time.Second_gametime % 65535;
                 // Handles the wrap of the modulo clock. For example, last_rail 65530 and a current
                 // value of 5 becomes 65540, giving 10 elapsed seconds.
-                if (num < last_rail)
+                if (now < last_rail)
                 {
-                    num += 65535;
+                    now += 65535;
                 }
-                int num2 = (int)((num - last_rail) * rate);
+                int growth = (int)((now - last_rail) * rate);
                 // When the growth rounds down to zero, last_rail is left as it is so that the
                 // fractional time keeps adding up across calls. Advancing it here would mean a
                 // slow rate never grows at all.
-                if (num2 == 0)
+                if (growth == 0)
                 {
                     return this.overgrow;
                 }
-                this.last_rail = (ushort)num;
+                this.last_rail = (ushort)now;
                 // The sum is capped at 255 before the cast to byte, so heavy growth saturates
                 // instead of wrapping to a small value.
-                this.overgrow = (byte)Math.Min(this.overgrow + num2, 255);
+                this.overgrow = (byte)Math.Min(this.overgrow + growth, 255);
                 return this.overgrow;
             }
 
             public void Mark(byte step)
             {
-                int num = Main.World.time.Second_gametime % 65535;
-                if (num < last_rail)
+                int now = Main.World.time.Second_gametime % 65535;
+                if (now < last_rail)
                 {
-                    num += 65535;
+                    now += 65535;
                 }
                 // A mark in the same game second as the last update does nothing, so repeated
                 // marks within one second trim only once.
-                if (num - last_rail == 0)
+                if (now - last_rail == 0)
                 {
                     return;
                 }
