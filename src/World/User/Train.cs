@@ -805,15 +805,15 @@ public class Train : WorldUser, ICameraTrack, ICameraTrackGet, IWorldUserInfo, I
     /// We push and pull steel.
     /// </summary>
     internal void PushPullWagons(WagonUser from) {
-        int num = 0;
-        for (; num < wagons.Length; num++) {
-            if (wagons[num] == from) {
+        int from_index = 0;
+        for (; from_index < wagons.Length; from_index++) {
+            if (wagons[from_index] == from) {
                 break;
             }
         }
         // Wagons ahead of the one that was moved are pulled back to coupling distance, and those
         // behind are pulled forward. Each wagon's own wheels are then set to its wheelbase.
-        for (int i = num - 1; i >= 0; i--) {
+        for (int i = from_index - 1; i >= 0; i--) {
             var front = wagons[i + 1];
             var back = wagons[i];
             float distance = (!front.inverted) ? front.entity.Front_wagon_distance : front.entity.Back_wagon_distance;
@@ -824,7 +824,7 @@ public class Train : WorldUser, ICameraTrack, ICameraTrackGet, IWorldUserInfo, I
             back.CalculatePosition();
             back.SetDirection();
         }
-        for (int i = num + 1; i < wagons.Length; i++) {
+        for (int i = from_index + 1; i < wagons.Length; i++) {
             var back = wagons[i - 1];
             var front = wagons[i];
             float distance = back.inverted ? back.entity.Front_wagon_distance : back.entity.Back_wagon_distance;
@@ -838,11 +838,11 @@ public class Train : WorldUser, ICameraTrack, ICameraTrackGet, IWorldUserInfo, I
     }
 
     private void MoveWheelCloserTo(WagonWheel a, WagonWheel b, float distance) {
-        Vector3 vector = a.position - b.position;
-        float num = vector.Length();
+        Vector3 offset = a.position - b.position;
+        float length = offset.Length();
         // Wheel b is moved along the line to a, to exactly the given distance from a. This divides
         // by zero if the two wheels are in the same spot.
-        b.position += vector - vector / num * distance;
+        b.position += offset - offset / length * distance;
     }
 
     public override void OnSelect() {
