@@ -165,21 +165,21 @@ namespace Sweet_Transit.World.User {
         public override void Update() {
             this.UpdatePaused();
             this.UpdatePollution();
-            float happiness = this.Happiness;
-            float happiness1 = this.GetHappiness();
+            float old_happiness = this.Happiness;
+            float target_happiness = this.GetHappiness();
             // Happiness is compared in whole percent steps, so a target within the same percent
             // leaves it unchanged; otherwise it moves 0.01 per frame-speed unit toward the target
             // and never overshoots it.
-            if ((int)((double)happiness1 * 100.0) != (int)((double)this.Happiness * 100.0)) {
-                if ((double)happiness1 > (double)this.Happiness) {
+            if ((int)((double)target_happiness * 100.0) != (int)((double)this.Happiness * 100.0)) {
+                if ((double)target_happiness > (double)this.Happiness) {
                     this.Happiness += 0.01f * Main.World.time.Frame_speed;
-                    if ((double)this.Happiness > (double)happiness1)
-                        this.Happiness = happiness1;
+                    if ((double)this.Happiness > (double)target_happiness)
+                        this.Happiness = target_happiness;
                 }
                 else {
                     this.Happiness -= 0.01f * Main.World.time.Frame_speed;
-                    if ((double)this.Happiness < (double)happiness1)
-                        this.Happiness = happiness1;
+                    if ((double)this.Happiness < (double)target_happiness)
+                        this.Happiness = target_happiness;
                 }
                 if ((double)this.Happiness > 2.0)
                     this.Happiness = 2f;
@@ -189,10 +189,10 @@ namespace Sweet_Transit.World.User {
             // Crossing 0.8 in either direction registers or unregisters the happiness problem
             // once, so the problem list holds each building at most once while it stays below the
             // threshold.
-            if ((double)happiness != (double)this.Happiness) {
-                if ((double)this.Happiness < 0.800000011920929 && (double)happiness >= 0.800000011920929)
+            if ((double)old_happiness != (double)this.Happiness) {
+                if ((double)this.Happiness < 0.800000011920929 && (double)old_happiness >= 0.800000011920929)
                     Main.World.Problems.Happiness.Register(this);
-                else if ((double)this.Happiness >= 0.800000011920929 && (double)happiness < 0.800000011920929)
+                else if ((double)this.Happiness >= 0.800000011920929 && (double)old_happiness < 0.800000011920929)
                     Main.World.Problems.Happiness.Unregister(this);
             }
             if (!this.Connects || this.invalid_road != RoadState.Valid)
@@ -201,38 +201,38 @@ namespace Sweet_Transit.World.User {
             // tick, so only the whole rest units gained this frame are handed out. For example,
             // progress going from 0.30 to 0.34 with a combined rest factor of 100 gives 30 then
             // 34, so 4 units.
-            int num1 = (int)(grow_timer.progress * (double)this.Entity.Inhabitants_rest_modifier * (double)this.GetRestSpeed());
-            float num2 = this.Entity.Inhabitants_grow_speed * Main.World.time.Frame_speed * this.Happiness;
+            int rest_before = (int)(grow_timer.progress * (double)this.Entity.Inhabitants_rest_modifier * (double)this.GetRestSpeed());
+            float grow_step = this.Entity.Inhabitants_grow_speed * Main.World.time.Frame_speed * this.Happiness;
             // Adding 0.05 before truncating means happiness of 0.95 or more counts as content;
             // below that, growth is scaled by the unhappy factor.
             if ((int)((double)this.Happiness + 0.0500000007450581) < 1)
-                num2 *= Sweet_Transit.GameData.Defaults.grow_unhappy;
-            this.grow_timer.Tick(num2);
+                grow_step *= Sweet_Transit.GameData.Defaults.grow_unhappy;
+            this.grow_timer.Tick(grow_step);
             // Dividing frame speed by 60 twice makes one goods cycle take 3600 units of frame
             // speed, which Second_until_restock reports as 60 steps.
             this.goods_timer.Tick(Main.World.time.Frame_speed / 60f / 60f);
-            int num3 = (int)(grow_timer.progress * (double)this.Entity.Inhabitants_rest_modifier * (double)this.GetRestSpeed()) - num1;
+            int rest_gained = (int)(grow_timer.progress * (double)this.Entity.Inhabitants_rest_modifier * (double)this.GetRestSpeed()) - rest_before;
             lock (this) {
-                if (num3 > 0 && this.people.ChangeRestAtResidence(this.City.inhabitants, this.People_type, num3)) {
+                if (rest_gained > 0 && this.people.ChangeRestAtResidence(this.City.inhabitants, this.People_type, rest_gained)) {
                     this.Rested = this.people.GetRestedAtHome(this.City.inhabitants);
                     this.SpawnStationWalker();
                 }
             }
-            int finishedTimes1 = this.goods_timer.GetFinishedTimes();
-            if (finishedTimes1 > 0) {
+            int goods_cycles = this.goods_timer.GetFinishedTimes();
+            if (goods_cycles > 0) {
                 // Several finished cycles are settled at once, and consumption is multiplied by
                 // the count, so a large frame speed still uses the right amount of goods.
-                this.goods_timer.ResetGoal(finishedTimes1);
-                this.UpdateGoodsNeed(finishedTimes1);
+                this.goods_timer.ResetGoal(goods_cycles);
+                this.UpdateGoodsNeed(goods_cycles);
                 // The last argument is true when efficiency was already below 1.
                 this.service_efficiency = this.GetServiceEfficiency(this.Entity.Service_needed, ref this.services_provided, (double)this.Service_efficiency < 1.0);
                 if (service_efficiency > 0.0)
                     this.SpawnServiceWalker();
             }
-            int finishedTimes2 = this.grow_timer.GetFinishedTimes();
-            if (finishedTimes2 > 0) {
-                this.grow_timer.ResetGoal(finishedTimes2);
-                this.UpdatePeople(finishedTimes2);
+            int grow_cycles = this.grow_timer.GetFinishedTimes();
+            if (grow_cycles > 0) {
+                this.grow_timer.ResetGoal(grow_cycles);
+                this.UpdatePeople(grow_cycles);
                 this.Rested = this.people.GetRestedAtHome(this.City.inhabitants);
                 this.workers = (byte)System.Math.Min(entity.Workers.Limit, this.Inhabitants);
                 // A station state of InvalidButWorking lasts only until the next grow cycle and
@@ -285,23 +285,22 @@ namespace Sweet_Transit.World.User {
         }
         public void UpdatePerSecond() => this.happiness_flags.Update(this);
         private float GetHappiness() {
-            float num1 = this.service_efficiency + this.City.Attractiveness_happiness;
+            float happiness = this.service_efficiency + this.City.Attractiveness_happiness;
             if (!this.can_grow && City.Inhabitants > (double)Sweet_Transit.GameData.Defaults.no_work_threshold)
-                num1 += Sweet_Transit.GameData.Defaults.no_work_happiness;
+                happiness += Sweet_Transit.GameData.Defaults.no_work_happiness;
             if (Main.World.cities.count > 1) {
                 if (this.City.Flags.Can_travel) {
                     if (this.happiness_flags.Can_travel)
-                        num1 += Sweet_Transit.GameData.Defaults.travel_positive_happiness;
+                        happiness += Sweet_Transit.GameData.Defaults.travel_positive_happiness;
                 }
                 else if (this.City.Flags.Has_travel_destinations)
-                    num1 += Sweet_Transit.GameData.Defaults.travel_negative_happiness;
+                    happiness += Sweet_Transit.GameData.Defaults.travel_negative_happiness;
                 if (this.City.Flags.Most_attractive)
-                    num1 += Sweet_Transit.GameData.Defaults.most_attractivness_happiness;
+                    happiness += Sweet_Transit.GameData.Defaults.most_attractivness_happiness;
             }
             if (this.polluted)
-                num1 -= Sweet_Transit.GameData.Defaults.pollution_debuff;
-            float num2 = num1 + this.GetGoodsHappiness();
-            return System.Math.Clamp(num2, 0f, 2f);
+                happiness -= Sweet_Transit.GameData.Defaults.pollution_debuff;
+            return System.Math.Clamp(happiness + this.GetGoodsHappiness(), 0f, 2f);
         }
         private float GetGoodsHappiness() {
             // When every good that has been needed since the last clear is provided, the sum below
@@ -381,21 +380,20 @@ namespace Sweet_Transit.World.User {
             this.happiness_flags.ClearGoodsProvided();
             this.goods_provided = 0;
             this.max_inhabitants = this.Entity.Initial_inhabitants;
-            int num1 = this.Entity.Tax;
-            int index1;
+            int unscaled_tax = this.Entity.Tax;
             if (this.Inhabitants > 0) {
-                for (index1 = 0; index1 < this.Entity.Goods_needed.Length; ++index1) {
-                    Sweet_Transit.World.Goods.Container goodsContainer = this.City.GetGoodsContainer((GoodsEntity)this.Entity.Goods_needed[index1].Goods);
+                for (int index = 0; index < this.Entity.Goods_needed.Length; ++index) {
+                    Sweet_Transit.World.Goods.Container goodsContainer = this.City.GetGoodsContainer((GoodsEntity)this.Entity.Goods_needed[index].Goods);
                     if (goodsContainer != null) {
                         // The container is locked so the check and the withdrawal act as one step
                         // against other buildings drawing from the same stock.
                         lock (goodsContainer) {
-                            if (goodsContainer.Amount >= this.Entity.Goods_needed[index1].Consumes * times) {
-                                this.goods_provided |= (short)(1 << index1);
-                                goodsContainer.Fill(-this.Entity.Goods_needed[index1].Consumes * times);
-                                Main.World.threshold.Goods_consumed.Write((GoodsEntity)this.Entity.Goods_needed[index1].Goods, -this.Entity.Goods_needed[index1].Consumes * times);
-                                this.max_inhabitants += this.Entity.Goods_needed[index1].Unlocks;
-                                num1 += this.Entity.Goods_needed[index1].Tax;
+                            if (goodsContainer.Amount >= this.Entity.Goods_needed[index].Consumes * times) {
+                                this.goods_provided |= (short)(1 << index);
+                                goodsContainer.Fill(-this.Entity.Goods_needed[index].Consumes * times);
+                                Main.World.threshold.Goods_consumed.Write((GoodsEntity)this.Entity.Goods_needed[index].Goods, -this.Entity.Goods_needed[index].Consumes * times);
+                                this.max_inhabitants += this.Entity.Goods_needed[index].Unlocks;
+                                unscaled_tax += this.Entity.Goods_needed[index].Tax;
                             }
                         }
                     }
@@ -409,8 +407,7 @@ namespace Sweet_Transit.World.User {
                 ++this.last_move_out;
                 if (last_move_out % Entity.Move_out_rate == 0) {
                     this.last_move_out = 0;
-                    ResidentialBuildingUser obj1 = this;
-                    lock (obj1)
+                    lock (this)
                         this.people.Kill(this.City.inhabitants, this.People_type);
                 }
             }
@@ -423,17 +420,17 @@ namespace Sweet_Transit.World.User {
             // Tax per person is the base tax plus the tax of each provided good, scaled by
             // happiness and rounded. The city total first removes the previous amount so this
             // building is never counted twice.
-            int num2 = (int)(num1 * (double)this.GetTaxPercentageByHappiness() + 0.5);
-            this.tax_per_person = num2;
+            int person_tax = (int)(unscaled_tax * (double)this.GetTaxPercentageByHappiness() + 0.5);
+            this.tax_per_person = person_tax;
             // The multiplier is applied to the person count and rounded before multiplying by tax,
             // unlike the other places where it is applied to the product.
-            int num3 = num2 * (int)(people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
-            int[] taxes1 = this.City.taxes;
-            lock (taxes1) {
+            int total_tax = person_tax * (int)(people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
+            int[] taxes = this.City.taxes;
+            lock (taxes) {
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
-                this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] += num3;
+                this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] += total_tax;
             }
-            this.last_tax = num3;
+            this.last_tax = total_tax;
         }
         public float GetTaxPercentageByHappiness() => this.GetValueByHappiness(this.Entity.Tax_happiness_influence);
         /// <summary>
@@ -443,19 +440,19 @@ namespace Sweet_Transit.World.User {
         /// ends the loop, a happiness below 0.95 divides the result by the unhappy growth factor.
         /// </summary>
         private float GetValueByHappiness(float[] items) {
-            float num = 1f;
-            int int32 = (int)((double)this.Happiness * 100.0);
+            float value = 1f;
+            int happiness_percent = (int)((double)this.Happiness * 100.0);
             for (int index = 0; index < items.Length; index += 2) {
                 int threshold = (int)(items[index] * 100.0);
-                if (threshold > 100 && int32 >= threshold)
+                if (threshold > 100 && happiness_percent >= threshold)
                     return items[index + 1];
                 if (threshold < 100) {
-                    if (int32 > threshold)
-                        return num;
-                    num = items[index + 1];
+                    if (happiness_percent > threshold)
+                        return value;
+                    value = items[index + 1];
                 }
             }
-            return (int)((double)this.Happiness + 0.0500000007450581) < 1 ? num / Sweet_Transit.GameData.Defaults.grow_unhappy : num;
+            return (int)((double)this.Happiness + 0.0500000007450581) < 1 ? value / Sweet_Transit.GameData.Defaults.grow_unhappy : value;
         }
         public void ForceFillPeople(int amount = -1) {
             if (this.people.Full)
@@ -561,12 +558,12 @@ namespace Sweet_Transit.World.User {
             if (this.entrances == null || this.Inhabitants == 0)
                 return;
             int nextInt = (int)Main.World.time.Second_factor * 256;
-            for (int index1 = 0; index1 < this.entrances.Length; ++index1) {
-                int index2 = (index1 + nextInt) % this.entrances.Length;
-                for (int index3 = 0; index3 < entrances[index2].Connections; ++index3) {
-                    IRoadUser parent = this.entrances[index2][index3].Parent as IRoadUser;
+            for (int i = 0; i < this.entrances.Length; ++i) {
+                int entrance = (i + nextInt) % this.entrances.Length;
+                for (int connection = 0; connection < entrances[entrance].Connections; ++connection) {
+                    IRoadUser parent = this.entrances[entrance][connection].Parent as IRoadUser;
                     if (parent != null && parent.Stations.Count > 0) {
-                        this.TrySpawnWalker(parent.Stations[nextInt % parent.Stations.Count].User, index2);
+                        this.TrySpawnWalker(parent.Stations[nextInt % parent.Stations.Count].User, entrance);
                         return;
                     }
                 }
@@ -575,28 +572,28 @@ namespace Sweet_Transit.World.User {
         public void SpawnStationWalker() {
             if (this.Inhabitants == 0 || this.stations.Count == 0)
                 return;
-            int index1 = -1;
-            for (int index2 = 0; index2 < this.stations.Count; ++index2) {
+            int best_station = -1;
+            for (int index = 0; index < this.stations.Count; ++index) {
                 // The station picked is the one with the fewest workers of this people type that
                 // still has room; ties keep the earlier one.
-                if (this.Workers(this.stations[index2]) < this.stations[index2].workers_limit[People_type] && (index1 == -1 || this.Workers(this.stations[index2]) < this.Workers(this.stations[index1])))
-                    index1 = index2;
+                if (this.Workers(this.stations[index]) < this.stations[index].workers_limit[People_type] && (best_station == -1 || this.Workers(this.stations[index]) < this.Workers(this.stations[best_station])))
+                    best_station = index;
             }
-            if (index1 == -1)
+            if (best_station == -1)
                 return;
             lock (this) {
-                for (int index3 = this.Residence.Space_position; index3 < this.Residence.Space_end; ++index3) {
+                for (int person = this.Residence.Space_position; person < this.Residence.Space_end; ++person) {
                     // Only a fully rested person at home is sent, and at most one per call.
-                    if (this.City.inhabitants[index3].At_residence && this.City.inhabitants[index3].Alive && this.City.inhabitants[index3].Rest >= byte.MaxValue) {
-                        lock (this.stations[index1].workers[People_type]) {
-                            if (!this.stations[index1].workers[People_type].Full)
-                                this.City.inhabitants.TransferTo(index3, this.stations[index1].workers[People_type]);
+                    if (this.City.inhabitants[person].At_residence && this.City.inhabitants[person].Alive && this.City.inhabitants[person].Rest >= byte.MaxValue) {
+                        lock (this.stations[best_station].workers[People_type]) {
+                            if (!this.stations[best_station].workers[People_type].Full)
+                                this.City.inhabitants.TransferTo(person, this.stations[best_station].workers[People_type]);
                         }
                         if (this.entity.Walkers == null)
                             break;
                         int nextInt = (int)Main.World.time.Second_factor * 256;
                         // The entrance index comes from game time and assumes entrances are set.
-                        this.TrySpawnWalker(stations[index1].Parent, nextInt % this.entrances.Length);
+                        this.TrySpawnWalker(stations[best_station].Parent, nextInt % this.entrances.Length);
                         break;
                     }
                 }
@@ -858,7 +855,7 @@ namespace Sweet_Transit.World.User {
                 this.City.inhabitants[spacePosition].GetData(stream);
         }
         public override void SetData(SavingHeader header, ReadingStream stream) {
-            int num1 = (byte)stream;
+            int format_marker = (byte)stream;
             base.SetData(header, stream);
             this.Entity = this.entity as ResidentialBuildingEntity;
             this.grow_timer = new STVisual.Utility.Timer(1f);
