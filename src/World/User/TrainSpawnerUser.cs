@@ -73,10 +73,10 @@ namespace Sweet_Transit.World.User
 					// Label shows this route's share of the summed strengths, e.g. strengths 1 and
 					// 0.5 give 67% and 33%.
 					string text = StrConversions.Percent(strength / total);
-					Vector2 vector = camera.WorldToScreen((points[i + 1] - points[i]) / 2f + points[i] + Vector3.UnitY * 2f);
-					Vector2 vector2 = GraphicsCollection.Font_default_bold.MeasureString(text, Main.settings.ui_zoom_map, large: true) * 1.4f;
-					GraphicsCollection.Panel_challenge_shadow.Draw(layer, new VectorRectangle(vector2.X, vector2.Y).Offset(vector.X, vector.Y), Color.White, Main.settings.ui_zoom_map * 0.5f);
-					GraphicsCollection.Font_default_bold.DrawStringCenter(layer, text, vector, LabelPresets.Color_gold, Main.settings.ui_zoom_map);
+					Vector2 label_center = camera.WorldToScreen((points[i + 1] - points[i]) / 2f + points[i] + Vector3.UnitY * 2f);
+					Vector2 label_size = GraphicsCollection.Font_default_bold.MeasureString(text, Main.settings.ui_zoom_map, large: true) * 1.4f;
+					GraphicsCollection.Panel_challenge_shadow.Draw(layer, new VectorRectangle(label_size.X, label_size.Y).Offset(label_center.X, label_center.Y), Color.White, Main.settings.ui_zoom_map * 0.5f);
+					GraphicsCollection.Font_default_bold.DrawStringCenter(layer, text, label_center, LabelPresets.Color_gold, Main.settings.ui_zoom_map);
 				}
 			}
 			private void Validate()
@@ -187,14 +187,14 @@ namespace Sweet_Transit.World.User
 		public void DrawDestinations(Camera camera, DrawBatchLayer<VertexPositionColorTexture, DrawTexture> layer)
 		{
 			// Strengths are summed so each label can show its share of the total.
-			float num = 0f;
+			float total = 0f;
 			for (int i = 0; i < destinations.Count; i++)
 			{
-				num += destinations[i].strength;
+				total += destinations[i].strength;
 			}
 			for (int i = 0; i < destinations.Count; i++)
 			{
-				destinations.Items[i].Draw(camera, layer, num);
+				destinations.Items[i].Draw(camera, layer, total);
 			}
 		}
 		//Draw function - building
@@ -374,14 +374,14 @@ namespace Sweet_Transit.World.User
 		}
 		public float GetClosestRailPoint(Vector3 position)
 		{
-			float num = Vector3.Distance(Connection_start.Position, Connection_end.Position);
+			float length = Vector3.Distance(Connection_start.Position, Connection_end.Position);
 			// Even directions run along X, odd ones along Z; the point is clamped to the rail
 			// length.
 			if (Direction % 2 == 0)
 			{
-				return MathHelper.Clamp(position.X - Connection_start.Position.X, 0f, num);
+				return MathHelper.Clamp(position.X - Connection_start.Position.X, 0f, length);
 			}
-			return MathHelper.Clamp(position.Z - Connection_start.Position.Z, 0f, num);
+			return MathHelper.Clamp(position.Z - Connection_start.Position.Z, 0f, length);
 		}
 		public void GetConnections(bool first = true)
 		{
@@ -421,20 +421,20 @@ namespace Sweet_Transit.World.User
 		private Vector3 GetIconPosition(float animation = 1f)
 		{
 			// The icon bobs with the problem-icon opacity; passing 0 disables the bob on the map.
-			float num = WorldProblemIcons.GetOpacity() * animation * 0.3f;
+			float bob_height = WorldProblemIcons.GetOpacity() * animation * 0.3f;
 			if (Direction % 2 == 0)
 			{
 				if (tile.ConnectionTop == null)
 				{
-					return position + new Vector3(-0.5f, num, 0f);
+					return position + new Vector3(-0.5f, bob_height, 0f);
 				}
-				return position + new Vector3(0.5f, num, 0f);
+				return position + new Vector3(0.5f, bob_height, 0f);
 			}
 			if (tile.ConnectionLeft == null)
 			{
-				return position + new Vector3(0f, num, -0.5f);
+				return position + new Vector3(0f, bob_height, -0.5f);
 			}
-			return position + new Vector3(0f, num, 0.5f);
+			return position + new Vector3(0f, bob_height, 0.5f);
 		}
 		private void GetStartEndPositions(out Vector3 start, out Vector3 end)
 		{
@@ -469,7 +469,7 @@ namespace Sweet_Transit.World.User
 		private void GetDestinations()
 		{
 			// Starts at 1 so dividing by the largest strength never divides by zero.
-			float num = 1f;
+			float max_strength = 1f;
 			if (items != null)
 			{
 				for (int k = 0; k < items.Count; k++)
@@ -478,13 +478,13 @@ namespace Sweet_Transit.World.User
 					{
 						// Routes from this spawner's own queue merge by route; each repeat adds 1
 						// to strength.
-						int num2 = destinations.Find((VisualDestination _dest) => _dest.Route == items[k].route);
-						if (num2 >= 0)
+						int existing = destinations.Find((VisualDestination _dest) => _dest.Route == items[k].route);
+						if (existing >= 0)
 						{
-							destinations.Items[num2].strength++;
-							if (destinations.Items[num2].strength > num)
+							destinations.Items[existing].strength++;
+							if (destinations.Items[existing].strength > max_strength)
 							{
-								num = destinations[num2].strength;
+								max_strength = destinations[existing].strength;
 							}
 						}
 						else
@@ -508,13 +508,13 @@ namespace Sweet_Transit.World.User
 					if (packet.route != null && RouteGoesHere(packet.route))
 					{
 						Vector3 _start = Main.World.train_spawners[i].position;
-						int num3 = destinations.Find((VisualDestination _dest) => _dest.Route == packet.route && _start == _dest.Start);
-						if (num3 >= 0)
+						int existing = destinations.Find((VisualDestination _dest) => _dest.Route == packet.route && _start == _dest.Start);
+						if (existing >= 0)
 						{
-							destinations.Items[num3].strength++;
-							if (destinations.Items[num3].strength > num)
+							destinations.Items[existing].strength++;
+							if (destinations.Items[existing].strength > max_strength)
 							{
-								num = destinations[num3].strength;
+								max_strength = destinations[existing].strength;
 							}
 						}
 						else
@@ -529,7 +529,7 @@ namespace Sweet_Transit.World.User
 			// gives 2.
 			for (int l = 0; l < destinations.Count; l++)
 			{
-				destinations.Items[l].strength /= num;
+				destinations.Items[l].strength /= max_strength;
 			}
 		}
 		private bool RouteGoesHere(TrainRoute route)
@@ -559,15 +559,15 @@ namespace Sweet_Transit.World.User
 		/// </summary>
 		public int Valid()
 		{
-			int num = 0;
+			int count = 0;
 			for (int i = 0; i < destinations.Count; i++)
 			{
 				if (destinations[i].Valid())
 				{
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 
 		public void ShowTooltip()
@@ -644,12 +644,12 @@ namespace Sweet_Transit.World.User
 			Timer.progress = (float)stream;
 			// Keeps the current entity if the saved one cannot be resolved.
 			Entity = header.GetEntity<RailsEntity>((int)stream) ?? Entity;
-			int num = (int)stream;
+			int item_count = (int)stream;
 			// A count of 0 leaves items null, so the tile loads as an exit.
-			if (num > 0)
+			if (item_count > 0)
 			{
 				items = new GrowArray<TrainQueueItem>(8);
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < item_count; i++)
 				{
 					items.Add(new TrainQueueItem(header, stream));
 				}
