@@ -425,8 +425,7 @@ namespace Sweet_Transit.World.User {
             // The multiplier is applied to the person count and rounded before multiplying by tax,
             // unlike the other places where it is applied to the product.
             int total_tax = person_tax * (int)(people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
-            int[] taxes = this.City.taxes;
-            lock (taxes) {
+            lock (this.City.taxes) {
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] += total_tax;
             }
@@ -484,15 +483,13 @@ namespace Sweet_Transit.World.User {
                         int count = this.people.Count;
                         this.people.Destroy(this.City.inhabitants, this.People_type);
                         this.people = new ResidenceContainer(count + times);
-                        GrowArray<ResidentialBuildingUser> residenceUpgrades = Main.World.residence_upgrades;
-                        lock (residenceUpgrades)
+                        lock (Main.World.residence_upgrades)
                             Main.World.residence_upgrades.Add(this);
                         return;
                     }
                     else {
                         this.people.AddPeople(this.City.inhabitants, this.Entity.Inhabitants_type.Entity.Type_id, times, this.Id_building, 127);
-                        int[] taxes = this.City.taxes;
-                        lock (taxes) {
+                        lock (this.City.taxes) {
                             this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
                             // Here the tax multiplier is applied to the product of tax and person
                             // count, then rounded.
@@ -670,13 +667,11 @@ namespace Sweet_Transit.World.User {
                     this.City.AddGoodsCapacity((GoodsEntity)this.Entity.Storage[index].Goods, -this.Entity.Storage[index].Capacity);
                 for (int index = 0; index < this.Entity.Goods_needed.Length; ++index)
                     this.City.Goods_stats.RegisterUpkeep(-this.Entity.Goods_needed[index].Consumes, this.Entity.Goods_needed[index].Goods.Entity);
-                int[] taxes = this.City.taxes;
-                lock (taxes)
+                lock (this.City.taxes)
                     this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
             }
             if (!this.entity.Dummy) {
-                ThresholdUnlock[] residentialBuildings = Main.World.threshold.Residential_buildings;
-                lock (residentialBuildings) {
+                lock (Main.World.threshold.Residential_buildings) {
                     Main.World.threshold.Residential_buildings[this.entity.Threshold_id].Built--;
                     if (this.City != null)
                         this.City.Threshold.Residential_buildings[this.entity.Threshold_id].Built--;
@@ -692,8 +687,7 @@ namespace Sweet_Transit.World.User {
         }
         protected override void AfterCityAdded() {
             if (!this.entity.Dummy) {
-                ThresholdUnlock[] residentialBuildings = Main.World.threshold.Residential_buildings;
-                lock (residentialBuildings) {
+                lock (Main.World.threshold.Residential_buildings) {
                     Main.World.threshold.Residential_buildings[this.entity.Threshold_id].Built++;
                     this.City.Threshold.Residential_buildings[this.entity.Threshold_id].Built++;
                 }
@@ -708,8 +702,7 @@ namespace Sweet_Transit.World.User {
                 return;
             this.tax_per_person = this.Entity.Tax;
             this.last_tax = (int)(this.tax_per_person * this.people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
-            int[] taxes = this.City.taxes;
-            lock (taxes)
+            lock (this.City.taxes)
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] += this.last_tax;
         }
         public void Upgrade() => this.Upgrade(null);
@@ -724,16 +717,13 @@ namespace Sweet_Transit.World.User {
             this.people.Recalculate(this.City.inhabitants);
             int count = this.people.Count;
             this.people.Destroy(this.City.inhabitants, this.People_type);
-            GrowArray<ResidentialBuildingUser> residenceUpgrades = Main.World.residence_upgrades;
-            lock (residenceUpgrades)
+            lock (Main.World.residence_upgrades)
                 Main.World.residence_upgrades.Add(this);
-            ThresholdUnlock[] residentialBuildings1 = Main.World.threshold.Residential_buildings;
-            lock (residentialBuildings1) {
+            lock (Main.World.threshold.Residential_buildings) {
                 Main.World.threshold.Residential_buildings[this.entity.Threshold_id].Built--;
                 this.City.Threshold.Residential_buildings[this.entity.Threshold_id].Built--;
             }
-            int[] taxes = this.City.taxes;
-            lock (taxes)
+            lock (this.City.taxes)
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
             this.ApplyRemoveCost();
             // Storage of the new entity is added before the old is removed, while this.Entity
@@ -758,15 +748,13 @@ namespace Sweet_Transit.World.User {
             // This container holds only the count and is replaced in FinishUpgrade, so the tax set
             // just below is based on that count.
             this.people = new ResidenceContainer(count);
-            ThresholdUnlock[] residentialBuildings2 = Main.World.threshold.Residential_buildings;
-            lock (residentialBuildings2) {
+            lock (Main.World.threshold.Residential_buildings) {
                 Main.World.threshold.Residential_buildings[this.entity.Threshold_id].Built++;
                 this.City.Threshold.Residential_buildings[this.entity.Threshold_id].Built++;
             }
             this.tax_per_person = this.Entity.Tax;
             this.last_tax = (int)(this.tax_per_person * this.people.Count * (double)Main.World.Limitations.M_taxes + 0.5);
-            int[] taxes1 = this.City.taxes;
-            lock (taxes1)
+            lock (this.City.taxes)
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] += this.last_tax;
             this.ApplyBuildCost();
             this.InvalidateRoad();
@@ -883,8 +871,7 @@ namespace Sweet_Transit.World.User {
             for (int spacePosition = this.people.Space_position; spacePosition < this.people.Space_end; ++spacePosition)
                 this.City.inhabitants.items[spacePosition].SetData(people_type, header, stream, this.Id_building);
             this.City.inhabitants.SetDataType(people_type, this.people.Count, this.people.GetResting(this.City.inhabitants), this.people.GetWorking(this.City.inhabitants));
-            int[] taxes = this.City.taxes;
-            lock (taxes) {
+            lock (this.City.taxes) {
                 // Tax is rebuilt from the loaded person count, without the global multiplier.
                 this.City.taxes[this.Entity.Inhabitants_type.Entity.Threshold_id] -= this.last_tax;
                 this.last_tax = this.tax_per_person * this.people.Count;
