@@ -183,8 +183,7 @@ namespace Sweet_Transit.World.User
 
         public static RouteTraceUser Create(IRailsUser rail, Sweet_Transit.World.TrainData.ITracerParent parent)
         {
-            RouteTraceUser tracer = new RouteTraceUser(rail, parent);
-            return tracer;
+            return new RouteTraceUser(rail, parent);
         }
 
         protected override void DoDraw(Camera camera, DrawSpriteCollectionLayers layers)
