@@ -57,14 +57,14 @@ public class BridgeRampUser : WorldUser, ICollisionCheckUser, IRoadUser
             if (data == null)
                 return int.MinValue;
 
-            if (data.Parent is CityHallUser user)
-                return user.Global_id;
-            else if (data.Parent is FactoryUser user2)
-                return user2.Global_id + 1000;
-            else if (data.Parent is DistributionCenterUser user3)
-                return user3.Global_id + 1000000;
-            else if (data.Parent is StationUser user4)
-                return int.MinValue + 100 + user4.Global_id;
+            if (data.Parent is CityHallUser city)
+                return city.Global_id;
+            else if (data.Parent is FactoryUser factory)
+                return factory.Global_id + 1000;
+            else if (data.Parent is DistributionCenterUser distribution_center)
+                return distribution_center.Global_id + 1000000;
+            else if (data.Parent is StationUser station)
+                return int.MinValue + 100 + station.Global_id;
             return int.MaxValue;
         }
     }

@@ -452,10 +452,10 @@ namespace Sweet_Transit.World.User
 			else
 			{
 				RailSignalUser[] sigs = new RailSignalUser[signals.Length - 1];
-				int pos2 = 0;
+				int kept_count = 0;
 				for (int i = 0; i < signals.Length; i++)
 					if (i != pos)
-						sigs[pos2++] = signals[i];
+						sigs[kept_count++] = signals[i];
 				signals = sigs;
 			}
 		}

@@ -486,11 +486,11 @@ namespace Sweet_Transit.World.User
             {
                 return false;
             }
-            Vector2 vector1 = new Vector2(Parent.User.position.X - Position.X, Parent.User.position.Z - Position.Z);
-            Vector2 vector2 = new Vector2(connection.Position.X - connection.Parent.User.position.X, connection.Position.Z - connection.Parent.User.position.Z);
-            vector1.Normalize();
-            vector2.Normalize();
-            if (Vector2.Distance(vector1, vector2) < 0.1f)
+            Vector2 to_own_centre = new Vector2(Parent.User.position.X - Position.X, Parent.User.position.Z - Position.Z);
+            Vector2 from_other_centre = new Vector2(connection.Position.X - connection.Parent.User.position.X, connection.Position.Z - connection.Parent.User.position.Z);
+            to_own_centre.Normalize();
+            from_other_centre.Normalize();
+            if (Vector2.Distance(to_own_centre, from_other_centre) < 0.1f)
             {
                 return true;
             }

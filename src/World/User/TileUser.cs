@@ -392,7 +392,7 @@ namespace Sweet_Transit.World.User
         /// </summary>
         private void DrawRailsMap(Color[] buffer, int offset, Vector3 pos, TileUser user_a, TileUser user_b)
         {
-            int local = 0;
+            int balance = 0;
 
             if (user_a != null && user_a.objects.Has_rails)
             {
@@ -403,7 +403,7 @@ namespace Sweet_Transit.World.User
                     {
                         if (RailMatchesPosition(pos, rails))
                         {
-                            local++;
+                            balance++;
                             buffer[offset] = STMG.Utility.ColorUtility.Blend(rails.Map_color, buffer[offset]);
                         }
                     }
@@ -418,8 +418,8 @@ namespace Sweet_Transit.World.User
                     {
                         if (RailMatchesPosition(pos, rails))
                         {
-                            local--;
-                            if (local < 0)
+                            balance--;
+                            if (balance < 0)
                             {
                                 buffer[offset] = STMG.Utility.ColorUtility.Blend(rails.Map_color, buffer[offset]);
                             }

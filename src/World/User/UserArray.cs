@@ -659,17 +659,17 @@ namespace Sweet_Transit.World.User
 				return;
 
             items = new WorldUser[count];
-			int count2 = 0;
+			int read_count = 0;
 			for (int i = 0; i < count; i++)
 			{
 				var user = GetUser<WorldUser>(header, stream, tile);
 
 				items[i] = user;
 				items[i].id = i;
-				count2++;
+				read_count++;
 			}
-			if (count2 != count)
-				CleanUp(count2);
+			if (read_count != count)
+				CleanUp(read_count);
 
 			UpdateFlags();
 		}
