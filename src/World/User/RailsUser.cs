@@ -279,10 +279,10 @@ namespace Sweet_Transit.World.User
             }
             else
             {
-                RailSignalUser[] array = new RailSignalUser[this.signals.Length + 1];
-                this.signals.CopyTo(array, 0);
-                array[array.Length - 1] = railSignalUser;
-                this.signals = array;
+                RailSignalUser[] grown = new RailSignalUser[this.signals.Length + 1];
+                this.signals.CopyTo(grown, 0);
+                grown[grown.Length - 1] = railSignalUser;
+                this.signals = grown;
             }
             // OnCreate runs only after the signal is in the array, so code it triggers can find
             // the signal through this rail.
@@ -389,10 +389,10 @@ namespace Sweet_Transit.World.User
             ISelectable selectable = tile.objects.Locked as ISelectable;
             if (selectable != null && selectable.Connects && selectable.Get_select_user is StationUser)
             {
-                StationUser station2 = (StationUser)selectable.Get_select_user;
+                StationUser neighbour = (StationUser)selectable.Get_select_user;
                 // Stations with a matching name count as the same station. This lets a station
                 // made of several separate objects connect as one.
-                if (station == station2 || station.Name == station2.Name)
+                if (station == neighbour || station.Name == neighbour.Name)
                 {
                     return true;
                 }
@@ -405,14 +405,14 @@ namespace Sweet_Transit.World.User
             ISelectable selectable = tile.objects.Locked as ISelectable;
             if (selectable != null && selectable.Connects && selectable.Get_select_user is StationUser)
             {
-                StationUser stationUser = (StationUser)selectable.Get_select_user;
-                if (station != stationUser)
+                StationUser neighbour = (StationUser)selectable.Get_select_user;
+                if (station != neighbour)
                 {
                     // On a name match, the reference is replaced with the neighbour's object, so
                     // later checks compare against the station that was actually found.
-                    if (station.Name == stationUser.Name)
+                    if (station.Name == neighbour.Name)
                     {
-                        station = stationUser;
+                        station = neighbour;
                         return true;
                     }
                 }
