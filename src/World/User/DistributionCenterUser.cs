@@ -821,9 +821,9 @@ namespace Sweet_Transit.World.User
             // Direction and variation are captured before the base update, so a change can be
             // detected after it. Entrances are rebuilt only if they already exist.
             byte dir = Direction;
-            int var = Variation;
+            int variation = Variation;
             base.UpdateControl();
-            if (dir != Direction || var != Variation)
+            if (dir != Direction || variation != Variation)
             {
                 if (entrances != null)
                 {

@@ -145,7 +145,7 @@ namespace Sweet_Transit.World.User
         protected override void DoDrawBuildMode(Camera camera, DrawSpriteCollectionLayers layers, BuildID build_id)
         {
             Color color = GetBuildModeColor(this, build_id, this);
-            Vector2 temp = camera.WorldToScreen(position);
+            Vector2 screen_pos = camera.WorldToScreen(position);
 
             if (build_id == BuildID.ResidentialBuilding &&
                 !Main.World.build_data.Remove_mode &&
@@ -157,7 +157,7 @@ namespace Sweet_Transit.World.User
 
             if (entity.Sprite != null)
             {
-                entity.Sprite.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(int)DrawLayers.EntityMiddle], temp, color, camera.Zoom);
+                entity.Sprite.GetDrawSprite(tile.Variation, Direction, ChunkDrawHelper.direction_sprite).Draw(layers[(int)DrawLayers.EntityMiddle], screen_pos, color, camera.Zoom);
             }
 
             if (!Has_valid_connection)
@@ -237,20 +237,20 @@ namespace Sweet_Transit.World.User
                 // One counter per person type; FactoryUser and DistributionCenterUser add their
                 // waiting people into it. For any other attachment every entry stays zero and
                 // UpdatePeople returns at once.
-                int[] temp = new int[Main.data.People.Length];
+                int[] waiting = new int[Main.data.People.Length];
 
                 if (attached is FactoryUser factory)
                 {
-                    factory.AddWaiting(temp);
+                    factory.AddWaiting(waiting);
                 }
                 else if (attached is DistributionCenterUser distribution)
                 {
-                    distribution.AddWaiting(temp);
+                    distribution.AddWaiting(waiting);
                 }
                 
-                for (int i = 0; i < temp.Length; i++)
+                for (int i = 0; i < waiting.Length; i++)
                 {
-                    UpdatePeople((byte)i, temp[i]);
+                    UpdatePeople((byte)i, waiting[i]);
                 }
             }
         }
@@ -1094,18 +1094,18 @@ namespace Sweet_Transit.World.User
         private WorldUser GetNextConnectionProblem(ProblemsItem item)
         {
             int id = item.last_id;
-            WorldUser temp;
+            WorldUser problem;
 
             // Platforms are searched first, then decor, then bridge ramps, matching the order the
             // problems were counted in.
-            temp = platforms.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref id), null);
-            if (temp != null) return temp;
+            problem = platforms.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref id), null);
+            if (problem != null) return problem;
 
-            temp = man_made.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref id), null);
-            if (temp != null) return temp;
+            problem = man_made.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref id), null);
+            if (problem != null) return problem;
 
-            temp = bridges.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user.ramp_start, ref id), null)?.ramp_start;
-            if (temp != null) return temp;
+            problem = bridges.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user.ramp_start, ref id), null)?.ramp_start;
+            if (problem != null) return problem;
 
             return null;
         }
@@ -1257,12 +1257,12 @@ namespace Sweet_Transit.World.User
         public override void UpdateControl()
         {
             byte dir = Direction;
-            int var = Variation;
+            int variation = Variation;
             base.UpdateControl();
 
             // Entrances are rebuilt only for a city hall link when rotation or variation actually
             // changed.
-            if (dir != Direction || var != Variation)
+            if (dir != Direction || variation != Variation)
             {
                 if (entrances != null && attached is CityHallUser city)
                 {

@@ -565,10 +565,10 @@ namespace Sweet_Transit.World.User
 
         public IRailsUser GetRailsUser(Vector3 _pos, out RailsConnection connection)
         {
-            IRailsUser temp = null;
+            IRailsUser closest = null;
             // Only rail ends closer than 10 units are considered; returns null and a null
             // connection when none is.
-            float temp_float = 10;
+            float closest_distance = 10;
 
             connection = null;
 
@@ -578,24 +578,24 @@ namespace Sweet_Transit.World.User
                 if (user != null)
                 {
                     // Assumes both rail ends are non-null, unlike RailMatchesPosition.
-                    float test = Vector3.Distance(_pos, user.Connection_start.Position);
-                    if (test < temp_float)
+                    float distance = Vector3.Distance(_pos, user.Connection_start.Position);
+                    if (distance < closest_distance)
                     {
-                        temp_float = test;
-                        temp = user;
+                        closest_distance = distance;
+                        closest = user;
                         connection = user.Connection_start;
                     }
-                    test = Vector3.Distance(_pos, user.Connection_end.Position);
-                    if (test < temp_float)
+                    distance = Vector3.Distance(_pos, user.Connection_end.Position);
+                    if (distance < closest_distance)
                     {
-                        temp_float = test;
-                        temp = user;
+                        closest_distance = distance;
+                        closest = user;
                         connection = user.Connection_end;
                     }
                 }
             }
 
-            return temp;
+            return closest;
         }
         /// <summary>
         /// offset selects the n-th rails object, counting from 0.

@@ -425,9 +425,9 @@ namespace Sweet_Transit.World.User
         {
             Vector3 position = ref_point.position;
             ref_point.GetRailPosition(-0.01f);
-            Vector3 position2 = ref_point.position;
+            Vector3 position_behind = ref_point.position;
 
-            if (NeedsVertical(sprite, position, position2, out int frame))
+            if (NeedsVertical(sprite, position, position_behind, out int frame))
             {
                 return frame;
             }
