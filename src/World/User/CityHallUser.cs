@@ -263,8 +263,8 @@ namespace Sweet_Transit.World.User
 				walker_nodes = new WalkingNodeSystem();
 			// The storage multiplier is the sum of the general modifier and the settlement
 			// modifier. AddGoodsCapacity and RecalculateStorage use the same sum.
-			float mult1 = Main.World.Limitations.M_storage + Main.World.Limitations.ST_storage_settlement;
-			goods = new ContainerDynamic(mult1, entity.Storage);
+			float storage_multiplier = Main.World.Limitations.M_storage + Main.World.Limitations.ST_storage_settlement;
+			goods = new ContainerDynamic(storage_multiplier, entity.Storage);
 			goods_transfer = new GoodsTransfer(goods);
 			Goods_graph = new DynamicGoodsGraph(goods.Containers);
 			Goods_stats = new GoodsStatsCollection();
@@ -681,8 +681,8 @@ namespace Sweet_Transit.World.User
 		public Container AddGoodsCapacity(GoodsEntity entity, int capacity)
 		{
 			update_goods = true;
-			float mult1 = Main.World.Limitations.M_storage + Main.World.Limitations.ST_storage_settlement;
-			return goods.AddCapacity(entity, (int)(capacity * mult1 + (capacity > 0 ? 0.5f : -0.5f)));
+			float storage_multiplier = Main.World.Limitations.M_storage + Main.World.Limitations.ST_storage_settlement;
+			return goods.AddCapacity(entity, (int)(capacity * storage_multiplier + (capacity > 0 ? 0.5f : -0.5f)));
 		}
 		public Container AddGoodsCapacityFlat(GoodsEntity entity, int capacity)
 		{
@@ -921,25 +921,25 @@ namespace Sweet_Transit.World.User
 		{
 			int count = 0;
 			float total = 0;
-			int _d1 = 0;
-			int _d = 0;
-			// The building array can hold null gaps. _d counts live entries and _d1 walks the
-			// indices, so the loop stops after buildings.count live entries. The loops below use
-			// the same pattern.
-			while (_d < buildings.count)
+			int _building_index = 0;
+			int _buildings_seen = 0;
+			// The building array can hold null gaps. _buildings_seen counts live entries and
+			// _building_index walks the indices, so the loop stops after buildings.count live
+			// entries. The loops below use the same pattern.
+			while (_buildings_seen < buildings.count)
 			{
-				if (buildings[_d1] == null)
+				if (buildings[_building_index] == null)
 				{
-					_d1++;
+					_building_index++;
 					continue;
 				}
-				_d++;
-				if (buildings[_d1] is ResidentialBuildingUser r && r.Entity.Inhabitants_type.Entity.Type_id == type)
+				_buildings_seen++;
+				if (buildings[_building_index] is ResidentialBuildingUser r && r.Entity.Inhabitants_type.Entity.Type_id == type)
 				{
 					count++;
 					total += r.Happiness;
 				}
-				_d1++;
+				_building_index++;
 			}
 			return total / count;
 		}
@@ -950,35 +950,33 @@ namespace Sweet_Transit.World.User
 		public void ConnectionsOnRemove()
 		{
 			ConnectionChecking _checking = new ConnectionChecking();
-			int _c1 = 0;
-			int _c;
-			_c = 0;
-			while (_c < buildings.count)
+			int _building_index = 0;
+			int _buildings_seen = 0;
+			while (_buildings_seen < buildings.count)
 			{
-				if (buildings[_c1] == null)
+				if (buildings[_building_index] == null)
 				{
-					_c1++;
+					_building_index++;
 					continue;
 				}
-				_c++;
-				buildings[_c1].Connects = false;
-				_checking.Add(new ConnectionItem(buildings[_c1]));
-				_c1++;
+				_buildings_seen++;
+				buildings[_building_index].Connects = false;
+				_checking.Add(new ConnectionItem(buildings[_building_index]));
+				_building_index++;
 			}
-			int _r1 = 0;
-			int _r;
-			_r = 0;
-			while (_r < Roads.count)
+			int _road_index = 0;
+			int _roads_seen = 0;
+			while (_roads_seen < Roads.count)
 			{
-				if (Roads[_r1] == null)
+				if (Roads[_road_index] == null)
 				{
-					_r1++;
+					_road_index++;
 					continue;
 				}
-				_r++;
-				Roads[_r1].Connects = false;
-				_checking.Add(new ConnectionItem(Roads[_r1]));
-				_r1++;
+				_roads_seen++;
+				Roads[_road_index].Connects = false;
+				_checking.Add(new ConnectionItem(Roads[_road_index]));
+				_road_index++;
 			}
 			for (int i = 0; i < bridges.Count; i++)
 			{
@@ -996,35 +994,33 @@ namespace Sweet_Transit.World.User
 		public void ConnectionsOnBuild()
 		{
 			ConnectionChecking _checking = new ConnectionChecking();
-			int _c1 = 0;
-			int _c;
-			_c = 0;
-			while (_c < buildings.count)
+			int _building_index = 0;
+			int _buildings_seen = 0;
+			while (_buildings_seen < buildings.count)
 			{
-				if (buildings[_c1] == null)
+				if (buildings[_building_index] == null)
 				{
-					_c1++;
+					_building_index++;
 					continue;
 				}
-				_c++;
-				if (!buildings[_c1].Connects)
-					_checking.Add(new ConnectionItem(buildings[_c1]));
-				_c1++;
+				_buildings_seen++;
+				if (!buildings[_building_index].Connects)
+					_checking.Add(new ConnectionItem(buildings[_building_index]));
+				_building_index++;
 			}
-			int _r1 = 0;
-			int _r;
-			_r = 0;
-			while (_r < Roads.count)
+			int _road_index = 0;
+			int _roads_seen = 0;
+			while (_roads_seen < Roads.count)
 			{
-				if (Roads[_r1] == null)
+				if (Roads[_road_index] == null)
 				{
-					_r1++;
+					_road_index++;
 					continue;
 				}
-				_r++;
-				if (!Roads[_r1].Connects)
-					_checking.Add(new ConnectionItem(Roads[_r1]));
-				_r1++;
+				_roads_seen++;
+				if (!Roads[_road_index].Connects)
+					_checking.Add(new ConnectionItem(Roads[_road_index]));
+				_road_index++;
 			}
 			for (int i = 0; i < bridges.Count; i++)
 				if (!bridges[i].connects)
@@ -1055,15 +1051,15 @@ namespace Sweet_Transit.World.User
 		private WorldUser GetNextConnectionProblem(ProblemsItem item)
 		{
 			int _id = item.last_id;
-			WorldUser s = buildings.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref _id));
-			if (s != null)
-				return s;
-			s = Roads.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref _id));
-			if (s != null)
-				return s;
-			s = bridges.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user.ramp_start, ref _id), null)?.ramp_start;
-			if (s != null)
-				return s;
+			WorldUser problem = buildings.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref _id));
+			if (problem != null)
+				return problem;
+			problem = Roads.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user, ref _id));
+			if (problem != null)
+				return problem;
+			problem = bridges.ReturnIf(_user => ProblemsItem.IsTheNextConnectionProblem(_user.ramp_start, ref _id), null)?.ramp_start;
+			if (problem != null)
+				return problem;
 			return null;
 		}
 		public void AddStation(StationUser user)
@@ -1081,34 +1077,32 @@ namespace Sweet_Transit.World.User
 			for (_i = 0; _i < bridges.Count; _i++)
 				Build.RemoveBridge.GenerateParticles(bridges[_i]);
 			// buildings
-			int _b1 = 0;
-			int _b;
-			_b = 0;
-			while (_b < buildings.count)
+			int _building_index = 0;
+			int _buildings_seen = 0;
+			while (_buildings_seen < buildings.count)
 			{
-				if (buildings[_b1] == null)
+				if (buildings[_building_index] == null)
 				{
-					_b1++;
+					_building_index++;
 					continue;
 				}
-				_b++;
-				BuildStructure.GenerateParticles(buildings[_b1].entity, buildings[_b1].tile, buildings[_b1].Direction, GameData.Defaults.particle_remove);
-				_b1++;
+				_buildings_seen++;
+				BuildStructure.GenerateParticles(buildings[_building_index].entity, buildings[_building_index].tile, buildings[_building_index].Direction, GameData.Defaults.particle_remove);
+				_building_index++;
 			}
 			// roads
-			int _r1 = 0;
-			int _r;
-			_r = 0;
-			while (_r < Roads.count)
+			int _road_index = 0;
+			int _roads_seen = 0;
+			while (_roads_seen < Roads.count)
 			{
-				if (Roads[_r1] == null)
+				if (Roads[_road_index] == null)
 				{
-					_r1++;
+					_road_index++;
 					continue;
 				}
-				_r++;
-				BuildStructure.GenerateRemoveParticles(Roads[_r1].tile);
-				_r1++;
+				_roads_seen++;
+				BuildStructure.GenerateRemoveParticles(Roads[_road_index].tile);
+				_road_index++;
 			}
 			// capitol
 			BuildStructure.GenerateParticles(entity, tile, Direction, GameData.Defaults.particle_remove);
@@ -1172,8 +1166,8 @@ namespace Sweet_Transit.World.User
 		public void RecalculateStorage()
 		{
 			var old = goods;
-			float mult1 = Main.World.Limitations.M_storage + Main.World.Limitations.ST_storage_settlement;
-			goods = new ContainerDynamic(mult1, entity.Storage);
+			float storage_multiplier = Main.World.Limitations.M_storage + Main.World.Limitations.ST_storage_settlement;
+			goods = new ContainerDynamic(storage_multiplier, entity.Storage);
 			goods_transfer = new GoodsTransfer(goods);
 			buildings.Invoke(_user => _user.RecalculateStorage());
 			factories.Invoke(_factory => _factory.UpdateCityCapacity(this, true));
@@ -1275,9 +1269,9 @@ namespace Sweet_Transit.World.User
 		}
 		public override void SetDataCustom(SavingHeader header, ReadingStream stream)
 		{
-			int _r = (int)stream;
+			int _road_count = (int)stream;
 			Roads = new ThreadSafeUserArray<RoadUser>(32);
-			for (int i = 0; i < _r; i++)
+			for (int i = 0; i < _road_count; i++)
 			{
 				RoadUser user = WorldChunkHandler.GetUser(new Point((int)stream, (int)stream)).GetUser<RoadUser>();
 				user.Id_parent = Global_id;
@@ -1293,13 +1287,13 @@ namespace Sweet_Transit.World.User
 			}
 			bridges = BridgeDataExtension.SetData(header, stream, this);
 			bridges.InitialiseRoadData();
-			int _b = (int)stream;
-			float mult1 = Main.World.Limitations.M_storage + Main.World.Limitations.ST_storage_settlement;
-			goods = new ContainerDynamic(mult1, entity.Storage);
+			int _building_count = (int)stream;
+			float storage_multiplier = Main.World.Limitations.M_storage + Main.World.Limitations.ST_storage_settlement;
+			goods = new ContainerDynamic(storage_multiplier, entity.Storage);
 			goods_transfer = new GoodsTransfer(goods);
-			if (_b > 0)
+			if (_building_count > 0)
 			{
-				for (int i = 0; i < _b; i++)
+				for (int i = 0; i < _building_count; i++)
 				{
 					var _u = (CityBuildingUser)WorldChunkHandler.GetUser(new Point((int)stream, (int)stream)).objects.Locked;
 					_u.Id_city = Global_id;
