@@ -47,17 +47,17 @@ public class CargoCondition : ITrainRouteCondition
     {
         if (navigation.Current_node == null) return 0;
 
-        float f = 0;
-        int num = 0;
+        float fill = 0;
+        int wagons_counted = 0;
         for (int i = 0; i < navigation.Parent.wagons.Length; i++)
         {
             if (navigation.Parent.wagons[i].Goods.Capacity > 0)
-                f += navigation.Parent.wagons[i].GetCargoPercentage(navigation.Current_node.Transfer_settings.Goods, ref num);
+                fill += navigation.Parent.wagons[i].GetCargoPercentage(navigation.Current_node.Transfer_settings.Goods, ref wagons_counted);
         }
 
         // If no wagon counted, percent is returned, so Accepted passes in both modes. Example: two
         // wagons at 0.5 and 1.0 give 0.75.
-        return num == 0 ? percent : (f /= num);
+        return wagons_counted == 0 ? percent : fill / wagons_counted;
     }
 
     public string GetCargoPercent(TrainNavigation navigation)
