@@ -45,7 +45,7 @@ public class PassengersCondition : ITrainRouteCondition {
 	
 	/// <summary>
 	/// Averages the passenger share over the wagons that GetPassengerPercentage counts in
-	/// wagons_full; wagons with no capacity are skipped.
+	/// wagons_counted; wagons with no capacity are skipped.
 	/// </summary>
 	public float GetPassengers(TrainNavigation navigation) {
 		if (navigation.Current_node == null) {
@@ -53,21 +53,21 @@ public class PassengersCondition : ITrainRouteCondition {
 		}
 
 		float percent = 0f;
-		int wagons_full = 0;
+		int wagons_counted = 0;
 		
 		for (int i = 0; i < navigation.Parent.wagons.Length; i++) {
 			if (navigation.Parent.wagons[i].Passengers.Capacity > 0) {
-				percent += navigation.Parent.wagons[i].GetPassengerPercentage(navigation.Current_node.Transfer_settings.People, ref wagons_full);
+				percent += navigation.Parent.wagons[i].GetPassengerPercentage(navigation.Current_node.Transfer_settings.People, ref wagons_counted);
 			}
 		}
 
 		// When no wagon is counted, the threshold itself is returned, so Accepted holds for either
 		// direction.
-		if (wagons_full == 0) {
+		if (wagons_counted == 0) {
 			return this.percent;
 		}
 		
-		return percent / wagons_full;
+		return percent / wagons_counted;
 	}
 
 	public string GetPassengersPercent(TrainNavigation navigation) {
