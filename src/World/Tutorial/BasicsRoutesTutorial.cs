@@ -147,22 +147,22 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 				route = new TrainRoute(true);
 				return;
 			}
-			int num = 0;
-			int num2 = 0;
+			int index = 0;
+			int routes_found = 0;
 			// The bound counts non-null entries rather than indices, so the loop can walk past
 			// null holes. It stops once the second real route is found.
-			while (num2 < Main.World.routes.Count)
+			while (routes_found < Main.World.routes.Count)
 			{
-				if (Main.World.routes[num] != null)
+				if (Main.World.routes[index] != null)
 				{
-					num2++;
-					if (num2 > 1)
+					routes_found++;
+					if (routes_found > 1)
 					{
-						route = Main.World.routes[num];
+						route = Main.World.routes[index];
 						break;
 					}
 				}
-				num++;
+				index++;
 			}
 		}
 	}
