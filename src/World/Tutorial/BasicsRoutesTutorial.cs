@@ -21,7 +21,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 
 	private TrainRoute route;
 
-	private byte flag;
+	private byte focus_shown;
 
 	public BasicsRoutesTutorial(BasicsTutorialSystem system)
 	{
@@ -252,7 +252,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		UIFocus.TryShow((UITag)6);
 		// This marker tells DestinationsCompleted to close the highlight once, the first time a
 		// station is found on the route.
-		flag = 69;
+		focus_shown = 69;
 	}
 
 	private string GetDestinationsText(StationUser station)
@@ -283,10 +283,10 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		{
 			if (route[i].Station == station)
 			{
-				if (flag == 69)
+				if (focus_shown == 69)
 				{
 					UIFocus.Close();
-					flag = 0;
+					focus_shown = 0;
 				}
 				return true;
 			}
@@ -314,9 +314,9 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		}
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
 		UIFocus.TryShow((UITag)7);
-		// The flag is reset here to track which route node's action control is highlighted, 0 or
+		// focus_shown is reset here to track which route node's action control is highlighted, 0 or
 		// 1.
-		flag = 0;
+		focus_shown = 0;
 	}
 
 	private string GetActionsText()
@@ -356,19 +356,19 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		{
 			// The highlight moves only when the node being pointed at changes, so it is not
 			// re-triggered every frame.
-			if (flag != 0)
+			if (focus_shown != 0)
 			{
 				UIFocus.TryShow((UITag)7);
-				flag = 0;
+				focus_shown = 0;
 			}
 			return false;
 		}
 		if (route[1].Destination_action != TrainRouteNode.Action.Swap)
 		{
-			if (flag != 1)
+			if (focus_shown != 1)
 			{
 				UIFocus.TryShow((UITag)7, 1);
-				flag = 1;
+				focus_shown = 1;
 			}
 			return false;
 		}
@@ -395,7 +395,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		}
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
 		UIFocus.TryShow((UITag)8);
-		flag = 0;
+		focus_shown = 0;
 	}
 
 	private string GetConditionsText()
@@ -426,19 +426,19 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		}
 		if (route[0].Conditions.Length == 0 || !(route[0].Conditions[0] is WaitCondition))
 		{
-			if (flag != 0)
+			if (focus_shown != 0)
 			{
 				UIFocus.TryShow((UITag)8);
-				flag = 0;
+				focus_shown = 0;
 			}
 			return false;
 		}
 		if (route[1].Conditions.Length == 0 || !(route[1].Conditions[0] is WaitCondition))
 		{
-			if (flag != 1)
+			if (focus_shown != 1)
 			{
 				UIFocus.TryShow((UITag)8, 1);
-				flag = 1;
+				focus_shown = 1;
 			}
 			return false;
 		}

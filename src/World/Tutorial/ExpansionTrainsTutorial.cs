@@ -28,7 +28,7 @@ namespace Sweet_Transit.World.Tutorial
         /// triggered once rather than on every poll. Every step setup resets it to 0, and the
         /// values only mean something inside one step's checks.
         /// </summary>
-        private byte flag;
+        private byte focus_shown;
         /// <summary>
         /// Always the route currently open in the routes window, not a route owned by the tutorial.
         /// The station, action and condition checks below read this one.
@@ -75,7 +75,7 @@ namespace Sweet_Transit.World.Tutorial
             // any restrictions from earlier steps are dropped.
             Main.World.Limitations.SetRoutes(true);
             Main.World.build_data.limitation = new STVisual.Utility.GrowArray<BuildItemSettings>(8);
-            flag = 0;
+            focus_shown = 0;
 
             // Build mode and any selection are cleared so the player starts this step from the
             // normal view with the routes window reachable.
@@ -129,7 +129,7 @@ namespace Sweet_Transit.World.Tutorial
         private void GetTrainDepot()
         {
             Main.World.build_data.limitation = new STVisual.Utility.GrowArray<BuildItemSettings>(8);
-            flag = 0;
+            focus_shown = 0;
 
             Main.World.Limitations.SetTrainPresets(true);
 
@@ -169,9 +169,9 @@ namespace Sweet_Transit.World.Tutorial
         private bool TrainDepotCompleted()
         {
             // The focus hint is triggered once, while the depot is selected but the presets window
-            // is still closed. Flag 200 is well above the values used by the other steps' checks,
+            // is still closed. 200 is well above the values used by the other steps' checks,
             // so it cannot collide with them.
-            if (!TrainPresetUI.Opened && Main.World.selected.User_parent == Main.World.depots.GetFirst() && flag != 200)
+            if (!TrainPresetUI.Opened && Main.World.selected.User_parent == Main.World.depots.GetFirst() && focus_shown != 200)
             {
                 Main.ui.GetTagged((short)UITag.AboutTrainsPresets)?.ClearAnimation();
 
@@ -180,7 +180,7 @@ namespace Sweet_Transit.World.Tutorial
                 else
                     UIFocus.TryShow(UITag.TPresetsUis2);
 
-                flag = 200;
+                focus_shown = 200;
             }
 
             // The step counts as done as soon as the presets window is open, whatever has been
@@ -191,7 +191,7 @@ namespace Sweet_Transit.World.Tutorial
         private void GetTrainPeople()
         {
             Main.World.build_data.limitation = new STVisual.Utility.GrowArray<BuildItemSettings>(8);
-            flag = 0;
+            focus_shown = 0;
 
             if (Main.World.Build_mode)
                 Main.World.ToggleBuildMode();
@@ -224,28 +224,28 @@ namespace Sweet_Transit.World.Tutorial
                 return GetTrainDepotText();
             else if (!PresetContains(Main.data.Wagons["locomotive_st10"]))
             {
-                if (flag != 1)
+                if (focus_shown != 1)
                 {
                     IControl control = TrainPresetUI.GetWagon(Main.data.Wagons["locomotive_st10"]);
 
                     if (control != null)
                         UIFocus.Get(control);
 
-                    flag = 1;
+                    focus_shown = 1;
                 }
 
                 return Main.data.Localization.GetTutorial("expansion_add_locomotive");
             }
             else if (!PresetContains(Main.data.Wagons["wagon_st10"]))
             {
-                if (flag != 2)
+                if (focus_shown != 2)
                 {
                     IControl control = TrainPresetUI.GetWagon(Main.data.Wagons["wagon_st10"]);
 
                     if (control != null)
                         UIFocus.Get(control);
 
-                    flag = 2;
+                    focus_shown = 2;
                 }
 
                 return Main.data.Localization.GetTutorial("expansion_add_passengers");
@@ -254,20 +254,20 @@ namespace Sweet_Transit.World.Tutorial
                 return Main.data.Localization.GetTutorial("expansion_remove_wagon");
             else if (TrainPresetUI.main.Item.route != system.route_people)
             {
-                if (flag != 3)
+                if (focus_shown != 3)
                 {
                     UIFocus.TryShow(UITag.TPresetsUis3);
-                    flag = 3;
+                    focus_shown = 3;
                 }
 
                 return Main.data.Localization.GetTutorial("route_select_task").Replace("{name}", system.route_people.name);
             }
             else
             {
-                if (flag != 4)
+                if (focus_shown != 4)
                 {
                     UIFocus.TryShow(UITag.TPresetsUis4);
-                    flag = 4;
+                    focus_shown = 4;
                 }
 
                 return Main.data.Localization.GetTutorial("expansion_press_build");
@@ -303,7 +303,7 @@ namespace Sweet_Transit.World.Tutorial
         private void GetRouteWood()
         {
             Main.World.build_data.limitation = new STVisual.Utility.GrowArray<BuildItemSettings>(8);
-            flag = 0;
+            focus_shown = 0;
 
             if (Main.World.Build_mode)
                 Main.World.ToggleBuildMode();
@@ -340,7 +340,7 @@ namespace Sweet_Transit.World.Tutorial
         private void GetTrainWood()
         {
             Main.World.build_data.limitation = new STVisual.Utility.GrowArray<BuildItemSettings>(8);
-            flag = 0;
+            focus_shown = 0;
 
             if (Main.World.Build_mode)
                 Main.World.ToggleBuildMode();
@@ -373,45 +373,45 @@ namespace Sweet_Transit.World.Tutorial
             }
             else if (!TrainDepotCompleted() || TrainPresetUI.main.Item == null)
                 return GetTrainDepotText();
-            else if (flag < 2 || flag == 200)
+            else if (focus_shown < 2 || focus_shown == 200)
             {
-                if (flag < 1 || flag > 2)
+                if (focus_shown < 1 || focus_shown > 2)
                 {
                     UIFocus.TryShow(UITag.TPresetsUis9);
-                    flag = 1;
+                    focus_shown = 1;
                 }
 
                 if (TrainPresetUI.main.Item.wagons.Count > 0)
                     return Main.data.Localization.GetTutorial("expansion_create_new");
 
                 // No return here, so the checks below run in the same poll.
-                flag = 2;
+                focus_shown = 2;
             }
 
             if (!PresetContains(Main.data.Wagons["locomotive_st10"]))
             {
-                if (flag != 3)
+                if (focus_shown != 3)
                 {
                     IControl control = TrainPresetUI.GetWagon(Main.data.Wagons["locomotive_st10"]);
 
                     if (control != null)
                         UIFocus.Get(control);
 
-                    flag = 3;
+                    focus_shown = 3;
                 }
 
                 return Main.data.Localization.GetTutorial("expansion_add_locomotive");
             }
             else if (!PresetContains(Main.data.Wagons["wagon_flat_f10"], 3))
             {
-                if (flag != 4)
+                if (focus_shown != 4)
                 {
                     IControl control = TrainPresetUI.GetWagon(Main.data.Wagons["wagon_flat_f10"]);
 
                     if (control != null)
                         UIFocus.Get(control);
 
-                    flag = 4;
+                    focus_shown = 4;
                 }
 
                 return Main.data.Localization.GetTutorial("expansion_add_flat");
@@ -420,20 +420,20 @@ namespace Sweet_Transit.World.Tutorial
                 return Main.data.Localization.GetTutorial("expansion_remove_wagon");
             else if (TrainPresetUI.main.Item.route != system.route_wood)
             {
-                if (flag != 5)
+                if (focus_shown != 5)
                 {
                     UIFocus.TryShow(UITag.TPresetsUis3);
-                    flag = 5;
+                    focus_shown = 5;
                 }
 
                 return Main.data.Localization.GetTutorial("route_select_task").Replace("{name}", system.route_wood.name);
             }
             else
             {
-                if (flag != 6)
+                if (focus_shown != 6)
                 {
                     UIFocus.TryShow(UITag.TPresetsUis4);
-                    flag = 6;
+                    focus_shown = 6;
                 }
 
                 return Main.data.Localization.GetTutorial("expansion_press_build");
@@ -535,12 +535,12 @@ namespace Sweet_Transit.World.Tutorial
         {
             if (!RoutesUI.Opened)
             {
-                if (flag != 1)
+                if (focus_shown != 1)
                 {
                     // Index 4 of the HUD notification controls is treated here as the routes
                     // button.
                     UIFocus.Get(HudNotificationsUI.Main_control[4]);
-                    flag = 1;
+                    focus_shown = 1;
                 }
 
                 return false;
@@ -558,10 +558,10 @@ namespace Sweet_Transit.World.Tutorial
         {
             if (route == null)
             {
-                if (flag != 2)
+                if (focus_shown != 2)
                 {
                     UIFocus.TryShow(UITag.TRoute2);
-                    flag = 2;
+                    focus_shown = 2;
                 }
 
                 try_select();
@@ -571,10 +571,10 @@ namespace Sweet_Transit.World.Tutorial
             }
             else if (route != RoutesUI.Route)
             {
-                if (flag != 2)
+                if (focus_shown != 2)
                 {
                     UIFocus.TryShow(UITag.TRoute3);
-                    flag = 2;
+                    focus_shown = 2;
                 }
 
                 return false;
@@ -587,12 +587,12 @@ namespace Sweet_Transit.World.Tutorial
         {
             if (route.Count != 2)
             {
-                if (flag != 3)
+                if (focus_shown != 3)
                 {
                     UIFocus.TryShow(UITag.TRoute4);
-                    flag = 3;
+                    focus_shown = 3;
                 }
-                else if (flag == 3 && route.Count == 1)
+                else if (focus_shown == 3 && route.Count == 1)
                     UIFocus.Close();
 
                 return false;
@@ -614,20 +614,20 @@ namespace Sweet_Transit.World.Tutorial
         {
             if (route[0].Destination_action != Action.Swap)
             {
-                if (flag != 4)
+                if (focus_shown != 4)
                 {
                     UIFocus.TryShow(UITag.TRoute7, 0);
-                    flag = 4;
+                    focus_shown = 4;
                 }
 
                 return false;
             }
             else if (route[1].Destination_action != Action.Swap)
             {
-                if (flag != 5)
+                if (focus_shown != 5)
                 {
                     UIFocus.TryShow(UITag.TRoute7, 1);
-                    flag = 5;
+                    focus_shown = 5;
                 }
 
                 return false;
@@ -640,20 +640,20 @@ namespace Sweet_Transit.World.Tutorial
         {
             if (GetNode(GetSawmillStation()).Destination_action != Action.Load)
             {
-                if (flag != 4)
+                if (focus_shown != 4)
                 {
                     UIFocus.TryShow(UITag.TRoute7, 0);
-                    flag = 4;
+                    focus_shown = 4;
                 }
 
                 return false;
             }
             else if (GetNode(GetWarehouseStation()).Destination_action != Action.Unload)
             {
-                if (flag != 5)
+                if (focus_shown != 5)
                 {
                     UIFocus.TryShow(UITag.TRoute7, 1);
-                    flag = 5;
+                    focus_shown = 5;
                 }
 
                 return false;
@@ -666,10 +666,10 @@ namespace Sweet_Transit.World.Tutorial
         {
             if (route[0].Conditions.Length != 1 || !(route[0].Conditions[0] is TrainData.WaitCondition))
             {
-                if (flag != 6)
+                if (focus_shown != 6)
                 {
                     UIFocus.TryShow(UITag.TRoute8, 0);
-                    flag = 6;
+                    focus_shown = 6;
                 }
 
                 return false;
@@ -680,10 +680,10 @@ namespace Sweet_Transit.World.Tutorial
 
                 // The second hint waits until the first condition button has no animation running,
                 // so two focus animations do not overlap.
-                if (flag != 7 && button != null && button.Current_animation == null)
+                if (focus_shown != 7 && button != null && button.Current_animation == null)
                 {
                     UIFocus.TryShow(UITag.TRoute8, 1);
-                    flag = 7;
+                    focus_shown = 7;
                 }
 
                 return false;
