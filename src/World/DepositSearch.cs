@@ -15,7 +15,7 @@ namespace Sweet_Transit.World
         public static DepositUser Find(DepositEntity entity)
         {
             Vector2 _position = new(Main.World.camera.look_at_position.X, Main.World.camera.look_at_position.Z);
-            // Open is ordered by distance to the start, so GetLast is expected to yield the
+            // Open is ordered by distance to the start, closest last, so GetLast yields the
             // closest chunk.
             Hash<CollisionChunk> open = new(Same, (a, b) => Smaller(_position, a, b));
             Hash<CollisionChunk> closed = new(Same, null);
@@ -24,7 +24,7 @@ namespace Sweet_Transit.World
 
             while (open.Count > 0)
             {
-                // GetLast does not remove the chunk; it is added to closed below.
+                // GetLast removes the closest chunk from open; it is added to closed below.
                 CollisionChunk chunk = open.GetLast();
 
                 for (int i = 0; i < chunk.Items.Count; i++)
