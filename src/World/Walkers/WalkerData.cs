@@ -142,7 +142,7 @@ namespace Sweet_Transit.World.Walkers
             if (node == null)
             {
                 // A walker created from a bare position has no node yet; it snaps to the nearest
-                // node found by the system, or stays put while none exists.
+                // node found by the system, or returns its own position when none exists.
                 node = system.Get(user.position);
 
                 if (node == null)
@@ -264,7 +264,7 @@ namespace Sweet_Transit.World.Walkers
             if (path == null)
                 path = new GrowArray<WalkingNode>(8);
             // A positive path_id means a pathfinder route is being replayed forward; at path_id ==
-            // Count the route is exhausted and the walker stands still.
+            // Count the route is exhausted and the walker's own position is returned.
             if (path_id > 0)
             {
                 if (path_id == path.Count)
@@ -477,8 +477,8 @@ namespace Sweet_Transit.World.Walkers
 
                 // Reached station, go inside
                 {
-                    // Adding the node makes path_id point past the end at the next call, which
-                    // keeps the walker standing inside the station.
+                    // The node joins the trail, and returning the walker's own position ends the
+                    // walk: WalkerSystem.Update removes a walker whose next target is where it is.
                     path.Add(node);
                     return user.position;
                 }
@@ -620,8 +620,8 @@ namespace Sweet_Transit.World.Walkers
                 var user = target as ResidentialBuildingUser;
                 if (user != null)
                 {
-                    // Once more wanderers exist than the building allows, this walker freezes
-                    // instead of moving.
+                    // Once more wanderers exist than the building allows, this walker returns its
+                    // own position, so WalkerSystem.Update removes it.
                     if (user.destroyed || user.max_wanderers < user.wanderers)
                         return this.user.position; // No more wanderers possible, don't move
                 }
@@ -662,7 +662,7 @@ namespace Sweet_Transit.World.Walkers
                 }
             }
 
-            // Increase path_id to prevent going back to the start node
+            // path_id counts the wander steps; from wanderer_random_path_time on they are random
             path_id++;
 
             // Stop on nodes with no connections
