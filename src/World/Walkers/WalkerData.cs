@@ -335,12 +335,12 @@ namespace Sweet_Transit.World.Walkers
             if (next.Valid && ((road = next.Parent as IRoadUser) != null))
             {
                 // Check for storage strength
-                float temp = road.GetStorageStrength((IStorage)target);
+                float next_strength = road.GetStorageStrength((IStorage)target);
                 // Ties with the current strength do not move, so the walker never steps sideways
                 // onto an equally strong road.
-                if (temp <= strength)
+                if (next_strength <= strength)
                     return current;
-                strength = temp;
+                strength = next_strength;
                 return next;
             }
             else if (next.Parent == target) // Check for anchor
@@ -414,10 +414,10 @@ namespace Sweet_Transit.World.Walkers
             if (next.Valid && ((road = next.Parent as IRoadUser) != null))
             {
                 // Check for service strength
-                float temp = road.GetServiceStrength((ServiceBuildingUser)target);
-                if (temp <= strength)
+                float next_strength = road.GetServiceStrength((ServiceBuildingUser)target);
+                if (next_strength <= strength)
                     return current;
-                strength = temp;
+                strength = next_strength;
                 return next;
             }
             else if (next.Parent == target) // Check for anchor
@@ -468,10 +468,9 @@ namespace Sweet_Transit.World.Walkers
                 // No path found, check if at station range
                 {
                     var station = (StationUser)target;
-                    var current_road2 = node.Parent as IRoadUser;
                     // A station only counts as reached when the current road's station strength is
                     // at least the entity's Road_range; otherwise the walker turns back.
-                    if (current_road2 == null || station.entity.Road_range > current_road2.GetStationStrength(station))
+                    if (current_road == null || station.entity.Road_range > current_road.GetStationStrength(station))
                         return GoBackWithPath();
                 }
 
@@ -502,10 +501,10 @@ namespace Sweet_Transit.World.Walkers
             if (next.Valid && ((road = next.Parent as IRoadUser) != null))
             {
                 // Check for station strength
-                float temp = road.GetStationStrength((StationUser)target);
-                if (temp <= strength)
+                float next_strength = road.GetStationStrength((StationUser)target);
+                if (next_strength <= strength)
                     return current;
-                strength = temp;
+                strength = next_strength;
                 return next;
             }
             else if (next.Parent == target) // Check for anchor
@@ -617,32 +616,32 @@ namespace Sweet_Transit.World.Walkers
 
             // Check if parent is residential
             {
-                var user = target as ResidentialBuildingUser;
-                if (user != null)
+                var residential = target as ResidentialBuildingUser;
+                if (residential != null)
                 {
                     // Once more wanderers exist than the building allows, this walker returns its
                     // own position, so WalkerSystem.Update removes it.
-                    if (user.destroyed || user.max_wanderers < user.wanderers)
+                    if (residential.destroyed || residential.max_wanderers < residential.wanderers)
                         return this.user.position; // No more wanderers possible, don't move
                 }
                 else
                 {
-                    var user2 = target as ServiceBuildingUser;
-                    if (user2 != null)
+                    var service = target as ServiceBuildingUser;
+                    if (service != null)
                     {
-                        if (user2.destroyed || MathHelper.Min(user2.Workers.Count(), user2.entity.Wanderers) < user2.wanderers)
+                        if (service.destroyed || MathHelper.Min(service.Workers.Count(), service.entity.Wanderers) < service.wanderers)
                             return this.user.position; // No more wanderers possible, don't move
                     }
                     else
                     {
                         // Check for station
-                        var user3 = target as StationUser;
-                        if (user3 != null)
+                        var station = target as StationUser;
+                        if (station != null)
                         {
-                            var people = user3.People_transfer;
+                            var people = station.People_transfer;
                             // Station visitors stop after 100 seconds of game time since creation,
                             // or once the city transfer no longer accepts visitors.
-                            if (user3.destroyed || !(people is PeopleTransferCity) || !((PeopleTransferCity)people).Visitors_enabled || this.user.creation_time + 100 < Main.World.time.Second_gametime)
+                            if (station.destroyed || !(people is PeopleTransferCity) || !((PeopleTransferCity)people).Visitors_enabled || this.user.creation_time + 100 < Main.World.time.Second_gametime)
                                 return this.user.position; // No more wanderers possible, don't move
 
                             // Check if shopping and go shopping
