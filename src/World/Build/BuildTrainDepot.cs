@@ -203,7 +203,7 @@ public class BuildTrainDepot : BuildMode
     void Drag(Vector3 start)
     {
         // Odd directions drag from the other end: the drag is snapped to one axis and start and
-        // end are swapped, then swapped back at the end.
+        // end are swapped here; even directions swap them at the end instead.
         if (build_data.direction % 2 == 1)
         {
             Vector3 diff = start - last_position;
