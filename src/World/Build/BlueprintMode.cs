@@ -381,11 +381,11 @@ public class BlueprintMode : BuildMode
             for (var i = 0; i < build_data.Items.Count; i++)
             {
                 var rot = build_data.Items[i].position;
-                var temp = rot.X;
-                var temp2 = rot.Z;
+                var x = rot.X;
+                var z = rot.Z;
 
-                rot.X = (float)(Math.Cos(angle) * temp + Math.Sin(angle) * temp2);
-                rot.Z = (float)(Math.Cos(angle) * temp2 - Math.Sin(angle) * temp);
+                rot.X = (float)(Math.Cos(angle) * x + Math.Sin(angle) * z);
+                rot.Z = (float)(Math.Cos(angle) * z - Math.Sin(angle) * x);
 
                 build_data.Items[i].position = rot + last_position;
 
@@ -1079,18 +1079,18 @@ public class BlueprintMode : BuildMode
 
         var rail_bridges = new GrowArray<BuildItemSettings>();
         var signals = new GrowArray<BuildItemSettings>();
-        var temp = new GrowArray<BuildItemSettings>();
+        var others = new GrowArray<BuildItemSettings>();
         for (var i = 0; i < build_data.Items.Count; i++)
         {
             if (build_data.Items[i].entity is RailBridgeEntity) rail_bridges.Add(build_data.Items[i]);
             else if (build_data.Items[i].world_user is IRailsUser) items.Add(build_data.Items[i]);
             else if (build_data.Items[i].world_user is RailSignalUser) signals.Add(build_data.Items[i]);
-            else temp.Add(build_data.Items[i]);
+            else others.Add(build_data.Items[i]);
         }
 
         items.Add(rail_bridges);
         items.Add(signals);
-        items.Add(temp);
+        items.Add(others);
 
         var p = Vector3.Zero;
         for (var i = 0; i < items.Count; i++) p += items[i].position;
@@ -1214,28 +1214,28 @@ public class BlueprintMode : BuildMode
     {
         ramps.Add(ramp);
 
-        var top_blocks_path = 0;
+        var count = 0;
         if (ramp.entity.Ramp_bottom != null)
             BuildRailBridge.AddItem(ramp.tile, ramp.Direction, ramp.entity.Ramp_bottom,
-                ramp.entity, build_data.Items, ref top_blocks_path);
+                ramp.entity, build_data.Items, ref count);
         if (ramp.entity.Ramp_middle != null)
             BuildRailBridge.AddItem(ramp.tile, ramp.Direction, ramp.entity.Ramp_middle,
-                ramp.entity, build_data.Items, ref top_blocks_path);
+                ramp.entity, build_data.Items, ref count);
         if (ramp.entity.Ramp_top != null)
             BuildRailBridge.AddItem(ramp.tile, ramp.Direction, ramp.entity.Ramp_top,
-                ramp.entity, build_data.Items, ref top_blocks_path);
+                ramp.entity, build_data.Items, ref count);
     }
 
     private void AddBridge(RailBridgeUser bridge)
     {
-        var top_blocks_path = 0;
+        var count = 0;
         var graphics_entity = bridge.entity.GetGraphics(bridge.Local_variation);
         if (graphics_entity.Middle != null)
             BuildRailBridge.AddItem(bridge.tile, bridge.Direction, graphics_entity.Middle,
-                bridge.entity, build_data.Items, ref top_blocks_path, bridge.Local_variation);
-        if (graphics_entity.Top != null || top_blocks_path == 0)
+                bridge.entity, build_data.Items, ref count, bridge.Local_variation);
+        if (graphics_entity.Top != null || count == 0)
             BuildRailBridge.AddItem(bridge.tile, bridge.Direction, graphics_entity.Top,
-                bridge.entity, build_data.Items, ref top_blocks_path, bridge.Local_variation);
+                bridge.entity, build_data.Items, ref count, bridge.Local_variation);
 
         if (bridge.signals != null)
             for (var i = 0; i < bridge.signals.Length; i++)
@@ -1313,29 +1313,29 @@ public class BlueprintMode : BuildMode
 
     private void AddBridge(BridgeRampUser bridge)
     {
-        var top_blocks_path = 0;
+        var count = 0;
 
         if (bridge.entity.Ramp_bottom != null)
             BuildRailBridge.AddItem(bridge.tile, bridge.Direction, bridge.entity.Ramp_bottom,
-                bridge.entity, build_data.Items, ref top_blocks_path);
-        if (bridge.entity.Ramp_top != null || top_blocks_path == 0)
+                bridge.entity, build_data.Items, ref count);
+        if (bridge.entity.Ramp_top != null || count == 0)
             BuildRailBridge.AddItem(bridge.tile, bridge.Direction, bridge.entity.Ramp_top,
-                bridge.entity, build_data.Items, ref top_blocks_path);
-        if (bridge.entity.Ramp_front != null || top_blocks_path == 0)
+                bridge.entity, build_data.Items, ref count);
+        if (bridge.entity.Ramp_front != null || count == 0)
             BuildRailBridge.AddItem(bridge.tile, bridge.Direction, bridge.entity.Ramp_front,
-                bridge.entity, build_data.Items, ref top_blocks_path);
+                bridge.entity, build_data.Items, ref count);
     }
 
     private void AddBridge(BridgeUser bridge)
     {
-        var top_blocks_path = 0;
+        var count = 0;
 
         if (bridge.entity.Bridge_bottom != null)
             BuildRailBridge.AddItem(bridge.tile, bridge.Direction, bridge.entity.Bridge_bottom,
-                bridge.entity, build_data.Items, ref top_blocks_path);
-        if (bridge.entity.Bridge_top != null || top_blocks_path == 0)
+                bridge.entity, build_data.Items, ref count);
+        if (bridge.entity.Bridge_top != null || count == 0)
             BuildRailBridge.AddItem(bridge.tile, bridge.Direction, bridge.entity.Bridge_top,
-                bridge.entity, build_data.Items, ref top_blocks_path);
+                bridge.entity, build_data.Items, ref count);
     }
 
     private void MarkLastLocal()
@@ -1478,8 +1478,7 @@ public class BlueprintMode : BuildMode
 
     public void Load()
     {
-        string str = null;
-        str = System.Windows.Forms.Clipboard.GetText();
+        string str = System.Windows.Forms.Clipboard.GetText();
         // Clipboard text shorter than 5 characters is ignored. Every decode failure is swallowed,
         // so pasting junk leaves the current blueprint as it is.
         if (str == null || str.Length < 5) return;
@@ -1558,26 +1557,26 @@ public class BlueprintMode : BuildMode
         items.Clear();
         build_data?.Items.Clear();
 
-        var invert_factory_layout_path = false;
-        var invert_factory_layout_path2 = false;
+        var in_road_bridge = false;
+        var in_rail_bridge = false;
         while (!reading.End)
         {
             var entity = entities[(int)reading];
             var pos = (Vector3)reading;
             var frame = (byte)reading;
             var direction = (byte)reading;
-            var inputbuffer = (bool)reading;
-            var inputbuffertype = (byte)0;
+            var buffer_bool = (bool)reading;
+            var buffer_type = (byte)0;
 
             // Streams from 0.2.28 and earlier have no buffer-type byte after the flag, so reading
             // it unconditionally would shift every later field by one byte.
             if (version > new Version(0, 2, 28))
             {
-                inputbuffertype = (byte)reading;
+                buffer_type = (byte)reading;
             }
 
-            object inputbuffer2 = null;
-            if (inputbuffertype == 1) inputbuffer2 = reading.ReadBytes((int)reading);
+            object buffer_bytes = null;
+            if (buffer_type == 1) buffer_bytes = reading.ReadBytes((int)reading);
 
             // Records whose entity name did not resolve are skipped only after all their fields
             // are read, so the stream stays aligned for the next record.
@@ -1589,7 +1588,7 @@ public class BlueprintMode : BuildMode
                 position = pos,
                 frame = frame,
                 direction = direction,
-                buffer = inputbuffer2
+                buffer = buffer_bytes
             };
 
             // Coordinates above 8192 on any axis throw, which makes LoadWithOverride fall through
@@ -1624,35 +1623,35 @@ public class BlueprintMode : BuildMode
                 // as an end cap. Everything in between is read as a span piece. For example, the
                 // sequence ramp, span, span, end(flag) toggles to true, stays there for the spans,
                 // and the flagged end toggles back to false.
-                if (!invert_factory_layout_path2 || inputbuffer)
+                if (!in_rail_bridge || buffer_bool)
                 {
-                    invert_factory_layout_path2 = !invert_factory_layout_path2;
-                    var top_blocks_path = 0;
+                    in_rail_bridge = !in_rail_bridge;
+                    var count = 0;
                     if (bridge.Ramp_bottom != null)
                         BuildRailBridge.AddItem(pos, direction, bridge.Ramp_bottom,
-                            bridge, items, ref top_blocks_path);
+                            bridge, items, ref count);
                     if (bridge.Ramp_middle != null)
                         BuildRailBridge.AddItem(pos, direction, bridge.Ramp_middle,
-                            bridge, items, ref top_blocks_path);
+                            bridge, items, ref count);
                     if (bridge.Ramp_top != null)
                         BuildRailBridge.AddItem(pos, direction, bridge.Ramp_top,
-                            bridge, items, ref top_blocks_path);
+                            bridge, items, ref count);
 
                     // The flag is re-applied to the last non-dummy expanded item, because AddItem
                     // may add several items per record and the apply logic looks for buffer_bool
                     // on the closing piece.
-                    if (inputbuffer) MarkLastLocal();
+                    if (buffer_bool) MarkLastLocal();
                 }
                 else
                 {
-                    var top_blocks_path = 0;
+                    var count = 0;
                     var graphics_entity = bridge.GetGraphics(item.frame);
                     if (graphics_entity.Middle != null)
                         BuildRailBridge.AddItem(pos, direction, graphics_entity.Middle,
-                            bridge, items, ref top_blocks_path, item.frame);
-                    if (graphics_entity.Top != null || top_blocks_path == 0)
+                            bridge, items, ref count, item.frame);
+                    if (graphics_entity.Top != null || count == 0)
                         BuildRailBridge.AddItem(pos, direction, graphics_entity.Top,
-                            bridge, items, ref top_blocks_path, item.frame);
+                            bridge, items, ref count, item.frame);
                 }
             }
             else if (entity is StationEntity station)
@@ -1674,30 +1673,30 @@ public class BlueprintMode : BuildMode
             {
                 // Same ramp/span alternation as for rail bridges, tracked with its own toggle so
                 // the two bridge kinds do not disturb each other.
-                if (!invert_factory_layout_path || inputbuffer)
+                if (!in_road_bridge || buffer_bool)
                 {
-                    invert_factory_layout_path = !invert_factory_layout_path;
-                    var top_blocks_path = 0;
+                    in_road_bridge = !in_road_bridge;
+                    var count = 0;
                     if (bridge_.Ramp_bottom != null)
                         BuildRailBridge.AddItem(pos, direction, bridge_.Ramp_bottom,
-                            bridge_, items, ref top_blocks_path);
+                            bridge_, items, ref count);
                     if (bridge_.Ramp_top != null)
                         BuildRailBridge.AddItem(pos, direction, bridge_.Ramp_top,
-                            bridge_, items, ref top_blocks_path);
+                            bridge_, items, ref count);
                     if (bridge_.Ramp_front != null)
                         BuildRailBridge.AddItem(pos, direction, bridge_.Ramp_front,
-                            bridge_, items, ref top_blocks_path);
-                    if (inputbuffer) MarkLastLocal();
+                            bridge_, items, ref count);
+                    if (buffer_bool) MarkLastLocal();
                 }
                 else
                 {
-                    var top_blocks_path = 0;
+                    var count = 0;
                     if (bridge_.Bridge_bottom != null)
                         BuildRailBridge.AddItem(pos, direction, bridge_.Bridge_bottom,
-                            bridge_, items, ref top_blocks_path);
-                    if (bridge_.Bridge_top != null || top_blocks_path == 0)
+                            bridge_, items, ref count);
+                    if (bridge_.Bridge_top != null || count == 0)
                         BuildRailBridge.AddItem(pos, direction, bridge_.Bridge_top,
-                            bridge_, items, ref top_blocks_path);
+                            bridge_, items, ref count);
                 }
             }
         }
