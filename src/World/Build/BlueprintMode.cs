@@ -428,7 +428,8 @@ public class BlueprintMode : BuildMode
 
         for (var i = 0; i < items.Count; i++)
         {
-            // Fix lines
+            // beginning numbers the real pieces of the current rail bridge from 1 (its start ramp)
+            // and drops to 0 at its end cap, so the spans are the pieces above 1.
             if (items[i].entity is RailBridgeEntity && !items[i].dummy)
             {
                 if (beginning > 0 && items[i].buffer_bool)
@@ -1599,7 +1600,7 @@ public class BlueprintMode : BuildMode
 
             if (item.entity is RailBridgeEntity && version < new Version(0, 4, 0))
             {
-                // Random bridge frame issue fix
+                // Rail bridge records from before 0.4.0 have their frame reset to 0.
                 item.frame = 0;
             }
 
