@@ -230,8 +230,8 @@ namespace Sweet_Transit.World
                 write += saves[i].unlocked;
             }
 
-            using (System.IO.FileStream swc1 = new System.IO.FileStream(Data.GetAppDataPath() + "d1.dat", System.IO.FileMode.Create))
-                write.Write(swc1);
+            using (System.IO.FileStream stream = new System.IO.FileStream(Data.GetAppDataPath() + "d1.dat", System.IO.FileMode.Create))
+                write.Write(stream);
         }
 
         /// <summary>
