@@ -154,32 +154,32 @@ public class BuildBridge : BuildMode
             {
                 if (k == 0)
                 {
-                    BridgeRampUser item = new BridgeRampUser(items[j], bridgeData);
-                    roadInfo.Add(item, false);
-                    bridgeData.ramp_start = item;
-                    items[j].tile.SetUser(item);
+                    BridgeRampUser rampStart = new BridgeRampUser(items[j], bridgeData);
+                    roadInfo.Add(rampStart, false);
+                    bridgeData.ramp_start = rampStart;
+                    items[j].tile.SetUser(rampStart);
                 }
                 else if (k == parts - 1)
                 {
-                    BridgeRampUser item2 = new BridgeRampUser(items[j], bridgeData);
-                    roadInfo.Add(item2, false);
-                    bridgeData.ramp_end = item2;
-                    items[j].tile.SetUser(item2);
+                    BridgeRampUser rampEnd = new BridgeRampUser(items[j], bridgeData);
+                    roadInfo.Add(rampEnd, false);
+                    bridgeData.ramp_end = rampEnd;
+                    items[j].tile.SetUser(rampEnd);
                 }
                 else
                 {
-                    BridgeUser item3 = new BridgeUser(items[j], bridgeData);
-                    bridgeData.bridges[k - 1] = item3;
-                    item3.bridge_id = k - 1;
+                    BridgeUser span = new BridgeUser(items[j], bridgeData);
+                    bridgeData.bridges[k - 1] = span;
+                    span.bridge_id = k - 1;
                     // A span over existing rails or road is added alongside them rather than
                     // replacing the tile's occupant.
                     if (items[j].tile.objects.Has_rails || items[j].tile.objects.Has_road)
                     {
-                        items[j].tile.AddUser(item3);
+                        items[j].tile.AddUser(span);
                     }
                     else
                     {
-                        items[j].tile.SetUser(item3);
+                        items[j].tile.SetUser(span);
                     }
                 }
                 BuildStructure.GenerateBuildParticles(items[j].tile);
@@ -206,10 +206,10 @@ public class BuildBridge : BuildMode
             roadInfo.GatherData();
             roadInfo.Populate();
             factoryUser.Settings.ConnectionsOnBuild();
-            GrowArray<IRoadUser> roadUsers2 = new GrowArray<IRoadUser>(8);
-            BuildRoad.AppendGraphicsUpdate(bridgeData.ramp_start.tile, roadUsers2);
-            BuildRoad.AppendGraphicsUpdate(bridgeData.ramp_end.tile, roadUsers2);
-            BuildRoad.RoadGraphicsUpdate(roadUsers2);
+            GrowArray<IRoadUser> roadUsers = new GrowArray<IRoadUser>(8);
+            BuildRoad.AppendGraphicsUpdate(bridgeData.ramp_start.tile, roadUsers);
+            BuildRoad.AppendGraphicsUpdate(bridgeData.ramp_end.tile, roadUsers);
+            BuildRoad.RoadGraphicsUpdate(roadUsers);
             bridgeData.GetVariationAndDirection();
         }
         else if (User is WarehouseUser)
@@ -221,10 +221,10 @@ public class BuildBridge : BuildMode
             roadInfo.GatherData();
             roadInfo.Populate();
             distributionCenterUser.ConnectionsOnBuild();
-            GrowArray<IRoadUser> roadUsers3 = new GrowArray<IRoadUser>(8);
-            BuildRoad.AppendGraphicsUpdate(bridgeData.ramp_start.tile, roadUsers3);
-            BuildRoad.AppendGraphicsUpdate(bridgeData.ramp_end.tile, roadUsers3);
-            BuildRoad.RoadGraphicsUpdate(roadUsers3);
+            GrowArray<IRoadUser> roadUsers = new GrowArray<IRoadUser>(8);
+            BuildRoad.AppendGraphicsUpdate(bridgeData.ramp_start.tile, roadUsers);
+            BuildRoad.AppendGraphicsUpdate(bridgeData.ramp_end.tile, roadUsers);
+            BuildRoad.RoadGraphicsUpdate(roadUsers);
             bridgeData.GetVariationAndDirection();
         }
         else if (User is StationUser stationUser)
