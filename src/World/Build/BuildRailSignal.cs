@@ -524,18 +524,18 @@ namespace Sweet_Transit.World.Build
         }
         private void UpdateDragPopulate(IRailsUser start, bool inverted, int distance)
         {
-            RailsConnection temp = inverted ? start.Connection_start : start.Connection_end;
+            RailsConnection connection = inverted ? start.Connection_start : start.Connection_end;
             SignalDirection last_direction = UpdatePlaceClosest(start, Main.mouse.mouse_world_left, false, true);
             int dist = 0;
             // Walks away from the start rail one connection at a time, and only while each joint
             // links to exactly one neighbour. At a junction the walk stops, so signals are never
             // spread past a split.
-            while (temp.Connections != null && temp.Connections[0].Connections.Length == 1)
+            while (connection.Connections != null && connection.Connections[0].Connections.Length == 1)
             {
-                temp = temp.Connections[0].GetOposite();
+                connection = connection.Connections[0].GetOposite();
                 // Reaching the start rail again means the track loops back on itself, so the walk
                 // stops instead of circling forever.
-                if (temp.Parent == start)
+                if (connection.Parent == start)
                 {
                     break;
                 }
@@ -547,27 +547,27 @@ namespace Sweet_Transit.World.Build
                 {
                     dist = 0;
                 }
-                if (!UpdateDragPopulateNextDirection(dist == 0, temp.Parent, temp.GetOposite().Connections[0].Parent, ref last_direction))
+                if (!UpdateDragPopulateNextDirection(dist == 0, connection.Parent, connection.GetOposite().Connections[0].Parent, ref last_direction))
                 {
                     break;
                 }
                 // Holding the precise-build key lets the drag run past existing signals. Without
                 // it the drag stops at a rail that is full, or that already has a signal facing
                 // the current direction.
-                if (temp.Parent.Signals > 0 && !Main.keys.BuildPrecise(KeyState.Hold))
+                if (connection.Parent.Signals > 0 && !Main.keys.BuildPrecise(KeyState.Hold))
                 {
-                    if (temp.Parent.Signals == 2)
+                    if (connection.Parent.Signals == 2)
                     {
                         break;
                     }
-                    GetPosition(temp.Parent, last_direction, out int signal_direction);
-                    if (temp.Parent.GetSignal(signal_direction) != null)
+                    GetPosition(connection.Parent, last_direction, out int signal_direction);
+                    if (connection.Parent.GetSignal(signal_direction) != null)
                     {
                         break;
                     }
                 }
                 // Stops where the track branches, after this rail has been handled.
-                if (temp.Connections_safe > 1)
+                if (connection.Connections_safe > 1)
                 {
                     break;
                 }
