@@ -371,7 +371,7 @@ namespace Sweet_Transit.World.Build
             // The comparers turn the loop bound into <= or >= depending on drag direction, so the
             // end tile is included either way.
             Func<int, float, bool> compare = compare_increasing;
-            Func<int, float, bool> compare2 = compare_increasing;
+            Func<int, float, bool> compare_z = compare_increasing;
 
             // The step is one footprint, so dragged structures are placed next to each other
             // without overlapping.
@@ -387,7 +387,7 @@ namespace Sweet_Transit.World.Build
             if (start.Z > end.Z)
             {
                 offset_z = -offset_z;
-                compare2 = compare_decreasing;
+                compare_z = compare_decreasing;
             }
 
             // The limit applies only to the shorter drag axis; the longer axis stays unlimited.
@@ -420,7 +420,7 @@ namespace Sweet_Transit.World.Build
             // Adding 0.5 before the int cast rounds the snapped start to the nearest whole tile.
             for (int x = (int)(start.X + 0.5f); compare(x, end.X); x += offset)
             {
-                for (int z = (int)(start.Z + 0.5f); compare2(z, end.Z); z += offset_z)
+                for (int z = (int)(start.Z + 0.5f); compare_z(z, end.Z); z += offset_z)
                 {
                     AddStructure(new Vector3(x, 0, z));
                 }
