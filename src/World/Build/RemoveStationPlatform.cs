@@ -83,19 +83,19 @@ public class RemoveStationPlatform : BuildMode
 
 		// Get selection area
 		build_data.draw_selection_rectangle = true;
-		Vector3 start2 = WorldChunkHandler.ClampToTile(Main.mouse.mouse_world_left);
-		int delta_x = (int)(last_position.X - start2.X);
+		Vector3 area_start = WorldChunkHandler.ClampToTile(Main.mouse.mouse_world_left);
+		int delta_x = (int)(last_position.X - area_start.X);
 		delta_x = delta_x < 0 ? -delta_x : delta_x;
-		int delta_z = (int)(last_position.Z - start2.Z);
+		int delta_z = (int)(last_position.Z - area_start.Z);
 		delta_z = delta_z < 0 ? -delta_z : delta_z;
-		start2.X = last_position.X < start2.X ? last_position.X : start2.X;
-		start2.Z = last_position.Z < start2.Z ? last_position.Z : start2.Z;
+		area_start.X = last_position.X < area_start.X ? last_position.X : area_start.X;
+		area_start.Z = last_position.Z < area_start.Z ? last_position.Z : area_start.Z;
 
 		// Here z runs along X and x along Z; for example, dragging from (2,5) to (4,6) visits 3 by
 		// 2 tiles starting at (2,5).
 		for (int z = 0; z <= delta_x; z++)
 			for (int x = 0; x <= delta_z; x++)
-				AddStation(new Vector3(start2.X + z, 0, start2.Z + x));
+				AddStation(new Vector3(area_start.X + z, 0, area_start.Z + x));
 	}
 	private void UpdatePan()
 	{
