@@ -149,12 +149,12 @@ namespace Sweet_Transit.World.Build
 
             for (int i = 0; i < build_data.Items.Count; i++)
             {
-                var temp = build_data.Items[i].tile.objects.Locked;
+                var locked = build_data.Items[i].tile.objects.Locked;
                 // A locked object counts only if its cost entity has the same runtime type as the
                 // item's entity; otherwise a road on the tile is used, and only in road mode.
-                if (temp != null && temp.Cost_entity.GetType() == build_data.Items[i].entity.GetType())
+                if (locked != null && locked.Cost_entity.GetType() == build_data.Items[i].entity.GetType())
                 {
-                    build_data.Items[i].world_user = temp;
+                    build_data.Items[i].world_user = locked;
                 }
                 else
                 {
