@@ -45,18 +45,18 @@ namespace Sweet_Transit.World
             {
                 for (int i = 0; i < rail.Connection_start.Connections.Length; i++)
                 {
-                    int steps2 = (int)(rail.Connection_start.Connections[i].Parent.Total_distance * 50 + 0.5f);
+                    int connected_steps = (int)(rail.Connection_start.Connections[i].Parent.Total_distance * 50 + 0.5f);
                     // Connected rails fade with distance from the shared connection point and
                     // disappear 2 units away.
-                    DrawRailsPath(camera, layer, Color.Green * 0.5f, rail.Connection_start.Connections[i].Parent, steps2, rail.Connection_start.Position);
+                    DrawRailsPath(camera, layer, Color.Green * 0.5f, rail.Connection_start.Connections[i].Parent, connected_steps, rail.Connection_start.Position);
                 }
             }
             if (rail.Connection_end.Connections != null)
             {
                 for (int i = 0; i < rail.Connection_end.Connections.Length; i++)
                 {
-                    int steps2 = (int)(rail.Connection_end.Connections[i].Parent.Total_distance * 50 + 0.5f);
-                    DrawRailsPath(camera, layer, Color.Blue * 0.5f, rail.Connection_end.Connections[i].Parent, steps2, rail.Connection_end.Position);
+                    int connected_steps = (int)(rail.Connection_end.Connections[i].Parent.Total_distance * 50 + 0.5f);
+                    DrawRailsPath(camera, layer, Color.Blue * 0.5f, rail.Connection_end.Connections[i].Parent, connected_steps, rail.Connection_end.Position);
                 }
             }
         }
