@@ -389,23 +389,23 @@ namespace Sweet_Transit.World.People
 
         public void SendHomeToRestByCity(byte city)
         {
-            int c2 = 0;
+            int staying = 0;
             for (int c = 0, i = 0; c < Count; i++)
             {
                 if (!items[i].Valid) continue;
                 c++;
 
-                // Only those below 210 are sent home; c2 counts the links that stay, and becomes
-                // the new Count.
+                // Only those below 210 are sent home; staying counts the links that stay, and
+                // becomes the new Count.
                 if (items[i].City_id == city && items[i].Rest < PeopleTransferFactory.Provide_rest)
                 {
                     items[i].SendBackHome();
                     if (i < last) last = i;
                     continue;
                 }
-                c2++;
+                staying++;
             }
-            Count = c2;
+            Count = staying;
         }
 
         public void SendBackHome()
