@@ -105,8 +105,8 @@ public class WalkerSystem
             float catch_factor = Main.World.time.Frame_speed > 4 ? 2 : 1;
 
             //reaching
-            int c2 = count;
-            for(int i = 0, c = 0; i < transforms.Length && c < c2; i++)
+            int start_count = count;
+            for(int i = 0, c = 0; i < transforms.Length && c < start_count; i++)
             {
                 if(!transforms[i].valid)
                     continue;
