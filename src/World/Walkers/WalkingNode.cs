@@ -115,8 +115,8 @@ public class WalkingNode
     public Vector3 GetRandomPositionFrom(Vector3 position)
     {
         Vector3 dir = Position - position;
-        const float forward = 0.7f;
-        const float forward2 = 0.7f;
+        const float forward_x = 0.7f;
+        const float forward_z = 0.7f;
 
         // No random offset when the point is the node itself or on another height.
         if(dir == Vector3.Zero || Position.Y != position.Y)
@@ -134,7 +134,7 @@ public class WalkingNode
         // to the node; otherwise the node centre is used.
         if(x > z)
         {
-            if(z < Radius * forward)
+            if(z < Radius * forward_x)
             {
                 position.X = Position.X;
                 position.Y = Position.Y;
@@ -144,7 +144,7 @@ public class WalkingNode
         }
         else
         {
-            if(x < Radius * forward2)
+            if(x < Radius * forward_z)
             {
                 position.Y = Position.Y;
                 position.Z = Position.Z;
