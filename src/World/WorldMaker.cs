@@ -806,11 +806,11 @@ namespace Sweet_Transit.World
 
         private static void RunOnCreateTasks(GameWorld world)
         {
-            for (int i1 = 0; i1 < world.chunks.Length; i1++)
+            for (int chunk_id = 0; chunk_id < world.chunks.Length; chunk_id++)
             {
-                for (int i = 0; i < world.chunks[i1].users.Length; i++)
+                for (int i = 0; i < world.chunks[chunk_id].users.Length; i++)
                 {
-                    TileUser _user = world.chunks[i1].users[i];
+                    TileUser _user = world.chunks[chunk_id].users[i];
                     _user.objects.OnCreate();
                     _user.dynamic_objects.OnCreate(_user);
                 }
