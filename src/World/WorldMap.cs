@@ -304,19 +304,19 @@ namespace Sweet_Transit.World
         {
             // Expands a chunk_size * 2 square buffer into a chunk_size * 4 square destination by
             // copying each pixel into a 2x2 block.
-            int size = Chunk.chunk_size * 2, size2 = size * 2;
+            int size = Chunk.chunk_size * 2, destination_size = size * 2;
 
             for (int y = 0; y < size; y++)
             {
                 for (int x = 0; x < size; x++)
                 {
-                    int i1 = x + y * size;
+                    int buffer_index = x + y * size;
 
-                    int i2 = x * 2 + y * 2 * size2;
-                    destination[i2] = buffer[i1];
-                    destination[i2 + 1] = buffer[i1];
-                    destination[i2 + size2] = buffer[i1];
-                    destination[i2 + size2 + 1] = buffer[i1];
+                    int destination_index = x * 2 + y * 2 * destination_size;
+                    destination[destination_index] = buffer[buffer_index];
+                    destination[destination_index + 1] = buffer[buffer_index];
+                    destination[destination_index + destination_size] = buffer[buffer_index];
+                    destination[destination_index + destination_size + 1] = buffer[buffer_index];
                 }
             }
         }
