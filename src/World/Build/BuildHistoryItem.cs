@@ -342,39 +342,39 @@ namespace Sweet_Transit.World.Build
 							{
 								if (items[i].tile.objects[j].Cost_entity == items[i].entity)
 								{
-									WorldUser local = items[i].tile.objects[j];
+									WorldUser tile_object = items[i].tile.objects[j];
 
-									if (local is IRailsUser rails && rails.Variation == items[i].frame && rails.Direction == items[i].direction)
+									if (tile_object is IRailsUser rails && rails.Variation == items[i].frame && rails.Direction == items[i].direction)
 									{
 										items[i].world_user = rails.User;
 										break;
 									}
-									else if (local is RailBridgeUser rails_bridge && rails_bridge.Local_variation == items[i].frame && rails_bridge.Direction == items[i].direction)
+									else if (tile_object is RailBridgeUser rails_bridge && rails_bridge.Local_variation == items[i].frame && rails_bridge.Direction == items[i].direction)
 									{
 										items[i].world_user = rails_bridge;
 										break;
 									}
-									else if (local is BridgeUser bridge && bridge.Direction == items[i].direction)
+									else if (tile_object is BridgeUser bridge && bridge.Direction == items[i].direction)
 									{
 										items[i].world_user = bridge;
 										break;
 									}
-									else if (local is RoadUser road)
+									else if (tile_object is RoadUser road)
 									{
 										items[i].world_user = road;
 										break;
 									}
-									else if (local is TreeUser tree && tree.variation == items[i].frame && tree.direction == items[i].direction && tree.position == items[i].position)
+									else if (tile_object is TreeUser tree && tree.variation == items[i].frame && tree.direction == items[i].direction && tree.position == items[i].position)
 									{
 										items[i].world_user = tree;
 										break;
 									}
-									else if (local is DecoUser deco && deco.variation == items[i].frame && deco.direction == items[i].direction && deco.position == items[i].position)
+									else if (tile_object is DecoUser deco && deco.variation == items[i].frame && deco.direction == items[i].direction && deco.position == items[i].position)
 									{
 										items[i].world_user = deco;
 										break;
 									}
-									else if (local is ManMadeDecorUser man)
+									else if (tile_object is ManMadeDecorUser man)
 									{
 										items[i].world_user = man;
 										break;
