@@ -401,7 +401,7 @@ namespace Sweet_Transit.World
 		{
 			Monitor.Enter(merge_thread_references[layer]);
 
-			GrowArray<int> flag = new GrowArray<int>(8);
+			GrowArray<int> bridge_ranges = new GrowArray<int>(8);
 			for (int i = 0; i < thread_layers.Length; i++)
 			{
 				if (layer == 23 || layer == 8)
@@ -416,14 +416,14 @@ namespace Sweet_Transit.World
 					// one pair (0, 9), not two.
 					if (thread_layers[i].has_bridge)
 					{
-						if (flag.Count == 0 || flag.Last < previous_count)
+						if (bridge_ranges.Count == 0 || bridge_ranges.Last < previous_count)
 						{
-							flag.Add(previous_count);
-							flag.Add(final_layer.layers[layer].Count);
+							bridge_ranges.Add(previous_count);
+							bridge_ranges.Add(final_layer.layers[layer].Count);
 						}
 						else
 						{
-							flag[flag.Count - 1] = final_layer.layers[layer].Count;
+							bridge_ranges[bridge_ranges.Count - 1] = final_layer.layers[layer].Count;
 						}
 					}
 				}
@@ -433,12 +433,12 @@ namespace Sweet_Transit.World
 				}
 			}
 
-			if (flag.Count > 0)
+			if (bridge_ranges.Count > 0)
 			{
 				if (layer == 23 || layer == 8)
 				{
 					// Only the recorded bridge ranges are re-sorted, using the camera zoom.
-					DrawFlagSorter.Sort(final_layer.layers[layer], camera.Zoom, flag);
+					DrawFlagSorter.Sort(final_layer.layers[layer], camera.Zoom, bridge_ranges);
 				}
 			}
 
