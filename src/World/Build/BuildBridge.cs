@@ -285,10 +285,10 @@ public class BuildBridge : BuildMode
 
     void UpdateDrag()
     {
-        Vector3 vector = WorldChunkHandler.ClampToTile(Main.mouse.mouse_world_left);
+        Vector3 start = WorldChunkHandler.ClampToTile(Main.mouse.mouse_world_left);
         // While the cursor is still on the start tile there is nothing to drag yet, so only the
         // tip and helper are shown.
-        if (vector == this.last_position)
+        if (start == this.last_position)
         {
             build_data.build_cost_ui.SetDescription(Main.data.Localization.GetBuildMode("tip_drag_to_build"));
             BuildRailBridge.AddHelperAnyDirection(build_data, this.last_position);
@@ -297,8 +297,8 @@ public class BuildBridge : BuildMode
         Vector3 last_position = this.last_position;
         // GetDirection writes the dragged tile count into parts, and it is then clamped to the
         // entity's length range, so a short drag still yields Min_length parts.
-        BuildRailBridge.Direction direction = BuildRailBridge.GetDirection(vector, ref last_position, out parts);
-        TileUser tileUser = WorldChunkHandler.GetUser(vector);
+        BuildRailBridge.Direction direction = BuildRailBridge.GetDirection(start, ref last_position, out parts);
+        TileUser tileUser = WorldChunkHandler.GetUser(start);
         parts = Math.Clamp(parts, entity.Min_length, Max_length);
         for (int i = 0; i < parts; i++)
         {
@@ -338,7 +338,7 @@ public class BuildBridge : BuildMode
         // The forward helper is shown only while the bridge could still be longer.
         if (parts < Max_length)
         {
-            BuildRailBridge.AddHelperForward(build_data, vector, tileUser);
+            BuildRailBridge.AddHelperForward(build_data, start, tileUser);
         }
         // One failed tile marks every item invalid, so the preview shows the whole bridge as
         // unbuildable and no cost or removals are listed.
@@ -350,7 +350,7 @@ public class BuildBridge : BuildMode
             }
             return;
         }
-        BuildRailBridge.AddRemoveObjects(BuildRailBridge.GetCenter(vector, parts, direction), parts, direction, build_data);
+        BuildRailBridge.AddRemoveObjects(BuildRailBridge.GetCenter(start, parts, direction), parts, direction, build_data);
         build_data.build_cost_ui.AddItem(entity.Translated_name, parts);
         build_data.build_cost_ui.AddRemoveItems(build_data.Remove_items);
     }
