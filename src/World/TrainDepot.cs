@@ -81,11 +81,11 @@ namespace Sweet_Transit.World
             lock(Main.World.threshold.Train_depots)
                 Main.World.threshold.Train_depots[Front.Entity.Threshold_id].Built--;
             
-            TrainDepotUser[] array = users;
+            TrainDepotUser[] old_users = users;
             users = null;
 
-            for (int i = 0; i < array.Length; i++)
-                array[i].Destroy();
+            for (int i = 0; i < old_users.Length; i++)
+                old_users[i].Destroy();
             
             for (int i = 0; i < queue.Count; i++)
                 queue[i].Refund(-1);
