@@ -69,13 +69,13 @@ internal class BasicsTrainsTutorial : LinearTutorialBase
 			// train.
 			Main.World.camera.look_at_position = new Vector3(78f, 0f, 84f);
 			Main.World.camera.Zoom = 1f;
-			Vector2 value = new Vector2(Main.graphics.PreferredBackBufferWidth / 2f + 200f * Main.ui_gui.Zoom, Main.graphics.PreferredBackBufferHeight / 2f);
+			Vector2 box_position = new Vector2(Main.graphics.PreferredBackBufferWidth / 2f + 200f * Main.ui_gui.Zoom, Main.graphics.PreferredBackBufferHeight / 2f);
 			system.train_a = SpawnATrain(system.Curation, "train_wood");
 			system.train_a.name = Main.data.Localization.GetTutorial("train_name");
 			tooltip = new TutorialBoxUI(delegate
 			{
 				system.step = (BasicsTutorialSystem.Steps)((int)system.step + 1);
-			}, 200, value);
+			}, 200, box_position);
 		}
 		else
 		{
