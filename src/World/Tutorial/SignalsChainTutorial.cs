@@ -263,8 +263,8 @@ namespace Sweet_Transit.World.Tutorial
             }
             // Progress uses the smaller distance of trains 0 and 2. For example, with 12 and 24
             // units it shows 12 / 30 = 40%.
-            float value = (Main.World.trains[0].Navigation.Distance_traveled < Main.World.trains[2].Navigation.Distance_traveled) ? Main.World.trains[0].Navigation.Distance_traveled : Main.World.trains[2].Navigation.Distance_traveled;
-            return Main.data.Localization.GetTutorial("signals_t_chain_test_task").Replace("{percent}", StrConversions.PercentClamped(value / 30f));
+            float distance = (Main.World.trains[0].Navigation.Distance_traveled < Main.World.trains[2].Navigation.Distance_traveled) ? Main.World.trains[0].Navigation.Distance_traveled : Main.World.trains[2].Navigation.Distance_traveled;
+            return Main.data.Localization.GetTutorial("signals_t_chain_test_task").Replace("{percent}", StrConversions.PercentClamped(distance / 30f));
         }
 
         private void TryRestartChainTest()
@@ -367,8 +367,8 @@ namespace Sweet_Transit.World.Tutorial
             }
             // Progress is shown for trains 1 and 2 only, using whichever is shorter. For example,
             // 10 and 30 units give 10 / 40 = 25%.
-            float value = (Main.World.trains[1].Navigation.Distance_traveled < Main.World.trains[2].Navigation.Distance_traveled) ? Main.World.trains[1].Navigation.Distance_traveled : Main.World.trains[2].Navigation.Distance_traveled;
-            return Main.data.Localization.GetTutorial("signals_t_station_task").Replace("{percent}", StrConversions.PercentClamped(value / 40f));
+            float distance = (Main.World.trains[1].Navigation.Distance_traveled < Main.World.trains[2].Navigation.Distance_traveled) ? Main.World.trains[1].Navigation.Distance_traveled : Main.World.trains[2].Navigation.Distance_traveled;
+            return Main.data.Localization.GetTutorial("signals_t_station_task").Replace("{percent}", StrConversions.PercentClamped(distance / 40f));
         }
 
         private void TryRestartStation()

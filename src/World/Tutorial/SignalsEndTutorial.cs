@@ -186,24 +186,24 @@ namespace Sweet_Transit.World.Tutorial
             }
             // Each of trains 1 and 2 adds at most 30 units, so the total is divided by 60. For
             // example, 30 and 15 give 45 / 60 = 75%. Train 0 is not counted.
-            float value = 0;
+            float distance = 0;
             if (Main.World.trains[1].Navigation.Distance_traveled >= 30)
             {
-                value += 30;
+                distance += 30;
             }
             else
             {
-                value += Main.World.trains[1].Navigation.Distance_traveled;
+                distance += Main.World.trains[1].Navigation.Distance_traveled;
             }
             if (Main.World.trains[2].Navigation.Distance_traveled >= 30)
             {
-                value += 30;
+                distance += 30;
             }
             else
             {
-                value += Main.World.trains[2].Navigation.Distance_traveled;
+                distance += Main.World.trains[2].Navigation.Distance_traveled;
             }
-            return Main.data.Localization.GetTutorial("signals_t_test_task").Replace("{percent}", StrConversions.PercentClamped(value / 60f));
+            return Main.data.Localization.GetTutorial("signals_t_test_task").Replace("{percent}", StrConversions.PercentClamped(distance / 60f));
         }
 
         private void TryRestartObjChain()
@@ -316,7 +316,7 @@ namespace Sweet_Transit.World.Tutorial
             {
                 return null;
             }
-            float value = 0;
+            float distance = 0;
             // Each train's share is capped at 30 units, and the total is divided by 30 per
             // existing train. For example, 30, 30, 15, 0 and 0 give 75 / 150 = 50%. With no trains
             // the division is 0/0.
@@ -324,15 +324,15 @@ namespace Sweet_Transit.World.Tutorial
             {
                 if (Main.World.trains[i].Navigation.Distance_traveled >= 30)
                 {
-                    value += 30;
+                    distance += 30;
                 }
                 else
                 {
-                    value += Main.World.trains[i].Navigation.Distance_traveled;
+                    distance += Main.World.trains[i].Navigation.Distance_traveled;
                 }
             }
 
-            return Main.data.Localization.GetTutorial("signals_t_test_task").Replace("{percent}", StrConversions.PercentClamped(value / (30 * Main.World.trains.count)));
+            return Main.data.Localization.GetTutorial("signals_t_test_task").Replace("{percent}", StrConversions.PercentClamped(distance / (30 * Main.World.trains.count)));
         }
 
         private void TryRestartObjMix()

@@ -305,16 +305,16 @@ namespace Sweet_Transit.World.Tutorial
 
             // Progress follows the slower of trains 1 and 2, though train 0 also counts toward
             // completion.
-            var b = Main.World.trains[1].Navigation.Distance_traveled < Main.World.trains[2].Navigation.Distance_traveled ?
+            var distance = Main.World.trains[1].Navigation.Distance_traveled < Main.World.trains[2].Navigation.Distance_traveled ?
                 Main.World.trains[1].Navigation.Distance_traveled : Main.World.trains[2].Navigation.Distance_traveled;
             var text = Main.data.Localization.GetTutorial("signals_t_circle_task");
-            if (b < 2f)
+            if (distance < 2f)
             {
                 return text.Replace("{percent}", "");
             }
 
-            // (b - 2) / 38 covers 2 to 40 units; for example, b 21 gives 50%.
-            return text.Replace("{percent}", StrConversions.PercentClamped((b - 2) / 38f));
+            // (distance - 2) / 38 covers 2 to 40 units; for example, distance 21 gives 50%.
+            return text.Replace("{percent}", StrConversions.PercentClamped((distance - 2) / 38f));
         }
 
         private void GetTwoWay()
