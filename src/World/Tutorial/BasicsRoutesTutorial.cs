@@ -124,7 +124,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 			tooltip.SetTasks(new TutorialTask(Main.data.Localization.GetTutorial("route_new_task"), NewCompleted));
 		}
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
-		UIFocus.TryShow((UITag)4);
+		UIFocus.TryShow(UITag.RouteNew);
 	}
 
 	private bool NewCompleted()
@@ -191,7 +191,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 			tooltip.SetTasks(new TutorialTask(GetNameText, () => NameCompleted(_original)));
 		}
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
-		UIFocus.TryShow((UITag)5);
+		UIFocus.TryShow(UITag.RouteName);
 	}
 
 	private string GetNameText()
@@ -249,7 +249,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 			tooltip.SetTasks(new TutorialTask(() => GetDestinationsText(_station_a), () => DestinationsCompleted(_station_a)), new TutorialTask(() => GetDestinationsText(_station_b), () => DestinationsCompleted(_station_b)));
 		}
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
-		UIFocus.TryShow((UITag)6);
+		UIFocus.TryShow(UITag.RouteAddDestination);
 		// This marker tells DestinationsCompleted to close the highlight once, the first time a
 		// station is found on the route.
 		focus_shown = 69;
@@ -313,7 +313,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 			tooltip.SetTasks(new TutorialTask(GetActionsText, ActionsCompleted));
 		}
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
-		UIFocus.TryShow((UITag)7);
+		UIFocus.TryShow(UITag.RouteAction);
 		// focus_shown is reset here to track which route node's action control is highlighted, 0 or
 		// 1.
 		focus_shown = 0;
@@ -358,7 +358,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 			// re-triggered every frame.
 			if (focus_shown != 0)
 			{
-				UIFocus.TryShow((UITag)7);
+				UIFocus.TryShow(UITag.RouteAction);
 				focus_shown = 0;
 			}
 			return false;
@@ -367,7 +367,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		{
 			if (focus_shown != 1)
 			{
-				UIFocus.TryShow((UITag)7, 1);
+				UIFocus.TryShow(UITag.RouteAction, 1);
 				focus_shown = 1;
 			}
 			return false;
@@ -394,7 +394,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 			tooltip.SetTasks(new TutorialTask(GetConditionsText, ConditionsCompleted));
 		}
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
-		UIFocus.TryShow((UITag)8);
+		UIFocus.TryShow(UITag.RouteAddCondition);
 		focus_shown = 0;
 	}
 
@@ -428,7 +428,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		{
 			if (focus_shown != 0)
 			{
-				UIFocus.TryShow((UITag)8);
+				UIFocus.TryShow(UITag.RouteAddCondition);
 				focus_shown = 0;
 			}
 			return false;
@@ -437,7 +437,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		{
 			if (focus_shown != 1)
 			{
-				UIFocus.TryShow((UITag)8, 1);
+				UIFocus.TryShow(UITag.RouteAddCondition, 1);
 				focus_shown = 1;
 			}
 			return false;
@@ -481,7 +481,7 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 		{
 			tooltip.AttachArrow(system.train_b);
 			tooltip.SetTasks(new TutorialTask(Main.data.Localization.GetTutorial("route_assign_task"), () => AssignCompleted()));
-			UIFocus.TryShow((UITag)3);
+			UIFocus.TryShow(UITag.TrainRoute);
 		}
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
 	}

@@ -128,7 +128,7 @@ internal class BasicsTrainsTutorial : LinearTutorialBase
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
 		if (system.train_a != null && Main.World.selected.User_parent == system.train_a)
 		{
-			UIFocus.TryShow((UITag)1);
+			UIFocus.TryShow(UITag.SelectionName);
 			Main.ui_tooltip.MoveToTop(tooltip.Main_control);
 			// Once the rename is done, the highlight switches from the name field to the colour
 			// control. The handler clears itself so this happens only once.
@@ -137,7 +137,7 @@ internal class BasicsTrainsTutorial : LinearTutorialBase
 				if (InfoCompletedA())
 				{
 					tooltip.Main_control.OnUpdate.Clear();
-					UIFocus.TryShow((UITag)2);
+					UIFocus.TryShow(UITag.TrainColor);
 					Main.ui_tooltip.MoveToTop(tooltip.Main_control);
 				}
 			};
@@ -211,7 +211,7 @@ internal class BasicsTrainsTutorial : LinearTutorialBase
 		tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
 		if (system.train_a != null && Main.World.selected.User_parent == system.train_a)
 		{
-			UIFocus.TryShow((UITag)3);
+			UIFocus.TryShow(UITag.TrainRoute);
 		}
 	}
 
