@@ -32,9 +32,9 @@ internal class BasicsRoutesTutorial : LinearTutorialBase
 
 	public override bool Finished()
 	{
-		// Steps 12 through 18 belong to this lesson, so it can only finish once the step leaves
-		// that range and the tooltip has been cleared.
-		if ((int)system.step > 18 || (int)system.step < 12)
+		// Steps RouteUI through RouteAssign belong to this lesson, so it can only finish once the
+		// step leaves that range and the tooltip has been cleared.
+		if (system.step > BasicsTutorialSystem.Steps.RouteAssign || system.step < BasicsTutorialSystem.Steps.RouteUI)
 		{
 			return tooltip == null;
 		}

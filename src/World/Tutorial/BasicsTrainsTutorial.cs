@@ -24,9 +24,9 @@ internal class BasicsTrainsTutorial : LinearTutorialBase
 
 	public override bool Finished()
 	{
-		// Steps 8 through 11 belong to this lesson. Outside them, it counts as finished once the
-		// tooltip is gone.
-		if ((int)system.step > 11 || (int)system.step < 8)
+		// Steps TrainsIntro through TrainsFollow belong to this lesson. Outside them, it counts as
+		// finished once the tooltip is gone.
+		if (system.step > BasicsTutorialSystem.Steps.TrainsFollow || system.step < BasicsTutorialSystem.Steps.TrainsIntro)
 		{
 			return tooltip == null;
 		}

@@ -28,9 +28,9 @@ namespace Sweet_Transit.World.Tutorial
 		}
 
 		/// <summary>
-		/// Past Test, which is value 3, every step is done.
+		/// Past Test, every step is done.
 		/// </summary>
-		public override bool Finished() => tooltip == null && (int)step > 3;
+		public override bool Finished() => tooltip == null && step > Step.Test;
 
 		protected override void GetNextTask()
 		{
