@@ -40,9 +40,9 @@ namespace Sweet_Transit.World
         private void UpdateSize()
         {
             // Grows by one block of 64. For example, length 64 gives 128.
-            var b = new Action<SpriteBatch, Vector2, int>[(length + 64) & ~63];
-            array.CopyTo(b, 0);
-            array = b;
+            var grown = new Action<SpriteBatch, Vector2, int>[(length + 64) & ~63];
+            array.CopyTo(grown, 0);
+            array = grown;
         }
 
         public Action<SpriteBatch, Vector2, int> this[int i]
