@@ -177,14 +177,14 @@ class VillageResidencesTutorial : LinearTutorialBase
     {
         if (Main.World.selected.User is not ResidentialBuildingUser) return false;
 
-        var s = GetResidentialServiceContext();
+        var services = GetResidentialServiceContext();
 
         // Completes only when the cursor has rested at least 0.2 seconds on one of the controls in
         // the residence service panel.
-        if (s != null && Main.ui.Mouse.Still_time >= 0.2f)
-            for (int i = 0; i < s.Count; i++)
+        if (services != null && Main.ui.Mouse.Still_time >= 0.2f)
+            for (int i = 0; i < services.Count; i++)
             {
-                if (s[i] == Main.ui.Mouse.Control) return true;
+                if (services[i] == Main.ui.Mouse.Control) return true;
             }
 
         return false;
