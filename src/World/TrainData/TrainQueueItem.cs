@@ -214,11 +214,11 @@ namespace Sweet_Transit.World.TrainData {
             }
             direction = (Train.Direction)(byte)stream;
             name = (string)stream;
-            int r = stream;
-            if(r >= 0) {
+            int route_id = stream;
+            if(route_id >= 0) {
                 // The route must already be in Main.World.routes under this id, so routes have to
                 // be loaded before queue items.
-                route = Main.World.routes[r];
+                route = Main.World.routes[route_id];
             }
             wagons = new WagonList(header, stream);
             if(header.version > new Version(0, 1, 66) && header.version < new Version(0, 2, 11)) {
