@@ -66,8 +66,8 @@ namespace Sweet_Transit.World.TrainData
             for (int i = 0; i < start.Length; i++)
             {
                 next = new Node();
-                // The open set pops its last element, which is taken here to be the lowest total
-                // cost in A* order.
+                // The open set is a SortedNodeHash, whose PopLast takes the node with the lowest
+                // total cost, in A* order.
                 next.end_cost = Node.GetEndCost(start[i].Position, end.User.position);
                 next.connection = start[i];
                 open.Add(next);
