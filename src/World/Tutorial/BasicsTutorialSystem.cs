@@ -101,8 +101,8 @@ namespace Sweet_Transit.World.Tutorial
 		#region Save_Loading
 		public override void GetData(SavingHeader header, SavingStream stream)
 		{
-			// Leading count of the values that follow, presumably a data version; SetData does not
-			// read it back.
+			// Tutorial type code 3: GameWorldData reads it to create this system, then calls
+			// SetData, which starts at step.
 			stream += 3;
 			stream += (int)step;
 			stream += (int)last_finished_step;
