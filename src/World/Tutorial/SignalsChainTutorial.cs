@@ -232,8 +232,8 @@ namespace Sweet_Transit.World.Tutorial
             }
 
             tooltip.AddSkipButton(Main.data.Localization.GetTutorial("restart"), system.RestartTask); // restart
-            // The IfInvalid variant is used for task steps; the buttons presumably stay hidden
-            // until the task reports completion.
+            // The IfInvalid variant is used for task steps: while the task is unfinished only a
+            // back button shows, and next and back replace it when the task completes.
             tooltip.AddNextBackButtonsIfInvalid(system.GoBack);
         }
 

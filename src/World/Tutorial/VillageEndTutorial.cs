@@ -142,8 +142,8 @@ namespace Sweet_Transit.World.Tutorial
             var city = Main.World.cities.GetFirst();
             if (Main.World.selected.User_parent != city) Main.World.selected.SelectAndTrack(city);
 
-            // Unlocks the market building and the market service, then invalidates the city's
-            // roads, presumably so service coverage is recomputed with the new unlocks.
+            // Unlocks the market building and the market service, then InvalidateRoads marks the
+            // road of each of the city's commercial buildings for a new check.
             if (system.last_finished_step < system.step)
             {
                 int t_id = Main.data.ServiceBuildings["market"].Threshold_id;
