@@ -80,7 +80,7 @@ namespace Sweet_Transit.World.TrainData
         /// before truncating pulls values just below a whole number up to it.
         /// </summary>
         public int Speed_in_kmh => (int)((Speed / 0.0018055555f) + 0.2f);
-        public float Distance_traveled_in_km => Distance_traveled * 0.0065f;
+        public float Distance_traveled_in_km => Distance_traveled * Entity.WagonEntity.Tile_distance_to_km;
 
         public bool Last_success
         {
