@@ -159,14 +159,11 @@ namespace Sweet_Transit.GameData
             shader_clouds.Reload();
             shader_water.Reload();
 
-            // Build mode shows the world through the grayscale shader, so it is reapplied after a
-            // reload in place of the default.
+            // The reloaded default shaders are set on every layer; build mode, which shows the
+            // world through the grayscale shader, then puts that back over them.
+            ForceSetDefaultShaders(Main.batch_system);
             if (Main.World != null && Main.World.Build_mode)
-            {
-                ForceSetDefaultShaders(Main.batch_system);
                 SetBuildModeShaders(Main.batch_system);
-            }
-            else ForceSetDefaultShaders(Main.batch_system);
 
             Main.ui.SetMultiTextureShader(shader_multiply);
             DrawBatchSystem<VertexPositionColorTexture, DrawTexture>.SetUp(shader_default, Main.graphics.GraphicsDevice);
