@@ -249,7 +249,7 @@ namespace Sweet_Transit.World
         /// </summary>
         public void Destroy() 
         {
-            ThresholdEntity entity = ((CityHallEntity)City.entity).Threshold.Entity != null ? ((CityHallEntity)City.entity).Threshold.Entity : Main.data.Thresholds[0];
+            ThresholdEntity entity = ((CityHallEntity)City.entity).Threshold.Entity ?? Main.data.Thresholds[0];
 
             Main.World.wealth.RemoveCap(entity.Start.Wealth_capacity);
 
