@@ -146,7 +146,7 @@ namespace Sweet_Transit.UIPresets
             _button.snaps_to_pixel = true;
 
             // fit_width is optional; zero or less leaves the label's zoom alone. The zoom at this
-            // point is the base for every animation below.
+            // point is the base for every zoom animation below.
             if (fit_width > 0)
                 _label.ZoomFitMaxWidth(fit_width);
             float zoom = _label.Zoom_local;
@@ -163,10 +163,8 @@ namespace Sweet_Transit.UIPresets
             };
             _button.OnMouseLeave += () => _label.SetAnimation(AnimationPresets.Zoom(zoom));
             _button.OnMouseRelease += () => _label.SetAnimation(AnimationPresets.Zoom(zoom * 1.1f));
-            // The enabled and disabled opacities are derived from the label zoom, so the fade
-            // scales with fit_width.
-            _button.OnEnabled += () => _button.SetAnimation(AnimationPresets.Opacity(zoom * 1.1f));
-            _button.OnDisabled += () => _button.SetAnimation(AnimationPresets.Opacity(zoom * 0.6f));
+            _button.OnEnabled += () => _button.SetAnimation(AnimationPresets.Opacity(1));
+            _button.OnDisabled += () => _button.SetAnimation(AnimationPresets.Opacity(0.5f));
             return _button;
         }
 
@@ -195,7 +193,7 @@ namespace Sweet_Transit.UIPresets
             };
             _button.OnMouseLeave += () => _label.SetAnimation(AnimationPresets.Zoom(17 / 18f));
             _button.OnMouseRelease += () => _label.SetAnimation(AnimationPresets.Zoom(19 / 18f));
-            _button.OnEnabled += () => _button.SetAnimation(AnimationPresets.Opacity(17 / 18f));
+            _button.OnEnabled += () => _button.SetAnimation(AnimationPresets.Opacity(1));
             _button.OnDisabled += () => _button.SetAnimation(AnimationPresets.Opacity(0.5f));
             return _button;
         }

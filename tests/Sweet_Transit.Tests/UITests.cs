@@ -57,6 +57,20 @@ namespace Sweet_Transit.Tests {
             Assert.Contains(wagon.Mass_cargo.GetMass(), Texts(tooltip.Main_control));
         }
 
+        // Engraving buttons turned off and on again, as the settings' Apply and the train upgrade's Confirm
+        // (EngravingBig) are, fade to half and back to full.
+        [Fact]
+        public void An_engraving_button_fades_to_half_when_disabled_and_back_to_full_when_enabled() {
+            foreach(Button button in new[] { ButtonPresets.Engraving(ContentRectangle.Stretched, "Apply"), ButtonPresets.EngravingBig(ContentRectangle.Stretched, "Confirm") }) {
+                button.Enabled = false;
+                button.Update(1);
+                Assert.Equal(0.5f, button.Opacity, 3);
+                button.Enabled = true;
+                button.Update(1);
+                Assert.Equal(1f, button.Opacity, 3);
+            }
+        }
+
         // A route stop's stack gets its conditions, action row and header in that order (RouteDestinationUI's
         // constructor) and is set Vertical: the header with the stop's name reads on top.
         [Fact]
