@@ -1,3 +1,6 @@
+using STVisual.DefReader;
+using STVisual.Utility;
+using Sweet_Transit.Entity.AdvancedTerrain;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
 using Xunit;
@@ -29,6 +32,22 @@ namespace Sweet_Transit.Tests {
             // The same seed gives the same map; another seed another one.
             Assert.Equal(terrain, Terrain(WorldDriver.NewWorld(1234, 4)));
             Assert.NotEqual(terrain, Terrain(WorldDriver.NewWorld(4321, 4)));
+        }
+
+        [Fact]
+        public void A_multiply_merge_multiplies_the_target_by_the_source() {
+            var settings = new GenerationSettings(1, 1, 1);
+            var target = new TerrainData("target", 1, 1);
+            var source = new TerrainData("source", 1, 1);
+            target.Items[0] = new TerrainData.Item(0.5f, 0.5f, 0);
+            source.Items[0] = new TerrainData.Item(0.5f, 0.5f, 0);
+            settings.SetData(target);
+            settings.SetData(source);
+            DefValueArray merge = DefValueParser.Get("merge {\n target = target\n source = source\n blend = Multiply\n}\n").Children[0];
+
+            TerrainActionUtilityk.Load(merge, Main.data, new GrowArray<CustomPropertyGroup>(1)).Invoke(settings);
+
+            Assert.Equal(0.25f, target.Items[0].height);
         }
 
         [Fact]

@@ -138,7 +138,7 @@ namespace Sweet_Transit.Entity.AdvancedTerrain
                 {
                     for (int j = 0; j < source.Height; j++)
                     {
-                        *tarpos = *tarpos - (1 - *srcpos) * factor;
+                        *tarpos = *tarpos - *tarpos * (1 - *srcpos) * factor;
 
                         srcpos += 3;
                         tarpos += 3;
