@@ -1,8 +1,15 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using STMG.Drawing;
 using STVisual.DefReader;
 using STVisual.Utility;
+using Sweet_Transit.CustomGraphics;
 using Sweet_Transit.Entity.AdvancedTerrain;
 using Sweet_Transit.World;
 using Sweet_Transit.World.User;
+using Sweet_Transit.World.User.Tile;
 using Xunit;
 
 namespace Sweet_Transit.Tests {
@@ -48,6 +55,31 @@ namespace Sweet_Transit.Tests {
             TerrainActionUtilityk.Load(merge, Main.data, new GrowArray<CustomPropertyGroup>(1)).Invoke(settings);
 
             Assert.Equal(0.25f, target.Items[0].height);
+        }
+
+        // A one-frame sprite on its own 256x256 stand-in texture (no device needed to read its size).
+        static SpriteDirectional Sprite() {
+            var texture = (Texture2D)RuntimeHelpers.GetUninitializedObject(typeof(Texture2D));
+            foreach(string field in new[] { "width", "height" })
+                typeof(Texture2D).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(texture, 256);
+            var sprite = (SpriteDirectional)RuntimeHelpers.GetUninitializedObject(typeof(SpriteDirectional));
+            var atlas = (TextureHolder)RuntimeHelpers.GetUninitializedObject(typeof(TextureHolder));
+            atlas.texture = new TextureData(texture);
+            foreach((string name, object value) in new (string, object)[] { ("Atlas", atlas), ("Frames", 1), ("Directions", 1), ("Downscale", 1),
+                ("Rectangle", new[] { new Rectangle(0, 0, 182, 128) }), ("Offset", new[] { Vector2.Zero }) })
+                typeof(SpriteDirectional).GetProperty(name).SetValue(sprite, value);
+            return sprite;
+        }
+
+        [Fact]
+        public void A_transition_tile_draws_its_top_sprite_over_the_transition() {
+            SpriteDirectional top = Sprite();
+            var layer = new DrawSpriteCollection<VertexPositionColor2Texture, DrawMultiTexture>();
+
+            DrawTileTransition.Get(Sprite(), Sprite(), top, 0, 0, false).Draw(layer, Vector2.Zero, Color.White);
+
+            Assert.Equal(2, layer.Count);
+            Assert.Same(top.Atlas.texture.Texture_safe, layer.GetArray()[1].texture.Texture);
         }
 
         [Fact]

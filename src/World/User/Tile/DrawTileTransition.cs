@@ -72,14 +72,13 @@ namespace Sweet_Transit.World.User.Tile
 
 		public void Draw(DrawSpriteCollection<VertexPositionColor2Texture, DrawMultiTexture> layer, Vector2 center, Color color, float zoom = 1)
 		{
-			// The top overlay is queued before the transition quad, so it takes the earlier slot
-			// in the collection.
-			if (tile_top != null)
-				tile_top.Draw(layer, center, color, zoom);
-
 			DrawSpriteSettings<VertexPositionColor2Texture, DrawMultiTexture> settings = layer.GetNext();
 
 			SetDrawSettings(settings, center, color, zoom);
+
+			// The top overlay is queued after the transition quad, so it is drawn over it.
+			if (tile_top != null)
+				tile_top.Draw(layer, center, color, zoom);
 		}
 		private void SetDrawSettings(DrawSpriteSettings<VertexPositionColor2Texture, DrawMultiTexture> settings, Vector2 center, Color color, float zoom = 1)
 		{
