@@ -5,6 +5,7 @@ using STMG.UI;
 using STMG.UI.Control;
 using Sweet_Transit.Entity;
 using Sweet_Transit.UIPresets;
+using Sweet_Transit.UIPresets.Factory;
 using Sweet_Transit.UIPresets.HudTime;
 using Sweet_Transit.UIPresets.MainMenu;
 using Sweet_Transit.UIPresets.SmartTools;
@@ -285,6 +286,25 @@ namespace Sweet_Transit.Tests {
             strip.Layout(new ContentSize(0, 0, ContextTemplate.Width, 130, 1));
 
             Assert.InRange(wagons[0].main_control.Location.X, 0, ContextTemplate.Width - wagons[0].main_control.Size.X);
+        }
+
+        // A factory row's stock bar (ProductionGoodsUI, its bar grid and fill made as GetBar makes them, whose
+        // sprites need a window) for a stock of 50 in a container of 100: the fill is half the row's height and
+        // shows.
+        [Fact]
+        public void A_factory_goods_row_fills_its_bar_to_the_stock_share() {
+            WorldDriver.NewWorld(1727, 2);
+            GoodsEntity wood = Main.data.Goods["wood"];
+            var row = (ProductionGoodsUI)RuntimeHelpers.GetUninitializedObject(typeof(ProductionGoodsUI));
+            var bar = new Grid(ContentRectangle.Zero, 1, 2, SizeType.Absolute);
+            typeof(ProductionGoodsUI).GetField("bar", Any).SetValue(row, bar);
+            typeof(ProductionGoodsUI).GetField("label_count", Any).SetValue(row, LabelPresets.GetDefaultCenter("", 16f));
+            row.UpdateInfo(new World.Goods.Container(wood, 100, 50));
+            Panel fill = new Panel(ContentRectangle.Zero), unfill = new Panel(ContentRectangle.Zero);
+            typeof(ProductionGoodsUI).GetMethod("UpdateFillOpacity", Any).Invoke(row, new object[] { fill, unfill });
+
+            Assert.Equal(38.5f, bar.GetRowWeight(1));
+            Assert.Equal(1f, fill.Opacity);
         }
 
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;

@@ -86,10 +86,9 @@ public class ProductionGoodsUI
         this.container = container;
 
         label_count.Text = $"{container.Amount}/{container.Capacity}";
-        // This is integer division done before the multiply. With Height 77, Capacity 100 and
-        // Amount 50, 77/100 is 0, so the row is 0. With Capacity 10 and Amount 5 it gives 7*5=35.
-        // A Capacity of 0 throws.
-        bar.SetRow(1, SizeType.Pixel, (Height / container.Capacity) * container.Amount);
+        // The bar height scales to the fill ratio. For example, capacity 100 with 50 stored gives
+        // 77 / 100 * 50 = 38.5 pixels.
+        bar.SetRow(1, SizeType.Pixel, (float)Height / container.Capacity * container.Amount);
     }
     public void UpdateInfo(int production, int max_production, float batch_amount)
     {
@@ -232,7 +231,7 @@ public class ProductionGoodsUI
         // Row 0, the unfilled part, takes the remaining height, and row 1 is the filled part sized
         // from the stock.
         bar.SetRow(SizeType.Remainder, 1);
-        bar.SetRow(1, SizeType.Pixel, (Height / container.Capacity) * container.Amount);
+        bar.SetRow(1, SizeType.Pixel, (float)Height / container.Capacity * container.Amount);
         bar.Mouse_visible = false;
 
         main_grid.Transfer(bar, 1, 0, 1, 1);
@@ -261,10 +260,10 @@ public class ProductionGoodsUI
             return;
         }
 
-        // This uses the same integer-division height as the bar. Within 5 px of either end, the
-        // thin sliver fades in linearly: 0 at 2 px and 0.6 at 5 px, so a one- or two-pixel strip
-        // is not drawn solidly.
-        float height = (Height / container.Capacity) * container.Amount;
+        // This uses the same height as the bar. Within 5 px of either end, the thin sliver fades
+        // in linearly: 0 at 2 px and 0.6 at 5 px, so a one- or two-pixel strip is not drawn
+        // solidly.
+        float height = (float)Height / container.Capacity * container.Amount;
         if(height < 5)
         {
             fill.Opacity = 0.2f * (height - 2);
