@@ -13,6 +13,7 @@ using Sweet_Transit.UIPresets.Station;
 using Sweet_Transit.UIPresets.Tooltips;
 using Sweet_Transit.UIPresets.TrainAndRoute;
 using Sweet_Transit.UIPresets.TrainDepot;
+using Sweet_Transit.UIPresets.Warehouse;
 using Sweet_Transit.World;
 using Sweet_Transit.World.TrainData;
 using Sweet_Transit.World.User;
@@ -305,6 +306,34 @@ namespace Sweet_Transit.Tests {
 
             Assert.Equal(38.5f, bar.GetRowWeight(1));
             Assert.Equal(1f, fill.Opacity);
+        }
+
+        // A factory panel's worker groups (FactoryUI.UpdateProduction) going from one group to two: the row of
+        // the group still present is kept, beside a new one.
+        [Fact]
+        public void A_factory_panel_keeps_the_row_of_a_worker_group_still_present() {
+            WorldDriver.NewWorld(1728, 2);
+            Vector3 at = WorldDriver.FindLand(4, 4) + new Vector3(1, 0, 1);
+            WorldDriver.Build(Main.data.Factories["wheat_farm"], 0, at);
+            var farm = (FactoryUser)WorldChunkHandler.GetUser(at).objects.Locked;
+            var ui = (FactoryUI)RuntimeHelpers.GetUninitializedObject(typeof(FactoryUI));
+            var production = new Grid(ContentRectangle.Stretched, 1, 2);
+            typeof(FactoryUI).GetField("user", Any).SetValue(ui, farm);
+            typeof(FactoryUI).GetField("production", Any).SetValue(ui, production);
+            typeof(FactoryUI).GetField("workforce", Any).SetValue(ui, new GoodsUI[0]);
+            // The production gear turns while the farm works; its sprite needs a window.
+            typeof(FactoryUI).GetField("gear", Any).SetValue(ui, RuntimeHelpers.GetUninitializedObject(typeof(UISpriteRotatable)));
+            void Update() => typeof(FactoryUI).GetMethod("UpdateProduction", Any).Invoke(ui, null);
+            Update();
+            IControl kept = Assert.Single(production.Items);
+
+            byte type = farm.Settings.Workers.Types[0];
+            typeof(FactorySettings).GetProperty("Workers").SetValue(farm.Settings, new World.People.FactoryContainer(new[] { type, type }, new[] { 10, 10 }));
+            Update();
+
+            Assert.Equal(2, production.Count);
+            Assert.Contains(kept, production.Items);
+            Assert.False(kept.Closing);
         }
 
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;

@@ -893,11 +893,6 @@ namespace Sweet_Transit.UIPresets.Factory
                 }
             }
 
-            for (int i = 0; i < workforce.Length; i++)
-            {
-                workforce[i]?.Main_control.CloseWithAnimation(true);
-            }
-
             GoodsUI[] ui = new GoodsUI[user.Settings.Workers.Containers.Length];
             for (int i = 0; i < ui.Length; i++)
             {
@@ -905,6 +900,13 @@ namespace Sweet_Transit.UIPresets.Factory
                 // The groups are centered around 0 and spaced 128 apart. For example, with three
                 // groups the positions are -128, 0 and 128.
                 ui[i].Main_control.Location_local = new Vector2(-64 * (ui.Length - 1) + 128 * i, 0f);
+            }
+
+            // GetWorkforce has taken the rows of groups still present out of the old array, so
+            // only the rows left over are closed.
+            for (int i = 0; i < workforce.Length; i++)
+            {
+                workforce[i]?.Main_control.CloseWithAnimation(true);
             }
 
             workforce = ui;
