@@ -15,12 +15,12 @@ namespace Sweet_Transit.World
         public GoodsEntity Entity { get; private set; }
 
         /// <summary>
-        /// production per second
+        /// production per minute
         /// </summary>
         public float Production { get; private set; }
 
         /// <summary>
-        /// upkeep per second
+        /// upkeep per minute
         /// </summary>
         public float Upkeep { get; private set; }
 
