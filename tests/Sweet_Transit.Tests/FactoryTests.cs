@@ -42,6 +42,30 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(0, farm.Settings.Output[0].Amount);
         }
 
+        // A stock move between collections (as a factory upgrade moves its stock to the new
+        // containers) takes the source's lock before the target's, as Container.TransferTo does, so
+        // it holds no lock the other needs while it waits: here for the source, held as by a
+        // transfer from it under way on another thread.
+        [Fact]
+        public void A_collection_transfer_waits_for_the_source_without_holding_the_target() {
+            var from = new ContainerDynamic();
+            var to = new ContainerDynamic();
+            Container source = from.AddCapacity(Main.data.Goods["wood"], 10), target = to.AddCapacity(Main.data.Goods["wood"], 10);
+            source.Fill(10);
+            var mover = new Thread(() => from.TransferTo(to, 10));
+            lock(source) {
+                mover.Start();
+                while((mover.ThreadState & ThreadState.WaitSleepJoin) == 0)
+                    Thread.Sleep(10);
+                bool target_free = Monitor.TryEnter(target);
+                if(target_free)
+                    Monitor.Exit(target);
+                Assert.True(target_free);
+            }
+            mover.Join();
+            Assert.Equal(10, target.Amount);
+        }
+
         // A polluting building adds its entity's pollution to each of its tiles as a change
         // (StructureUser.MarkLocked); a frame adds the change to the tile once. A world one chunk
         // wide has a pollution grid of 8 by 8, smaller than one 16 by 16 update block.

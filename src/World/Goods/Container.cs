@@ -202,8 +202,8 @@ namespace Sweet_Transit.World.Goods {
         /// is 10 + 4 - 10 = 4 left over.
         /// </summary>
         private int TransferAndGetRest(Container source, Container target, int amount) {
-            lock (target) {
-                lock (source) {
+            lock (source) {
+                lock (target) {
                     int before_transfer = target.Amount;
                     int min_old = source.minimum;
                     source.minimum = 0;
