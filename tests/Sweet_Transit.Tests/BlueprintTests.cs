@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using STMG.Utility;
 using Sweet_Transit.GameData;
+using Sweet_Transit.World;
 using Sweet_Transit.World.Build;
 using Xunit;
 
@@ -27,6 +28,53 @@ namespace Sweet_Transit.Tests {
                 mode.items.Add(item);
             mode.Load(Convert.ToBase64String(mode.GetBytes("Blueprint", "", "", DateTime.Now)));
             return mode;
+        }
+
+        // A station with a road bridge, turned half round and pasted with the mouse on the map's left
+        // edge, the bridge running off the map (the half turn puts its piece on the edge column a
+        // hair left of the map, so that piece has no tile): the preview marks the bridge unbuildable.
+        [Fact]
+        public void A_pasted_road_bridge_running_off_the_map_is_refused() {
+            WorldDriver.NewWorld(1234, 4);
+            int z = 5;
+            while(!FreeNearTheLeftEdge(z))
+                z++;
+            BuildData data = Main.World.build_data;
+            // The build HUD's hints and costs are added under the graphics device's lock, held by an
+            // empty one headless.
+            Main.graphics = WorldDriver.StandInGraphics();
+            data.build_cost_ui.block_tips = true;
+            try {
+                var mode = new BlueprintMode(data);
+                mode.items.Add(new BuildItemSettings() { entity = Main.data.Stations[0], position = new Vector3(-6.5f, 0, -0.5f) });
+                for(int x = -3; x <= 1; x++)
+                    mode.items.Add(new BuildItemSettings() { entity = Main.data.Bridges[0], position = new Vector3(x, 0, 3), buffer_bool = x == 1 });
+                mode.Load(Convert.ToBase64String(mode.GetBytes("Blueprint", "", "", DateTime.Now)));
+
+                data.Invalidate(data.Build_id, false);
+                data.direction = 2;
+                Main.mouse.left = KeyState.Up;
+                Main.mouse.mouse_world_clamped = new Vector3(0, 0, z);
+                mode.Update();
+            } finally {
+                Main.graphics = null;
+                data.build_cost_ui.block_tips = false;
+            }
+
+            Assert.True(data.Items[0].Can_build, "station buildable");
+            for(int i = 1; i < data.Items.Count; i++)
+                Assert.True(data.Items[i].invalid, $"bridge item {i} refused");
+        }
+
+        // Free land, off the edge ring, for the station and the bridge of the test above.
+        static bool FreeNearTheLeftEdge(int z) {
+            for(int x = 1; x <= 8; x++)
+                for(int dz = -4; dz <= 2; dz++) {
+                    var tile = WorldChunkHandler.GetUser(new Vector3(x, 0, z + dz));
+                    if(tile.Is_water || tile.Is_mountain || tile.objects.Count > 0 || !tile.Can_build || tile.Is_at_the_edge)
+                        return false;
+                }
+            return true;
         }
 
         [Fact]

@@ -878,7 +878,8 @@ public class BlueprintMode : BuildMode
 
                 if (!invalid)
                 {
-                    invalid |= !build_data.Items[i].tile.CanChunkBuild();
+                    invalid |= build_data.Items[i].tile == null ||
+                               !build_data.Items[i].tile.CanChunkBuild();
 
                     if (first_i == i || build_data.Items[i].buffer_bool) // Ramp / End cap
                     {
