@@ -154,5 +154,16 @@ namespace Sweet_Transit.Tests {
             world.wealth.Remove(world.wealth.Coins - cost.Coins_cost + 1);
             Assert.False(item.GetBuildCost().Valid);
         }
+
+        // A route window's stop label moved to another spot on the same tile is drawn there.
+        [Fact]
+        public void A_route_label_moved_within_its_tile_takes_the_new_spot() {
+            WorldDriver.NewWorld(1234, 4);
+            Vector3 at = WorldDriver.FindLand(1, 1);
+            var label = RouteTracerText.Create("1", at);
+            label.MoveTo(at + new Vector3(0.25f, 0, 0.25f));
+            Assert.Equal(at + new Vector3(0.25f, 0, 0.25f), label.position);
+            label.Destroy();
+        }
     }
 }

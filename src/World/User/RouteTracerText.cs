@@ -123,11 +123,10 @@ namespace Sweet_Transit.World.User
         public void MoveTo(Vector3 position)
         {
             TileUser tile = WorldChunkHandler.GetUser(position);
-            // Only re-registers when the tile changes; a move within the same tile leaves position
-            // unchanged, and a destroyed label is never re-added.
+            this.position = position;
+            // Only re-registers when the tile changes, and a destroyed label is never re-added.
             if(this.tile != tile && !destroyed)
             {
-                this.position = position;
                 this.tile.dynamic_objects.RemoveAt(id);
                 this.tile = tile;
                 id = tile.dynamic_objects.Add(this);
