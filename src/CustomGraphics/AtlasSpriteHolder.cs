@@ -295,9 +295,9 @@ namespace Sweet_Transit.CustomGraphics
                 else if (sprite.GetType() == typeof(SpritePanel))
                 {
                     SpritePanel sprite_panel = (SpritePanel)sprite;
-                    // A panel keeps its nine-part layout and is only moved to the location of the
-                    // first atlas rectangle.
-                    sprite_panel.OffsetRectangles(atlas_rectangles[0].Location);
+                    // A panel keeps its nine-part layout and is only moved to the location of its
+                    // own atlas rectangle.
+                    sprite_panel.OffsetRectangles(atlas_rectangles[references[i].start].Location);
                 }
                 else if (sprite.GetType() == typeof(SpriteSingle))
                 {
