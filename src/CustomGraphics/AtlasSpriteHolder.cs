@@ -239,13 +239,12 @@ namespace Sweet_Transit.CustomGraphics
                 container.CropMulti(alpha_threshold);
             }
 
+            // A panel is not written back, so it keeps its nine-part layout instead of the single
+            // cropped rectangle that Add made of it.
             if (sprite_base.GetType() == typeof(SpriteDirectional) ||
                 sprite_base.GetType() == typeof(SpriteDirectionalSliced) ||
-                sprite_base.GetType() == typeof(SpriteDirectionalSlicedSmart) ||
-                sprite_base.GetType() == typeof(SpritePanel))
+                sprite_base.GetType() == typeof(SpriteDirectionalSlicedSmart))
             {
-                // A panel is cast to SpriteDirectional here, while Add handles it on a separate
-                // branch.
                 SpriteDirectional sprite = (SpriteDirectional)sprite_base;
                 sprite.Rectangle = container.sprite_rectangles.ToArray();
                 sprite.Offset = container.sprite_offsets.ToArray();

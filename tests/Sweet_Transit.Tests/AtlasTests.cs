@@ -41,5 +41,21 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(holder.atlas_rectangles[2].Location, panel.Rectangle[0].Location);
             Assert.Equal(holder.atlas_rectangles[2].Location + new Point(12, 12), panel.Rectangle[8].Location);
         }
+
+        // A panel whose definition asks for "crop = true", on an image with a clear margin: it is cropped, then
+        // packed.
+        [Fact]
+        public void A_cropped_panel_keeps_its_nine_parts_and_packs() {
+            var pixels = new Color[16 * 16];
+            for(int y = 2; y < 14; y++)
+                for(int x = 2; x < 14; x++)
+                    pixels[x + y * 16] = Color.White;
+            var panel = Sprite<SpritePanel>(new SpriteSheet("panel.png") { texture = new TextureData(pixels, 16, 16) }, Nine());
+
+            AtlasSpriteHolder.Crop(panel);
+
+            Assert.Equal(Nine(), panel.Rectangle);
+            Assert.Equal(new Rectangle(0, 0, 16, 16), new AtlasSpriteHolder(panel).sprite_rectangles[0]);
+        }
     }
 }
