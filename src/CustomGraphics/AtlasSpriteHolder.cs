@@ -135,9 +135,9 @@ namespace Sweet_Transit.CustomGraphics
             MultSpriteSheet container = (MultSpriteSheet)references[0].reference.Atlas;
             for (int i = 0; i < container.textures.Length; i++)
             {
-                // Sheet i owns frames i*sprites_per_sheet up to (i+1)*sprites_per_sheet, and each
-                // range is cropped against that sheet's own pixels.
-                Crop(i * container.sprites_per_sheet, (i + 1) * container.sprites_per_sheet, container.textures[i], alpha_threshold);
+                // Sheet i owns frames i*sprites_per_sheet up to (i+1)*sprites_per_sheet or the last
+                // frame, and each range is cropped against that sheet's own pixels.
+                Crop(i * container.sprites_per_sheet, Math.Min((i + 1) * container.sprites_per_sheet, sprite_rectangles.Count), container.textures[i], alpha_threshold);
             }
         }
 

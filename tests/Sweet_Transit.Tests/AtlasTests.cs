@@ -57,5 +57,22 @@ namespace Sweet_Transit.Tests {
             Assert.Equal(Nine(), panel.Rectangle);
             Assert.Equal(new Rectangle(0, 0, 16, 16), new AtlasSpriteHolder(panel).sprite_rectangles[0]);
         }
+
+        // A "multi_sheet" sprite of 3 frames on two 16x8 sheets of 2 frames each (count_x = 2): the second
+        // sheet holds one frame, a 4x4 square at 2, 2 in clear pixels, and the sprite is cropped.
+        [Fact]
+        public void A_multi_sheet_sprite_with_a_part_filled_last_sheet_is_cropped() {
+            var second = new Color[16 * 8];
+            for(int y = 2; y < 6; y++)
+                for(int x = 2; x < 6; x++)
+                    second[x + y * 16] = Color.White;
+            var first = new TextureData(Enumerable.Repeat(Color.White, 16 * 8).ToArray(), 16, 8);
+            var sheets = new MultSpriteSheet("multi.png") { textures = new[] { first, new TextureData(second, 16, 8) }, texture = first, sprites_per_sheet = 2 };
+            var sprite = Sprite<SpriteDirectional>(sheets, new Rectangle(0, 0, 8, 8), new Rectangle(8, 0, 8, 8), new Rectangle(0, 8, 8, 8));
+
+            AtlasSpriteHolder.Crop(sprite);
+
+            Assert.Equal(new Rectangle(2, 10, 4, 4), sprite.Rectangle[2]);
+        }
     }
 }
