@@ -58,7 +58,7 @@ namespace Sweet_Transit.CustomGraphics
                 SpritePanel sprite_panel = (SpritePanel)reference;
                 // A panel is stored as one rectangle running from the top-left of its first piece
                 // to the bottom-right of its ninth, with no offset.
-                sprite_rectangles.Add(new Rectangle(sprite_panel.Rectangle[0].X, sprite_panel.Rectangle[0].Y, sprite_panel.Rectangle[8].Right, sprite_panel.Rectangle[8].Bottom));
+                sprite_rectangles.Add(new Rectangle(sprite_panel.Rectangle[0].X, sprite_panel.Rectangle[0].Y, sprite_panel.Rectangle[8].Right - sprite_panel.Rectangle[0].X, sprite_panel.Rectangle[8].Bottom - sprite_panel.Rectangle[0].Y));
                 sprite_offsets.Add(Vector2.Zero);
             }
             else if (reference.GetType() == typeof(SpriteSingle))
@@ -294,9 +294,9 @@ namespace Sweet_Transit.CustomGraphics
                 else if (sprite.GetType() == typeof(SpritePanel))
                 {
                     SpritePanel sprite_panel = (SpritePanel)sprite;
-                    // A panel keeps its nine-part layout and is only moved to the location of its
-                    // own atlas rectangle.
-                    sprite_panel.OffsetRectangles(atlas_rectangles[references[i].start].Location);
+                    // A panel keeps its nine-part layout and is only moved, its first piece to the
+                    // location of its own atlas rectangle.
+                    sprite_panel.OffsetRectangles(atlas_rectangles[references[i].start].Location - sprite_rectangles[references[i].start].Location);
                 }
                 else if (sprite.GetType() == typeof(SpriteSingle))
                 {
