@@ -225,7 +225,7 @@ public class ProductionGoodsUI
     private void GetBar()
     {
         //parent grid
-        bar = new Grid(new ContentRectangle(0, 0, GraphicsCollection.Panel_storage_fill.Width, 0, 1), 1, 2, SizeType.Absolute);
+        bar = new Grid(new ContentRectangle(0, 0, GraphicsCollection.Panel_storage_fill.Width, 0, 1), 1, 2, SizeType.Relative);
 
         bar.vertical_alignment = VerticalAlignment.Stretch;
         // Row 0, the unfilled part, takes the remaining height, and row 1 is the filled part sized
