@@ -297,7 +297,7 @@ namespace Sweet_Transit.Tests {
             WorldDriver.NewWorld(1727, 2);
             GoodsEntity wood = Main.data.Goods["wood"];
             var row = (ProductionGoodsUI)RuntimeHelpers.GetUninitializedObject(typeof(ProductionGoodsUI));
-            var bar = new Grid(ContentRectangle.Zero, 1, 2, SizeType.Absolute);
+            var bar = new Grid(ContentRectangle.Zero, 1, 2, SizeType.Relative);
             typeof(ProductionGoodsUI).GetField("bar", Any).SetValue(row, bar);
             typeof(ProductionGoodsUI).GetField("label_count", Any).SetValue(row, LabelPresets.GetDefaultCenter("", 16f));
             row.UpdateInfo(new World.Goods.Container(wood, 100, 50));
